@@ -1,0 +1,31 @@
+using System;
+using System.Windows.Data;
+
+namespace Shell
+{
+    [ValueConversion(typeof(string), typeof(string))]
+    public sealed class CapitalizeFirstTwoConverter : IValueConverter
+    {
+        /// <summary>
+        /// Keeps at most the first two characters and upper-cases only the first, using the current
+        /// culture: "smith" gives "Sm", "a" gives "A". Null or empty gives an empty string.
+        /// </summary>
+        public Object Convert(Object value, Type targetType, Object parameter, System.Globalization.CultureInfo culture)
+        {
+            string fName = (string)value;
+            if (string.IsNullOrEmpty(fName))
+            {
+                return string.Empty;
+            }
+
+            char[] charArray = fName.Substring(0, Math.Min(2, fName.Length)).ToCharArray();
+            charArray[0] = Char.ToUpper(charArray[0]);
+            return new string(charArray);
+        }
+
+        public Object ConvertBack(Object value, Type targetType, Object parameter, System.Globalization.CultureInfo culture)
+        {
+            throw new System.NotSupportedException();
+        }
+    }
+}

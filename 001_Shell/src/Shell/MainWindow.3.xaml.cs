@@ -1,0 +1,375 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Security;
+using System.Text.RegularExpressions;
+using System.Threading.Tasks;
+using System.Windows;
+using System.Windows.Controls;
+using MahApps.Metro.Controls;
+using MahApps.Metro.Controls.Dialogs;
+using Allanex.Client;
+using Allanex.Client.Properties;
+
+namespace Shell
+{
+	public sealed partial class MainWindow2 : MetroWindow
+	{
+		/// <summary>
+		/// Returns false only for quota, empty-list, name-allocation or upload-status failures.
+		/// After that it always returns true; registration failures are reported by message boxes
+		/// and cleanup.
+		/// </summary>
+		private async Task<bool> ShareLibraryAsync(string libraryName, LibTools.LibInfo libInfo, SecureString password, LibTools.LibInfo sourceLibInfo, List<string> libraryFiles, bool forceReload)
+		{
+			LibraryEntry cachedEntry = new LibraryEntry();
+			cachedEntry.Owner = this;
+			cachedEntry.LibraryId = libraryName;
+			cachedEntry.LibraryInfo = libInfo;
+			cachedEntry.SecurePassword = password;
+			cachedEntry.FileName = cachedEntry.LibraryId;
+
+			string numDocsText = sourceLibInfo.NumDocs.Replace(StringDecoder.GetString(-694656854), string.Empty).Replace(StringDecoder.GetString(-694671362), string.Empty);
+			int numDocs = 1;
+			// If the cleaned count does not parse, TryParse sets numDocs to 0 and the
+			// short-circuit skips the document quota check entirely.
+			if (int.TryParse(numDocsText, out numDocs) && !CheckQuota(numDocs, 0, 0, StringDecoder.GetString(-694666423)))
+			{
+				MessageBox.Show(
+					StringDecoder.GetString(-694666370) + sourceLibInfo.NumDocs + StringDecoder.GetString(-694667036),
+					StringDecoder.GetString(-694666589) + SelraNix.SessionInfo.role_allanex + StringDecoder.GetString(-694653425),
+					MessageBoxButton.OK,
+					MessageBoxImage.Exclamation);
+				return false;
+			}
+
+			if (SelraNix.SessionInfo.role_allanex_id < 4)
+			{
+				List<sharedlibinfoR> ownedLibraries = await SelraNix.GetOwnedLibrariesRAsync(SelraNix.SessionInfo.email);
+				// A null result keeps the previously stored owned_library_count, which then drives
+				// the check below.
+				if (ownedLibraries != null)
+				{
+					SelraNix.SessionInfo.owned_library_count = ownedLibraries.Count;
+				}
+				// The library quota is checked only for role ids below 4 and only when at least
+				// one owned library is known.
+				if (SelraNix.SessionInfo.owned_library_count > 0 && !CheckQuota(0, 0, SelraNix.SessionInfo.owned_library_count, StringDecoder.GetString(-694667091)))
+				{
+					MessageBox.Show(
+						StringDecoder.GetString(-694667198) + SelraNix.SessionInfo.owned_library_count.ToString() + StringDecoder.GetString(-694666792),
+						StringDecoder.GetString(-694666589) + SelraNix.SessionInfo.role_allanex + StringDecoder.GetString(-694653425),
+						MessageBoxButton.OK,
+						MessageBoxImage.Exclamation);
+					return false;
+				}
+			}
+
+			// The reader is closed before any early return below, so returns at the empty-list or
+			// quota checks still leave it closed.
+			LibTools.CloseMainIndexReaderSearcher();
+			ViewModel.FlyoutStatusInfo = StringDecoder.GetString(-694666879);
+			if (libraryFiles.Count <= 0)
+			{
+				MessageBox.Show(StringDecoder.GetString(-694665793));
+				return false;
+			}
+
+			// Duplicates are dropped before the quota check and before registration and mail, so a
+			// repeated entry counts once. The message shows Count - 1, so three distinct entries
+			// report 2.
+			libraryFiles = libraryFiles.Distinct().ToList();
+			if (!CheckQuota(0, libraryFiles.Count, 0, StringDecoder.GetString(-694665858)))
+			{
+				MessageBox.Show(
+					StringDecoder.GetString(-694665875) + (libraryFiles.Count - 1).ToString() + StringDecoder.GetString(-694666542),
+					StringDecoder.GetString(-694666589) + SelraNix.SessionInfo.role_allanex + StringDecoder.GetString(-694653425),
+					MessageBoxButton.OK,
+					MessageBoxImage.Exclamation);
+				return false;
+			}
+
+			ViewModel.FlyoutStatusInfo = StringDecoder.GetString(-694676918);
+			// Task.Run unwraps the task returned by the lambda, so the old entry is fully deleted
+			// before any packing or upload starts.
+			await Task.Run(() => cachedEntry.DeleteLibraryAsync());
+
+			bool loadedFlag = false;
+			cachedEntry.RemoteFileName = string.Empty;
+			cachedEntry.LocalFilePath = string.Empty;
+
+			if (!cachedEntry.LibraryInfo.isTeam)
+			{
+				LibraryFileContext downloadContext = new LibraryFileContext();
+				downloadContext.Options = cachedEntry;
+				string[] indexFiles = Directory.GetFiles(Settings.Default.IndexFolder + StringDecoder.GetString(-694652061) + downloadContext.Options.LibraryId);
+				downloadContext.FilePaths = new List<string>(indexFiles);
+
+				ViewModel.FlyoutStatusInfo = StringDecoder.GetString(-694666818);
+				bool fileNameAllocated = await Task.Run(() => downloadContext.Options.TryAllocateFileNameAsync());
+				if (!fileNameAllocated)
+				{
+					return false;
+				}
+
+				downloadContext.Options.LibraryInfo.DownloadFileName = downloadContext.Options.RemoteFileName;
+				downloadContext.Options.LocalFilePath = Path.Combine(DataFolder, StringDecoder.GetString(-694666917) + downloadContext.Options.RemoteFileName);
+
+				ViewModel.FlyoutStatusInfo = StringDecoder.GetString(-694666937);
+				await Task.Run(() => downloadContext.SaveEncryptedZip());
+				ViewModel.FlyoutStatusInfo = StringDecoder.GetString(-694666885);
+
+				// An upload exception is only reported here and the method goes on to register the
+				// library; only an unsuccessful poll result returns false.
+				try
+				{
+					await Task.Run(() => downloadContext.Options.UploadFile());
+					await Task.Run(() => downloadContext.Options.PollUploadStatusAsync());
+					if (!SelraNix.UploadSuccessfull)
+					{
+						MessageBox.Show(StringDecoder.GetString(-694666992));
+						File.Delete(downloadContext.Options.LocalFilePath);
+						return false;
+					}
+				}
+				catch (Exception uploadError)
+				{
+					MessageBox.Show(StringDecoder.GetString(-694667003) + uploadError.Message);
+				}
+			}
+			else
+			{
+				// Team libraries skip packing and upload; the library folder is registered as the
+				// download name.
+				cachedEntry.LibraryInfo.DownloadFileName = cachedEntry.LibraryInfo.LibFolder;
+			}
+
+			try
+			{
+				ViewModel.FlyoutStatusInfo = StringDecoder.GetString(-694666970);
+				Dictionary<string, string> libraryFields = new Dictionary<string, string>();
+				libraryFields[StringDecoder.GetString(-694653679)] = cachedEntry.LibraryInfo.LibName;
+				libraryFields[StringDecoder.GetString(-694630689)] = cachedEntry.LibraryInfo.LibSize;
+				libraryFields[StringDecoder.GetString(-694630711)] = cachedEntry.LibraryInfo.LastModified;
+				libraryFields[StringDecoder.GetString(-694653170)] = cachedEntry.LibraryInfo.NumDocs;
+				libraryFields[StringDecoder.GetString(-694630660)] = cachedEntry.LibraryInfo.IsProtectedOnServer ? StringDecoder.GetString(-694630778) : StringDecoder.GetString(-694630758);
+				libraryFields[StringDecoder.GetString(-694653074)] = cachedEntry.LibraryInfo.Description;
+				libraryFields[StringDecoder.GetString(-694630771)] = cachedEntry.LibraryInfo._contactemail;
+				libraryFields[StringDecoder.GetString(-694630751)] = cachedEntry.LibraryInfo._contactname;
+				libraryFields[StringDecoder.GetString(-694630828)] = cachedEntry.LibraryInfo._dlfilename;
+				libraryFields[StringDecoder.GetString(-694630838)] = cachedEntry.LibraryInfo.isTeam ? StringDecoder.GetString(-694630778) : StringDecoder.GetString(-694630758);
+				if (cachedEntry.LibraryInfo.isTeam)
+				{
+					// The network secret is sent only for team libraries.
+					libraryFields[StringDecoder.GetString(-694630787)] = cachedEntry.LibraryInfo._networksecret;
+				}
+
+				// loadedFlag stays false if the insert throws. A later mail exception is caught
+				// below after loadedFlag may already be true.
+				loadedFlag = await SelraNix.InsertOrUpdateLibraryTAsync(libraryFields, libraryFiles, null, forceReload);
+
+				if (forceReload)
+				{
+					string accountEmail = Utils.DecryptStringElsaNex(Settings.Default.AllanexAccountEMail);
+					string mailBody = StringDecoder.GetString(-694669592) + accountEmail + StringDecoder.GetString(-694666271) + cachedEntry.LibraryInfo.LibName + StringDecoder.GetString(-694666358) + cachedEntry.LibraryInfo.NumDocs + StringDecoder.GetString(-694630890);
+					string mailSubject = StringDecoder.GetString(-694666321) + cachedEntry.LibraryInfo.LibName;
+					bool mailSent = await EMailAPI.InfoEMail(libraryFiles, mailBody, mailSubject, true);
+					if (!mailSent)
+					{
+						MessageBox.Show(StringDecoder.GetString(-694669762), StringDecoder.GetString(-694669420));
+					}
+				}
+			}
+			catch (Exception insertError)
+			{
+				MessageBox.Show(StringDecoder.GetString(-694630908) + insertError.Message);
+			}
+
+			if (loadedFlag)
+			{
+				ViewModel.StatusInfo = StringDecoder.GetString(-694630874);
+			}
+			else
+			{
+				MessageBox.Show(StringDecoder.GetString(-694630452));
+				ViewModel.StatusInfo = StringDecoder.GetString(-694630509);
+				// Team libraries upload nothing, so no server file is deleted and no result
+				// message is shown for them.
+				bool removed = !cachedEntry.LibraryInfo.isTeam;
+				if (removed)
+				{
+					removed = await SelraNix.FileDeleteAsync(cachedEntry.RemoteFileName);
+				}
+				if (removed)
+				{
+					MessageBox.Show(StringDecoder.GetString(-694630474));
+				}
+				else if (!cachedEntry.LibraryInfo.isTeam)
+				{
+					MessageBox.Show(StringDecoder.GetString(-694630578));
+				}
+			}
+
+			if (!cachedEntry.LibraryInfo.isTeam)
+			{
+				// The local zip exists only for non-team libraries and is removed whether or not
+				// registration succeeded.
+				File.Delete(cachedEntry.LocalFilePath);
+			}
+			return true;
+		}
+
+		private async Task RemovePediaShareForUserAsync(AllanexPedia pedia, string ownerEmail)
+		{
+			// ownerEmail is stored in PediaFilePath. Offline, the item is only enqueued and
+			// ConfirmCloseAsync is not called.
+			if (!pedia.IsShared || !pedia.SharedWith.Contains(ownerName))
+			{
+				return;
+			}
+
+			AllanexPediaNetworkQueueItem queueItem = new AllanexPediaNetworkQueueItem();
+			queueItem.QueueAction = actionType.REMOVEITEMSFORUSER;
+			queueItem.PediaName = pedia.Name;
+			queueItem.PediaOwner = pedia.Owner;
+			queueItem.PediaFilePath = ownerEmail;
+			PediaNetworkQueue.Enqueue(queueItem);
+
+			if (Utils.isOnline)
+			{
+				await ConfirmCloseAsync(false);
+			}
+		}
+
+		private async void ShowWebTab()
+		{
+			LibraryView.SortDescriptions.Clear();
+			SetBusy(true);
+			BusyIndicator.IsActive = false;
+			ViewModel.VisibleTabIndex = 1;
+			ViewModel.IsWebWindowVisible = false;
+			ViewModel.SelectedAllanexMap = null;
+			try
+			{
+				// The empty catch keeps a failure while reading session info from stopping the tab
+				// from loading.
+				if (SelraNix.SessionInfo.role_allanex_id <= 1)
+				{
+					ViewModel.IsInfoLineVisible = true;
+					ViewModel.InfoLineText = StringDecoder.GetString(-694667977);
+					ViewModel.InfoLineUri = StringDecoder.GetString(-694677529);
+					ViewModel.InfoLineUriText = StringDecoder.GetString(-694674231);
+				}
+			}
+			catch
+			{
+			}
+
+			bool loaded = await LoadWebContentAsync();
+			SetBusy(false);
+			if (loaded)
+			{
+				// The web window stays hidden if loading fails.
+				ViewModel.IsWebWindowVisible = true;
+			}
+		}
+
+		/// <summary>
+		/// Returns true only when the session is valid and the role id is at least requiredRoleId.
+		/// Every other path returns false, even after a page is opened. silent suppresses all
+		/// dialogs.
+		/// </summary>
+		private async Task<bool> ValidateSessionAsync(bool silent, int requiredRoleId)
+		{
+			string accountEmail = Utils.DecryptStringElsaNex(Settings.Default.AllanexAccountEMail);
+			string accountPassword = Utils.DecryptStringElsaNex(Settings.Default.AllanexAccountPW);
+			SelraNix.SetAllanexCredidentials(accountEmail, accountPassword);
+
+			bool sessionValid = await SelraNix.GetValidSessionAsync();
+			if (!sessionValid)
+			{
+				if (!silent)
+				{
+					MetroDialogSettings loginSettings = new MetroDialogSettings()
+					{
+						AffirmativeButtonText = StringDecoder.GetString(-694677332),
+						AnimateShow = true,
+						NegativeButtonText = StringDecoder.GetString(-694654942),
+						ColorScheme = MetroDialogColorScheme.Accented
+					};
+					MessageDialogResult loginResult = await DialogManager.ShowMessageAsync(
+						this,
+						StringDecoder.GetString(-694676680),
+						StringDecoder.GetString(-694677432),
+						MessageDialogStyle.AffirmativeAndNegative,
+						loginSettings);
+					// Any result except Negative, including a dismissed dialog, opens the page.
+					if (loginResult != MessageDialogResult.Negative)
+					{
+						Process.Start(StringDecoder.GetString(-694654552));
+					}
+					// The settings flyout opens whatever the user chose.
+					ViewModel.IsSettingsFlyoutOpen = true;
+				}
+				return false;
+			}
+
+			if (SelraNix.SessionInfo.role_allanex_id >= requiredRoleId)
+			{
+				return true;
+			}
+
+			if (silent)
+			{
+				return false;
+			}
+
+			MetroDialogSettings upgradeSettings = new MetroDialogSettings()
+			{
+				AffirmativeButtonText = StringDecoder.GetString(-694654965),
+				AnimateShow = true,
+				NegativeButtonText = StringDecoder.GetString(-694654942),
+				ColorScheme = MetroDialogColorScheme.Accented
+			};
+			MessageDialogResult upgradeResult = await DialogManager.ShowMessageAsync(
+				this,
+				StringDecoder.GetString(-694676680),
+				StringDecoder.GetString(-694677053),
+				MessageDialogStyle.AffirmativeAndNegative,
+				upgradeSettings);
+			if (upgradeResult == MessageDialogResult.Negative)
+			{
+				return false;
+			}
+			Process.Start(StringDecoder.GetString(-694654552));
+			return false;
+		}
+
+		private async void OnResultListSelectionChanged(object listView, SelectionChangedEventArgs e)
+		{
+			ListView resultList = (ListView)listView;
+			if (resultList.SelectedItems.Count <= 0)
+			{
+				return;
+			}
+
+			LibTools.ResultItem selectedItem = resultList.SelectedItems[0] as LibTools.ResultItem;
+			// Acts only when exactly one item is selected and it is a ResultItem.
+			if (selectedItem == null || resultList.SelectedItems.Count != 1)
+			{
+				return;
+			}
+
+			// If the pattern does not match, Groups[1].Value is an empty string, so the status
+			// shows no name.
+			string itemName = Regex.Match(selectedItem.path, StringDecoder.GetString(-694674608)).Groups[1].Value;
+			ViewModel.StatusInfo = StringDecoder.GetString(-694674618) + itemName + StringDecoder.GetString(-694674562);
+			ResultBusyIndicator.IsActive = true;
+			await IsLibAvailableAsync(selectedItem, false);
+			ViewModel.StatusInfo = string.Empty;
+			ResultBusyIndicator.IsActive = false;
+		}
+	}
+}

@@ -1,0 +1,260 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Threading.Tasks;
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Markup;
+using System.Windows.Media;
+using MahApps.Metro.Controls;
+using MahApps.Metro.Controls.Dialogs;
+using Allanex.Client;
+using Allanex.Client.Properties;
+
+namespace Shell
+{
+	public sealed partial class MainWindow2 : MetroWindow, IComponentConnector, IStyleConnector
+	{
+		private async Task RefreshAccountAndSharedLibsAsync()
+		{
+			SharedLibsRefresher refresher = new SharedLibsRefresher();
+			refresher.owner = this;
+			if (!Utils.isOnline)
+			{
+				await Application.Current.Dispatcher.InvokeAsync(ShowOfflineStatus);
+				return;
+			}
+			string email = Utils.DecryptStringElsaNex(Settings.Default.AllanexAccountEMail);
+			string password = Utils.DecryptStringElsaNex(Settings.Default.AllanexAccountPW);
+			// Missing stored credentials end the refresh without showing any status.
+			if (string.IsNullOrEmpty(email) || string.IsNullOrEmpty(password))
+			{
+				return;
+			}
+			SelraNix.SetAllanexCredidentials(email, password);
+			if (!await SelraNix.GetValidSessionAsync())
+			{
+				await Application.Current.Dispatcher.InvokeAsync(ShowInvalidSessionStatus);
+				return;
+			}
+			// Role 2 with an expiry date is checked before the other roles, so role 2 without one,
+			// or any id below 1, shows no role status.
+			if (SelraNix.SessionInfo.role_allanex_id == 2 && SelraNix.SessionInfo.roleValidUntil.HasValue)
+			{
+				await Application.Current.Dispatcher.InvokeAsync(ShowTimedRoleStatus);
+			}
+			else if (SelraNix.SessionInfo.role_allanex_id > 2)
+			{
+				await Application.Current.Dispatcher.InvokeAsync(ShowHigherRoleStatus);
+			}
+			else if (SelraNix.SessionInfo.role_allanex_id == 1)
+			{
+				await Application.Current.Dispatcher.InvokeAsync(ShowBasicRoleStatus);
+			}
+			refresher.libraries = new List<sharedlibinfoR>();
+			refresher.libraries = await SelraNix.GetSharedLibrariesRAsync(SelraNix.SessionInfo.email);
+			// Awaiting InvokeAsync<Task> yields the task RefreshAsync returns without awaiting it,
+			// so this method can finish before the refresh does.
+			await Application.Current.Dispatcher.InvokeAsync<Task>(refresher.RefreshAsync);
+		}
+
+		/// <summary>
+		/// This is async void, so callers cannot await it or observe its exceptions.
+		/// </summary>
+		private static async void RunNetworkServiceTask()
+		{
+			await NetworkService.ExecuteAsync(StringDecoder.GetString(-694675927), false);
+		}
+
+		private async void DeletePediaItemButton_Click(object sender, RoutedEventArgs e)
+		{
+			DependencyObject original = (DependencyObject)e.OriginalSource;
+			// Walks up from the clicked element to its ListViewItem, and a click outside any item
+			// does nothing.
+			while (original != null && !(original is ListViewItem))
+			{
+				original = VisualTreeHelper.GetParent(original);
+			}
+			Button button = (Button)e.Source;
+			if (original == null)
+			{
+				return;
+			}
+			ListViewItem content = (ListViewItem)original;
+			LibTools.ResultItem resultItem = (LibTools.ResultItem)content.Content;
+			// The owner's own items are removed without asking. Items added by others are never
+			// removed from a shared pedia owned by someone else, and elsewhere only after
+			// confirmation.
+			if (resultItem.addedBy != ownerName)
+			{
+				if (ViewModel.SelectedAllanexPedia.IsShared && ViewModel.SelectedAllanexPedia.Owner != ownerName)
+				{
+					return;
+				}
+				MessageDialogResult answer = await this.ShowMessageAsync(StringDecoder.GetString(-694630922), StringDecoder.GetString(-694631013) + resultItem.addedBy + StringDecoder.GetString(-694630982), MessageDialogStyle.AffirmativeAndNegative);
+				if (answer == MessageDialogResult.Negative)
+				{
+					return;
+				}
+			}
+			// The collection is guarded by NogglepediaLock and must only be changed while holding
+			// it.
+			lock (ViewModel.NogglepediaLock)
+			{
+				ViewModel.Nogglepedia.Remove(resultItem);
+			}
+			// Only shared pedias queue a network delete. When offline, the item is queued here
+			// without further action.
+			if (ViewModel.SelectedAllanexPedia.IsShared)
+			{
+				AllanexPediaNetworkQueueItem item = new AllanexPediaNetworkQueueItem();
+				item.QueueAction = actionType.DELETEPEDIAITEM;
+				item.PediaName = ViewModel.SelectedAllanexPedia.Name;
+				item.PediaOwner = ViewModel.SelectedAllanexPedia.Owner;
+				item.PediaFilePath = resultItem.addedBy;
+				item.PediaSearchTerm = resultItem.path;
+				PediaNetworkQueue.Enqueue(item);
+				if (Utils.isOnline)
+				{
+					await ConfirmCloseAsync(false);
+				}
+			}
+		}
+
+		private async Task<bool> DownloadSharedLibraryAsync(string libraryName, string libraryOwner)
+		{
+			LibDownloadContext context = new LibDownloadContext();
+			context.OwnerWindow = this;
+			context.TargetLibName = libraryName;
+			context.ContactName = libraryOwner;
+			if (!Utils.isOnline)
+			{
+				await this.ShowMessageAsync(StringDecoder.GetString(-694679406), StringDecoder.GetString(-694676139));
+				return false;
+			}
+			if (string.IsNullOrWhiteSpace(context.TargetLibName))
+			{
+				MessageBox.Show(StringDecoder.GetString(-694676222), StringDecoder.GetString(-694679516));
+				return false;
+			}
+			context.PediaName = context.TargetLibName;
+			// UserName is taken before any suffix is added, so it keeps the requested name while
+			// PediaName may be suffixed.
+			context.UserName = context.PediaName;
+			// The main index reader is closed before the libraries are changed and the index is
+			// rebuilt at the end.
+			LibTools.CloseMainIndexReaderSearcher();
+			try
+			{
+				// SingleOrDefault throws when more than one library matches, and the empty catch
+				// swallows that, so the name then stays unsuffixed.
+				if (LibTools.AvailableLibs.SingleOrDefault(context.MatchesLibName) != null)
+				{
+					context.PediaName += StringDecoder.GetString(-694679085);
+				}
+			}
+			catch
+			{
+			}
+			sharedlibinfoR sharedLib = ViewModel.SharedLibraries.FirstOrDefault(context.MatchesSharedLib);
+			if (sharedLib == null)
+			{
+				MessageBox.Show(StringDecoder.GetString(-694676779));
+				return false;
+			}
+			string remoteFileName = sharedLib._dlfilename;
+			// Team network libraries are refused here.
+			if (sharedLib.IsTeamNetworkLib)
+			{
+				MessageBox.Show(StringDecoder.GetString(-694676748) + remoteFileName);
+				return false;
+			}
+			SetControlsEnabled(false);
+			ViewModel.Show_FlyoutStatus = true;
+			ViewModel.FlyoutStatusInfo = StringDecoder.GetString(-694676845);
+			context.ArchivePath = Path.Combine(DataFolder, StringDecoder.GetString(-694676849));
+			string value = Utils.DecryptStringElsaNex(Settings.Default.AllanexAccountEMail);
+			string value2 = Utils.DecryptStringElsaNex(Settings.Default.AllanexAccountPW);
+			SelraNix.SetAllanexCredidentials(value, value2);
+			if (!await SelraNix.GetValidSessionAsync())
+			{
+				MessageBox.Show(StringDecoder.GetString(-694676825));
+				return false;
+			}
+			ViewModel.FlyoutStatusInfo = StringDecoder.GetString(-694676918);
+			try
+			{
+				DownloadMonitor monitor = new DownloadMonitor();
+				monitor.Context = context;
+				if (!await SelraNix.FileExistAsync(remoteFileName))
+				{
+					MessageBox.Show(StringDecoder.GetString(-694676889));
+					return false;
+				}
+				ViewModel.FlyoutStatusInfo = StringDecoder.GetString(-694676845);
+				monitor.FileSize = SelraNix.DownloadFile(remoteFileName, monitor.Context.ArchivePath);
+				// A size of zero or less from DownloadFile counts as a failed download.
+				if (monitor.FileSize <= 0L)
+				{
+					ViewModel.Show_FlyoutStatus = false;
+					MessageBox.Show(StringDecoder.GetString(-694676953));
+					return false;
+				}
+				// Integer division truncates, so 5,767,168 bytes shows as 5 and anything under 1
+				// MiB shows as 0.
+				monitor.FileSizeText = (monitor.FileSize / 1024L / 1024L).ToString(StringDecoder.GetString(-694679570)) + StringDecoder.GetString(-694676544);
+				await Task.Run(() => monitor.TrackProgressAsync());
+			}
+			catch
+			{
+				MessageBox.Show(StringDecoder.GetString(-694676530));
+				ViewModel.Show_FlyoutStatus = false;
+				return false;
+			}
+			context.IsImportRunning = true;
+			await Task.Run(() => context.ImportArchiveAsync());
+			// A cleared IsImportRunning after the import is treated as failure, and the archive is
+			// then kept on disk.
+			if (!context.IsImportRunning)
+			{
+				SetControlsEnabled(true);
+				ViewModel.StatusInfo = StringDecoder.GetString(-694676497);
+				ViewModel.Show_FlyoutStatus = false;
+				return false;
+			}
+			File.Delete(context.ArchivePath);
+			try
+			{
+				LibTools.LibInfo libInfoToAdd = new LibTools.LibInfo
+				{
+					LibName = context.PediaName,
+					ContactEmail = sharedLib._contactemail,
+					ContactName = sharedLib._contactname,
+					isInternal = false,
+					isTeam = false,
+					Description = sharedLib.Description,
+					LastModified = sharedLib.LastModified
+				};
+				// A failed registration only shows a message; the index is still rebuilt and the
+				// method returns true.
+				LibTools.AddXMLLibInfos(libInfoToAdd, Settings.Default.IndexFolder);
+				LibTools.SaveLibInfo(libInfoToAdd, Settings.Default.IndexFolder);
+			}
+			catch
+			{
+				MessageBox.Show(StringDecoder.GetString(-694676568));
+			}
+			// The available libraries are flagged for reload before the selection is saved, the
+			// index is rebuilt and the index is saved.
+			LibTools.AvailableLibsUpdate = true;
+			SaveSelectedLibraries();
+			await RebuildIndexAsync();
+			await SaveIndexAsync();
+			SetControlsEnabled(true);
+			ViewModel.StatusInfo = StringDecoder.GetString(-694676632);
+			ViewModel.Show_FlyoutStatus = false;
+			return true;
+		}
+	}
+}

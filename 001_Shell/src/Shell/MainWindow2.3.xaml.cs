@@ -1,0 +1,322 @@
+using MahApps.Metro.Controls;
+using MahApps.Metro.Controls.Dialogs;
+using Allanex.Client;
+using Allanex.Indexing.Index.Parsers;
+using AllanexMap;
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Threading;
+using System.Threading.Tasks;
+using System.Windows;
+
+namespace Shell
+{
+    public sealed partial class MainWindow2 : MetroWindow
+    {
+        /// <summary>
+        /// Shares the selected pedia after checks, then either queues an upload with optional
+        /// invitation emails or calls axn on the pedia, depending on the dialog's Status.
+        /// </summary>
+        private async void SharePedia()
+        {
+            // The first entry of AllanexPedias is never shareable, so it is rejected with a
+            // message.
+            if (ViewModel.SelectedAllanexPedia == ViewModel.AllanexPedias[0])
+            {
+                MessageBox.Show(StringDecoder.GetString(-694672978), StringDecoder.GetString(-694654954));
+                return;
+            }
+            // Only the owner may share; the message names the current owner.
+            if (ViewModel.SelectedAllanexPedia.Owner != ownerName)
+            {
+                MessageBox.Show(StringDecoder.GetString(-694673131) + ViewModel.SelectedAllanexPedia.Owner, StringDecoder.GetString(-694669582));
+                return;
+            }
+            // Stops without opening the dialog when czl returns false.
+            if (!await czl())
+            {
+                return;
+            }
+
+            string pendingAction;
+            bool notifyContacts;
+            List<string> names;
+            using (SharePediaDialog dialog = new SharePediaDialog(ViewModel, ViewModel.SelectedAllanexPedia))
+            {
+                // Cancelling leaves the pedia unchanged, because its fields are only written after
+                // a confirmed dialog.
+                if (!dialog.ShowDialog().Value)
+                {
+                    return;
+                }
+                // Values are copied out here because the dialog is disposed when the using block
+                // ends.
+                pendingAction = dialog.Status;
+                notifyContacts = dialog.NotifyContacts;
+                names = dialog.Contacts;
+                string description = dialog.Description;
+                // The three fields are written under ViewModel.aax so other code holding that lock
+                // sees them change together.
+                lock (ViewModel.aax)
+                {
+                    ViewModel.SelectedAllanexPedia.Description = description;
+                    ViewModel.SelectedAllanexPedia.SharedWith = names;
+                    ViewModel.SelectedAllanexPedia.UseAutoInvite = notifyContacts;
+                }
+            }
+
+            if (pendingAction == StringDecoder.GetString(-694653236))
+            {
+                AllanexPediaNetworkQueueItem allanexPediaNetworkQueueItem = new AllanexPediaNetworkQueueItem();
+                allanexPediaNetworkQueueItem.QueueAction = actionType.UPLOADPEDIA;
+                allanexPediaNetworkQueueItem.PediaName = ViewModel.SelectedAllanexPedia.Name;
+                allanexPediaNetworkQueueItem.PediaOwner = ViewModel.SelectedAllanexPedia.Owner;
+                AllanexPediaNetworkQueueItem item = allanexPediaNetworkQueueItem;
+                // The upload is queued whether or not the app is online; only the emails need a
+                // connection.
+                aou.Enqueue(item);
+                if (!Utils.isOnline)
+                {
+                    return;
+                }
+                bool sendEmail = await ConfirmCloseAsync(false);
+                // Emails go out only when the dialog asked to notify contacts and
+                // ConfirmCloseAsync returned true.
+                if (!(notifyContacts && sendEmail))
+                {
+                    return;
+                }
+                string decryptedEmail = Utils.DecryptStringElsaNex(Allanex.Client.Properties.Settings.Default.AllanexAccountEMail);
+                string body = StringDecoder.GetString(-694669592) + decryptedEmail + StringDecoder.GetString(-694669650) + ViewModel.SelectedAllanexPedia.Name + StringDecoder.GetString(-694669701) + ViewModel.SelectedAllanexPedia.Description;
+                string infoSubject = StringDecoder.GetString(-694669804) + ViewModel.SelectedAllanexPedia.Name;
+                if (!await EMailAPI.InfoEMail(names, body, infoSubject, true))
+                {
+                    // A failed email is reported, but the upload stays queued.
+                    MessageBox.Show(StringDecoder.GetString(-694669762), StringDecoder.GetString(-694669420));
+                }
+            }
+            else if (pendingAction == StringDecoder.GetString(-694653361))
+            {
+                await axn(ViewModel.SelectedAllanexPedia);
+            }
+        }
+
+        private sealed class IndexRebuildContext
+        {
+            public IProgress<string> ProgressReporter;
+
+            public ProgressDialogController DialogController;
+
+            public CancellationToken CancelToken;
+
+            public MainWindow2 Browser;
+
+            public IndexRebuildContext()
+            {
+            }
+
+            /// <summary>
+            /// Progress runs 10, 20, then 90 after the parallel pass (+40, +30), then 100 after
+            /// clustering.
+            /// </summary>
+            internal async Task<bool> RebuildAllanexMapAsync()
+            {
+                ResultItemContext3 context = new ResultItemContext3();
+                context.Owner = this;
+                context.ProgressOffset = 0;
+                statusPrefix = StringDecoder.GetString(-694680207);
+                context.ProgressOffset += 10;
+                ProgressReporter?.Report(context.ProgressOffset + StringDecoder.GetString(-694680292));
+                statusPrefix = StringDecoder.GetString(-694680315);
+                context.ProgressOffset += 10;
+                ProgressReporter?.Report(context.ProgressOffset + StringDecoder.GetString(-694680292));
+                context.processedCount = 0.0;
+                context.TotalCount = Browser.SearchResults.Count();
+                context.Results = new List<AllanexMap.ResultItem>();
+                statusPrefix = StringDecoder.GetString(-694680278);
+                context.Highlight = Allanex.Client.Properties.Settings.Default.AllowLeadingWildcardSearch;
+                context.QueryText = LastQuery;
+                // The lock object must exist before Parallel.ForEach, since ProcessResultItem runs
+                // on several threads and shares context.Results.
+                context.lockObject = new object();
+                Parallel.ForEach(Browser.SearchResults, context.ProcessResultItem);
+                // Parallel insertion order is not fixed, so results are sorted before clustering.
+                context.Results = context.Results.OrderByDescending(PediaFilterCache.ZipEntryFilter.bsl).ToList();
+                context.ProgressOffset += 40;
+                context.ProgressOffset += 30;
+                statusPrefix = StringDecoder.GetString(-694680840);
+                if (ProgressReporter != null)
+                {
+                    ProgressReporter.Report(context.ProgressOffset + StringDecoder.GetString(-694680292));
+                    DialogController.SetMessage(statusPrefix + StringDecoder.GetString(-694653335) + context.ProgressOffset + StringDecoder.GetString(-694680945));
+                }
+                List<GroupItem> list = Clustering.BuildAllanexMap(context.Results, LastQuery, Browser.StopWordsSaved, Allanex.Client.Properties.Settings.Default.UseStrongClustering);
+                // StopWordsSaved is passed to clustering once and then reset, so later rebuilds
+                // pass false unless it is set again.
+                Browser.StopWordsSaved = false;
+                context.ProgressOffset += 10;
+                statusPrefix = StringDecoder.GetString(-694680902);
+                if (ProgressReporter != null)
+                {
+                    ProgressReporter.Report(context.ProgressOffset + StringDecoder.GetString(-694680292));
+                    DialogController.SetMessage(statusPrefix + StringDecoder.GetString(-694653335) + context.ProgressOffset + StringDecoder.GetString(-694680945));
+                }
+                are.Clear();
+                foreach (GroupItem item in list)
+                {
+                    are.Add(item.Name, item.DocCount);
+                }
+                // InitializeAsync2 is started and not awaited; the rebuild does not wait for it.
+                Task.Run(Browser.InitializeAsync2);
+                resultItems.Clear();
+                foreach (GroupItem item2 in list)
+                {
+                    foreach (string doc in item2.docs)
+                    {
+                        ResultPathFilter filter = new ResultPathFilter();
+                        filter.path = doc;
+                        int num = Browser.SearchResults.FindIndex(filter.HasPath);
+                        // Clustered paths with no matching search result are skipped.
+                        if (num == -1)
+                        {
+                            continue;
+                        }
+                        LibTools.ResultItem resultItem = new LibTools.ResultItem();
+                        resultItem.File = Browser.SearchResults[num].File;
+                        resultItem.path = Browser.SearchResults[num].path;
+                        resultItem.Author = Browser.SearchResults[num].Author;
+                        resultItem.LastModified = Browser.SearchResults[num].LastModified;
+                        resultItem.Size = Browser.SearchResults[num].Size;
+                        resultItem.Score = Browser.SearchResults[num].Score;
+                        resultItem.MetaData = Browser.SearchResults[num].MetaData;
+                        resultItem.Type = Browser.SearchResults[num].Type;
+                        resultItem.OwnerEMail = Browser.SearchResults[num].OwnerEMail;
+                        resultItem.LibraryName = Browser.SearchResults[num].LibraryName;
+                        resultItem.LuceneDocID = Browser.SearchResults[num].LuceneDocID;
+                        resultItem.FileId = Browser.SearchResults[num].FileId;
+                        resultItem.LibraryType = Browser.SearchResults[num].LibraryType;
+                        // Snippet and enc are copied only for managed libraries, and enc only when
+                        // longer than 3.
+                        if (Browser.ViewModel.IsActiveManagedLibraries)
+                        {
+                            resultItem.snippet = Browser.SearchResults[num].snippet;
+                            if (Browser.SearchResults[num].enc.Length > 3)
+                            {
+                                resultItem.enc = Browser.SearchResults[num].enc;
+                            }
+                        }
+                        resultItem.cluster = item2.Name;
+                        resultItems.Add(resultItem);
+                    }
+                }
+                // The result list is refreshed on LibraryView's dispatcher without waiting for it.
+                LibraryView.Dispatcher.BeginInvoke(new Action(Browser.UpdateResultItems));
+                // Cancellation is checked only here, after all work; it throws before StatusInfo
+                // is cleared and the dialog is closed.
+                CancelToken.ThrowIfCancellationRequested();
+                Browser.ViewModel.StatusInfo = string.Empty;
+                await DialogController.CloseAsync();
+                return true;
+            }
+        }
+
+        private async void OpenSelectedResult()
+        {
+            if (ResultsList.SelectedItems.Count <= 0)
+            {
+                return;
+            }
+            LibTools.ResultItem item = null;
+            try
+            {
+                // A selection that is not a ResultItem makes the cast throw, and the method
+                // returns silently.
+                item = (LibTools.ResultItem)ResultsList.SelectedItem;
+            }
+            catch
+            {
+                return;
+            }
+            if (item == null)
+            {
+                return;
+            }
+            await axn(item, false);
+        }
+
+        private sealed class ContentExtractor
+        {
+            public string ParsedText;
+
+            public FileInfoContext Item;
+
+            public ContentExtractor()
+            {
+            }
+
+            /// <summary>
+            /// Stores the parser output for Item.TargetFile in ParsedText.
+            /// </summary>
+            internal void ParseContent()
+            {
+                ParsedText = FileParser.Parse(Item.TargetFile, 0, true);
+            }
+        }
+
+        /// <summary>
+        /// Fetches each library the user owns that appears in none of the local, team or
+        /// team-not-available lists; does nothing offline.
+        /// </summary>
+        private async Task SyncOwnedLibrariesAsync()
+        {
+            if (!Utils.isOnline)
+            {
+                return;
+            }
+            List<sharedlibinfoR> list = await Allanex.Client.SelraNix.GetOwnedLibrariesRAsync(Allanex.Client.SelraNix.SessionInfo.email);
+            list = await Allanex.Client.SelraNix.GetOwnedLibrariesRAsync(Allanex.Client.SelraNix.SessionInfo.email);
+            foreach (sharedlibinfoR library in list)
+            {
+                LibraryMatchFilter filter = new LibraryMatchFilter();
+                filter.Owner = this;
+                filter.Library = library;
+                // SingleOrDefault throws if a list holds more than one match.
+                LibTools.LibInfo libInfo = LibTools.AvailableLibs.SingleOrDefault(filter.MatchesLibrary);
+                LibTools.LibInfo libInfo2 = LibTools.AvailableLibsTeam.SingleOrDefault(filter.MatchesLibraryByEmail);
+                LibTools.LibInfo libInfo3 = LibTools.AvailableLibsTeamNotAvailable.SingleOrDefault(filter.MatchesLibraryByOwner);
+                if (libInfo != null || libInfo2 != null || libInfo3 != null)
+                {
+                    continue;
+                }
+                if (!await axn(filter.Library.LibName, false))
+                {
+                    MessageBox.Show(StringDecoder.GetString(-694667304));
+                }
+                else
+                {
+                    // Invoke blocks until the status update has run on the UI thread.
+                    Application.Current.Dispatcher.Invoke(new Action(filter.UpdateStatusRight));
+                }
+            }
+        }
+
+        private sealed class NetworkItemContext
+        {
+            public AllanexPediaNetworkQueueItem QueueItem;
+
+            public NetworkItemContext()
+            {
+            }
+
+            /// <summary>
+            /// Both name and owner must match, so same-named pedias of different owners stay
+            /// distinct.
+            /// </summary>
+            internal bool MatchesPedia(AllanexPedia pedia)
+            {
+                return pedia.Name == QueueItem.PediaName && pedia.Owner == QueueItem.PediaOwner;
+            }
+        }
+    }
+}

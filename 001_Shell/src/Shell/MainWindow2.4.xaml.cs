@@ -1,0 +1,231 @@
+using MahApps.Metro.Controls;
+using MahApps.Metro.Controls.Dialogs;
+using Allanex.Client;
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Text.RegularExpressions;
+using System.Threading;
+using System.Threading.Tasks;
+using System.Windows;
+using System.Windows.Controls;
+
+namespace Shell
+{
+  public sealed partial class MainWindow2 : MetroWindow
+  {
+    private async Task<bool> AddSharedLibraryAsync(Allanex.Client.sharedlibinfoR library)
+    {
+      LibraryJoinContext joinContext = new LibraryJoinContext();
+      joinContext.owner = this;
+      joinContext.shared = library;
+      await Task.Delay(10);
+      if (!Allanex.Client.Utils.isOnline)
+      {
+        await this.ShowMessageAsync(StringDecoder.GetString(-694679406), StringDecoder.GetString(-694679372));
+        return false;
+      }
+      if (joinContext.shared == null)
+      {
+        MessageBox.Show(StringDecoder.GetString(-694679526), StringDecoder.GetString(-694679516));
+        return false;
+      }
+      string libName = joinContext.shared.LibName;
+      LibTools.CloseMainIndexReaderSearcher();
+      try
+      {
+        if (Enumerable.SingleOrDefault<LibTools.LibInfo>((IEnumerable<LibTools.LibInfo>) LibTools.AvailableLibs, new Func<LibTools.LibInfo, bool>(joinContext.Matches)) != null)
+          libName += StringDecoder.GetString(-694679085);
+      }
+      catch
+      {
+      }
+      string libFolder = joinContext.shared._dlfilename;
+      if (!joinContext.shared.IsTeamNetworkLib)
+      {
+        MessageBox.Show(StringDecoder.GetString(-694679074), StringDecoder.GetString(-694679117), MessageBoxButton.OK, MessageBoxImage.Hand);
+        return false;
+      }
+      if (Utils.isOnline && joinContext.shared.IsTeamNetworkLib)
+      {
+        if (!Directory.Exists(libFolder + StringDecoder.GetString(-694652061) + joinContext.shared.LibName) || !File.Exists(Path.Combine(libFolder + StringDecoder.GetString(-694652061) + joinContext.shared.LibName, StringDecoder.GetString(-694680078))))
+        {
+          MessageBox.Show(StringDecoder.GetString(-694679129), StringDecoder.GetString(-694679117), MessageBoxButton.OK, MessageBoxImage.Hand);
+          return false;
+        }
+      }
+      else
+      {
+        MessageBox.Show(StringDecoder.GetString(-694679248), StringDecoder.GetString(-694679117), MessageBoxButton.OK, MessageBoxImage.Hand);
+        return false;
+      }
+      if (joinContext.shared.IsProtectedOnServer)
+      {
+        PasswordContext passwordContext = new PasswordContext();
+        passwordContext.Host = joinContext;
+        passwordContext.Password = string.Empty;
+        await this.Dispatcher.Invoke<Task>(new Func<Task>(passwordContext.PromptPasswordAsync));
+        if (string.IsNullOrWhiteSpace(passwordContext.Password))
+          return false;
+        if (passwordContext.Password != Allanex.Client.Utils.DecryptStringElsaNex(passwordContext.Host.shared._networksecret, passwordContext.Host.shared.LibName + StringDecoder.GetString(-694675755)))
+        {
+          await ((MetroWindow) System.Windows.Application.Current.MainWindow).ShowMessageAsync(StringDecoder.GetString(-694675775), StringDecoder.GetString(-694675715));
+          return false;
+        }
+        passwordContext = null;
+      }
+      try
+      {
+        LibTools.LibInfo libInfo = new LibTools.LibInfo()
+        {
+          LibName = libName,
+          ContactEmail = joinContext.shared._contactemail,
+          ContactName = joinContext.shared._contactname,
+          isInternal = false,
+          isTeam = true,
+          LibFolder = libFolder,
+          SharedWithUser = Allanex.Client.Utils.DecryptStringElsaNex(Allanex.Client.Properties.Settings.Default.AllanexAccountEMail),
+          Description = joinContext.shared.Description
+        };
+        LibTools.AddXMLLibInfos(libInfo, Allanex.Client.Properties.Settings.Default.IndexFolder);
+        LibTools.SaveLibInfo(libInfo, Allanex.Client.Properties.Settings.Default.IndexFolder);
+      }
+      catch
+      {
+        MessageBox.Show(StringDecoder.GetString(-694675895));
+        return false;
+      }
+      LibTools.AvailableLibsUpdate = true;
+      this.SaveSelectedLibraries();
+      await this.RebuildIndexAsync();
+      await this.SaveIndexAsync();
+      this.ViewModel.StatusInfo = StringDecoder.GetString(-694675965);
+      return true;
+    }
+
+    private async void ShowInputPrompt()
+    {
+      await this.daa(StringDecoder.GetString(-694649586), StringDecoder.GetString(-694650150));
+    }
+
+    private async Task SearchAsync(bool forceRefresh)
+    {
+      if (this.SearchBox.Text.Length == 0)
+      {
+        bool savedWebWindowVisible = this.ViewModel.IsWebWindowVisible;
+        this.ViewModel.IsWebWindowVisible = false;
+        await this.ShowMessageAsync(StringDecoder.GetString(-694676004), StringDecoder.GetString(-694675971));
+        this.ViewModel.IsWebWindowVisible = savedWebWindowVisible;
+        return;
+      }
+      if (this.ViewModel.VisibleTabIndex == 1)
+        this.ViewModel.VisibleTabIndex = 0;
+      this.ViewModel.ThumbURL = (Uri) null;
+      if (LibraryView.GroupDescriptions != null)
+        LibraryView.GroupDescriptions.Clear();
+      this.SetBusy(true);
+      this.PushQuery(this.SearchBox.Text);
+      string str = LastQuery;
+      if (!this.aqa && this.SearchBox.Text.Length > 0)
+      {
+        this.aqa = true;
+        if (!forceRefresh && !this.ViewModel.IsActiveManagedLibraries)
+        {
+          MatchCollection matchCollection = this.FindMatches(LastQuery);
+          if (matchCollection.Count <= 3)
+          {
+            foreach (Match match in matchCollection)
+            {
+              foreach (Capture current in match.Captures)
+              {
+                if (current.Value.Length > 3)
+                  str = str + StringDecoder.GetString(-694676040) + current.Value + StringDecoder.GetString(-694676054) + current.Value.ToLowerInvariant() + StringDecoder.GetString(-694680993);
+              }
+            }
+          }
+        }
+        await this.OpenLibraryAsync(str, forceRefresh);
+      }
+      this.SetBusy(false);
+      this.UpdateFilterCounts();
+      if (LibTools.LoadedDocsIncludingDoubles != LibTools.CentralresulthitsCount())
+        await this.LoadSettingsAsync();
+      this.UpdateFilterCounts();
+      this.ViewModel.iAllanexOwnRelatedDocs.Clear();
+      this.aqa = false;
+      if (Allanex.Client.Properties.Settings.Default.askForFeedback && LicenseCheck.IsLicensed())
+      {
+        if (System.DateTime.Now.Date > Allanex.Client.Properties.Settings.Default.lastDayUsed)
+        {
+          ++Allanex.Client.Properties.Settings.Default.daysInUse;
+          Allanex.Client.Properties.Settings.Default.lastDayUsed = System.DateTime.Now.Date;
+        }
+        ++Allanex.Client.Properties.Settings.Default.searchCounter;
+        Allanex.Client.Properties.Settings.Default.Save();
+        if (Allanex.Client.Properties.Settings.Default.daysInUse >= 3L && Allanex.Client.Properties.Settings.Default.searchCounter >= 20L)
+          this.ViewModel.IsFeedbackFlyoutOpen = true;
+      }
+    }
+
+    private async void Reload()
+    {
+      await this.czj();
+    }
+
+    private static async Task<string> GetKeywordTagsAsync(string keyword, CancellationToken cancellationToken)
+    {
+      string result = await APIFunctions.GetKeywordTagsAsync(keyword, cancellationToken);
+      return result;
+    }
+
+    private async void OnResultButtonClick(object sender, RoutedEventArgs e)
+    {
+      Allanex.Client.LibTools.ResultItem resultItem = (Allanex.Client.LibTools.ResultItem) null;
+      Button button = (Button) null;
+      try
+      {
+        button = (Button) sender;
+        object dataContext = button?.DataContext;
+        resultItem = dataContext as Allanex.Client.LibTools.ResultItem;
+      }
+      catch
+      {
+      }
+      if (resultItem == null)
+        return;
+      if (button.Name == StringDecoder.GetString(-694632083) || button.Name == StringDecoder.GetString(-694632186))
+      {
+        await this.axo(resultItem);
+      }
+      else if (button.Name == StringDecoder.GetString(-694632157))
+      {
+        bool result = await axn(resultItem.path, 4000);
+        if (!result && !(ownerName == resultItem.OwnerEMail))
+        {
+          this.czv(resultItem);
+          return;
+        }
+        string groupName = Regex.Match(resultItem.path, StringDecoder.GetString(-694674608)).Groups[1].Value;
+        this.ViewModel.StatusInfo = StringDecoder.GetString(-694674618) + groupName + StringDecoder.GetString(-694674562);
+        this.axi.IsActive = true;
+        await this.axo(resultItem, false);
+        this.ViewModel.StatusInfo = string.Empty;
+        this.axi.IsActive = false;
+      }
+      else if (button.Name == StringDecoder.GetString(-694628652))
+      {
+        await this.axn(resultItem, false);
+      }
+      else if (button.Name == StringDecoder.GetString(-694628623))
+      {
+        await this.axn(resultItem);
+      }
+    }
+
+    private async void StartInitialization()
+    {
+      await this.InitializeAsync();
+    }
+  }
+}

@@ -1,0 +1,946 @@
+using MahApps.Metro.Controls;
+using MahApps.Metro.Controls.Dialogs;
+using Allanex.Client;
+using Allanex.Client.SelraNix;
+using Allanex.Indexing;
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Runtime.CompilerServices;
+using System.Runtime.InteropServices;
+using System.Threading;
+using System.Threading.Tasks;
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Input;
+using System.Windows.Media;
+
+namespace Shell
+{
+	public sealed partial class MainWindow2 : MetroWindow
+	{
+		private partial struct PlaceholderStateMachine : IAsyncStateMachine
+		{
+			void IAsyncStateMachine.MoveNext()
+			{
+				int num = State;
+				try
+				{
+					TaskAwaiter taskAwaiter;
+					if (num != 0)
+					{
+						// With no selected document the method completes at once without opening
+						// anything.
+						if (Owner.ViewModel.SelectedDocListViewItem == null)
+						{
+							State = -2;
+							Builder.SetResult();
+							return;
+						}
+						taskAwaiter = Owner.OpenDocumentAsync(Owner.ViewModel.SelectedDocListViewItem).GetAwaiter();
+						if (!taskAwaiter.IsCompleted)
+						{
+							num = (State = 0);
+							awaiter = taskAwaiter;
+							Builder.AwaitUnsafeOnCompleted(ref taskAwaiter, ref this);
+							return;
+						}
+					}
+					else
+					{
+						taskAwaiter = awaiter;
+						awaiter = default(TaskAwaiter);
+						num = (State = -1);
+					}
+					taskAwaiter.GetResult();
+				}
+				catch (Exception exception)
+				{
+					State = -2;
+					Builder.SetException(exception);
+					return;
+				}
+				State = -2;
+				Builder.SetResult();
+			}
+
+			[DebuggerHidden]
+			void IAsyncStateMachine.SetStateMachine(IAsyncStateMachine stateMachine)
+			{
+				Builder.SetStateMachine(stateMachine);
+			}
+		}
+
+		/// <summary>
+		/// Builds the folder list for a search and runs it. Resume points are 0 after the
+		/// missing-index dialog, 1 after decompressing the source document and 2 after the search
+		/// task; -1 means running and -2 finished.
+		/// </summary>
+		[StructLayout(LayoutKind.Auto)]
+		private struct ImportLibraryStateMachine : IAsyncStateMachine
+		{
+			public int State;
+
+			public AsyncTaskMethodBuilder Builder;
+
+			public int Scope;
+
+			public string Query;
+
+			public string LibraryName;
+
+			public string TargetFolder;
+
+			public string FallbackFolder;
+
+			public string FallbackName;
+
+			public string DocName;
+
+			public MainWindow2 Owner;
+
+			public bool FilterEnabled;
+
+			private bool WebWindowWasVisible;
+
+			private bool FoundMatch;
+
+			public int DocId;
+
+			private SearchClosure Request;
+
+			private TaskAwaiter<MessageDialogResult> dialogAwaiter;
+
+			private SearchClosure decompressRequest;
+
+			private TaskAwaiter<string> decompressAwaiter;
+
+			private TaskAwaiter taskAwaiter;
+
+			void IAsyncStateMachine.MoveNext()
+			{
+				int num = State;
+				try
+				{
+					bool runSearch = false;
+					if (num == 0)
+					{
+						TaskAwaiter<MessageDialogResult> messageAwaiter = dialogAwaiter;
+						dialogAwaiter = default(TaskAwaiter<MessageDialogResult>);
+						num = (State = -1);
+						messageAwaiter.GetResult();
+						Owner.ViewModel.IsWebWindowVisible = WebWindowWasVisible;
+					}
+					else if (num != 2)
+					{
+						bool decompress = num == 1;
+						if (!decompress)
+						{
+							Request = new SearchClosure();
+							Request.MaxResults = Scope;
+							Request.Scope = Query;
+							// FoundMatch starts true, so the library check applies only when
+							// LibraryName is non-blank. In that case one collected folder must
+							// belong to a library of that name.
+							FoundMatch = true;
+							if (!string.IsNullOrWhiteSpace(LibraryName))
+							{
+								FoundMatch = false;
+							}
+							Request.Query = string.Empty;
+							string text = string.Empty;
+							// Only an exactly empty TargetFolder picks the fallback folder and
+							// name. Null or whitespace leaves Query and text empty.
+							if (TargetFolder == string.Empty)
+							{
+								Request.Query = FallbackFolder;
+								text = FallbackName;
+							}
+							else if (!string.IsNullOrWhiteSpace(TargetFolder))
+							{
+								Request.Query = TargetFolder;
+								text = TargetFolder;
+							}
+							// DocName, then the folder name, are announced only while
+							// Request.Scope is blank.
+							if (DocName != string.Empty && string.IsNullOrWhiteSpace(Request.Scope))
+							{
+								Owner.PushQuery(StringDecoder.GetString(-694677238) + DocName + StringDecoder.GetString(-694677185));
+							}
+							else if (text != string.Empty && string.IsNullOrWhiteSpace(Request.Scope))
+							{
+								Owner.PushQuery(StringDecoder.GetString(-694677238) + text + StringDecoder.GetString(-694673710));
+							}
+							else if (!string.IsNullOrWhiteSpace(Request.Scope))
+							{
+								// With a non-blank Scope, a name containing "..." gives the
+								// whole-database text.
+								if (text.Contains("..."))
+								{
+									Owner.PushQuery("Searching the whole database...");
+								}
+								else
+								{
+									Owner.PushQuery(StringDecoder.GetString(-694677238) + text + StringDecoder.GetString(-694673779));
+								}
+							}
+							Owner.SearchBox.Text = MainWindow2.LastQuery;
+							Request.Tags = new List<string>();
+							// Both filters take only checked, enabled libraries that have a
+							// folder. With FilterEnabled the shared and CLOUDUSERS libraries are
+							// left out; otherwise Everything and OPENAI are.
+							if (FilterEnabled)
+							{
+								using IEnumerator<global::LibraryEntry> enumerator2 = Owner.ViewModel.Libraries.Where((global::LibraryEntry d) => d.IsChecked && d.Name != "Shared with me" && d.LibType != "CLOUDUSERS" && d.IsEnabled).GetEnumerator();
+								while (enumerator2.MoveNext())
+								{
+									global::LibraryEntry current = enumerator2.Current;
+									if (!string.IsNullOrEmpty(current.Folder))
+									{
+										Request.Tags.Add(current.Folder);
+										if (current.Name == LibraryName)
+										{
+											FoundMatch = true;
+										}
+									}
+								}
+							}
+							else
+							{
+								IEnumerator<global::LibraryEntry> enumerator = Owner.ViewModel.Libraries.GetEnumerator();
+								try
+								{
+									while (enumerator.MoveNext())
+									{
+										global::LibraryEntry current2 = enumerator.Current;
+										if (current2.IsChecked && current2.Name != "Everything" && current2.LibType != "OPENAI" && current2.IsEnabled && !string.IsNullOrEmpty(current2.Folder))
+										{
+											Request.Tags.Add(current2.Folder);
+											if (current2.Name == LibraryName)
+											{
+												FoundMatch = true;
+											}
+										}
+									}
+								}
+								finally
+								{
+									((IDisposable)enumerator)?.Dispose();
+								}
+							}
+							// With no folders nothing is searched. The web window is hidden while
+							// the dialog shows and is restored to its earlier state afterwards,
+							// also when the dialog completes at once.
+							if (Request.Tags.Count <= 0)
+							{
+								WebWindowWasVisible = Owner.ViewModel.IsWebWindowVisible;
+								Owner.ViewModel.IsWebWindowVisible = false;
+								TaskAwaiter<MessageDialogResult> messageAwaiter = DialogManager.ShowMessageAsync(Owner, "Index not found!", "Please (re)install an index or check Options.").GetAwaiter();
+								if (!messageAwaiter.IsCompleted)
+								{
+									num = (State = 0);
+									dialogAwaiter = messageAwaiter;
+									Builder.AwaitUnsafeOnCompleted(ref messageAwaiter, ref this);
+									return;
+								}
+								messageAwaiter.GetResult();
+								Owner.ViewModel.IsWebWindowVisible = WebWindowWasVisible;
+							}
+							else if (FoundMatch)
+							{
+								runSearch = true;
+							}
+							else if (DocId < 0)
+							{
+								MessageBox.Show(StringDecoder.GetString(-694673501));
+							}
+							else
+							{
+								// Otherwise document DocId is decompressed and its text replaces
+								// Request.Scope.
+								decompress = true;
+							}
+						}
+						if (decompress)
+						{
+							try
+							{
+								TaskAwaiter<string> stringAwaiter;
+								if (num != 1)
+								{
+									byte[] encTextDoc = IndexTools.GetEncTextDoc(DocId);
+									// decompressRequest carries Request across the await and is
+									// cleared once Scope is set.
+									decompressRequest = Request;
+									stringAwaiter = Index.Provider.DecompressAsync(encTextDoc).GetAwaiter();
+									if (!stringAwaiter.IsCompleted)
+									{
+										num = (State = 1);
+										decompressAwaiter = stringAwaiter;
+										Builder.AwaitUnsafeOnCompleted(ref stringAwaiter, ref this);
+										return;
+									}
+								}
+								else
+								{
+									stringAwaiter = decompressAwaiter;
+									decompressAwaiter = default(TaskAwaiter<string>);
+									num = (State = -1);
+								}
+								decompressRequest.Scope = stringAwaiter.GetResult();
+								decompressRequest = null;
+								runSearch = true;
+							}
+							catch (Exception ex2)
+							{
+								// Any failure fetching or decompressing the document is shown
+								// here, and the search does not run.
+								MessageBox.Show("Error in source document search mode, maybe the document does not exist in our database. Error message: " + ex2.Message);
+							}
+						}
+					}
+					if (runSearch || num == 2)
+					{
+						TaskAwaiter searchAwaiter;
+						if (num != 2)
+						{
+							try
+							{
+								// Roles of 1 or lower cap results at 5 and show the licence line.
+								// An exception here is ignored so the search still runs.
+								if (SessionInfo.role_allanex_id <= 1)
+								{
+									Owner.ViewModel.IsInfoLineVisible = true;
+									Owner.ViewModel.InfoLineText = "Please upgrade to the latest Allanex version for more advanced features and better-quality answers.";
+									Owner.ViewModel.InfoLineUri = "https://vendor-site.example/#prices";
+									Owner.ViewModel.InfoLineUriText = "Update your license.";
+									Request.MaxResults = 5;
+								}
+							}
+							catch
+							{
+							}
+							Owner.SearchResults.Clear();
+							MainWindow2.SelectedResult = null;
+							Owner.UpdateFilterCounts();
+							if (MainWindow2.LibraryView.GroupDescriptions != null)
+							{
+								MainWindow2.LibraryView.GroupDescriptions.Clear();
+							}
+							Request.Results = new List<LibTools.ResultItem>();
+							Owner.SetBusy(busy: true);
+							Owner.IsSearching = true;
+							Request.Cursor = 0L;
+							// The search runs on the thread pool. RunSearch fills Results and
+							// leaves elapsed milliseconds in Cursor, which is reset to 0 first.
+							searchAwaiter = Task.Run(new Action(Request.RunSearch)).GetAwaiter();
+							if (!searchAwaiter.IsCompleted)
+							{
+								num = (State = 2);
+								taskAwaiter = searchAwaiter;
+								Builder.AwaitUnsafeOnCompleted(ref searchAwaiter, ref this);
+								return;
+							}
+						}
+						else
+						{
+							searchAwaiter = taskAwaiter;
+							taskAwaiter = default(TaskAwaiter);
+							num = (State = -1);
+						}
+						searchAwaiter.GetResult();
+						string text2 = string.Empty;
+						// Timing shows only when Cursor is above zero. With 37 results and Cursor
+						// 120 the text reads "37 matching sections found in 120 ms"; with Cursor 0
+						// the suffix is omitted.
+						if (Request.Cursor > 0)
+						{
+							text2 = " in " + Request.Cursor + " ms";
+						}
+						Owner.ViewModel.StatusInfo = Request.Results.Count + " matching sections found" + text2;
+						Owner.SearchResults.AddRange(Request.Results);
+						// ResultsLock is held while the shared collection is cleared and refilled,
+						// so other users of the lock never see it half filled.
+						object resultsLock = Owner.ViewModel.ResultsLock;
+						bool lockTaken = false;
+						try
+						{
+							Monitor.Enter(resultsLock, ref lockTaken);
+							Owner.ViewModel.Resultitemscol.ClearItems();
+							Owner.ViewModel.Resultitemscol.AddItems(Request.Results);
+						}
+						finally
+						{
+							if (num < 0 && lockTaken)
+							{
+								Monitor.Exit(resultsLock);
+							}
+						}
+						// If RunSearch throws, the exception ends the method before this, and busy
+						// and IsSearching stay set.
+						Owner.SetBusy(busy: false);
+						Owner.UpdateFilterCounts();
+						Owner.IsSearching = false;
+					}
+				}
+				catch (Exception exception)
+				{
+					State = -2;
+					Builder.SetException(exception);
+					return;
+				}
+				State = -2;
+				Builder.SetResult();
+			}
+
+			[DebuggerHidden]
+			void IAsyncStateMachine.SetStateMachine(IAsyncStateMachine stateMachine)
+			{
+				Builder.SetStateMachine(stateMachine);
+			}
+		}
+
+		[StructLayout(LayoutKind.Auto)]
+		private struct HandleEnterKeyState : IAsyncStateMachine
+		{
+			public int State;
+
+			/// <summary>
+			/// Void builder: an exception from ReloadAsync is raised on the captured
+			/// synchronization context, not returned to a caller.
+			/// </summary>
+			public AsyncVoidMethodBuilder Builder;
+
+			public KeyEventArgs Args;
+
+			public MainWindow2 Owner;
+
+			private TaskAwaiter awaiter;
+
+			void IAsyncStateMachine.MoveNext()
+			{
+				int num = State;
+				try
+				{
+					TaskAwaiter taskAwaiter;
+					if (num != 0)
+					{
+						// Only Return triggers a reload. An open side panel is hidden first.
+						if (Args.Key != Key.Return)
+						{
+							State = -2;
+							Builder.SetResult();
+							return;
+						}
+						if (Owner.IsDetailsShown)
+						{
+							Owner.HideSidePanel();
+						}
+						taskAwaiter = Owner.ReloadAsync(false).GetAwaiter();
+						if (!taskAwaiter.IsCompleted)
+						{
+							num = (State = 0);
+							awaiter = taskAwaiter;
+							Builder.AwaitUnsafeOnCompleted(ref taskAwaiter, ref this);
+							return;
+						}
+					}
+					else
+					{
+						taskAwaiter = awaiter;
+						awaiter = default(TaskAwaiter);
+						num = (State = -1);
+					}
+					taskAwaiter.GetResult();
+				}
+				catch (Exception exception)
+				{
+					State = -2;
+					Builder.SetException(exception);
+					return;
+				}
+				State = -2;
+				Builder.SetResult();
+			}
+
+			[DebuggerHidden]
+			void IAsyncStateMachine.SetStateMachine(IAsyncStateMachine stateMachine)
+			{
+				Builder.SetStateMachine(stateMachine);
+			}
+		}
+
+		[StructLayout(LayoutKind.Auto)]
+		private struct InitializeStateMachine2 : IAsyncStateMachine
+		{
+			public int State;
+
+			public AsyncTaskMethodBuilder Builder;
+
+			public MainWindow2 Owner;
+
+			private int addedCount;
+
+			private int maxFiles;
+
+			private ProgressDialogController progress;
+
+			private ContentExtractor currentItem;
+
+			private string reportText;
+
+			private TaskAwaiter<ProgressDialogController> progressAwaiter;
+
+			private IEnumerator<FileInfo> fileEnumerator;
+
+			private TaskAwaiter waiter;
+
+			void IAsyncStateMachine.MoveNext()
+			{
+				int num = State;
+				try
+				{
+					TaskAwaiter awaiter;
+					if (num < 1)
+					{
+						TaskAwaiter<ProgressDialogController> dialogAwaiter;
+						if (num != 0)
+						{
+							if (Owner.IsDetailsShown)
+							{
+								Owner.HideSidePanel();
+							}
+							// The progress dialog is not cancellable.
+							dialogAwaiter = DialogManager.ShowProgressAsync(Owner, "Synchronising Recent Items...", "Searching for document files...", false, null).GetAwaiter();
+							if (!dialogAwaiter.IsCompleted)
+							{
+								num = (State = 0);
+								progressAwaiter = dialogAwaiter;
+								Builder.AwaitUnsafeOnCompleted(ref dialogAwaiter, ref this);
+								return;
+							}
+						}
+						else
+						{
+							dialogAwaiter = progressAwaiter;
+							progressAwaiter = default(TaskAwaiter<ProgressDialogController>);
+							num = (State = -1);
+						}
+						progress = dialogAwaiter.GetResult();
+						// Indeterminate because the number of usable files is not known yet.
+						progress.SetIndeterminate();
+						// Refilled from scratch; the list later decides which results are removed.
+						Owner.RecentFiles.Clear();
+						DirectoryInfo directoryInfo = new DirectoryInfo(Environment.GetFolderPath(Environment.SpecialFolder.Recent));
+						IOrderedEnumerable<FileInfo> orderedEnumerable = from x in directoryInfo.GetFiles("*.*")
+							orderby x.LastAccessTime descending
+							select x;
+						int num4 = orderedEnumerable.Count();
+						// At most 8 files: 20 recent entries give 8, and 3 entries give 3. Skipped
+						// entries still count in num4, so fewer than maxFiles may be added.
+						maxFiles = Math.Min(num4, 8);
+						addedCount = 0;
+						reportText = string.Empty;
+						fileEnumerator = orderedEnumerable.GetEnumerator();
+					}
+					bool closeAfterDelay = false;
+					if (num < 2)
+					{
+						try
+						{
+							bool resumed = num == 1;
+							// After resuming from a parse, resumed re-enters the body without
+							// advancing, so the file just parsed is finished before the next one
+							// is read.
+							while (resumed || fileEnumerator.MoveNext())
+							{
+								if (resumed)
+								{
+									resumed = false;
+									awaiter = waiter;
+									waiter = default(TaskAwaiter);
+									num = (State = -1);
+								}
+								else
+								{
+									FileInfo current = fileEnumerator.Current;
+									string text = Owner.ExtractDocumentText(current.FullName);
+									// The extracted string is used as a path. Blank values and
+									// values with invalid path characters are dropped before new
+									// FileInfo, which would throw on them.
+									if (string.IsNullOrWhiteSpace(text) || text.IndexOfAny(Path.GetInvalidPathChars()) != -1)
+									{
+										continue;
+									}
+									FileInfoContext fileInfo = new FileInfoContext();
+									fileInfo.TargetFile = new FileInfo(text);
+									// The loop stops at the first usable path once maxFiles files
+									// were added. Skipped entries never raise addedCount.
+									if (addedCount == maxFiles)
+									{
+										break;
+									}
+									// Uses addedCount before the increment, so the first file
+									// reports 0.
+									string message = StringDecoder.GetString(-694674025) + addedCount + StringDecoder.GetString(-694674045) + maxFiles + Environment.NewLine;
+									if (!System.IO.File.Exists(text) || !MainWindow2.SupportedExtensions.IsMatch(fileInfo.TargetFile.Extension.ToLowerInvariant()))
+									{
+										continue;
+									}
+									currentItem = new ContentExtractor();
+									currentItem.Item = fileInfo;
+									// The first four added files are taken at any age. From the
+									// fifth on, only files written in the last seven days count,
+									// so an older fifth entry is skipped and the next one is
+									// tried.
+									if (!(currentItem.Item.TargetFile.LastWriteTime >= DateTime.Now.AddDays(-7.0)) && addedCount > 3)
+									{
+										continue;
+									}
+									addedCount++;
+									progress.SetMessage(message);
+									Owner.RecentFiles.Add(currentItem.Item.TargetFile);
+									currentItem.ParsedText = string.Empty;
+									awaiter = Task.Run(new Action(currentItem.ParseContent)).GetAwaiter();
+									if (!awaiter.IsCompleted)
+									{
+										num = (State = 1);
+										waiter = awaiter;
+										Builder.AwaitUnsafeOnCompleted(ref awaiter, ref this);
+										return;
+									}
+								}
+								awaiter.GetResult();
+								if (!string.IsNullOrWhiteSpace(currentItem.ParsedText))
+								{
+									reportText += currentItem.ParsedText;
+								}
+								currentItem = null;
+							}
+						}
+						finally
+						{
+							// The enumerator is disposed only when the loop ends or throws. While
+							// suspended on a parse (num is 1) it must stay alive so the resumed
+							// call continues from the same file.
+							if (num < 0)
+							{
+								((IDisposable)fileEnumerator)?.Dispose();
+							}
+						}
+						fileEnumerator = null;
+						progress.SetMessage(StringDecoder.GetString(-694674034) + Environment.NewLine);
+						if (!string.IsNullOrWhiteSpace(reportText))
+						{
+							awaiter = Owner.ImportLibraryAsync(string.Empty, string.Empty, string.Empty, StringDecoder.GetString(-694674093), reportText, true, 50, string.Empty, -1).GetAwaiter();
+							if (!awaiter.IsCompleted)
+							{
+								num = (State = 2);
+								waiter = awaiter;
+								Builder.AwaitUnsafeOnCompleted(ref awaiter, ref this);
+								return;
+							}
+							awaiter.GetResult();
+						}
+						else
+						{
+							progress.SetMessage(StringDecoder.GetString(-694674112));
+							// With nothing to import, the last message stays up for one second
+							// before the dialog closes.
+							awaiter = Task.Delay(1000).GetAwaiter();
+							if (!awaiter.IsCompleted)
+							{
+								num = (State = 3);
+								waiter = awaiter;
+								Builder.AwaitUnsafeOnCompleted(ref awaiter, ref this);
+								return;
+							}
+							awaiter.GetResult();
+							closeAfterDelay = true;
+						}
+					}
+					else if (num == 2 || num == 3)
+					{
+						closeAfterDelay = num == 3;
+						awaiter = waiter;
+						waiter = default(TaskAwaiter);
+						num = (State = -1);
+						awaiter.GetResult();
+					}
+					// closeAfterDelay is set only on the path with no parsed text. The import path
+					// closes in the other branch, which also prunes results.
+					if (closeAfterDelay || num == 4)
+					{
+						if (num != 4)
+						{
+							awaiter = progress.CloseAsync().GetAwaiter();
+							if (!awaiter.IsCompleted)
+							{
+								num = (State = 4);
+								waiter = awaiter;
+								Builder.AwaitUnsafeOnCompleted(ref awaiter, ref this);
+								return;
+							}
+						}
+						else
+						{
+							awaiter = waiter;
+							waiter = default(TaskAwaiter);
+							num = (State = -1);
+						}
+						awaiter.GetResult();
+					}
+					else
+					{
+						if (num != 5)
+						{
+							awaiter = progress.CloseAsync().GetAwaiter();
+							if (!awaiter.IsCompleted)
+							{
+								num = (State = 5);
+								waiter = awaiter;
+								Builder.AwaitUnsafeOnCompleted(ref awaiter, ref this);
+								return;
+							}
+						}
+						else
+						{
+							awaiter = waiter;
+							waiter = default(TaskAwaiter);
+							num = (State = -1);
+						}
+						awaiter.GetResult();
+						using (List<FileInfo>.Enumerator enumerator2 = Owner.RecentFiles.GetEnumerator())
+						{
+							while (enumerator2.MoveNext())
+							{
+								FileInfo current = enumerator2.Current;
+								// Walks backwards so RemoveAt does not shift indices still to be
+								// visited. Paths compare case-insensitively, so each recent file
+								// is kept out of the results its own text produced.
+								for (int num21 = Owner.ViewModel.Resultitemscol.Count - 1; num21 >= 0; num21--)
+								{
+									if (Owner.ViewModel.Resultitemscol[num21].path.ToLowerInvariant() == current.FullName.ToLowerInvariant())
+									{
+										object resultsLock = Owner.ViewModel.ResultsLock;
+										bool lockTaken = false;
+										try
+										{
+											Monitor.Enter(resultsLock, ref lockTaken);
+											Owner.ViewModel.Resultitemscol.RemoveAt(num21);
+										}
+										finally
+										{
+											if (num < 0 && lockTaken)
+											{
+												Monitor.Exit(resultsLock);
+											}
+										}
+									}
+								}
+							}
+						}
+					}
+				}
+				catch (Exception exception)
+				{
+					State = -2;
+					Builder.SetException(exception);
+					return;
+				}
+				State = -2;
+				Builder.SetResult();
+			}
+
+			[DebuggerHidden]
+			void IAsyncStateMachine.SetStateMachine(IAsyncStateMachine stateMachine)
+			{
+				Builder.SetStateMachine(stateMachine);
+			}
+		}
+
+		[StructLayout(LayoutKind.Auto)]
+		private struct ShowConfirmDialogState : IAsyncStateMachine
+		{
+			public int State;
+
+			public AsyncTaskMethodBuilder Builder;
+
+			public MainWindow2 Owner;
+
+			private TaskAwaiter<MessageDialogResult> awaiter;
+
+			void IAsyncStateMachine.MoveNext()
+			{
+				int num = State;
+				try
+				{
+					TaskAwaiter<MessageDialogResult> messageAwaiter;
+					if (num != 0)
+					{
+						MetroDialogSettings settings = new MetroDialogSettings
+						{
+							AffirmativeButtonText = "Yes, delete",
+							NegativeButtonText = "Cancel",
+							AnimateShow = true,
+							AnimateHide = true,
+							ColorScheme = MetroDialogColorScheme.Accented
+						};
+						// Uses the application's main window, not Owner, as the dialog host.
+						MetroWindow current = (MetroWindow)Application.Current.MainWindow;
+						messageAwaiter = DialogManager.ShowMessageAsync(current, "Confirm Deletion", "Selected file(s) or folders will be deleted and will be removed from your search queries as well as from the search index:" + Environment.NewLine + Environment.NewLine + " Are you sure you want to continue removing them?", MessageDialogStyle.AffirmativeAndNegative, settings).GetAwaiter();
+						if (!messageAwaiter.IsCompleted)
+						{
+							num = (State = 0);
+							awaiter = messageAwaiter;
+							Builder.AwaitUnsafeOnCompleted(ref messageAwaiter, ref this);
+							return;
+						}
+					}
+					else
+					{
+						messageAwaiter = awaiter;
+						awaiter = default(TaskAwaiter<MessageDialogResult>);
+						num = (State = -1);
+					}
+					if (messageAwaiter.GetResult() == MessageDialogResult.Affirmative)
+					{
+						// The handler gets a null sender and null args, so it must not rely on
+						// them.
+						Owner.OnPreviewSelectionClick(null, null);
+					}
+				}
+				catch (Exception exception)
+				{
+					State = -2;
+					Builder.SetException(exception);
+					return;
+				}
+				State = -2;
+				Builder.SetResult();
+			}
+
+			[DebuggerHidden]
+			void IAsyncStateMachine.SetStateMachine(IAsyncStateMachine stateMachine)
+			{
+				Builder.SetStateMachine(stateMachine);
+			}
+		}
+
+		private sealed class SearchOptions
+		{
+			public List<LibTools.ResultItem> Results;
+
+			public List<string> Folders;
+
+			public long TotalCount;
+
+			public DocumentSearchResult Options;
+
+			internal void Execute()
+			{
+				// TotalCount is passed by reference so the call can update it. Results is replaced
+				// on every call.
+				Results = LibTools.SearchMLT2(string.Empty, Folders, 20, ref TotalCount, Options.Label, Options.IncludeDisabled, Options.RequireEnabled, Options.Limit);
+			}
+		}
+
+		[StructLayout(LayoutKind.Auto)]
+		private struct ListItemClickState2 : IAsyncStateMachine
+		{
+			public int State;
+
+			public AsyncVoidMethodBuilder Builder;
+
+			public RoutedEventArgs Args;
+
+			public MainWindow2 Owner;
+
+			private TaskAwaiter<bool> awaiter;
+
+			void IAsyncStateMachine.MoveNext()
+			{
+				int num = State;
+				try
+				{
+					TaskAwaiter<bool> confirmAwaiter;
+					if (num != 0)
+					{
+						// Walks up from the clicked element to its ListBoxItem. Clicks outside any
+						// item end here.
+						DependencyObject element = (DependencyObject)Args.OriginalSource;
+						while (element != null && !(element is ListBoxItem))
+						{
+							element = VisualTreeHelper.GetParent(element);
+						}
+						if (element == null)
+						{
+							State = -2;
+							Builder.SetResult();
+							return;
+						}
+						// Item content must be sharedlibinfoR, or the cast throws.
+						sharedlibinfoR sharedLib = (sharedlibinfoR)((ListBoxItem)element).Content;
+						// Stays true for the whole confirmation. If ConfirmAsync throws, it is not
+						// reset.
+						Owner.IsConfirmingShare = true;
+						confirmAwaiter = Owner.ConfirmAsync(sharedLib.LibName, sharedLib._contactname).GetAwaiter();
+						if (!confirmAwaiter.IsCompleted)
+						{
+							num = (State = 0);
+							awaiter = confirmAwaiter;
+							Builder.AwaitUnsafeOnCompleted(ref confirmAwaiter, ref this);
+							return;
+						}
+					}
+					else
+					{
+						confirmAwaiter = awaiter;
+						awaiter = default(TaskAwaiter<bool>);
+						num = (State = -1);
+					}
+					// The confirmation result is discarded.
+					confirmAwaiter.GetResult();
+					Owner.IsConfirmingShare = false;
+				}
+				catch (Exception exception)
+				{
+					State = -2;
+					Builder.SetException(exception);
+					return;
+				}
+				State = -2;
+				Builder.SetResult();
+			}
+
+			[DebuggerHidden]
+			void IAsyncStateMachine.SetStateMachine(IAsyncStateMachine stateMachine)
+			{
+				Builder.SetStateMachine(stateMachine);
+			}
+		}
+
+		private sealed partial class DeferredAction
+		{
+			public string Message;
+
+			public PasswordPrompt Payload;
+
+			[AsyncStateMachine(typeof(LoginStateMachine))]
+			internal Task RunAsync()
+			{
+				LoginStateMachine stateMachine = default(LoginStateMachine);
+				stateMachine.Context = this;
+				stateMachine.Builder = AsyncTaskMethodBuilder.Create();
+				// Start runs the body synchronously up to its first incomplete await. The returned
+				// Task completes when the body finishes.
+				stateMachine.State = -1;
+				AsyncTaskMethodBuilder t = stateMachine.Builder;
+				t.Start(ref stateMachine);
+				return stateMachine.Builder.Task;
+			}
+		}
+	}
+}

@@ -1,0 +1,460 @@
+using System;
+using System.ComponentModel;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Text;
+using System.Text.RegularExpressions;
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Input;
+using System.Windows.Media;
+using System.Windows.Navigation;
+
+namespace Shell
+{
+	public sealed partial class MainWindow2 : MahApps.Metro.Controls.MetroWindow
+	{
+		private void StartIndexing(string libName)
+		{
+			bool isTeamLib = false;
+			string libFolder = Allanex.Client.Properties.Settings.Default.IndexFolder;
+			// The slashes are stripped from each team folder and the result is matched as a
+			// substring of libName. The first library in list order that matches wins.
+			int libIndex = Allanex.Client.LibTools.AvailableLibsTeam.FindIndex(delegate(Allanex.Client.LibTools.LibInfo x)
+			{
+				string folder = x.LibFolder.Replace("\\", string.Empty).Replace("/", string.Empty);
+				return libName.Contains(folder);
+			});
+			if (libIndex >= 0)
+			{
+				isTeamLib = true;
+				libFolder = Allanex.Client.LibTools.AvailableLibsTeam[libIndex].LibFolder;
+			}
+			Allanex.Client.IndexTools.BeginIndexing(libName, Allanex.Client.Properties.Settings.Default.IndexFolder, 2, libFolder, isTeamLib);
+		}
+
+		private void OnShowReportClick(object a, RoutedEventArgs e)
+		{
+			api.Show();
+		}
+
+		private void OnRestartIndexingClick(object a, RoutedEventArgs e)
+		{
+			Allanex.Client.LibTools.RestartIndexingServices(2, Allanex.Client.Properties.Settings.Default.IndexFolder, true);
+		}
+
+		public static void ApplyIndexingSettings()
+		{
+			// The interval is a tenth of the idle threshold, rounded up; a threshold of 25 gives
+			// 3.
+			int interval = (int)Math.Ceiling((double)Allanex.Client.Properties.Settings.Default.IdleThreshold / 10.0);
+			czm().afy(Allanex.Client.Properties.Settings.Default.IdleThreshold);
+			czm().afx(interval);
+			czm().afz(Allanex.Client.Properties.Settings.Default.EnableBackgroundIndexing);
+		}
+
+		private static void OnIdleTimerTick(object a, EventArgs e)
+		{
+			// This only acts when nothing is indexing and the wait-for-indexers status is false.
+			// Otherwise the tick does nothing.
+			if (!Allanex.Client.IndexTools.Indexing && !Allanex.Client.IndexTools.GetStatus_WaitUntilAllIndexersEnded())
+			{
+				czm().afz(new EventHandler(MainWindow2.OnIndexingResumeTick));
+				czm().afy(true);
+				czm().afx(1);
+				MainWindow2.Instance.axo("Background Indexing activated.");
+				AllanexBackend.AllanexProtocol.Add("[has been activating the BACKGROUND INDEXING]");
+				Allanex.Client.LibTools.RestartIndexingServices(0, Allanex.Client.Properties.Settings.Default.IndexFolder, Allanex.Client.Properties.Settings.Default.DEBUG);
+			}
+		}
+
+		private static void OnIndexingResumeTick(object a, EventArgs e)
+		{
+			czm().aga(new EventHandler(MainWindow2.OnIndexingResumeTick));
+			// Same ceiling-of-a-tenth formula as in ApplyIndexingSettings, applied to the value
+			// from cyt().
+			czm().afx((int)Math.Ceiling((double)czm().cyt() / 10.0));
+			czm().afy(false);
+			if (Allanex.Client.IndexTools.Indexing)
+			{
+				MainWindow2.Instance.axo("Indexing canceled because a search is in progress, AllanexIndexer stopped.");
+				Allanex.Client.IndexTools.InterruptIndexing();
+			}
+		}
+
+		private void OnToggleLargePreviewClick(object a, RoutedEventArgs e)
+		{
+			this.ViewModel.Show_LargeSearchPreview = !this.ViewModel.Show_LargeSearchPreview;
+		}
+
+		/// <summary>
+		/// Returns null when the path has no dot, an empty string on any failure (including a
+		/// non-.doc extension), and otherwise the text read from the file.
+		/// </summary>
+		private string ExtractDocumentText(string path)
+		{
+			if (!path.Contains('.'))
+			{
+				return null;
+			}
+			string result;
+			try
+			{
+				if (Path.GetExtension(path).ToLower() != ".doc")
+				{
+					throw new Exception("Not a DOC file!");
+				}
+				using (FileStream fileStream = File.Open(path, FileMode.Open, FileAccess.Read))
+				{
+					using (BinaryReader binaryReader = new BinaryReader(fileStream))
+					{
+						fileStream.Seek(20L, SeekOrigin.Begin);
+						// When bit 0 of the 32-bit value at offset 20 is set, the 16-bit value at
+						// offset 76 gives a count of bytes to skip forward before the offsets are
+						// read.
+						if ((binaryReader.ReadUInt32() & 1U) == 1U)
+						{
+							fileStream.Seek(76L, SeekOrigin.Begin);
+							uint skip = (uint)binaryReader.ReadUInt16();
+							fileStream.Seek((long)skip, SeekOrigin.Current);
+						}
+						long position = fileStream.Position;
+						uint textEnd = binaryReader.ReadUInt32();
+						fileStream.Seek(12L, SeekOrigin.Current);
+						uint textStart = binaryReader.ReadUInt32();
+						fileStream.Seek(position + (long)((ulong)textStart), SeekOrigin.Begin);
+						// Worked example: position 100 and textStart 50 put the stream at 150, so
+						// textEnd 400 gives 400 + 100 - 150 - 2 = 348 chars. A negative result
+						// makes ReadChars throw, which the catch turns into an empty string.
+						long length = textEnd + position - fileStream.Position - 2L;
+						// ReadChars decodes with BinaryReader's default UTF-8 encoding.
+						string text = new string(binaryReader.ReadChars((int)length));
+						int fieldStart = text.IndexOf("\u0013");
+						if (fieldStart > -1)
+						{
+							int fieldEnd = text.IndexOf("\u0014", fieldStart + 2) + 2;
+							fieldEnd = text.IndexOf('\0', fieldEnd) + 1;
+							string before = text.Substring(0, fieldStart);
+							string after = text.Substring(fieldEnd);
+							return before + after;
+						}
+						return text;
+					}
+				}
+			}
+			catch
+			{
+				result = string.Empty;
+			}
+			return result;
+		}
+
+		private void OnExportReportClick(object a, RoutedEventArgs e)
+		{
+			try
+			{
+				StringBuilder stringBuilder = new StringBuilder();
+				stringBuilder.Append("Query: " + MainWindow2.LastQuery);
+				stringBuilder.AppendLine();
+				stringBuilder.Append("Time: " + DateTime.Now);
+				stringBuilder.AppendLine();
+				stringBuilder.Append("Results : ");
+				stringBuilder.AppendLine();
+				stringBuilder.AppendLine();
+				stringBuilder.Append("Name,Cluster,Path");
+				stringBuilder.AppendLine();
+				string value = string.Empty;
+				foreach (Allanex.Client.LibTools.ResultItem resultItem in this.ViewModel.Resultitemscol)
+				{
+					value = Regex.Replace(resultItem.path, "(.*)((\\\\*)\\\\)(.*)", string.Empty);
+					stringBuilder.Append(string.Format("{0},{1},{2}", new object[]
+					{
+						resultItem.File,
+						resultItem.cluster,
+						value
+					}));
+					stringBuilder.AppendLine();
+				}
+				// Only the first three characters of the random name are kept, so names can
+				// repeat, and WriteAllText then overwrites the older file. The path is relative,
+				// so the file lands in the current working directory.
+				string suffix = Path.GetRandomFileName().Substring(0, 3);
+				File.WriteAllText("ALLANEX_SEARCH_RESULTS_" + suffix + ".csv", stringBuilder.ToString());
+				Process.Start("ALLANEX_SEARCH_RESULTS_" + suffix + ".csv");
+			}
+			catch
+			{
+				MessageBox.Show("There are no items to save");
+			}
+		}
+
+		private void OnExitClick(object a, RoutedEventArgs e)
+		{
+			// This is set before Close() so the flag is already true while the window closes.
+			MainWindow2.IsClosingRequested = true;
+			Application.Current.MainWindow.Close();
+		}
+
+		private void OnShowHelpClick(object a, RoutedEventArgs e)
+		{
+			AppLifecycle.rp();
+		}
+
+		private void OnOpenFolderClick(object a, RoutedEventArgs e)
+		{
+			if (LicenseCheck.IsLicensed())
+			{
+				string arguments = Path.Combine(AppHelpers.GetLocalCachePath(), "Manual\\Allanex_Client_Handbook.pdf");
+				Process.Start("explorer.exe", arguments);
+				return;
+			}
+			Process.Start("explorer.exe", Path.Combine(MainWindow2.DataFolder, "MoveToLocalAppData\\emojione.com"));
+		}
+
+		private void OnShowDocumentClick(object a, RoutedEventArgs e)
+		{
+			this.ShowDocumentPanel();
+			this.axn(this.Document);
+			this.DocumentViewer.VerticalScrollBarVisibility = ScrollBarVisibility.Auto;
+			this.StatusPanel.Visibility = Visibility.Visible;
+			this.RefreshButton.Visibility = Visibility.Visible;
+			this.ProgressPanel.Visibility = Visibility.Collapsed;
+		}
+
+		private void OnLinkRequestNavigate(object a, RequestNavigateEventArgs e)
+		{
+			string text = e.Uri.ToString();
+			if (text.Contains(new string(new char[]
+			{
+				'\u0005'
+			})))
+			{
+				text = text.Replace(new string(new char[]
+				{
+					'\u0005'
+				}), string.Empty);
+			}
+			if (!MainWindow2.IsWebLink(text))
+			{
+				e.Handled = true;
+				return;
+			}
+			try
+			{
+				Process process = new Process();
+				ProcessStartInfo startInfo = new ProcessStartInfo(text);
+				process.StartInfo = startInfo;
+				process.Start();
+			}
+			catch
+			{
+			}
+			// Always marked handled, so the hyperlink never navigates on its own, even when the
+			// launch fails or is refused.
+			e.Handled = true;
+		}
+
+		private static bool IsWebLink(string link)
+		{
+			Uri uri;
+			if (!Uri.TryCreate(link, UriKind.Absolute, out uri))
+			{
+				return false;
+			}
+			// Only http, https and mailto links are accepted; relative or unparsable strings give
+			// false.
+			return uri.Scheme == Uri.UriSchemeHttp || uri.Scheme == Uri.UriSchemeHttps || uri.Scheme == Uri.UriSchemeMailto;
+		}
+
+		private void OnToggleAllanexLargePreviewClick(object a, RoutedEventArgs e)
+		{
+			this.ViewModel.Show_iAllanexLargeSearchPreview = !this.ViewModel.Show_iAllanexLargeSearchPreview;
+		}
+
+		private void ShowDocumentPanel()
+		{
+			this.ViewModel.Show_iAllanexLargeSearchPreview = true;
+			this.StatusPanel.Visibility = Visibility.Hidden;
+			this.RefreshButton.Visibility = Visibility.Hidden;
+			this.ProgressPanel.Visibility = Visibility.Visible;
+			this.ServicesExpander.IsExpanded = true;
+			this.LibrariesExpander.IsExpanded = true;
+			this.ResultsExpander.IsExpanded = true;
+			this.DetailsExpander.IsExpanded = true;
+			this.DetailsListView.MaxHeight = double.PositiveInfinity;
+			this.DetailsListView.UpdateLayout();
+			this.LibraryListView.MaxHeight = double.PositiveInfinity;
+			this.LibraryListView.UpdateLayout();
+			this.ResultsListView.MaxHeight = double.PositiveInfinity;
+			this.ResultsListView.UpdateLayout();
+			this.DocumentViewer.Width = 800.0;
+			this.DocumentViewer.UpdateLayout();
+			this.Document.UpdateDefaultStyle();
+			// Vertical scrolling stays off while the document loads. Both callers switch it back
+			// to Auto afterwards.
+			this.DocumentViewer.VerticalScrollBarVisibility = ScrollBarVisibility.Disabled;
+		}
+
+		private void OnDocumentLoadedClick(object a, RoutedEventArgs e)
+		{
+			this.ShowDocumentPanel();
+			this.axo(this.Document);
+			this.DocumentViewer.VerticalScrollBarVisibility = ScrollBarVisibility.Auto;
+			this.StatusPanel.Visibility = Visibility.Visible;
+			this.RefreshButton.Visibility = Visibility.Visible;
+			this.ProgressPanel.Visibility = Visibility.Collapsed;
+		}
+
+		private void OnListViewSizeChanged(object a, SizeChangedEventArgs e)
+		{
+			this.ResizeSecondColumn(a as ListView);
+		}
+
+		/// <summary>
+		/// Precondition: the view must be a GridView with at least two columns. Column 1 takes
+		/// whatever width remains. For example, 600 wide minus a 17 scrollbar minus columns of 200
+		/// and 150 leaves 233. Zero or less becomes 20.
+		/// </summary>
+		public void ResizeSecondColumn(ListView listview)
+		{
+			int num = 1;
+			double num2 = listview.ActualWidth - SystemParameters.VerticalScrollBarWidth;
+			for (int i = 0; i < (listview.View as GridView).Columns.Count; i++)
+			{
+				if (i != num)
+				{
+					num2 -= (listview.View as GridView).Columns[i].ActualWidth;
+				}
+			}
+			(listview.View as GridView).Columns[num].Width = ((num2 <= 0.0) ? 20.0 : num2);
+		}
+
+		private void OnToggleTrailsClick(object a, RoutedEventArgs e)
+		{
+			if (this.IsDetailsShown)
+			{
+				this.HideSidePanel();
+			}
+			this.ViewModel.IsDocTrailsFlyoutOpen = !this.ViewModel.IsDocTrailsFlyoutOpen;
+		}
+
+		private void OnFlyoutMouseDown(object a, MouseButtonEventArgs e)
+		{
+			this.ViewModel.IsDocTrailsFlyoutOpen = !this.ViewModel.IsDocTrailsFlyoutOpen;
+		}
+
+		private void OnToggleDocTrailsClick(object a, RoutedEventArgs e)
+		{
+			this.ViewModel.IsDocTrailsFlyoutOpen = !this.ViewModel.IsDocTrailsFlyoutOpen;
+		}
+
+		private void OnOpenWeblinkClick(object a, RoutedEventArgs e)
+		{
+			DependencyObject dependencyObject = (DependencyObject)e.OriginalSource;
+			// Walks up from the clicked element to its ListBoxItem. The item's Content must be a
+			// LibraryEntry, or the cast throws.
+			while (dependencyObject != null && !(dependencyObject is ListBoxItem))
+			{
+				dependencyObject = VisualTreeHelper.GetParent(dependencyObject);
+			}
+			if (dependencyObject == null)
+			{
+				return;
+			}
+			global::LibraryEntry entry = (global::LibraryEntry)((ListBoxItem)dependencyObject).Content;
+			if (string.IsNullOrEmpty(entry.Weblink) || !MainWindow2.IsWebLink(entry.Weblink))
+			{
+				return;
+			}
+			try
+			{
+				Process.Start(entry.Weblink);
+			}
+			catch (Win32Exception ex)
+			{
+				// Win32Exceptions with any other error code are dropped without a message.
+				if (ex.ErrorCode == -2147467259)
+				{
+					MessageBox.Show(ex.Message);
+				}
+			}
+			catch (Exception ex2)
+			{
+				MessageBox.Show(ex2.Message);
+			}
+		}
+
+		private void PulseTopmost(object a, EventArgs e)
+		{
+			// Setting and then clearing Topmost brings the window to the front without keeping it
+			// above other windows.
+			base.Topmost = true;
+			base.Topmost = false;
+		}
+
+		private void OnOpenSettingsClick(object a, RoutedEventArgs e)
+		{
+			this.ViewModel.IsWebWindowVisible = false;
+			this.ViewModel.IsSettingsFlyoutOpen = true;
+		}
+
+		private void OnExternalLinkNavigate(object a, RequestNavigateEventArgs e)
+		{
+			if (e.Uri == null || !MainWindow2.IsWebLink(e.Uri.ToString()))
+			{
+				return;
+			}
+			try
+			{
+				Process process = new Process();
+				ProcessStartInfo startInfo = new ProcessStartInfo(e.Uri.ToString());
+				process.StartInfo = startInfo;
+				process.Start();
+			}
+			catch
+			{
+			}
+		}
+
+		private void HideInfoLine(object a, RoutedEventArgs e)
+		{
+			this.ViewModel.IsInfoLineVisible = false;
+		}
+
+		private void OnShowAboutClick(object a, RoutedEventArgs e)
+		{
+			FileParseTestWindow window = new FileParseTestWindow();
+			window.Show();
+		}
+
+		private void OnFirstRunPromptClick(object a, RoutedEventArgs e)
+		{
+			this.PromptClickCount += 1;
+			this.FeedbackFlyout.IsAutoCloseEnabled = false;
+			// Only the first click in state 0 relabels the flyout. Every other click closes it
+			// after 1 ms and stops the prompt for good through the saved setting.
+			if (this.PromptState == 0 && this.PromptClickCount == 1)
+			{
+				this.FeedbackYesButton.Content = "Send Now";
+				this.FeedbackNoButton.Content = "Whats wrong with Allanex???";
+				this.FeedbackFlyout.Header = "Give us Feedback! (closes after 'X' click.)";
+				return;
+			}
+			this.FeedbackFlyout.AutoCloseInterval = 1L;
+			this.FeedbackFlyout.IsAutoCloseEnabled = true;
+			Allanex.Client.Properties.Settings.Default.askForFeedback = false;
+			Allanex.Client.Properties.Settings.Default.Save();
+		}
+
+		private void ResetPromptState(object a, RoutedEventArgs e)
+		{
+			// This restores the 40-second auto-close and zeroes the counters, so the next click
+			// counts as the first again.
+			this.FeedbackFlyout.AutoCloseInterval = 40000L;
+			this.FeedbackFlyout.IsAutoCloseEnabled = true;
+			this.PromptState = 0;
+			this.PromptClickCount = 0;
+		}
+	}
+}

@@ -1,0 +1,318 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.IO;
+using System.Threading.Tasks;
+using System.Threading;
+using System.Diagnostics;
+using System.Windows.Forms;
+using System.Text.RegularExpressions;
+using Allanex.Client;
+using Allanex.Indexing.Index.Parsers;
+
+using Dropbox.Api.Files;
+using Dropbox.Api;
+
+namespace Allanex.Indexing.Index.DropBox
+{
+    public class DropBoxProvider : Allanex.Indexing.Index.Provider
+    {
+        DropBoxProviderHelper dpapi = new DropBoxProviderHelper();
+
+        const int SILENT_INDEXING = 0; // No document messages sent to window
+        const int FAST_INDEXING = 1;   // Some messages sent to window
+        const int SAVE_INDEXING = 2;   // Full messages sent to window
+
+        public DateTime FirstLastWriteTime = DateTime.MinValue;
+
+        public string currentDirectory;
+        public IEnumerable<Metadata> currentFiles;
+        Queue<string> directoryQueue = new Queue<string>();
+        public long scannedfilescount;
+        Allanex.Indexing.Index.Parsers.FileParser parser;
+
+        public DropBoxProvider()
+        {
+            parser = new FileParser(null, null);
+        }
+
+        public override string Status
+        {
+            get
+            {
+                return currentDirectory != null ? currentDirectory : "";
+            }
+        }
+
+        public override string Type
+        {
+            get
+            {
+                return "DropBox";
+            }
+        }
+
+        /// <summary>
+        /// Connect to Dropbox API
+        /// </summary>
+        async public override Task<bool> AsyncEnsureConnection()
+        {
+            return await dpapi.AsyncInitConnection();
+        }
+
+        /// <summary>
+        /// Open file with provider
+        /// </summary>
+        async public override Task<bool> OpenFileWithProvider(string fname)
+        {
+            string path = fname.Replace("[" + this.Type + "]",""); // strip the pseudo-path identifier
+            string opfile = "temp\\" + Type + "_" + Path.GetFileName(path);
+
+            try
+            {
+                // if not already downloaded...
+                if (!File.Exists(opfile))
+                {
+                    // download to local temp storage
+                    byte[] file = await dpapi.AsyncDownloadFileAsBytes(path);
+                    File.WriteAllBytes(opfile, file);
+                }
+
+                // show document
+                Process.Start(opfile);
+                return true;
+            }
+            catch
+            {
+                return false;
+            }
+        }
+
+        async public override Task<List<Folder>> AsyncGetDirectories(string fullpath)
+        {
+            List<Folder> flist = new List<Folder>();
+
+            var list = await this.dpapi.client.Files.ListFolderAsync(fullpath);
+
+            var dirs = list.Entries.Where(i => i.IsFolder);
+
+            foreach (var d in dirs)
+            {
+                Folder n = new Folder();
+                n.name = d.Name;
+                n.path = d.PathLower;
+                flist.Add(n);
+            }
+
+            return flist;
+        }
+
+
+        bool Include(string name)
+        {
+            return Regex.IsMatch(name, this.IncludeNamePattern, RegexOptions.IgnoreCase);
+        }
+
+        bool Exclude(string name)
+        {
+            return Regex.IsMatch(name, this.ExcludeNamePattern, RegexOptions.IgnoreCase);
+        }
+
+        /// <summary>
+        /// CREATE DOCUMENT ITEM
+        /// </summary>
+        DocumentItem Create(byte[] file, FileMetadata filemeta, string _owner = "")
+        {
+            try
+            {
+                // CREATE INDEX DOCUMENT
+
+                string s = parser.Parse(null, MaxParseLength, this.OCRforPics, file, filemeta.Name);
+
+                if (s != null)
+                {
+                    string _contact = "";
+                    string _email = "";
+                    string type = "";
+                    string owner = _owner;
+
+                    try
+                    {
+                        type = System.IO.Path.GetExtension(filemeta.Name).TrimStart(new char[] { '.' });
+                    }
+                    catch (Exception ex)
+                    {
+                        MessageBox.Show(ex.Message);
+                    }
+
+                    return this.New("[" + this.Type + "]" + filemeta.PathLower, filemeta.Name, _contact, filemeta.ServerModified, (long)filemeta.Size, _email, s, owner, type);
+                }
+            }
+            catch 
+            {
+                return null;
+            }
+
+            return null;
+        }
+
+        /// <summary>
+        /// Reset - sets scan back to beginning
+        /// </summary>
+        public override void Reset()
+        {
+            this.scannedfilescount = 0;
+            directoryQueue.Clear();
+            directoryQueue.Enqueue(startDirectory);
+        }
+
+        /// <summary>
+        /// Next -- each call indexes a single directory
+        /// </summary>
+        public override bool Next(Index index, CancellationToken cts)
+        {
+            last = null;
+
+            int _indexing_type = INDEX_TYPE;
+
+            string currentOwnerContact = index._ownerContact;
+            string currentLib = index._activeLib.LibName;
+
+            // completes current directory
+            if (currentDirectory != null)
+            {
+                Trace.TraceInformation("DropBoxProvider:Scanning " + currentDirectory);
+
+                if (!IndexTools.GetOnlineStatus())
+                {
+                    if (_indexing_type != SILENT_INDEXING)
+                        IndexTools.CallAddMessage(new IndexTools.FileCustomEventArgs("(" + currentLib + ") No network - skipped folder: " + currentDirectory));
+                }
+                else
+                {
+                    if (_indexing_type != SILENT_INDEXING)
+                        IndexTools.CallAddMessage(new IndexTools.FileCustomEventArgs("(" + currentLib + ") DropBox: " + currentDirectory));
+
+                    try
+                    {
+                        ParallelOptions po = new ParallelOptions();
+                        po.CancellationToken = cts;
+                        po.MaxDegreeOfParallelism = 2;
+
+                        Parallel.ForEach(currentFiles, po, (fi, state, currentFileIndex) =>
+                        {
+                            cts.ThrowIfCancellationRequested();
+
+                            var file = fi.AsFile;
+
+                            try
+                            {
+                                if (file.ServerModified > FirstLastWriteTime && Include(file.Name) && !Exclude(file.Name))
+                                {
+                                    int docstatus = AlreadyAdded("[" + this.Type + "]" + file.PathLower, file.ServerModified, index);
+
+                                    // -1 : Exists, but has old last write time
+                                    // 0 / 1  : Does not exist
+
+                                    if (docstatus <= 0) //OK
+                                    {
+                                        if (docstatus == -1)
+                                        {
+                                            if (_indexing_type != SILENT_INDEXING)
+                                                IndexTools.CallAddMessage(new IndexTools.FileCustomEventArgs("(" + currentLib + ") File updated in index: " + fi.Name));
+                                        }
+
+                                        if (_indexing_type != SILENT_INDEXING)
+                                        {
+                                            long s1 = Interlocked.Read(ref index.documentsAdded);
+                                            IndexTools.CallFileDocumented(new IndexTools.FileCustomEventArgs(s1.ToString().PadLeft(7) + " " + fi.Name.PadRight(80) + " " + ("[" + currentLib + "]").PadLeft(20)));
+                                        }
+
+                                        // get file contents (async)
+                                        var b1 = Task.Run<byte[]>(async () => {
+                                            return await dpapi.Download("",file);
+                                        });
+
+                                        var filebody = b1.Result;
+
+                                        DocumentItem newDoc = this.Create(filebody, file, currentOwnerContact);
+
+                                        if (newDoc != null)
+                                        {
+                                            this.Add(index, newDoc, _indexing_type);
+                                            newDoc = null;
+                                        }
+                                    }
+                                }
+                            }
+                            catch 
+                            {
+                                if (_indexing_type != SILENT_INDEXING)
+                                    IndexTools.CallAddMessage(new IndexTools.FileCustomEventArgs("(" + currentLib + ") DropBox Provider: File access error"));
+                            }
+                        });
+                    }
+                    catch
+                    {
+                        if (_indexing_type != SILENT_INDEXING)
+                            IndexTools.CallAddMessage(new IndexTools.FileCustomEventArgs("(" + currentLib + ") DropBox Provider: Interruted or Error"));
+
+                        return false; // terminate indexing
+                    }
+                }
+
+                currentDirectory = null;
+            }
+
+            // navigate scanned folders
+            // - makes attempt to index usefull folder
+            {
+                bool success = true;
+
+                while (success)
+                {
+                    if (directoryQueue.Count > 0)
+                    {
+                        currentDirectory = directoryQueue.Dequeue();
+
+                        // get members of folder
+                        // - queue subfolders
+                        try
+                        {
+                            var list = Task.Run<ListFolderResult>(async () =>
+                            {
+                                return await dpapi.client.Files.ListFolderAsync(currentDirectory);
+                            }
+                                
+                            ).Result;
+
+                            currentFiles = list.Entries.Where(i => i.IsFile);
+
+                            var dirs = list.Entries.Where(i => i.IsFolder);
+
+                            foreach (var d in dirs)
+                                directoryQueue.Enqueue(d.PathLower);
+
+                            success = false; // success: terminate nav
+                        }
+                        catch
+                        {
+                            if (_indexing_type != SILENT_INDEXING)
+                                IndexTools.CallAddMessage(new IndexTools.FileCustomEventArgs("(" + currentLib + ") File System Provider: Not able to scan directory " + currentDirectory));
+                            success = true;
+                        }
+                    }
+                    else success = false; // end of queue: terminate nav
+                }
+
+                // done with current directory
+                // -- prepare for next iteration where currentDirectory will be indexed
+                if (currentDirectory == null)
+                    return (directoryQueue.Count > 0);
+                else
+                    return true;
+            }
+        }
+
+    }
+}

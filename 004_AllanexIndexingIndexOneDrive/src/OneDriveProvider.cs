@@ -1,0 +1,1068 @@
+using Microsoft.Graph;
+using System;
+using System.Threading;
+using System.Windows.Forms;
+using System.Net.Http;
+using System.IO;
+using System.Threading.Tasks;
+using Allanex.Client;
+using System.Linq;
+using System.Collections.Generic;
+using System.Collections.Concurrent;
+using System.Text.RegularExpressions;
+using System.Security.Cryptography;
+using System.Runtime.InteropServices;
+using System.Security;
+using Allanex.Indexing.Index.Parsers;
+using System.Net;
+
+namespace Allanex.Indexing.Index.OneDrive
+{
+    public class OneDriveProvider : Provider
+    {
+        private GraphServiceClient graphClient;
+
+        private DriveItem currentDrive;
+        private DriveItem currentDriveRootItem;
+        private bool ProviderIsInitialized = false;
+        private bool syncTokenReset;
+
+        public string currentDirectory;
+        public IEnumerable<DriveItem> currentFiles;
+        public ConcurrentDictionary<string, string> _ThumbsDictionary = new ConcurrentDictionary<string, string>();
+        private OneDriveSyncTokenStore _SyncTokenStore = new OneDriveSyncTokenStore { SyncToken = new Dictionary<string, string>() };
+        public DateTime FirstLastWriteTime = DateTime.MinValue;
+        private Queue<string> scanDirs = new Queue<string>();
+        public long scannedfilescount = 0;
+        FileParser _Parser;
+
+        public OneDriveProvider()
+        {
+
+        }
+
+        private static ConcurrentDictionary<String, aFileId> FilesPathToId = new ConcurrentDictionary<string, aFileId>();
+
+        GraphServiceClient GetGraphClient()
+        {
+            return graphClient;
+        }
+
+        void SetGraphClient(GraphServiceClient value)
+        {
+            graphClient = value;
+        }
+
+        DriveItem GetCurrentDrive()
+        {
+            return currentDrive;
+        }
+
+        void SetCurrentDrive(DriveItem value)
+        {
+            currentDrive = value;
+        }
+
+        DriveItem GetCurrentDriveRootItem()
+        {
+            return currentDriveRootItem;
+        }
+
+        void SetCurrentDriveRootItem(DriveItem value)
+        {
+            currentDriveRootItem = value;
+        }
+
+        public override string Status { get { if (currentDirectory != null) { return currentDirectory; } else { return String.Empty; } } }
+        public override string Type { get { return "OneDrive"; } }
+
+        public static async Task<String> GetNotebooks()
+        {
+            HttpClient httpClient = new HttpClient();
+            HttpRequestMessage hrm = new HttpRequestMessage(HttpMethod.Get, "https://graph.microsoft.com/v1.0/me/onenote/notebooks");
+            hrm.Headers.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer", OneDrive_Provider.AuthenticationHelper.TokenForUser);
+            string AppData = null;
+            HttpResponseMessage response = await httpClient.SendAsync(hrm);
+            AppData = response.ToString();
+            string resultscontent = await response.Content.ReadAsStringAsync();
+            String jsonResponse = resultscontent;
+            AppData = AppData + Environment.NewLine + Environment.NewLine + jsonResponse;
+            if (!response.IsSuccessStatusCode)
+            {
+                return "Bad Response Sent back from server:";
+            }
+            else
+            {
+                return jsonResponse;
+            }
+        }
+
+        public override async Task ResetProviderConnectionsAsync()
+        {
+            try
+            {
+                OneDrive_Provider.AuthenticationHelper.SignOut();
+                this._SyncTokenStore.SyncToken.Clear();
+                WriteSyncTokenFile();
+                SetGraphClient(null);
+            }
+            catch (Exception)
+            {
+                throw;
+            }
+        }
+
+        public async Task<string> GetDriveObjectCleanPath(string itemId)
+        {
+            if (string.IsNullOrWhiteSpace(itemId)) { return itemId; }
+            aFileId aidmap;
+            string API_fid = itemId;
+            if (!FilesPathToId.TryGetValue(itemId, out aidmap))
+            { 
+                try
+                {
+                    string[] fiddrivepair = itemId.Split(',');
+                    string driveid = fiddrivepair[0];
+                    string itemIDX = fiddrivepair[1];
+
+                    var item = await GetGraphClient().Drives[driveid].Items[itemIDX].Request().GetAsync();
+                    string ParentPath = item.ParentReference.Path + "/" + item.Name;
+                    API_fid = ParentPath.Substring(ParentPath.IndexOf(':') + 1);
+                    aidmap = new aFileId();
+                    aidmap.API_fid(API_fid);
+                    aidmap.DriveId(item.ParentReference.DriveId + "/" + item.ParentReference.Id);
+                    FilesPathToId.TryAdd(itemId, aidmap);
+                    return aidmap.API_fid();
+
+                }
+                catch (Exception)
+                {
+                    return "Can't determine Clean Path";
+                }
+            }
+            else
+            {
+                return aidmap.API_fid();
+            }           
+        }
+
+        public override async Task<string> GetParentFolder(string fid)
+        {
+            aFileId aidmap;
+
+            if (!FilesPathToId.TryGetValue(fid, out aidmap))
+            {
+                string[] fiddrivepair = fid.Split(',');
+                string driveid = fiddrivepair[0];
+                string itemIDX = fiddrivepair[1];
+
+                var item = await GetGraphClient().Drives[driveid].Items[itemIDX].Request().GetAsync();
+                string ParentPath = item.ParentReference.Path + "/" + item.Name;
+                string API_fid = ParentPath.Substring(ParentPath.IndexOf(':') + 1);
+                aidmap = new aFileId();
+                aidmap.API_fid(API_fid);
+                aidmap.DriveId(item.ParentReference.DriveId + "/" + item.ParentReference.Id);
+                FilesPathToId.TryAdd(fid, aidmap);
+                return aidmap.DriveId();
+            }
+            else
+            {
+                return aidmap.DriveId();
+            }
+        }
+
+        public override async Task<bool> AsyncEnsureConnection(string user, string upw, bool silent = false)
+        {
+            if (Utils.isOnline == false) { }
+
+            OneDrive_Provider.AuthenticationHelper.LibFolder = LibFolder;
+            CancellationTokenSource cts = new CancellationTokenSource();
+            cts.CancelAfter(TimeSpan.FromSeconds(180));
+            var tcs = new TaskCompletionSource<object>();
+            cts.Token.Register(() => tcs.TrySetResult(null));
+            await Task.WhenAny(InitializeProvider(silent), tcs.Task);
+            return ProviderIsInitialized;
+
+        }
+
+        public async Task<byte[]> GetFileBytes(DriveItem fileItem)
+        {
+            try
+            {
+                using (var stream = await GetGraphClient().Drives[fileItem.ParentReference.DriveId].Items[fileItem.Id].Content.Request().GetAsync())
+                {
+                    using (var memstrm = new MemoryStream())
+                    {
+                        await stream.CopyToAsync(memstrm);
+                        return memstrm.ToArray();
+                    }
+                }
+            }
+            catch
+            {
+                return null;
+            }
+
+        }
+
+        public override async Task<String> GetThumbnailURLAsync(string fID)
+        {
+            if (string.IsNullOrEmpty(fID)) { return string.Empty; }
+            string driveId = null, itemId = string.Empty, thumbsize = "large";
+
+            if (!string.IsNullOrWhiteSpace(fID))
+            {
+                string[] identity_pair = fID.Split(',');
+                try
+                {
+                    itemId = identity_pair[0];
+                    driveId = identity_pair[1];
+                }
+                catch
+                {
+                    return string.Empty;
+                }
+            }
+
+            string ReturnValue = string.Empty;
+            if (this._ThumbsDictionary.TryGetValue(fID, out ReturnValue))
+            {
+                return ReturnValue;
+            }
+            try
+            {
+
+                var thumb = await GetGraphClient().Drives[itemId].Items[driveId].Thumbnails["0"][thumbsize].Request().GetAsync();
+                if (thumb != null)
+                {
+                    _ThumbsDictionary.TryAdd(fID, thumb.Url);
+                    return thumb.Url;
+                }
+            }
+            catch (ServiceException e)
+            {
+                if (e.IsMatch(GraphErrorCode.ItemNotFound.ToString()))
+                {
+                    return string.Empty;
+                }
+            }
+            return string.Empty;
+        }
+
+        public override async Task<bool> OpenFileWithProvider(string fname, string fid, string outputpath = "")
+        {
+            string name = fname.Replace("x-livelib://" + Type + "//", string.Empty);
+            string itemId = null;
+            string driveId = string.Empty;
+            if (!string.IsNullOrWhiteSpace(fid))
+            {
+                string[] fileID_components = fid.Split(',');
+                driveId = fileID_components[0];
+                itemId = fileID_components[1];
+                var file = await GetGraphClient().Drives[driveId].Items[itemId].Request().GetAsync();
+                name = file.Name;
+            }
+
+            string filepath = string.Empty;
+            if (String.IsNullOrEmpty(outputpath))
+            {
+                filepath = "x-livelib://" + Type + "\\" + Path.GetFileName(name);
+            }
+            else
+            {
+                filepath = outputpath + "\\x-livelib\\" + Type + "\\" + Path.GetFileName(name);
+            }
+
+            try
+            {
+                if (!System.IO.File.Exists(filepath) && itemId != null)
+                {
+                    using (var Odstream = await GetGraphClient().Drives[driveId].Items[itemId].Content.Request().GetAsync())
+                    {
+                        using (var fileStream = new FileStream(filepath, FileMode.Create))
+                        {
+                            await Odstream.CopyToAsync(fileStream);
+                        }
+                    }
+                }
+                System.Diagnostics.Process.Start(filepath);
+                return true;
+            }
+            catch 
+            {
+                return false;
+            }  
+        }
+
+        private FilesAndFolders GetParentDirectory(String fullpath)
+        {
+            if (GetGraphClient() == null)
+            {
+                return null;
+            }
+
+            FilesAndFolders FileAndFolders = new FilesAndFolders();
+            FileAndFolders.FolderList = new List<Folder>();
+            Task<FilesAndFolders> task = Task.Run(async () =>
+            {
+                try
+                {
+                    string filter = "*";
+                    DriveItem di = null;
+                    if (string.IsNullOrEmpty(fullpath))
+                    {
+                        di = await GetGraphClient().Me.Drive.Root.Request().Expand(filter).GetAsync();
+                    }
+                    else
+                    {
+                        String[] driveidANDiditem = fullpath.Split(',');
+                        String driveid = driveidANDiditem[0];
+                        String diditem = driveidANDiditem[1];
+
+                        if (string.IsNullOrEmpty(driveid) || string.IsNullOrEmpty(diditem))
+                        {
+                            MessageBox.Show("Bad Provider Url: " + fullpath);
+                        }
+                        di = await GetGraphClient().Drives[driveid].Items[diditem].Request().Expand(filter).GetAsync();
+                    }
+                    if (di != null && di.Folder != null && di.Children != null && di.Children.CurrentPage != null)
+                    {
+                        var di_Files = di.Children.CurrentPage.Where(d => d.Folder == null).Where(d => !d.Name.StartsWith("."));
+                        var di_Options = di.Children.CurrentPage.Where(d => d.Folder != null).Where(d => !d.Name.StartsWith("."));
+                        var di_Remote = di.Children.CurrentPage.Where(d => d.RemoteItem != null);
+
+                        var nextpage = di.Children.NextPageRequest;
+
+                        while (nextpage != null)
+                        {
+                            var childrencollection = await nextpage.GetAsync();
+                            if (childrencollection != null && childrencollection.CurrentPage != null)
+                            {
+                                var fils = childrencollection.CurrentPage.Where(d => d.Folder == null);
+                                di_Files = di_Files.Concat(fils);
+                                var folders = childrencollection.CurrentPage.Where(d => d.Folder != null);
+                                di_Options = di_Options.Concat(folders);
+                                var remotes = childrencollection.CurrentPage.Where(d => d.RemoteItem != null);
+                                di_Remote = di_Remote.Concat(remotes);
+                                nextpage = childrencollection.NextPageRequest;
+                            }
+                            else
+                            {
+                                nextpage = null;
+                            }
+
+                        }
+                        FileAndFolders.FileList = di_Files;
+                        foreach (DriveItem driveitem in di_Options)
+                        {
+                            Folder folder = new Folder();
+                            folder.name = driveitem.Name;
+                            folder.path = driveitem.ParentReference.DriveId + "/" + driveitem.Id;
+                            String API_path = driveitem.ParentReference.Path + "/" + driveitem.Name;
+                            folder.fid = API_path.Substring(API_path.IndexOf(':') + 1);
+                            FileAndFolders.FolderList.Add(folder);
+
+                            aFileId dirthingy = new aFileId();
+                            dirthingy.API_fid(folder.fid);
+                            dirthingy.DriveId(driveitem.ParentReference.DriveId + "/" + driveitem.ParentReference.Id);
+                            OneDriveProvider.FilesPathToId.TryAdd(folder.path, dirthingy);
+
+                        }
+                        foreach (DriveItem remoteitem in di_Remote)
+                        {
+                            if (remoteitem.RemoteItem.Folder != null)
+                            {
+                                Folder folder = new Folder();
+                                folder.name = remoteitem.Name + " (shared)";
+                                folder.path = remoteitem.RemoteItem.ParentReference.DriveId + "/" + remoteitem.RemoteItem.Id;
+                                String API_path = remoteitem.ParentReference.Path + "/" + remoteitem.Name;
+                                folder.fid = API_path.Substring(API_path.IndexOf(':') + 1);
+                                FileAndFolders.FolderList.Add(folder);
+
+                                aFileId dirthingy = new aFileId();
+                                dirthingy.API_fid(folder.fid);
+                                dirthingy.DriveId(remoteitem.ParentReference.DriveId + "/" + remoteitem.ParentReference.Id);
+                                OneDriveProvider.FilesPathToId.TryAdd(folder.path, dirthingy);
+                            }
+                        }
+                    }
+                    else
+                    {
+                        MessageBox.Show("Error getting a path in the file library, Library must be lost. Try re-connecting the library");
+                    }
+                }
+                catch (Exception pe)
+                {
+                    ProcessException(pe);
+                }
+
+                return FileAndFolders;
+            });
+
+            return task.Result;
+
+        }
+
+        public IEnumerable<DriveItem> GetFileList(String fullpath)
+        {
+            if (GetGraphClient() == null)
+            {
+                return null;
+            }
+            Task<IEnumerable<DriveItem>> task = Task.Run(async () =>
+            {
+                string filter = "*";
+
+                try
+                {
+                    DriveItem di;
+                    if (string.IsNullOrEmpty(fullpath))
+                    {
+                        di = await GetGraphClient().Me.Drive.Root.Request().Expand(filter).GetAsync();
+                    }
+                    else
+                    {
+                        String[] driveidANDiditem = fullpath.Split(',');
+                        String driveid = driveidANDiditem[0];
+                        String diditem = driveidANDiditem[1];
+
+                        if (string.IsNullOrEmpty(driveid) || string.IsNullOrEmpty(diditem))
+                        {
+                            MessageBox.Show("Bad Provider Url: " + fullpath);
+                        }
+                        di = await GetGraphClient().Drives[driveid].Items[diditem].Request().Expand(filter).GetAsync();
+                    }
+
+                    if (di.Folder != null && di.Children != null && di.Children.CurrentPage != null)
+                    {
+                        IEnumerable<DriveItem> files = di.Children.CurrentPage.Where(d => d.Folder == null).Where(d => !d.Name.StartsWith("."));
+
+                        var nextpage = di.Children.NextPageRequest;
+
+                        while (nextpage != null)
+                        {
+                            var childrencollection = await nextpage.GetAsync();
+                            if (childrencollection != null && childrencollection.CurrentPage != null)
+                            {
+                                var fils = childrencollection.CurrentPage.Where(d => d.Folder == null);
+                                files = files.Concat(fils);
+                                nextpage = childrencollection.NextPageRequest;
+                            }
+                            else
+                            {
+                                nextpage = null;
+                            }
+                        }
+                        return files;
+                    }
+                }
+                catch (Exception pe)
+                {
+                    ProcessException(pe);
+                }
+                return null;
+            });
+            return task.Result;
+        }
+
+        public IEnumerable<DriveItem> GetDeltaItemsForFolder(String fullpath)
+        {
+            if (GetGraphClient() == null)
+            {
+                return null;
+            }
+            IEnumerable<DriveItem> driveActions = null;
+            bool isRootRequest = false;
+            syncTokenReset = false;
+            int retries = 0;
+            while (retries < 2)
+            {
+                retries++;
+                driveActions = Task.Run(async () =>
+                {
+                    IDriveItemDeltaCollectionPage page = null;
+                    try
+                    {
+
+                        string syncToken = string.Empty;
+                        if (string.IsNullOrEmpty(fullpath))
+                        {
+                            this._SyncTokenStore.SyncToken.TryGetValue("root", out syncToken);
+
+                            IDriveItemDeltaRequest deltarequest;
+                            if (string.IsNullOrEmpty(syncToken))
+                            {
+                                deltarequest = GetGraphClient().Me.Drive.Root.Delta().Request();
+                            }
+                            else
+                            {
+                                deltarequest = new DriveItemDeltaRequest(syncToken, GetGraphClient().Drive.Client, null);
+                            }
+
+                            page = await deltarequest.GetAsync();
+                            isRootRequest = true;
+                        }
+                        else
+                        {
+                            String[] driveidANDiditem = fullpath.Split(',');
+                            String driveid = driveidANDiditem[0];
+                            String diditem = driveidANDiditem[1];
+
+                            if (string.IsNullOrEmpty(driveid) || string.IsNullOrEmpty(diditem))
+                            {
+                                MessageBox.Show("Bad Provider Url: " + fullpath);
+                            }
+                            this._SyncTokenStore.SyncToken.TryGetValue(fullpath, out syncToken);
+
+                            IDriveItemDeltaRequest deltarequest;
+                            if (string.IsNullOrEmpty(syncToken))
+                            {
+                                deltarequest = GetGraphClient().Drives[driveid].Items[diditem].Delta().Request();
+                            }
+                            else
+                            {
+                                deltarequest = new DriveItemDeltaRequest(syncToken, GetGraphClient().Drive.Client, null);
+                            }
+
+                            page = await deltarequest.GetAsync();
+
+                        }
+
+                        if (page != null && page.CurrentPage != null)
+                        {
+                            IEnumerable<DriveItem> driveItems = page.CurrentPage.Where(item => item.File != null);
+
+                            var next = page.NextPageRequest;
+                            while (next != null)
+                            {
+                                var d = await next.GetAsync();
+                                page = d;
+                                if (d != null && d.CurrentPage != null)
+                                {
+                                    var items = d.CurrentPage.Where(item => item.File != null);
+                                    driveItems = driveItems.Concat(items);
+                                    next = d.NextPageRequest;
+                                }
+                                else
+                                {
+                                    next = null;
+                                }
+                            }
+
+                            // Capture and store the new sync token for next time.
+                            string nextDeltaToken = string.Empty;
+
+                            object odataEnumCurrPageVal;
+                            if (page != null && page.AdditionalData.TryGetValue("@odata.deltaLink", out odataEnumCurrPageVal))
+                            {
+                                try
+                                {
+                                    nextDeltaToken = odataEnumCurrPageVal.ToString();
+                                }
+                                catch
+                                {
+                                }
+                            }
+
+                            if (!string.IsNullOrEmpty(nextDeltaToken))
+                            {
+                                if (isRootRequest)
+                                {
+                                    if (!this._SyncTokenStore.SyncToken.ContainsKey("root"))
+                                    {
+                                        this._SyncTokenStore.SyncToken.Add("root", nextDeltaToken);
+                                    }
+                                    else
+                                    {
+                                        this._SyncTokenStore.SyncToken["root"] = nextDeltaToken;
+                                    }
+                                }
+                                else if (fullpath != null)
+                                {
+                                    if (!this._SyncTokenStore.SyncToken.ContainsKey(fullpath))
+                                    {
+                                        this._SyncTokenStore.SyncToken.Add(fullpath, nextDeltaToken);
+                                    }
+                                    else
+                                    {
+                                        this._SyncTokenStore.SyncToken[fullpath] = nextDeltaToken;
+                                    }
+                                }
+                            }
+
+                            IEnumerable<DriveItem> noDupes = driveItems.GroupBy(x => x.Id).Select(y => y.First());
+                            return noDupes;
+                        }
+                        else
+                        {
+                            return null;
+                        }
+                    }
+                    catch (Exception pe)
+                    {
+                        this._SyncTokenStore.SyncToken.Clear();
+                        WriteSyncTokenFile();
+                        syncTokenReset = true;
+                        MessageBox.Show("Error:" + pe.Message);
+                        ProcessException(pe);
+                        return null;
+                    }
+                }).Result;
+                if (!syncTokenReset)
+                {
+                    break;
+                }
+            }
+            return driveActions;
+        }
+
+        public override async Task<List<Folder>> AsyncGetDirectories(string fullpath)
+        {
+            if (GetGraphClient() == null)
+            {
+                return null;
+            }
+
+            List<Folder> FolderEnum = new List<Folder>();
+            try
+            {
+                string filter = "*";
+                DriveItem di;
+                if (string.IsNullOrEmpty(fullpath))
+                {
+                    di = await GetGraphClient().Me.Drive.Root.Request().Expand(filter).GetAsync();
+                }
+                else
+                {
+                    String[] driveidANDiditem = fullpath.Split(',');
+                    String driveid = driveidANDiditem[0];
+                    String diditem = driveidANDiditem[1];
+
+                    if (string.IsNullOrEmpty(driveid) || string.IsNullOrEmpty(diditem))
+                    {
+                        MessageBox.Show("Bad Provider Url: " + fullpath);
+                    }
+                    di = await GetGraphClient().Drives[driveid].Items[diditem].Request().Expand(filter).GetAsync();
+                }
+
+                if (di != null && di.Folder != null && di.Children != null && di.Children.CurrentPage != null)
+                {
+                    var di_Options = di.Children.CurrentPage.Where(d => d.Folder != null);
+                    var di_Remote = di.Children.CurrentPage.Where(d => d.RemoteItem != null);
+                    var nextpage = di.Children.NextPageRequest;
+                    while (nextpage != null)
+                    {
+                        var childrencollection = await nextpage.GetAsync();
+                        if (childrencollection != null && childrencollection.CurrentPage != null)
+                        {
+                            var folders = childrencollection.CurrentPage.Where(d => d.Folder != null);
+                            di_Options = di_Options.Concat(folders);
+                            var remotes = childrencollection.CurrentPage.Where(d => d.RemoteItem != null);
+                            di_Remote = di_Remote.Concat(remotes);
+                            nextpage = childrencollection.NextPageRequest;
+                        }
+                        else
+                        {
+                            nextpage = null;
+                        }
+                    }
+
+                    foreach (DriveItem driveitem in di_Options)
+                    {
+                        Folder folder = new Folder();
+                        long foldersize = 0;
+                        if (driveitem.Size.HasValue)
+                        {
+                            foldersize = driveitem.Size.Value;
+                        }
+                        folder.name = driveitem.Name + " (" + LibTools.FormatFileSize(foldersize) + ")";
+                        folder.path = driveitem.ParentReference.DriveId + "/" + driveitem.Id;
+                        String API_path = driveitem.ParentReference.Path + "/" + driveitem.Name;
+                        folder.fid = API_path.Substring(API_path.IndexOf(':') + 1);
+                        FolderEnum.Add(folder);
+
+                        aFileId dirthingy = new aFileId();
+                        dirthingy.API_fid(folder.fid);
+                        dirthingy.DriveId(driveitem.ParentReference.DriveId + "/" + driveitem.ParentReference.Id);
+                        OneDriveProvider.FilesPathToId.TryAdd(folder.path, dirthingy);
+                    }
+
+                    foreach (DriveItem remoteitem in di_Remote)
+                    {
+                        if (remoteitem.RemoteItem.Folder != null)
+                        {
+                            Folder folder = new Folder();
+                            long foldersize = 0;
+                            if (remoteitem.RemoteItem.Size.HasValue)
+                            {
+                                foldersize = remoteitem.RemoteItem.Size.Value;
+                            }
+                            folder.name = remoteitem.Name + " (" + LibTools.FormatFileSize(foldersize) + ") (shared)";
+                            folder.path = remoteitem.RemoteItem.ParentReference.DriveId + "/" + remoteitem.RemoteItem.Id;
+                            String API_path = remoteitem.ParentReference.Path + "/" + remoteitem.Name;
+                            folder.fid = API_path.Substring(API_path.IndexOf(':') + 1);
+                            FolderEnum.Add(folder);
+
+                            aFileId dirthingy = new aFileId();
+                            dirthingy.API_fid(folder.fid);
+                            dirthingy.DriveId(remoteitem.ParentReference.DriveId + "/" + remoteitem.ParentReference.Id);
+                            OneDriveProvider.FilesPathToId.TryAdd(folder.path, dirthingy);
+                        }
+                    }
+                }
+            }
+            catch (Exception pe)
+            {
+                ProcessException(pe);
+            }
+            return FolderEnum;
+        }
+
+        public override void Reset()
+        {
+            this.LoadSyncTokenFile();
+            OneDrive_Provider.AuthenticationHelper.LibFolder = this.LibFolder;
+            this.scannedfilescount = 0;
+            this.scanDirs.Clear();
+            foreach (string scanDir in this.scanDirectories)
+            {
+                scanDirs.Enqueue(scanDir);
+            }
+        }
+
+        public override void Unload()
+        {
+            this.WriteSyncTokenFile();
+        }
+
+        public override bool Next(Index index, CancellationToken cts)
+        {
+            last = null;
+            int LOGGING_TYPE = INDEX_TYPE;
+            String userAccount = index._ownerContact;
+            String LibraryName = index._activeLib.LibName;
+
+            if (currentDirectory != null)
+            {
+                int retriesnow = 0;
+                bool DirectorywasIndexed = index.IndexedDirsCache.FinishedDir.TryGetValue(currentDirectory, out retriesnow);
+                var cd = GetDriveObjectCleanPath(this.currentDirectory).Result;
+                if (!IndexTools.GetOnlineStatus()) { if (LOGGING_TYPE != 0) { IndexTools.CallAddMessage(new IndexTools.FileCustomEventArgs("Library " + LibraryName + " offline: " + cd)); } }
+                else if (!DirectorywasIndexed)
+                {
+                    if (LOGGING_TYPE != 0) { IndexTools.CallAddMessage(new IndexTools.FileCustomEventArgs("Library " + LibraryName + " indexing: " + (this.currentDirectory == string.Empty ? "root" : cd))); }
+                    try
+                    {
+                        ParallelOptions FilesparallelOptions = new ParallelOptions { CancellationToken = cts, MaxDegreeOfParallelism = 2 };
+                        Parallel.ForEach(currentFiles, FilesparallelOptions, (file, loopState, began_at) =>
+                        {
+                            switch (index.State)
+                            {
+                                case Index.IndexState.Faulted: case Index.IndexState.ToBeDeleted: case Index.IndexState.Stopping: case Index.IndexState.Stopped: loopState.Break(); return;
+                            }
+                            if (Utils.isOnline == false)
+                            {
+                                return;
+                            }
+                            var lastIndexDate = CheckCurrency(file, userAccount, LibraryName, index);
+                            if (!lastIndexDate.HasValue)
+                            {
+                                byte[] filebytes = Task.Run(async () => await GetFileBytes(file)).Result;
+                                var document = ProcessFile(filebytes, file, this.currentDirectory, LibraryName);
+                                if (document != null)
+                                {
+                                    if (OCRforthumbs)
+                                    {
+                                        Thumbnails.CreateThumbAsJSON(document, 0, userAccount, LibraryName, this.LibFolder, index);
+                                    }
+                                    if (this.GetOnlineStatus())
+                                    {
+                                        if (!WriteJSONFileToCloud(document, userAccount, LibraryName, this))
+                                        {
+                                            index._logger.Log(InternalErrorHandler.ErrorType.Error, " In Next(index, cts), unable to COuchDB: " + document._fname);
+                                        }
+                                    }
+                                    if (!WriteJSONToLocal(document, userAccount, LibraryName, this.LibFolder))
+                                    {
+                                        index._logger.Log(InternalErrorHandler.ErrorType.Error, " In Next(index, cts), unable to Write To Local: " + document._fname);
+
+                                    }
+                                }
+                            }
+                        });
+                    }
+                    catch
+                    {
+                        if (LOGGING_TYPE != 0) { IndexTools.CallAddMessage(new IndexTools.FileCustomEventArgs("Library " + LibraryName + " finished scanning")); }
+                        return false;
+                    }
+                    index.IndexedDirsCache.FinishedDir.TryAdd(this.currentDirectory, 1); // Hardcoded "no need to track retries remaining for one drive"
+                    WriteSyncTokenFile();
+
+                }
+                this.currentDirectory = null;
+            }
+
+            while (true)
+            {
+                if (scanDirs.Count > 0)
+                {
+                    currentDirectory = scanDirs.Dequeue();
+                    if (currentDirectory == "root") { currentDirectory = string.Empty; }
+                    try
+                    {
+                        this.currentFiles = GetDeltaItemsForFolder(this.currentDirectory);
+                        break;
+                    }
+                    catch
+                    {
+                        if (LOGGING_TYPE != 0) { IndexTools.CallAddMessage(new IndexTools.FileCustomEventArgs("Library " + LibraryName + " error getting files in: " + currentDirectory)); }
+                        continue;
+                    }
+                }
+                else
+                {
+                    break;
+                }
+            }
+            if (currentDirectory == null)
+            { return (scanDirs.Count > 0); }
+            else
+            { return true; }
+        }
+
+        public void WriteSyncTokenFile()
+        {
+            string SyncTokenPath = "OneDriveSyncTokenCache";
+
+            if (!string.IsNullOrEmpty(this.LibFolder))
+            {
+                SyncTokenPath = this.LibFolder + "\\SyncTokenCache";
+            }
+
+
+            DirectoryInfo di = new FileInfo(SyncTokenPath).Directory;
+            if (di != null)
+            {
+                string localDirectory = di.FullName;
+                try
+                {
+                    if (!System.IO.Directory.Exists(localDirectory))
+                    {
+                        System.IO.Directory.CreateDirectory(localDirectory);
+                    }
+                }
+                catch (Exception)
+                { }
+            }
+
+            try
+            {
+                using (var file = System.IO.File.Create(SyncTokenPath))
+                {
+                    ProtoBuf.Serializer.Serialize(file, this._SyncTokenStore);
+                }
+            }
+            catch (Exception e)
+            {
+                MessageBox.Show("SyncToken Cache File had a problem. Error is:" + e.Message);
+            }
+        }
+
+        public void LoadSyncTokenFile()
+        {
+
+            string SyncTokenPath = "OneDriveSyncTokenCache";
+
+            if (!string.IsNullOrEmpty(this.LibFolder))
+            {
+                SyncTokenPath = this.LibFolder + "\\SyncTokenCache";
+            }
+
+            if (!System.IO.File.Exists(SyncTokenPath))
+            {   
+                return;
+            }
+
+            try
+            {
+                using (var file = System.IO.File.OpenRead(SyncTokenPath))
+                {
+                    this._SyncTokenStore = ProtoBuf.Serializer.Deserialize<OneDriveSyncTokenStore>(file);
+                }
+            }
+            catch
+            {
+                Task.Delay(300).Wait();
+                try
+                {
+                    using (var file = System.IO.File.OpenRead(SyncTokenPath))
+                    {
+                        this._SyncTokenStore = ProtoBuf.Serializer.Deserialize<OneDriveSyncTokenStore>(file);
+                    }
+                }
+                catch
+                {
+
+                }
+            }
+
+            if (this._SyncTokenStore.SyncToken == null)
+            {
+                this._SyncTokenStore = new OneDriveSyncTokenStore { SyncToken = new Dictionary<string, string>() };
+            }
+        }
+
+        async Task<bool> InitializeProvider(bool silent)
+        {
+            try
+            {
+                SetGraphClient(await OneDrive_Provider.AuthenticationHelper.GetAuthenticatedClient());
+                var UselessReturn =  await OneDrive_Provider.AuthenticationHelper.GetTokenForUserAsync();
+                this.ProviderIsInitialized = true;
+                
+                return true;
+            }
+            catch (Exception ae)
+            {
+                MessageBox.Show("Error in Authentication: " + ae.Message);
+                SetGraphClient(null);
+                this.ProviderIsInitialized = false;
+                return false;
+            }
+        }
+
+        static void ProcessException(Exception e)
+        {
+            String error = null;
+            ServiceException gEx = e as ServiceException;
+            if (gEx == null)
+            {
+                error = e.Message;
+            }
+            else
+            {
+                error = string.Format("{0}Error message: {1}", Environment.NewLine, gEx.ToString());
+            }
+            MessageBox.Show(string.Format("We encountered an error processing the request. Details: {0}", error));
+        }
+       
+        bool MatchesSearchPattern(string searchTerm)
+        {
+            return Regex.IsMatch(searchTerm, IncludeNamePattern, RegexOptions.IgnoreCase);
+        }
+
+        bool IsExcluded(string searchTerm)
+        {
+            return Regex.IsMatch(searchTerm, ExcludeNamePattern, RegexOptions.IgnoreCase);
+        }
+
+        private DocumentItem ProcessFile(byte[] filebytes, DriveItem item, String CompactFname, String Modifier)
+        {
+            try
+            {
+                string tostorethis = FileParser.Parse((System.IO.FileInfo)null, MaxParseLength, OCRforPics, filebytes, item.Name);
+                if (tostorethis != null)
+                {
+                    var driveitemID = string.Empty;
+                    try
+                    {
+                        driveitemID = item.ParentReference.DriveId + "/" + item.Id;
+                    }
+                    catch
+                    {
+                        driveitemID = item.Id;
+                    }
+
+                    string author = string.Empty;
+                    string comments = string.Empty;
+                    string extension = string.Empty;
+                    string dirnameStr = CompactFname;
+
+                    try
+                    {
+                        var ext = Path.GetExtension(item.Name);
+                        if (ext != null)
+                        {
+                            extension = ext.TrimStart('.');
+                        }
+                    }
+                    catch (Exception e)
+                    {
+                        MessageBox.Show(e.Message);
+                    }
+
+                    String path_cleanedAPI = item.ParentReference.Path + "/" + item.Name;
+                    path_cleanedAPI = WebUtility.UrlDecode(path_cleanedAPI);
+
+                    return New("x-livelib://" + this.Type + "//" + path_cleanedAPI, item.Name, author, (DateTime)((item.LastModifiedDateTime != null) ? ((DateTimeOffset)item.LastModifiedDateTime).UtcDateTime : default(DateTime)), item.Size ?? 0, comments, tostorethis, dirnameStr, extension, Modifier, driveitemID);
+                }
+            }
+            catch
+            {
+                return null;
+            }
+
+            return null;
+        }
+        public class FilesAndFolders
+        {
+            private IEnumerable<DriveItem> _filelist;
+            private List<Folder> folderlist;
+
+            public FilesAndFolders()
+            {
+            }
+
+            public IEnumerable<DriveItem> FileList
+            {
+                get
+                {
+                    return this._filelist;
+                }
+                set
+                {
+                    this._filelist = value;
+                }
+            }
+
+            public List<Folder> FolderList
+            {
+                get
+                {
+                    return this.folderlist;
+                }
+                set
+                {
+                    this.folderlist = value;
+                }
+            }
+
+
+        }
+
+        private sealed class aFileId
+        {
+            private string _API_fid;
+            private string _DriveId;
+
+            public string API_fid()
+            {
+                return this._API_fid;
+            }
+            public void API_fid(string value)
+            {
+                this._API_fid = value;
+            }
+            public string DriveId()
+            {
+                return this._DriveId;
+            }
+            public void DriveId(string value)
+            {
+                this._DriveId = value;
+            }
+        }
+    }
+
+}

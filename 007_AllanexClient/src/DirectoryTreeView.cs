@@ -1,0 +1,771 @@
+using System;
+using System.Collections.Generic;
+using System.Collections.ObjectModel;
+using System.Collections.Specialized;
+using System.IO;
+using System.Linq;
+using System.Threading.Tasks;
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Media;
+using System.Windows.Threading;
+using MahApps.Metro.Controls;
+using Allanex.Client.Helpers;
+using Allanex.Client.Models;
+using Allanex.Client.Properties;
+using Syroot.Windows.IO;
+
+namespace Allanex.Client
+{
+    [TemplatePart(Name = PartTreeview, Type = typeof(TreeView))]
+    public class DirectoryTreeView : Control
+    {
+        /// <summary>
+        /// The template must provide a TreeView with this name. "treeprogress_ring" and
+        /// "Progress_Panel" are optional.
+        /// </summary>
+        const string PartTreeview = "PART_DirectoryTree";
+        public TreeView _treeview;
+        public ProgressRing _ProgressRing;
+        public StackPanel _ProgressPanel;
+        /// <summary>
+        /// The roots start expanded with real, empty child lists and no placeholder. ExpandTree
+        /// never loads into a root.
+        /// </summary>
+        private readonly DirectoryTreeItem _computer = new DirectoryTreeItem(null, "Computer")
+            { IsExpanded = true, Children = new ObservableCollection<DirectoryTreeItem>() };
+
+        private readonly DirectoryTreeItem _favorites = new DirectoryTreeItem(null, "Favorites")
+            { IsExpanded = true, Children = new ObservableCollection<DirectoryTreeItem>() };
+
+        private readonly ObservableCollection<DirectoryTreeItem> _rootItems = new ObservableCollection<DirectoryTreeItem>();
+
+        private readonly List<DirectoryWatcher> _watchers = new List<DirectoryWatcher>();
+        public ObservableCollection<string> Favorites { get; private set; }
+        /// <summary>
+        /// Both maps go from FullName to a node, one for each root, and hold only nodes that exist.
+        /// Keys are case-sensitive. PrepareSelectedFolder finds nodes only through them.
+        /// </summary>
+        private readonly Dictionary<string, DirectoryTreeItem> _favoritesDictionary = new Dictionary<string, DirectoryTreeItem>();
+        private readonly Dictionary<string, DirectoryTreeItem> _computerDictionary = new Dictionary<string, DirectoryTreeItem>();
+        public async Task PrepareSelectedFolder(List<string> selfolder)
+        {
+            if (_ProgressPanel != null) _ProgressPanel.Visibility = Visibility.Visible;
+            // Needs the template applied first, since _treeview is used here without a null check.
+            // The method body has no await, so it runs to the end before the returned task is
+            // handed back.
+            _treeview.Opacity = 0.2;
+            foreach (string dirpath in selfolder)
+            {
+
+                DirectoryInfo ico = new DirectoryInfo(dirpath);
+                if (ico == null || !ico.Exists)
+                {
+                    if (ico != null) MessageBox.Show("Not able to re-select path: " + ico.FullName);
+                    continue;
+                }
+
+                if (_favoritesDictionary.ContainsKey(ico.FullName))
+                {
+                    _favoritesDictionary[ico.FullName].mIsSelected = true;
+                    continue;
+                }
+
+                if (_computerDictionary.ContainsKey(ico.FullName))
+                {
+                    _computerDictionary[ico.FullName].mIsSelected = true;
+                    continue;
+                }
+
+                // The target is not loaded yet. Walk up its parents until one is keyed, then
+                // expand from that ancestor downwards so each level keys the next. Example: for
+                // C:\a\b\c with only C:\ keyed, the stack holds C:\a\b, C:\a, C:\ and is popped
+                // C:\ first.
+                Stack<DirectoryInfo> iconstack = new Stack<DirectoryInfo>();
+                // put the parent chain onto a stack
+                DirectoryInfo parfol = ico.Parent;
+                // No parent means a drive root that has no node, for example a drive that was not
+                // ready at the last poll.
+                if (parfol == null)
+                {
+                    MessageBox.Show("Not able to re-select folder:" + ico.FullName);
+                    continue;
+                }
+                // if the selected folder is on a remote computer then we just dont do anything
+                if (parfol.FullName.StartsWith(@"\\"))
+                {
+                    continue;
+                }
+
+                iconstack.Push(parfol);
+                bool notfound = true;
+                bool error = false;
+                while (notfound)
+                {
+                    if (_computerDictionary.ContainsKey(parfol.FullName)) notfound = false;
+                    else
+                    {
+                        parfol = parfol.Parent;
+                        if (parfol == null)
+                        {
+                            error = true;
+                            break;
+
+                        }
+                        iconstack.Push(parfol);
+                    }
+                }
+                if (error)
+                {
+                    MessageBox.Show("Not able to re-select path: " + ico.FullName);
+                    continue;
+                }
+
+                while (iconstack.Count > 0)
+                {
+                    DirectoryInfo tempdif = iconstack.Pop();
+                    // A level may still be unkeyed, for example when the folder is hidden or could
+                    // not be read. It is then passed over.
+                    if (_computerDictionary.ContainsKey(tempdif.FullName))
+                    {
+                        DirectoryTreeItem diritem = _computerDictionary[tempdif.FullName];
+                        ExpandTree(diritem);
+                        diritem.IsExpanded = true;
+                    }
+                }
+
+                if (_computerDictionary.ContainsKey(ico.FullName))
+                {
+                    _computerDictionary[ico.FullName].mIsSelected = true;
+                    continue;
+                }
+                // Only reached when a keyed ancestor under Computer existed but the target was
+                // still not keyed. A path with no keyed ancestor there never gets to the Favorites
+                // search.
+                iconstack.Clear();
+                parfol = ico.Parent;
+                if (parfol == null)
+                {
+                    MessageBox.Show("Not able to re-select path: " + ico.FullName);
+                    continue;
+                }
+
+                iconstack.Push(parfol);
+                notfound = true;
+                error = false;
+                while (notfound)
+                {
+                    if (_favoritesDictionary.ContainsKey(parfol.FullName)) notfound = false;
+                    else
+                    {
+                        parfol = parfol.Parent;
+                        if (parfol == null)
+                        {
+                            error = true;
+                            break;
+
+                        }
+                        iconstack.Push(parfol);
+                    }
+                }
+                if (error)
+                {
+                    // Unlike the Computer search, failure here ends without a message.
+                    continue;
+                }
+
+                while (iconstack.Count > 0)
+                {
+                    DirectoryInfo tempdif = iconstack.Pop();
+                    if (_favoritesDictionary.ContainsKey(tempdif.FullName))
+                    {
+                        DirectoryTreeItem diritem = _favoritesDictionary[tempdif.FullName];
+                        ExpandTree(diritem);
+                        diritem.IsExpanded = true;
+                    }
+                }
+
+                if (_favoritesDictionary.ContainsKey(ico.FullName))
+                {
+                    _favoritesDictionary[ico.FullName].mIsSelected = true;
+                    continue;
+                }
+
+                MessageBox.Show("Not able to re-select path: " + ico.FullName);
+            }
+            if (_ProgressPanel != null) _ProgressPanel.Visibility = Visibility.Hidden;
+            _treeview.Opacity = 1.0;
+        }
+        /// <summary>
+        /// Starting with an empty delegate means the event can be raised without a null check.
+        /// </summary>
+        public event EventHandler<FolderSelectedArgs> FolderSelected = delegate { };
+
+        public DirectoryTreeView()
+        {
+            Favorites = new ObservableCollection<string>();
+            // Subscribed before any Add, so every favourite added below creates its node through
+            // this handler.
+            Favorites.CollectionChanged += FavoritesOnCollectionChanged;
+
+            // Get the favorite links .lnk in the favorites and convert to string add to favorites
+            KnownFolder links = new KnownFolder(KnownFolderType.Links);
+            string linkFol = links.Path;
+
+            try
+            {
+                string[] fileArray = System.IO.Directory.GetFiles(@linkFol, "*.lnk");
+                foreach (string filename in fileArray)
+                {
+                    string scut = GetShortcutTarget(filename);
+                    if (!string.IsNullOrWhiteSpace(scut) && Favorites.All(f => f != scut)) Favorites.Add(scut);
+                }
+                // This runs inside the same try, so an error while reading the links also leaves
+                // out the cloud folder.
+                KnownFolder onedrive = new KnownFolder(KnownFolderType.SkyDrive);
+                string pathOneDrive = onedrive.Path;
+                if (!pathOneDrive.ToLowerInvariant().Contains("exception") && !String.IsNullOrEmpty(pathOneDrive) && Favorites.All(f => f != pathOneDrive)) Favorites.Add(pathOneDrive);
+            }
+            catch (Exception e)
+            {
+                MessageBox.Show("Favorite Links Error for " + linkFol + " -- " + e.Message);
+            }
+            // The insertion order sets the display order: Favorites above Computer.
+            _rootItems.Add(_favorites);
+            _rootItems.Add(_computer);
+
+            _favorites.Image = IconResolver.ToImageSource(Properties.Resources.Favorites);
+            _computer.Image = IconResolver.ToImageSource(Properties.Resources.Data_Information);
+
+
+            PollLogicalDrives();
+            // This constructor overload starts the timer at once on this control's dispatcher. The
+            // drive list is therefore re-polled every 20 s on the UI thread.
+            new DispatcherTimer(TimeSpan.FromSeconds(20), DispatcherPriority.DataBind, (s, a) => { }, Dispatcher).Tick += (sender, args) =>
+            {
+                PollLogicalDrives();
+            };
+        }
+
+        ~DirectoryTreeView()
+        {
+        }
+
+        static DirectoryTreeView()
+        {
+            // Lets the theme supply this control's template, keyed by its type.
+            DefaultStyleKeyProperty.OverrideMetadata(typeof(DirectoryTreeView), new FrameworkPropertyMetadata(typeof(DirectoryTreeView)));
+        }
+
+        private string GetShortcutTarget(string file)
+        {
+            try
+            {
+                if (System.IO.Path.GetExtension(file).ToLower() != ".lnk")
+                {
+                    throw new Exception("Supplied file must be a .LNK file");
+                }
+
+                FileStream fileStream = System.IO.File.Open(file, FileMode.Open, FileAccess.Read);
+                using (System.IO.BinaryReader fileReader = new BinaryReader(fileStream))
+                {
+                    // The .lnk header keeps its link flags at offset 0x14. Bit 0 means a shell
+                    // item ID list follows the 0x4C-byte header, prefixed by its 2-byte length, so
+                    // it must be skipped to reach the link info block.
+                    fileStream.Seek(0x14, SeekOrigin.Begin);     // Seek to flags
+                    uint flags = fileReader.ReadUInt32();        // Read flags
+                    if ((flags & 1) == 1)
+                    {                      // Bit 1 set means we have to
+                                           // skip the shell item ID list
+                        fileStream.Seek(0x4c, SeekOrigin.Begin); // Seek to the end of the header
+                        uint offset = fileReader.ReadUInt16();   // Read the length of the Shell item ID list
+                        fileStream.Seek(offset, SeekOrigin.Current); // Seek past it (to the file locator info)
+                    }
+
+                    long fileInfoStartsAt = fileStream.Position; // Store the offset where the file info
+                                                                 // structure begins
+                    uint totalStructLength = fileReader.ReadUInt32(); // read the length of the whole struct
+                    // Skips the header size, flags and volume ID offset (three 4-byte fields) to
+                    // land on the offset of the local base path.
+                    fileStream.Seek(0xc, SeekOrigin.Current); // seek to offset to base pathname
+                    uint fileOffset = fileReader.ReadUInt32();   // read offset to base pathname
+                                                                 // the offset is from the beginning of the file info struct (fileInfoStartsAt)
+                    fileStream.Seek((fileInfoStartsAt + fileOffset), SeekOrigin.Begin); // Seek to beginning of
+                                                                                        // base pathname (target)
+                    long pathLength = (totalStructLength + fileInfoStartsAt) - fileStream.Position - 2; // read
+                                                                                                        // the base pathname. I don't need the 2 terminating nulls.
+                    char[] charPath = fileReader.ReadChars((int)pathLength);                     // should be unicode safe
+                    string DependantPath = new string(charPath);
+                    // When the block holds more than the base path, ddir is the text before the
+                    // first double NUL, and cnc is the text after the NUL that ends the first \\
+                    // name found after it. The two are joined as they stand.
+                    int lastIndirection = DependantPath.IndexOf("\0\0");
+                    if (lastIndirection > -1)
+                    {
+                        int cncInd = DependantPath.IndexOf(@"\\", lastIndirection + 2) + 2; // in case cnc stuff exists
+                        cncInd = DependantPath.IndexOf('\0', cncInd) + 1;
+                        string ddir = DependantPath.Substring(0, lastIndirection);
+                        string cnc = DependantPath.Substring(cncInd);
+                        string target = ddir + cnc;
+                        return target;
+                    }
+                    else return DependantPath;
+                }
+            }
+            catch
+            {
+                // Any failure, including the extension check above, yields "". The constructor
+                // skips blank results.
+                return ""; // Could not be resolved
+            }
+        }
+        public override void OnApplyTemplate()
+        {
+            _treeview = GetTemplateChild(PartTreeview) as TreeView;
+            if (_treeview != null)
+            {
+                _treeview.ItemsSource = _rootItems;
+                // Expanded is a bubbling routed event, so one handler here sees expansion of
+                // nested items at any depth.
+                _treeview.AddHandler(TreeViewItem.ExpandedEvent, new RoutedEventHandler(NodeExpanded));
+                _treeview.SelectedItemChanged += TreeviewOnSelectedItemChanged;
+            }
+            _ProgressRing = GetTemplateChild("treeprogress_ring") as ProgressRing;
+            _ProgressPanel = GetTemplateChild("Progress_Panel") as StackPanel;
+
+
+
+            base.OnApplyTemplate();
+        }
+
+        private void FavoritesOnCollectionChanged(object sender, NotifyCollectionChangedEventArgs args)
+        {
+            if (args.Action == NotifyCollectionChangedAction.Add)
+            {
+                // Strings that are not existing directories get no node, although they stay in
+                // Favorites.
+                foreach (var dInfo in
+                    args.NewItems.Cast<string>().Select(newItem => new DirectoryInfo(newItem)).Where(dInfo => dInfo.Exists))
+                {
+                    // The first match wins in this order: dropbox, google, download, desktop, then
+                    // skydrive or onedrive. Example: C:\Users\x\OneDrive\Desktop gets the Desktop
+                    // icon.
+                    bool isCloud =
+                        dInfo.FullName.IndexOf("dropbox", StringComparison.OrdinalIgnoreCase) >= 0;
+                    bool isGoogle =
+                        dInfo.FullName.IndexOf("google", StringComparison.OrdinalIgnoreCase) >= 0;
+                    bool isDownload =
+                        dInfo.FullName.IndexOf("download", StringComparison.OrdinalIgnoreCase) >= 0;
+                    bool isBoxcom =
+                        dInfo.FullName.IndexOf("skydrive", StringComparison.OrdinalIgnoreCase) >= 0;
+                    bool isExbox =
+                        dInfo.FullName.IndexOf("onedrive", StringComparison.OrdinalIgnoreCase) >= 0;
+                    bool isDesktop =
+                        dInfo.FullName.IndexOf("desktop", StringComparison.OrdinalIgnoreCase) >= 0;
+                    ImageSource i;
+                    if (isCloud)
+                    {
+                        i = IconResolver.ToImageSource(Properties.Resources.Dropbox);
+                    }
+                    else
+                    if (isGoogle)
+                    {
+                        i = IconResolver.ToImageSource(Properties.Resources.GoogleDrive);
+                    }
+                    else
+                        if (isDownload)
+                    {
+                        i = IconResolver.ToImageSource(Properties.Resources.FolderDownload);
+                    }
+                    else if (isDesktop)
+                    {
+                        i = IconResolver.ToImageSource(Properties.Resources.Desktop);
+                    }
+                    else if (isBoxcom | isExbox)
+                    {
+                        i = IconResolver.ToImageSource(Properties.Resources.OneDrive);
+                    }
+                    else
+
+                    {
+                        i = IconResolver.ToImageSource(Properties.Resources.Folder);
+                    }
+                    DirectoryTreeItem favitem = new DirectoryTreeItem(_favorites, dInfo) { Image = i, Children = new ObservableCollection<DirectoryTreeItem> { null } };
+                    _favorites.Children.Add(favitem);
+                    // Keys are DirectoryInfo.FullName. Add throws if two favourite strings resolve
+                    // to the same folder.
+                    _favoritesDictionary.Add(dInfo.FullName, favitem);
+
+                }
+            }
+            if (args.Action == NotifyCollectionChangedAction.Remove)
+            {
+                List<DirectoryTreeItem> TemporaryCollection = new List<DirectoryTreeItem>();
+                List<string> finds = args.OldItems.Cast<string>().ToList();
+                foreach (var diretoryTreeItem in _favorites.Children)
+                {
+                    var dInfo = diretoryTreeItem.Item as DirectoryInfo;
+                    if (dInfo == null)
+                    {
+                        var dr = diretoryTreeItem.Item as DriveInfo;
+                        if (dr != null)
+                        {
+                            dInfo = dr.RootDirectory;
+                        }
+                    }
+                    // A child that holds neither a DirectoryInfo nor a DriveInfo ends the whole
+                    // removal before anything is detached.
+                    if (dInfo == null) return;
+                    // The removed strings must match FullName exactly. Comparison is ordinal and
+                    // case-sensitive.
+                    if (finds.Any(x => x == dInfo.FullName))
+                    {
+                        TemporaryCollection.Add(diretoryTreeItem);
+                        // also remove from the favouritesdictionary
+                        if (_favoritesDictionary.ContainsKey(dInfo.FullName)) _favoritesDictionary.Remove(dInfo.FullName);
+                    }
+                }
+                // Detaching is deferred because changing _favorites.Children while it is being
+                // enumerated throws.
+                TemporaryCollection.ForEach(x => x.Parent.Children.Remove(x));
+            }
+
+            if (args.Action == NotifyCollectionChangedAction.Reset)
+            {
+                _favorites.Children.Clear();
+                _favoritesDictionary.Clear();
+            }
+        }
+
+        private void OnDirectoryChange(object sender, DirectoryWatcherEventArgs args)
+        {
+            switch (args.Type)
+            {
+                case WatchType.Deletion:
+                    // Watcher events may arrive off the UI thread. Tree collections are changed
+                    // through the dispatcher.
+                    Dispatcher.Invoke(() =>
+                    {
+                        RemoveItem(_rootItems, args.FullPath);
+                    });
+                    break;
+                case WatchType.Creation:
+                    Dispatcher.Invoke(() =>
+                    {
+                        AddItem(_rootItems, args.FullPath);
+                    });
+                    break;
+                case WatchType.Change:
+                    break;
+                case WatchType.Renaming:
+                    RenameItem(_rootItems, args.OldFullPath, args.FullPath);
+                    break;
+                default:
+                    throw new ArgumentOutOfRangeException();
+
+            }
+
+        }
+
+        private void NodeExpanded(object sender, RoutedEventArgs routedEventArgs)
+        {
+            TreeViewItem tritem = routedEventArgs.OriginalSource as TreeViewItem;
+            if (tritem == null) return;
+            // With ItemsSource bound, the header of a generated TreeViewItem is its
+            // DirectoryTreeItem.
+            DirectoryTreeItem drItem = tritem.Header as DirectoryTreeItem;
+            ExpandTree(drItem);
+        }
+        private void ExpandTree(DirectoryTreeItem expandingItem)
+        {
+            if (expandingItem == null) return;
+            if (expandingItem.IsRoot) return;
+            // A single null child is the placeholder for a folder not yet loaded. It makes the
+            // expander show. A list with no nulls counts as loaded and is left alone.
+            if (expandingItem.Children.Any())
+            {
+                bool testcontinue = expandingItem.Children.All(x => x != null); //If its null then the base setting
+                if (testcontinue) return;
+            }
+            // An empty list also gets here, so a folder whose last load failed or found nothing is
+            // enumerated again on the next expand.
+            expandingItem.Children.Clear();
+            try
+            {
+                DirectoryInfo currentInfo = expandingItem.Item as DirectoryInfo;
+
+                if (currentInfo == null)
+                {
+                    DriveInfo drive = expandingItem.Item as DriveInfo;
+                    if (drive == null) return;
+                    currentInfo = drive.RootDirectory;
+                }
+
+                foreach (DirectoryInfo childDirectory in
+                    currentInfo
+                        .EnumerateDirectories("*", SearchOption.TopDirectoryOnly)
+                        .Where(childDirectory => (childDirectory.Attributes & (FileAttributes.Hidden | FileAttributes.System)) == 0))
+                {
+                    DirectoryTreeItem dritem = new DirectoryTreeItem(expandingItem, childDirectory) { Image = IconResolver.ToImageSource(Properties.Resources.Folder), Children = new ObservableCollection<DirectoryTreeItem> { null } };
+                    expandingItem.Children.Add(dritem);
+
+                    // find the root - favorites or computer for the folder path
+                    DirectoryTreeItem maybrand = expandingItem;
+                    while (!maybrand.IsRoot) maybrand = maybrand.Parent;
+                    // Dictionary.Add throws if the path is already keyed. The generic catch below
+                    // then ends the loop, keeping the children added so far.
+                    if (maybrand == _favorites) _favoritesDictionary.Add(childDirectory.FullName, dritem);
+                    if (maybrand == _computer) _computerDictionary.Add(childDirectory.FullName, dritem);
+
+
+                }
+            }
+            catch (IOException e)
+            {
+                // The error text becomes a non-null child, so this folder now counts as loaded.
+                expandingItem.Children.Add(new DirectoryTreeItem(expandingItem, e.Message.Replace(Environment.NewLine, "")));
+            }
+            catch (Exception e)
+            {
+                // Other exceptions, such as denied access, leave the list empty or partly filled.
+                Console.WriteLine(e);
+            }
+
+        }
+
+        private void TreeviewOnSelectedItemChanged(object sender, RoutedPropertyChangedEventArgs<object> args)
+        {
+        }
+
+        private void PollLogicalDrives()
+        {
+            try
+            {
+                List<DriveInfo> drives = DriveInfo.GetDrives().ToList();
+                Synchronize(_computer.Children, drives,
+                    i =>
+                    {
+                        // Drives that are not ready, such as empty removable or disc drives, get
+                        // no node until a later poll finds them ready.
+                        if (!i.IsReady) return;
+                        ImageSource icon;
+                        // Fixed drives get the computer icon and network drives the connect icon.
+                        // Every other drive type gets the cloud icon.
+                        if (i.DriveType == DriveType.Fixed) icon = IconResolver.ToImageSource(Properties.Resources.Computer);
+                        else if (i.DriveType == DriveType.Network) icon = IconResolver.ToImageSource(Properties.Resources.Folder_Connect);
+                        else icon = IconResolver.ToImageSource(Properties.Resources.CloudLocation);
+                        DirectoryTreeItem computeritem = new DirectoryTreeItem(_computer, i) { Children = new ObservableCollection<DirectoryTreeItem> { null }, Image = icon };
+                        _computer.Children.Add(computeritem);
+                        // search dictionary
+                        _computerDictionary.Add(i.RootDirectory.FullName, computeritem);
+
+
+                    },
+                    r =>
+                    {
+                        _computer.Children.Remove(r);
+                        // remove from dictionary
+                        var drive = r.Item as DriveInfo;
+                        // Only the drive's own key is removed here.
+                        if (drive != null) _computerDictionary.Remove(drive.RootDirectory.FullName);
+                    });
+            }
+
+            catch (Exception)
+            {
+                MessageBox.Show("Filesystem error: Cant poll drives");
+            }
+
+        }
+
+        private void RenameItem(IEnumerable<DirectoryTreeItem> source, string oldFullPath, string fullPath)
+        {
+            foreach (var directoryTreeItem in source.Where(directoryTreeItem => directoryTreeItem != null))
+            {
+                if (directoryTreeItem.IsRoot)
+                {
+                    RenameItem(directoryTreeItem.Children, oldFullPath, fullPath);
+                }
+                else
+                {
+                    var currentInfo = directoryTreeItem.Item as DirectoryInfo;
+                    if (currentInfo != null)
+                    {
+                        // Nodes on a different drive root than the renamed path cannot contain it
+                        // and are not searched.
+                        if (currentInfo.Root.FullName != new DirectoryInfo(oldFullPath).Root.FullName) continue;
+                    }
+                    if (directoryTreeItem.Item != null && currentInfo != null && currentInfo.FullName == oldFullPath &&
+                        directoryTreeItem.Parent != null)
+                    {
+
+                        directoryTreeItem.Item = new DirectoryInfo(fullPath);
+                        if (_favoritesDictionary.ContainsKey(oldFullPath))
+                        {
+                            _favoritesDictionary.Remove(oldFullPath);
+                            _favoritesDictionary.Add(fullPath, directoryTreeItem);
+                        }
+                        if (_computerDictionary.ContainsKey(oldFullPath))
+                        {
+                            _computerDictionary.Remove(oldFullPath);
+                            _computerDictionary.Add(fullPath, directoryTreeItem);
+                        }
+                        TraverseRename(directoryTreeItem.Children, fullPath, oldFullPath);
+                        // This return ends only the current level. An outer call keeps scanning
+                        // its remaining siblings.
+                        return;
+                    }
+
+                    if (directoryTreeItem.Children != null && directoryTreeItem.Children.Any())
+                        RenameItem(directoryTreeItem.Children, oldFullPath, fullPath);
+                }
+            }
+        }
+
+        private void TraverseRename(IEnumerable<DirectoryTreeItem> source, string prefix, string oldPrefix)
+        {
+            foreach (var directoryTreeItem in source.Where(d => d != null))
+            {
+                var dInfo = directoryTreeItem.Item as DirectoryInfo;
+                if (dInfo == null) continue;
+                // String.Replace rewrites every occurrence of oldPrefix, matched case-sensitively.
+                // Example: renaming C:\data to C:\data2 turns C:\data\sub into C:\data2\sub. dInfo
+                // still holds the old path, so the dictionary lookups below use the old key.
+                var newInfo = new DirectoryInfo(dInfo.FullName.Replace(oldPrefix, prefix));
+                directoryTreeItem.Item = newInfo;
+                if (_favoritesDictionary.ContainsKey(dInfo.FullName))
+                {
+                    _favoritesDictionary.Remove(dInfo.FullName);
+                    _favoritesDictionary.Add(newInfo.FullName, directoryTreeItem);
+                }
+                if (_computerDictionary.ContainsKey(dInfo.FullName))
+                {
+                    _computerDictionary.Remove(dInfo.FullName);
+                    _computerDictionary.Add(newInfo.FullName, directoryTreeItem);
+                }
+                TraverseRename(directoryTreeItem.Children, prefix, oldPrefix);
+            }
+        }
+
+
+        public void RemoveItem(IEnumerable<DirectoryTreeItem> source, string item)
+        {
+            foreach (var directoryTreeItem in source.Where(directoryTreeItem => directoryTreeItem != null))
+            {
+                if (directoryTreeItem.IsRoot)
+                {
+                    RemoveItem(directoryTreeItem.Children, item);
+                }
+                else
+                {
+                    var currentInfo = directoryTreeItem.Item as DirectoryInfo;
+                    if (currentInfo == null)
+                    {
+                        var drive = directoryTreeItem.Item as DriveInfo;
+                        if (drive != null)
+                        {
+                            currentInfo = drive.RootDirectory;
+                        }
+                    }
+                    if (currentInfo != null)
+                    {
+                        if (currentInfo.Root.FullName != new DirectoryInfo(item).Root.FullName) continue;
+                    }
+                    if (directoryTreeItem.Item != null && currentInfo != null && currentInfo.FullName == item && directoryTreeItem.Parent != null)
+                    {
+                        var dItem = directoryTreeItem;
+                        if (_computerDictionary.ContainsKey(item)) _computerDictionary.Remove(item);
+                        if (_favoritesDictionary.ContainsKey(item)) _favoritesDictionary.Remove(item);
+                        dItem.Parent.Children.Remove(dItem);
+                        // A parent left without children gets the placeholder back, so it is
+                        // enumerated again when next expanded.
+                        if (!dItem.Parent.Children.Any())
+                            dItem.Parent.Children.Add(null);
+                        return;
+                    }
+
+                    if (directoryTreeItem.Children != null && directoryTreeItem.Children.Any())
+                        RemoveItem(directoryTreeItem.Children, item);
+                }
+            }
+        }
+        public void AddItem(IEnumerable<DirectoryTreeItem> source, string item)
+        {
+            foreach (var directoryTreeItem in source.Where(d => d != null))
+            {
+                if (directoryTreeItem.IsRoot)
+                {
+                    AddItem(directoryTreeItem.Children, item);
+                }
+                else
+                {
+                    var currentInfo = directoryTreeItem.Item as DirectoryInfo;
+
+                    if (currentInfo == null)
+                    {
+                        var drive = directoryTreeItem.Item as DriveInfo;
+                        if (drive != null)
+                        {
+                            currentInfo = drive.RootDirectory;
+                        }
+                    }
+                    var mycurrent = new DirectoryInfo(item);
+                    // A drive root has no parent. Drives are added only by PollLogicalDrives.
+                    if (mycurrent.Parent != null)
+                    {
+                        if (currentInfo != null) if (currentInfo.Root.FullName != mycurrent.Root.FullName) continue;
+                        string parentname = mycurrent.Parent.FullName;
+
+                        if (directoryTreeItem.Item != null && currentInfo != null && currentInfo.FullName == parentname && directoryTreeItem.Parent != null)
+                        {
+                            if (directoryTreeItem.Children == null) directoryTreeItem.Children = new ObservableCollection<DirectoryTreeItem>();
+
+                            DirectoryTreeItem newMember = new DirectoryTreeItem(directoryTreeItem, mycurrent) { Image = IconResolver.ToImageSource(Properties.Resources.Folder), Children = new ObservableCollection<DirectoryTreeItem> { null } };
+                            directoryTreeItem.Children.Add(newMember);
+
+                            // find the root - favorites or computer for the folder path
+                            DirectoryTreeItem maybrand = directoryTreeItem;
+                            while (!maybrand.IsRoot) maybrand = maybrand.Parent;
+                            if (maybrand == _favorites) _favoritesDictionary.Add(mycurrent.FullName, newMember);
+                            if (maybrand == _computer) _computerDictionary.Add(mycurrent.FullName, newMember);
+
+                            directoryTreeItem.Children.Remove(null);
+                            return;
+                        }
+
+                        if (directoryTreeItem.Children != null && directoryTreeItem.Children.Any())
+                            AddItem(directoryTreeItem.Children, item);
+                    }
+                }
+            }
+        }
+
+        public void Synchronize(IEnumerable<DirectoryTreeItem> old, IEnumerable<DriveInfo> updated, Action<DriveInfo> addAction, Action<DirectoryTreeItem> removeAction)
+        {
+            // get outliers on both sides
+
+            List<DirectoryTreeItem> directoryTreeItems = old.ToList();
+            // directoryTreeItems is a snapshot, so the deferred queries can be enumerated while
+            // the actions add to and remove from _computer.Children. A DriveInfo's ToString is its
+            // name, so both sides compare root strings such as "C:\".
+            var toRemove = from x in directoryTreeItems where !updated.Select(y => y.RootDirectory.Name).Contains(x.Item.ToString()) select x;
+            foreach (var r in toRemove) removeAction.Invoke(r);
+
+            // Drives skipped by addAction because they were not ready have no node, so they come
+            // up again on every poll. A listed drive that turns not ready keeps its node.
+            var toAdd = from x in updated where directoryTreeItems.All(y => y.Item.ToString() != x.RootDirectory.FullName) select x;
+
+            foreach (var a in toAdd) addAction.Invoke(a);
+
+        }
+    }
+    public class FolderSelectedArgs : EventArgs
+    {
+        public DirectoryInfo DirectoryInfo { get; set; }
+
+        public FolderSelectedArgs(DirectoryInfo info)
+        {
+            DirectoryInfo = info;
+        }
+    }
+}

@@ -1,0 +1,32 @@
+using System.Collections.Generic;
+
+namespace AllanexMap
+{
+    public class GroupItem
+    {
+        public string Name;
+        /// <summary>
+        /// Always equals docs.Count as filled by BuildAllanexMap.
+        /// </summary>
+        public int DocCount;
+        public List<string> docs;
+    }
+
+    public class ResultItem
+    {
+        /// <summary>
+        /// Only path, File and snippet reach clustering; path comes back in GroupItem.docs.
+        /// </summary>
+        public string path;
+        public string File;
+        public string Author;
+        public System.DateTime LastModified;
+        public long Size;
+        public double Score;
+        public string MetaData;
+        public string Type;
+        public string OwnerEMail;
+
+        public string snippet;
+    }
+}

@@ -1,0 +1,93 @@
+using System;
+using System.Collections.Generic;
+using Org.Carrot2.Source.Lucene;
+using Org.Carrot2.Util.Resource;
+using Org.Carrot2.Core;
+using Org.Carrot2.Source;
+using System.Text.RegularExpressions;
+using System.Diagnostics;
+using System.Runtime.CompilerServices;
+using System.Reflection;
+
+namespace AllanexMap
+{
+    public class Clustering
+    {
+        /// <summary>
+        /// Returns one GroupItem per cluster, in the order the engine reports them.
+        /// </summary>
+        public static List<GroupItem> BuildAllanexMap(List<ResultItem> resultitems, string querry, bool reloadLexica = false, bool strongClustering = false)
+        {
+            List<GroupItem> ret = new List<GroupItem>();
+            ret.Clear();
+            // Deletes each run of characters outside the kept class, so a query made only of such
+            // characters becomes empty; a null query throws here.
+            Regex rxstrip = new Regex(@"[^a-zA-Z^0-9^ ^\-^_\/^\\]+");
+            querry = rxstrip.Replace(querry, String.Empty);
+            using (var controller = ControllerFactory.CreatePooling())
+            {
+
+
+                var attrs = new Dictionary<string, Object>();
+                // Dictionaries are looked up in a folder resolved against the working directory
+                // and in resources of the Lingo assembly.
+                attrs[AttributeNames.ResourceLookup] = new ResourceLookup(
+                    new DirLocator(@"bin\ClusteringDictionaries"),
+                    new AssemblyLocator(new List<Assembly>() { Algorithms.List.Lingo().Assembly })
+                );
+                // Init has to run before Process; attributes set here apply to every Process call
+                // on this controller.
+                controller.Init(attrs);
+
+                Type sarchType = Algorithms.List.Lingo();
+                List<Document> documents = new List<Document>();
+
+                foreach (var item in resultitems)
+                {
+                    var title = item.File;
+                    var snippet = item.snippet;
+                    // The path doubles as the content URL, which is what each group hands back in
+                    // docs.
+                    var contentUrl = item.path;
+                    documents.Add(new Document(title, snippet, contentUrl));
+
+                }
+
+
+                var sat = new Dictionary<string, Object>();
+                sat[AttributeNames.Documents] = documents;
+                sat[AttributeNames.Query] = querry;
+                sat["PART-OF-SPEECH-ANNOTATOR.TAGGING-ALGORITHM"] = 5;
+                // The strongClustering flag switches all four Lingo settings together, never one
+                // alone.
+                sat["LINGO.BASE-MATRIX-RANK-FACTOR"] = strongClustering ? 5.0 : 1.5;
+                sat["LINGO.CLUSTER-ASSIGNMENT-THRESHOLD"] = strongClustering ? 1 : 5;
+                sat["LINGO.MAX-LABELS"] = strongClustering ? 1 : 5;
+                sat["LINGO.INITIAL-MATRIX-TERM-WEIGHT.EXPONENT"] = strongClustering ? 0.1 : 0.9;
+                sat["RELOAD-LEXICA-DATA"] = reloadLexica;
+
+                // Clusters are copied out below before the using block disposes the controller.
+                var groups = controller.Process(sat, sarchType).Clusters;
+
+
+                GroupItem groupItem;
+                foreach (var group in groups)
+                {
+                    groupItem = new GroupItem();
+                    groupItem.Name = group.Label;
+                    // Counts all documents of the cluster, so it always equals the number of
+                    // entries added to docs below.
+                    groupItem.DocCount = group.AllDocuments.Count;
+                    groupItem.docs = new List<string>();
+                    foreach (var doc in group.AllDocuments)
+                    {
+                        groupItem.docs.Add(doc.ContentUrl);
+                    }
+                    ret.Add(groupItem);
+                }
+
+            }
+            return ret;
+        }
+    }
+}
