@@ -8,8 +8,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using Lucene.Net.Documents;
 using Allanex.Indexing;
-using Allanex.Indexing.Parse;
-using Allanex.Notebook;
 
 namespace Allanex.Indexing.Index
 {
