@@ -1,5 +1,6 @@
 using System;
 using System.Globalization;
+using System.Reflection;
 using System.ServiceModel;
 using System.Threading;
 using System.Windows;
@@ -91,6 +92,20 @@ public static partial class SingleInstance
     private sealed partial class SingleInstanceService : ISingleInstanceContract
     {
         public SingleInstanceService() {}
+
+        /// <summary>
+        /// Runs in the first instance when a later start forwards its command line: the startup
+        /// handlers are raised on the UI thread with those arguments.
+        /// </summary>
+        public void NotifyMainInstance(string[] args)
+        {
+            StartupEventHandler handler = startupHandler;
+            if (handler == null)
+                return;
+            var e = (StartupEventArgs)Activator.CreateInstance(typeof(StartupEventArgs), true);
+            typeof(StartupEventArgs).GetField("_args", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(e, args);
+            Application.Current.Dispatcher.BeginInvoke(handler, Application.Current, e);
+        }
     }
 
     [ServiceContract(Name = "ISingleInstance")]
