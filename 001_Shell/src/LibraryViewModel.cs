@@ -11,7 +11,7 @@ using Allanex.Client.LibTools;
 /// </summary>
 public sealed class LibraryViewModel : INotifyPropertyChanged, IDataErrorInfo, IDisposable
 {
-	public LibInfo Info;
+	public LibInfo Info { get; set; }
 
 	private int border;
 

@@ -17,71 +17,9 @@ namespace Shell
 
     using MahApps.Metro.Controls;
 
-    public sealed class IndexingWindow : MetroWindow, IComponentConnector
+    public sealed partial class IndexingWindow : MetroWindow
     {
         private MainViewModel viewModel;
-
-        [DebuggerNonUserCode]
-        [EditorBrowsable(EditorBrowsableState.Never)]
-        [GeneratedCode("PresentationBuildTasks", "4.0.0.0")]
-        void System.Windows.Markup.IComponentConnector.Connect(int connectionId, object target)
-        {
-            switch (connectionId)
-            {
-                case 1:
-                    this.dialogWindow = ((IndexingWindow)(target));
-                    this.dialogWindow.Closing += new System.ComponentModel.CancelEventHandler(this.OnWindowClosing);
-                    return;
-                case 2:
-                    this.statusPanel = ((System.Windows.Controls.StackPanel)(target));
-                    return;
-                case 3:
-                    this.indicatorViewbox = ((System.Windows.Controls.Viewbox)(target));
-                    return;
-                case 4:
-                    this.loadingIndicator = ((LoadingIndicators.WPF.LoadingIndicator)(target));
-                    return;
-                case 5:
-                    this.statusLabel = ((System.Windows.Controls.Label)(target));
-                    return;
-                case 6:
-                    this.stopButton = ((System.Windows.Controls.Button)(target));
-                    this.stopButton.Click += new System.Windows.RoutedEventHandler(this.OnStopClick);
-                    return;
-                case 7:
-                    this.contentGrid = ((System.Windows.Controls.Grid)(target));
-                    return;
-                case 8:
-                    this.libraryList = ((System.Windows.Controls.ListBox)(target));
-                    return;
-                case 9:
-                    this.nameList = ((System.Windows.Controls.ListBox)(target));
-                    return;
-                default:
-                    this.contentLoaded = true;
-                    return;
-            }
-        }
-
-        internal IndexingWindow dialogWindow;
-
-        internal StackPanel statusPanel;
-
-        internal Viewbox indicatorViewbox;
-
-        internal LoadingIndicators.WPF.LoadingIndicator loadingIndicator;
-
-        internal System.Windows.Controls.Label statusLabel;
-
-        internal Button stopButton;
-
-        internal System.Windows.Controls.Grid contentGrid;
-
-        internal ListBox libraryList;
-
-        internal ListBox nameList;
-
-        private bool contentLoaded;
 
         public IndexingWindow(MainViewModel model)
         {
@@ -130,20 +68,6 @@ namespace Shell
             {
                 IndexTools.InterruptIndexing();
             }
-        }
-
-        [DebuggerNonUserCode]
-        [GeneratedCode("PresentationBuildTasks", "4.0.0.0")]
-        public void InitializeComponent()
-        {
-            if (contentLoaded)
-            {
-                return;
-            }
-
-            contentLoaded = true;
-            Uri resourceLocator = new Uri(StringDecoder.GetString(-694656120), UriKind.Relative);
-            Application.LoadComponent(this, resourceLocator);
         }
     }
 }

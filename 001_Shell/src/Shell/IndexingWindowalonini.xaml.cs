@@ -14,36 +14,8 @@ namespace Shell
     using Application = System.Windows.Application;
     using System.Windows.Controls;
 
-    public sealed class ProgressWindow : MetroWindow, ap, IComponentConnector
+    public sealed partial class ProgressWindow : MetroWindow, ap
     {
-        internal TextBlock messageText;
-        internal MetroProgressBar progressBar;
-        internal TextBlock statusText;
-
-        [DebuggerNonUserCode]
-        [EditorBrowsable(EditorBrowsableState.Never)]
-        [GeneratedCode("PresentationBuildTasks", "4.0.0.0")]
-        void System.Windows.Markup.IComponentConnector.Connect(int connectionId, object target)
-        {
-            switch (connectionId)
-            {
-                case 1:
-                    this.messageText = (TextBlock)target;
-                    break;
-                case 2:
-                    this.progressBar = (MetroProgressBar)target;
-                    break;
-                case 3:
-                    this.statusText = (TextBlock)target;
-                    break;
-                default:
-                    this.contentLoaded = true;
-                    break;
-            }
-        }
-
-        private bool contentLoaded;
-
         public ProgressWindow()
         {
             InitializeComponent();
@@ -62,20 +34,6 @@ namespace Shell
         {
             base.Dispatcher.Invoke(Close);
             return;
-        }
-
-        [DebuggerNonUserCode]
-        [GeneratedCode("PresentationBuildTasks", "4.0.0.0")]
-        public void InitializeComponent()
-        {
-            if (contentLoaded)
-            {
-                return;
-            }
-
-            contentLoaded = true;
-            Uri resourceLocator = new Uri(StringDecoder.GetString(-694663466), UriKind.Relative);
-            Application.LoadComponent(this, resourceLocator);
         }
     }
 }

@@ -31,7 +31,6 @@ namespace Shell
         {
             this.InitializeComponent();
             this.vu = new LibraryViewModel();
-            base.DataContext = this.vu;
             // Bound to BorderThickness: 0 for an existing library, 1 for a new one.
             this.vu.Border = 0;
 
@@ -79,6 +78,8 @@ namespace Shell
             }
 
             vu.Info = Library;
+            // Set once Info is there, because the bindings read the library through it.
+            base.DataContext = this.vu;
 
             // Setup default provider options and populate combobox
             ProviderListComboBox.Items.Clear();
@@ -653,7 +654,7 @@ namespace Shell
             // settings.
             LibTools.SaveLibInfo(Library, Allanex.Client.Properties.Settings.Default.IndexFolder);
             LibTools.AvailableLibsUpdate = true;
-            await Task.Run(() => RefreshLibraryList());
+            MainWindow2.Current.RefreshLibraryList();
             MainWindow2.api.Show();
             MainWindow2.api.BringIntoView();
             // Calls the static string overload, not the click handler of the same name.

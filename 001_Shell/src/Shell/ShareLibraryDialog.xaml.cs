@@ -3,7 +3,7 @@ using MahApps.Metro.Controls;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
-using Allanex.Client.LibTools;
+using static Allanex.Client.LibTools;
 using Allanex.Client.Properties;
 using System.Windows;
 using System.Windows.Data;

@@ -1,0 +1,48 @@
+using System.Collections.ObjectModel;
+using System.ComponentModel;
+
+namespace Shell
+{
+    /// <summary>
+    /// The sources of the library setup window, one switch each.
+    /// </summary>
+    public sealed class ShareDialogModel
+    {
+        public ObservableCollection<ShareTarget> DataProvider { get; } = new ObservableCollection<ShareTarget>();
+
+        /// <summary>
+        /// Name is the caption, Label the source name the library is built from, Connected the
+        /// position of the switch.
+        /// </summary>
+        public sealed class ShareTarget : INotifyPropertyChanged
+        {
+            private bool connected;
+
+            public ShareTarget(string name, string label, bool connected)
+            {
+                Name = name;
+                Label = label;
+                this.connected = connected;
+            }
+
+            public event PropertyChangedEventHandler PropertyChanged;
+
+            public string Name { get; }
+
+            public string Label { get; }
+
+            public bool Connected
+            {
+                get { return connected; }
+                set
+                {
+                    if (connected != value)
+                    {
+                        connected = value;
+                        PropertyChanged?.Invoke(this, new PropertyChangedEventArgs("Connected"));
+                    }
+                }
+            }
+        }
+    }
+}
