@@ -1,0 +1,40 @@
+// Stand-in for the Syroot.Windows.IO.KnownFolders package: the known folders the program asks for, taken from the user's profile paths.
+using System;
+
+namespace Syroot.Windows.IO
+{
+    public enum KnownFolderType
+    {
+        Links,
+        SkyDrive
+    }
+
+    public class KnownFolder
+    {
+        public KnownFolder(KnownFolderType type)
+        {
+            Type = type;
+        }
+
+        public KnownFolderType Type { get; }
+
+        public string Path
+        {
+            get
+            {
+                string profile = Environment.GetFolderPath(Environment.SpecialFolder.UserProfile);
+                switch (Type)
+                {
+                    case KnownFolderType.Links:
+                        return System.IO.Path.Combine(profile, "Links");
+                    case KnownFolderType.SkyDrive:
+                        // Windows names the signed-in cloud folder in this variable.
+                        string cloud = Environment.GetEnvironmentVariable("OneDrive");
+                        return string.IsNullOrEmpty(cloud) ? System.IO.Path.Combine(profile, "OneDrive") : cloud;
+                    default:
+                        throw new ArgumentOutOfRangeException(nameof(Type));
+                }
+            }
+        }
+    }
+}
