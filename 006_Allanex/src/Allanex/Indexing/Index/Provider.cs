@@ -210,7 +210,7 @@ namespace Allanex.Indexing.Index
 
             // On Smaller Index File Space / But Faster Indexing
             byte[] gzip = Compress(GetBytes(text, MaxParseLength * 1000, Encoding.UTF8));
-            document.Add(new Field("GZip", gzip, Field.Store.YES));
+            document.Add(new StoredField("GZip", gzip));
 
             // Returning Document
             DocumentItem returning = new DocumentItem(document, path, file, author, lastModified, size, metaData, ownerContact, type, libname, fileId);
