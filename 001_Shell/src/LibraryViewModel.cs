@@ -4,7 +4,7 @@ using System.Linq;
 using System.Net.Mail;
 using System.Text.RegularExpressions;
 using System.Windows.Input;
-using Allanex.Client.LibTools;
+using static Allanex.Client.LibTools;
 
 /// <summary>
 /// Most properties dereference Info, so it must be assigned before any binding reads them.
@@ -487,8 +487,8 @@ public sealed class LibraryViewModel : INotifyPropertyChanged, IDataErrorInfo, I
 			if (textBoxButtonCommand == null)
 			{
 				RelayCommand command = new RelayCommand();
-				command.ago((object parameter) => true);
-				command.ago((object parameter) =>
+				command.Set((object parameter) => true);
+				command.Set((object parameter) =>
 				{
 					new System.Windows.Forms.FolderBrowserDialog().ShowDialog();
 				});

@@ -12,7 +12,7 @@ using System.Windows.Media.Imaging;
 using Allanex.Client;
 using System.ComponentModel;
 using MahApps.Metro.Controls;
-using Allanex.Client.LibTools;
+using static Allanex.Client.LibTools;
 using System.Text.RegularExpressions;
 using System.Security.Cryptography;
 using System.Security.Principal;
