@@ -19,8 +19,9 @@ namespace Allanex.Client
 
         public static string UploadStatus;
 
-        private const string BaseAddress = "https://api.example/";
-        private const string DefaultApp = "YOUR_APP_KEY";
+        // ALLANEX_BACKEND_URL points the client at another backend, e.g. a local one.
+        public static string BaseAddress = Environment.GetEnvironmentVariable("ALLANEX_BACKEND_URL") ?? "https://api.example/";
+        internal const string DefaultApp = "YOUR_APP_KEY";
         private const string APIKey = "YOUR_API_KEY";
         private static RestClient Client;
 
@@ -28,7 +29,7 @@ namespace Allanex.Client
 
         #region Variables for Upload/Download
 
-        public static Uri central_containerUri = new Uri(string.Format("https://{0}.blob.core.windows.net/central", "examplestorageaccount"));
+        public static Uri central_containerUri = new Uri(Environment.GetEnvironmentVariable("ALLANEX_BLOB_CONTAINER_URI") ?? string.Format("https://{0}.blob.core.windows.net/central", "examplestorageaccount"));
         public static string Current_SAS_Key = string.Empty;
         public static string Current_SAS_Expiry = string.Empty;
 
@@ -322,7 +323,7 @@ namespace Allanex.Client
             emailreq.AddHeader("X-Blson-SessionID", SelraNix.SessionInfo.session_token);
             emailreq.AddHeader("Accept", "application/json");
 
-            recipients = "[";
+            recipients = "{\"recipients\": [";
             int anzahl = ToEMails.Count;
             foreach (string email in ToEMails)
             {
@@ -333,7 +334,7 @@ namespace Allanex.Client
                 if(--anzahl>0) recipients += ",";
             }
 
-            recipients+= "],\"subject\": " + Newtonsoft.Json.JsonConvert.ToString(subject) + ", \"html_content\":" + Newtonsoft.Json.JsonConvert.ToString(BodyText) + ", \"text_content\":" + Newtonsoft.Json.JsonConvert.ToString(textmssg);
+            recipients+= "],\"subject\": " + Newtonsoft.Json.JsonConvert.ToString(subject) + ", \"html_content\":" + Newtonsoft.Json.JsonConvert.ToString(BodyText) + ", \"text_content\":" + Newtonsoft.Json.JsonConvert.ToString(textmssg) + "}";
             emailreq.AddParameter("application/json", recipients , ParameterType.RequestBody);
 
             IRestResponse emailsent = Client.Execute(emailreq);
@@ -476,30 +477,33 @@ namespace Allanex.Client
             return false;
         }
 
-        public static bool Logout()
+        public static Task<bool> Logout()
         {
             // Cleared first so GetValidSession refuses to log in again even if the server request
             // below fails.
             account_is_set = false;
 
-            try
+            return Task.Run(() =>
             {
-                Client = new RestClient(BaseAddress);
-                RestRequest request = new RestRequest("user", Method.DELETE);
-                request.AddHeader("X-Blson-AppKey", SelraNix.DefaultApp);
-                request.AddHeader("X-Blson-SessionID", SessionInfo.session_token);
-                request.AddHeader("Accept", "application/json");
+                try
+                {
+                    Client = new RestClient(BaseAddress);
+                    RestRequest request = new RestRequest("user", Method.DELETE);
+                    request.AddHeader("X-Blson-AppKey", SelraNix.DefaultApp);
+                    request.AddHeader("X-Blson-SessionID", SessionInfo.session_token);
+                    request.AddHeader("Accept", "application/json");
 
-                request.RequestFormat = DataFormat.Json;
-                IRestResponse response = Client.Execute(request);
+                    request.RequestFormat = DataFormat.Json;
+                    IRestResponse response = Client.Execute(request);
 
-                if (response.StatusCode == HttpStatusCode.OK) return true;
-                return false;
-            }
-            catch
-            {
-                return false;
-            }
+                    if (response.StatusCode == HttpStatusCode.OK) return true;
+                    return false;
+                }
+                catch
+                {
+                    return false;
+                }
+            });
         }
 
         public static bool Login(string email, string pw)

@@ -9,6 +9,7 @@ using Microsoft.WindowsAzure.Storage.Table;
 using Microsoft.WindowsAzure.Storage.Auth;
 using System.Net;
 using System.Windows.Forms;
+using sharedlibinfoT = Allanex.Client.sharedlibinfoR;
 
 namespace Allanex.Client
 {
@@ -22,7 +23,7 @@ namespace Allanex.Client
         /// owner id plus "#" plus the name. Each recipient gets a share row with their e-mail and
         /// "fenridor" plus the name plus "#" plus the owner id.
         /// </summary>
-        public static Uri central_tableUri = new Uri(string.Format("https://{0}.table.core.windows.net/central", "examplestorageaccount"));
+        public static Uri central_tableUri = new Uri(Environment.GetEnvironmentVariable("ALLANEX_TABLE_URI") ?? string.Format("https://{0}.table.core.windows.net/central", "examplestorageaccount"));
         public static string Current_TableSAS_Key = string.Empty;
         public static string Current_TableSAS_Expiry = string.Empty;
         #endregion

@@ -1,0 +1,38 @@
+using System.IO;
+using System.Net;
+using System.Threading.Tasks;
+using RestSharp;
+
+namespace Allanex.Client
+{
+    /// <summary>
+    /// Publishes a knowledge map as a post through the backend.
+    /// </summary>
+    public static class AllanexWordpress
+    {
+        /// <summary>
+        /// Returns the backend's answer, or a text starting with "error" when there is no session
+        /// or the post is refused.
+        /// </summary>
+        public static async Task<string> PostKnowledgeMap(string name, string description, string content, string imageFile, string tags)
+        {
+            if (!await SelraNix.GetValidSessionAsync()) return "error: no valid session";
+
+            RestClient client = new RestClient(SelraNix.BaseAddress);
+            RestRequest postreq = new RestRequest("api/maps/post_knowledge_map", Method.POST);
+            postreq.AddHeader("X-Blson-AppKey", SelraNix.DefaultApp);
+            postreq.AddHeader("X-Blson-SessionID", SelraNix.SessionInfo.session_token);
+            postreq.AlwaysMultipartFormData = true;
+
+            postreq.AddParameter("name", name);
+            postreq.AddParameter("description", description);
+            postreq.AddParameter("content", content);
+            postreq.AddParameter("tags", tags);
+            if (!string.IsNullOrEmpty(imageFile) && File.Exists(imageFile)) postreq.AddFile("image", imageFile);
+
+            IRestResponse response = await client.ExecuteTaskAsync(postreq);
+            if (response.StatusCode == HttpStatusCode.OK) return response.Content;
+            return "error: " + (response.ErrorMessage ?? response.StatusDescription);
+        }
+    }
+}
