@@ -14,7 +14,7 @@ using Ionic.Zlib;
 using MahApps.Metro.Controls;
 using MahApps.Metro.Controls.Dialogs;
 using Allanex.Client;
-using Allanex.Client.LibTools;
+using static Allanex.Client.LibTools;
 using Allanex.Client.Properties;
 using ProtoBuf;
 using Shell;
@@ -793,5 +793,210 @@ internal sealed partial class MapFileManager
 			}
 			Dispatcher.CurrentDispatcher.Invoke(new Action(() => AddMapPile(mapEntry)));
 		}
+	}
+
+	/// <summary>
+	/// Entry names of a map archive beside the ones the upload names: the serialized results and
+	/// the map page.
+	/// </summary>
+	private const string ResultsEntryName = "results.bin";
+
+	private const string PageEntryName = "map.html";
+
+	private static ZipFile ReadMapArchive(string path)
+	{
+		ZipFile zip = ZipFile.Read(path);
+		zip.Password = StringDecoder.GetString(-694672121);
+		zip.Encryption = EncryptionAlgorithm.WinZipAes256;
+		return zip;
+	}
+
+	/// <summary>
+	/// Copies the results, the map page and the image of a map archive into the buffers.
+	/// </summary>
+	private static void ExtractImportArchive(string sourcePath, MemoryStream resultsBuffer, MemoryStream pageBuffer, MemoryStream imageBuffer)
+	{
+		using (ZipFile zip = ReadMapArchive(sourcePath))
+		{
+			foreach (ZipEntry entry in zip)
+			{
+				if (entry.FileName == ResultsEntryName)
+				{
+					entry.Extract(resultsBuffer);
+				}
+				else if (entry.FileName == PageEntryName)
+				{
+					entry.Extract(pageBuffer);
+				}
+				else if (entry.FileName.EndsWith(StringDecoder.GetString(-694625727)))
+				{
+					entry.Extract(imageBuffer);
+				}
+			}
+		}
+		resultsBuffer.Position = 0L;
+		pageBuffer.Position = 0L;
+		imageBuffer.Position = 0L;
+	}
+
+	/// <summary>
+	/// Makes the results of the archive the current results.
+	/// </summary>
+	private static void ReadImportResults(string sourcePath, MemoryStream resultsBuffer, MemoryStream pageBuffer, MemoryStream imageBuffer)
+	{
+		List<ResultItem> results = resultsBuffer.Length > 0 ? Serializer.Deserialize<List<ResultItem>>(resultsBuffer) : new List<ResultItem>();
+		MainWindow2.resultItems.Clear();
+		MainWindow2.resultItems.AddRange(results);
+	}
+
+	private static string GetResultKey(ResultItem item)
+	{
+		return item.cluster;
+	}
+
+	private static bool HasResults(IGrouping<string, ResultItem> group)
+	{
+		return !string.IsNullOrEmpty(group.Key) && group.Any();
+	}
+
+	private static KeyValuePair<string, int> ToGroupCount(IGrouping<string, ResultItem> group)
+	{
+		return new KeyValuePair<string, int>(group.Key, group.Count());
+	}
+
+	private static bool IsImportedMap(MapItem map, string path)
+	{
+		return string.Equals(map.Filename, path, StringComparison.OrdinalIgnoreCase);
+	}
+
+	/// <summary>
+	/// Shows the current results in the list and the map page in the browser.
+	/// </summary>
+	private static void RefreshResultView()
+	{
+		lock (MainWindow2.MainPage.resultItemsLock)
+		{
+			MainWindow2.MainPage.Resultitemscol.ClearItems();
+			MainWindow2.MainPage.Resultitemscol.AddRange(MainWindow2.resultItems);
+		}
+		if (!string.IsNullOrEmpty(MainWindow2.HtmlContent))
+		{
+			MainWindow2.WebBrowser.NavigateToString(MainWindow2.HtmlContent);
+		}
+	}
+
+	/// <summary>
+	/// Writes a map archive: the results, the map page, its content, layout and libraries, the
+	/// upload details where there are any, and the map image beside the archive.
+	/// </summary>
+	private static void WriteMapArchive(MemoryStream resultsStream, string archivePath, string sourceType, string cloudName, string content, string layout, List<string> libraries)
+	{
+		string imagePath = archivePath.Substring(0, archivePath.Length - StringDecoder.GetString(-694625716).Length) + StringDecoder.GetString(-694625727);
+		using (ZipFile zip = new ZipFile())
+		{
+			zip.Password = StringDecoder.GetString(-694672121);
+			zip.Encryption = EncryptionAlgorithm.WinZipAes256;
+			zip.CompressionLevel = CompressionLevel.BestCompression;
+			zip.AddEntry(ResultsEntryName, resultsStream.ToArray());
+			zip.AddEntry(PageEntryName, MainWindow2.HtmlContent ?? string.Empty);
+			zip.AddEntry(StringDecoder.GetString(-694625644), content);
+			zip.AddEntry(StringDecoder.GetString(-694625611), layout ?? string.Empty);
+			zip.AddEntry(StringDecoder.GetString(-694625658), string.Join(",", libraries));
+			if (!string.IsNullOrEmpty(sourceType))
+			{
+				zip.AddEntry(StringDecoder.GetString(-694650583), sourceType);
+				zip.AddEntry(StringDecoder.GetString(-694625624), cloudName);
+			}
+			if (File.Exists(imagePath))
+			{
+				zip.AddEntry(Path.GetFileName(imagePath), File.ReadAllBytes(imagePath));
+			}
+			zip.Save(archivePath);
+		}
+	}
+
+	private static string TrimLibraryName(string name)
+	{
+		return name.Trim();
+	}
+
+	private static string GetResultGroupKey(ResultItem item)
+	{
+		return item.LibraryName;
+	}
+
+	private static string GetGroupName(IGrouping<string, ResultItem> group)
+	{
+		return group.Key;
+	}
+
+	private static bool MatchesLibrary(LibraryEntry library, List<string> libraries)
+	{
+		return libraries.Contains(library.Name);
+	}
+
+	/// <summary>
+	/// Reloads the map piles after a map was saved.
+	/// </summary>
+	private static void ClearLibrary()
+	{
+		LoadMapPreviews();
+	}
+
+	private static bool MatchesMap(MapItem map, string mapName)
+	{
+		return map.Name == mapName;
+	}
+
+	private static bool IsMapInfoEntry(ZipEntry entry)
+	{
+		return entry.FileName == StringDecoder.GetString(-694650583);
+	}
+
+	/// <summary>
+	/// Reloads the map piles after a map was deleted.
+	/// </summary>
+	private static void ClearResults()
+	{
+		LoadMapPreviews();
+	}
+
+	/// <summary>
+	/// Copies the image of a downloaded map archive into imageBuffer and returns the map's name,
+	/// the name of its image.
+	/// </summary>
+	private static string ExtractDownloadedMap(string downloadPath, MemoryStream resultsBuffer, MemoryStream imageBuffer, MemoryStream pageBuffer)
+	{
+		string baseName = Path.GetFileNameWithoutExtension(downloadPath);
+		using (ZipFile zip = ReadMapArchive(downloadPath))
+		{
+			foreach (ZipEntry entry in zip)
+			{
+				if (entry.FileName.EndsWith(StringDecoder.GetString(-694625727)))
+				{
+					entry.Extract(imageBuffer);
+					baseName = entry.FileName.Substring(0, entry.FileName.Length - StringDecoder.GetString(-694625727).Length);
+				}
+			}
+		}
+		return baseName;
+	}
+
+	/// <summary>
+	/// Reloads the map piles after a map was downloaded.
+	/// </summary>
+	private static void SaveMap()
+	{
+		LoadMapPreviews();
+	}
+
+	private static void ResetMapPreviews()
+	{
+		MainWindow2.MainPage.AllanexMapPiles.Clear();
+	}
+
+	private static void AddMapPile(MapItem map)
+	{
+		MainWindow2.MainPage.AllanexMapPiles.Add(map);
 	}
 }

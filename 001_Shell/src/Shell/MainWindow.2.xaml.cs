@@ -34,12 +34,12 @@ using GongSolutions.Wpf.DragDrop.Utilities;
 using LoadingIndicators.WPF;
 
 using Allanex.Client;
-using Allanex.Client.LibTools;
+using static Allanex.Client.LibTools;
 using Allanex.Indexing;
 
 namespace Shell
 {
-    public sealed partial class MainWindow2 : MetroWindow, IComponentConnector, IStyleConnector
+    public sealed partial class MainWindow2 : MetroWindow
     {
         private async void ButtonSendLibraryCopyFeedbackButtonClickedAsync(object obj, RoutedEventArgs args)
         {
@@ -166,7 +166,7 @@ namespace Shell
             {
                 // Awaiting the dispatcher call waits only until ReloadOwnerLibrariesAsync has
                 // started and returned its task, not until the reload has finished.
-                await Application.Current.Dispatcher.InvokeAsync<Task>(ReloadOwnerLibrariesAsync);
+                await Application.Current.Dispatcher.InvokeAsync<Task>(SyncOwnedLibrariesAsync);
             }
         }
 
@@ -197,7 +197,7 @@ namespace Shell
                 ViewModel.StatusInfo = "Indexing " + file + " in the Cloud...";
                 myProgressRing_LibResultWindow.IsActive = true;
 
-                await AddResultItemToLibraryUploadsCatalog(ri, forceOpen);
+                await ShowDocumentAsync(ri);
 
                 ViewModel.StatusInfo = string.Empty;
                 myProgressRing_LibResultWindow.IsActive = false;
@@ -212,7 +212,7 @@ namespace Shell
                 ViewModel.StatusInfo = "Indexing " + file + " in the Cloud...";
                 myProgressRing_LibResultWindow.IsActive = true;
 
-                await AddResultItemToLibraryUploadsCatalog(ri, forceOpen);
+                await ShowDocumentAsync(ri);
 
                 ViewModel.StatusInfo = string.Empty;
                 myProgressRing_LibResultWindow.IsActive = false;
@@ -273,6 +273,78 @@ namespace Shell
             }
 
             #endregion
+        }
+    
+        /// <summary>
+        /// Packs the index folder of the current library into a zip file.
+        /// </summary>
+        private bool CompressLibrary(object view, string zipFile)
+        {
+            try
+            {
+                string libraryFolder = System.IO.Path.Combine(Allanex.Client.Properties.Settings.Default.IndexFolder, CurrentLibrary.File);
+                using (Ionic.Zip.ZipFile zip = new Ionic.Zip.ZipFile())
+                {
+                    zip.AddDirectory(libraryFolder, CurrentLibrary.File);
+                    zip.Save(zipFile);
+                }
+                return true;
+            }
+            catch
+            {
+                return false;
+            }
+        }
+
+        /// <summary>
+        /// Writes the description file of every library built here into the index folder.
+        /// </summary>
+        private Task SaveIndexAsync()
+        {
+            string indexFolder = Allanex.Client.Properties.Settings.Default.IndexFolder;
+            return Task.Run(() =>
+            {
+                foreach (LibInfo libInfo in LibTools.AvailableLibs.ToList())
+                {
+                    LibTools.SaveLibInfo(libInfo, indexFolder);
+                }
+            });
+        }
+
+        /// <summary>
+        /// Reloads the library lists and reopens the indexes on them.
+        /// </summary>
+        private Task RebuildIndexAsync()
+        {
+            return czj();
+        }
+
+        /// <summary>
+        /// Stops the running indexers, waits until they ended and closes the indexes.
+        /// </summary>
+        private Task ShutdownAsync()
+        {
+            return Task.Run(async () =>
+            {
+                IndexTools.InterruptIndexing();
+                while (IndexTools.GetStatus_WaitUntilAllIndexersEnded())
+                {
+                    await Task.Delay(200);
+                }
+                LibTools.CloseMainIndexReaderSearcher();
+            });
+        }
+
+        /// <summary>
+        /// Leaves an item out of the results shown.
+        /// </summary>
+        private void ExcludeResultItemFromIndex(ResultItem ri)
+        {
+            lock (ViewModel.resultItemsLock)
+            {
+                ViewModel.Resultitemscol.Remove(ri);
+            }
+            SearchResults.Remove(ri);
         }
     }
 }

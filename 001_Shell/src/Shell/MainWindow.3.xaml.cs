@@ -24,7 +24,7 @@ namespace Shell
 		/// </summary>
 		private async Task<bool> ShareLibraryAsync(string libraryName, LibTools.LibInfo libInfo, SecureString password, LibTools.LibInfo sourceLibInfo, List<string> libraryFiles, bool forceReload)
 		{
-			LibraryEntry cachedEntry = new LibraryEntry();
+			LibraryUpload cachedEntry = new LibraryUpload();
 			cachedEntry.Owner = this;
 			cachedEntry.LibraryId = libraryName;
 			cachedEntry.LibraryInfo = libInfo;
@@ -35,7 +35,7 @@ namespace Shell
 			int numDocs = 1;
 			// If the cleaned count does not parse, TryParse sets numDocs to 0 and the
 			// short-circuit skips the document quota check entirely.
-			if (int.TryParse(numDocsText, out numDocs) && !CheckQuota(numDocs, 0, 0, StringDecoder.GetString(-694666423)))
+			if (int.TryParse(numDocsText, out numDocs) && !CheckSharingLimit(numDocs, 0, 0, StringDecoder.GetString(-694666423)))
 			{
 				MessageBox.Show(
 					StringDecoder.GetString(-694666370) + sourceLibInfo.NumDocs + StringDecoder.GetString(-694667036),
@@ -56,7 +56,7 @@ namespace Shell
 				}
 				// The library quota is checked only for role ids below 4 and only when at least
 				// one owned library is known.
-				if (SelraNix.SessionInfo.owned_library_count > 0 && !CheckQuota(0, 0, SelraNix.SessionInfo.owned_library_count, StringDecoder.GetString(-694667091)))
+				if (SelraNix.SessionInfo.owned_library_count > 0 && !CheckSharingLimit(0, 0, SelraNix.SessionInfo.owned_library_count, StringDecoder.GetString(-694667091)))
 				{
 					MessageBox.Show(
 						StringDecoder.GetString(-694667198) + SelraNix.SessionInfo.owned_library_count.ToString() + StringDecoder.GetString(-694666792),
@@ -81,7 +81,7 @@ namespace Shell
 			// repeated entry counts once. The message shows Count - 1, so three distinct entries
 			// report 2.
 			libraryFiles = libraryFiles.Distinct().ToList();
-			if (!CheckQuota(0, libraryFiles.Count, 0, StringDecoder.GetString(-694665858)))
+			if (!CheckSharingLimit(0, libraryFiles.Count, 0, StringDecoder.GetString(-694665858)))
 			{
 				MessageBox.Show(
 					StringDecoder.GetString(-694665875) + (libraryFiles.Count - 1).ToString() + StringDecoder.GetString(-694666542),
@@ -239,7 +239,7 @@ namespace Shell
 
 			if (Utils.isOnline)
 			{
-				await ConfirmCloseAsync(false);
+				await FlushNetworkQueueAsync(false);
 			}
 		}
 
@@ -367,9 +367,121 @@ namespace Shell
 			string itemName = Regex.Match(selectedItem.path, StringDecoder.GetString(-694674608)).Groups[1].Value;
 			ViewModel.StatusInfo = StringDecoder.GetString(-694674618) + itemName + StringDecoder.GetString(-694674562);
 			ResultBusyIndicator.IsActive = true;
-			await IsLibAvailableAsync(selectedItem, false);
+			await ShowDocumentAsync(selectedItem);
 			ViewModel.StatusInfo = string.Empty;
 			ResultBusyIndicator.IsActive = false;
+		}
+	
+		/// <summary>
+		/// The most documents, contacts and owned shared libraries each role may share; role ids
+		/// from 4 on have no limit.
+		/// </summary>
+		private static readonly int[,] SharingLimits = { { 10000, 5, 1 }, { 10000, 5, 1 }, { 100000, 25, 5 }, { 1000000, 100, 20 } };
+
+		/// <summary>
+		/// True when the counts stay within the limits of the signed-in role. The limit checked is
+		/// named by key in the messages of the callers.
+		/// </summary>
+		private bool CheckSharingLimit(int documents, int contacts, int ownedLibraries, string key)
+		{
+			int role = SelraNix.SessionInfo == null ? 0 : SelraNix.SessionInfo.role_allanex_id;
+			if (role >= 4)
+			{
+				return true;
+			}
+			role = Math.Max(role, 0);
+			return documents <= SharingLimits[role, 0] && contacts <= SharingLimits[role, 1] && ownedLibraries <= SharingLimits[role, 2];
+		}
+
+		/// <summary>
+		/// One library being shared: its old server entry, its zip and its upload.
+		/// </summary>
+		private sealed class LibraryUpload
+		{
+			public MainWindow2 Owner;
+
+			public string LibraryId;
+
+			public LibTools.LibInfo LibraryInfo;
+
+			public SecureString SecurePassword;
+
+			public string FileName;
+
+			public string RemoteFileName;
+
+			public string LocalFilePath;
+
+			internal Task<bool> DeleteLibraryAsync()
+			{
+				return Owner.DeleteSharedLibraryAsync(LibraryId, false);
+			}
+
+			/// <summary>
+			/// Picks a file name for the upload that the storage does not hold yet.
+			/// </summary>
+			internal async Task<bool> TryAllocateFileNameAsync()
+			{
+				for (int attempt = 0; attempt < 5; attempt++)
+				{
+					string candidate = FileName + "_" + Guid.NewGuid().ToString("N") + ".zip";
+					if (!await SelraNix.FileExistAsync(candidate))
+					{
+						RemoteFileName = candidate;
+						return true;
+					}
+				}
+				return false;
+			}
+
+			internal void UploadFile()
+			{
+				SelraNix.UploadSuccessfull = false;
+				SelraNix.UploadFile(LocalFilePath);
+			}
+
+			internal async Task PollUploadStatusAsync()
+			{
+				while (SelraNix.uploadinprogress)
+				{
+					await Task.Delay(500);
+				}
+			}
+		}
+
+		/// <summary>
+		/// The index files of a library being shared, packed into its zip.
+		/// </summary>
+		private sealed class LibraryFileContext
+		{
+			public LibraryUpload Options;
+
+			public List<string> FilePaths;
+
+			/// <summary>
+			/// Packs the files into the upload's zip, encrypted with its password where one is set.
+			/// </summary>
+			internal void SaveEncryptedZip()
+			{
+				using (Ionic.Zip.ZipFile zip = new Ionic.Zip.ZipFile())
+				{
+					if (Options.SecurePassword != null && Options.SecurePassword.Length > 0)
+					{
+						IntPtr pointer = System.Runtime.InteropServices.Marshal.SecureStringToGlobalAllocUnicode(Options.SecurePassword);
+						try
+						{
+							zip.Password = System.Runtime.InteropServices.Marshal.PtrToStringUni(pointer);
+						}
+						finally
+						{
+							System.Runtime.InteropServices.Marshal.ZeroFreeGlobalAllocUnicode(pointer);
+						}
+						zip.Encryption = Ionic.Zip.EncryptionAlgorithm.WinZipAes256;
+					}
+					zip.AddFiles(FilePaths, Options.LibraryId);
+					zip.Save(Options.LocalFilePath);
+				}
+			}
 		}
 	}
 }

@@ -30,7 +30,7 @@ namespace Shell
         {
             // The exit button path leaves e.Cancel unset, so only this branch lets the window
             // really close.
-            if (exitbuttonclicked)
+            if (IsClosingRequested)
             {
                 AllanexBackend.AllanexProtocol.Add(StringDecoder.GetString(-694631258));
                 return;
@@ -80,7 +80,7 @@ namespace Shell
                 return;
             }
 
-            IsLibAvailableAsync();
+            await IsLibAvailableAsync(2, false);
         }
 
         #endregion ForceShutdown
@@ -324,16 +324,16 @@ namespace Shell
 
             List<LibTools.ResultItem> results = new List<LibTools.ResultItem>();
 
+            // The hit count is reset first so an early return or failure never shows the count
+            // from an earlier search.
+            foundArticleHits = 0;
+
             // Queries shorter than 3 characters return an empty list without contacting the
             // service.
             if (query.Length < 3)
             {
                 return results;
             }
-
-            // The hit count is reset before the call so an early return or failure never shows the
-            // count from an earlier search.
-            foundArticleHits = 0;
 
             try
             {

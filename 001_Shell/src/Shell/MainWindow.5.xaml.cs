@@ -753,7 +753,7 @@ namespace Shell
                         pi.PediaOwner = pedia.Owner;
                         // The delete request is queued before the local state changes.
                         MainWindow2.networkQueue.Enqueue(pi);
-                        lock (owner.ViewModel.SyncRoot)
+                        lock (owner.ViewModel.nogglepediaLock)
                         {
                             pedia.IsShared = false;
                             pedia.SharedWith.Clear();
@@ -769,7 +769,7 @@ namespace Shell
                             }
                         }
                         // Both edits to the pedia are made under the view model's SyncRoot.
-                        lock (owner.ViewModel.SyncRoot)
+                        lock (owner.ViewModel.nogglepediaLock)
                         {
                             foreach (Allanex.Client.LibTools.ResultItem ri in all_foreign)
                             {
@@ -952,6 +952,227 @@ namespace Shell
             private BackgroundTaskContext activeContext;
 
             private System.Runtime.CompilerServices.TaskAwaiter<string> stringAwaiter;
+        }
+    
+        private Task axn(Allanex.Client.LibTools.ResultItem item)
+        {
+            IndexResultStateMachine stateMachine = new IndexResultStateMachine();
+            stateMachine.Item = item;
+            stateMachine.Window = this;
+            stateMachine.Builder = System.Runtime.CompilerServices.AsyncTaskMethodBuilder.Create();
+            stateMachine.State = -1;
+            stateMachine.Builder.Start(ref stateMachine);
+            return stateMachine.Builder.Task;
+        }
+
+        private void OnDrop(object sender, System.Windows.DragEventArgs e)
+        {
+            DropHandlerStateMachine stateMachine = new DropHandlerStateMachine();
+            stateMachine.owner = this;
+            stateMachine.dragArgs = e;
+            stateMachine.builder = System.Runtime.CompilerServices.AsyncVoidMethodBuilder.Create();
+            stateMachine.state = -1;
+            stateMachine.builder.Start(ref stateMachine);
+        }
+
+        private Task czj()
+        {
+            DispatcherRefreshStateMachine stateMachine = new DispatcherRefreshStateMachine();
+            stateMachine.owner = this;
+            stateMachine.builder = System.Runtime.CompilerServices.AsyncTaskMethodBuilder.Create();
+            stateMachine.state = -1;
+            stateMachine.builder.Start(ref stateMachine);
+            return stateMachine.builder.Task;
+        }
+
+        private void OnRunAtStartupClick(object sender, System.Windows.RoutedEventArgs e)
+        {
+            CloseWindowStateMachine stateMachine = new CloseWindowStateMachine();
+            stateMachine.builder = System.Runtime.CompilerServices.AsyncVoidMethodBuilder.Create();
+            stateMachine.state = -1;
+            stateMachine.builder.Start(ref stateMachine);
+        }
+
+        private Task<bool> FileExistsAsync(string path, int timeoutMs)
+        {
+            EnsureConnectionStateMachine stateMachine = new EnsureConnectionStateMachine();
+            stateMachine.connectionString = path;
+            stateMachine.timeoutMs = timeoutMs;
+            stateMachine.builder = System.Runtime.CompilerServices.AsyncTaskMethodBuilder<bool>.Create();
+            stateMachine.state = -1;
+            stateMachine.builder.Start(ref stateMachine);
+            return stateMachine.builder.Task;
+        }
+
+        private Task UnsharePediaAsync(Allanex.Client.AllanexPedia pedia)
+        {
+            DeletePediaStateMachine stateMachine = new DeletePediaStateMachine();
+            stateMachine.pedia = pedia;
+            stateMachine.owner = this;
+            stateMachine.builder = System.Runtime.CompilerServices.AsyncTaskMethodBuilder.Create();
+            stateMachine.state = -1;
+            stateMachine.builder.Start(ref stateMachine);
+            return stateMachine.builder.Task;
+        }
+
+        private void OnClearIndexClick(object sender, System.Windows.RoutedEventArgs e)
+        {
+            ReloadDocumentStateMachine stateMachine = new ReloadDocumentStateMachine();
+            stateMachine.owner = this;
+            stateMachine.builder = System.Runtime.CompilerServices.AsyncVoidMethodBuilder.Create();
+            stateMachine.state = -1;
+            stateMachine.builder.Start(ref stateMachine);
+        }
+
+        /// <summary>
+        /// Empties the indexes of the checked libraries built here, then reopens the searches on
+        /// them.
+        /// </summary>
+        private async Task ClearIndexAsync()
+        {
+            MessageDialogResult answer = await this.ShowMessageAsync(StringDecoder.GetString(-694651911), StringDecoder.GetString(-694652009), MessageDialogStyle.AffirmativeAndNegative);
+            if (answer == MessageDialogResult.Negative)
+            {
+                return;
+            }
+            string indexFolder = Allanex.Client.Properties.Settings.Default.IndexFolder;
+            await Task.Run(() =>
+            {
+                Allanex.Client.LibTools.CloseMainIndexReaderSearcher();
+                foreach (Allanex.Client.LibTools.LibInfo libInfo in Allanex.Client.LibTools.AvailableLibs)
+                {
+                    Allanex.Client.LibTools.ClearIndex(indexFolder, libInfo.LibName);
+                }
+            });
+            await RebuildIndexAsync();
+            await SaveIndexAsync();
+        }
+
+        private Task<bool> czl()
+        {
+            ConfirmDialogStateMachine stateMachine = new ConfirmDialogStateMachine();
+            stateMachine.owner = this;
+            stateMachine.builder = System.Runtime.CompilerServices.AsyncTaskMethodBuilder<bool>.Create();
+            stateMachine.state = -1;
+            stateMachine.builder.Start(ref stateMachine);
+            return stateMachine.builder.Task;
+        }
+
+        private void ClearLibraryList()
+        {
+            ViewModel.Libraries.Clear();
+        }
+
+        private void ClearSharedLibraryList()
+        {
+            ViewModel.SharedLibraries.Clear();
+        }
+
+        /// <summary>
+        /// Parses a dropped file on a pool thread.
+        /// </summary>
+        private sealed class FileParseContext2
+        {
+            public System.IO.FileInfo SourceFile;
+
+            public string ParsedText;
+
+            internal void ParseFile()
+            {
+                ParsedText = Allanex.Indexing.Index.Parsers.FileParser.Parse(SourceFile, 0, true);
+            }
+        }
+
+        private sealed class ParseRequest
+        {
+            public System.IO.FileInfo tempFile;
+        }
+
+        /// <summary>
+        /// Parses a dropped mail or browser attachment, written to a temp file, on a pool thread.
+        /// </summary>
+        private sealed class FileParseContext
+        {
+            public ParseRequest request;
+
+            public string parsedText;
+
+            internal void ParseFile()
+            {
+                parsedText = Allanex.Indexing.Index.Parsers.FileParser.Parse(request.tempFile, 0, true);
+            }
+        }
+
+        /// <summary>
+        /// Checks on a task of its own whether a file its provider names exists; the timeout
+        /// cancels the wait with false.
+        /// </summary>
+        private sealed class FileExistsChecker
+        {
+            public string filePath;
+
+            public Allanex.Indexing.Index.Provider provider;
+
+            public TaskCompletionSource<bool> completion;
+
+            internal void CancelCompletion()
+            {
+                completion.TrySetResult(false);
+            }
+
+            internal void CheckFileExists()
+            {
+                try
+                {
+                    bool exists = provider == null ? System.IO.File.Exists(filePath) : provider.VerfiyFileExistsAsync(filePath).Result;
+                    completion.TrySetResult(exists);
+                }
+                catch
+                {
+                    completion.TrySetResult(false);
+                }
+            }
+        }
+
+        private sealed class LibraryListRefresher
+        {
+            public MainWindow2 Owner;
+
+            public bool WasNoLibsInfoVisible;
+
+            internal void HideNoLibsInfo()
+            {
+                WasNoLibsInfoVisible = Owner.noLibsInfo.Visibility == System.Windows.Visibility.Visible;
+                Owner.noLibsInfo.Visibility = System.Windows.Visibility.Collapsed;
+            }
+
+            internal void RebuildLibraryList()
+            {
+                Owner.libraryListBox.Items.Refresh();
+                Owner.sharedLibraryList.Items.Refresh();
+                if (WasNoLibsInfoVisible && Owner.ViewModel.Libraries.Count == 0)
+                {
+                    Owner.noLibsInfo.Visibility = System.Windows.Visibility.Visible;
+                }
+            }
+        }
+
+        private static partial class PediaFilterCache
+        {
+            internal static partial class ZipEntryFilter
+            {
+                /// <summary>
+                /// Marks the library lists changed and closes the indexes, so the next search
+                /// reloads and reopens them.
+                /// </summary>
+                internal static readonly System.Action ReloadLibraryData = () =>
+                {
+                    Allanex.Client.LibTools.AvailableLibsUpdate = true;
+                    Allanex.Client.LibTools.CloseMainIndexReaderSearcher();
+                };
+
+                internal static readonly System.Func<AllanexMap.ResultItem, double> bsl = item => item.Score;
+            }
         }
     }
 }

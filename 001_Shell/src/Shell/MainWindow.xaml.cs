@@ -17,8 +17,8 @@ using System.Windows.Media.Animation;
 using System.Xml;
 using MahApps.Metro.Controls;
 using Allanex.Client;
-using Allanex.Client.IndexTools;
-using Allanex.Client.IndexTools.Enumerations;
+using static Allanex.Client.IndexTools;
+using static Allanex.Client.IndexTools.Enumerations;
 
 #endregion
 
@@ -31,12 +31,12 @@ namespace Shell
     {
         private void OnIndexingStateChanged(object sender, IndexingEventArgs e)
         {
-            UpdateIndexStatistics(e.IndexingIndex._activeLib, false);
+            UpdateLibraryState(e.IndexingIndex._activeLib, false);
             // This runs after the statistics update so that update still sees this run's
             // added-document count. It is reset atomically because the indexer may be writing the
             // counter.
             Interlocked.Exchange(ref e.IndexingIndex.documentsAdded, 0);
-            api.RefreshIndexerStatus();
+            IndexingWindow.RefreshIndexerStatus();
 
             // Only a non-default indexing type clears the file and message lists and sets the
             // ready status. The default type only posts the update message.
@@ -52,7 +52,7 @@ namespace Shell
                     ViewModel.IndexingMessages.Clear();
                 }
 
-                DocMakeFileUpdated(null,
+                OnFileIndexed(null,
                     new FileCustomEventArgs("审" + e.IndexingIndex._activeLib.LibName + " Updated: " +
                                             DateTime.Now.ToShortTimeString()));
 
@@ -60,7 +60,7 @@ namespace Shell
                 return;
             }
 
-            DocMakeFileUpdated(null,
+            OnFileIndexed(null,
                 new FileCustomEventArgs("审" + e.IndexingIndex._activeLib.LibName + " Updated: " +
                                         DateTime.Now.ToShortTimeString() + "\nReady for more action."));
         }
@@ -74,6 +74,24 @@ namespace Shell
             Topmost = true;
             Topmost = false;
             Focus();
+        }
+
+        /// <summary>
+        /// Runs when the side-panel button has slid into place: the search box takes the focus.
+        /// </summary>
+        private void ParseAngle(object animationClock)
+        {
+            SearchBox.Focus();
+        }
+
+        private string GetStopWordsConfigPath()
+        {
+            return Path.Combine(DataFolder, "defaultConfigs", "ignoreWords.cfg");
+        }
+
+        private string GetStopLabelsConfigPath()
+        {
+            return Path.Combine(DataFolder, "defaultConfigs", "ignoreLabels.cfg");
         }
 
         private void ShowSidePanel()
@@ -191,9 +209,9 @@ namespace Shell
             // This does nothing when the panel is already hidden, so repeated calls are harmless.
             if (IsDetailsShown)
             {
-                // Single throws when no pile, or more than one pile, has the selected map name.
+                // The pile of the selected map is removed, if there is one.
                 ViewModel.AllanexMapPiles.Remove(
-                    ViewModel.AllanexMapPiles.Single(pile => pile.abName == ViewModel.SelectedMapName));
+                    ViewModel.AllanexMapPiles.FirstOrDefault(pile => pile.Name == ViewModel.SelectedAllanexMap?.Name));
                 SecondaryTabs.Visibility = Visibility.Visible;
                 ResultsList.Visibility = Visibility.Visible;
 

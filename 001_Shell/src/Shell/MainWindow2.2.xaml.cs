@@ -195,7 +195,7 @@ namespace Shell
                     ri.path == toadd.path || ri.File == toadd.File && ri.LastModified == toadd.LastModified &&
                     ri.Size == toadd.Size)
                 {
-                    ViewModel.StatusInfoRight = "Recommendation of " + ri.File.Substring(0, 2) + " already added by: ";
+                    ViewModel.StatusInfoRight = "Recommendation of " + ri.File.Substring(0, 2) + " already added by: " + ri.addedBy;
                     return;
                 }
 
@@ -255,7 +255,7 @@ namespace Shell
 
                 // Offline, the item stays in the queue and is not sent.
                 if (Utils.isOnline)
-                    await ConfirmCloseAsync(false);
+                    await FlushNetworkQueueAsync(false);
             }
         }
 

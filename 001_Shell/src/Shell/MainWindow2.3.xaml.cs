@@ -58,7 +58,7 @@ namespace Shell
                 string description = dialog.Description;
                 // The three fields are written under ViewModel.aax so other code holding that lock
                 // sees them change together.
-                lock (ViewModel.aax)
+                lock (ViewModel.nogglepediaLock)
                 {
                     ViewModel.SelectedAllanexPedia.Description = description;
                     ViewModel.SelectedAllanexPedia.SharedWith = names;
@@ -80,7 +80,7 @@ namespace Shell
                 {
                     return;
                 }
-                bool sendEmail = await ConfirmCloseAsync(false);
+                bool sendEmail = await FlushNetworkQueueAsync(false);
                 // Emails go out only when the dialog asked to notify contacts and
                 // ConfirmCloseAsync returned true.
                 if (!(notifyContacts && sendEmail))
@@ -98,7 +98,7 @@ namespace Shell
             }
             else if (pendingAction == StringDecoder.GetString(-694653361))
             {
-                await axn(ViewModel.SelectedAllanexPedia);
+                await UnsharePediaAsync(ViewModel.SelectedAllanexPedia);
             }
         }
 
@@ -242,7 +242,7 @@ namespace Shell
             {
                 return;
             }
-            await axn(item, false);
+            await OpenLibraryItemAsync(item, false);
         }
 
         private sealed class ContentExtractor
@@ -275,7 +275,6 @@ namespace Shell
                 return;
             }
             List<sharedlibinfoR> list = await Allanex.Client.SelraNix.GetOwnedLibrariesRAsync(Allanex.Client.SelraNix.SessionInfo.email);
-            list = await Allanex.Client.SelraNix.GetOwnedLibrariesRAsync(Allanex.Client.SelraNix.SessionInfo.email);
             foreach (sharedlibinfoR library in list)
             {
                 LibraryMatchFilter filter = new LibraryMatchFilter();
@@ -289,7 +288,7 @@ namespace Shell
                 {
                     continue;
                 }
-                if (!await axn(filter.Library.LibName, false))
+                if (!await DeleteSharedLibraryAsync(filter.Library.LibName, false))
                 {
                     MessageBox.Show(StringDecoder.GetString(-694667304));
                 }
@@ -316,6 +315,101 @@ namespace Shell
             internal bool MatchesPedia(AllanexPedia pedia)
             {
                 return pedia.Name == QueueItem.PediaName && pedia.Owner == QueueItem.PediaOwner;
+            }
+        }
+    
+        /// <summary>
+        /// Turns the results into the items clustering reads, on the threads of Parallel.ForEach.
+        /// </summary>
+        private sealed class ResultItemContext3
+        {
+            public IndexRebuildContext Owner;
+
+            public double ProgressOffset;
+
+            public double processedCount;
+
+            public int TotalCount;
+
+            public List<AllanexMap.ResultItem> Results;
+
+            public bool Highlight;
+
+            public string QueryText;
+
+            public object lockObject;
+
+            internal void ProcessResultItem(LibTools.ResultItem item)
+            {
+                string text = item.snippet;
+                if (item.enc != null && item.enc.Length > 5)
+                {
+                    text = Allanex.Indexing.Index.Provider.Decompress(item.enc);
+                }
+                AllanexMap.ResultItem mapItem = new AllanexMap.ResultItem
+                {
+                    path = item.path,
+                    File = item.File,
+                    Author = item.Author,
+                    LastModified = item.LastModified,
+                    Size = item.Size,
+                    Score = item.Score,
+                    MetaData = item.MetaData,
+                    Type = item.Type,
+                    OwnerEMail = item.OwnerEMail,
+                    snippet = text
+                };
+                lock (lockObject)
+                {
+                    Results.Add(mapItem);
+                    processedCount++;
+                    Owner.ProgressReporter?.Report((ProgressOffset + processedCount / TotalCount * 40).ToString("0") + StringDecoder.GetString(-694680292));
+                }
+            }
+        }
+
+        private sealed class ResultPathFilter
+        {
+            public string path;
+
+            internal bool HasPath(LibTools.ResultItem item)
+            {
+                return item.path == path;
+            }
+        }
+
+        private sealed class FileInfoContext
+        {
+            public FileInfo TargetFile;
+        }
+
+        /// <summary>
+        /// Finds a library the account owns on the server among the local lists.
+        /// </summary>
+        private sealed class LibraryMatchFilter
+        {
+            public MainWindow2 Owner;
+
+            public sharedlibinfoR Library;
+
+            internal bool MatchesLibrary(LibTools.LibInfo libInfo)
+            {
+                return libInfo.LibName == Library.LibName;
+            }
+
+            internal bool MatchesLibraryByEmail(LibTools.LibInfo libInfo)
+            {
+                return libInfo.LibName == Library.LibName && libInfo.ContactEmail == Library._contactemail;
+            }
+
+            internal bool MatchesLibraryByOwner(LibTools.LibInfo libInfo)
+            {
+                return libInfo.LibName == Library.LibName && libInfo.ContactName == Library._contactname;
+            }
+
+            internal void UpdateStatusRight()
+            {
+                Owner.ViewModel.StatusInfoRight = Allanex.Application.Localization.Langugetag2("519#Removed the designated library from your library") + ": " + Library.LibName;
             }
         }
     }

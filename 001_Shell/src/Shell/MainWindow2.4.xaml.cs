@@ -106,7 +106,7 @@ namespace Shell
 
     private async void ShowInputPrompt()
     {
-      await this.daa(StringDecoder.GetString(-694649586), StringDecoder.GetString(-694650150));
+      await this.RequestTrialAsync(StringDecoder.GetString(-694649586), StringDecoder.GetString(-694650150));
     }
 
     private async Task SearchAsync(bool forceRefresh)
@@ -121,7 +121,7 @@ namespace Shell
       }
       if (this.ViewModel.VisibleTabIndex == 1)
         this.ViewModel.VisibleTabIndex = 0;
-      this.ViewModel.ThumbURL = (Uri) null;
+      this.ViewModel.ThumbURL = null;
       if (LibraryView.GroupDescriptions != null)
         LibraryView.GroupDescriptions.Clear();
       this.SetBusy(true);
@@ -145,7 +145,7 @@ namespace Shell
             }
           }
         }
-        await this.OpenLibraryAsync(str, forceRefresh);
+        await this.SearchLibrariesAsync(str, forceRefresh);
       }
       this.SetBusy(false);
       this.UpdateFilterCounts();
@@ -196,26 +196,15 @@ namespace Shell
         return;
       if (button.Name == StringDecoder.GetString(-694632083) || button.Name == StringDecoder.GetString(-694632186))
       {
-        await this.axo(resultItem);
+        await this.ShowDocumentAsync(resultItem);
       }
       else if (button.Name == StringDecoder.GetString(-694632157))
       {
-        bool result = await axn(resultItem.path, 4000);
-        if (!result && !(ownerName == resultItem.OwnerEMail))
-        {
-          this.czv(resultItem);
-          return;
-        }
-        string groupName = Regex.Match(resultItem.path, StringDecoder.GetString(-694674608)).Groups[1].Value;
-        this.ViewModel.StatusInfo = StringDecoder.GetString(-694674618) + groupName + StringDecoder.GetString(-694674562);
-        this.axi.IsActive = true;
-        await this.axo(resultItem, false);
-        this.ViewModel.StatusInfo = string.Empty;
-        this.axi.IsActive = false;
+        await this.AsyncAddResultItemToLibraryUserUploadsCatalogDB(resultItem, false);
       }
       else if (button.Name == StringDecoder.GetString(-694628652))
       {
-        await this.axn(resultItem, false);
+        await this.OpenLibraryItemAsync(resultItem, false);
       }
       else if (button.Name == StringDecoder.GetString(-694628623))
       {
@@ -226,6 +215,18 @@ namespace Shell
     private async void StartInitialization()
     {
       await this.InitializeAsync();
+    }
+  
+    private sealed class LibraryJoinContext
+    {
+      public MainWindow2 owner;
+
+      public Allanex.Client.sharedlibinfoR shared;
+
+      internal bool Matches(LibTools.LibInfo libInfo)
+      {
+        return libInfo.LibName == this.shared.LibName;
+      }
     }
   }
 }

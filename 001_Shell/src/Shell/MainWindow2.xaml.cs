@@ -18,7 +18,7 @@ namespace Shell
             /// </summary>
             internal void RunKeywordUpdate()
             {
-                this.Context.owner.UpdateKeywords(this.DecompressedKeywords, this.Context.resultItem.LibraryName, this.Context.resultItem.path, this.Context.owner.keywordCancellation.Token, false);
+                this.Context.owner.UpdateKeywords(this.DecompressedKeywords, this.Context.resultItem.LibraryName, this.Context.resultItem.path, this.Context.owner.documentCancellation.Token, false);
                 this.Context.owner.ViewModel.iAllanexShowKeywordUpdateButton = false;
             }
         }
@@ -27,7 +27,7 @@ namespace Shell
         {
             KeywordLoadContext context = new KeywordLoadContext();
             context.owner = this;
-            context.resultItem = MainWindow2.currentResultItem;
+            context.resultItem = CurrentResultItem;
             // When offline, the retrieving flag is cleared and a fixed text replaces the keyword
             // list, with no decompression.
             if (!Allanex.Client.Utils.isOnline)
@@ -51,7 +51,7 @@ namespace Shell
                 keywordAction.DecompressedKeywords = await Allanex.Indexing.Index.Provider.DecompressAsync(keywordAction.Context.resultItem.enc);
                 // If the access check fails, a fixed text is shown in 10-point italics instead of
                 // the keywords.
-                if (await this.CheckAccessAsync(2, true))
+                if (await this.IsLibAvailableAsync(2, true))
                 {
                     Task task = new Task(new Action(keywordAction.RunKeywordUpdate));
                     task.Start();
@@ -59,8 +59,8 @@ namespace Shell
                 else
                 {
                     this.ViewModel.iAllanexAllKeywords = StringDecoder.GetString(-694665303);
-                    this.keywordsLabel.FontSize = 10.0;
-                    this.keywordsLabel.FontStyle = FontStyles.Italic;
+                    this.keywordsTextBlock.FontSize = 10.0;
+                    this.keywordsTextBlock.FontStyle = FontStyles.Italic;
                 }
             }
             catch
@@ -125,7 +125,6 @@ namespace Shell
                     errorText = StringDecoder.GetString(-694678364);
                     // Prompts after the first replace the caller's message with a fixed text.
                     dialogMessage = StringDecoder.GetString(-694678464) + Environment.NewLine + Environment.NewLine + promptHint;
-                    attempts++;
                 }
                 else
                 {

@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.ComponentModel;
 using System.Runtime.CompilerServices;
-using LibTools;
+using static Allanex.Client.LibTools;
 using ProtoBuf;
 
 namespace Allanex.Client
