@@ -14,7 +14,7 @@ using ProtoBuf;
 
 namespace Shell
 {
- public sealed partial class MainWindow2 : MetroWindow, System.Windows.Markup.IComponentConnector, System.Windows.Markup.IStyleConnector {
+ public sealed partial class MainWindow2 : MetroWindow {
 
   //Load the team libraries and fill the library list
   void LoadLibraries()

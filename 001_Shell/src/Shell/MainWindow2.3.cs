@@ -14,7 +14,7 @@ using Allanex.Client.Properties;
 
 namespace Shell
 {
-	public sealed partial class MainWindow2 : MetroWindow, IComponentConnector, IStyleConnector
+	public sealed partial class MainWindow2 : MetroWindow
 	{
 		private async Task RefreshAccountAndSharedLibsAsync()
 		{

@@ -13,7 +13,7 @@ using ProtoBuf;
 namespace Shell
 {
 
-    public sealed partial class MainWindow2 : MetroWindow, System.Windows.Markup.IComponentConnector, System.Windows.Markup.IStyleConnector
+    public sealed partial class MainWindow2 : MetroWindow
     {
         /// <summary>
         /// Applies one queued action. It returns true once the action has been attempted, even when

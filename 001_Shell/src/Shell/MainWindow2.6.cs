@@ -19,7 +19,7 @@ using ProtoBuf;
 
 namespace Shell
 {
-    public sealed partial class MainWindow2 : MetroWindow, IComponentConnector, IStyleConnector
+    public sealed partial class MainWindow2 : MetroWindow
     {
         private partial struct LoadSettingsStateMachine : IAsyncStateMachine
         {
@@ -943,7 +943,7 @@ namespace Shell
 
             public MainWindow2 Owner;
 
-            private ListItemInfo Dialog;
+            private LibraryEntry Dialog;
 
             private TaskAwaiter<MessageDialogResult> ResultAwaiter;
 

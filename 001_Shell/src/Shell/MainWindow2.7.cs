@@ -22,7 +22,7 @@ using Allanex.Client.Properties;
 
 namespace Shell
 {
-	public sealed partial class MainWindow2 : MetroWindow, IComponentConnector, IStyleConnector
+	public sealed partial class MainWindow2 : MetroWindow
 	{
 		private sealed class DocumentSearchResult
 		{
@@ -527,6 +527,13 @@ namespace Shell
 			}
 		}
 
+		private sealed class ResultItemContext
+		{
+			public LibTools.ResultItem Item;
+
+			public MainWindow2 Window;
+		}
+
 		private sealed class KeywordUpdateClosure
 		{
 			public string Key;
@@ -539,7 +546,7 @@ namespace Shell
 				// Otherwise the stored metadata is shown along with the button.
 				if (string.IsNullOrEmpty(Context.Item.MetaData))
 				{
-					Context.Window.UpdateKeywords(Key, Context.Item.LibraryName, Context.Item.path, Context.Window.keywordCancellation.Token, true);
+					Context.Window.UpdateKeywords(Key, Context.Item.LibraryName, Context.Item.path, Context.Window.documentCancellation.Token, true);
 					Context.Window.ViewModel.iAllanexShowKeywordUpdateButton = false;
 					return;
 				}
@@ -549,7 +556,7 @@ namespace Shell
 
 			internal void ReloadDocument()
 			{
-				Context.Window.LoadDocumentContent(Context.Item.path, Key, Context.Window.keywordCancellation.Token);
+				Context.Window.LoadDocumentContent(Context.Item.path, Key, Context.Window.documentCancellation.Token);
 			}
 		}
 
@@ -729,26 +736,6 @@ namespace Shell
 				// ref, so the search can advance it.
 				Results = LibTools.SearchMLT2(Query, Tags, (MaxResults == 0) ? Settings.Default.MaxSearchResults : MaxResults, ref Cursor, Scope, false, false, -99);
 			}
-		}
-
-		[StructLayout(LayoutKind.Auto)]
-		private partial struct DeferredSearchState : IAsyncStateMachine
-		{
-			public int State;
-
-			public AsyncVoidMethodBuilder Builder;
-
-			public MainWindow2 Owner;
-
-			private string pendingAction;
-
-			private bool isRefresh;
-
-			private List<string> names;
-
-			private TaskAwaiter<bool> boolAwaiter;
-
-			private TaskAwaiter voidAwaiter;
 		}
 	}
 }

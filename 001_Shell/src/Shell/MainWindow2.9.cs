@@ -1,7 +1,7 @@
 using MahApps.Metro.Controls;
 using MahApps.Metro.Controls.Dialogs;
 using Allanex.Client;
-using Allanex.Client.SelraNix;
+using static Allanex.Client.SelraNix;
 using Allanex.Indexing;
 using System;
 using System.Collections.Generic;
@@ -940,6 +940,69 @@ namespace Shell
 				AsyncTaskMethodBuilder t = stateMachine.Builder;
 				t.Start(ref stateMachine);
 				return stateMachine.Builder.Task;
+			}
+		}
+
+		[StructLayout(LayoutKind.Auto)]
+		private struct LoginStateMachine : IAsyncStateMachine
+		{
+			public int State;
+
+			public AsyncTaskMethodBuilder Builder;
+
+			public DeferredAction Context;
+
+			private TaskAwaiter<LoginDialogData> awaiter;
+
+			/// <summary>
+			/// Asks again for the archive password. The answer is left in Context.Message; a
+			/// cancelled dialog leaves it empty.
+			/// </summary>
+			void IAsyncStateMachine.MoveNext()
+			{
+				try
+				{
+					TaskAwaiter<LoginDialogData> loginAwaiter;
+					if (State != 0)
+					{
+						loginAwaiter = DialogManager.ShowLoginAsync((MetroWindow)Context.Payload.Context.OwnerWindow, StringDecoder.GetString(-694679667), StringDecoder.GetString(-694679633), new LoginDialogSettings
+						{
+							ColorScheme = MetroDialogColorScheme.Accented,
+							AffirmativeButtonText = StringDecoder.GetString(-694679729),
+							ShouldHideUsername = true,
+							EnablePasswordPreview = true
+						}).GetAwaiter();
+						if (!loginAwaiter.IsCompleted)
+						{
+							State = 0;
+							awaiter = loginAwaiter;
+							Builder.AwaitUnsafeOnCompleted(ref loginAwaiter, ref this);
+							return;
+						}
+					}
+					else
+					{
+						loginAwaiter = awaiter;
+						awaiter = default(TaskAwaiter<LoginDialogData>);
+						State = -1;
+					}
+					LoginDialogData loginDialogData = loginAwaiter.GetResult();
+					Context.Message = (loginDialogData == null) ? string.Empty : loginDialogData.Password;
+				}
+				catch (Exception exception)
+				{
+					State = -2;
+					Builder.SetException(exception);
+					return;
+				}
+				State = -2;
+				Builder.SetResult();
+			}
+
+			[DebuggerHidden]
+			void IAsyncStateMachine.SetStateMachine(IAsyncStateMachine stateMachine)
+			{
+				Builder.SetStateMachine(stateMachine);
 			}
 		}
 	}

@@ -18,7 +18,7 @@ using Allanex.Indexing;
 
 namespace Shell
 {
-	public sealed partial class MainWindow2 : MetroWindow, IComponentConnector, IStyleConnector
+	public sealed partial class MainWindow2 : MetroWindow
 	{
 		private async void OnAddLibraryClick(object sender, RoutedEventArgs e)
 		{
