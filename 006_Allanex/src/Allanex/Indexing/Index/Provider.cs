@@ -21,10 +21,10 @@ namespace Allanex.Indexing.Index
         public string startDirectory = string.Empty;                                // Name of directory to catalog   
         public List<string> scanDirectories = new List<string>();
         /// <summary>
-        /// The parameters for indexing. Separate patterns with a semi-colon (;) character. The asteriks (*) wildcard is allowed.
+        /// The parameters for indexing: regular expressions the providers match file names against.
         /// </summary>
-        public string IncludeNamePattern = "*.off;*.txt;*.doc;*.docx;*.xls;*.ppt;*.htm;*.html;*.rtf;*.odt;*.pdf;*.tif;*.bmp;*.png;*.jpg;*.gif;*.jpeg;*.ico";
-        public string ExcludeNamePattern = "Newsletter;site-packages";
+        public string IncludeNamePattern = @"\.(off|txt|doc|docx|xls|ppt|htm|html|rtf|odt|pdf|tif|bmp|png|jpg|gif|jpeg|ico)$";
+        public string ExcludeNamePattern = "Newsletter|site-packages";
         public List<string> SpecialIncludeFolder = new List<string>();
         public List<string> SpecialExcludeFolder = new List<string>();
 
