@@ -558,7 +558,10 @@ namespace Allanex.Client
                         _computer.Children.Add(computeritem);
                         // search dictionary
                         _computerDictionary.Add(i.RootDirectory.FullName, computeritem);
-
+                        // Each drive is watched, so folders made, removed or renamed on it reach the tree.
+                        DirectoryWatcher watcher = new DirectoryWatcher(i.RootDirectory.FullName);
+                        watcher.DirectoryChanged += OnDirectoryChange;
+                        _watchers.Add(watcher);
 
                     },
                     r =>
@@ -568,6 +571,11 @@ namespace Allanex.Client
                         var drive = r.Item as DriveInfo;
                         // Only the drive's own key is removed here.
                         if (drive != null) _computerDictionary.Remove(drive.RootDirectory.FullName);
+                        if (drive != null) foreach (DirectoryWatcher watcher in _watchers.Where(w => w.Path == drive.RootDirectory.FullName).ToList())
+                        {
+                            watcher.Dispose();
+                            _watchers.Remove(watcher);
+                        }
                     });
             }
 
