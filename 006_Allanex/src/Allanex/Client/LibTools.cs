@@ -307,7 +307,6 @@ namespace Allanex.Client
                         // not a library description
                     }
                 }
-                AvailableLibsUpdate = false;
             }
         }
 
