@@ -184,5 +184,24 @@ namespace Allanex.Tests
                 Assert.Empty(IndexTools.NamesOfIndexingLibs);
             }
         }
+
+        [Fact]
+        public void ARunAfterAnInterruptSkipsTheFoldersAlreadyFinished()
+        {
+            using (TempLibraries libs = new TempLibraries())
+            {
+                libs.Write(Path.Combine("docs", "done"), "a.txt", "Finished folder.");
+                libs.Write(Path.Combine("docs", "open"), "b.txt", "Open folder.");
+                libs.Register("Lib", "docs");
+                // the directory cache as the shell saves it when a run was interrupted
+                Index.DirsCache cache = new Index.DirsCache();
+                cache.FinishedDir.TryAdd(Path.Combine(libs.Root, "docs", "done"), 1);
+                using (FileStream stream = File.Create(Path.Combine(libs.IndexFolder, "Lib.ngx")))
+                    ProtoBuf.Serializer.Serialize(stream, cache);
+
+                Assert.Equal(1, libs.Index("Lib").IndexingIndex.documentsAdded);
+                Assert.Equal("b.txt", Assert.Single(libs.Search("folder", "Lib")).File);
+            }
+        }
     }
 }
