@@ -18,13 +18,13 @@ namespace Shell
 		private async Task SyncPediaAsync(AllanexPedia pedia, bool suppressMessages)
 		{
 			// Holding this lock for the whole method means only one sync runs at a time, so the
-			// cached shared-list set in aox is never refilled by two syncs at once.
-			using (await aov.LockAsync())
+			// cached shared-list set in sharedPediaLists is never refilled by two syncs at once.
+			using (await sharedListLock.LockAsync())
 			{
 				ListQueryContext queryContext = new ListQueryContext();
 				// The shared-list set is fetched only when the cache is null or empty. A failed
 				// fetch leaves it null, so the next sync tries again.
-				if (aox == null || aox.Count == 0)
+				if (sharedPediaLists == null || sharedPediaLists.Count == 0)
 				{
 					if (!Utils.isOnline)
 					{
@@ -47,17 +47,17 @@ namespace Shell
 						System.Windows.MessageBox.Show(StringDecoder.GetString(-694668994));
 						return;
 					}
-					if (aox != null)
+					if (sharedPediaLists != null)
 					{
-						aox.Clear();
+						sharedPediaLists.Clear();
 					}
 					try
 					{
-						aox = await SelraNix.GetSharedAllanexPediaListsR(ownerName);
+						sharedPediaLists = await SelraNix.GetSharedAllanexPediaListsR(ownerName);
 					}
 					catch
 					{
-						aox = null;
+						sharedPediaLists = null;
 					}
 				}
 				queryContext.PediaName = pedia.Name;
@@ -70,9 +70,9 @@ namespace Shell
 				{
 					try
 					{
-						if (aox != null)
+						if (sharedPediaLists != null)
 						{
-							allanexPediaListR = aox.SingleOrDefault(queryContext.MatchesPedia);
+							allanexPediaListR = sharedPediaLists.SingleOrDefault(queryContext.MatchesPedia);
 						}
 					}
 					catch
@@ -88,9 +88,9 @@ namespace Shell
 							return entry.Trim();
 						})
 							.ToList();
-						// Changes to a pedia happen under ViewModel.aax, which every other writer
+						// Changes to a pedia happen under ViewModel.nogglepediaLock, which every other writer
 						// of these lists also locks.
-						lock (ViewModel.aax)
+						lock (ViewModel.nogglepediaLock)
 						{
 							pedia.SharedWith = list;
 						}
@@ -112,7 +112,7 @@ namespace Shell
 						list3.Add(current);
 					}
 				}
-				lock (ViewModel.aax)
+				lock (ViewModel.nogglepediaLock)
 				{
 					foreach (ResultItem current2 in list3)
 					{
@@ -141,7 +141,7 @@ namespace Shell
 								{
 									continue;
 								}
-								lock (ViewModel.aax)
+								lock (ViewModel.nogglepediaLock)
 								{
 									pedia.NogglepediaList.Add(current3);
 								}
@@ -176,7 +176,7 @@ namespace Shell
 							// The file name includes the owner, so the old file is deleted before
 							// the owner changes. The path is then rebuilt and the pedia is saved
 							// under the current user's name.
-							string path = Path.Combine(apd, pedia.Owner + StringDecoder.GetString(-694673226) + pedia.Name + StringDecoder.GetString(-694673218));
+							string path = Path.Combine(pediaFolderPath, pedia.Owner + StringDecoder.GetString(-694673226) + pedia.Name + StringDecoder.GetString(-694673218));
 							try
 							{
 								File.Delete(path);
@@ -184,13 +184,13 @@ namespace Shell
 							catch
 							{
 							}
-							lock (ViewModel.aax)
+							lock (ViewModel.nogglepediaLock)
 							{
 								pedia.IsShared = false;
 								pedia.Owner = ownerName;
 								pedia.SharedWith.Clear();
 							}
-							path = Path.Combine(apd, pedia.Owner + StringDecoder.GetString(-694673226) + pedia.Name + StringDecoder.GetString(-694673218));
+							path = Path.Combine(pediaFolderPath, pedia.Owner + StringDecoder.GetString(-694673226) + pedia.Name + StringDecoder.GetString(-694673218));
 							using (FileStream fileStream = File.Create(path))
 							{
 								Serializer.Serialize(fileStream, pedia);
@@ -212,7 +212,7 @@ namespace Shell
 					}
 					else
 					{
-						string path2 = Path.Combine(apd, pedia.Owner + StringDecoder.GetString(-694673226) + pedia.Name + StringDecoder.GetString(-694673218));
+						string path2 = Path.Combine(pediaFolderPath, pedia.Owner + StringDecoder.GetString(-694673226) + pedia.Name + StringDecoder.GetString(-694673218));
 						try
 						{
 							File.Delete(path2);
@@ -220,13 +220,13 @@ namespace Shell
 						catch
 						{
 						}
-						lock (ViewModel.aax)
+						lock (ViewModel.nogglepediaLock)
 						{
 							pedia.IsShared = false;
 							pedia.Owner = ownerName;
 							pedia.SharedWith.Clear();
 						}
-						path2 = Path.Combine(apd, pedia.Owner + StringDecoder.GetString(-694673226) + pedia.Name + StringDecoder.GetString(-694673218));
+						path2 = Path.Combine(pediaFolderPath, pedia.Owner + StringDecoder.GetString(-694673226) + pedia.Name + StringDecoder.GetString(-694673218));
 						using (FileStream fileStream2 = File.Create(path2))
 						{
 							Serializer.Serialize(fileStream2, pedia);
@@ -294,7 +294,7 @@ namespace Shell
 							return entry.Trim();
 						})
 							.ToList();
-						lock (ViewModel.aax)
+						lock (ViewModel.nogglepediaLock)
 						{
 							allanexPedia.SharedWith = list;
 						}

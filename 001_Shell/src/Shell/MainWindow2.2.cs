@@ -19,7 +19,7 @@ namespace Shell
   //Load the team libraries and fill the library list
   void LoadLibraries()
   {
-   LibTools.LoadAvailableTeamLibraries(global::Allanex.Client.Properties.Settings.Default.IndexFolder, global::Allanex.Client.Properties.Settings.Default.AllanexAccountEMail);
+   LibTools.LoadAvailableTeamLibraries(global::Allanex.Client.Properties.Settings.Default.IndexFolder, Utils.DecryptStringElsaNex(global::Allanex.Client.Properties.Settings.Default.AllanexAccountEMail));
    // The library list is bound to the UI, so it is filled on the dispatcher thread.
    Dispatcher.Invoke(new System.Action(RefreshLibraryList));
   }
@@ -89,7 +89,7 @@ namespace Shell
 
   async Task InitializeAsync2()
   {
-   await InitializeAsync();
+   await ApplyIndexMapAsync();
   }
 
   void UpdateResultItems() {
@@ -209,7 +209,7 @@ namespace Shell
    // Pending jobs restart the indexer unless it is waiting for all indexers to end.
    if (MainWindow2.GetIndexingQueue().HasPendingJobs() && !IndexTools.GetStatus_WaitUntilAllIndexersEnded())
    {
-    MainWindow2.Instance.ShowBusyMessage("Waiting...");
+    MainWindow2.Instance.SetStatus("Waiting...");
     AllanexBackend.AllanexProtocol.Add("[L]  Single Indexer holded, restart indexer.");
     LibTools.RestartIndexingServices(0, global::Allanex.Client.Properties.Settings.Default.IndexFolder, false);
    } else
@@ -230,7 +230,7 @@ namespace Shell
     return;
 
    var entry = (global::LibraryEntry)((ListBoxItem)dependObj).Content;
-   await IsLibAvailableAsync(entry.Name, false);
+   await LoadLibraryAsync(entry.Name);
   }
 
   //Open selected allanex map
@@ -260,7 +260,7 @@ namespace Shell
     HideSidePanel();
    }
    ViewModel.IsWebWindowVisible = true;
-   MainWindow2.documentBrowser.Navigate("about:blank");
+   infoBrowser.Navigate("about:blank");
    // The "<New>" entry downloads a map instead of importing one and leaves the current selection
    // unchanged.
    if (mapItem.Name == "<New>")
@@ -288,7 +288,76 @@ namespace Shell
    if (ViewModel.SelectedDocListViewItem == null)
     return;
 
-   await OpenDocumentAsync(ViewModel.SelectedDocListViewItem);
+   await OpenLibraryItemAsync(ViewModel.SelectedDocListViewItem, false);
+  }
+
+  private sealed class IndexingContext
+  {
+   public IndexTools.IndexingEventArgs indexingArgs;
+
+   internal bool MatchesLibName(LibTools.LibInfo lib)
+   {
+    return lib.LibName == indexingArgs.IndexingIndex._activeLib.LibName;
+   }
+
+   internal bool MatchesInternalLib(LibTools.LibInfo lib)
+   {
+    return lib.isInternal && lib.LibName == indexingArgs.IndexingIndex._activeLib.LibName;
+   }
+  }
+
+  /// <summary>
+  /// Shows a library's document count and whether it is still being indexed in the library list.
+  /// </summary>
+  void UpdateLibraryState(LibTools.LibInfo lib, bool refreshList)
+  {
+   Dispatcher.Invoke(delegate
+   {
+    foreach (global::LibraryEntry entry in ViewModel.Libraries.Where(o => o.Name == lib.LibName))
+    {
+     entry.NumDocs = lib.NumDocs;
+     entry.IsIndexBuilding = IndexTools.NamesOfIndexingLibs.ContainsKey(lib.LibName);
+    }
+    if (refreshList)
+    {
+     libraryListBox.Items.Refresh();
+    }
+   });
+  }
+
+  //Indexer messages go to the indexer report
+  void OnFileIndexed(object sender, IndexTools.FileCustomEventArgs e)
+  {
+   lock (ViewModel.indexingMessagesLock)
+   {
+    ViewModel.IndexingMessages.Add(e.Message);
+   }
+  }
+
+  static IndexingQueue GetIndexingQueue()
+  {
+   return new IndexingQueue();
+  }
+
+  /// <summary>
+  /// The libraries of this account whose index was left unfinished and that no indexer works on.
+  /// </summary>
+  sealed class IndexingQueue
+  {
+   internal bool HasPendingJobs()
+   {
+    return LibTools.AvailableLibs.Concat(LibTools.AvailableLibsTeam).ToList().Any(lib => lib.isInternal && !string.IsNullOrEmpty(lib.JobStatus) && !IndexTools.NamesOfIndexingLibs.ContainsKey(lib.LibName));
+   }
+  }
+
+  void CheckForUpdate()
+  {
+   ViewModel.AllanexNetworkStatus = "Online";
+  }
+
+  void ShowNetworkUnavailable()
+  {
+   ViewModel.AllanexNetworkStatus = "Offline";
   }
  }
 }

@@ -59,14 +59,6 @@ namespace Shell
 			await Application.Current.Dispatcher.InvokeAsync<Task>(refresher.RefreshAsync);
 		}
 
-		/// <summary>
-		/// This is async void, so callers cannot await it or observe its exceptions.
-		/// </summary>
-		private static async void RunNetworkServiceTask()
-		{
-			await NetworkService.ExecuteAsync(StringDecoder.GetString(-694675927), false);
-		}
-
 		private async void DeletePediaItemButton_Click(object sender, RoutedEventArgs e)
 		{
 			DependencyObject original = (DependencyObject)e.OriginalSource;
@@ -100,7 +92,7 @@ namespace Shell
 			}
 			// The collection is guarded by NogglepediaLock and must only be changed while holding
 			// it.
-			lock (ViewModel.NogglepediaLock)
+			lock (ViewModel.nogglepediaLock)
 			{
 				ViewModel.Nogglepedia.Remove(resultItem);
 			}
@@ -117,7 +109,7 @@ namespace Shell
 				PediaNetworkQueue.Enqueue(item);
 				if (Utils.isOnline)
 				{
-					await ConfirmCloseAsync(false);
+					await FlushNetworkQueueAsync(false);
 				}
 			}
 		}
@@ -255,6 +247,73 @@ namespace Shell
 			ViewModel.StatusInfo = StringDecoder.GetString(-694676632);
 			ViewModel.Show_FlyoutStatus = false;
 			return true;
+		}
+
+		private sealed class SharedLibsRefresher
+		{
+			public MainWindow2 owner;
+
+			public List<sharedlibinfoR> libraries;
+
+			/// <summary>
+			/// Fills the list of libraries others share with this account.
+			/// </summary>
+			internal Task RefreshAsync()
+			{
+				owner.ViewModel.SharedLibraries.Clear();
+				foreach (sharedlibinfoR library in libraries ?? new List<sharedlibinfoR>())
+				{
+					owner.ViewModel.SharedLibraries.Add(library);
+				}
+				owner.ViewModel.Expanded_SharedLibsListBox = owner.ViewModel.SharedLibraries.Count > 0;
+				return Task.CompletedTask;
+			}
+		}
+
+		private void ShowOfflineStatus()
+		{
+			ViewModel.AllanexNetworkStatus = "Offline";
+		}
+
+		private void ShowInvalidSessionStatus()
+		{
+			ViewModel.AccountInfoText = StringDecoder.GetString(-694680814);
+		}
+
+		private void ShowTimedRoleStatus()
+		{
+			ShowBasicRoleStatus();
+			ViewModel.AccountInfoText = ViewModel.AccountInfoText + Environment.NewLine + StringDecoder.GetString(-694681470) + (SelraNix.SessionInfo.roleValidUntil.Value - DateTime.Now).TotalDays.ToString(StringDecoder.GetString(-694681452)) + StringDecoder.GetString(-694681409) + SelraNix.SessionInfo.roleValidUntil.Value.ToShortDateString() + StringDecoder.GetString(-694681425);
+		}
+
+		private void ShowHigherRoleStatus()
+		{
+			ShowBasicRoleStatus();
+		}
+
+		private void ShowBasicRoleStatus()
+		{
+			ViewModel.AccountInfoText = StringDecoder.GetString(-694681402) + Environment.NewLine + StringDecoder.GetString(-694681346) + SelraNix.SessionInfo.role_allanex;
+		}
+
+		private void SetControlsEnabled(bool enabled)
+		{
+			libraryListBox.IsEnabled = enabled;
+			sharedLibraryList.IsEnabled = enabled;
+		}
+
+		private sealed class DownloadMonitor
+		{
+			public LibDownloadContext Context;
+
+			public long FileSize;
+
+			public string FileSizeText;
+
+			internal Task TrackProgressAsync()
+			{
+				return Context.OwnerWindow.WaitForDED(Context.ArchivePath, Context.PediaName, FileSize, FileSizeText);
+			}
 		}
 	}
 }

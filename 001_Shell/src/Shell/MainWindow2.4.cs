@@ -33,7 +33,7 @@ namespace Shell
                     }
                     return true;
                 case actionType.UPLOADPEDIA:
-                    bool pediaDownloaded = await DownloadSharedPediaAsync(queueItem.PediaName, queueItem.PediaOwner);
+                    bool pediaDownloaded = await SyncPediaSharingAsync(queueItem.PediaName, queueItem.PediaOwner);
                     if (!pediaDownloaded)
                     {
                         MessageBox.Show(StringDecoder.GetString(-694671335) + queueItem.PediaName + StringDecoder.GetString(-694671287) + queueItem.PediaOwner);
@@ -46,7 +46,7 @@ namespace Shell
                     // case count as the same owner.
                     if (!string.Equals(MainWindow2.ownerName, queueItem.PediaOwner, StringComparison.InvariantCultureIgnoreCase))
                     {
-                        pediaReadyForDelete = await EnsureSharedPediaAsync(queueItem);
+                        pediaReadyForDelete = await CheckShareAcceptedAsync(queueItem);
                     }
 
                     if (pediaReadyForDelete)
@@ -70,7 +70,7 @@ namespace Shell
                         // be ensured before the insert.
                         if (!string.Equals(MainWindow2.ownerName, queueItem.PediaOwner, StringComparison.InvariantCultureIgnoreCase))
                         {
-                            pediaReadyForInsert = await EnsureSharedPediaAsync(queueItem);
+                            pediaReadyForInsert = await CheckShareAcceptedAsync(queueItem);
                         }
 
                         if (pediaReadyForInsert)
@@ -208,7 +208,7 @@ namespace Shell
             // A double click with no selection does nothing.
             if (ViewModel.SelectedDocListViewItem != null)
             {
-                await OpenDocumentAsync(ViewModel.SelectedDocListViewItem, true);
+                await OpenLibraryItemAsync(ViewModel.SelectedDocListViewItem, true);
             }
         }
 
@@ -216,7 +216,7 @@ namespace Shell
         {
             if (AppFlags.IsLoggedIn)
             {
-                string accountInfo = await GetAccountInfoAsync(StringDecoder.GetString(-694649586), StringDecoder.GetString(-694650150));
+                string accountInfo = await RequestTrialAsync(StringDecoder.GetString(-694649586), StringDecoder.GetString(-694650150));
                 // An empty result leaves the previously shown account text in place.
                 if (!string.IsNullOrEmpty(accountInfo))
                 {
@@ -251,7 +251,7 @@ namespace Shell
 
             ViewModel.FlyoutStatusInfo = StringDecoder.GetString(-694675640);
 
-            SelraNix.SetAllanexCredidentials(Allanex.Client.Utils.DecryptStringElsaNex(Allanex.Client.Properties.Settings.Default.AllanexAccountEMail), Allanex.Client.Utils.DecryptStringElsaNex(Allanex.Client.Properties.Settings.Default.AllanexAccountEMail));
+            SelraNix.SetAllanexCredidentials(Allanex.Client.Utils.DecryptStringElsaNex(Allanex.Client.Properties.Settings.Default.AllanexAccountEMail), Allanex.Client.Utils.DecryptStringElsaNex(Allanex.Client.Properties.Settings.Default.AllanexAccountPW));
 
             var sessionValid = await SelraNix.GetValidSessionAsync();
             if (!sessionValid)
@@ -306,6 +306,18 @@ namespace Shell
             await EMailAPI.InfoEMail(recipients, messageBody, messageSubject, true);
 
             return true;
+        }
+
+        /// <summary>
+        /// The addresses of the local contact list, one a line.
+        /// </summary>
+        private static IEnumerable<string> GetContactEmails(string path)
+        {
+            if (string.IsNullOrEmpty(path) || !File.Exists(path))
+            {
+                return new List<string>();
+            }
+            return File.ReadAllLines(path).Select(line => line.Trim().ToLowerInvariant()).Where(line => line.Length > 0).ToList();
         }
     }
 }

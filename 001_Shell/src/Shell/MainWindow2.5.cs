@@ -53,13 +53,13 @@ namespace Shell
 			if (!updated)
 			{
 				MessageBox.Show(StringDecoder.GetString(-694670199));
-				lock (ViewModel.PediaLock)
+				lock (ViewModel.nogglepediaLock)
 				{
 					ViewModel.SelectedAllanexPedia.IsShared = false;
 				}
 				return false;
 			}
-			lock (ViewModel.PediaLock)
+			lock (ViewModel.nogglepediaLock)
 			{
 				ViewModel.SelectedAllanexPedia.IsShared = true;
 			}
@@ -90,7 +90,7 @@ namespace Shell
 							itemsToRemove.Add(item);
 						}
 					}
-					lock (ViewModel.PediaLock)
+					lock (ViewModel.nogglepediaLock)
 					{
 						foreach (LibTools.ResultItem item in itemsToRemove)
 						{
@@ -147,7 +147,7 @@ namespace Shell
 		private async Task<bool> FlushNetworkQueueAsync(bool silent)
 		{
 			// An empty queue counts as success without any network check.
-			if (networkQueue.IsEmpty)
+			if (PediaNetworkQueue.IsEmpty)
 			{
 				return true;
 			}
@@ -155,7 +155,7 @@ namespace Shell
 			{
 				return false;
 			}
-			bool connected = await EnsureOnlineAsync(2, silent);
+			bool connected = await IsLibAvailableAsync(2, silent);
 			if (!connected)
 			{
 				if (!silent)
@@ -166,13 +166,13 @@ namespace Shell
 			}
 			AllanexPediaNetworkQueueItem queueItem;
 			// Items are sent one after another, each awaited before the next is dequeued.
-			while (networkQueue.TryDequeue(out queueItem))
+			while (PediaNetworkQueue.TryDequeue(out queueItem))
 			{
-				await ProcessQueueItemAsync(queueItem);
+				await ProcessNetworkQueueItemAsync(queueItem);
 			}
 			// The queue file is deleted only if nothing was queued meanwhile; a failed delete is
 			// ignored.
-			if (networkQueue.IsEmpty)
+			if (PediaNetworkQueue.IsEmpty)
 			{
 				string queueFile = DataFolder + StringDecoder.GetString(-694671084);
 				if (File.Exists(queueFile))
@@ -250,7 +250,7 @@ namespace Shell
 				context.Limit = 99999;
 			}
 			SearchResults.Clear();
-			selectedResult = null;
+			SelectedResult = null;
 			UpdateFilterCounts();
 			context.Results = new List<LibTools.ResultItem>();
 			int hitCount = 0;
@@ -262,7 +262,7 @@ namespace Shell
 			}
 			else
 			{
-				bool loggedIn = await EnsureLoggedInAsync(1, false);
+				bool loggedIn = await IsLibAvailableAsync(1, false);
 				if (!loggedIn)
 				{
 					return;
@@ -290,17 +290,17 @@ namespace Shell
 				}
 				string libraryName = context.Terms[0];
 				int maxResults = Allanex.Client.Properties.Settings.Default.ManagedMaxSearchResults;
-				context.Results = await SearchManagedLibraryAsync(libraryName, context.Query, maxResults);
+				context.Results = await SearchJournalArticlesAsync(context.Query, libraryName, maxResults);
 				AppFlags.IsManagedResult = true;
 				SearchResults.AddRange(context.Results);
 				// The offset shown in the status line is the number of results loaded.
 				context.ResultOffset = SearchResults.Count;
-				hitCount = managedHitCount;
+				hitCount = foundArticleHits;
 			}
-			lock (ViewModel.ResultsLock)
+			lock (ViewModel.resultItemsLock)
 			{
 				ViewModel.Resultitemscol.ClearItems();
-				ViewModel.Resultitemscol.AddItems(context.Results);
+				ViewModel.Resultitemscol.AddRange(context.Results);
 			}
 			string moreHitsInfo = string.Empty;
 			if (LibTools.CentralresulthitsCount() > LibTools._hits.Count)
@@ -320,6 +320,46 @@ namespace Shell
 			public string DecompressedKeywords;
 
 			public KeywordLoadContext Context;
+		}
+
+		private sealed class PediaMatcher2
+		{
+			public string Name;
+
+			public string Owner;
+
+			internal bool Matches(AllanexPedia pedia)
+			{
+				return pedia.Name == Name && pedia.Owner == Owner;
+			}
+		}
+
+		private sealed class SearchContext
+		{
+			public MainWindow2 Window;
+
+			public string Query;
+
+			public List<string> Terms;
+
+			public long ResultOffset;
+
+			public long ResultTotal;
+
+			public int Limit;
+
+			public List<LibTools.ResultItem> Results;
+
+			/// <summary>
+			/// Searches the library folders in Terms; ResultTotal gets the milliseconds taken and
+			/// ResultOffset the number of results loaded.
+			/// </summary>
+			internal void RunSearch()
+			{
+				Results = LibTools.SearchMLT2(Query, Terms, Limit, ref ResultTotal, string.Empty, false, false, -99);
+				Window.SearchResults.AddRange(Results);
+				ResultOffset = Results.Count;
+			}
 		}
 	}
 }

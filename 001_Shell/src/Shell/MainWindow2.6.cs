@@ -23,6 +23,16 @@ namespace Shell
     {
         private partial struct LoadSettingsStateMachine : IAsyncStateMachine
         {
+            public int State;
+
+            public AsyncTaskMethodBuilder Builder;
+
+            public MainWindow2 Owner;
+
+            private LibraryViewState Job;
+
+            private TaskAwaiter Awaiter;
+
             /// <summary>
             /// State is -1 while running, 0 while waiting at the await, and -2 once finished.
             /// Exceptions go to the builder instead of escaping MoveNext.
@@ -65,11 +75,11 @@ namespace Shell
                     awaiter.GetResult();
                     Owner.SearchResults.AddRange(Job.Results);
                     // The lock on aau is held while adding the items, one call each.
-                    lock (Owner.ViewModel.aau)
+                    lock (Owner.ViewModel.resultItemsLock)
                     {
                         foreach (LibTools.ResultItem item in Job.Results)
                         {
-                            Owner.ViewModel.Resultitemscol.cwx(item);
+                            Owner.ViewModel.Resultitemscol.Add(item);
                         }
                     }
                     filterInfo = string.Empty;
@@ -77,12 +87,12 @@ namespace Shell
                     // With zero it stays empty and the rest of the status is still set.
                     if (Job.TotalCount > 0L)
                     {
-                        filterInfo = StringLookup.GetString(-694677181) + Job.TotalCount.ToString() + StringLookup.GetString(-694677173);
+                        filterInfo = StringDecoder.GetString(-694677181) + Job.TotalCount.ToString() + StringDecoder.GetString(-694677173);
                     }
 
                     int maxDoc = IndexTools.MainIndexSearcherMaxDoc();
-                    Owner.ViewModel.StatusInfo = string.Concat(maxDoc.ToString(), StringLookup.GetString(-694677146), LibTools._hits.Count,
-                        StringLookup.GetString(-694677231), filterInfo);
+                    Owner.ViewModel.StatusInfo = string.Concat(maxDoc.ToString(), StringDecoder.GetString(-694677146), LibTools._hits.Count,
+                        StringDecoder.GetString(-694677231), filterInfo);
                 }
                 catch (Exception ex)
                 {
@@ -130,7 +140,7 @@ namespace Shell
                         {
                             if (!LicenseCheck.IsLicensed())
                             {
-                                Process.Start(StringLookup.GetString(-694632104), DataFolder + StringLookup.GetString(-694632114));
+                                Process.Start(StringDecoder.GetString(-694632104), DataFolder + StringDecoder.GetString(-694632114));
                             }
                         }
 
@@ -152,14 +162,14 @@ namespace Shell
                     // If the awaited task faulted, GetResult rethrows here. Nothing below runs
                     // then, including saving and Shutdown.
                     awaiter.GetResult();
-                    queuePath = DataFolder + StringLookup.GetString(-694671084);
+                    queuePath = DataFolder + StringDecoder.GetString(-694671084);
                     // The queue file is written only when items are pending. An empty queue
                     // deletes any existing file, so the file never holds items that are no longer
                     // queued. A failed delete is ignored and exit continues.
-                    if (aou.Count > 0)
+                    if (PediaNetworkQueue.Count > 0)
                     {
                         AllanexPediaNetworkQueueArray queueArray = new AllanexPediaNetworkQueueArray();
-                        queueArray.Qlist = aou.ToArray();
+                        queueArray.Qlist = PediaNetworkQueue.ToArray();
                         using (FileStream stream = File.Create(queuePath))
                         {
                             Serializer.Serialize(stream, queueArray);
@@ -179,7 +189,7 @@ namespace Shell
                     Owner.SaveSelectedLibraries();
                     try
                     {
-                        DirectoryInfo directory = new DirectoryInfo(StringLookup.GetString(-694632090));
+                        DirectoryInfo directory = new DirectoryInfo(StringDecoder.GetString(-694632090));
                         // Each file is deleted on its own, so one locked file does not stop the
                         // rest. The outer catch covers a missing directory, since GetFiles then
                         // throws.
@@ -272,7 +282,7 @@ namespace Shell
                         TaskAwaiter awaiter;
                         if (state != 0)
                         {
-                            awaiter = Owner.axn(Owner.ViewModel.SelectedDocListViewItem, false).GetAwaiter();
+                            awaiter = Owner.OpenLibraryItemAsync(Owner.ViewModel.SelectedDocListViewItem, false).GetAwaiter();
                             if (!awaiter.IsCompleted)
                             {
                                 this.State = 0;
@@ -330,13 +340,13 @@ namespace Shell
                         if (state != 0)
                         {
                             Owner.app.Clear();
-                            Owner.app = Owner.ReadStopWords(Owner.czq());
+                            Owner.app = Owner.ReadStopWords(Owner.GetStopWordsConfigPath());
                             Owner.StopWordList.Clear();
-                            Owner.StopWordList = Owner.ReadLinesSafe(Owner.czq());
+                            Owner.StopWordList = Owner.ReadLinesSafe(Owner.GetStopWordsConfigPath());
                             // Remove drops only the first matching line and does nothing if the
                             // line is absent.
-                            Owner.StopWordList.Remove(StringLookup.GetString(-694649504));
-                            Owner.StopWordList.Remove(StringLookup.GetString(-694649574));
+                            Owner.StopWordList.Remove(StringDecoder.GetString(-694649504));
+                            Owner.StopWordList.Remove(StringDecoder.GetString(-694649574));
                             // The last app.Count lines of the file are dropped from StopWordList.
                             // With 12 lines left after the two removals and 3 entries in app,
                             // indices 9 to 11 go. If app has more entries than the list,
@@ -362,11 +372,11 @@ namespace Shell
                         }
                         awaiter.GetResult();
                         Owner.apr.Clear();
-                        Owner.apr = Owner.ReadStopLabels(Owner.czn());
+                        Owner.apr = Owner.ReadStopLabels(Owner.GetStopLabelsConfigPath());
                         Owner.StopLabelList.Clear();
-                        Owner.StopLabelList = Owner.ReadLinesSafe(Owner.czn());
-                        Owner.StopLabelList.Remove(StringLookup.GetString(-694649504));
-                        Owner.StopLabelList.Remove(StringLookup.GetString(-694649574));
+                        Owner.StopLabelList = Owner.ReadLinesSafe(Owner.GetStopLabelsConfigPath());
+                        Owner.StopLabelList.Remove(StringDecoder.GetString(-694649504));
+                        Owner.StopLabelList.Remove(StringDecoder.GetString(-694649574));
                         // Same rule as for stop words: the last apr.Count lines are removed, and
                         // there must be at least that many.
                         int labelStart = Owner.StopLabelList.Count - Owner.apr.Count;
@@ -528,12 +538,12 @@ namespace Shell
                                     // The request is queued before the online check. When offline
                                     // it stays in aou, which the exit path writes to disk if not
                                     // empty.
-                                    aou.Enqueue(queueItem);
+                                    PediaNetworkQueue.Enqueue(queueItem);
                                     if (Utils.isOnline)
                                     {
                                         // The bool result is read but not used. Success is set as
                                         // soon as the awaited call returns without throwing.
-                                        confirmAwaiter = Owner.ConfirmCloseAsync(false).GetAwaiter();
+                                        confirmAwaiter = Owner.FlushNetworkQueueAsync(false).GetAwaiter();
                                         if (!confirmAwaiter.IsCompleted)
                                         {
                                             this.State = 0;
@@ -547,7 +557,7 @@ namespace Shell
                                 }
                                 else
                                 {
-                                    MessageBox.Show(StringLookup.GetString(-694675407));
+                                    MessageBox.Show(StringDecoder.GetString(-694675407));
                                 }
                             }
                             else
@@ -566,11 +576,11 @@ namespace Shell
                         // as the failure message.
                         if (!IsSuccess)
                         {
-                            MessageBox.Show(StringLookup.GetString(-694675050));
+                            MessageBox.Show(StringDecoder.GetString(-694675050));
                         }
 
                         // The reload runs whether the withdrawal succeeded or not.
-                        reloadAwaiter = Owner.axn(true).GetAwaiter();
+                        reloadAwaiter = Owner.LoadSharedPediaListsAsync(true).GetAwaiter();
                         if (!reloadAwaiter.IsCompleted)
                         {
                             this.State = 1;
@@ -705,8 +715,8 @@ namespace Shell
 
                         if (phase == 0)
                         {
-                            Context.OwnerWindow.ViewModel.FlyoutStatusInfo = StringLookup.GetString(-694679862) + Environment.NewLine + StringLookup.GetString(-694679830) + Context.PediaName + StringLookup.GetString(-694679929);
-                            ExtractPath = Settings.Default.IndexFolder + StringLookup.GetString(-694652061) + Context.PediaName;
+                            Context.OwnerWindow.ViewModel.FlyoutStatusInfo = StringDecoder.GetString(-694679862) + Environment.NewLine + StringDecoder.GetString(-694679830) + Context.PediaName + StringDecoder.GetString(-694679929);
+                            ExtractPath = Settings.Default.IndexFolder + StringDecoder.GetString(-694652061) + Context.PediaName;
                             bool badPassword = false;
                             try
                             {
@@ -723,7 +733,7 @@ namespace Shell
                                 {
                                     // All three attempts append the same fixed suffix, so the
                                     // password typed by the user is used without it.
-                                    zip.Password = Context.UserName + StringLookup.GetString(-694653191);
+                                    zip.Password = Context.UserName + StringDecoder.GetString(-694653191);
                                     zip.Encryption = EncryptionAlgorithm.WinZipAes256;
                                     ExtractInsideFolder(zip, ExtractPath);
                                 }
@@ -784,7 +794,7 @@ namespace Shell
                             // half-imported library remains.
                             if (string.IsNullOrWhiteSpace(Prompt.Password))
                             {
-                                MessageBox.Show(StringLookup.GetString(-694679947));
+                                MessageBox.Show(StringDecoder.GetString(-694679947));
                                 File.Delete(Context.ArchivePath);
                                 DeleteFolderSafe(ExtractPath);
                                 phase = 5;
@@ -801,7 +811,7 @@ namespace Shell
                                     Directory.CreateDirectory(ExtractPath);
                                     using (ZipFile zip = ZipFile.Read(Context.ArchivePath))
                                     {
-                                        zip.Password = Prompt.Password + StringLookup.GetString(-694653191);
+                                        zip.Password = Prompt.Password + StringDecoder.GetString(-694653191);
                                         zip.Encryption = EncryptionAlgorithm.WinZipAes256;
                                         ExtractInsideFolder(zip, ExtractPath);
                                     }
@@ -851,7 +861,7 @@ namespace Shell
                                     Directory.CreateDirectory(ExtractPath);
                                     using (ZipFile zip = ZipFile.Read(Context.ArchivePath))
                                     {
-                                        zip.Password = RetryPrompt.Message + StringLookup.GetString(-694653191);
+                                        zip.Password = RetryPrompt.Message + StringDecoder.GetString(-694653191);
                                         zip.Encryption = EncryptionAlgorithm.WinZipAes256;
                                         ExtractInsideFolder(zip, ExtractPath);
                                     }
@@ -862,7 +872,7 @@ namespace Shell
                                 catch (BadPasswordException ex)
                                 {
                                     MessageBox.Show(ex.Message);
-                                    MessageBox.Show(StringLookup.GetString(-694679874));
+                                    MessageBox.Show(StringDecoder.GetString(-694679874));
                                     DeleteFolderSafe(ExtractPath);
                                     File.Delete(Context.ArchivePath);
                                     phase = 5;
@@ -870,7 +880,7 @@ namespace Shell
                             }
                             else
                             {
-                                MessageBox.Show(StringLookup.GetString(-694679947));
+                                MessageBox.Show(StringDecoder.GetString(-694679947));
                                 File.Delete(Context.ArchivePath);
                                 DeleteFolderSafe(ExtractPath);
                                 phase = 5;
@@ -881,7 +891,7 @@ namespace Shell
                         {
                             // Phase 4 is reached only when one of the three extractions finished
                             // without a password error.
-                            Context.OwnerWindow.ViewModel.FlyoutStatusInfo = StringLookup.GetString(-694680026);
+                            Context.OwnerWindow.ViewModel.FlyoutStatusInfo = StringDecoder.GetString(-694680026);
                             Context.IsImportRunning = true;
                         }
                     }
@@ -920,7 +930,7 @@ namespace Shell
                         {
                             throw new IOException("Archive entry lies outside the extraction folder: " + entry.FileName);
                         }
-                        entry.ExtractWithPassword(folder, ExtractExistingFileAction.OverwriteSilently, zip.Password);
+                        entry.Extract(folder, ExtractExistingFileAction.OverwriteSilently);
                     }
                 }
 
@@ -948,6 +958,109 @@ namespace Shell
             private TaskAwaiter<MessageDialogResult> ResultAwaiter;
 
             private TaskAwaiter<bool> BoolAwaiter;
+        }
+
+        [AsyncStateMachine(typeof(LoadSettingsStateMachine))]
+        private Task LoadSettingsAsync()
+        {
+            LoadSettingsStateMachine stateMachine = default(LoadSettingsStateMachine);
+            stateMachine.Owner = this;
+            stateMachine.Builder = AsyncTaskMethodBuilder.Create();
+            stateMachine.State = -1;
+            stateMachine.Builder.Start(ref stateMachine);
+            return stateMachine.Builder.Task;
+        }
+
+        /// <summary>
+        /// The exit of the program: waits for the indexers, keeps the queue, the selected libraries
+        /// and the startup entry, then shuts the application down.
+        /// </summary>
+        [AsyncStateMachine(typeof(QueueSaveAndExit))]
+        private void SaveAndExit()
+        {
+            QueueSaveAndExit stateMachine = default(QueueSaveAndExit);
+            stateMachine.Owner = this;
+            stateMachine.Builder = AsyncVoidMethodBuilder.Create();
+            stateMachine.State = -1;
+            stateMachine.Builder.Start(ref stateMachine);
+        }
+
+        [AsyncStateMachine(typeof(PreviewSelectionStateMachine))]
+        private void OnOpenDocumentClick(object sender, RoutedEventArgs e)
+        {
+            PreviewSelectionStateMachine stateMachine = default(PreviewSelectionStateMachine);
+            stateMachine.Owner = this;
+            stateMachine.Builder = AsyncVoidMethodBuilder.Create();
+            stateMachine.State = -1;
+            stateMachine.Builder.Start(ref stateMachine);
+        }
+
+        [AsyncStateMachine(typeof(ListRefresher))]
+        private Task ReloadStopListsAsync()
+        {
+            ListRefresher stateMachine = default(ListRefresher);
+            stateMachine.Owner = this;
+            stateMachine.Builder = AsyncTaskMethodBuilder.Create();
+            stateMachine.State = -1;
+            stateMachine.Builder.Start(ref stateMachine);
+            return stateMachine.Builder.Task;
+        }
+
+        [AsyncStateMachine(typeof(PendingFlusher))]
+        private static Task LoadLibsAsync()
+        {
+            PendingFlusher stateMachine = default(PendingFlusher);
+            stateMachine.Owner = Instance;
+            stateMachine.Builder = AsyncTaskMethodBuilder.Create();
+            stateMachine.State = -1;
+            stateMachine.Builder.Start(ref stateMachine);
+            return stateMachine.Builder.Task;
+        }
+
+        [AsyncStateMachine(typeof(ApplyFilterStateMachine))]
+        private void OnLeaveSharedPediaClick(object sender, RoutedEventArgs e)
+        {
+            ApplyFilterStateMachine stateMachine = default(ApplyFilterStateMachine);
+            stateMachine.Owner = this;
+            stateMachine.ClickArgs = e;
+            stateMachine.Builder = AsyncVoidMethodBuilder.Create();
+            stateMachine.State = -1;
+            stateMachine.Builder.Start(ref stateMachine);
+        }
+
+        [AsyncStateMachine(typeof(ConfirmDialogHandler))]
+        private void OnManagedLibraryClick(object sender, RoutedEventArgs e)
+        {
+            ConfirmDialogHandler stateMachine = default(ConfirmDialogHandler);
+            stateMachine.Owner = this;
+            stateMachine.ClickArgs = e;
+            stateMachine.Builder = AsyncVoidMethodBuilder.Create();
+            stateMachine.State = -1;
+            stateMachine.Builder.Start(ref stateMachine);
+        }
+
+        /// <summary>
+        /// Waits for the indexers to end before the program exits.
+        /// </summary>
+        private Task czp()
+        {
+            return ShutdownIndexingAsync();
+        }
+
+        /// <summary>
+        /// Shows the user's stop words of the ignore file in the settings.
+        /// </summary>
+        private void dba()
+        {
+            ViewModel.StopWords = string.Join(Environment.NewLine, app);
+        }
+
+        /// <summary>
+        /// Shows the user's stop labels of the ignore file in the settings.
+        /// </summary>
+        private void dbb()
+        {
+            ViewModel.StopLabels = string.Join(Environment.NewLine, apr);
         }
     }
 }

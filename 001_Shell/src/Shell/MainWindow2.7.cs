@@ -176,7 +176,7 @@ namespace Shell
 						{
 							if (documentPath.Contains(StringDecoder.GetString(-694669071)) || documentPath.Contains(StringDecoder.GetString(-694632028)))
 							{
-								Owner.ViewModel.ThumbURL = NotifyTaskCompletion.Create<BitmapImage>(Owner.GetImageThumbnailAsync(documentPath, 400));
+								Owner.ViewModel.ThumbURL = NotifyTaskCompletion.Create<BitmapImage>(Owner.GetThumbnailFromURL(documentPath, 400));
 							}
 						}
 						else if (kind == StringDecoder.GetString(-694654109) || kind == StringDecoder.GetString(-694654190) || kind == StringDecoder.GetString(-694654203) || kind == StringDecoder.GetString(-694654131))
@@ -397,7 +397,7 @@ namespace Shell
 							// The item's Content must be a sharedlibinfoR. Any other type throws
 							// InvalidCastException, which goes to the async void builder.
 							sharedlibinfoR library = (sharedlibinfoR)((ListBoxItem)element).Content;
-							awaiter = Owner.OpenSharedLibraryAsync(library).GetAwaiter();
+							awaiter = Owner.AddSharedLibraryAsync(library).GetAwaiter();
 							if (!awaiter.IsCompleted)
 							{
 								State = 0;
@@ -482,7 +482,7 @@ namespace Shell
 				try
 				{
 					BitmapImage image;
-					if (Owner.thumbnailCache.TryGetValue(Path, out image))
+					if (Owner.cachedURLthumbnails.TryGetValue(Path, out image))
 					{
 						result = image;
 					}
@@ -506,7 +506,7 @@ namespace Shell
 						bitmap.Dispose();
 						// If two calls for the same path race, both build a thumbnail. TryAdd
 						// keeps the first, and the later one is returned without being cached.
-						Owner.thumbnailCache.TryAdd(Path, image);
+						Owner.cachedURLthumbnails.TryAdd(Path, image);
 						result = image;
 					}
 				}
@@ -736,6 +736,172 @@ namespace Shell
 				// ref, so the search can advance it.
 				Results = LibTools.SearchMLT2(Query, Tags, (MaxResults == 0) ? Settings.Default.MaxSearchResults : MaxResults, ref Cursor, Scope, false, false, -99);
 			}
+		}
+
+		[AsyncStateMachine(typeof(PediaCopyStateMachine))]
+		private void OnResultSelectionChanged(object sender, SelectionChangedEventArgs e)
+		{
+			PediaCopyStateMachine stateMachine = default(PediaCopyStateMachine);
+			stateMachine.Owner = this;
+			stateMachine.Builder = AsyncVoidMethodBuilder.Create();
+			stateMachine.State = -1;
+			stateMachine.Builder.Start(ref stateMachine);
+		}
+
+		/// <summary>
+		/// The preview of the selected result, run on its own task: the text comes decompressed in
+		/// Content, or else from the index by the document id in Task.Index.
+		/// </summary>
+		private sealed class BackgroundTaskContext
+		{
+			public ResultItemContext2 Task;
+
+			public bool Recursive;
+
+			public bool IncludeHidden;
+
+			public string Content;
+
+			internal void Start()
+			{
+				string text = Content;
+				if (Task.Index >= 0)
+				{
+					text = Allanex.Indexing.Index.Provider.DecompressAsync(IndexTools.GetEncTextDoc(Task.Index)).Result;
+				}
+				Task.Host.LoadDocumentContent(Task.Item.path, text, Task.Host.previewCancellation.Token);
+			}
+		}
+
+		[AsyncStateMachine(typeof(ShowAboutStateMachine))]
+		private void OnRateClick(object sender, RoutedEventArgs e)
+		{
+			ShowAboutStateMachine stateMachine = default(ShowAboutStateMachine);
+			stateMachine.Builder = AsyncVoidMethodBuilder.Create();
+			stateMachine.State = -1;
+			stateMachine.Builder.Start(ref stateMachine);
+		}
+
+		[AsyncStateMachine(typeof(UpdateDialogState))]
+		private Task ShowUpgradeDialogAsync()
+		{
+			UpdateDialogState stateMachine = default(UpdateDialogState);
+			stateMachine.Owner = this;
+			stateMachine.Builder = AsyncTaskMethodBuilder.Create();
+			stateMachine.State = -1;
+			stateMachine.Builder.Start(ref stateMachine);
+			return stateMachine.Builder.Task;
+		}
+
+		private async void OnUpgradeClick(object sender, RoutedEventArgs e)
+		{
+			await ShowUpgradeDialogAsync();
+		}
+
+		[AsyncStateMachine(typeof(ListItemClickState))]
+		private void OnSharedLibraryClick(object sender, RoutedEventArgs e)
+		{
+			ListItemClickState stateMachine = default(ListItemClickState);
+			stateMachine.Owner = this;
+			stateMachine.Args = e;
+			stateMachine.Builder = AsyncVoidMethodBuilder.Create();
+			stateMachine.State = -1;
+			stateMachine.Builder.Start(ref stateMachine);
+		}
+
+		[AsyncStateMachine(typeof(ThumbnailBuilder))]
+		private Task<BitmapImage> GetShellThumbnailAsync(string path)
+		{
+			ThumbnailBuilder stateMachine = default(ThumbnailBuilder);
+			stateMachine.Owner = this;
+			stateMachine.Path = path;
+			stateMachine.Builder = AsyncTaskMethodBuilder<BitmapImage>.Create();
+			stateMachine.State = -1;
+			stateMachine.Builder.Start(ref stateMachine);
+			return stateMachine.Builder.Task;
+		}
+
+		/// <summary>
+		/// The start of the window: the idle indexing, the indexer events, the stop lists and the
+		/// account come up before the startup prompts run.
+		/// </summary>
+		[AsyncStateMachine(typeof(StartupSequence))]
+		private void StartupAsync()
+		{
+			ApplyIndexingSettings();
+			IndexTools.IndexingStateChanged -= OnIndexingStateChangedAsync;
+			IndexTools.IndexingStateChanged += OnIndexingStateChangedAsync;
+			IndexTools.AddMessage -= OnFileIndexed;
+			IndexTools.AddMessage += OnFileIndexed;
+			ReloadStopListsAsync();
+			RefreshAccountAndSharedLibsAsync();
+			StartupSequence stateMachine = default(StartupSequence);
+			stateMachine.Owner = this;
+			stateMachine.Builder = AsyncVoidMethodBuilder.Create();
+			stateMachine.State = -1;
+			stateMachine.Builder.Start(ref stateMachine);
+		}
+
+		/// <summary>
+		/// The thumbnail of a file kept by a cloud provider: the provider named in the path gives
+		/// the picture's address.
+		/// </summary>
+		private async Task<BitmapImage> GetFileThumbnailAsync(string path, string fileId, bool newInstance)
+		{
+			Allanex.Indexing.Index.Provider provider = IndexTools.GetProviderInstance(Regex.Match(path, StringDecoder.GetString(-694674608)).Groups[1].Value, newInstance);
+			if (provider == null || !await provider.AsyncEnsureConnection(Utils.DecryptStringElsaNex(Settings.Default.AllanexAccountEMail), Utils.DecryptStringElsaNex(Settings.Default.AllanexAccountPW), true))
+			{
+				return null;
+			}
+			string url = await provider.GetThumbnailURLAsync(fileId);
+			return string.IsNullOrEmpty(url) ? null : await GetThumbnailFromURL(url, 400);
+		}
+
+		/// <summary>
+		/// Shows a document's text in the document view, unless a newer document replaced it.
+		/// </summary>
+		private void LoadDocumentContent(string path, string text, CancellationToken cancellationToken)
+		{
+			Dispatcher.Invoke(delegate
+			{
+				if (cancellationToken.IsCancellationRequested)
+				{
+					return;
+				}
+				Document.Blocks.Clear();
+				Document.Blocks.Add(new System.Windows.Documents.Paragraph(new System.Windows.Documents.Run(text ?? string.Empty)));
+			});
+		}
+
+		private static partial class PediaFilterCache
+		{
+			internal static partial class ZipEntryFilter
+			{
+				/// <summary>
+				/// Asks once whether the program starts with Windows.
+				/// </summary>
+				internal static async Task PromptAutoStartAsync()
+				{
+					MessageDialogResult result = await DialogManager.ShowMessageAsync((MetroWindow)Application.Current.MainWindow, "Allanex", "Start Allanex with Windows?", MessageDialogStyle.AffirmativeAndNegative);
+					Settings.Default.RunAtStartup = result == MessageDialogResult.Affirmative;
+					Settings.Default.Save();
+				}
+			}
+		}
+
+		private Task CheckNetworkAsync()
+		{
+			CheckNetworkConnectionIfNeeded();
+			return Task.CompletedTask;
+		}
+
+		/// <summary>
+		/// With no library yet, the library flyout opens so one can be added.
+		/// </summary>
+		private Task SelectMapAsync()
+		{
+			ViewModel.IsLibraryFlyoutOpen = true;
+			return Task.CompletedTask;
 		}
 	}
 }

@@ -98,7 +98,7 @@ namespace Shell
 		private async Task ApplyIndexMapAsync()
 		{
 			string message = StringDecoder.GetString(-694666046);
-			foreach (KeyValuePair<string, int> entry in IndexingProgress)
+			foreach (KeyValuePair<string, int> entry in LibraryCounts)
 			{
 				// Every entry except one key adds its key twice and its count.
 				if (entry.Key != StringDecoder.GetString(-694665988))
@@ -269,43 +269,6 @@ namespace Shell
 				Settings.Default.Save();
 				Process.Start(StringDecoder.GetString(-694631371));
 			}
-		}
-
-		private async Task<bool> DeleteIndexAsync(string fileName)
-		{
-			string name = fileName;
-			// A null name returns false without asking.
-			if (name == null)
-			{
-				return false;
-			}
-
-			MessageDialogResult result = await DialogManager.ShowMessageAsync(this, StringDecoder.GetString(-694676286), StringDecoder.GetString(-694676228) + name + StringDecoder.GetString(-694676292), MessageDialogStyle.AffirmativeAndNegative, null);
-			if (result == MessageDialogResult.Negative)
-			{
-				return false;
-			}
-
-			// The reader and searcher are closed first, because Windows refuses to delete a file
-			// that is still open.
-			LibTools.CloseMainIndexReaderSearcher();
-			try
-			{
-				File.Delete(Settings.Default.IndexFolder + StringDecoder.GetString(-694652061) + name + StringDecoder.GetString(-694652053));
-			}
-			catch
-			{
-				MessageBox.Show(StringDecoder.GetString(-694676315));
-				return false;
-			}
-
-			LibTools.AvailableLibsUpdate = true;
-			SaveSelectedLibraries();
-			// The index is rebuilt from the remaining libraries before it is saved.
-			await RebuildIndexAsync();
-			await SaveIndexAsync();
-			ViewModel.StatusInfo = StringDecoder.GetString(-694676425);
-			return true;
 		}
 	}
 }

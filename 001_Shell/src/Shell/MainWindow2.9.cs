@@ -21,58 +21,6 @@ namespace Shell
 {
 	public sealed partial class MainWindow2 : MetroWindow
 	{
-		private partial struct PlaceholderStateMachine : IAsyncStateMachine
-		{
-			void IAsyncStateMachine.MoveNext()
-			{
-				int num = State;
-				try
-				{
-					TaskAwaiter taskAwaiter;
-					if (num != 0)
-					{
-						// With no selected document the method completes at once without opening
-						// anything.
-						if (Owner.ViewModel.SelectedDocListViewItem == null)
-						{
-							State = -2;
-							Builder.SetResult();
-							return;
-						}
-						taskAwaiter = Owner.OpenDocumentAsync(Owner.ViewModel.SelectedDocListViewItem).GetAwaiter();
-						if (!taskAwaiter.IsCompleted)
-						{
-							num = (State = 0);
-							awaiter = taskAwaiter;
-							Builder.AwaitUnsafeOnCompleted(ref taskAwaiter, ref this);
-							return;
-						}
-					}
-					else
-					{
-						taskAwaiter = awaiter;
-						awaiter = default(TaskAwaiter);
-						num = (State = -1);
-					}
-					taskAwaiter.GetResult();
-				}
-				catch (Exception exception)
-				{
-					State = -2;
-					Builder.SetException(exception);
-					return;
-				}
-				State = -2;
-				Builder.SetResult();
-			}
-
-			[DebuggerHidden]
-			void IAsyncStateMachine.SetStateMachine(IAsyncStateMachine stateMachine)
-			{
-				Builder.SetStateMachine(stateMachine);
-			}
-		}
-
 		/// <summary>
 		/// Builds the folder list for a search and runs it. Resume points are 0 after the
 		/// missing-index dialog, 1 after decompressing the source document and 2 after the search
@@ -274,7 +222,7 @@ namespace Shell
 									// decompressRequest carries Request across the await and is
 									// cleared once Scope is set.
 									decompressRequest = Request;
-									stringAwaiter = Index.Provider.DecompressAsync(encTextDoc).GetAwaiter();
+									stringAwaiter = Allanex.Indexing.Index.Provider.DecompressAsync(encTextDoc).GetAwaiter();
 									if (!stringAwaiter.IsCompleted)
 									{
 										num = (State = 1);
@@ -363,13 +311,13 @@ namespace Shell
 						Owner.SearchResults.AddRange(Request.Results);
 						// ResultsLock is held while the shared collection is cleared and refilled,
 						// so other users of the lock never see it half filled.
-						object resultsLock = Owner.ViewModel.ResultsLock;
+						object resultsLock = Owner.ViewModel.resultItemsLock;
 						bool lockTaken = false;
 						try
 						{
 							Monitor.Enter(resultsLock, ref lockTaken);
 							Owner.ViewModel.Resultitemscol.ClearItems();
-							Owner.ViewModel.Resultitemscol.AddItems(Request.Results);
+							Owner.ViewModel.Resultitemscol.AddRange(Request.Results);
 						}
 						finally
 						{
@@ -438,7 +386,7 @@ namespace Shell
 						{
 							Owner.HideSidePanel();
 						}
-						taskAwaiter = Owner.ReloadAsync(false).GetAwaiter();
+						taskAwaiter = Owner.SearchAsync(false).GetAwaiter();
 						if (!taskAwaiter.IsCompleted)
 						{
 							num = (State = 0);
@@ -724,7 +672,7 @@ namespace Shell
 								{
 									if (Owner.ViewModel.Resultitemscol[num21].path.ToLowerInvariant() == current.FullName.ToLowerInvariant())
 									{
-										object resultsLock = Owner.ViewModel.ResultsLock;
+										object resultsLock = Owner.ViewModel.resultItemsLock;
 										bool lockTaken = false;
 										try
 										{
@@ -886,7 +834,7 @@ namespace Shell
 						// Stays true for the whole confirmation. If ConfirmAsync throws, it is not
 						// reset.
 						Owner.IsConfirmingShare = true;
-						confirmAwaiter = Owner.ConfirmAsync(sharedLib.LibName, sharedLib._contactname).GetAwaiter();
+						confirmAwaiter = Owner.DownloadSharedLibraryAsync(sharedLib.LibName, sharedLib._contactname).GetAwaiter();
 						if (!confirmAwaiter.IsCompleted)
 						{
 							num = (State = 0);
@@ -1004,6 +952,106 @@ namespace Shell
 			{
 				Builder.SetStateMachine(stateMachine);
 			}
+		}
+
+		/// <summary>
+		/// A search for documents like a document or a text (see ImportLibraryStateMachine).
+		/// </summary>
+		[AsyncStateMachine(typeof(ImportLibraryStateMachine))]
+		private Task ImportLibraryAsync(string fallbackFolder, string fallbackName, string targetFolder, string docName, string query, bool filterEnabled, int scope, string libraryName, int docId)
+		{
+			ImportLibraryStateMachine stateMachine = default(ImportLibraryStateMachine);
+			stateMachine.Owner = this;
+			stateMachine.FallbackFolder = fallbackFolder;
+			stateMachine.FallbackName = fallbackName;
+			stateMachine.TargetFolder = targetFolder;
+			stateMachine.DocName = docName;
+			stateMachine.Query = query;
+			stateMachine.FilterEnabled = filterEnabled;
+			stateMachine.Scope = scope;
+			stateMachine.LibraryName = libraryName;
+			stateMachine.DocId = docId;
+			stateMachine.Builder = AsyncTaskMethodBuilder.Create();
+			stateMachine.State = -1;
+			stateMachine.Builder.Start(ref stateMachine);
+			return stateMachine.Builder.Task;
+		}
+
+		[AsyncStateMachine(typeof(HandleEnterKeyState))]
+		private void OnSearchBoxKeyDown(object sender, KeyEventArgs e)
+		{
+			HandleEnterKeyState stateMachine = default(HandleEnterKeyState);
+			stateMachine.Owner = this;
+			stateMachine.Args = e;
+			stateMachine.Builder = AsyncVoidMethodBuilder.Create();
+			stateMachine.State = -1;
+			stateMachine.Builder.Start(ref stateMachine);
+		}
+
+		[AsyncStateMachine(typeof(InitializeStateMachine2))]
+		private Task SyncRecentItemsAsync()
+		{
+			InitializeStateMachine2 stateMachine = default(InitializeStateMachine2);
+			stateMachine.Owner = this;
+			stateMachine.Builder = AsyncTaskMethodBuilder.Create();
+			stateMachine.State = -1;
+			stateMachine.Builder.Start(ref stateMachine);
+			return stateMachine.Builder.Task;
+		}
+
+		private async void OnSyncRecentItemsClick(object sender, RoutedEventArgs e)
+		{
+			await SyncRecentItemsAsync();
+		}
+
+		[AsyncStateMachine(typeof(ShowConfirmDialogState))]
+		private Task ConfirmDeleteSelectionAsync()
+		{
+			ShowConfirmDialogState stateMachine = default(ShowConfirmDialogState);
+			stateMachine.Owner = this;
+			stateMachine.Builder = AsyncTaskMethodBuilder.Create();
+			stateMachine.State = -1;
+			stateMachine.Builder.Start(ref stateMachine);
+			return stateMachine.Builder.Task;
+		}
+
+		private async void OnDeleteSelectionClick(object sender, RoutedEventArgs e)
+		{
+			await ConfirmDeleteSelectionAsync();
+		}
+
+		/// <summary>
+		/// Deletes the selected files and leaves them out of the results and the index.
+		/// </summary>
+		private void OnPreviewSelectionClick(object sender, RoutedEventArgs e)
+		{
+			foreach (LibTools.ResultItem item in ResultsList.SelectedItems.Cast<LibTools.ResultItem>().ToList())
+			{
+				try
+				{
+					if (File.Exists(item.path))
+					{
+						File.Delete(item.path);
+					}
+				}
+				catch (Exception ex)
+				{
+					MessageBox.Show(ex.Message);
+					continue;
+				}
+				ExcludeResultItemFromIndex(item);
+			}
+		}
+
+		[AsyncStateMachine(typeof(ListItemClickState2))]
+		private void OnSharedLibraryDownloadClick(object sender, RoutedEventArgs e)
+		{
+			ListItemClickState2 stateMachine = default(ListItemClickState2);
+			stateMachine.Owner = this;
+			stateMachine.Args = e;
+			stateMachine.Builder = AsyncVoidMethodBuilder.Create();
+			stateMachine.State = -1;
+			stateMachine.Builder.Start(ref stateMachine);
 		}
 	}
 }

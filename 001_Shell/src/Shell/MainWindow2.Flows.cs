@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.Linq;
 using System.Threading;
@@ -37,7 +38,7 @@ namespace Shell
 			// indexing is chosen.
 			if (!string.IsNullOrWhiteSpace(libName))
 			{
-				MessageDialogResult result = await DialogManager.ShowMessageAsync(this, StringLookup.GetString(-694675494) + libName, StringLookup.GetString(-694675466), MessageDialogStyle.AffirmativeAndNegative);
+				MessageDialogResult result = await DialogManager.ShowMessageAsync(this, StringDecoder.GetString(-694675494) + libName, StringDecoder.GetString(-694675466), MessageDialogStyle.AffirmativeAndNegative);
 				if (result == MessageDialogResult.Affirmative)
 				{
 					IndexingWindow.Show();
@@ -92,31 +93,31 @@ namespace Shell
 						return;
 					}
 					string text = label.Content.ToString();
-					if (text == StringLookup.GetString(-694631079))
+					if (text == StringDecoder.GetString(-694631079))
 					{
 						ActiveTypePattern = TypePattern2;
 					}
-					else if (text == StringLookup.GetString(-694631092))
+					else if (text == StringDecoder.GetString(-694631092))
 					{
 						ActiveTypePattern = TypePattern3;
 					}
-					else if (text == StringLookup.GetString(-694631045))
+					else if (text == StringDecoder.GetString(-694631045))
 					{
 						ActiveTypePattern = TypePattern1;
 					}
-					else if (text == StringLookup.GetString(-694663796))
+					else if (text == StringDecoder.GetString(-694663796))
 					{
 						ActiveTypePattern = TypePattern4;
 					}
-					else if (text == StringLookup.GetString(-694631065))
+					else if (text == StringDecoder.GetString(-694631065))
 					{
 						ActiveTypePattern = TypePattern5;
 					}
-					else if (text == StringLookup.GetString(-694631147))
+					else if (text == StringDecoder.GetString(-694631147))
 					{
 						ActiveTypePattern = TypePattern6;
 					}
-					else if (text == StringLookup.GetString(-694631161))
+					else if (text == StringDecoder.GetString(-694631161))
 					{
 						ActiveTypePattern = TypePattern7;
 					}
@@ -157,24 +158,24 @@ namespace Shell
 				}
 				MetroDialogSettings metroDialogSettings = new MetroDialogSettings
 				{
-					AffirmativeButtonText = StringLookup.GetString(-694654965),
+					AffirmativeButtonText = StringDecoder.GetString(-694654965),
 					AnimateShow = true,
-					NegativeButtonText = StringLookup.GetString(-694654942),
+					NegativeButtonText = StringDecoder.GetString(-694654942),
 					ColorScheme = MetroDialogColorScheme.Accented
 				};
-				MessageDialogResult answer = await DialogManager.ShowMessageAsync(this, StringLookup.GetString(-694676680), StringLookup.GetString(-694677290), MessageDialogStyle.AffirmativeAndNegative, metroDialogSettings);
+				MessageDialogResult answer = await DialogManager.ShowMessageAsync(this, StringDecoder.GetString(-694676680), StringDecoder.GetString(-694677290), MessageDialogStyle.AffirmativeAndNegative, metroDialogSettings);
 				if (answer == MessageDialogResult.Negative)
 				{
 					return false;
 				}
 				// Opening this target still returns false, the same as declining.
-				Process.Start(StringLookup.GetString(-694654552));
+				Process.Start(StringDecoder.GetString(-694654552));
 				return false;
 			}
 			string key = await SelraNix.GetPediaSASKeyAsync();
 			if (key == string.Empty)
 			{
-				MessageBox.Show(StringLookup.GetString(-694677368));
+				MessageBox.Show(StringDecoder.GetString(-694677368));
 				return false;
 			}
 			return true;
@@ -200,9 +201,9 @@ namespace Shell
 				if (SelraNix.SessionInfo.role_allanex_id <= 1)
 				{
 					ViewModel.IsInfoLineVisible = true;
-					ViewModel.InfoLineText = StringLookup.GetString(-694667977);
-					ViewModel.InfoLineUri = StringLookup.GetString(-694677529);
-					ViewModel.InfoLineUriText = StringLookup.GetString(-694674231);
+					ViewModel.InfoLineText = StringDecoder.GetString(-694667977);
+					ViewModel.InfoLineUri = StringDecoder.GetString(-694677529);
+					ViewModel.InfoLineUriText = StringDecoder.GetString(-694674231);
 				}
 			}
 			catch
@@ -224,7 +225,7 @@ namespace Shell
 				// fetched by LuceneDocID and cached on both item references.
 				if (CurrentResultItem.enc != null && CurrentResultItem.enc.Length > 5)
 				{
-					keywords.Key = await Index.Provider.DecompressAsync(CurrentResultItem.enc);
+					keywords.Key = await Allanex.Indexing.Index.Provider.DecompressAsync(CurrentResultItem.enc);
 				}
 				else
 				{
@@ -233,7 +234,7 @@ namespace Shell
 						byte[] array = IndexTools.GetEncTextDoc(keywords.Context.Item.LuceneDocID);
 						keywords.Context.Item.enc = array;
 						CurrentResultItem.enc = array;
-						keywords.Key = await Index.Provider.DecompressAsync(array);
+						keywords.Key = await Allanex.Indexing.Index.Provider.DecompressAsync(array);
 					}
 					catch
 					{
@@ -241,15 +242,15 @@ namespace Shell
 				}
 				// Keeps at most 250 characters: a 1000-character text gives its first 250 plus the
 				// suffix. A failed fetch leaves only the suffix.
-				ViewModel.iAllanexTextExtract = keywords.Key.Substring(0, Math.Min(keywords.Key.Length, 250)) + StringLookup.GetString(-694680742);
-				if (await CheckDocAccessAsync(2, true))
+				ViewModel.iAllanexTextExtract = keywords.Key.Substring(0, Math.Min(keywords.Key.Length, 250)) + StringDecoder.GetString(-694680742);
+				if (await IsLibAvailableAsync(2, true))
 				{
 					// Not awaited. Keyword work continues after this method returns.
 					Task.Run(keywords.ApplyKeywords).ContinueWith<Task>(OnKeywordsAppliedAsync);
 				}
 				else
 				{
-					ViewModel.iAllanexAllKeywords = StringLookup.GetString(-694665303);
+					ViewModel.iAllanexAllKeywords = StringDecoder.GetString(-694665303);
 					keywordsTextBlock.FontSize = 10.0;
 					keywordsTextBlock.FontStyle = FontStyles.Italic;
 				}
@@ -259,7 +260,7 @@ namespace Shell
 			}
 			catch (Exception ex)
 			{
-				MessageBox.Show(StringLookup.GetString(-694631941) + ex.Message);
+				MessageBox.Show(StringDecoder.GetString(-694631941) + ex.Message);
 			}
 		}
 
@@ -269,7 +270,7 @@ namespace Shell
 			{
 				if (!quiet)
 				{
-					MessageBox.Show(StringLookup.GetString(-694674281), StringLookup.GetString(-694654954));
+					MessageBox.Show(StringDecoder.GetString(-694674281), StringDecoder.GetString(-694654954));
 				}
 				return;
 			}
@@ -277,7 +278,7 @@ namespace Shell
 			{
 				if (!quiet)
 				{
-					MessageBox.Show(StringLookup.GetString(-694674263), StringLookup.GetString(-694654954));
+					MessageBox.Show(StringDecoder.GetString(-694674263), StringDecoder.GetString(-694654954));
 				}
 				return;
 			}
@@ -295,27 +296,71 @@ namespace Shell
 				ViewModel.SharedKNBs.Clear();
 				foreach (AllanexPediaListR list in sharedPediaLists)
 				{
-					PediaMatcher matcher = new PediaMatcher();
-					matcher.TargetList = list;
+					PediaMatchClosure matcher = new PediaMatchClosure();
+					matcher.listEntry = list;
 					// Only lists with no matching own pedia are added, so none appears twice.
 					if (ViewModel.AllanexPedias.FirstOrDefault(matcher.MatchesPedia) == null)
 					{
-						ViewModel.SharedKNBs.Add(matcher.TargetList);
+						ViewModel.SharedKNBs.Add(matcher.listEntry);
 					}
 				}
 				if (ViewModel.SharedKNBs.Count > 0)
 				{
-					ViewModel.Shared_HeaderKNBText = StringLookup.GetString(-694680338) + ViewModel.SharedKNBs.Count + StringLookup.GetString(-694680423);
+					ViewModel.Shared_HeaderKNBText = StringDecoder.GetString(-694680338) + ViewModel.SharedKNBs.Count + StringDecoder.GetString(-694680423);
 					sharedPediaCount = ViewModel.SharedKNBs.Count;
 					ViewModel.Expanded_SharedKNBListBox = true;
-					TrayIcon.ShowBalloonTip(StringLookup.GetString(-694654954), StringLookup.GetString(-694674422), BalloonIcon.Info);
+					TrayIcon.ShowBalloonTip(StringDecoder.GetString(-694654954), StringDecoder.GetString(-694674422), BalloonIcon.Info);
 				}
 				else
 				{
-					ViewModel.Shared_HeaderKNBText = StringLookup.GetString(-694680512);
+					ViewModel.Shared_HeaderKNBText = StringDecoder.GetString(-694680512);
 					ViewModel.Expanded_SharedKNBListBox = false;
 				}
 			}
+		}
+
+		/// <summary>
+		/// The caption of a type filter button is its label that shows no count.
+		/// </summary>
+		private static bool IsCaptionLabel(Label label)
+		{
+			int count;
+			return label.Content != null && !int.TryParse(label.Content.ToString(), out count);
+		}
+
+		private bool TypeFilter(object item)
+		{
+			return ActiveTypePattern == null || ActiveTypePattern.IsMatch(((LibTools.ResultItem)item).Type);
+		}
+
+		private Task OnKeywordsAppliedAsync(Task keywordTask)
+		{
+			if (keywordTask.IsFaulted)
+			{
+				ViewModel.iAllanexAllKeywords = keywordTask.Exception.GetBaseException().Message;
+			}
+			return Task.CompletedTask;
+		}
+
+		/// <summary>
+		/// The results of the same cluster as the shown document are its related documents.
+		/// </summary>
+		private async Task LoadRelatedDocsAsync(CancellationToken cancellationToken)
+		{
+			LibTools.ResultItem shown = CurrentResultItem;
+			ViewModel.iAllanexIsRetrievingSection2 = true;
+			try
+			{
+				List<LibTools.ResultItem> related = await Task.Run(() => SearchResults.ToList().Where(o => o != shown && !string.IsNullOrEmpty(o.cluster) && o.cluster == shown.cluster).Take(10).ToList(), cancellationToken);
+				foreach (LibTools.ResultItem item in related)
+				{
+					ViewModel.iAllanexOwnRelatedDocs.Add(item);
+				}
+			}
+			catch (OperationCanceledException)
+			{
+			}
+			ViewModel.iAllanexIsRetrievingSection2 = false;
 		}
 	}
 }

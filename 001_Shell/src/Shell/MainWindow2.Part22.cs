@@ -383,7 +383,7 @@ namespace Shell
                         }
                         else if (selectedPedia.IsShared && selectedPedia.SharedWith.Contains(ownerName))
                         {
-                            if (!AwaitPedia(View.LeaveSharedPediaAsync(selectedPedia, ownerName), 2))
+                            if (!AwaitPedia(View.RemovePediaShareForUserAsync(selectedPedia, ownerName), 2))
                             {
                                 return false;
                             }
@@ -405,7 +405,7 @@ namespace Shell
                     // The first pedia becomes the selection after removal. This assumes the list
                     // is never left empty.
                     View.ViewModel.SelectedAllanexPedia = View.ViewModel.AllanexPedias[0];
-                    if (selectedPedia.IsShared && !AwaitPedia(View.RefreshSharedPediasAsync(true), 3))
+                    if (selectedPedia.IsShared && !AwaitPedia(View.LoadSharedPediaListsAsync(true), 3))
                     {
                         return false;
                     }
@@ -814,6 +814,66 @@ namespace Shell
             private TaskAwaiter<string> stringAwaiter;
 
             private TaskAwaiter awaiter;
+        }
+
+        [AsyncStateMachine(typeof(ListCountCheckState))]
+        private void OnShareMapClick(object sender, RoutedEventArgs e)
+        {
+            ListCountCheckState stateMachine = default(ListCountCheckState);
+            stateMachine.Builder = AsyncVoidMethodBuilder.Create();
+            stateMachine.State = -1;
+            stateMachine.Builder.Start(ref stateMachine);
+        }
+
+        [AsyncStateMachine(typeof(PediaDeleteState))]
+        private void OnDeletePediaClick(object sender, RoutedEventArgs e)
+        {
+            PediaDeleteState stateMachine = default(PediaDeleteState);
+            stateMachine.View = this;
+            stateMachine.Builder = AsyncVoidMethodBuilder.Create();
+            stateMachine.State = -1;
+            stateMachine.Builder.Start(ref stateMachine);
+        }
+
+        /// <summary>
+        /// Clusters the results into a map and shows it (see LoadResultsState).
+        /// </summary>
+        [AsyncStateMachine(typeof(LoadResultsState))]
+        private Task<bool> LoadWebContentAsync()
+        {
+            LoadResultsState stateMachine = default(LoadResultsState);
+            stateMachine.Window = this;
+            stateMachine.Builder = AsyncTaskMethodBuilder<bool>.Create();
+            stateMachine.State = -1;
+            stateMachine.Builder.Start(ref stateMachine);
+            return stateMachine.Builder.Task;
+        }
+
+        private bool IsSelectedPedia(AllanexPedia pedia)
+        {
+            return ViewModel.SelectedAllanexPedia != null && pedia.Name == ViewModel.SelectedAllanexPedia.Name && pedia.Owner == ViewModel.SelectedAllanexPedia.Owner;
+        }
+
+        /// <summary>
+        /// A clicked library: a managed one becomes the one managed library searched; the selection
+        /// is kept and the search is run again over it.
+        /// </summary>
+        private async Task<bool> LoadLibraryAsync(string libraryName)
+        {
+            if (ViewModel.ManagedLibraries.Any(o => o.Name == libraryName))
+            {
+                foreach (global::LibraryEntry entry in ViewModel.ManagedLibraries)
+                {
+                    entry.IsChecked = entry.Name == libraryName;
+                }
+            }
+            SaveSelectedLibraries();
+            if (string.IsNullOrWhiteSpace(SearchBox.Text))
+            {
+                return false;
+            }
+            await SearchLibrariesAsync(SearchBox.Text, false);
+            return true;
         }
     }
 }

@@ -36,7 +36,7 @@ namespace Shell
 
 		private void OnShowReportClick(object a, RoutedEventArgs e)
 		{
-			api.Show();
+			IndexingWindow.Show();
 		}
 
 		private void OnRestartIndexingClick(object a, RoutedEventArgs e)
@@ -63,7 +63,7 @@ namespace Shell
 				czm().afz(new EventHandler(MainWindow2.OnIndexingResumeTick));
 				czm().afy(true);
 				czm().afx(1);
-				MainWindow2.Instance.axo("Background Indexing activated.");
+				MainWindow2.Instance.SetStatus("Background Indexing activated.");
 				AllanexBackend.AllanexProtocol.Add("[has been activating the BACKGROUND INDEXING]");
 				Allanex.Client.LibTools.RestartIndexingServices(0, Allanex.Client.Properties.Settings.Default.IndexFolder, Allanex.Client.Properties.Settings.Default.DEBUG);
 			}
@@ -78,7 +78,7 @@ namespace Shell
 			czm().afy(false);
 			if (Allanex.Client.IndexTools.Indexing)
 			{
-				MainWindow2.Instance.axo("Indexing canceled because a search is in progress, AllanexIndexer stopped.");
+				MainWindow2.Instance.SetStatus("Indexing canceled because a search is in progress, AllanexIndexer stopped.");
 				Allanex.Client.IndexTools.InterruptIndexing();
 			}
 		}
@@ -167,7 +167,7 @@ namespace Shell
 				string value = string.Empty;
 				foreach (Allanex.Client.LibTools.ResultItem resultItem in this.ViewModel.Resultitemscol)
 				{
-					value = Regex.Replace(resultItem.path, "(.*)((\\\\*)\\\\)(.*)", string.Empty);
+					value = Regex.Replace(resultItem.path, "(.*)((\\\\*)\\\\)(.*)", "$1");
 					stringBuilder.Append(string.Format("{0},{1},{2}", new object[]
 					{
 						resultItem.File,
@@ -191,9 +191,9 @@ namespace Shell
 
 		private void OnExitClick(object a, RoutedEventArgs e)
 		{
-			// This is set before Close() so the flag is already true while the window closes.
+			// This is set before the exit closes the window, so the close handler lets it close.
 			MainWindow2.IsClosingRequested = true;
-			Application.Current.MainWindow.Close();
+			this.SaveAndExit();
 		}
 
 		private void OnShowHelpClick(object a, RoutedEventArgs e)
@@ -455,6 +455,133 @@ namespace Shell
 			this.FeedbackFlyout.IsAutoCloseEnabled = true;
 			this.PromptState = 0;
 			this.PromptClickCount = 0;
+		}
+
+		private static IdleMonitor idleMonitor;
+
+		/// <summary>
+		/// The idle monitor of background indexing; its idle tick is OnIdleTimerTick.
+		/// </summary>
+		private static IdleMonitor czm()
+		{
+			if (MainWindow2.idleMonitor == null)
+			{
+				MainWindow2.idleMonitor = new IdleMonitor(new EventHandler(MainWindow2.OnIdleTimerTick));
+			}
+			return MainWindow2.idleMonitor;
+		}
+
+		/// <summary>
+		/// Checks every interval how long the user has not touched mouse or keyboard. Past the
+		/// threshold (seconds) it raises the idle tick once; in idle mode any input raises the
+		/// handlers added with afz(EventHandler).
+		/// </summary>
+		private sealed class IdleMonitor
+		{
+			private readonly System.Windows.Threading.DispatcherTimer timer = new System.Windows.Threading.DispatcherTimer();
+
+			private readonly EventHandler idleTick;
+
+			private EventHandler inputTick;
+
+			private int threshold;
+
+			private bool idleMode;
+
+			public IdleMonitor(EventHandler idle)
+			{
+				this.idleTick = idle;
+				this.timer.Tick += this.OnTick;
+			}
+
+			public void afy(int seconds)
+			{
+				this.threshold = seconds;
+			}
+
+			public void afy(bool idle)
+			{
+				this.idleMode = idle;
+			}
+
+			public void afx(int seconds)
+			{
+				this.timer.Interval = TimeSpan.FromSeconds(Math.Max(1, seconds));
+			}
+
+			public void afz(bool enabled)
+			{
+				this.timer.IsEnabled = enabled;
+			}
+
+			public void afz(EventHandler handler)
+			{
+				this.inputTick += handler;
+			}
+
+			public void aga(EventHandler handler)
+			{
+				this.inputTick -= handler;
+			}
+
+			public int cyt()
+			{
+				return this.threshold;
+			}
+
+			private void OnTick(object sender, EventArgs e)
+			{
+				double idleSeconds = IdleMonitor.GetIdleSeconds();
+				if (!this.idleMode && idleSeconds >= this.threshold)
+				{
+					this.idleTick(this, e);
+				}
+				else if (this.idleMode && idleSeconds < this.timer.Interval.TotalSeconds && this.inputTick != null)
+				{
+					this.inputTick(this, e);
+				}
+			}
+
+			private static double GetIdleSeconds()
+			{
+				LastInputInfo info = new LastInputInfo();
+				info.Size = (uint)System.Runtime.InteropServices.Marshal.SizeOf(info);
+				if (!IdleMonitor.GetLastInputInfo(ref info))
+				{
+					return 0.0;
+				}
+				return (uint)(Environment.TickCount - (int)info.Time) / 1000.0;
+			}
+
+			[System.Runtime.InteropServices.DllImport("user32.dll")]
+			private static extern bool GetLastInputInfo(ref LastInputInfo info);
+
+			private struct LastInputInfo
+			{
+				public uint Size;
+
+				public uint Time;
+			}
+		}
+
+		/// <summary>
+		/// Prints the document.
+		/// </summary>
+		private void axn(System.Windows.Documents.FlowDocument document)
+		{
+			PrintDialog printDialog = new PrintDialog();
+			if (printDialog.ShowDialog() == true)
+			{
+				printDialog.PrintDocument(((System.Windows.Documents.IDocumentPaginatorSource)document).DocumentPaginator, "Allanex");
+			}
+		}
+
+		/// <summary>
+		/// Copies the document's text to the clipboard.
+		/// </summary>
+		private void axo(System.Windows.Documents.FlowDocument document)
+		{
+			Clipboard.SetText(new System.Windows.Documents.TextRange(document.ContentStart, document.ContentEnd).Text);
 		}
 	}
 }
