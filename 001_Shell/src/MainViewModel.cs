@@ -382,7 +382,7 @@ public sealed class MainViewModel : INotifyPropertyChanged, IDisposable
     public ResultItem SelectedDocListViewItem { get; set; }
 
     public readonly object resultItemsLock = new object();
-    public readonly object nogglepediaLock = new object();
+    public readonly object NogglepediaLock = new object();
     public readonly object indexedFilesLock = new object();
     public readonly object indexingMessagesLock = new object();
     RangeObservableCollection<ResultItem> __resultitemscol;
@@ -410,7 +410,7 @@ public sealed class MainViewModel : INotifyPropertyChanged, IDisposable
         get {
             if (_allanexPedia == null) {
                 _allanexPedia = new RangeObservableCollection<ResultItem>();
-                BindingOperations.EnableCollectionSynchronization(_allanexPedia, nogglepediaLock);
+                BindingOperations.EnableCollectionSynchronization(_allanexPedia, NogglepediaLock);
                 MyAllanexPediaDropHandler = new AllanexPediaDropHandler(_mainWindow);
             }
             return _allanexPedia; 
@@ -420,11 +420,11 @@ public sealed class MainViewModel : INotifyPropertyChanged, IDisposable
             // replacing it. The replacement is not registered for collection synchronization.
             if (_allanexPedia == null) {
                 _allanexPedia = new RangeObservableCollection<ResultItem>();
-                BindingOperations.EnableCollectionSynchronization(_allanexPedia, nogglepediaLock);
+                BindingOperations.EnableCollectionSynchronization(_allanexPedia, NogglepediaLock);
                 MyAllanexPediaDropHandler = new AllanexPediaDropHandler(_mainWindow);
             }
 
-            lock (nogglepediaLock) {
+            lock (NogglepediaLock) {
                 if (_allanexPedia != value) {
                     _allanexPedia = value;
                     if (PropertyChanged != null) PropertyChanged(this, new PropertyChangedEventArgs("Nogglepedia"));

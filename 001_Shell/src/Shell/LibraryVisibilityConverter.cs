@@ -36,7 +36,7 @@ namespace Shell
             if (key
                 == StringDecoder.GetString(-694656136)
                 &&
-                MainWindow2.LibraryManager.Libraries.Where(library => true)
+                MainWindow2.Instance.ViewModel.Libraries.Where(library => true)
                             .ToList()
                             .Count > 1)
                 return System.Windows.Visibility.Visible;
