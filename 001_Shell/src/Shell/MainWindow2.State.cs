@@ -174,7 +174,7 @@ namespace Shell
             InitializeComponent();
             DataContext = ViewModel;
             LibraryView = (ListCollectionView)CollectionViewSource.GetDefaultView(ViewModel.Resultitemscol);
-            IndexingWindow = new IndexingWindow();
+            IndexingWindow = new IndexingWindow(ViewModel);
             Allanex.Client.IndexTools.IndexingStateChanged += OnIndexingStateChangedAsync;
         }
     }
