@@ -1,25 +1,40 @@
 namespace Allanex.Parameters
 {
-    /// <summary>
-    /// Texts of the library editor.
-    /// </summary>
-    public static class LibEntry
-    {
-        public const string NumDocsTitle = " documents, size ";
-        public const string UpdateLibTitle = "Edit library ";
-        public const string NewLibTitle = "New library";
-        public const string Provider_Select = "Select provider";
-        public const string Provider_Google = "Google Docs";
-        public const string Provider_Web = "Web site";
-        public const string Provider_CrownPeak = "CrownPeak";
-        public const string Provider_Gmail = "Gmail";
-        public const string Provider_Gdrive = "Google Drive";
-        public const string OCRHelpTitle = "OCR for pictures";
-        public const string ErrorOCRNotInstalled = "No text filter for pictures is installed. The help page shows how to install one.";
-        public const string Pdf_IfilterLink = "https://learn.microsoft.com/windows/win32/search/-search-ifilter-about";
-        public const string ErrorUNCAlert = "A team library needs a shared network folder.";
-        public const string ErrorUnableTeam = "The team library could not be set up.";
-        public const string LibNameAdded = "Library added: ";
-        public const string LibNameUpdate = "Library updated: ";
-    }
+	/// <summary>
+	/// Texts of the library editor.
+	/// </summary>
+	public static class LibEntry
+	{
+		public static string NumDocsTitle = " documents, size ";
+
+		public static string UpdateLibTitle = "Update library ";
+
+		public static string NewLibTitle = "New library";
+
+		public static string Provider_Select = "Local folders";
+
+		public static string Provider_Google = "Google Docs";
+
+		public static string Provider_Web = "Web site";
+
+		public static string Provider_CrownPeak = "CrownPeak";
+
+		public static string Provider_Gmail = "Gmail";
+
+		public static string Provider_Gdrive = "Google Drive";
+
+		public static string OCRHelpTitle = "Text recognition for pictures";
+
+		public static string ErrorOCRNotInstalled = "No filter for this file type is installed, so its text cannot be read. Install the filter from the page that opens now.";
+
+		public static string Pdf_IfilterLink = "https://www.adobe.com/";
+
+		public static string ErrorUNCAlert = "The folder of a team library must be a network share.";
+
+		public static string ErrorUnableTeam = "The team library could not be set up on the network share.";
+
+		public static string LibNameAdded = "Library added: ";
+
+		public static string LibNameUpdate = "Library updated: ";
+	}
 }

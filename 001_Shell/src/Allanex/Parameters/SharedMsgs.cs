@@ -1,17 +1,24 @@
 namespace Allanex.Parameters
 {
-    /// <summary>
-    /// Texts several dialogs show.
-    /// </summary>
-    public static class SharedMsgs
-    {
-        public const string LibDisplayError = "Library error";
-        public const string WaitMessage = "Please wait...";
-        public const string NotCredidentials = "The account e-mail or password is not valid.";
-        public const string NoAccount = "No account";
-        public const string More = "More";
-        public const string UpdateAccount = "Update account";
-        public const string FreeAccountPart1 = "Free account";
-        public const string FreeAccountPart2 = "This source needs a paid account.";
-    }
+	/// <summary>
+	/// Texts shared by the windows and dialogs.
+	/// </summary>
+	public static class SharedMsgs
+	{
+		public static string LibDisplayError = "Library error";
+
+		public static string WaitMessage = "Please wait...";
+
+		public static string NotCredidentials = "No account e-mail and password are stored. Enter them in the settings first.";
+
+		public static string NoAccount = "No account";
+
+		public static string More = "More";
+
+		public static string UpdateAccount = "Update account";
+
+		public static string FreeAccountPart1 = "Free account";
+
+		public static string FreeAccountPart2 = "This source needs a paid account. Learn more about the account types, or update your account.";
+	}
 }
