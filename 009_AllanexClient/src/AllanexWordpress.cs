@@ -1,3 +1,4 @@
+using System;
 using System.IO;
 using System.Net;
 using System.Threading.Tasks;
@@ -22,13 +23,19 @@ namespace Allanex.Client
             RestRequest postreq = new RestRequest("api/maps/post_knowledge_map", Method.POST);
             postreq.AddHeader("X-Blson-AppKey", SelraNix.DefaultApp);
             postreq.AddHeader("X-Blson-SessionID", SelraNix.SessionInfo.session_token);
-            postreq.AlwaysMultipartFormData = true;
+            postreq.RequestFormat = DataFormat.Json;
 
-            postreq.AddParameter("name", name);
-            postreq.AddParameter("description", description);
-            postreq.AddParameter("content", content);
-            postreq.AddParameter("tags", tags);
-            if (!string.IsNullOrEmpty(imageFile) && File.Exists(imageFile)) postreq.AddFile("image", imageFile);
+            // The picture travels in the JSON body, Base64 encoded, under its file name.
+            bool attach = !string.IsNullOrEmpty(imageFile) && File.Exists(imageFile);
+            postreq.AddJsonBody(new
+            {
+                name = name,
+                description = description,
+                content = content,
+                tags = tags,
+                image_name = attach ? Path.GetFileName(imageFile) : string.Empty,
+                image = attach ? Convert.ToBase64String(File.ReadAllBytes(imageFile)) : string.Empty
+            });
 
             IRestResponse response = await client.ExecuteTaskAsync(postreq);
             if (response.StatusCode == HttpStatusCode.OK) return response.Content;

@@ -56,14 +56,20 @@ namespace Allanex.Client
             emailreq.AddHeader("X-Blson-AppKey", SelraNix.DefaultApp);
             emailreq.AddHeader("X-Blson-SessionID", SelraNix.SessionInfo.session_token);
             emailreq.AddHeader("Accept", "application/json");
-            emailreq.AlwaysMultipartFormData = true;
+            emailreq.RequestFormat = DataFormat.Json;
 
-            emailreq.AddParameter("recipients", string.Join(",", ToEMails));
-            emailreq.AddParameter("subject", subject);
-            emailreq.AddParameter("html_content", BodyText);
-            emailreq.AddParameter("cc", ccEMail ?? string.Empty);
-            emailreq.AddParameter("reply_to", replyTo ?? string.Empty);
-            if (!string.IsNullOrEmpty(attachmentFile) && File.Exists(attachmentFile)) emailreq.AddFile("attachment", attachmentFile);
+            // The attachment travels in the JSON body, Base64 encoded, under its file name.
+            bool attach = !string.IsNullOrEmpty(attachmentFile) && File.Exists(attachmentFile);
+            emailreq.AddJsonBody(new
+            {
+                recipients = ToEMails,
+                subject = subject,
+                html_content = BodyText,
+                cc = ccEMail ?? string.Empty,
+                reply_to = replyTo ?? string.Empty,
+                attachment_name = attach ? Path.GetFileName(attachmentFile) : string.Empty,
+                attachment = attach ? Convert.ToBase64String(File.ReadAllBytes(attachmentFile)) : string.Empty
+            });
 
             IRestResponse emailsent = await client.ExecuteTaskAsync(emailreq);
             return emailsent.StatusCode == HttpStatusCode.OK;

@@ -146,6 +146,10 @@ namespace Allanex.Client
                 if (blockBlob.Exists() && !downloadinprogress)
                 {
                     long fileByteLength = blockBlob.Properties.Length;
+                    // Set before the download starts, so a download that ends at once still
+                    // leaves the flags as the continuation sets them.
+                    downloadinprogress = true;
+                    downloadsuccessfull = false;
                     DownloadBlobAsync(blockBlob, file, fullpath).ContinueWith(t =>
                     {
                         downloadinprogress = false;
@@ -153,8 +157,6 @@ namespace Allanex.Client
                         // false.
                         downloadsuccessfull = t.Status == TaskStatus.RanToCompletion;
                     });
-                    downloadinprogress = true;
-                    downloadsuccessfull = false;
                     return fileByteLength;
                 }
                 else return -1;

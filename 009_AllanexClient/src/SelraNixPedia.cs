@@ -13,8 +13,8 @@ namespace Allanex.Client
         /// <summary>
         /// Pedia lists live in the table nogglepedia in the layout of the library rows: the owner
         /// row (owner id, "0ZZZ" plus the name) and one share row per recipient (their e-mail,
-        /// "fenridor" plus the name plus "#" plus the owner id). The items live in the table
-        /// nogglepediaitems, in the partition owner id plus "#" plus the name.
+        /// "fenridor" plus the name plus "|" plus the owner id). The items live in the table
+        /// nogglepediaitems, in the partition owner id plus "|" plus the name.
         /// </summary>
         private static CloudTable GetPediaTable(string tablename, string tableSASKey = null)
         {
@@ -101,7 +101,7 @@ namespace Allanex.Client
                     foreach (string email in sharedwith_UserEmails)
                     {
                         myinfo.PartitionKey = email;
-                        myinfo.RowKey = "fenridor" + PediaName + "#" + ownerID;
+                        myinfo.RowKey = "fenridor" + PediaName + "|" + ownerID;
                         table1.Execute(TableOperation.InsertOrReplace(myinfo));
                     }
                 }
@@ -118,7 +118,7 @@ namespace Allanex.Client
         {
             foreach (string email in sharedwith.Split(new char[] { ',' }, StringSplitOptions.RemoveEmptyEntries))
             {
-                DynamicTableEntity tabletoDelete = new DynamicTableEntity(email.Trim(), "fenridor" + PediaName + "#" + ownerID);
+                DynamicTableEntity tabletoDelete = new DynamicTableEntity(email.Trim(), "fenridor" + PediaName + "|" + ownerID);
                 tabletoDelete.ETag = "*";
                 try
                 {
@@ -192,7 +192,7 @@ namespace Allanex.Client
             CloudTable table1 = GetPediaTable("nogglepediaitems");
             if (table1 == null) return false;
 
-            string filterString = TableQuery.GenerateFilterCondition("PartitionKey", QueryComparisons.Equal, ownerID + "#" + PediaName);
+            string filterString = TableQuery.GenerateFilterCondition("PartitionKey", QueryComparisons.Equal, ownerID + "|" + PediaName);
             if (addedBy != null)
             {
                 filterString = TableQuery.CombineFilters(filterString, TableOperators.And,

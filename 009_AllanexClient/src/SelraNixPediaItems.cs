@@ -14,7 +14,7 @@ namespace Allanex.Client
     {
         #region Shared Pedia Items
         /// <summary>
-        /// One row per item: the adder's e-mail plus "#" plus the MD5 of the item's path, so the
+        /// One row per item: the adder's e-mail plus "|" plus the MD5 of the item's path, so the
         /// same document added again replaces its row. The item itself is kept as JSON.
         /// </summary>
         private static DynamicTableEntity PediaItemRow(string PediaName, string ownerID, string addedBy, string path)
@@ -24,7 +24,7 @@ namespace Allanex.Client
             {
                 pathhash = string.Concat(md5.ComputeHash(Encoding.UTF8.GetBytes(path ?? string.Empty)).Select(b => b.ToString("x2")));
             }
-            DynamicTableEntity row = new DynamicTableEntity(ownerID + "#" + PediaName, addedBy + "#" + pathhash);
+            DynamicTableEntity row = new DynamicTableEntity(ownerID + "|" + PediaName, addedBy + "|" + pathhash);
             row.ETag = "*";
             return row;
         }
@@ -72,7 +72,7 @@ namespace Allanex.Client
                 CloudTable table1 = GetPediaTable("nogglepediaitems");
                 if (table1 == null) return null;
 
-                string filterString = TableQuery.GenerateFilterCondition("PartitionKey", QueryComparisons.Equal, ownerID + "#" + PediaName);
+                string filterString = TableQuery.GenerateFilterCondition("PartitionKey", QueryComparisons.Equal, ownerID + "|" + PediaName);
                 if (scope == null)
                 {
                     filterString = TableQuery.CombineFilters(filterString, TableOperators.And,

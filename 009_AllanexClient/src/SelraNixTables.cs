@@ -20,8 +20,9 @@ namespace Allanex.Client
         /// <summary>
         /// All library rows live in the table noggletable under three key layouts. The owner row
         /// uses the owner id and "0ZZZ" plus the name. The summary row uses "999999999999" and
-        /// owner id plus "#" plus the name. Each recipient gets a share row with their e-mail and
-        /// "fenridor" plus the name plus "#" plus the owner id.
+        /// owner id plus "|" plus the name. Each recipient gets a share row with their e-mail and
+        /// "fenridor" plus the name plus "|" plus the owner id. Table keys may not hold '#', '/',
+        /// '\' or '?', so "|" joins the parts.
         /// </summary>
         public static Uri central_tableUri = new Uri(Environment.GetEnvironmentVariable("ALLANEX_TABLE_URI") ?? string.Format("https://{0}.table.core.windows.net/central", "examplestorageaccount"));
         public static string Current_TableSAS_Key = string.Empty;
@@ -268,7 +269,7 @@ namespace Allanex.Client
                 return false;
             }
             myinfo.PartitionKey = "999999999999";
-            myinfo.RowKey = ownerID+"#"+myinfo.LibName;
+            myinfo.RowKey = ownerID+"|"+myinfo.LibName;
 
             insertOp = TableOperation.InsertOrReplace(myinfo);
 
@@ -290,9 +291,9 @@ namespace Allanex.Client
             foreach (string email in sharedwith_UserEmails)
             {
                 // Share rows sit in the recipient's partition so GetSharedLibrariesT finds them by
-                // prefix. The "#" plus owner suffix keeps same-named libraries of different owners
+                // prefix. The "|" plus owner suffix keeps same-named libraries of different owners
                 // apart.
-                myinfo.RowKey = "fenridor" + myinfo.LibName + "#" + ownerID;
+                myinfo.RowKey = "fenridor" + myinfo.LibName + "|" + ownerID;
                 myinfo.PartitionKey = email;
                 TableOperation insertOp2 = TableOperation.InsertOrReplace(myinfo);
                 try
@@ -344,7 +345,7 @@ namespace Allanex.Client
                 return false;
             }
             myinfo.PartitionKey = "999999999999";
-            myinfo.RowKey = SessionInfo.email+"#"+ myinfo.LibName;
+            myinfo.RowKey = SessionInfo.email+"|"+ myinfo.LibName;
 
             insertOp = TableOperation.InsertOrReplace(myinfo);
 
@@ -361,7 +362,7 @@ namespace Allanex.Client
             //Write an entry for every user the library is shared with
             foreach (string email in sharedwith_UserEmails)
             {
-                myinfo.RowKey = "fenridor"+myinfo.LibName + "#" + SessionInfo.email;
+                myinfo.RowKey = "fenridor"+myinfo.LibName + "|" + SessionInfo.email;
                 myinfo.PartitionKey = email;
                 TableOperation insertOp2 = TableOperation.InsertOrReplace(myinfo);
                 try
@@ -399,7 +400,7 @@ namespace Allanex.Client
 
             foreach (string partitionKey in receiverlist)
             {
-                string rowKey = "fenridor"+updatedsummaryitem.LibName + "#" + ownerID;
+                string rowKey = "fenridor"+updatedsummaryitem.LibName + "|" + ownerID;
 
                 tabletoDelete = new DynamicTableEntity(partitionKey, rowKey);
                 // A delete of a DynamicTableEntity needs an ETag, and "*" matches any version of
@@ -434,7 +435,7 @@ namespace Allanex.Client
                 // The same entity is rewritten under the summary keys, so both rows carry the
                 // reduced sharedwith.
                 updatedsummaryitem.PartitionKey = "999999999999";
-                updatedsummaryitem.RowKey = ownerID + "#" + updatedsummaryitem.LibName;
+                updatedsummaryitem.RowKey = ownerID + "|" + updatedsummaryitem.LibName;
 
                 updatedsummaryitem.ETag = "*";
                 TableOperation insertOp2 = TableOperation.Replace(updatedsummaryitem);
@@ -473,7 +474,7 @@ namespace Allanex.Client
             SharedLibs_DeleteAllEntriesT(LibName, ownerID, false);
 
             //Delete the summary entry first
-            tabletoDelete = new DynamicTableEntity("999999999999", ownerID + "#" + LibName);
+            tabletoDelete = new DynamicTableEntity("999999999999", ownerID + "|" + LibName);
             tabletoDelete.ETag = "*";
 
             try
