@@ -98,11 +98,11 @@ internal sealed partial class MapFileManager
 		var zipBuffer = new MemoryStream();
 		var mapNameBuffer = new MemoryStream();
 		var imageBuffer = new MemoryStream();
-		if (MainWindow2.MainPage.IsWebWindowVisible)
+		if (MainWindow2.Instance.ViewModel.IsWebWindowVisible)
 		{
-			MainWindow2.MainPage.IsWebWindowVisible = false;
+			MainWindow2.Instance.ViewModel.IsWebWindowVisible = false;
 		}
-		MainWindow2.Current.SetBusy(true);
+		MainWindow2.Instance.SetBusy(true);
 
 		// The two background steps run in order and share the three buffers, so reading starts
 		// only after extraction finishes.
@@ -140,12 +140,12 @@ internal sealed partial class MapFileManager
 		MainWindow2.HtmlContent = html;
 
 		// Selects the pile that matches the imported file, or null if none does.
-		MainWindow2.MainPage.SelectedAllanexMap = MainWindow2.MainPage.AllanexMapPiles.FirstOrDefault(x => IsImportedMap(x, sourcePath));
-		MainWindow2.MainPage.VisibleTabIndex = 1;
-		MainWindow2.MainPage.IsWebWindowVisible = true;
-		await MainWindow2.WebBrowser.Dispatcher.InvokeAsync(new Action(RefreshResultView));
+		MainWindow2.Instance.ViewModel.SelectedAllanexMap = MainWindow2.Instance.ViewModel.AllanexMapPiles.FirstOrDefault(x => IsImportedMap(x, sourcePath));
+		MainWindow2.Instance.ViewModel.VisibleTabIndex = 1;
+		MainWindow2.Instance.ViewModel.IsWebWindowVisible = true;
+		await MainWindow2.Instance.infoBrowser.Dispatcher.InvokeAsync(new Action(RefreshResultView));
 
-		MainWindow2.Current.SetBusy(false);
+		MainWindow2.Instance.SetBusy(false);
 		zipBuffer.Close();
 		mapNameBuffer.Close();
 		imageBuffer.Close();
@@ -154,10 +154,10 @@ internal sealed partial class MapFileManager
 	public static async Task UploadMapAsync(bool isNewMap, MapItem selectedMap)
 	{
 		bool isNew = isNewMap;
-		bool wasWebWindowVisible = MainWindow2.MainPage.IsWebWindowVisible;
-		if (MainWindow2.MainPage.IsWebWindowVisible)
+		bool wasWebWindowVisible = MainWindow2.Instance.ViewModel.IsWebWindowVisible;
+		if (MainWindow2.Instance.ViewModel.IsWebWindowVisible)
 		{
-			MainWindow2.MainPage.IsWebWindowVisible = false;
+			MainWindow2.Instance.ViewModel.IsWebWindowVisible = false;
 		}
 		string mapName = string.Empty;
 		List<string> recipients = new List<string>();
@@ -196,7 +196,7 @@ internal sealed partial class MapFileManager
 			// This decoded result counts as cancel and brings the web window back.
 			if (emailDialog.Result == StringDecoder.GetString(-694622500))
 			{
-				MainWindow2.MainPage.IsWebWindowVisible = true;
+				MainWindow2.Instance.ViewModel.IsWebWindowVisible = true;
 				return;
 			}
 			sourceType = emailDialog.Result;
@@ -233,11 +233,11 @@ internal sealed partial class MapFileManager
 
 		if (selectedMap == null)
 		{
-			if (MainWindow2.MainPage.IsActiveManagedLibraries)
+			if (MainWindow2.Instance.ViewModel.IsActiveManagedLibraries)
 			{
 				// Every matching checked library overwrites mapContent, so the last one in list
 				// order decides it.
-				foreach (LibraryEntry library in MainWindow2.MainPage.ManagedLibraries)
+				foreach (LibraryEntry library in MainWindow2.Instance.ViewModel.ManagedLibraries)
 				{
 					if (library.IsChecked && library.Name != StringDecoder.GetString(-694650563) && library.LibType == StringDecoder.GetString(-694656247) && library.IsEnabled)
 					{
@@ -265,7 +265,7 @@ internal sealed partial class MapFileManager
 			else
 			{
 				mapContent = StringDecoder.GetString(-694622707);
-				foreach (LibraryEntry library in MainWindow2.MainPage.Libraries)
+				foreach (LibraryEntry library in MainWindow2.Instance.ViewModel.Libraries)
 				{
 					if (!string.IsNullOrEmpty(library.Folder) && library.IsChecked && library.Name != StringDecoder.GetString(-694650563) && library.LibType != StringDecoder.GetString(-694656136) && library.IsEnabled)
 					{
@@ -276,7 +276,7 @@ internal sealed partial class MapFileManager
 
 			// The script is called with 0.7 and returns a data URL. The preview is written beside
 			// the archive under the map name and overwrites an older one of that name.
-			string imageData = (string)MainWindow2.WebBrowser.InvokeScript(StringDecoder.GetString(-694622657), new object[] { 0.7 });
+			string imageData = (string)MainWindow2.Instance.infoBrowser.InvokeScript(StringDecoder.GetString(-694622657), new object[] { 0.7 });
 			imageFile = Path.Combine(MainWindow2.MapsFolder, mapName + StringDecoder.GetString(-694625727));
 			WriteBase64File(imageData, imageFile);
 
@@ -463,7 +463,7 @@ internal sealed partial class MapFileManager
 			// A failed license lookup leaves the description without a license line.
 			try
 			{
-				LibraryEntry sourceLibrary = MainWindow2.MainPage.ManagedLibraries.FirstOrDefault(x => MatchesLibrary(x, libraries));
+				LibraryEntry sourceLibrary = MainWindow2.Instance.ViewModel.ManagedLibraries.FirstOrDefault(x => MatchesLibrary(x, libraries));
 				if (sourceLibrary != null && sourceLibrary.LibType == StringDecoder.GetString(-694656247) && !string.IsNullOrEmpty(sourceLibrary.SourceLicense))
 				{
 					description += StringDecoder.GetString(-694622955) + sourceLibrary.SourceLicense;
@@ -484,9 +484,9 @@ internal sealed partial class MapFileManager
 				{
 					MessageBox.Show(StringDecoder.GetString(-694623549) + postResult, StringDecoder.GetString(-694651289));
 					await controller.CloseAsync();
-					if (wasWebWindowVisible != MainWindow2.MainPage.IsWebWindowVisible)
+					if (wasWebWindowVisible != MainWindow2.Instance.ViewModel.IsWebWindowVisible)
 					{
-						MainWindow2.MainPage.IsWebWindowVisible = wasWebWindowVisible;
+						MainWindow2.Instance.ViewModel.IsWebWindowVisible = wasWebWindowVisible;
 					}
 					return;
 				}
@@ -527,10 +527,10 @@ internal sealed partial class MapFileManager
 		}
 
 		await controller.CloseAsync();
-		MainWindow2.MainPage.IsWebWindowVisible = wasWebWindowVisible;
+		MainWindow2.Instance.ViewModel.IsWebWindowVisible = wasWebWindowVisible;
 		// Selects the pile whose name matches the one just saved, or none.
 		await Task.Run(() => ClearLibrary());
-		MainWindow2.MainPage.SelectedAllanexMap = MainWindow2.MainPage.AllanexMapPiles.FirstOrDefault(x => MatchesMap(x, mapName));
+		MainWindow2.Instance.ViewModel.SelectedAllanexMap = MainWindow2.Instance.ViewModel.AllanexMapPiles.FirstOrDefault(x => MatchesMap(x, mapName));
 	}
 
 	/// <summary>
@@ -539,10 +539,10 @@ internal sealed partial class MapFileManager
 	/// </summary>
 	public static async Task LoadMapFromZipAsync(string mapName)
 	{
-		bool wasWebWindowVisible = MainWindow2.MainPage.IsWebWindowVisible;
-		if (MainWindow2.MainPage.IsWebWindowVisible)
+		bool wasWebWindowVisible = MainWindow2.Instance.ViewModel.IsWebWindowVisible;
+		if (MainWindow2.Instance.ViewModel.IsWebWindowVisible)
 		{
-			MainWindow2.MainPage.IsWebWindowVisible = false;
+			MainWindow2.Instance.ViewModel.IsWebWindowVisible = false;
 		}
 		string archivePath = Path.Combine(MainWindow2.MapsFolder, mapName + StringDecoder.GetString(-694625716));
 		bool hasMapInfo = false;
@@ -588,7 +588,7 @@ internal sealed partial class MapFileManager
 		{
 			MessageBox.Show(StringDecoder.GetString(-694625778) + ex.Message);
 			await controller.CloseAsync();
-			MainWindow2.MainPage.IsWebWindowVisible = wasWebWindowVisible;
+			MainWindow2.Instance.ViewModel.IsWebWindowVisible = wasWebWindowVisible;
 			return;
 		}
 
@@ -599,7 +599,7 @@ internal sealed partial class MapFileManager
 			{
 				MessageBox.Show(StringDecoder.GetString(-694625745));
 				await controller.CloseAsync();
-				MainWindow2.MainPage.IsWebWindowVisible = wasWebWindowVisible;
+				MainWindow2.Instance.ViewModel.IsWebWindowVisible = wasWebWindowVisible;
 				return;
 			}
 			controller.SetMessage(StringDecoder.GetString(-694625398));
@@ -607,14 +607,14 @@ internal sealed partial class MapFileManager
 			{
 				MessageBox.Show(StringDecoder.GetString(-694625416));
 				await controller.CloseAsync();
-				MainWindow2.MainPage.IsWebWindowVisible = wasWebWindowVisible;
+				MainWindow2.Instance.ViewModel.IsWebWindowVisible = wasWebWindowVisible;
 				return;
 			}
 			if (!await AllanexVault.FileDeleteAsync(cloudFileName))
 			{
 				MessageBox.Show(StringDecoder.GetString(-694625367));
 				await controller.CloseAsync();
-				MainWindow2.MainPage.IsWebWindowVisible = wasWebWindowVisible;
+				MainWindow2.Instance.ViewModel.IsWebWindowVisible = wasWebWindowVisible;
 				return;
 			}
 		}
@@ -635,17 +635,17 @@ internal sealed partial class MapFileManager
 		}
 		await controller.CloseAsync();
 		await Task.Run(() => ClearResults());
-		MainWindow2.MainPage.Resultitemscol.Clear();
+		MainWindow2.Instance.ViewModel.Resultitemscol.Clear();
 		MainWindow2.resultItems.Clear();
-		MainWindow2.WebBrowser.Navigate(StringDecoder.GetString(-694672791));
-		MainWindow2.MainPage.SelectedAllanexMap = null;
+		MainWindow2.Instance.infoBrowser.Navigate(StringDecoder.GetString(-694672791));
+		MainWindow2.Instance.ViewModel.SelectedAllanexMap = null;
 	}
 
 	public static async Task DownloadMapAsync()
 	{
-		if (MainWindow2.MainPage.IsWebWindowVisible)
+		if (MainWindow2.Instance.ViewModel.IsWebWindowVisible)
 		{
-			MainWindow2.MainPage.IsWebWindowVisible = false;
+			MainWindow2.Instance.ViewModel.IsWebWindowVisible = false;
 		}
 		var settings = new MetroDialogSettings
 		{
@@ -752,7 +752,7 @@ internal sealed partial class MapFileManager
 		Dispatcher.CurrentDispatcher.Invoke(new Action(ResetMapPreviews));
 
 		// With details shown, a placeholder entry is added ahead of the stored maps.
-		if (MainWindow2.Current.IsDetailsShown)
+		if (MainWindow2.Instance.IsDetailsShown)
 		{
 			var previewMap = new MapItem();
 			var previewImage = new BitmapImage();
@@ -874,14 +874,14 @@ internal sealed partial class MapFileManager
 	/// </summary>
 	private static void RefreshResultView()
 	{
-		lock (MainWindow2.MainPage.resultItemsLock)
+		lock (MainWindow2.Instance.ViewModel.resultItemsLock)
 		{
-			MainWindow2.MainPage.Resultitemscol.ClearItems();
-			MainWindow2.MainPage.Resultitemscol.AddRange(MainWindow2.resultItems);
+			MainWindow2.Instance.ViewModel.Resultitemscol.ClearItems();
+			MainWindow2.Instance.ViewModel.Resultitemscol.AddRange(MainWindow2.resultItems);
 		}
 		if (!string.IsNullOrEmpty(MainWindow2.HtmlContent))
 		{
-			MainWindow2.WebBrowser.NavigateToString(MainWindow2.HtmlContent);
+			MainWindow2.Instance.infoBrowser.NavigateToString(MainWindow2.HtmlContent);
 		}
 	}
 
@@ -992,11 +992,11 @@ internal sealed partial class MapFileManager
 
 	private static void ResetMapPreviews()
 	{
-		MainWindow2.MainPage.AllanexMapPiles.Clear();
+		MainWindow2.Instance.ViewModel.AllanexMapPiles.Clear();
 	}
 
 	private static void AddMapPile(MapItem map)
 	{
-		MainWindow2.MainPage.AllanexMapPiles.Add(map);
+		MainWindow2.Instance.ViewModel.AllanexMapPiles.Add(map);
 	}
 }

@@ -244,7 +244,7 @@ namespace Shell
                 if (x == MessageDialogResult.Affirmative)
                 {
                     // The item's metadata is decompressed and then imported under its File name.
-                    string dirEncMd = await Index.Provider.DecompressAsync(ri.enc);
+                    string dirEncMd = await Allanex.Indexing.Index.Provider.DecompressAsync(ri.enc);
                     await ImportLibraryAsync(string.Empty, string.Empty, string.Empty, ri.File, dirEncMd, true, 20, string.Empty, -1);
 
                     // Items are matched on File and Size, and the first match is selected. If
@@ -345,6 +345,17 @@ namespace Shell
                 ViewModel.Resultitemscol.Remove(ri);
             }
             SearchResults.Remove(ri);
+        }
+    
+        /// <summary>
+        /// Shows the progress panel over the document while a job runs on it.
+        /// </summary>
+        private void ShowDocumentPanel()
+        {
+            this.DocumentViewer.VerticalScrollBarVisibility = ScrollBarVisibility.Disabled;
+            this.StatusPanel.Visibility = Visibility.Collapsed;
+            this.RefreshButton.Visibility = Visibility.Collapsed;
+            this.ProgressPanel.Visibility = Visibility.Visible;
         }
     }
 }

@@ -282,11 +282,11 @@ namespace Shell
                             }
                         case "tbLNam":
                             {
-                                if (LibraryView.GroupDescriptions.Contains(grpPLibName))
+                                if (LibraryView.GroupDescriptions.Contains(groupByLibrary))
                                 {
                                     break;
                                 }
-                                LibraryView.GroupDescriptions.Add(grpPLibName);
+                                LibraryView.GroupDescriptions.Add(groupByLibrary);
                                 break;
                             }
                         case "tbOOw":

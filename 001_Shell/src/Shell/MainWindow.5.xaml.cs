@@ -752,7 +752,7 @@ namespace Shell
                         pi.PediaName = pedia.Name;
                         pi.PediaOwner = pedia.Owner;
                         // The delete request is queued before the local state changes.
-                        MainWindow2.networkQueue.Enqueue(pi);
+                        MainWindow2.PediaNetworkQueue.Enqueue(pi);
                         lock (owner.ViewModel.nogglepediaLock)
                         {
                             pedia.IsShared = false;
@@ -780,7 +780,7 @@ namespace Shell
                         // result is not used.
                         if (Allanex.Client.Utils.isOnline)
                         {
-                            pending = owner.ConfirmCloseAsync(false).GetAwaiter();
+                            pending = owner.FlushNetworkQueueAsync(false).GetAwaiter();
                             if (!pending.IsCompleted)
                             {
                                 state = 0;

@@ -75,7 +75,7 @@ namespace Shell
                 AllanexPediaNetworkQueueItem item = allanexPediaNetworkQueueItem;
                 // The upload is queued whether or not the app is online; only the emails need a
                 // connection.
-                aou.Enqueue(item);
+                PediaNetworkQueue.Enqueue(item);
                 if (!Utils.isOnline)
                 {
                     return;
@@ -162,10 +162,10 @@ namespace Shell
                     ProgressReporter.Report(context.ProgressOffset + StringDecoder.GetString(-694680292));
                     DialogController.SetMessage(statusPrefix + StringDecoder.GetString(-694653335) + context.ProgressOffset + StringDecoder.GetString(-694680945));
                 }
-                are.Clear();
+                LibraryCounts.Clear();
                 foreach (GroupItem item in list)
                 {
-                    are.Add(item.Name, item.DocCount);
+                    LibraryCounts.Add(item.Name, item.DocCount);
                 }
                 // InitializeAsync2 is started and not awaited; the rebuild does not wait for it.
                 Task.Run(Browser.InitializeAsync2);
@@ -380,7 +380,7 @@ namespace Shell
 
         private sealed class FileInfoContext
         {
-            public FileInfo TargetFile;
+            public System.IO.FileInfo TargetFile;
         }
 
         /// <summary>

@@ -109,7 +109,7 @@ namespace Shell
       await this.RequestTrialAsync(StringDecoder.GetString(-694649586), StringDecoder.GetString(-694650150));
     }
 
-    private async Task SearchAsync(bool forceRefresh)
+    internal async Task SearchAsync(bool forceRefresh)
     {
       if (this.SearchBox.Text.Length == 0)
       {
@@ -127,9 +127,9 @@ namespace Shell
       this.SetBusy(true);
       this.PushQuery(this.SearchBox.Text);
       string str = LastQuery;
-      if (!this.aqa && this.SearchBox.Text.Length > 0)
+      if (!this.IsSearching && this.SearchBox.Text.Length > 0)
       {
-        this.aqa = true;
+        this.IsSearching = true;
         if (!forceRefresh && !this.ViewModel.IsActiveManagedLibraries)
         {
           MatchCollection matchCollection = this.FindMatches(LastQuery);
@@ -153,7 +153,7 @@ namespace Shell
         await this.LoadSettingsAsync();
       this.UpdateFilterCounts();
       this.ViewModel.iAllanexOwnRelatedDocs.Clear();
-      this.aqa = false;
+      this.IsSearching = false;
       if (Allanex.Client.Properties.Settings.Default.askForFeedback && LicenseCheck.IsLicensed())
       {
         if (System.DateTime.Now.Date > Allanex.Client.Properties.Settings.Default.lastDayUsed)
@@ -177,6 +177,24 @@ namespace Shell
     {
       string result = await APIFunctions.GetKeywordTagsAsync(keyword, cancellationToken);
       return result;
+    }
+
+    /// <summary>
+    /// Shows the backend's keyword tags of a document's text; runs on a pool thread.
+    /// </summary>
+    private void UpdateKeywords(string text, string libraryName, string path, CancellationToken cancellationToken, bool showProgress)
+    {
+      this.ViewModel.iAllanexIsRetrievingKeywords = true;
+      try
+      {
+        string keywords = MainWindow2.GetKeywordTagsAsync(text, cancellationToken).Result;
+        if (!cancellationToken.IsCancellationRequested)
+          this.ViewModel.iAllanexAllKeywords = keywords;
+      }
+      catch
+      {
+      }
+      this.ViewModel.iAllanexIsRetrievingKeywords = false;
     }
 
     private async void OnResultButtonClick(object sender, RoutedEventArgs e)
