@@ -243,7 +243,7 @@ namespace Shell
 			}
 		}
 
-		private async void ShowWebTab()
+		private async void ShowWebTab(object sender, RoutedEventArgs e)
 		{
 			LibraryView.SortDescriptions.Clear();
 			SetBusy(true);

@@ -18,7 +18,7 @@ namespace Shell
         /// Shares the selected pedia after checks, then either queues an upload with optional
         /// invitation emails or calls axn on the pedia, depending on the dialog's Status.
         /// </summary>
-        private async void SharePedia()
+        private async void SharePedia(object sender, RoutedEventArgs e)
         {
             // The first entry of AllanexPedias is never shareable, so it is rejected with a
             // message.
@@ -221,7 +221,7 @@ namespace Shell
             }
         }
 
-        private async void OpenSelectedResult()
+        private async void OpenSelectedResult(object sender, RoutedEventArgs e)
         {
             if (ResultsList.SelectedItems.Count <= 0)
             {

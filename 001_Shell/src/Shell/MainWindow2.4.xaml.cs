@@ -104,7 +104,7 @@ namespace Shell
       return true;
     }
 
-    private async void ShowInputPrompt()
+    private async void ShowInputPrompt(object sender, RoutedEventArgs e)
     {
       await this.RequestTrialAsync(StringDecoder.GetString(-694649586), StringDecoder.GetString(-694650150));
     }
@@ -168,7 +168,7 @@ namespace Shell
       }
     }
 
-    private async void Reload()
+    private async void Reload(object sender, RoutedEventArgs e)
     {
       await this.czj();
     }
