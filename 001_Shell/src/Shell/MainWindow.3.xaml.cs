@@ -221,6 +221,43 @@ namespace Shell
 			return true;
 		}
 
+		/// <summary>
+		/// The share button of a library row: the sharing dialog publishes the library, updates
+		/// its contacts or withdraws it.
+		/// </summary>
+		private async void OnShareLibraryClick(object sender, RoutedEventArgs e)
+		{
+			LibraryEntry entry = ((FrameworkElement)sender).DataContext as LibraryEntry;
+			if (entry == null)
+			{
+				return;
+			}
+			LibTools.LibInfo libInfo = LibTools.AvailableLibs.Concat(LibTools.AvailableLibsTeam).FirstOrDefault(library => library.LibName == entry.Name);
+			if (libInfo == null || !await ValidateSessionAsync(false, 1))
+			{
+				return;
+			}
+			using (ShareLibraryDialog dialog = new ShareLibraryDialog(ViewModel, libInfo))
+			{
+				if (dialog.ShowDialog() != true)
+				{
+					return;
+				}
+				if (dialog.ResultStatus == StringDecoder.GetString(-694653236))
+				{
+					await ShareLibraryAsync(libInfo.LibName, libInfo, dialog.SecurePassword, libInfo, dialog.ContactEmails, dialog.RememberMe);
+				}
+				else if (dialog.ResultStatus == StringDecoder.GetString(-694653320))
+				{
+					await ShareLibraryAsync(libInfo.LibName, dialog.ContactEmails, dialog.RememberMe);
+				}
+				else if (dialog.ResultStatus == StringDecoder.GetString(-694653361))
+				{
+					await DeleteSharedLibraryAsync(libInfo.LibName, false);
+				}
+			}
+		}
+
 		private async Task RemovePediaShareForUserAsync(AllanexPedia pedia, string ownerEmail)
 		{
 			// ownerEmail is stored in PediaFilePath. Offline, the item is only enqueued and
