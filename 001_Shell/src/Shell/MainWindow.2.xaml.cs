@@ -347,15 +347,5 @@ namespace Shell
             SearchResults.Remove(ri);
         }
     
-        /// <summary>
-        /// Shows the progress panel over the document while a job runs on it.
-        /// </summary>
-        private void ShowDocumentPanel()
-        {
-            this.DocumentViewer.VerticalScrollBarVisibility = ScrollBarVisibility.Disabled;
-            this.StatusPanel.Visibility = Visibility.Collapsed;
-            this.RefreshButton.Visibility = Visibility.Collapsed;
-            this.ProgressPanel.Visibility = Visibility.Visible;
-        }
     }
 }
