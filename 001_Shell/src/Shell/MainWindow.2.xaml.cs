@@ -346,6 +346,5 @@ namespace Shell
             }
             SearchResults.Remove(ri);
         }
-    
     }
 }
