@@ -1124,8 +1124,7 @@ namespace Shell
             {
                 try
                 {
-                    bool exists = provider == null ? System.IO.File.Exists(filePath) : provider.VerfiyFileExistsAsync(filePath).Result;
-                    completion.TrySetResult(exists);
+                    completion.TrySetResult(provider.VerfiyFileExistsAsync(filePath).Result);
                 }
                 catch
                 {
