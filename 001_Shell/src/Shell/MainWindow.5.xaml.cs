@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Threading.Tasks;
 using MahApps.Metro.Controls;
 using MahApps.Metro.Controls.Dialogs;
@@ -1025,8 +1026,7 @@ namespace Shell
         }
 
         /// <summary>
-        /// Empties the indexes of the checked libraries built here, then reopens the searches on
-        /// them.
+        /// Empties the indexes of the libraries built here and indexes them anew.
         /// </summary>
         private async Task ClearIndexAsync()
         {
@@ -1039,10 +1039,11 @@ namespace Shell
             await Task.Run(() =>
             {
                 Allanex.Client.LibTools.CloseMainIndexReaderSearcher();
-                foreach (Allanex.Client.LibTools.LibInfo libInfo in Allanex.Client.LibTools.AvailableLibs)
+                foreach (Allanex.Client.LibTools.LibInfo libInfo in Allanex.Client.LibTools.AvailableLibs.Where(library => library.isInternal).ToList())
                 {
                     Allanex.Client.LibTools.ClearIndex(indexFolder, libInfo.LibName);
                 }
+                Allanex.Client.LibTools.RestartIndexingServices(1, indexFolder, Allanex.Client.Properties.Settings.Default.DEBUG);
             });
             await RebuildIndexAsync();
             await SaveIndexAsync();

@@ -86,12 +86,12 @@ namespace Shell
 
         private string GetStopWordsConfigPath()
         {
-            return Path.Combine(DataFolder, "defaultConfigs", "ignoreWords.cfg");
+            return Path.Combine(DataFolder, "ignoreWords.cfg");
         }
 
         private string GetStopLabelsConfigPath()
         {
-            return Path.Combine(DataFolder, "defaultConfigs", "ignoreLabels.cfg");
+            return Path.Combine(DataFolder, "ignoreLabels.cfg");
         }
 
         private void ShowSidePanel()
