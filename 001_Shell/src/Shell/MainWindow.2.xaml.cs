@@ -102,7 +102,7 @@ namespace Shell
                     await DialogManager.ShowMessageAsync((MetroWindow)Application.Current.MainWindow, @"Allanex Account Needed...", @"To send a copy to someone you need to be signed into a Allanex account. If you have any questions then please send an e-mail to 'support@app.example'. We reply to all e-mails as soon as possible.", MessageDialogStyle.Affirmative, settings);
                 }   else
                 {
-                    string strLibraryName = CurrentLibrary.File;
+                    string strLibraryName = CurrentResultItem.LibraryName;
 
                     string subject = @"[Allanex "
                         + strLibraryName
@@ -282,10 +282,10 @@ namespace Shell
         {
             try
             {
-                string libraryFolder = System.IO.Path.Combine(Allanex.Client.Properties.Settings.Default.IndexFolder, CurrentLibrary.File);
+                string libraryFolder = System.IO.Path.Combine(Allanex.Client.Properties.Settings.Default.IndexFolder, CurrentResultItem.LibraryName);
                 using (Ionic.Zip.ZipFile zip = new Ionic.Zip.ZipFile())
                 {
-                    zip.AddDirectory(libraryFolder, CurrentLibrary.File);
+                    zip.AddDirectory(libraryFolder, CurrentResultItem.LibraryName);
                     zip.Save(zipFile);
                 }
                 return true;

@@ -272,7 +272,7 @@ namespace Shell
 			queueItem.PediaName = pedia.Name;
 			queueItem.PediaOwner = pedia.Owner;
 			queueItem.PediaFilePath = ownerEmail;
-			PediaNetworkQueue.Enqueue(queueItem);
+			AllanexPediaNetworkState.Enqueue(queueItem);
 
 			if (Utils.isOnline)
 			{

@@ -282,11 +282,11 @@ namespace Shell
                             }
                         case "tbLNam":
                             {
-                                if (LibraryView.GroupDescriptions.Contains(groupByLibrary))
+                                if (LibraryView.GroupDescriptions.Contains(grpPLibName))
                                 {
                                     break;
                                 }
-                                LibraryView.GroupDescriptions.Add(groupByLibrary);
+                                LibraryView.GroupDescriptions.Add(grpPLibName);
                                 break;
                             }
                         case "tbOOw":

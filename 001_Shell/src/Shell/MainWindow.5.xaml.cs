@@ -753,8 +753,8 @@ namespace Shell
                         pi.PediaName = pedia.Name;
                         pi.PediaOwner = pedia.Owner;
                         // The delete request is queued before the local state changes.
-                        MainWindow2.PediaNetworkQueue.Enqueue(pi);
-                        lock (owner.ViewModel.nogglepediaLock)
+                        MainWindow2.AllanexPediaNetworkState.Enqueue(pi);
+                        lock (owner.ViewModel.NogglepediaLock)
                         {
                             pedia.IsShared = false;
                             pedia.SharedWith.Clear();
@@ -770,7 +770,7 @@ namespace Shell
                             }
                         }
                         // Both edits to the pedia are made under the view model's SyncRoot.
-                        lock (owner.ViewModel.nogglepediaLock)
+                        lock (owner.ViewModel.NogglepediaLock)
                         {
                             foreach (Allanex.Client.LibTools.ResultItem ri in all_foreign)
                             {

@@ -251,7 +251,7 @@ namespace Shell
                 npqi.PediaFilePath = item.addedBy;
                 npqi.PediaSearchTerm = item.path;
                 npqi.SearchResult = (ResultItem)item.Clone();
-                PediaNetworkQueue.Enqueue(npqi);
+                AllanexPediaNetworkState.Enqueue(npqi);
 
                 // Offline, the item stays in the queue and is not sent.
                 if (Utils.isOnline)

@@ -58,7 +58,7 @@ namespace Shell
                 string description = dialog.Description;
                 // The three fields are written under ViewModel.aax so other code holding that lock
                 // sees them change together.
-                lock (ViewModel.nogglepediaLock)
+                lock (ViewModel.NogglepediaLock)
                 {
                     ViewModel.SelectedAllanexPedia.Description = description;
                     ViewModel.SelectedAllanexPedia.SharedWith = names;
@@ -75,7 +75,7 @@ namespace Shell
                 AllanexPediaNetworkQueueItem item = allanexPediaNetworkQueueItem;
                 // The upload is queued whether or not the app is online; only the emails need a
                 // connection.
-                PediaNetworkQueue.Enqueue(item);
+                AllanexPediaNetworkState.Enqueue(item);
                 if (!Utils.isOnline)
                 {
                     return;
