@@ -102,7 +102,7 @@ namespace Shell
                     await DialogManager.ShowMessageAsync((MetroWindow)Application.Current.MainWindow, @"Allanex Account Needed...", @"To send a copy to someone you need to be signed into a Allanex account. If you have any questions then please send an e-mail to 'support@app.example'. We reply to all e-mails as soon as possible.", MessageDialogStyle.Affirmative, settings);
                 }   else
                 {
-                    string strLibraryName = CurrentLibrary.File;
+                    string strLibraryName = CurrentResultItem.LibraryName;
 
                     string subject = @"[Allanex "
                         + strLibraryName
@@ -244,7 +244,7 @@ namespace Shell
                 if (x == MessageDialogResult.Affirmative)
                 {
                     // The item's metadata is decompressed and then imported under its File name.
-                    string dirEncMd = await Index.Provider.DecompressAsync(ri.enc);
+                    string dirEncMd = await Allanex.Indexing.Index.Provider.DecompressAsync(ri.enc);
                     await ImportLibraryAsync(string.Empty, string.Empty, string.Empty, ri.File, dirEncMd, true, 20, string.Empty, -1);
 
                     // Items are matched on File and Size, and the first match is selected. If
@@ -282,10 +282,10 @@ namespace Shell
         {
             try
             {
-                string libraryFolder = System.IO.Path.Combine(Allanex.Client.Properties.Settings.Default.IndexFolder, CurrentLibrary.File);
+                string libraryFolder = System.IO.Path.Combine(Allanex.Client.Properties.Settings.Default.IndexFolder, CurrentResultItem.LibraryName);
                 using (Ionic.Zip.ZipFile zip = new Ionic.Zip.ZipFile())
                 {
-                    zip.AddDirectory(libraryFolder, CurrentLibrary.File);
+                    zip.AddDirectory(libraryFolder, CurrentResultItem.LibraryName);
                     zip.Save(zipFile);
                 }
                 return true;

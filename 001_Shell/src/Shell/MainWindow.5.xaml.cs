@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Threading.Tasks;
 using MahApps.Metro.Controls;
 using MahApps.Metro.Controls.Dialogs;
@@ -752,8 +753,8 @@ namespace Shell
                         pi.PediaName = pedia.Name;
                         pi.PediaOwner = pedia.Owner;
                         // The delete request is queued before the local state changes.
-                        MainWindow2.networkQueue.Enqueue(pi);
-                        lock (owner.ViewModel.nogglepediaLock)
+                        MainWindow2.AllanexPediaNetworkState.Enqueue(pi);
+                        lock (owner.ViewModel.NogglepediaLock)
                         {
                             pedia.IsShared = false;
                             pedia.SharedWith.Clear();
@@ -769,7 +770,7 @@ namespace Shell
                             }
                         }
                         // Both edits to the pedia are made under the view model's SyncRoot.
-                        lock (owner.ViewModel.nogglepediaLock)
+                        lock (owner.ViewModel.NogglepediaLock)
                         {
                             foreach (Allanex.Client.LibTools.ResultItem ri in all_foreign)
                             {
@@ -780,7 +781,7 @@ namespace Shell
                         // result is not used.
                         if (Allanex.Client.Utils.isOnline)
                         {
-                            pending = owner.ConfirmCloseAsync(false).GetAwaiter();
+                            pending = owner.FlushNetworkQueueAsync(false).GetAwaiter();
                             if (!pending.IsCompleted)
                             {
                                 state = 0;
@@ -1025,8 +1026,7 @@ namespace Shell
         }
 
         /// <summary>
-        /// Empties the indexes of the checked libraries built here, then reopens the searches on
-        /// them.
+        /// Empties the indexes of the libraries built here and indexes them anew.
         /// </summary>
         private async Task ClearIndexAsync()
         {
@@ -1039,10 +1039,11 @@ namespace Shell
             await Task.Run(() =>
             {
                 Allanex.Client.LibTools.CloseMainIndexReaderSearcher();
-                foreach (Allanex.Client.LibTools.LibInfo libInfo in Allanex.Client.LibTools.AvailableLibs)
+                foreach (Allanex.Client.LibTools.LibInfo libInfo in Allanex.Client.LibTools.AvailableLibs.Where(library => library.isInternal).ToList())
                 {
                     Allanex.Client.LibTools.ClearIndex(indexFolder, libInfo.LibName);
                 }
+                Allanex.Client.LibTools.RestartIndexingServices(1, indexFolder, Allanex.Client.Properties.Settings.Default.DEBUG);
             });
             await RebuildIndexAsync();
             await SaveIndexAsync();
@@ -1124,8 +1125,7 @@ namespace Shell
             {
                 try
                 {
-                    bool exists = provider == null ? System.IO.File.Exists(filePath) : provider.VerfiyFileExistsAsync(filePath).Result;
-                    completion.TrySetResult(exists);
+                    completion.TrySetResult(provider.VerfiyFileExistsAsync(filePath).Result);
                 }
                 catch
                 {

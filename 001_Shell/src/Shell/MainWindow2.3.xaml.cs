@@ -18,7 +18,7 @@ namespace Shell
         /// Shares the selected pedia after checks, then either queues an upload with optional
         /// invitation emails or calls axn on the pedia, depending on the dialog's Status.
         /// </summary>
-        private async void SharePedia()
+        private async void SharePedia(object sender, RoutedEventArgs e)
         {
             // The first entry of AllanexPedias is never shareable, so it is rejected with a
             // message.
@@ -58,7 +58,7 @@ namespace Shell
                 string description = dialog.Description;
                 // The three fields are written under ViewModel.aax so other code holding that lock
                 // sees them change together.
-                lock (ViewModel.nogglepediaLock)
+                lock (ViewModel.NogglepediaLock)
                 {
                     ViewModel.SelectedAllanexPedia.Description = description;
                     ViewModel.SelectedAllanexPedia.SharedWith = names;
@@ -75,7 +75,7 @@ namespace Shell
                 AllanexPediaNetworkQueueItem item = allanexPediaNetworkQueueItem;
                 // The upload is queued whether or not the app is online; only the emails need a
                 // connection.
-                aou.Enqueue(item);
+                AllanexPediaNetworkState.Enqueue(item);
                 if (!Utils.isOnline)
                 {
                     return;
@@ -162,10 +162,10 @@ namespace Shell
                     ProgressReporter.Report(context.ProgressOffset + StringDecoder.GetString(-694680292));
                     DialogController.SetMessage(statusPrefix + StringDecoder.GetString(-694653335) + context.ProgressOffset + StringDecoder.GetString(-694680945));
                 }
-                are.Clear();
+                LibraryCounts.Clear();
                 foreach (GroupItem item in list)
                 {
-                    are.Add(item.Name, item.DocCount);
+                    LibraryCounts.Add(item.Name, item.DocCount);
                 }
                 // InitializeAsync2 is started and not awaited; the rebuild does not wait for it.
                 Task.Run(Browser.InitializeAsync2);
@@ -221,7 +221,7 @@ namespace Shell
             }
         }
 
-        private async void OpenSelectedResult()
+        private async void OpenSelectedResult(object sender, RoutedEventArgs e)
         {
             if (ResultsList.SelectedItems.Count <= 0)
             {
@@ -380,7 +380,7 @@ namespace Shell
 
         private sealed class FileInfoContext
         {
-            public FileInfo TargetFile;
+            public System.IO.FileInfo TargetFile;
         }
 
         /// <summary>
