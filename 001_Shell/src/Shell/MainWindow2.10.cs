@@ -88,9 +88,9 @@ namespace Shell
 							return entry.Trim();
 						})
 							.ToList();
-						// Changes to a pedia happen under ViewModel.nogglepediaLock, which every other writer
+						// Changes to a pedia happen under ViewModel.NogglepediaLock, which every other writer
 						// of these lists also locks.
-						lock (ViewModel.nogglepediaLock)
+						lock (ViewModel.NogglepediaLock)
 						{
 							pedia.SharedWith = list;
 						}
@@ -112,7 +112,7 @@ namespace Shell
 						list3.Add(current);
 					}
 				}
-				lock (ViewModel.nogglepediaLock)
+				lock (ViewModel.NogglepediaLock)
 				{
 					foreach (ResultItem current2 in list3)
 					{
@@ -141,7 +141,7 @@ namespace Shell
 								{
 									continue;
 								}
-								lock (ViewModel.nogglepediaLock)
+								lock (ViewModel.NogglepediaLock)
 								{
 									pedia.NogglepediaList.Add(current3);
 								}
@@ -184,7 +184,7 @@ namespace Shell
 							catch
 							{
 							}
-							lock (ViewModel.nogglepediaLock)
+							lock (ViewModel.NogglepediaLock)
 							{
 								pedia.IsShared = false;
 								pedia.Owner = ownerName;
@@ -220,7 +220,7 @@ namespace Shell
 						catch
 						{
 						}
-						lock (ViewModel.nogglepediaLock)
+						lock (ViewModel.NogglepediaLock)
 						{
 							pedia.IsShared = false;
 							pedia.Owner = ownerName;
@@ -294,7 +294,7 @@ namespace Shell
 							return entry.Trim();
 						})
 							.ToList();
-						lock (ViewModel.nogglepediaLock)
+						lock (ViewModel.NogglepediaLock)
 						{
 							allanexPedia.SharedWith = list;
 						}

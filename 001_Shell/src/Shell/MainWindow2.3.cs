@@ -92,7 +92,7 @@ namespace Shell
 			}
 			// The collection is guarded by NogglepediaLock and must only be changed while holding
 			// it.
-			lock (ViewModel.nogglepediaLock)
+			lock (ViewModel.NogglepediaLock)
 			{
 				ViewModel.Nogglepedia.Remove(resultItem);
 			}
@@ -106,7 +106,7 @@ namespace Shell
 				item.PediaOwner = ViewModel.SelectedAllanexPedia.Owner;
 				item.PediaFilePath = resultItem.addedBy;
 				item.PediaSearchTerm = resultItem.path;
-				PediaNetworkQueue.Enqueue(item);
+				AllanexPediaNetworkState.Enqueue(item);
 				if (Utils.isOnline)
 				{
 					await FlushNetworkQueueAsync(false);

@@ -53,13 +53,13 @@ namespace Shell
 			if (!updated)
 			{
 				MessageBox.Show(StringDecoder.GetString(-694670199));
-				lock (ViewModel.nogglepediaLock)
+				lock (ViewModel.NogglepediaLock)
 				{
 					ViewModel.SelectedAllanexPedia.IsShared = false;
 				}
 				return false;
 			}
-			lock (ViewModel.nogglepediaLock)
+			lock (ViewModel.NogglepediaLock)
 			{
 				ViewModel.SelectedAllanexPedia.IsShared = true;
 			}
@@ -90,7 +90,7 @@ namespace Shell
 							itemsToRemove.Add(item);
 						}
 					}
-					lock (ViewModel.nogglepediaLock)
+					lock (ViewModel.NogglepediaLock)
 					{
 						foreach (LibTools.ResultItem item in itemsToRemove)
 						{
@@ -147,7 +147,7 @@ namespace Shell
 		private async Task<bool> FlushNetworkQueueAsync(bool silent)
 		{
 			// An empty queue counts as success without any network check.
-			if (PediaNetworkQueue.IsEmpty)
+			if (AllanexPediaNetworkState.IsEmpty)
 			{
 				return true;
 			}
@@ -166,13 +166,13 @@ namespace Shell
 			}
 			AllanexPediaNetworkQueueItem queueItem;
 			// Items are sent one after another, each awaited before the next is dequeued.
-			while (PediaNetworkQueue.TryDequeue(out queueItem))
+			while (AllanexPediaNetworkState.TryDequeue(out queueItem))
 			{
 				await ProcessNetworkQueueItemAsync(queueItem);
 			}
 			// The queue file is deleted only if nothing was queued meanwhile; a failed delete is
 			// ignored.
-			if (PediaNetworkQueue.IsEmpty)
+			if (AllanexPediaNetworkState.IsEmpty)
 			{
 				string queueFile = DataFolder + StringDecoder.GetString(-694671084);
 				if (File.Exists(queueFile))

@@ -166,10 +166,10 @@ namespace Shell
                     // The queue file is written only when items are pending. An empty queue
                     // deletes any existing file, so the file never holds items that are no longer
                     // queued. A failed delete is ignored and exit continues.
-                    if (PediaNetworkQueue.Count > 0)
+                    if (AllanexPediaNetworkState.Count > 0)
                     {
                         AllanexPediaNetworkQueueArray queueArray = new AllanexPediaNetworkQueueArray();
-                        queueArray.Qlist = PediaNetworkQueue.ToArray();
+                        queueArray.Qlist = AllanexPediaNetworkState.ToArray();
                         using (FileStream stream = File.Create(queuePath))
                         {
                             Serializer.Serialize(stream, queueArray);
@@ -538,7 +538,7 @@ namespace Shell
                                     // The request is queued before the online check. When offline
                                     // it stays in aou, which the exit path writes to disk if not
                                     // empty.
-                                    PediaNetworkQueue.Enqueue(queueItem);
+                                    AllanexPediaNetworkState.Enqueue(queueItem);
                                     if (Utils.isOnline)
                                     {
                                         // The bool result is read but not used. Success is set as

@@ -829,8 +829,6 @@ namespace Shell
 		private void StartupAsync()
 		{
 			ApplyIndexingSettings();
-			IndexTools.IndexingStateChanged -= OnIndexingStateChangedAsync;
-			IndexTools.IndexingStateChanged += OnIndexingStateChangedAsync;
 			IndexTools.AddMessage -= OnFileIndexed;
 			IndexTools.AddMessage += OnFileIndexed;
 			ReloadStopListsAsync();
@@ -858,7 +856,7 @@ namespace Shell
 		}
 
 		/// <summary>
-		/// Shows a document's text in the document view, unless a newer document replaced it.
+		/// Shows a document's text, unless a newer document replaced it.
 		/// </summary>
 		private void LoadDocumentContent(string path, string text, CancellationToken cancellationToken)
 		{
@@ -868,8 +866,7 @@ namespace Shell
 				{
 					return;
 				}
-				Document.Blocks.Clear();
-				Document.Blocks.Add(new System.Windows.Documents.Paragraph(new System.Windows.Documents.Run(text ?? string.Empty)));
+				ViewModel.iAllanexTextExtract = text ?? string.Empty;
 			});
 		}
 

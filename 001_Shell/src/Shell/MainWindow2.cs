@@ -565,23 +565,25 @@ namespace Shell
 		}
 
 		/// <summary>
-		/// Prints the document.
+		/// Prints the report panel.
 		/// </summary>
-		private void axn(System.Windows.Documents.FlowDocument document)
+		private void axn(FrameworkElement document)
 		{
 			PrintDialog printDialog = new PrintDialog();
 			if (printDialog.ShowDialog() == true)
 			{
-				printDialog.PrintDocument(((System.Windows.Documents.IDocumentPaginatorSource)document).DocumentPaginator, "Allanex");
+				printDialog.PrintVisual(document, "Allanex");
 			}
 		}
 
 		/// <summary>
-		/// Copies the document's text to the clipboard.
+		/// Copies a picture of the report panel to the clipboard.
 		/// </summary>
-		private void axo(System.Windows.Documents.FlowDocument document)
+		private void axo(FrameworkElement document)
 		{
-			Clipboard.SetText(new System.Windows.Documents.TextRange(document.ContentStart, document.ContentEnd).Text);
+			System.Windows.Media.Imaging.RenderTargetBitmap picture = new System.Windows.Media.Imaging.RenderTargetBitmap((int)Math.Ceiling(document.ActualWidth), (int)Math.Ceiling(document.ActualHeight), 96.0, 96.0, PixelFormats.Pbgra32);
+			picture.Render(document);
+			Clipboard.SetImage(picture);
 		}
 	}
 }
