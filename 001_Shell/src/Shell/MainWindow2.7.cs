@@ -825,6 +825,11 @@ namespace Shell
 		/// The start of the window: the idle indexing, the indexer events, the stop lists and the
 		/// account come up before the startup prompts run.
 		/// </summary>
+		private void OnWindowLoaded(object sender, RoutedEventArgs e)
+		{
+			StartupAsync();
+		}
+
 		[AsyncStateMachine(typeof(StartupSequence))]
 		private void StartupAsync()
 		{
