@@ -307,5 +307,13 @@ namespace Shell
 			}
 			return false;
 		}
+
+		private async void OnPediaSelectionChanged(object sender, System.Windows.Controls.SelectionChangedEventArgs e)
+		{
+			if (ViewModel.SelectedAllanexPedia != null && ViewModel.SelectedAllanexPedia.IsShared)
+			{
+				await SyncPediaAsync(ViewModel.SelectedAllanexPedia, true);
+			}
+		}
 	}
 }

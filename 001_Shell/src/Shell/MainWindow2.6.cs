@@ -1040,11 +1040,12 @@ namespace Shell
         }
 
         /// <summary>
-        /// Waits for the indexers to end before the program exits.
+        /// Keeps the pedias on disk and waits for the indexers to end before the program exits.
         /// </summary>
-        private Task czp()
+        private async Task czp()
         {
-            return ShutdownIndexingAsync();
+            await SyncPediaFilesAsync();
+            await ShutdownIndexingAsync();
         }
 
         /// <summary>

@@ -838,6 +838,7 @@ namespace Shell
 			IndexTools.AddMessage += OnFileIndexed;
 			ReloadStopListsAsync();
 			RefreshAccountAndSharedLibsAsync();
+			LoadPediasAsync();
 			StartupSequence stateMachine = default(StartupSequence);
 			stateMachine.Owner = this;
 			stateMachine.Builder = AsyncVoidMethodBuilder.Create();
@@ -858,6 +859,45 @@ namespace Shell
 			}
 			string url = await provider.GetThumbnailURLAsync(fileId);
 			return string.IsNullOrEmpty(url) ? null : await GetThumbnailFromURL(url, 400);
+		}
+
+		/// <summary>
+		/// Reads the pedias kept on disk and the pedia changes queued in the last run; the queue
+		/// and the lists shared with this account are then fetched from the backend.
+		/// </summary>
+		private async Task LoadPediasAsync()
+		{
+			foreach (string file in Directory.EnumerateFiles(pediaFolderPath, StringDecoder.GetString(-694668122)))
+			{
+				try
+				{
+					using (FileStream stream = File.OpenRead(file))
+					{
+						ViewModel.AllanexPedias.Add(ProtoBuf.Serializer.Deserialize<AllanexPedia>(stream));
+					}
+				}
+				catch
+				{
+				}
+			}
+			if (ViewModel.AllanexPedias.Count == 0)
+			{
+				ViewModel.AllanexPedias.Add(new AllanexPedia { Name = StringDecoder.GetString(-694667781), Owner = ownerName });
+			}
+			ViewModel.SelectedAllanexPedia = ViewModel.AllanexPedias[0];
+			string queueFile = DataFolder + StringDecoder.GetString(-694671084);
+			if (File.Exists(queueFile))
+			{
+				using (FileStream stream = File.OpenRead(queueFile))
+				{
+					foreach (AllanexPediaNetworkQueueItem item in ProtoBuf.Serializer.Deserialize<AllanexPediaNetworkQueueArray>(stream).Qlist ?? new AllanexPediaNetworkQueueItem[0])
+					{
+						AllanexPediaNetworkState.Enqueue(item);
+					}
+				}
+			}
+			await FlushNetworkQueueAsync(true);
+			await LoadSharedPediaListsAsync(true);
 		}
 
 		/// <summary>
