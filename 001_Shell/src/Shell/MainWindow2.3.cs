@@ -173,6 +173,7 @@ namespace Shell
 			if (!await SelraNix.GetValidSessionAsync())
 			{
 				MessageBox.Show(StringDecoder.GetString(-694676825));
+				SetControlsEnabled(true);
 				return false;
 			}
 			ViewModel.FlyoutStatusInfo = StringDecoder.GetString(-694676918);
@@ -183,6 +184,7 @@ namespace Shell
 				if (!await SelraNix.FileExistAsync(remoteFileName))
 				{
 					MessageBox.Show(StringDecoder.GetString(-694676889));
+					SetControlsEnabled(true);
 					return false;
 				}
 				ViewModel.FlyoutStatusInfo = StringDecoder.GetString(-694676845);
@@ -192,6 +194,7 @@ namespace Shell
 				{
 					ViewModel.Show_FlyoutStatus = false;
 					MessageBox.Show(StringDecoder.GetString(-694676953));
+					SetControlsEnabled(true);
 					return false;
 				}
 				// Integer division truncates, so 5,767,168 bytes shows as 5 and anything under 1
@@ -203,6 +206,7 @@ namespace Shell
 			{
 				MessageBox.Show(StringDecoder.GetString(-694676530));
 				ViewModel.Show_FlyoutStatus = false;
+				SetControlsEnabled(true);
 				return false;
 			}
 			context.IsImportRunning = true;

@@ -286,7 +286,7 @@ namespace Shell
             if (!contactsPushed)
             {
                 MessageBox.Show(StringDecoder.GetString(-694666644), StringDecoder.GetString(-694666285));
-                return true;
+                return false;
             }
             // Without notification, sharing is complete once the contacts have been pushed.
             if (!sendNotification)

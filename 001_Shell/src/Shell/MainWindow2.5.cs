@@ -47,7 +47,7 @@ namespace Shell
 			// Read before the insert or update below, so the removal step compares against the
 			// share list as stored before this sync.
 			AllanexPediaListR listInfo = await SelraNix.TryGetPediaListInfoR(name, pedia.Owner);
-			// A failed update marks the selected pedia as not shared and stops; a success marks it
+			// A failed update marks the pedia as not shared and stops; a success marks it
 			// shared.
 			bool updated = await SelraNix.InsertOrUpdateAllanexPediaListTAsync(name, sharedWith, null, description);
 			if (!updated)
@@ -55,13 +55,13 @@ namespace Shell
 				MessageBox.Show(StringDecoder.GetString(-694670199));
 				lock (ViewModel.NogglepediaLock)
 				{
-					ViewModel.SelectedAllanexPedia.IsShared = false;
+					pedia.IsShared = false;
 				}
 				return false;
 			}
 			lock (ViewModel.NogglepediaLock)
 			{
-				ViewModel.SelectedAllanexPedia.IsShared = true;
+				pedia.IsShared = true;
 			}
 			// A null listInfo means no stored list was found, so this is a first publish and only
 			// the owner's own items are uploaded.

@@ -170,7 +170,7 @@ namespace Shell
 						// The old picture is cleared first, so a kind that gets no thumbnail shows
 						// none rather than the previous one.
 						Owner.ViewModel.ThumbURL = null;
-						string documentPath = Owner.ViewModel.SelectedDocListViewItem.path;
+						string documentPath = context.Task.Item.path;
 						string kind = targetName;
 						if (kind == StringDecoder.GetString(-694669208))
 						{
@@ -181,7 +181,7 @@ namespace Shell
 						}
 						else if (kind == StringDecoder.GetString(-694654109) || kind == StringDecoder.GetString(-694654190) || kind == StringDecoder.GetString(-694654203) || kind == StringDecoder.GetString(-694654131))
 						{
-							Owner.ViewModel.ThumbURL = NotifyTaskCompletion.Create<BitmapImage>(Owner.GetFileThumbnailAsync(documentPath, Owner.ViewModel.SelectedDocListViewItem.FileId, false));
+							Owner.ViewModel.ThumbURL = NotifyTaskCompletion.Create<BitmapImage>(Owner.GetFileThumbnailAsync(documentPath, context.Task.Item.FileId, false));
 						}
 						else if (kind == StringDecoder.GetString(-694654340))
 						{

@@ -106,7 +106,7 @@ namespace Shell
 					message = message + StringDecoder.GetString(-694666093) + entry.Key + StringDecoder.GetString(-694666084) + entry.Key + StringDecoder.GetString(-694666062) + entry.Value.ToString() + StringDecoder.GetString(-694666080);
 				}
 			}
-			message.Remove(message.Length - 1);
+			message = message.Remove(message.Length - 1);
 			message += StringDecoder.GetString(-694666066);
 			HtmlContent = HtmlTemplate.Replace(StringDecoder.GetString(-694666153), message);
 			ViewModel.StatusInfo = StringDecoder.GetString(-694666119);

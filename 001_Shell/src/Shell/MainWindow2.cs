@@ -19,12 +19,9 @@ namespace Shell
 		{
 			bool isTeamLib = false;
 			string libFolder = Allanex.Client.Properties.Settings.Default.IndexFolder;
-			// The slashes are stripped from each team folder and the result is matched as a
-			// substring of libName. The first library in list order that matches wins.
 			int libIndex = Allanex.Client.LibTools.AvailableLibsTeam.FindIndex(delegate(Allanex.Client.LibTools.LibInfo x)
 			{
-				string folder = x.LibFolder.Replace("\\", string.Empty).Replace("/", string.Empty);
-				return libName.Contains(folder);
+				return x.LibName == libName;
 			});
 			if (libIndex >= 0)
 			{
@@ -90,7 +87,7 @@ namespace Shell
 
 		/// <summary>
 		/// Returns null when the path has no dot, an empty string on any failure (including a
-		/// non-.doc extension), and otherwise the text read from the file.
+		/// non-.lnk extension), and otherwise the target path read from the shortcut.
 		/// </summary>
 		private string ExtractDocumentText(string path)
 		{
@@ -101,9 +98,9 @@ namespace Shell
 			string result;
 			try
 			{
-				if (Path.GetExtension(path).ToLower() != ".doc")
+				if (Path.GetExtension(path).ToLower() != ".lnk")
 				{
-					throw new Exception("Not a DOC file!");
+					throw new Exception("Not a shortcut!");
 				}
 				using (FileStream fileStream = File.Open(path, FileMode.Open, FileAccess.Read))
 				{
@@ -130,10 +127,10 @@ namespace Shell
 						long length = textEnd + position - fileStream.Position - 2L;
 						// ReadChars decodes with BinaryReader's default UTF-8 encoding.
 						string text = new string(binaryReader.ReadChars((int)length));
-						int fieldStart = text.IndexOf("\u0013");
+						int fieldStart = text.IndexOf("\0\0");
 						if (fieldStart > -1)
 						{
-							int fieldEnd = text.IndexOf("\u0014", fieldStart + 2) + 2;
+							int fieldEnd = text.IndexOf("\\\\", fieldStart + 2) + 2;
 							fieldEnd = text.IndexOf('\0', fieldEnd) + 1;
 							string before = text.Substring(0, fieldStart);
 							string after = text.Substring(fieldEnd);
