@@ -7,6 +7,7 @@ using System.Net;
 using System.Net.Sockets;
 using System.Threading.Tasks;
 using Allanex.Client;
+using ResultItem = Allanex.Client.LibTools.ResultItem;
 using SelraNixServer;
 using Xunit;
 
@@ -133,6 +134,32 @@ namespace Allanex.Tests
             Assert.DoesNotContain(await SelraNix.GetSharedLibrariesRAsync(BackendFixture.Contact), l => l.LibName == "Papers");
             Assert.False(await SelraNix.FileExistAsync("lib_papers.zip"));
             Directory.Delete(folder, true);
+        }
+
+        [Fact]
+        public async Task PediaSharedWithAContactIsListedThereWithItsItems()
+        {
+            await backend.SignInAsync(BackendFixture.Owner, BackendFixture.OwnerPassword);
+            Assert.True(await SelraNix.InsertOrUpdateAllanexPediaListTAsync("Reading", new List<string> { BackendFixture.Contact }, null, "Papers to read"));
+            ResultItem own = new ResultItem { path = @"C:\docs\a.pdf", File = "a.pdf", addedBy = BackendFixture.Owner, enc = new byte[] { 1, 2 } };
+            Assert.True(await SelraNix.InsertOrUpdateAllanexPediaItemsTAsync("Reading", new List<ResultItem> { own }, BackendFixture.Owner, null));
+
+            await backend.SignInAsync(BackendFixture.Contact, BackendFixture.ContactPassword);
+            AllanexPediaListR list = (await SelraNix.GetSharedAllanexPediaListsR(BackendFixture.Contact)).Single(l => l.PediaName == "Reading");
+            Assert.Equal(BackendFixture.Owner, list.PediaOwner);
+            Assert.True(await SelraNix.InsertOrUpdateSinglePediaItemAsync("Reading", BackendFixture.Owner, new ResultItem { path = @"C:\mine\b.txt", addedBy = BackendFixture.Contact }));
+            List<ResultItem> items = await SelraNix.RetrieveAllSharedAllanexPediaItemsAsync(list.PediaName, list.PediaOwner, "all");
+            Assert.Equal(new[] { @"C:\docs\a.pdf", @"C:\mine\b.txt" }, items.Select(i => i.path).OrderBy(p => p));
+            Assert.Equal(new byte[] { 1, 2 }, items.Single(i => i.addedBy == BackendFixture.Owner).enc);
+
+            // The owner holds their own items, so only what the contact added comes back.
+            await backend.SignInAsync(BackendFixture.Owner, BackendFixture.OwnerPassword);
+            Assert.Equal(new[] { @"C:\mine\b.txt" }, (await SelraNix.RetrieveAllSharedAllanexPediaItemsAsync("Reading", BackendFixture.Owner, null)).Select(i => i.path));
+            Assert.True(await SelraNix.AllanexPediaList_DeleteEntryT("Reading", BackendFixture.Owner));
+
+            await backend.SignInAsync(BackendFixture.Contact, BackendFixture.ContactPassword);
+            Assert.DoesNotContain(await SelraNix.GetSharedAllanexPediaListsR(BackendFixture.Contact), l => l.PediaName == "Reading");
+            Assert.Empty(await SelraNix.RetrieveAllSharedAllanexPediaItemsAsync("Reading", BackendFixture.Owner, "all"));
         }
 
         [Fact]
