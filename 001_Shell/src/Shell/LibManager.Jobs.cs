@@ -1,4 +1,5 @@
 using Allanex.Client;
+using Allanex.Client.Protocols;
 using Allanex.Indexing.Index;
 
 using static Allanex.Client.LibTools;
@@ -7,6 +8,15 @@ namespace Shell
 {
     public sealed partial class LibrarySetupWindow
     {
+        /// <summary>
+        /// The computer entry is indexed by the local provider; every other entry's label is the
+        /// ID of its provider.
+        /// </summary>
+        private static string ProviderIdOf(string label)
+        {
+            return label == "Unsortierte Dateien" ? AllanexProvider.ProviderID : label;
+        }
+
         private sealed partial class ProviderClosure
         {
             public bool MatchesLibrary(LibInfo libInfo)
@@ -27,7 +37,7 @@ namespace Shell
         {
             public void LoadProvider()
             {
-                indexProvider = IndexTools.GetProvider(labelState.label) as Provider;
+                indexProvider = IndexTools.GetProvider(ProviderIdOf(labelState.label)) as Provider;
             }
         }
 
@@ -35,7 +45,7 @@ namespace Shell
         {
             public void LoadProvider()
             {
-                indexProvider = IndexTools.GetProvider(labelState.label) as Provider;
+                indexProvider = IndexTools.GetProvider(ProviderIdOf(labelState.label)) as Provider;
             }
         }
     }

@@ -210,7 +210,7 @@ namespace Shell
             libInfo.JobStatus = string.Empty;
             libInfo.ExludeFilePattern = Settings.Default.IncludeFileRegEx;
             libInfo.maxFileSize = Settings.Default.MaxFileSize;
-            libInfo.Provider = target.Label;
+            libInfo.Provider = ProviderIdOf(target.Label);
             libInfo.ReIndexInterval = 24;
             libInfo.LibName = target.Label + this.librarySuffix;
             string libraryFolder = Path.Combine(indexFolder, libInfo.LibName);

@@ -33,7 +33,7 @@ namespace Allanex.Client
         /// </summary>
         public class LibInfo
         {
-            public string LibName;
+            public string LibName { get; set; }
             /// <summary>
             /// Folder that holds the library's index folder (a team library's share).
             /// </summary>
@@ -53,12 +53,12 @@ namespace Allanex.Client
             /// <summary>
             /// Largest file indexed, in MB; 0 takes every size.
             /// </summary>
-            public int maxFileSize;
+            public int maxFileSize { get; set; }
             public bool OCRforPics;
             public bool SaveText = true;
             public bool isInternal;
             public bool isTeam;
-            public string JobStatus;
+            public string JobStatus { get; set; }
             /// <summary>
             /// ID of the provider that indexes the library.
             /// </summary>
