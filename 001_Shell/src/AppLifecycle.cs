@@ -12,11 +12,13 @@ using Shell;
 public static class AppLifecycle
 {
 	/// <summary>
-	/// Opens the help text of the data folder.
+	/// Opens the handbook of the data folder when it is installed there.
 	/// </summary>
 	public static void rp()
 	{
-		Process.Start(Path.Combine(MainWindow2.DataFolder, "help.txt"));
+		string handbook = Path.Combine(MainWindow2.DataFolder, "Manual", "Allanex_Client_Handbook.pdf");
+		if (File.Exists(handbook))
+			Process.Start(handbook);
 	}
 
 	/// <summary>
@@ -33,8 +35,7 @@ public static class AppLifecycle
 	}
 
 	/// <summary>
-	/// The history map is drawn from LibTools.QuerryStack when the map view opens; there is nothing
-	/// to prepare ahead.
+	/// Nothing is prepared ahead of the notice.
 	/// </summary>
 	public static void PrepareHistoryMap()
 	{
