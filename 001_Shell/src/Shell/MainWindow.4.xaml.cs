@@ -63,11 +63,11 @@ namespace Shell
             }
             else
             {
-                // When already minimized or a close was requested, the close stays cancelled (set
+                // When already minimized, the close stays cancelled (set
                 // above) and the app runs startup again instead.
                 AllanexBackend.AllanexProtocol.Add("MainWindow::CANCEL - send to taskbar if allanex share is being deactivated");
 
-                await StartupAsync();
+                StartupAsync();
             }
         }
 

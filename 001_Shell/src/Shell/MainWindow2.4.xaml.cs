@@ -232,7 +232,7 @@ namespace Shell
 
     private async void StartInitialization()
     {
-      await this.InitializeAsync();
+      await this.ApplyIndexMapAsync();
     }
   
     private sealed class LibraryJoinContext
