@@ -319,5 +319,21 @@ namespace Shell
             }
             return File.ReadAllLines(path).Select(line => line.Trim().ToLowerInvariant()).Where(line => line.Length > 0).ToList();
         }
+
+        /// <summary>
+        /// The contacts a library of this account is shared with, as the backend keeps them; aoy
+        /// gets the date of its last share, or empty when it is not shared.
+        /// </summary>
+        public static async Task<string> dac(string libraryName)
+        {
+            sharedlibinfoR libraryInfo = await SelraNix.GetLibraryInfoRAsync(libraryName, SelraNix.SessionInfo.email);
+            if (libraryInfo == null)
+            {
+                aoy = string.Empty;
+                return string.Empty;
+            }
+            aoy = libraryInfo.LastModified;
+            return libraryInfo.sharedwith;
+        }
     }
 }
