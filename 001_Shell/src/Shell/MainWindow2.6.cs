@@ -972,11 +972,11 @@ namespace Shell
         }
 
         /// <summary>
-        /// The exit of the program: waits for the indexers, keeps the queue, the selected libraries
-        /// and the startup entry, then shuts the application down.
+        /// The exit of the program once its window closed: keeps the pedias, the index, the queue,
+        /// the selected libraries and the startup entry, then shuts the application down.
         /// </summary>
         [AsyncStateMachine(typeof(QueueSaveAndExit))]
-        private void SaveAndExit()
+        private void OnWindowClosed(object sender, EventArgs e)
         {
             QueueSaveAndExit stateMachine = default(QueueSaveAndExit);
             stateMachine.Owner = this;
@@ -1040,12 +1040,12 @@ namespace Shell
         }
 
         /// <summary>
-        /// Keeps the pedias on disk and waits for the indexers to end before the program exits.
+        /// Keeps the pedias on disk and stops the indexers before the program exits.
         /// </summary>
         private async Task czp()
         {
             await SyncPediaFilesAsync();
-            await ShutdownIndexingAsync();
+            await ShutdownAsync();
         }
 
         /// <summary>

@@ -186,11 +186,13 @@ namespace Shell
 			}
 		}
 
-		private void OnExitClick(object a, RoutedEventArgs e)
+		private async void OnExitClick(object a, RoutedEventArgs e)
 		{
-			// This is set before the exit closes the window, so the close handler lets it close.
+			// This is set before the window closes, so the close handler lets it close; it stays
+			// set only when the close was confirmed.
 			MainWindow2.IsClosingRequested = true;
-			this.SaveAndExit();
+			await this.ShutdownIndexingAsync();
+			MainWindow2.IsClosingRequested = this.closeAfterShutdown;
 		}
 
 		private void OnShowHelpClick(object a, RoutedEventArgs e)
