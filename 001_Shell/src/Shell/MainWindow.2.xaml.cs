@@ -314,7 +314,7 @@ namespace Shell
         /// <summary>
         /// Reloads the library lists and reopens the indexes on them.
         /// </summary>
-        private Task RebuildIndexAsync()
+        internal Task RebuildIndexAsync()
         {
             return czj();
         }
