@@ -55,7 +55,7 @@ namespace Allanex.Indexing.Index.DropBox
         /// <summary>
         /// Connect to Dropbox API
         /// </summary>
-        async public override Task<bool> AsyncEnsureConnection()
+        async public override Task<bool> AsyncEnsureConnection(string user, string upw, bool silent = false)
         {
             return await dpapi.AsyncInitConnection();
         }
@@ -63,13 +63,15 @@ namespace Allanex.Indexing.Index.DropBox
         /// <summary>
         /// Open file with provider
         /// </summary>
-        async public override Task<bool> OpenFileWithProvider(string fname)
+        async public override Task<bool> OpenFileWithProvider(string fname, string fid = "", string outputpath = "")
         {
             string path = fname.Replace("[" + this.Type + "]",""); // strip the pseudo-path identifier
-            string opfile = "temp\\" + Type + "_" + Path.GetFileName(path);
+            string opfile = Path.Combine(outputpath, "temp", Type + "_" + Path.GetFileName(path));
 
             try
             {
+                Directory.CreateDirectory(Path.GetDirectoryName(opfile));
+
                 // if not already downloaded...
                 if (!File.Exists(opfile))
                 {
@@ -86,6 +88,11 @@ namespace Allanex.Indexing.Index.DropBox
             {
                 return false;
             }
+        }
+
+        async public override Task<string> GetParentFolder(string fid)
+        {
+            return fid.Substring(0, Math.Max(0, fid.LastIndexOf('/')));
         }
 
         async public override Task<List<Folder>> AsyncGetDirectories(string fullpath)
@@ -145,7 +152,7 @@ namespace Allanex.Indexing.Index.DropBox
                         MessageBox.Show(ex.Message);
                     }
 
-                    return this.New("[" + this.Type + "]" + filemeta.PathLower, filemeta.Name, _contact, filemeta.ServerModified, (long)filemeta.Size, _email, s, owner, type);
+                    return this.New("[" + this.Type + "]" + filemeta.PathLower, filemeta.Name, _contact, filemeta.ServerModified, (long)filemeta.Size, _email, s, owner, type, this.LibName);
                 }
             }
             catch 

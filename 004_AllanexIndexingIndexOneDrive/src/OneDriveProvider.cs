@@ -130,7 +130,7 @@ namespace Allanex.Indexing.Index.OneDrive
                     API_fid = ParentPath.Substring(ParentPath.IndexOf(':') + 1);
                     aidmap = new aFileId();
                     aidmap.API_fid(API_fid);
-                    aidmap.DriveId(item.ParentReference.DriveId + "/" + item.ParentReference.Id);
+                    aidmap.DriveId(item.ParentReference.DriveId + "," + item.ParentReference.Id);
                     FilesPathToId.TryAdd(itemId, aidmap);
                     return aidmap.API_fid();
 
@@ -161,7 +161,7 @@ namespace Allanex.Indexing.Index.OneDrive
                 string API_fid = ParentPath.Substring(ParentPath.IndexOf(':') + 1);
                 aidmap = new aFileId();
                 aidmap.API_fid(API_fid);
-                aidmap.DriveId(item.ParentReference.DriveId + "/" + item.ParentReference.Id);
+                aidmap.DriveId(item.ParentReference.DriveId + "," + item.ParentReference.Id);
                 FilesPathToId.TryAdd(fid, aidmap);
                 return aidmap.DriveId();
             }
@@ -357,14 +357,14 @@ namespace Allanex.Indexing.Index.OneDrive
                         {
                             Folder folder = new Folder();
                             folder.name = driveitem.Name;
-                            folder.path = driveitem.ParentReference.DriveId + "/" + driveitem.Id;
+                            folder.path = driveitem.ParentReference.DriveId + "," + driveitem.Id;
                             String API_path = driveitem.ParentReference.Path + "/" + driveitem.Name;
                             folder.fid = API_path.Substring(API_path.IndexOf(':') + 1);
                             FileAndFolders.FolderList.Add(folder);
 
                             aFileId dirthingy = new aFileId();
                             dirthingy.API_fid(folder.fid);
-                            dirthingy.DriveId(driveitem.ParentReference.DriveId + "/" + driveitem.ParentReference.Id);
+                            dirthingy.DriveId(driveitem.ParentReference.DriveId + "," + driveitem.ParentReference.Id);
                             OneDriveProvider.FilesPathToId.TryAdd(folder.path, dirthingy);
 
                         }
@@ -374,14 +374,14 @@ namespace Allanex.Indexing.Index.OneDrive
                             {
                                 Folder folder = new Folder();
                                 folder.name = remoteitem.Name + " (shared)";
-                                folder.path = remoteitem.RemoteItem.ParentReference.DriveId + "/" + remoteitem.RemoteItem.Id;
+                                folder.path = remoteitem.RemoteItem.ParentReference.DriveId + "," + remoteitem.RemoteItem.Id;
                                 String API_path = remoteitem.ParentReference.Path + "/" + remoteitem.Name;
                                 folder.fid = API_path.Substring(API_path.IndexOf(':') + 1);
                                 FileAndFolders.FolderList.Add(folder);
 
                                 aFileId dirthingy = new aFileId();
                                 dirthingy.API_fid(folder.fid);
-                                dirthingy.DriveId(remoteitem.ParentReference.DriveId + "/" + remoteitem.ParentReference.Id);
+                                dirthingy.DriveId(remoteitem.ParentReference.DriveId + "," + remoteitem.ParentReference.Id);
                                 OneDriveProvider.FilesPathToId.TryAdd(folder.path, dirthingy);
                             }
                         }
@@ -676,14 +676,14 @@ namespace Allanex.Indexing.Index.OneDrive
                             foldersize = driveitem.Size.Value;
                         }
                         folder.name = driveitem.Name + " (" + LibTools.FormatFileSize(foldersize) + ")";
-                        folder.path = driveitem.ParentReference.DriveId + "/" + driveitem.Id;
+                        folder.path = driveitem.ParentReference.DriveId + "," + driveitem.Id;
                         String API_path = driveitem.ParentReference.Path + "/" + driveitem.Name;
                         folder.fid = API_path.Substring(API_path.IndexOf(':') + 1);
                         FolderEnum.Add(folder);
 
                         aFileId dirthingy = new aFileId();
                         dirthingy.API_fid(folder.fid);
-                        dirthingy.DriveId(driveitem.ParentReference.DriveId + "/" + driveitem.ParentReference.Id);
+                        dirthingy.DriveId(driveitem.ParentReference.DriveId + "," + driveitem.ParentReference.Id);
                         OneDriveProvider.FilesPathToId.TryAdd(folder.path, dirthingy);
                     }
 
@@ -698,14 +698,14 @@ namespace Allanex.Indexing.Index.OneDrive
                                 foldersize = remoteitem.RemoteItem.Size.Value;
                             }
                             folder.name = remoteitem.Name + " (" + LibTools.FormatFileSize(foldersize) + ") (shared)";
-                            folder.path = remoteitem.RemoteItem.ParentReference.DriveId + "/" + remoteitem.RemoteItem.Id;
+                            folder.path = remoteitem.RemoteItem.ParentReference.DriveId + "," + remoteitem.RemoteItem.Id;
                             String API_path = remoteitem.ParentReference.Path + "/" + remoteitem.Name;
                             folder.fid = API_path.Substring(API_path.IndexOf(':') + 1);
                             FolderEnum.Add(folder);
 
                             aFileId dirthingy = new aFileId();
                             dirthingy.API_fid(folder.fid);
-                            dirthingy.DriveId(remoteitem.ParentReference.DriveId + "/" + remoteitem.ParentReference.Id);
+                            dirthingy.DriveId(remoteitem.ParentReference.DriveId + "," + remoteitem.ParentReference.Id);
                             OneDriveProvider.FilesPathToId.TryAdd(folder.path, dirthingy);
                         }
                     }
@@ -967,7 +967,7 @@ namespace Allanex.Indexing.Index.OneDrive
                     var driveitemID = string.Empty;
                     try
                     {
-                        driveitemID = item.ParentReference.DriveId + "/" + item.Id;
+                        driveitemID = item.ParentReference.DriveId + "," + item.Id;
                     }
                     catch
                     {
