@@ -117,12 +117,20 @@ namespace Allanex.Indexing.Index.DropBox
 
         bool Include(string name)
         {
-            return Regex.IsMatch(name, this.IncludeNamePattern, RegexOptions.IgnoreCase);
+            return MatchesAny(name, this.IncludeNamePattern);
         }
 
         bool Exclude(string name)
         {
-            return Regex.IsMatch(name, this.ExcludeNamePattern, RegexOptions.IgnoreCase);
+            return MatchesAny(name, this.ExcludeNamePattern);
+        }
+
+        /// <summary>
+        /// Patterns are separated by ';' and may hold the '*' wildcard
+        /// </summary>
+        static bool MatchesAny(string name, string patterns)
+        {
+            return patterns.Split(';').Any(p => Regex.IsMatch(name, "^" + Regex.Escape(p.Trim()).Replace("\\*", ".*") + "$", RegexOptions.IgnoreCase));
         }
 
         /// <summary>

@@ -18,7 +18,7 @@ using System.Net;
 
 namespace Allanex.Indexing.Index.OneDrive
 {
-    public class OneDriveProvider : Provider
+    public partial class OneDriveProvider : Provider
     {
         private GraphServiceClient graphClient;
 
@@ -275,6 +275,7 @@ namespace Allanex.Indexing.Index.OneDrive
 
             try
             {
+                System.IO.Directory.CreateDirectory(Path.GetDirectoryName(filepath));
                 if (!System.IO.File.Exists(filepath) && itemId != null)
                 {
                     using (var Odstream = await GetGraphClient().Drives[driveId].Items[itemId].Content.Request().GetAsync())
@@ -771,6 +772,7 @@ namespace Allanex.Indexing.Index.OneDrive
                                 var document = ProcessFile(filebytes, file, this.currentDirectory, LibraryName);
                                 if (document != null)
                                 {
+                                    this.Add(index, document, LOGGING_TYPE);
                                     if (OCRforthumbs)
                                     {
                                         Thumbnails.CreateThumbAsJSON(document, 0, userAccount, LibraryName, this.LibFolder, index);
