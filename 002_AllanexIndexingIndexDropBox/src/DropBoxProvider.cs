@@ -105,7 +105,7 @@ namespace Allanex.Indexing.Index.DropBox
 
             foreach (var d in dirs)
             {
-                Folder n = new Folder();
+                Folder n = new Folder(string.Empty);
                 n.name = d.Name;
                 n.path = d.PathLower;
                 flist.Add(n);

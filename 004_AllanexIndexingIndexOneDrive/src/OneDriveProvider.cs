@@ -356,7 +356,7 @@ namespace Allanex.Indexing.Index.OneDrive
                         FileAndFolders.FileList = di_Files;
                         foreach (DriveItem driveitem in di_Options)
                         {
-                            Folder folder = new Folder();
+                            Folder folder = new Folder(string.Empty);
                             folder.name = driveitem.Name;
                             folder.path = driveitem.ParentReference.DriveId + "," + driveitem.Id;
                             String API_path = driveitem.ParentReference.Path + "/" + driveitem.Name;
@@ -373,7 +373,7 @@ namespace Allanex.Indexing.Index.OneDrive
                         {
                             if (remoteitem.RemoteItem.Folder != null)
                             {
-                                Folder folder = new Folder();
+                                Folder folder = new Folder(string.Empty);
                                 folder.name = remoteitem.Name + " (shared)";
                                 folder.path = remoteitem.RemoteItem.ParentReference.DriveId + "," + remoteitem.RemoteItem.Id;
                                 String API_path = remoteitem.ParentReference.Path + "/" + remoteitem.Name;
@@ -670,7 +670,7 @@ namespace Allanex.Indexing.Index.OneDrive
 
                     foreach (DriveItem driveitem in di_Options)
                     {
-                        Folder folder = new Folder();
+                        Folder folder = new Folder(string.Empty);
                         long foldersize = 0;
                         if (driveitem.Size.HasValue)
                         {
@@ -692,7 +692,7 @@ namespace Allanex.Indexing.Index.OneDrive
                     {
                         if (remoteitem.RemoteItem.Folder != null)
                         {
-                            Folder folder = new Folder();
+                            Folder folder = new Folder(string.Empty);
                             long foldersize = 0;
                             if (remoteitem.RemoteItem.Size.HasValue)
                             {
