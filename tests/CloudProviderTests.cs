@@ -135,6 +135,7 @@ namespace Allanex.Tests
                 var searcher = new IndexSearcher(reader);
                 fileId = searcher.Doc(searcher.Search(new TermQuery(new Term("Path", alpha)), 1).ScoreDocs[0].Doc).Get("FileId");
             }
+            Assert.NotEqual(string.Empty, await provider.GetThumbnailURLAsync(fileId));
             string output = Path.Combine(work, "open");
             await provider.OpenFileWithProvider(alpha, fileId, output);
             Assert.Equal(File.ReadAllBytes(Path.Combine(account, "Notes", "alpha.txt")), File.ReadAllBytes(output + "\\x-livelib\\OneDrive\\alpha.txt"));

@@ -24,7 +24,7 @@ namespace Dropbox.Api
         }
     }
 
-    public class DropboxClient : IDisposable
+    public class DropboxClient
     {
         public DropboxClient(string oauth2AccessToken)
         {
@@ -32,10 +32,6 @@ namespace Dropbox.Api
         }
 
         public FilesUserRoutes Files { get; private set; }
-
-        public void Dispose()
-        {
-        }
     }
 }
 
