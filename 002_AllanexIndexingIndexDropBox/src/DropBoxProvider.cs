@@ -117,20 +117,12 @@ namespace Allanex.Indexing.Index.DropBox
 
         bool Include(string name)
         {
-            return MatchesAny(name, this.IncludeNamePattern);
+            return Regex.IsMatch(name, this.IncludeNamePattern, RegexOptions.IgnoreCase);
         }
 
         bool Exclude(string name)
         {
-            return MatchesAny(name, this.ExcludeNamePattern);
-        }
-
-        /// <summary>
-        /// Patterns are separated by ';' and may hold the '*' wildcard
-        /// </summary>
-        static bool MatchesAny(string name, string patterns)
-        {
-            return patterns.Split(';').Any(p => Regex.IsMatch(name, "^" + Regex.Escape(p.Trim()).Replace("\\*", ".*") + "$", RegexOptions.IgnoreCase));
+            return Regex.IsMatch(name, this.ExcludeNamePattern, RegexOptions.IgnoreCase);
         }
 
         /// <summary>
