@@ -18,7 +18,7 @@ using System.Net;
 
 namespace Allanex.Indexing.Index.OneDrive
 {
-    public class OneDriveProvider : Provider
+    public partial class OneDriveProvider : Provider
     {
         private GraphServiceClient graphClient;
 
@@ -130,7 +130,7 @@ namespace Allanex.Indexing.Index.OneDrive
                     API_fid = ParentPath.Substring(ParentPath.IndexOf(':') + 1);
                     aidmap = new aFileId();
                     aidmap.API_fid(API_fid);
-                    aidmap.DriveId(item.ParentReference.DriveId + "/" + item.ParentReference.Id);
+                    aidmap.DriveId(item.ParentReference.DriveId + "," + item.ParentReference.Id);
                     FilesPathToId.TryAdd(itemId, aidmap);
                     return aidmap.API_fid();
 
@@ -161,7 +161,7 @@ namespace Allanex.Indexing.Index.OneDrive
                 string API_fid = ParentPath.Substring(ParentPath.IndexOf(':') + 1);
                 aidmap = new aFileId();
                 aidmap.API_fid(API_fid);
-                aidmap.DriveId(item.ParentReference.DriveId + "/" + item.ParentReference.Id);
+                aidmap.DriveId(item.ParentReference.DriveId + "," + item.ParentReference.Id);
                 FilesPathToId.TryAdd(fid, aidmap);
                 return aidmap.DriveId();
             }
@@ -275,6 +275,7 @@ namespace Allanex.Indexing.Index.OneDrive
 
             try
             {
+                System.IO.Directory.CreateDirectory(Path.GetDirectoryName(filepath));
                 if (!System.IO.File.Exists(filepath) && itemId != null)
                 {
                     using (var Odstream = await GetGraphClient().Drives[driveId].Items[itemId].Content.Request().GetAsync())
@@ -355,16 +356,16 @@ namespace Allanex.Indexing.Index.OneDrive
                         FileAndFolders.FileList = di_Files;
                         foreach (DriveItem driveitem in di_Options)
                         {
-                            Folder folder = new Folder();
+                            Folder folder = new Folder(string.Empty);
                             folder.name = driveitem.Name;
-                            folder.path = driveitem.ParentReference.DriveId + "/" + driveitem.Id;
+                            folder.path = driveitem.ParentReference.DriveId + "," + driveitem.Id;
                             String API_path = driveitem.ParentReference.Path + "/" + driveitem.Name;
                             folder.fid = API_path.Substring(API_path.IndexOf(':') + 1);
                             FileAndFolders.FolderList.Add(folder);
 
                             aFileId dirthingy = new aFileId();
                             dirthingy.API_fid(folder.fid);
-                            dirthingy.DriveId(driveitem.ParentReference.DriveId + "/" + driveitem.ParentReference.Id);
+                            dirthingy.DriveId(driveitem.ParentReference.DriveId + "," + driveitem.ParentReference.Id);
                             OneDriveProvider.FilesPathToId.TryAdd(folder.path, dirthingy);
 
                         }
@@ -372,16 +373,16 @@ namespace Allanex.Indexing.Index.OneDrive
                         {
                             if (remoteitem.RemoteItem.Folder != null)
                             {
-                                Folder folder = new Folder();
+                                Folder folder = new Folder(string.Empty);
                                 folder.name = remoteitem.Name + " (shared)";
-                                folder.path = remoteitem.RemoteItem.ParentReference.DriveId + "/" + remoteitem.RemoteItem.Id;
+                                folder.path = remoteitem.RemoteItem.ParentReference.DriveId + "," + remoteitem.RemoteItem.Id;
                                 String API_path = remoteitem.ParentReference.Path + "/" + remoteitem.Name;
                                 folder.fid = API_path.Substring(API_path.IndexOf(':') + 1);
                                 FileAndFolders.FolderList.Add(folder);
 
                                 aFileId dirthingy = new aFileId();
                                 dirthingy.API_fid(folder.fid);
-                                dirthingy.DriveId(remoteitem.ParentReference.DriveId + "/" + remoteitem.ParentReference.Id);
+                                dirthingy.DriveId(remoteitem.ParentReference.DriveId + "," + remoteitem.ParentReference.Id);
                                 OneDriveProvider.FilesPathToId.TryAdd(folder.path, dirthingy);
                             }
                         }
@@ -669,21 +670,21 @@ namespace Allanex.Indexing.Index.OneDrive
 
                     foreach (DriveItem driveitem in di_Options)
                     {
-                        Folder folder = new Folder();
+                        Folder folder = new Folder(string.Empty);
                         long foldersize = 0;
                         if (driveitem.Size.HasValue)
                         {
                             foldersize = driveitem.Size.Value;
                         }
                         folder.name = driveitem.Name + " (" + LibTools.FormatFileSize(foldersize) + ")";
-                        folder.path = driveitem.ParentReference.DriveId + "/" + driveitem.Id;
+                        folder.path = driveitem.ParentReference.DriveId + "," + driveitem.Id;
                         String API_path = driveitem.ParentReference.Path + "/" + driveitem.Name;
                         folder.fid = API_path.Substring(API_path.IndexOf(':') + 1);
                         FolderEnum.Add(folder);
 
                         aFileId dirthingy = new aFileId();
                         dirthingy.API_fid(folder.fid);
-                        dirthingy.DriveId(driveitem.ParentReference.DriveId + "/" + driveitem.ParentReference.Id);
+                        dirthingy.DriveId(driveitem.ParentReference.DriveId + "," + driveitem.ParentReference.Id);
                         OneDriveProvider.FilesPathToId.TryAdd(folder.path, dirthingy);
                     }
 
@@ -691,21 +692,21 @@ namespace Allanex.Indexing.Index.OneDrive
                     {
                         if (remoteitem.RemoteItem.Folder != null)
                         {
-                            Folder folder = new Folder();
+                            Folder folder = new Folder(string.Empty);
                             long foldersize = 0;
                             if (remoteitem.RemoteItem.Size.HasValue)
                             {
                                 foldersize = remoteitem.RemoteItem.Size.Value;
                             }
                             folder.name = remoteitem.Name + " (" + LibTools.FormatFileSize(foldersize) + ") (shared)";
-                            folder.path = remoteitem.RemoteItem.ParentReference.DriveId + "/" + remoteitem.RemoteItem.Id;
+                            folder.path = remoteitem.RemoteItem.ParentReference.DriveId + "," + remoteitem.RemoteItem.Id;
                             String API_path = remoteitem.ParentReference.Path + "/" + remoteitem.Name;
                             folder.fid = API_path.Substring(API_path.IndexOf(':') + 1);
                             FolderEnum.Add(folder);
 
                             aFileId dirthingy = new aFileId();
                             dirthingy.API_fid(folder.fid);
-                            dirthingy.DriveId(remoteitem.ParentReference.DriveId + "/" + remoteitem.ParentReference.Id);
+                            dirthingy.DriveId(remoteitem.ParentReference.DriveId + "," + remoteitem.ParentReference.Id);
                             OneDriveProvider.FilesPathToId.TryAdd(folder.path, dirthingy);
                         }
                     }
@@ -771,6 +772,7 @@ namespace Allanex.Indexing.Index.OneDrive
                                 var document = ProcessFile(filebytes, file, this.currentDirectory, LibraryName);
                                 if (document != null)
                                 {
+                                    this.Add(index, document, LOGGING_TYPE);
                                     if (OCRforthumbs)
                                     {
                                         Thumbnails.CreateThumbAsJSON(document, 0, userAccount, LibraryName, this.LibFolder, index);
@@ -967,7 +969,7 @@ namespace Allanex.Indexing.Index.OneDrive
                     var driveitemID = string.Empty;
                     try
                     {
-                        driveitemID = item.ParentReference.DriveId + "/" + item.Id;
+                        driveitemID = item.ParentReference.DriveId + "," + item.Id;
                     }
                     catch
                     {
