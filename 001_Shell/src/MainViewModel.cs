@@ -747,7 +747,7 @@ public sealed class MainViewModel : INotifyPropertyChanged, IDisposable
                 // The side panel is closed before the reload when details are open.
                 if (_mainWindow.IsDetailsShown)
                     _mainWindow.HideSidePanel();
-                await _mainWindow.ReloadAsync(false);
+                await _mainWindow.SearchAsync(false);
             } 
         }
         else if (testbox is string) {

@@ -92,8 +92,6 @@ namespace Shell
 
         public bool StopWordsSaved;
 
-        public bool exitbuttonclicked;
-
         public bool skipSelectionSync;
 
         public bool closeAfterShutdown;
@@ -133,8 +131,6 @@ namespace Shell
         public string HtmlTemplate = string.Empty;
 
         public ConcurrentDictionary<string, BitmapImage> cachedURLthumbnails = new ConcurrentDictionary<string, BitmapImage>();
-
-        public CancellationTokenSource keywordCancellation = new CancellationTokenSource();
 
         public CancellationTokenSource previewCancellation = new CancellationTokenSource();
 
@@ -176,6 +172,7 @@ namespace Shell
             LibraryView = (ListCollectionView)CollectionViewSource.GetDefaultView(ViewModel.Resultitemscol);
             IndexingWindow = new IndexingWindow(ViewModel);
             Allanex.Client.IndexTools.IndexingStateChanged += OnIndexingStateChangedAsync;
+            Allanex.Client.IndexTools.FileDocumented += OnFileIndexed;
         }
     }
 }
