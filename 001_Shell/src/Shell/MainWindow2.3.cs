@@ -38,6 +38,7 @@ namespace Shell
 				await Application.Current.Dispatcher.InvokeAsync(ShowInvalidSessionStatus);
 				return;
 			}
+			AppFlags.IsLoggedIn = true;
 			// Role 2 with an expiry date is checked before the other roles, so role 2 without one,
 			// or any id below 1, shows no role status.
 			if (SelraNix.SessionInfo.role_allanex_id == 2 && SelraNix.SessionInfo.roleValidUntil.HasValue)
@@ -172,6 +173,7 @@ namespace Shell
 			if (!await SelraNix.GetValidSessionAsync())
 			{
 				MessageBox.Show(StringDecoder.GetString(-694676825));
+				SetControlsEnabled(true);
 				return false;
 			}
 			ViewModel.FlyoutStatusInfo = StringDecoder.GetString(-694676918);
@@ -182,6 +184,7 @@ namespace Shell
 				if (!await SelraNix.FileExistAsync(remoteFileName))
 				{
 					MessageBox.Show(StringDecoder.GetString(-694676889));
+					SetControlsEnabled(true);
 					return false;
 				}
 				ViewModel.FlyoutStatusInfo = StringDecoder.GetString(-694676845);
@@ -191,6 +194,7 @@ namespace Shell
 				{
 					ViewModel.Show_FlyoutStatus = false;
 					MessageBox.Show(StringDecoder.GetString(-694676953));
+					SetControlsEnabled(true);
 					return false;
 				}
 				// Integer division truncates, so 5,767,168 bytes shows as 5 and anything under 1
@@ -202,6 +206,7 @@ namespace Shell
 			{
 				MessageBox.Show(StringDecoder.GetString(-694676530));
 				ViewModel.Show_FlyoutStatus = false;
+				SetControlsEnabled(true);
 				return false;
 			}
 			context.IsImportRunning = true;

@@ -286,7 +286,7 @@ namespace Shell
             if (!contactsPushed)
             {
                 MessageBox.Show(StringDecoder.GetString(-694666644), StringDecoder.GetString(-694666285));
-                return true;
+                return false;
             }
             // Without notification, sharing is complete once the contacts have been pushed.
             if (!sendNotification)
@@ -318,6 +318,22 @@ namespace Shell
                 return new List<string>();
             }
             return File.ReadAllLines(path).Select(line => line.Trim().ToLowerInvariant()).Where(line => line.Length > 0).ToList();
+        }
+
+        /// <summary>
+        /// The contacts a library of this account is shared with, as the backend keeps them; aoy
+        /// gets the date of its last share, or empty when it is not shared.
+        /// </summary>
+        public static async Task<string> dac(string libraryName)
+        {
+            sharedlibinfoR libraryInfo = await SelraNix.GetLibraryInfoRAsync(libraryName, SelraNix.SessionInfo.email);
+            if (libraryInfo == null)
+            {
+                aoy = string.Empty;
+                return string.Empty;
+            }
+            aoy = libraryInfo.LastModified;
+            return libraryInfo.sharedwith;
         }
     }
 }

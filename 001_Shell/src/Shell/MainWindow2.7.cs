@@ -170,7 +170,7 @@ namespace Shell
 						// The old picture is cleared first, so a kind that gets no thumbnail shows
 						// none rather than the previous one.
 						Owner.ViewModel.ThumbURL = null;
-						string documentPath = Owner.ViewModel.SelectedDocListViewItem.path;
+						string documentPath = context.Task.Item.path;
 						string kind = targetName;
 						if (kind == StringDecoder.GetString(-694669208))
 						{
@@ -181,7 +181,7 @@ namespace Shell
 						}
 						else if (kind == StringDecoder.GetString(-694654109) || kind == StringDecoder.GetString(-694654190) || kind == StringDecoder.GetString(-694654203) || kind == StringDecoder.GetString(-694654131))
 						{
-							Owner.ViewModel.ThumbURL = NotifyTaskCompletion.Create<BitmapImage>(Owner.GetFileThumbnailAsync(documentPath, Owner.ViewModel.SelectedDocListViewItem.FileId, false));
+							Owner.ViewModel.ThumbURL = NotifyTaskCompletion.Create<BitmapImage>(Owner.GetFileThumbnailAsync(documentPath, context.Task.Item.FileId, false));
 						}
 						else if (kind == StringDecoder.GetString(-694654340))
 						{
@@ -838,6 +838,7 @@ namespace Shell
 			IndexTools.AddMessage += OnFileIndexed;
 			ReloadStopListsAsync();
 			RefreshAccountAndSharedLibsAsync();
+			LoadPediasAsync();
 			StartupSequence stateMachine = default(StartupSequence);
 			stateMachine.Owner = this;
 			stateMachine.Builder = AsyncVoidMethodBuilder.Create();
@@ -858,6 +859,45 @@ namespace Shell
 			}
 			string url = await provider.GetThumbnailURLAsync(fileId);
 			return string.IsNullOrEmpty(url) ? null : await GetThumbnailFromURL(url, 400);
+		}
+
+		/// <summary>
+		/// Reads the pedias kept on disk and the pedia changes queued in the last run; the queue
+		/// and the lists shared with this account are then fetched from the backend.
+		/// </summary>
+		private async Task LoadPediasAsync()
+		{
+			foreach (string file in Directory.EnumerateFiles(pediaFolderPath, StringDecoder.GetString(-694668122)))
+			{
+				try
+				{
+					using (FileStream stream = File.OpenRead(file))
+					{
+						ViewModel.AllanexPedias.Add(ProtoBuf.Serializer.Deserialize<AllanexPedia>(stream));
+					}
+				}
+				catch
+				{
+				}
+			}
+			if (ViewModel.AllanexPedias.Count == 0)
+			{
+				ViewModel.AllanexPedias.Add(new AllanexPedia { Name = StringDecoder.GetString(-694667781), Owner = ownerName });
+			}
+			ViewModel.SelectedAllanexPedia = ViewModel.AllanexPedias[0];
+			string queueFile = DataFolder + StringDecoder.GetString(-694671084);
+			if (File.Exists(queueFile))
+			{
+				using (FileStream stream = File.OpenRead(queueFile))
+				{
+					foreach (AllanexPediaNetworkQueueItem item in ProtoBuf.Serializer.Deserialize<AllanexPediaNetworkQueueArray>(stream).Qlist ?? new AllanexPediaNetworkQueueItem[0])
+					{
+						AllanexPediaNetworkState.Enqueue(item);
+					}
+				}
+			}
+			await FlushNetworkQueueAsync(true);
+			await LoadSharedPediaListsAsync(true);
 		}
 
 		/// <summary>
