@@ -413,7 +413,7 @@ namespace Shell
             return O;
         }
 
-        private void SaveStopWords()
+        private void SaveStopWords(object sender, RoutedEventArgs e)
         {
             var stopWordBuilder = new List<string>();
             stopWordBuilder.AddRange(StopWordList);
