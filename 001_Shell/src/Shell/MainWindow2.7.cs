@@ -822,23 +822,22 @@ namespace Shell
 		}
 
 		/// <summary>
-		/// The start of the window: the idle indexing, the indexer events, the stop lists and the
-		/// account come up before the startup prompts run.
+		/// The start of the window: the idle indexing, the indexer messages, the stop lists, the
+		/// account and the pedias come up before the startup prompts run.
 		/// </summary>
 		private void OnWindowLoaded(object sender, RoutedEventArgs e)
 		{
+			ApplyIndexingSettings();
+			IndexTools.AddMessage += OnFileIndexed;
+			ReloadStopListsAsync();
+			RefreshAccountAndSharedLibsAsync();
+			LoadPediasAsync();
 			StartupAsync();
 		}
 
 		[AsyncStateMachine(typeof(StartupSequence))]
 		private void StartupAsync()
 		{
-			ApplyIndexingSettings();
-			IndexTools.AddMessage -= OnFileIndexed;
-			IndexTools.AddMessage += OnFileIndexed;
-			ReloadStopListsAsync();
-			RefreshAccountAndSharedLibsAsync();
-			LoadPediasAsync();
 			StartupSequence stateMachine = default(StartupSequence);
 			stateMachine.Owner = this;
 			stateMachine.Builder = AsyncVoidMethodBuilder.Create();
