@@ -167,7 +167,7 @@ namespace Shell
 
         private void ShowLogStatus()
         {
-            MainWindow2.StatusBar.StatusInfo = StringDecoder.GetString(-694649188) + Library.LibName;
+            MainWindow2.Instance.ViewModel.StatusInfo = StringDecoder.GetString(-694649188) + Library.LibName;
         }
 
         private async void ClearIndex(object sender, RoutedEventArgs e)
@@ -654,9 +654,9 @@ namespace Shell
             // settings.
             LibTools.SaveLibInfo(Library, Allanex.Client.Properties.Settings.Default.IndexFolder);
             LibTools.AvailableLibsUpdate = true;
-            MainWindow2.Current.RefreshLibraryList();
-            MainWindow2.api.Show();
-            MainWindow2.api.BringIntoView();
+            MainWindow2.Instance.RefreshLibraryList();
+            MainWindow2.IndexingWindow.Show();
+            MainWindow2.IndexingWindow.BringIntoView();
             // Calls the static string overload, not the click handler of the same name.
             StartIndex(Library.LibName);
             // The caller gets false here, the same result as Cancel.
