@@ -24,7 +24,7 @@ namespace Shell
    Dispatcher.Invoke(new System.Action(RefreshLibraryList));
   }
 
-  void RefreshLibraryList() {
+  internal void RefreshLibraryList() {
    String librootpath;
    bool isChecked;
    bool isEnaled;
