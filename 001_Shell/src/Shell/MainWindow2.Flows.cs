@@ -291,7 +291,7 @@ namespace Shell
 			// SharedKNBs.
 			using (await sharedListLock.LockAsync())
 			{
-				sharedPediaLists.Clear();
+				sharedPediaLists?.Clear();
 				sharedPediaLists = await SelraNix.GetSharedAllanexPediaListsR(ownerName);
 				ViewModel.SharedKNBs.Clear();
 				foreach (AllanexPediaListR list in sharedPediaLists)
