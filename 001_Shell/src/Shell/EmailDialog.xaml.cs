@@ -12,7 +12,8 @@ namespace Shell
     /// </summary>
     public sealed partial class EmailDialog : BaseMetroDialog
     {
-        public string Result;
+        // A dialog closed without a choice counts as cancelled.
+        public string Result = StringDecoder.GetString(-694622500);
 
         /// <summary>
         /// The map name; null when none was entered.
@@ -38,7 +39,6 @@ namespace Shell
 
         private async void OnCancelClick(object sender, RoutedEventArgs e)
         {
-            Result = StringDecoder.GetString(-694622500);
             await ((MetroWindow)Application.Current.MainWindow).HideMetroDialogAsync(this);
         }
 
