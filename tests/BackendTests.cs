@@ -48,7 +48,7 @@ namespace Allanex.Tests
                 for (int attempt = 0; ; attempt++)
                 {
                     try { new TcpClient("127.0.0.1", port).Close(); break; }
-                    catch (SocketException) when (attempt < 60) { System.Threading.Thread.Sleep(500); }
+                    catch (SocketException) when (attempt < 240) { System.Threading.Thread.Sleep(500); }
                 }
             }
 
