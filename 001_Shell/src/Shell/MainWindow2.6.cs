@@ -74,7 +74,7 @@ namespace Shell
                     }
                     awaiter.GetResult();
                     Owner.SearchResults.AddRange(Job.Results);
-                    // The lock on aau is held while adding the items, one call each.
+                    // The lock on resultItemsLock is held while adding the items, one call each.
                     lock (Owner.ViewModel.resultItemsLock)
                     {
                         foreach (LibTools.ResultItem item in Job.Results)
@@ -536,7 +536,7 @@ namespace Shell
                                     queueItem.PediaOwner = pedia.PediaOwner;
                                     queueItem.PediaFilePath = ownerName;
                                     // The request is queued before the online check. When offline
-                                    // it stays in aou, which the exit path writes to disk if not
+                                    // it stays in AllanexPediaNetworkState, which the exit path writes to disk if not
                                     // empty.
                                     AllanexPediaNetworkState.Enqueue(queueItem);
                                     if (Utils.isOnline)
