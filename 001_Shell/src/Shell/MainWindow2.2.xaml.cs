@@ -165,7 +165,7 @@ namespace Shell
             ViewModel.SelectedAllanexPedia = np;
         }
 
-        private async void SaveToAllanexPediaButton_Click(object sender, RoutedEventArgs e)
+        internal async void SaveToAllanexPediaButton_Click(object sender, RoutedEventArgs e)
         {
             if (ViewModel.SelectedAllanexPedia == null)
             {
