@@ -1142,17 +1142,20 @@ namespace Shell
 
             internal void HideNoLibsInfo()
             {
-                WasNoLibsInfoVisible = Owner.noLibsInfo.Visibility == System.Windows.Visibility.Visible;
-                Owner.noLibsInfo.Visibility = System.Windows.Visibility.Collapsed;
+                WasNoLibsInfoVisible = Owner.ViewModel.IsNoLibsInfoVisible;
+                Owner.ViewModel.IsNoLibsInfoVisible = false;
             }
 
+            /// <summary>
+            /// Refreshes the library lists; the shared libraries are fetched anew from the backend.
+            /// </summary>
             internal void RebuildLibraryList()
             {
                 Owner.libraryListBox.Items.Refresh();
-                Owner.sharedLibraryList.Items.Refresh();
+                Owner.RefreshAccountAndSharedLibsAsync();
                 if (WasNoLibsInfoVisible && Owner.ViewModel.Libraries.Count == 0)
                 {
-                    Owner.noLibsInfo.Visibility = System.Windows.Visibility.Visible;
+                    Owner.ViewModel.IsNoLibsInfoVisible = true;
                 }
             }
         }
