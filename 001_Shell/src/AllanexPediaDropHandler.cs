@@ -1,4 +1,3 @@
-using System.Linq;
 using System.Windows;
 using GongSolutions.Wpf.DragDrop;
 using Shell;
@@ -22,12 +21,13 @@ public sealed class AllanexPediaDropHandler : IDropTarget
 		dropInfo.Effects = dropInfo.Data is ResultItem && _mainWindow.ViewModel.SelectedAllanexPedia != null ? DragDropEffects.Copy : DragDropEffects.None;
 	}
 
+	/// <summary>
+	/// The dropped result takes the path of the "Add to Allanex-Pedia" button: its stored text goes
+	/// with it and a shared pedia queues the insert for the backend.
+	/// </summary>
 	public void Drop(IDropInfo dropInfo)
 	{
-		ResultItem item = (ResultItem)dropInfo.Data;
-		Allanex.Client.AllanexPedia pedia = _mainWindow.ViewModel.SelectedAllanexPedia;
-		if (pedia.NogglepediaList.Any(ri => ri.path == item.path))
-			return;
-		pedia.NogglepediaList.Add((ResultItem)item.Clone());
+		_mainWindow.ResultsList.SelectedItem = dropInfo.Data;
+		_mainWindow.SaveToAllanexPediaButton_Click(_mainWindow, null);
 	}
 }
