@@ -128,7 +128,11 @@ namespace Shell
 
         public string pediaFolderPath = Path.Combine(DataFolder, "AllanexPedia");
 
-        public string HtmlTemplate = string.Empty;
+        /// <summary>
+        /// The page the index map is shown in: ApplyIndexMapAsync puts the libraries' counts in
+        /// place of its marker.
+        /// </summary>
+        public string HtmlTemplate = "<html><body>" + StringDecoder.GetString(-694666153) + "</body></html>";
 
         public ConcurrentDictionary<string, BitmapImage> cachedURLthumbnails = new ConcurrentDictionary<string, BitmapImage>();
 
