@@ -85,6 +85,14 @@ namespace Shell
 
         #endregion ForceShutdown
 
+        /// <summary>
+        /// Opening the managed libraries list fetches the account's managed libraries.
+        /// </summary>
+        private async void OnManagedLibrariesExpanded(object sender, RoutedEventArgs e)
+        {
+            await CheckSharedLibraries();
+        }
+
         private async Task CheckSharedLibraries()
         {
             IList<MLibrary> aList = new List<MLibrary>();

@@ -10,6 +10,11 @@ namespace Shell
 {
     public sealed partial class MainWindow2 : MetroWindow
     {
+        private void OnLibrarySetupClick(object sender, RoutedEventArgs e)
+        {
+            new LibrarySetupWindow(this) { Owner = this }.ShowDialog();
+        }
+
         private sealed partial class KeywordRefreshAction
         {
             /// <summary>
