@@ -529,7 +529,7 @@ internal sealed partial class MapFileManager
 		await controller.CloseAsync();
 		MainWindow2.Instance.ViewModel.IsWebWindowVisible = wasWebWindowVisible;
 		// Selects the pile whose name matches the one just saved, or none.
-		await Task.Run(() => ClearLibrary());
+		await Task.Run(() => LoadMapPreviews());
 		MainWindow2.Instance.ViewModel.SelectedAllanexMap = MainWindow2.Instance.ViewModel.AllanexMapPiles.FirstOrDefault(x => MatchesMap(x, mapName));
 	}
 
@@ -634,7 +634,7 @@ internal sealed partial class MapFileManager
 			MessageBox.Show(StringDecoder.GetString(-694625492) + ex.Message);
 		}
 		await controller.CloseAsync();
-		await Task.Run(() => ClearResults());
+		await Task.Run(() => LoadMapPreviews());
 		MainWindow2.Instance.ViewModel.Resultitemscol.Clear();
 		MainWindow2.resultItems.Clear();
 		MainWindow2.Instance.infoBrowser.Navigate(StringDecoder.GetString(-694672791));
@@ -717,7 +717,7 @@ internal sealed partial class MapFileManager
 		{
 			archiveStream.WriteTo(imageStream);
 		}
-		await Task.Run(() => SaveMap());
+		await Task.Run(() => LoadMapPreviews());
 		await controller.CloseAsync();
 		// The moved archive is imported like a user-chosen file.
 		await ImportMapAsync(archivePath);
@@ -935,14 +935,6 @@ internal sealed partial class MapFileManager
 		return libraries.Contains(library.Name);
 	}
 
-	/// <summary>
-	/// Reloads the map piles after a map was saved.
-	/// </summary>
-	private static void ClearLibrary()
-	{
-		LoadMapPreviews();
-	}
-
 	private static bool MatchesMap(MapItem map, string mapName)
 	{
 		return map.Name == mapName;
@@ -951,14 +943,6 @@ internal sealed partial class MapFileManager
 	private static bool IsMapInfoEntry(ZipEntry entry)
 	{
 		return entry.FileName == StringDecoder.GetString(-694650583);
-	}
-
-	/// <summary>
-	/// Reloads the map piles after a map was deleted.
-	/// </summary>
-	private static void ClearResults()
-	{
-		LoadMapPreviews();
 	}
 
 	/// <summary>
@@ -980,14 +964,6 @@ internal sealed partial class MapFileManager
 			}
 		}
 		return baseName;
-	}
-
-	/// <summary>
-	/// Reloads the map piles after a map was downloaded.
-	/// </summary>
-	private static void SaveMap()
-	{
-		LoadMapPreviews();
 	}
 
 	private static void ResetMapPreviews()

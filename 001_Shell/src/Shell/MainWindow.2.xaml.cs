@@ -164,7 +164,7 @@ namespace Shell
             // Owner libraries are reloaded only when an owner is signed in.
             if (!string.IsNullOrWhiteSpace(ownerName))
             {
-                // Awaiting the dispatcher call waits only until ReloadOwnerLibrariesAsync has
+                // Awaiting the dispatcher call waits only until SyncOwnedLibrariesAsync has
                 // started and returned its task, not until the reload has finished.
                 await Application.Current.Dispatcher.InvokeAsync<Task>(SyncOwnedLibrariesAsync);
             }

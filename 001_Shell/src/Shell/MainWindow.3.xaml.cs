@@ -261,7 +261,7 @@ namespace Shell
 		private async Task RemovePediaShareForUserAsync(AllanexPedia pedia, string ownerEmail)
 		{
 			// ownerEmail is stored in PediaFilePath. Offline, the item is only enqueued and
-			// ConfirmCloseAsync is not called.
+			// FlushNetworkQueueAsync is not called.
 			if (!pedia.IsShared || !pedia.SharedWith.Contains(ownerName))
 			{
 				return;

@@ -769,7 +769,7 @@ namespace Shell
                                 all_foreign.Add(tmpri);
                             }
                         }
-                        // Both edits to the pedia are made under the view model's SyncRoot.
+                        // Both edits to the pedia are made under the view model's NogglepediaLock.
                         lock (owner.ViewModel.NogglepediaLock)
                         {
                             foreach (Allanex.Client.LibTools.ResultItem ri in all_foreign)

@@ -22,7 +22,7 @@ namespace Shell
 			refresher.owner = this;
 			if (!Utils.isOnline)
 			{
-				await Application.Current.Dispatcher.InvokeAsync(ShowOfflineStatus);
+				await Application.Current.Dispatcher.InvokeAsync(ShowNetworkUnavailable);
 				return;
 			}
 			string email = Utils.DecryptStringElsaNex(Settings.Default.AllanexAccountEMail);
@@ -273,11 +273,6 @@ namespace Shell
 				owner.ViewModel.Expanded_SharedLibsListBox = owner.ViewModel.SharedLibraries.Count > 0;
 				return Task.CompletedTask;
 			}
-		}
-
-		private void ShowOfflineStatus()
-		{
-			ViewModel.AllanexNetworkStatus = "Offline";
 		}
 
 		private void ShowInvalidSessionStatus()

@@ -16,7 +16,7 @@ namespace Shell
     {
         /// <summary>
         /// Shares the selected pedia after checks, then either queues an upload with optional
-        /// invitation emails or calls axn on the pedia, depending on the dialog's Status.
+        /// invitation emails or calls UnsharePediaAsync on the pedia, depending on the dialog's Status.
         /// </summary>
         private async void SharePedia(object sender, RoutedEventArgs e)
         {
@@ -56,7 +56,7 @@ namespace Shell
                 notifyContacts = dialog.NotifyContacts;
                 names = dialog.Contacts;
                 string description = dialog.Description;
-                // The three fields are written under ViewModel.aax so other code holding that lock
+                // The three fields are written under ViewModel.NogglepediaLock so other code holding that lock
                 // sees them change together.
                 lock (ViewModel.NogglepediaLock)
                 {
@@ -82,7 +82,7 @@ namespace Shell
                 }
                 bool sendEmail = await FlushNetworkQueueAsync(false);
                 // Emails go out only when the dialog asked to notify contacts and
-                // ConfirmCloseAsync returned true.
+                // FlushNetworkQueueAsync returned true.
                 if (!(notifyContacts && sendEmail))
                 {
                     return;
@@ -275,6 +275,7 @@ namespace Shell
                 return;
             }
             List<sharedlibinfoR> list = await Allanex.Client.SelraNix.GetOwnedLibrariesRAsync(Allanex.Client.SelraNix.SessionInfo.email);
+            list = await Allanex.Client.SelraNix.GetOwnedLibrariesRAsync(Allanex.Client.SelraNix.SessionInfo.email);
             foreach (sharedlibinfoR library in list)
             {
                 LibraryMatchFilter filter = new LibraryMatchFilter();
