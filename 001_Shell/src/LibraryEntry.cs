@@ -7,10 +7,6 @@ public sealed class LibraryEntry : INotifyPropertyChanged
 {
 	private bool isChecked;
 
-	public LibraryEntry()
-	{
-	}
-
 	public LibraryEntry(string name, string folder, bool isChecked, string numDocs, string libType, string description, bool isOwnLibrary, bool canShare, bool isIndexBuilding, bool isShared, bool isPublished, bool showManagedLibInfoButton, bool isEnabled, string toolText, string toolText2, string toolText3, string weblink, string sourceLicense)
 	{
 		Name = name;
