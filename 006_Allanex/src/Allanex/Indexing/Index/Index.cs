@@ -124,11 +124,6 @@ namespace Allanex.Indexing.Index
             Interlocked.Increment(ref documentsAdded);
         }
 
-        public void Commit()
-        {
-            writer.Commit();
-        }
-
         public void Dispose()
         {
             lock (sync)
