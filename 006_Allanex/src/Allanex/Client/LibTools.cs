@@ -572,23 +572,20 @@ namespace Allanex.Client
 
         private static ResultItem ToResultItem(Document doc, ScoreDoc hit, HashSet<string> terms)
         {
+            Indexing.Index.DocumentItem document = new Indexing.Index.DocumentItem(doc);
             ResultItem item = new ResultItem();
-            item.path = doc.Get("Path");
-            item.File = doc.Get("Filename");
-            item.Author = doc.Get("Author");
-            DateTime lastModified;
-            DateTime.TryParseExact(doc.Get("Lastmod"), "yyyyMMddHHmmssfff", CultureInfo.InvariantCulture, DateTimeStyles.None, out lastModified);
-            item.LastModified = lastModified;
-            long size;
-            long.TryParse(doc.Get("Size"), out size);
-            item.Size = size;
+            item.path = document.Path;
+            item.File = document._fname;
+            item.Author = document.Author;
+            item.LastModified = document.LastModified;
+            item.Size = document.Size;
             item.Score = hit.Score;
-            item.MetaData = doc.Get("Metadata");
-            item.Type = doc.Get("Type");
-            item.OwnerEMail = doc.Get("Owner");
-            item.LibraryName = doc.Get("LibName");
+            item.MetaData = document.MetaData;
+            item.Type = document.Type;
+            item.OwnerEMail = document.OwnerContact;
+            item.LibraryName = document.LibName;
             item.LibraryType = AvailableLibsTeam.Any(l => l.LibName == item.LibraryName) ? "Team" : "Local";
-            item.FileId = doc.Get("FileId");
+            item.FileId = document.FileId;
             item.enc = StoredText(doc);
             item.LuceneDocID = hit.Doc;
             item.snippet = Snippet(item.enc != null ? Indexing.Index.Provider.Decompress(item.enc) : string.Empty, terms);
