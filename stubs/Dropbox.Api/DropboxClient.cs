@@ -90,7 +90,7 @@ namespace Dropbox.Api.Files
                 string local = LocalPath(path);
                 if (!System.IO.File.Exists(local))
                     throw new ApiException("path/not_file/: " + path);
-                return new DownloadResponse((FileMetadata)ToMetadata(local), System.IO.File.ReadAllBytes(local));
+                return new DownloadResponse(System.IO.File.ReadAllBytes(local));
             });
         }
 
@@ -98,13 +98,10 @@ namespace Dropbox.Api.Files
         {
             readonly byte[] content;
 
-            public DownloadResponse(FileMetadata response, byte[] content)
+            public DownloadResponse(byte[] content)
             {
-                Response = response;
                 this.content = content;
             }
-
-            public FileMetadata Response { get; private set; }
 
             public Task<byte[]> GetContentAsByteArrayAsync()
             {
@@ -119,7 +116,6 @@ namespace Dropbox.Api.Files
 
     public interface IDownloadResponse<TResponse> : IDisposable
     {
-        TResponse Response { get; }
         Task<byte[]> GetContentAsByteArrayAsync();
     }
 
