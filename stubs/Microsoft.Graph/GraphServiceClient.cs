@@ -148,9 +148,15 @@ namespace Microsoft.Graph
             this.itemId = itemId;
         }
 
-        internal async Task<string> LocalPathAsync()
+        /// <summary>
+        /// The item's file in the local drive; itemNotFound with <paramref name="message"/> when the item is a folder.
+        /// </summary>
+        internal async Task<string> LocalFileAsync(string message)
         {
-            return (await client.OpenDriveAsync()).LocalPath(driveId, itemId);
+            string local = (await client.OpenDriveAsync()).LocalPath(driveId, itemId);
+            if (!System.IO.File.Exists(local))
+                throw new ServiceException(new Error { Code = "itemNotFound", Message = message });
+            return local;
         }
 
         public DriveItemRequest Request() { return new DriveItemRequest(client, driveId, itemId); }
@@ -213,10 +219,7 @@ namespace Microsoft.Graph
 
         public async Task<Stream> GetAsync()
         {
-            string local = await item.LocalPathAsync();
-            if (!System.IO.File.Exists(local))
-                throw new ServiceException(new Error { Code = "itemNotFound", Message = "The item is not a file." });
-            return new MemoryStream(System.IO.File.ReadAllBytes(local));
+            return new MemoryStream(System.IO.File.ReadAllBytes(await item.LocalFileAsync("The item is not a file.")));
         }
     }
 
@@ -270,10 +273,7 @@ namespace Microsoft.Graph
         /// </summary>
         public async Task<Thumbnail> GetAsync()
         {
-            string local = await item.LocalPathAsync();
-            if (!System.IO.File.Exists(local))
-                throw new ServiceException(new Error { Code = "itemNotFound", Message = "The item has no thumbnail." });
-            return new Thumbnail { Url = new Uri(local).AbsoluteUri };
+            return new Thumbnail { Url = new Uri(await item.LocalFileAsync("The item has no thumbnail.")).AbsoluteUri };
         }
     }
 
