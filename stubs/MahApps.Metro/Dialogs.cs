@@ -47,7 +47,6 @@ namespace MahApps.Metro.Controls.Dialogs
 
     public class LoginDialogData
     {
-        public string Username { get; internal set; }
         public string Password { get; internal set; }
     }
 
@@ -154,18 +153,15 @@ namespace MahApps.Metro.Controls.Dialogs
             });
         }
 
-        /// <summary>Hands back the name and password entered, or null when the dialog was cancelled.</summary>
+        /// <summary>Asks for the password only (the program always sets ShouldHideUsername) and hands it back, or null when the dialog was cancelled.</summary>
         public static Task<LoginDialogData> ShowLoginAsync(this MetroWindow window, string title, string message, LoginDialogSettings settings = null)
         {
             return window.Dispatcher.Invoke(() =>
             {
                 settings = settings ?? new LoginDialogSettings();
                 var dialog = new DialogWindow(window, title, message, settings);
-                var username = new TextBox { Text = settings.DefaultText ?? string.Empty, Margin = new Thickness(0, 8, 0, 0) };
-                if (settings.ShouldHideUsername) username.Visibility = Visibility.Collapsed;
                 var password = new PasswordBox { Margin = new Thickness(0, 8, 0, 0) };
                 var preview = new TextBox { Margin = new Thickness(0, 8, 0, 0), Visibility = Visibility.Collapsed };
-                dialog.Body.Children.Add(username);
                 dialog.Body.Children.Add(password);
                 dialog.Body.Children.Add(preview);
                 if (settings.EnablePasswordPreview)
@@ -177,12 +173,11 @@ namespace MahApps.Metro.Controls.Dialogs
                 }
                 dialog.AddButton(settings.AffirmativeButtonText, MessageDialogResult.Affirmative);
                 dialog.AddButton(settings.NegativeButtonText, MessageDialogResult.Negative);
-                dialog.Loaded += (sender, args) => { if (settings.ShouldHideUsername) password.Focus(); else username.Focus(); };
+                dialog.Loaded += (sender, args) => password.Focus();
                 dialog.ShowDialog();
                 if (dialog.Result != MessageDialogResult.Affirmative) return Task.FromResult<LoginDialogData>(null);
                 return Task.FromResult(new LoginDialogData
                 {
-                    Username = username.Text,
                     Password = preview.Visibility == Visibility.Visible ? preview.Text : password.Password
                 });
             });
