@@ -10,15 +10,11 @@ using GongSolutions.Wpf.DragDrop.Utilities;
 
 namespace GongSolutions.Wpf.DragDrop
 {
-    /// <summary>What is being dragged and where it would land.</summary>
+    /// <summary>What is being dragged.</summary>
     public interface IDropInfo
     {
         /// <summary>The dragged item (or list of items) from a drag source, or the raw data object of an outside drag such as files.</summary>
         object Data { get; }
-        /// <summary>The item under the pointer, or null over empty space.</summary>
-        object TargetItem { get; }
-        /// <summary>The element the drop happens on.</summary>
-        UIElement VisualTarget { get; }
         /// <summary>Set by the handler in DragOver; None refuses the drop.</summary>
         DragDropEffects Effects { get; set; }
     }
@@ -29,23 +25,15 @@ namespace GongSolutions.Wpf.DragDrop
         void Drop(IDropInfo dropInfo);
     }
 
-    public class DropInfo : IDropInfo
+    internal sealed class DropInfo : IDropInfo
     {
-        public DropInfo(object sender, DragEventArgs e)
+        public DropInfo(DragEventArgs e)
         {
-            VisualTarget = sender as UIElement;
             Data = e.Data.GetDataPresent(DragDrop.DataFormat) ? e.Data.GetData(DragDrop.DataFormat) : e.Data;
-            var container = (e.OriginalSource as DependencyObject)?.GetVisualAncestor<ListBoxItem>();
-            var itemsControl = sender as ItemsControl;
-            if (container != null && itemsControl != null) TargetItem = itemsControl.ItemContainerGenerator.ItemFromContainer(container);
-            var treeItem = (e.OriginalSource as DependencyObject)?.GetVisualAncestor<TreeViewItem>();
-            if (TargetItem == null && treeItem != null) TargetItem = treeItem.DataContext;
             Effects = DragDropEffects.None;
         }
 
         public object Data { get; }
-        public object TargetItem { get; }
-        public UIElement VisualTarget { get; }
         public DragDropEffects Effects { get; set; }
     }
 
@@ -115,7 +103,7 @@ namespace GongSolutions.Wpf.DragDrop
         {
             IDropTarget handler = GetDropHandler((UIElement)sender);
             if (handler == null) return;
-            var dropInfo = new DropInfo(sender, e);
+            var dropInfo = new DropInfo(e);
             handler.DragOver(dropInfo);
             e.Effects = dropInfo.Effects;
             e.Handled = true;
@@ -125,7 +113,7 @@ namespace GongSolutions.Wpf.DragDrop
         {
             IDropTarget handler = GetDropHandler((UIElement)sender);
             if (handler == null) return;
-            var dropInfo = new DropInfo(sender, e);
+            var dropInfo = new DropInfo(e);
             handler.DragOver(dropInfo);
             if (dropInfo.Effects != DragDropEffects.None) handler.Drop(dropInfo);
             e.Effects = dropInfo.Effects;

@@ -1,12 +1,8 @@
 // Stand-in for the Hardcodet.Wpf.TaskbarNotification package: a WPF element that puts a Windows Forms NotifyIcon in the notification area.
-using System;
 using System.Drawing;
-using System.IO;
 using System.Windows;
 using System.Windows.Input;
 using System.Windows.Markup;
-using System.Windows.Media;
-using System.Windows.Media.Imaging;
 using Forms = System.Windows.Forms;
 
 [assembly: XmlnsDefinition("http://www.hardcodet.net/taskbar", "Hardcodet.Wpf.TaskbarNotification")]
@@ -15,20 +11,15 @@ namespace Hardcodet.Wpf.TaskbarNotification
 {
     public enum BalloonIcon
     {
-        None,
-        Info,
-        Warning,
-        Error
+        Info
     }
 
     /// <summary>
     /// The tray icon: shown while the element is Visible, its tooltip is ToolTipText, a double click runs
     /// DoubleClickCommand and a right click opens the element's ContextMenu.
     /// </summary>
-    public class TaskbarIcon : FrameworkElement, IDisposable
+    public class TaskbarIcon : FrameworkElement
     {
-        public static readonly DependencyProperty IconSourceProperty = DependencyProperty.Register(nameof(IconSource), typeof(ImageSource), typeof(TaskbarIcon),
-            new PropertyMetadata(null, (d, e) => ((TaskbarIcon)d).notifyIcon.Icon = ToIcon(e.NewValue as BitmapSource)));
         public static readonly DependencyProperty ToolTipTextProperty = DependencyProperty.Register(nameof(ToolTipText), typeof(string), typeof(TaskbarIcon),
             new PropertyMetadata(null, (d, e) => ((TaskbarIcon)d).UpdateText((string)e.NewValue)));
         public static readonly DependencyProperty DoubleClickCommandProperty = DependencyProperty.Register(nameof(DoubleClickCommand), typeof(ICommand), typeof(TaskbarIcon));
@@ -56,26 +47,15 @@ namespace Hardcodet.Wpf.TaskbarNotification
                 ContextMenu.IsOpen = true;
             };
             notifyIcon.Visible = Visibility == Visibility.Visible;
-            Dispatcher.ShutdownStarted += (sender, args) => Dispose();
+            Dispatcher.ShutdownStarted += (sender, args) => { notifyIcon.Visible = false; notifyIcon.Dispose(); };
         }
 
-        public ImageSource IconSource { get { return (ImageSource)GetValue(IconSourceProperty); } set { SetValue(IconSourceProperty, value); } }
         public string ToolTipText { get { return (string)GetValue(ToolTipTextProperty); } set { SetValue(ToolTipTextProperty, value); } }
         public ICommand DoubleClickCommand { get { return (ICommand)GetValue(DoubleClickCommandProperty); } set { SetValue(DoubleClickCommandProperty, value); } }
 
         public void ShowBalloonTip(string title, string message, BalloonIcon symbol)
         {
-            Forms.ToolTipIcon icon = symbol == BalloonIcon.Info ? Forms.ToolTipIcon.Info
-                : symbol == BalloonIcon.Warning ? Forms.ToolTipIcon.Warning
-                : symbol == BalloonIcon.Error ? Forms.ToolTipIcon.Error
-                : Forms.ToolTipIcon.None;
-            notifyIcon.ShowBalloonTip(5000, title ?? string.Empty, string.IsNullOrEmpty(message) ? " " : message, icon);
-        }
-
-        public void Dispose()
-        {
-            notifyIcon.Visible = false;
-            notifyIcon.Dispose();
+            notifyIcon.ShowBalloonTip(5000, title ?? string.Empty, string.IsNullOrEmpty(message) ? " " : message, Forms.ToolTipIcon.Info);
         }
 
         private void UpdateText(string text)
@@ -83,22 +63,6 @@ namespace Hardcodet.Wpf.TaskbarNotification
             // The notification area takes at most 63 characters.
             text = text ?? string.Empty;
             notifyIcon.Text = text.Length > 63 ? text.Substring(0, 63) : text;
-        }
-
-        private static Icon ToIcon(BitmapSource source)
-        {
-            if (source == null) return SystemIcons.Application;
-            var encoder = new PngBitmapEncoder();
-            encoder.Frames.Add(BitmapFrame.Create(source));
-            using (var stream = new MemoryStream())
-            {
-                encoder.Save(stream);
-                stream.Position = 0;
-                using (var bitmap = new Bitmap(stream))
-                {
-                    return Icon.FromHandle(bitmap.GetHicon());
-                }
-            }
         }
     }
 }

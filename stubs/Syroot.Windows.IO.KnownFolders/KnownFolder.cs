@@ -11,29 +11,22 @@ namespace Syroot.Windows.IO
 
     public class KnownFolder
     {
+        private readonly KnownFolderType type;
+
         public KnownFolder(KnownFolderType type)
         {
-            Type = type;
+            this.type = type;
         }
-
-        public KnownFolderType Type { get; }
 
         public string Path
         {
             get
             {
                 string profile = Environment.GetFolderPath(Environment.SpecialFolder.UserProfile);
-                switch (Type)
-                {
-                    case KnownFolderType.Links:
-                        return System.IO.Path.Combine(profile, "Links");
-                    case KnownFolderType.SkyDrive:
-                        // Windows names the signed-in cloud folder in this variable.
-                        string cloud = Environment.GetEnvironmentVariable("OneDrive");
-                        return string.IsNullOrEmpty(cloud) ? System.IO.Path.Combine(profile, "OneDrive") : cloud;
-                    default:
-                        throw new ArgumentOutOfRangeException(nameof(Type));
-                }
+                if (type == KnownFolderType.Links) return System.IO.Path.Combine(profile, "Links");
+                // Windows names the signed-in cloud folder in this variable.
+                string cloud = Environment.GetEnvironmentVariable("OneDrive");
+                return string.IsNullOrEmpty(cloud) ? System.IO.Path.Combine(profile, "OneDrive") : cloud;
             }
         }
     }

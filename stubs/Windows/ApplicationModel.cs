@@ -18,13 +18,13 @@ namespace Windows.ApplicationModel
         // Where Windows notes start entries the user has turned off; a first byte of 3 means off.
         private const string ApprovedKey = @"Software\Microsoft\Windows\CurrentVersion\Explorer\StartupApproved\Run";
 
+        private readonly string taskId;
+
         private StartupTask(string taskId)
         {
-            TaskId = taskId;
+            this.taskId = taskId;
             State = ReadState();
         }
-
-        public string TaskId { get; }
 
         public StartupTaskState State { get; private set; }
 
@@ -37,7 +37,7 @@ namespace Windows.ApplicationModel
         {
             using (RegistryKey run = Registry.CurrentUser.CreateSubKey(RunKey))
             {
-                run.DeleteValue(TaskId, false);
+                run.DeleteValue(taskId, false);
             }
             State = StartupTaskState.Disabled;
         }
@@ -50,7 +50,7 @@ namespace Windows.ApplicationModel
             {
                 using (RegistryKey run = Registry.CurrentUser.CreateSubKey(RunKey))
                 {
-                    run.SetValue(TaskId, "\"" + (Assembly.GetEntryAssembly() ?? Assembly.GetExecutingAssembly()).Location + "\"");
+                    run.SetValue(taskId, "\"" + (Assembly.GetEntryAssembly() ?? Assembly.GetExecutingAssembly()).Location + "\"");
                 }
                 State = StartupTaskState.Enabled;
             }
@@ -61,11 +61,11 @@ namespace Windows.ApplicationModel
         {
             using (RegistryKey run = Registry.CurrentUser.OpenSubKey(RunKey))
             {
-                if (run?.GetValue(TaskId) == null) return StartupTaskState.Disabled;
+                if (run?.GetValue(taskId) == null) return StartupTaskState.Disabled;
             }
             using (RegistryKey approved = Registry.CurrentUser.OpenSubKey(ApprovedKey))
             {
-                byte[] flags = approved?.GetValue(TaskId) as byte[];
+                byte[] flags = approved?.GetValue(taskId) as byte[];
                 return flags != null && flags.Length > 0 && flags[0] == 3 ? StartupTaskState.DisabledByUser : StartupTaskState.Enabled;
             }
         }

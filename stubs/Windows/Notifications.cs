@@ -14,7 +14,7 @@ namespace Windows.UI.Notifications
             Content = content;
         }
 
-        public XmlDocument Content { get; }
+        internal XmlDocument Content { get; }
     }
 
     public static class ToastNotificationManager

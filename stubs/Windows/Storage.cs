@@ -46,16 +46,16 @@ namespace Windows.Storage
 
     public sealed class StorageFile
     {
+        private readonly string path;
+
         internal StorageFile(string path)
         {
-            Path = path;
+            this.path = path;
         }
-
-        public string Path { get; }
 
         public Task DeleteAsync(StorageDeleteOption option)
         {
-            File.Delete(Path);
+            File.Delete(path);
             return Task.FromResult(0);
         }
     }
