@@ -14,7 +14,11 @@ namespace Allanex.Client
     /// </summary>
     public static class APIFunctions
     {
-        private static RestRequest NewRequest(string resource, object body)
+        /// <summary>
+        /// A POST to the backend with the app key and the body as JSON; the other backend clients
+        /// add the session header where a session is needed.
+        /// </summary>
+        internal static RestRequest NewRequest(string resource, object body)
         {
             RestRequest request = new RestRequest(resource, Method.POST);
             request.AddHeader("X-Blson-AppKey", SelraNix.DefaultApp);

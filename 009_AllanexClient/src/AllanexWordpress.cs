@@ -19,15 +19,9 @@ namespace Allanex.Client
         {
             if (!await SelraNix.GetValidSessionAsync()) return "error: no valid session";
 
-            RestClient client = new RestClient(SelraNix.BaseAddress);
-            RestRequest postreq = new RestRequest("api/maps/post_knowledge_map", Method.POST);
-            postreq.AddHeader("X-Blson-AppKey", SelraNix.DefaultApp);
-            postreq.AddHeader("X-Blson-SessionID", SelraNix.SessionInfo.session_token);
-            postreq.RequestFormat = DataFormat.Json;
-
             // The picture travels in the JSON body, Base64 encoded, under its file name.
             bool attach = !string.IsNullOrEmpty(imageFile) && File.Exists(imageFile);
-            postreq.AddJsonBody(new
+            RestRequest postreq = APIFunctions.NewRequest("api/maps/post_knowledge_map", new
             {
                 name = name,
                 description = description,
@@ -36,8 +30,9 @@ namespace Allanex.Client
                 image_name = attach ? Path.GetFileName(imageFile) : string.Empty,
                 image = attach ? Convert.ToBase64String(File.ReadAllBytes(imageFile)) : string.Empty
             });
+            postreq.AddHeader("X-Blson-SessionID", SelraNix.SessionInfo.session_token);
 
-            IRestResponse response = await client.ExecuteTaskAsync(postreq);
+            IRestResponse response = await new RestClient(SelraNix.BaseAddress).ExecuteTaskAsync(postreq);
             if (response.StatusCode == HttpStatusCode.OK) return response.Content;
             return "error: " + (response.ErrorMessage ?? response.StatusDescription);
         }

@@ -51,16 +51,9 @@ namespace Allanex.Client
         {
             if (!await SelraNix.GetValidSessionAsync()) return false;
 
-            RestClient client = new RestClient(SelraNix.BaseAddress);
-            RestRequest emailreq = new RestRequest("api/support/send_mail", Method.POST);
-            emailreq.AddHeader("X-Blson-AppKey", SelraNix.DefaultApp);
-            emailreq.AddHeader("X-Blson-SessionID", SelraNix.SessionInfo.session_token);
-            emailreq.AddHeader("Accept", "application/json");
-            emailreq.RequestFormat = DataFormat.Json;
-
             // The attachment travels in the JSON body, Base64 encoded, under its file name.
             bool attach = !string.IsNullOrEmpty(attachmentFile) && File.Exists(attachmentFile);
-            emailreq.AddJsonBody(new
+            RestRequest emailreq = APIFunctions.NewRequest("api/support/send_mail", new
             {
                 recipients = ToEMails,
                 subject = subject,
@@ -70,8 +63,9 @@ namespace Allanex.Client
                 attachment_name = attach ? Path.GetFileName(attachmentFile) : string.Empty,
                 attachment = attach ? Convert.ToBase64String(File.ReadAllBytes(attachmentFile)) : string.Empty
             });
+            emailreq.AddHeader("X-Blson-SessionID", SelraNix.SessionInfo.session_token);
 
-            IRestResponse emailsent = await client.ExecuteTaskAsync(emailreq);
+            IRestResponse emailsent = await new RestClient(SelraNix.BaseAddress).ExecuteTaskAsync(emailreq);
             return emailsent.StatusCode == HttpStatusCode.OK;
         }
     }

@@ -17,9 +17,9 @@ namespace Allanex.Client
     /// </summary>
     public static class LargeFileUploaderUtils
     {
-        public const int BlockSize = 4 * 1024 * 1024;
+        private const int BlockSize = 4 * 1024 * 1024;
 
-        public static Action<string> Log = Console.WriteLine;
+        private static Action<string> Log = Console.WriteLine;
 
         /// <summary>
         /// Sends the log lines to SelraNix.UploadStatus and flags each new line with
