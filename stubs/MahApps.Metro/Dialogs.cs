@@ -242,7 +242,7 @@ namespace MahApps.Metro.Controls.Dialogs
 
         internal readonly StackPanel Body = new StackPanel();
         internal readonly TextBlock MessageText = new TextBlock { TextWrapping = TextWrapping.Wrap };
-        internal readonly ProgressBar Progress = new ProgressBar { Height = 6, Maximum = 1.0, Margin = new Thickness(0, 8, 0, 0), Visibility = Visibility.Collapsed };
+        internal readonly ProgressBar Progress = new ProgressBar { Height = 6, Margin = new Thickness(0, 8, 0, 0), Visibility = Visibility.Collapsed };
         internal Button NegativeButton;
         internal MessageDialogResult Result = MessageDialogResult.Negative;
         internal bool ClosedByOwner;
