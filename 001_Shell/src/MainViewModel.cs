@@ -395,7 +395,7 @@ public sealed class MainViewModel : INotifyPropertyChanged, IDisposable
     AllanexPediaDropHandler _myNPDropHandler = null;
     public AllanexPediaDropHandler MyAllanexPediaDropHandler {
         get { 
-                return _myNPDropHandler; 
+                return _myNPDropHandler ?? (_myNPDropHandler = new AllanexPediaDropHandler(_mainWindow)); 
         } 
         private set {
             _myNPDropHandler = value; 
@@ -405,8 +405,8 @@ public sealed class MainViewModel : INotifyPropertyChanged, IDisposable
     RangeObservableCollection<ResultItem> _allanexPedia;
     public RangeObservableCollection<ResultItem> Nogglepedia
     {
-        // The drop handler is created together with the first collection. MyAllanexPediaDropHandler
-        // stays null until Nogglepedia is first read or assigned.
+        // The drop handler is created together with the first collection, unless the view's
+        // binding already asked for it.
         get {
             if (_allanexPedia == null) {
                 _allanexPedia = new RangeObservableCollection<ResultItem>();

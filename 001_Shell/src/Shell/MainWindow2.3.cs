@@ -95,7 +95,7 @@ namespace Shell
 			// it.
 			lock (ViewModel.NogglepediaLock)
 			{
-				ViewModel.Nogglepedia.Remove(resultItem);
+				ViewModel.SelectedAllanexPedia.NogglepediaList.Remove(resultItem);
 			}
 			// Only shared pedias queue a network delete. When offline, the item is queued here
 			// without further action.
