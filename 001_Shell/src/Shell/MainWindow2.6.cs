@@ -46,11 +46,10 @@ namespace Shell
                     TaskAwaiter awaiter;
                     if (state != 0)
                     {
-                        // The result list is cleared before the background fill. The view shows no
-                        // old results once the new ones arrive.
+                        // The background fill brings the hits not loaded yet; they are added to
+                        // the results already shown.
                         Job = new LibraryViewState();
                         Job.TotalCount = 0L;
-                        Owner.SearchResults.Clear();
                         Job.Results = new List<LibTools.ResultItem>();
                         // FillResults runs on a thread-pool thread. Results are added to the
                         // window's collections only after it completes, back in this method.
