@@ -515,7 +515,7 @@ internal sealed partial class MapFileManager
 				});
 				controller.SetMessage(StringDecoder.GetString(-694623325));
 				// A failed send is shown for 3 seconds and the upload still completes.
-				if (!await EMailAPI.SendEMail(recipients, body, StringDecoder.GetString(-694623409) + mapName, imageFile, string.Empty, StringDecoder.GetString(-694623470)))
+				if (!await EMailAPI.SendEMail(recipients, StringDecoder.GetString(-694623409) + mapName, body, imageFile, string.Empty, StringDecoder.GetString(-694623470)))
 				{
 					controller.SetMessage(StringDecoder.GetString(-694623486));
 					await Task.Delay(3000);
