@@ -823,7 +823,7 @@ namespace Shell
 
 		/// <summary>
 		/// The start of the window: the idle indexing, the indexer messages, the stop lists, the
-		/// account and the pedias come up before the startup prompts run.
+		/// account, the pedias and the saved maps come up before the startup prompts run.
 		/// </summary>
 		private void OnWindowLoaded(object sender, RoutedEventArgs e)
 		{
@@ -832,6 +832,7 @@ namespace Shell
 			ReloadStopListsAsync();
 			RefreshAccountAndSharedLibsAsync();
 			LoadPediasAsync();
+			MapFileManager.LoadMapPreviews();
 			StartupAsync();
 		}
 
