@@ -28,6 +28,11 @@ namespace Shell
             }
         }
 
+        private async void OnUpdateKeywordsClick(object sender, RoutedEventArgs e)
+        {
+            await LoadKeywordsAsync();
+        }
+
         private async Task LoadKeywordsAsync()
         {
             KeywordLoadContext context = new KeywordLoadContext();
