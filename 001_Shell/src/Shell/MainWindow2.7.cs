@@ -298,7 +298,7 @@ namespace Shell
 						TaskAwaiter<string> input;
 						if (num != 0)
 						{
-							input = Owner.ShowInputAsync(StringDecoder.GetString(-694649586), StringDecoder.GetString(-694650150)).GetAwaiter();
+							input = Owner.RequestTrialAsync(StringDecoder.GetString(-694649586), StringDecoder.GetString(-694650150)).GetAwaiter();
 							if (!input.IsCompleted)
 							{
 								State = 0;
