@@ -31,10 +31,10 @@ namespace Shell
    bool isPublished;
    String subject;
    ViewModel.Libraries.Clear();
-   // Libraries kept in the index folder; a saved selection keeps its checks, with none saved every one is searched.
+   // Libraries kept in the index folder; a saved selection keeps its checks, with none checked every one is searched.
    foreach (LibTools.LibInfo lib in LibTools.AvailableLibs)
    {
-    isChecked=global::Allanex.Client.Properties.Settings.Default.LibsSelected==null || global::Allanex.Client.Properties.Settings.Default.LibsSelected.Contains(lib.LibName);
+    isChecked=global::Allanex.Client.Properties.Settings.Default.LibsSelected==null || global::Allanex.Client.Properties.Settings.Default.LibsSelected.Count==0 || global::Allanex.Client.Properties.Settings.Default.LibsSelected.Contains(lib.LibName);
     ViewModel.Libraries.Add(new global::LibraryEntry(lib.LibName, Path.Combine(global::Allanex.Client.Properties.Settings.Default.IndexFolder, lib.LibName), isChecked, lib.NumDocs, "Local", lib.Description, lib.isInternal, lib.isInternal, false, false, false, false, true, String.Empty, String.Empty, String.Empty, String.Empty, String.Empty));
    }
    foreach (LibTools.LibInfo lib in LibTools.AvailableLibsTeam)
