@@ -823,14 +823,14 @@ namespace Shell
 
 		/// <summary>
 		/// The start of the window: the idle indexing, the indexer messages, the stop lists, the
-		/// account, the pedias and the saved maps come up before the startup prompts run.
+		/// libraries with the account, the pedias and the saved maps come up before the startup prompts run.
 		/// </summary>
 		private void OnWindowLoaded(object sender, RoutedEventArgs e)
 		{
 			ApplyIndexingSettings();
 			IndexTools.AddMessage += OnFileIndexed;
 			ReloadStopListsAsync();
-			RefreshAccountAndSharedLibsAsync();
+			RebuildIndexAsync();
 			LoadPediasAsync();
 			MapFileManager.LoadMapPreviews();
 			StartupAsync();
