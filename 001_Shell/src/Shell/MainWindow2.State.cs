@@ -176,7 +176,7 @@ namespace Shell
             LibraryView = (ListCollectionView)CollectionViewSource.GetDefaultView(ViewModel.Resultitemscol);
             IndexingWindow = new IndexingWindow(ViewModel);
             Allanex.Client.IndexTools.IndexingStateChanged += OnIndexingStateChangedAsync;
-            Allanex.Client.IndexTools.FileDocumented += OnFileIndexed;
+            Allanex.Client.IndexTools.FileDocumented += (sender, e) => { lock (ViewModel.indexedFilesLock) { ViewModel.IndexedFiles.Add(e.Message); } };
         }
     }
 }
