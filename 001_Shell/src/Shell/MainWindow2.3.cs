@@ -39,6 +39,7 @@ namespace Shell
 				return;
 			}
 			AppFlags.IsLoggedIn = true;
+			ownerName = email;
 			// Role 2 with an expiry date is checked before the other roles, so role 2 without one,
 			// or any id below 1, shows no role status.
 			if (SelraNix.SessionInfo.role_allanex_id == 2 && SelraNix.SessionInfo.roleValidUntil.HasValue)
