@@ -170,6 +170,14 @@ namespace Shell
                 catch
                 {
                 }
+                // The library's description goes with its index, so the library is no longer listed.
+                try
+                {
+                    File.Delete(Settings.Default.IndexFolder + "\\" + receiverFolderName + ".xml");
+                }
+                catch
+                {
+                }
                 // Deleted on its own because the folder delete above may fail part-way and leave
                 // this lock file behind.
                 text4 = Settings.Default.IndexFolder + "\\" + receiverFolderName + "\\ElsaNex_Populate.AddXMLInfos.lock";
