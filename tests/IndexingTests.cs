@@ -175,13 +175,47 @@ namespace Allanex.Tests
                     libs.Write("docs", "file" + i + ".txt", "Text number " + i);
                 libs.Register("Lib", "docs");
 
-                IndexTools.IndexingEventArgs run = libs.Index("Lib", e => IndexTools.InterruptIndexing());
+                // the shell's end handler restarts pending jobs unless the indexers were interrupted
+                bool interruptedAtEnd = false;
+                EventHandler<IndexTools.IndexingEventArgs> shellEnd = (s, e) => interruptedAtEnd = IndexTools.GetStatus_WaitUntilAllIndexersEnded();
+                IndexTools.IndexingStateChanged += shellEnd;
+                IndexTools.IndexingEventArgs run;
+                try
+                {
+                    run = libs.Index("Lib", e => IndexTools.InterruptIndexing());
+                }
+                finally
+                {
+                    IndexTools.IndexingStateChanged -= shellEnd;
+                }
 
+                Assert.True(interruptedAtEnd);
                 Assert.True(run.IndexingIndex.WasCancellationRequested);
                 Assert.True(run.IndexingIndex.documentsAdded < 60);
                 Assert.False(IndexTools.Indexing);
                 Assert.False(IndexTools.GetStatus_WaitUntilAllIndexersEnded());
                 Assert.Empty(IndexTools.NamesOfIndexingLibs);
+            }
+        }
+
+        [Fact]
+        public void ARunIndexesTheFoldersLastSaved()
+        {
+            using (TempLibraries libs = new TempLibraries())
+            {
+                libs.Write("old", "a.txt", "Heron sighting.");
+                libs.Write("new", "b.txt", "Heron nest.");
+                // the library editor edits a copy of the listed library and saves it
+                LibTools.LibInfo edited = new LibTools.LibInfo(libs.Register("Lib", "old"));
+                edited.FoldersToIndex.Clear();
+                edited.FoldersToIndex.Add(Path.Combine(libs.Root, "new"));
+                LibTools.SaveLibInfo(edited, libs.IndexFolder);
+
+                libs.Index("Lib");
+
+                Assert.Equal("b.txt", Assert.Single(libs.Search("heron", "Lib")).File);
+                // the shell's end handler saves the listed library back
+                Assert.Equal(Path.Combine(libs.Root, "new"), LibTools.AvailableLibs.Single(l => l.LibName == "Lib").FoldersToIndex[0]);
             }
         }
 

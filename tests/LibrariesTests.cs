@@ -65,6 +65,9 @@ namespace Allanex.Tests
 
                 Assert.Empty(libs.Search("zeppelin", "Lib"));
                 Assert.Empty(libs.Search(string.Empty, "Lib"));
+                // an operator alone is no query either
+                Assert.Empty(libs.Search("AND", "Lib"));
+                Assert.Empty(libs.Search("telescope AND", "Lib"));
                 Assert.Equal(0, LibTools.CentralresulthitsCount());
             }
         }

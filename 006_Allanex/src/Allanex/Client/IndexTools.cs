@@ -271,9 +271,10 @@ namespace Allanex.Client
                 }
                 runningIndexes.TryRemove(libName, out _);
                 NamesOfIndexingLibs.TryRemove(libName, out _);
-                if (Interlocked.Decrement(ref numberOfActiveTasks) == 0)
-                    waitUntilAllIndexersEnded = false;
+                Interlocked.Decrement(ref numberOfActiveTasks);
                 IndexingStateChanged?.Invoke(null, new IndexingEventArgs(index, type));
+                if (numberOfActiveTasks == 0)
+                    waitUntilAllIndexersEnded = false;
             }
         }
 

@@ -238,6 +238,10 @@ namespace Allanex.Client
         public static void SaveLibInfo(LibInfo info, string folder)
         {
             WriteLibInfo(info, Path.Combine(folder, info.LibName + ".xml"));
+            // a listed library is listed as last saved, so a run (FindLibInfo) and its end take the edit
+            lock (searchLock)
+                if (AvailableLibs.Concat(AvailableLibsTeam).Any(l => l.LibName == info.LibName && l != info))
+                    AddXMLLibInfos(info, folder);
         }
 
         internal static void WriteLibInfo(LibInfo info, string file)
@@ -533,7 +537,15 @@ namespace Allanex.Client
             }
             catch (ParseException)
             {
-                return parser.Parse(QueryParserBase.Escape(query));
+                try
+                {
+                    return parser.Parse(QueryParserBase.Escape(query));
+                }
+                catch (ParseException)
+                {
+                    // an operator alone stays one when escaped: no hits
+                    return null;
+                }
             }
         }
 
