@@ -74,13 +74,13 @@ public sealed class MainViewModel : INotifyPropertyChanged, IDisposable
         get 
         {
             // Turns the stored pattern back into one entry per line. REGEX_CONTROLCHARACTERS
-            // becomes a line break, and every "$" is removed, not only the final one. Escapes
-            // added by the setter are kept, so "\*\.pdf" is shown as stored. A null setting gives
-            // an empty text.
+            // becomes a line break, and every "$" is removed, not only the final one. The escapes
+            // added by the setter are undone, so "\*\.pdf" is shown as typed, "*.pdf". A null
+            // setting gives an empty text.
             String buff="";
             if (Allanex.Client.Properties.Settings.Default.IncludeFileRegEx != null) {
                 buff = Allanex.Client.Properties.Settings.Default.IncludeFileRegEx.Replace(allanex_settings.REGEX_CONTROLCHARACTERS, Environment.NewLine);
-                buff = buff.Replace(@"$", String.Empty);
+                buff = Regex.Unescape(buff.Replace(@"$", String.Empty));
             }
             return buff;
         }

@@ -164,6 +164,8 @@ namespace Shell
 				MessageBox.Show(StringDecoder.GetString(-694676748) + remoteFileName);
 				return false;
 			}
+			// shared as encrypted with the library's name, as the delete paths read it
+			remoteFileName = LibTools.DecryptFilename(remoteFileName, sharedLib.LibName);
 			SetControlsEnabled(false);
 			ViewModel.Show_FlyoutStatus = true;
 			ViewModel.FlyoutStatusInfo = StringDecoder.GetString(-694676845);
