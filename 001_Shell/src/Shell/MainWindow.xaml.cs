@@ -132,6 +132,11 @@ namespace Shell
 
             SecondaryTabs.Visibility = Visibility.Hidden;
             ResultsList.Visibility = Visibility.Hidden;
+            // Undoes what HideSidePanel hid.
+            TogglePaneButton.Visibility = Visibility.Visible;
+            MainTabs.Visibility = Visibility.Visible;
+            MainTabs.IsEnabled = true;
+            RestoreButton.Visibility = Visibility.Collapsed;
 
             IsDetailsShown = true;
 
@@ -204,6 +209,19 @@ namespace Shell
             translateTransform.BeginAnimation(TranslateTransform.YProperty, animateStackPanel);
         }
 
+        private void OnRestoreClick(object sender, RoutedEventArgs e)
+        {
+            ShowSidePanel();
+        }
+
+        private async void OnSearchClick(object sender, RoutedEventArgs e)
+        {
+            // As Enter in the search box.
+            if (IsDetailsShown)
+                HideSidePanel();
+            await SearchAsync(false);
+        }
+
         public void HideSidePanel()
         {
             // This does nothing when the panel is already hidden, so repeated calls are harmless.
@@ -255,6 +273,7 @@ namespace Shell
 
                 RestoreButton.Visibility = Visibility.Visible;
                 IsDetailsShown = false;
+                ViewModel.IsLibraryFlyoutOpen = false;
             }
         }
 

@@ -249,6 +249,11 @@ namespace Shell
    await MapFileManager.ImportMapAsync(ViewModel.SelectedAllanexMap.Filename);
   }
 
+  private async void OnDeleteMapClick(object sender, RoutedEventArgs args)
+  {
+   await MapFileManager.LoadMapFromZipAsync(((MapItem)((FrameworkElement)sender).DataContext).Name);
+  }
+
   private async void OnMapItemClick(object sender, RoutedEventArgs args)
   {
    DependencyObject dependObj = (DependencyObject)args.OriginalSource;

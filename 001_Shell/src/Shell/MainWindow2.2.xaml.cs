@@ -259,6 +259,11 @@ namespace Shell
             }
         }
 
+        private async void OnDeleteLibraryClick(object sender, RoutedEventArgs e)
+        {
+            await DeleteLibraryAsync((((FrameworkElement)sender).DataContext as LibraryEntry)?.Name, false);
+        }
+
         private async Task<bool> DeleteLibraryAsync(string libName, bool skipPrompt)
         {
             if (libName == null)

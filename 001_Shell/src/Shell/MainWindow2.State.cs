@@ -173,6 +173,8 @@ namespace Shell
             ViewModel = new MainViewModel(this);
             InitializeComponent();
             DataContext = ViewModel;
+            // The library list is on the start page: it comes back when the code asks for the list.
+            ViewModel.PropertyChanged += (sender, e) => { if (e.PropertyName == "IsLibraryFlyoutOpen" && ViewModel.IsLibraryFlyoutOpen) ShowSidePanel(); };
             LibraryView = (ListCollectionView)CollectionViewSource.GetDefaultView(ViewModel.Resultitemscol);
             IndexingWindow = new IndexingWindow(ViewModel);
             Allanex.Client.IndexTools.IndexingStateChanged += OnIndexingStateChangedAsync;
