@@ -8,6 +8,7 @@ using System.Net.Sockets;
 using System.Threading.Tasks;
 using Allanex.Client;
 using ResultItem = Allanex.Client.LibTools.ResultItem;
+using SelraNixAllanexAPI.Models;
 using SelraNixServer;
 using Xunit;
 
@@ -179,6 +180,26 @@ namespace Allanex.Tests
             BackendServer.Mail copy = backend.Server.Mails.Single(m => m.Subject == "Copy");
             Assert.Equal(new byte[] { 1, 2, 3 }, copy.Attachment);
             File.Delete(attachment);
+        }
+
+        [Fact]
+        public async Task ManagedLibrariesOfTheStartFileAreListedAndTheirSearchRanksArticlesByTheQuery()
+        {
+            string file = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N") + ".json");
+            File.WriteAllText(file, @"[{ ""_name"": ""Optics"", ""_numdocs"": ""3"", ""Articles"": [
+                { ""Title"": ""Lasers"", ""Preview"": ""Coherent light"", ""Link"": ""l1"" },
+                { ""Title"": ""Light and shadow"", ""Preview"": ""How light bends"", ""Link"": ""l2"" },
+                { ""Title"": ""Lenses"", ""Preview"": ""Glass"", ""Link"": ""l3"" } ] },
+                { ""_name"": ""Botany"", ""Articles"": [ { ""Title"": ""Light in leaves"", ""Link"": ""b1"" } ] }]");
+            backend.Server.AddManagedLibraries(file);
+            File.Delete(file);
+
+            IList<MLibrary> libraries = await APIFunctions.GetManagesLibrariesAsync(BackendFixture.Owner, BackendFixture.OwnerPassword);
+            Assert.Equal(new[] { "Optics", "Botany" }, libraries.Select(l => l._name));
+            Assert.Equal("3", libraries[0]._numdocs);
+            IAllanexJournalArticles found = await APIFunctions.GetManagedSearchAsync("Optics", "light", 10, BackendFixture.Owner, BackendFixture.OwnerPassword);
+            Assert.Equal(new[] { "Light and shadow", "Lasers" }, found.Articles.Select(a => a.Title));
+            Assert.Equal(2, found.FoundHits);
         }
     }
 }

@@ -75,6 +75,21 @@ namespace SelraNixServer
         }
 
         /// <summary>
+        /// Adds the managed libraries of a JSON file: an array of libraries as the client's MLibrary,
+        /// each with its "Articles" as the client's _article.
+        /// </summary>
+        public void AddManagedLibraries(string file)
+        {
+            lock (storeLock)
+                foreach (JObject library in JArray.Parse(File.ReadAllText(file)))
+                {
+                    foreach (JObject article in library["Articles"]) Articles.Add(new JObject(article) { ["Library"] = library["_name"] });
+                    library.Remove("Articles");
+                    ManagedLibraries.Add(library);
+                }
+        }
+
+        /// <summary>
         /// Creates the container and the tables the client uses, then serves requests.
         /// </summary>
         public void Start()
@@ -290,13 +305,14 @@ namespace SelraNixServer
         }
 
         /// <summary>
-        /// Articles of the library with the query in any of their texts, best first by Score.
+        /// Articles of the library with the query in any of their texts, best first by their Score:
+        /// how often the query occurs in those texts.
         /// </summary>
         private string ManagedSearch(string library, string query, int limit)
         {
-            List<JObject> found = Articles
-                .Where(a => (string)a["Library"] == library && a.Properties().Any(p => p.Value.Type == JTokenType.String && ((string)p.Value).IndexOf(query, StringComparison.OrdinalIgnoreCase) >= 0))
-                .OrderByDescending(a => (double?)a["Score"] ?? 0).ToList();
+            List<JObject> found = Articles.Where(a => (string)a["Library"] == library)
+                .Select(a => new JObject(a) { ["Score"] = a.Properties().Where(p => p.Name != "Library" && p.Value.Type == JTokenType.String).Sum(p => Regex.Matches((string)p.Value, Regex.Escape(query), RegexOptions.IgnoreCase).Count) })
+                .Where(a => (int)a["Score"] > 0).OrderByDescending(a => (int)a["Score"]).ToList();
             return JsonConvert.SerializeObject(new { Status = "OK", Articles = found.Take(limit), FoundHits = found.Count });
         }
     }

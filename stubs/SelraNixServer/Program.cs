@@ -9,7 +9,8 @@ namespace SelraNixServer
     {
         /// <summary>
         /// Arguments: --port N, --blob URI and --table URI (the storage account's endpoints, by
-        /// default Azurite's), --account-key KEY, and one --account e-mail:password per account.
+        /// default Azurite's), --account-key KEY, one --account e-mail:password per account, and
+        /// --managed-libraries FILE, a JSON file of managed libraries with their articles.
         /// </summary>
         public static void Main(string[] args)
         {
@@ -32,6 +33,7 @@ namespace SelraNixServer
                     int colon = account.IndexOf(':');
                     server.AddAccount(account.Substring(0, colon), account.Substring(colon + 1));
                 }
+                foreach (string file in options.ContainsKey("--managed-libraries") ? options["--managed-libraries"] : new List<string>()) server.AddManagedLibraries(file);
                 server.Start();
                 Console.WriteLine("Backend stand-in listening on " + server.Address);
                 new ManualResetEvent(false).WaitOne();
