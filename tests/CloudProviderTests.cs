@@ -1,144 +1,118 @@
 using System;
-using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Threading;
 using System.Threading.Tasks;
 using Allanex.Client;
 using Allanex.Indexing.Index;
-using Lucene.Net.Index;
-using Lucene.Net.Search;
-using Lucene.Net.Store;
 using Xunit;
 
 namespace Allanex.Tests
 {
     /// <summary>
-    /// The Dropbox and OneDrive providers as IndexTools hands them out, over a made-up account folder
-    /// that the SDK stand-ins serve.
+    /// Dropbox and OneDrive libraries as the setup window creates them and the editor gives them
+    /// folders, indexed through IndexTools.BeginIndexing over a made-up account folder that the
+    /// SDK stand-ins serve.
     /// </summary>
-    public class CloudProviderTests : IDisposable
+    [Collection("Allanex libraries")]
+    public class CloudProviderTests
     {
-        readonly string work = Path.Combine(Path.GetTempPath(), "cloudtests-" + Guid.NewGuid().ToString("N"));
-        readonly string account;
-
-        public CloudProviderTests()
+        /// <summary>
+        /// The account: Notes and Science are picked, Photos is not; server.log and the newsletter
+        /// are left out by the name patterns.
+        /// </summary>
+        static string WriteAccount(TempLibraries libs)
         {
-            account = Path.Combine(work, "account");
-            Write("Notes/alpha.txt", "zebrafish migration notes", DateTime.UtcNow.AddHours(-2));
-            Write("Notes/Sub/beta.txt", "walrus colony census", DateTime.UtcNow.AddHours(-2));
-            Write("top.txt", "pelican feeding log", DateTime.UtcNow.AddHours(-2));
-            System.IO.Directory.CreateDirectory(Path.Combine(account, "Photos"));
-        }
-
-        public void Dispose()
-        {
-            try { System.IO.Directory.Delete(work, true); } catch { }
-        }
-
-        void Write(string relative, string text, DateTime? lastWriteUtc = null)
-        {
-            string path = Path.Combine(account, relative);
-            System.IO.Directory.CreateDirectory(Path.GetDirectoryName(path));
-            File.WriteAllText(path, text);
-            if (lastWriteUtc.HasValue)
-                File.SetLastWriteTimeUtc(path, lastWriteUtc.Value);
-        }
-
-        static void Run(Provider provider, string indexDirectory, string libName)
-        {
-            var lib = new LibTools.LibInfo { LibName = libName };
-            using (var index = new Index(lib, indexDirectory, "owner@example.org"))
-            {
-                provider.Reset();
-                while (provider.Next(index, CancellationToken.None)) { }
-                provider.Unload();
-            }
+            libs.Write(Path.Combine("account", "Notes"), "alpha.txt", "zebrafish migration notes");
+            libs.Write(Path.Combine("account", "Notes", "Sub"), "beta.txt", "walrus colony census");
+            libs.Write(Path.Combine("account", "Notes"), "server.log", "zebrafish server log");
+            libs.Write(Path.Combine("account", "Science"), "gamma.txt", "quasar spectrum notes");
+            libs.Write(Path.Combine("account", "Science"), "Newsletter-june.txt", "quasar newsletter");
+            libs.Write(Path.Combine("account", "Photos"), "top.txt", "pelican feeding log");
+            return Path.Combine(libs.Root, "account");
         }
 
         /// <summary>
-        /// Paths of the documents whose text holds the word.
+        /// Switches the source on as the setup window does (provider ID from IndexTools.Providers,
+        /// the shared provider signed in), saves the folders the editor's folder dialog offers
+        /// (all but Photos), registers the library and indexes it.
         /// </summary>
-        static List<string> Find(string indexDirectory, string word)
+        static async Task<LibTools.LibInfo> CreateAndIndex(TempLibraries libs, string providerNamePart)
         {
-            using (var directory = FSDirectory.Open(new DirectoryInfo(indexDirectory)))
-            using (var reader = DirectoryReader.Open(directory))
+            string id = IndexTools.Providers.Single(p => p.Contains(providerNamePart));
+            var lib = new LibTools.LibInfo { LibName = id + ".Library", Provider = id, isInternal = true, SaveText = true, ContactEmail = "owner@example.com", ReIndexInterval = 24 };
+            lib.ExludeFilePattern = @"\.pdf$|\.doc$|\.docx$|\.txt$"; // the setting IncludeFileRegEx as it comes
+            Provider shared = IndexTools.GetProvider(id) as Provider;
+            shared.LibFolder = libs.Folder(lib.LibName);
+            shared.LibName = lib.LibName;
+            // on Windows the reset's sync token file (LibFolder + "\\SyncTokenCache") creates the folder
+            Directory.CreateDirectory(shared.LibFolder);
+            await shared.ResetProviderConnectionsAsync();
+            Assert.True(await shared.AsyncEnsureConnection("", "", false));
+
+            foreach (Provider.Folder folder in await shared.AsyncGetDirectories(""))
+                if (!folder.name.StartsWith("Photos"))
+                    lib.FoldersToIndex.Add(folder.path);
+            LibTools.AddXMLLibInfos(lib, libs.IndexFolder);
+            LibTools.SaveLibInfo(lib, libs.IndexFolder);
+            libs.Index(lib.LibName);
+            return lib;
+        }
+
+        static void AssertFoundInBothFolders(TempLibraries libs, string libName)
+        {
+            Assert.Equal("alpha.txt", Assert.Single(libs.Search("zebrafish", libName)).File);
+            Assert.Equal("beta.txt", Assert.Single(libs.Search("walrus", libName)).File);
+            Assert.Equal("gamma.txt", Assert.Single(libs.Search("quasar", libName)).File);
+            Assert.Empty(libs.Search("pelican", libName));
+        }
+
+        [Fact]
+        public async Task DropboxLibraryIndexesItsFoldersAndOpensAHit()
+        {
+            using (TempLibraries libs = new TempLibraries())
             {
-                var searcher = new IndexSearcher(reader);
-                return searcher.Search(new TermQuery(new Term("Content", word)), 10).ScoreDocs.Select(d => searcher.Doc(d.Doc).Get("Path")).ToList();
+                string account = WriteAccount(libs);
+                Dropbox.Api.DropboxSignIn.AccountFolder = account;
+                LibTools.LibInfo lib = await CreateAndIndex(libs, "DropBox");
+
+                AssertFoundInBothFolders(libs, lib.LibName);
+                LibTools.ResultItem hit = libs.Search("walrus", lib.LibName).Single();
+                Assert.Equal("[DropBox]/notes/sub/beta.txt", hit.path);
+                string output = Path.Combine(libs.Root, "open");
+                await IndexTools.GetProviderInstance(lib.Provider, false).OpenFileWithProvider(hit.path, hit.FileId, output);
+                Assert.Equal(File.ReadAllBytes(Path.Combine(account, "Notes", "Sub", "beta.txt")), File.ReadAllBytes(Path.Combine(output, "temp", "DropBox_beta.txt")));
             }
         }
 
         [Fact]
-        public async Task DropboxAccountIsBrowsedIndexedAndOpened()
+        public async Task OneDriveLibraryIndexesItsFoldersAndASecondRunOnlyTheChangedFile()
         {
-            Dropbox.Api.DropboxSignIn.AccountFolder = account;
-            Provider provider = IndexTools.GetProviderInstance("DropBox", true);
-
-            Assert.True(await provider.AsyncEnsureConnection("", "", true));
-            var folders = await provider.AsyncGetDirectories("");
-            Assert.Equal(new[] { "Notes", "Photos" }, folders.Select(f => f.name).OrderBy(n => n));
-            var sub = await provider.AsyncGetDirectories(folders.First(f => f.name == "Notes").path);
-            Assert.Equal("/notes/sub", sub.Single().path);
-
-            provider.LibName = "drop";
-            provider.LibFolder = Path.Combine(work, "drop");
-            string indexDirectory = Path.Combine(work, "index-drop");
-            Run(provider, indexDirectory, "drop");
-
-            Assert.Equal(new[] { "[DropBox]/notes/alpha.txt" }, Find(indexDirectory, "zebrafish"));
-            Assert.Equal(new[] { "[DropBox]/notes/sub/beta.txt" }, Find(indexDirectory, "walrus"));
-
-            string output = Path.Combine(work, "open");
-            await provider.OpenFileWithProvider("[DropBox]/notes/alpha.txt", "", output);
-            Assert.Equal(File.ReadAllBytes(Path.Combine(account, "Notes", "alpha.txt")), File.ReadAllBytes(Path.Combine(output, "temp", "DropBox_alpha.txt")));
-        }
-
-        [Fact]
-        public async Task OneDriveSecondRunReindexesOnlyTheChangedFile()
-        {
-            Microsoft.Graph.AccountSignIn.AccountFolder = account;
-            Provider provider = IndexTools.GetProviderInstance("OneDrive", true);
-            provider.LibName = "one";
-            provider.LibFolder = Path.Combine(work, "one");
-            System.IO.Directory.CreateDirectory(provider.LibFolder);
-
-            await provider.ResetProviderConnectionsAsync();
-            Assert.True(await provider.AsyncEnsureConnection("", "", true));
-            var folders = await provider.AsyncGetDirectories("");
-            Assert.Equal(new[] { "Notes", "Photos" }, folders.Select(f => f.name.Split(' ')[0]).OrderBy(n => n));
-            var sub = await provider.AsyncGetDirectories(folders.First(f => f.name.StartsWith("Notes")).path);
-            Assert.StartsWith("Sub (", sub.Single().name);
-
-            provider.scanDirectories = new List<string> { "root" };
-            string indexDirectory = Path.Combine(work, "index-one");
-            Run(provider, indexDirectory, "one");
-            Assert.Single(Find(indexDirectory, "zebrafish"));
-            Assert.Single(Find(indexDirectory, "pelican"));
-
-            // alpha.txt changes; top.txt changes too but keeps its old time, so only a full re-read would see it
-            Write("Notes/alpha.txt", "quokka sighting notes");
-            Write("top.txt", "platypus feeding log", File.GetLastWriteTimeUtc(Path.Combine(account, "top.txt")));
-            Run(provider, indexDirectory, "one");
-
-            Assert.Empty(Find(indexDirectory, "zebrafish"));
-            string alpha = Find(indexDirectory, "quokka").Single();
-            Assert.EndsWith("/Notes/alpha.txt", alpha);
-            Assert.Single(Find(indexDirectory, "pelican"));
-            Assert.Empty(Find(indexDirectory, "platypus"));
-            Assert.Single(Find(indexDirectory, "walrus"));
-
-            string fileId;
-            using (var directory = FSDirectory.Open(new DirectoryInfo(indexDirectory)))
-            using (var reader = DirectoryReader.Open(directory))
+            using (TempLibraries libs = new TempLibraries())
             {
-                var searcher = new IndexSearcher(reader);
-                fileId = searcher.Doc(searcher.Search(new TermQuery(new Term("Path", alpha)), 1).ScoreDocs[0].Doc).Get("FileId");
+                string account = WriteAccount(libs);
+                Microsoft.Graph.AccountSignIn.AccountFolder = account;
+                LibTools.LibInfo lib = await CreateAndIndex(libs, "OneDrive");
+                AssertFoundInBothFolders(libs, lib.LibName);
+
+                // alpha.txt changes; gamma.txt changes too but keeps its old time, so only a full re-read would see it
+                string gamma = Path.Combine(account, "Science", "gamma.txt");
+                DateTime gammaTime = File.GetLastWriteTimeUtc(gamma);
+                File.WriteAllText(Path.Combine(account, "Notes", "alpha.txt"), "quokka sighting notes");
+                File.SetLastWriteTimeUtc(Path.Combine(account, "Notes", "alpha.txt"), DateTime.UtcNow.AddMinutes(1)); // past the first run's delta, whatever the clock's grain
+                File.WriteAllText(gamma, "platypus spectrum notes");
+                File.SetLastWriteTimeUtc(gamma, gammaTime);
+                libs.Index(lib.LibName);
+
+                Assert.Empty(libs.Search("zebrafish", lib.LibName));
+                LibTools.ResultItem hit = Assert.Single(libs.Search("quokka", lib.LibName));
+                Assert.EndsWith("/Notes/alpha.txt", hit.path);
+                Assert.Empty(libs.Search("platypus", lib.LibName));
+                Provider shared = IndexTools.GetProviderInstance(lib.Provider, false);
+                Assert.NotEqual(string.Empty, await shared.GetThumbnailURLAsync(hit.FileId));
+                string output = Path.Combine(libs.Root, "open");
+                await shared.OpenFileWithProvider(hit.path, hit.FileId, output);
+                Assert.Equal("quokka sighting notes", File.ReadAllText(output + "\\x-livelib\\OneDrive\\alpha.txt"));
             }
-            Assert.NotEqual(string.Empty, await provider.GetThumbnailURLAsync(fileId));
-            string output = Path.Combine(work, "open");
-            await provider.OpenFileWithProvider(alpha, fileId, output);
-            Assert.Equal(File.ReadAllBytes(Path.Combine(account, "Notes", "alpha.txt")), File.ReadAllBytes(output + "\\x-livelib\\OneDrive\\alpha.txt"));
         }
     }
 }

@@ -170,7 +170,8 @@ namespace Allanex.Indexing.Index.DropBox
         {
             this.scannedfilescount = 0;
             directoryQueue.Clear();
-            directoryQueue.Enqueue(startDirectory);
+            foreach (string scanDir in scanDirectories)
+                directoryQueue.Enqueue(scanDir);
         }
 
         /// <summary>

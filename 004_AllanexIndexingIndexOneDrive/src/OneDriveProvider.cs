@@ -765,6 +765,7 @@ namespace Allanex.Indexing.Index.OneDrive
                             {
                                 return;
                             }
+                            if (!MatchesSearchPattern(file.Name) || IsExcluded(file.Name)) { return; }
                             var lastIndexDate = CheckCurrency(file, userAccount, LibraryName, index);
                             if (!lastIndexDate.HasValue)
                             {

@@ -50,14 +50,14 @@ namespace Shell
                     closure.ProviderName = enumerator.Current;
                     bool flag2 = AvailableLibs.FirstOrDefault(new Func<LibInfo, bool>(closure.MatchesLibrary)) != null;
                     string item;
-                    // The first match wins. A provider name containing both "Dropbox" and
+                    // The first match wins. A provider name containing both "DropBox" and
                     // "Library" is shown as "Dropbox". A name matching none of the checks is shown
                     // as "Computer".
                     if (closure.ProviderName.Contains("GDrive"))
                     {
                         item = "Google Drive";
                     }
-                    else if (closure.ProviderName.Contains("Dropbox"))
+                    else if (closure.ProviderName.Contains("DropBox"))
                     {
                         item = "Dropbox";
                     }

@@ -244,6 +244,7 @@ namespace Allanex.Client
             string libName = index._activeLib.LibName;
             try
             {
+                provider.AsyncEnsureConnection(index._activeLib.ClientUserEMail, index._activeLib.ClientUserPW, true).Wait();
                 provider.Reset();
                 while (!index.WasCancellationRequested && provider.Next(index, index.Cancellation.Token))
                 {
