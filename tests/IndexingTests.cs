@@ -199,6 +199,27 @@ namespace Allanex.Tests
         }
 
         [Fact]
+        public void ClearingTheIndexAfterAnInterruptMakesTheNextRunIndexEveryFile()
+        {
+            using (TempLibraries libs = new TempLibraries())
+            {
+                for (int i = 0; i < 30; i++)
+                    libs.Write(Path.Combine("docs", "f" + i / 10), "file" + i + ".txt", "Text number " + i);
+                libs.Register("Lib", "docs");
+                int files = 0;
+                IndexTools.IndexingEventArgs stopped = libs.Index("Lib", e => { if (++files == 15) IndexTools.InterruptIndexing(); });
+                Assert.NotEmpty(stopped.IndexingIndex.IndexedDirsCache.FinishedDir);
+                // the directory cache as the shell's end handler saves it for a stopped run
+                using (FileStream stream = File.Create(Path.Combine(libs.IndexFolder, "Lib.ngx")))
+                    ProtoBuf.Serializer.Serialize(stream, stopped.IndexingIndex.IndexedDirsCache);
+
+                LibTools.ClearIndex(libs.IndexFolder, "Lib");
+
+                Assert.Equal(30, libs.Index("Lib").IndexingIndex.documentsAdded);
+            }
+        }
+
+        [Fact]
         public void ARunIndexesTheFoldersLastSaved()
         {
             using (TempLibraries libs = new TempLibraries())

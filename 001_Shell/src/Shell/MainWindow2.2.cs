@@ -122,6 +122,8 @@ namespace Shell
   {
    var context = new IndexingContext();
    context.indexingArgs = e;
+   // Read before the first await: the run clears the flag once its handlers have returned.
+   bool waitUntilAllIndexersEnded = IndexTools.GetStatus_WaitUntilAllIndexersEnded();
    UpdateLibraryState(context.indexingArgs.IndexingIndex._activeLib, true);
    // documentsAdded is a 64-bit counter, so it is read atomically in case indexer threads still
    // update it.
@@ -214,7 +216,7 @@ namespace Shell
     await RebuildIndexAsync();
    }
    // Pending jobs restart the indexer unless it is waiting for all indexers to end.
-   if (MainWindow2.GetIndexingQueue().HasPendingJobs() && !IndexTools.GetStatus_WaitUntilAllIndexersEnded())
+   if (MainWindow2.GetIndexingQueue().HasPendingJobs() && !waitUntilAllIndexersEnded)
    {
     MainWindow2.Instance.SetStatus("Waiting...");
     AllanexBackend.AllanexProtocol.Add("[L]  Single Indexer holded, restart indexer.");

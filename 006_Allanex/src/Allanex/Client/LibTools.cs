@@ -327,7 +327,7 @@ namespace Allanex.Client
         }
 
         /// <summary>
-        /// Empties the index at folder\libName.
+        /// Empties the index at folder\libName and drops the folders a stopped run had finished.
         /// </summary>
         public static void ClearIndex(string folder, string libName)
         {
@@ -339,6 +339,7 @@ namespace Allanex.Client
                 using (IndexWriter writer = new IndexWriter(directory, config))
                     writer.Commit();
             }
+            File.Delete(Path.Combine(folder, libName + ".ngx"));
             force_reopen_indexreader = true;
         }
 
