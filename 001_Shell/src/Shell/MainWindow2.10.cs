@@ -98,10 +98,21 @@ namespace Shell
 				}
 				List<ResultItem> list2 = null;
 				// Items are fetched only if the user owns the pedia or the share is still listed.
-				// Otherwise list2 stays null and the "no longer shared" branch runs.
+				// Otherwise list2 stays null and, unless the list fetch failed, the "no longer
+				// shared" branch runs.
 				if (allanexPediaListR != null || pedia.Owner == ownerName)
 				{
 					list2 = await SelraNix.RetrieveAllSharedAllanexPediaItemsAsync(queryContext.PediaName, queryContext.PediaOwner, isForeign ? StringDecoder.GetString(-694672447) : null);
+				}
+				// A failed fetch (of the shared-list set or of a listed share's items) gives null and
+				// says nothing about the share, so a foreign pedia is kept as it is.
+				if (isForeign && list2 == null && (sharedPediaLists == null || allanexPediaListR != null))
+				{
+					if (!suppressMessages)
+					{
+						System.Windows.MessageBox.Show(StringDecoder.GetString(-694674263), StringDecoder.GetString(-694654954));
+					}
+					return;
 				}
 				List<ResultItem> list3 = new List<ResultItem>();
 				// Items added by other users are dropped here and reloaded from the server below.
@@ -129,7 +140,10 @@ namespace Shell
 						if (isForeign)
 						{
 							totalChanged += pedia.NogglepediaList.Count;
-							pedia.NogglepediaList.Clear();
+							lock (ViewModel.NogglepediaLock)
+							{
+								pedia.NogglepediaList.Clear();
+							}
 						}
 						foreach (ResultItem current3 in list2)
 						{
@@ -204,8 +218,8 @@ namespace Shell
 				}
 				else if (pedia.Owner != ownerName)
 				{
-					// The server returned nothing, so the share is treated as withdrawn, the same
-					// as the empty-result case above.
+					// The share is no longer listed, so it is treated as withdrawn, the same as
+					// the empty-result case above.
 					if (pedia.NogglepediaList.Count <= 0)
 					{
 						aow.Add(pedia);
@@ -282,7 +296,7 @@ namespace Shell
 			AllanexPediaListR allanexPediaListR = await SelraNix.TryGetPediaListInfoR(itemContext.QueueItem.PediaName, itemContext.QueueItem.PediaOwner);
 			// The local SharedWith list is refreshed only when the server share mentions the
 			// current user.
-			if (allanexPediaListR != null && allanexPediaListR.sharedwith.ToLowerInvariant().Contains(ownerName))
+			if (allanexPediaListR != null && allanexPediaListR.sharedwith.ToLowerInvariant().Split(new char[1] { ',' }, StringSplitOptions.RemoveEmptyEntries).Any(entry => entry.Trim() == ownerName.ToLowerInvariant()))
 			{
 				try
 				{

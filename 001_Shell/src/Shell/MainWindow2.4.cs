@@ -142,11 +142,12 @@ namespace Shell
                                 matched = true;
                                 break;
                             }
-                            else if (!matched)
-                            {
-                                orphanFiles.Add(filePath); continue;
-                            }
                         }
+                    }
+                    // A file is an orphan only when no collection matched it.
+                    if (!matched)
+                    {
+                        orphanFiles.Add(filePath);
                     }
                 }
 
@@ -200,7 +201,10 @@ namespace Shell
 
 
             }
-            catch (Exception) { }
+            catch (Exception ex)
+            {
+                MessageBox.Show(ex.Message, StringDecoder.GetString(-694668265));
+            }
         }
 
         public async void OnDocumentItemMouseDoubleClick(object sender, MouseButtonEventArgs e)

@@ -35,7 +35,7 @@ namespace Shell
       LibTools.CloseMainIndexReaderSearcher();
       try
       {
-        if (Enumerable.SingleOrDefault<LibTools.LibInfo>((IEnumerable<LibTools.LibInfo>) LibTools.AvailableLibs, new Func<LibTools.LibInfo, bool>(joinContext.Matches)) != null)
+        if (Enumerable.FirstOrDefault<LibTools.LibInfo>((IEnumerable<LibTools.LibInfo>) LibTools.AvailableLibs, new Func<LibTools.LibInfo, bool>(joinContext.Matches)) != null)
           libName += StringDecoder.GetString(-694679085);
       }
       catch
@@ -145,8 +145,20 @@ namespace Shell
             }
           }
         }
-        await this.SearchLibrariesAsync(str, forceRefresh);
+        try
+        {
+          await this.SearchLibrariesAsync(str, forceRefresh);
+        }
+        catch
+        {
+          // A failed search clears the busy state and the flag it set, so the next search runs.
+          this.SetBusy(false);
+          this.IsSearching = false;
+          throw;
+        }
       }
+      else
+        return;
       this.SetBusy(false);
       this.UpdateFilterCounts();
       if (LibTools.LoadedDocsIncludingDoubles != LibTools.CentralresulthitsCount())

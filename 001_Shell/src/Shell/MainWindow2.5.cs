@@ -70,7 +70,7 @@ namespace Shell
 				// Stored sharers that are no longer in SharedWith. For example, stored "Ann, bob"
 				// gives ["ann","bob"]; with SharedWith ["ann"], only "bob" is removed.
 				IEnumerable<string> removedSharers = (from sharer in listInfo.sharedwith.ToLowerInvariant().Split(new char[1] { ',' }, StringSplitOptions.RemoveEmptyEntries)
-					select sharer.Trim()).ToList().Except(pedia.SharedWith);
+					select sharer.Trim()).ToList().Except(pedia.SharedWith, StringComparer.InvariantCultureIgnoreCase);
 				foreach (string sharer in removedSharers)
 				{
 					bool deleted = await SelraNix.AllanexPediaList_DeleteEntriesFromSharerT(listInfo.PediaName, listInfo.PediaOwner, sharer);

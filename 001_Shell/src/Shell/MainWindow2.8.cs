@@ -90,8 +90,9 @@ namespace Shell
 					await DialogManager.ShowMessageAsync(this, StringDecoder.GetString(-694668883), StringDecoder.GetString(-694668983) + dialogTitle + StringDecoder.GetString(-694669006) + eMail + StringDecoder.GetString(-694671362), MessageDialogStyle.Affirmative, null);
 				}
 			}
-			catch
+			catch (Exception ex)
 			{
+				MessageBox.Show(ex.Message);
 			}
 		}
 

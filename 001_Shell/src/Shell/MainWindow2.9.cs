@@ -298,39 +298,44 @@ namespace Shell
 							taskAwaiter = default(TaskAwaiter);
 							num = (State = -1);
 						}
-						searchAwaiter.GetResult();
-						string text2 = string.Empty;
-						// Timing shows only when Cursor is above zero. With 37 results and Cursor
-						// 120 the text reads "37 matching sections found in 120 ms"; with Cursor 0
-						// the suffix is omitted.
-						if (Request.Cursor > 0)
-						{
-							text2 = " in " + Request.Cursor + " ms";
-						}
-						Owner.ViewModel.StatusInfo = Request.Results.Count + " matching sections found" + text2;
-						Owner.SearchResults.AddRange(Request.Results);
-						// ResultsLock is held while the shared collection is cleared and refilled,
-						// so other users of the lock never see it half filled.
-						object resultsLock = Owner.ViewModel.resultItemsLock;
-						bool lockTaken = false;
 						try
 						{
-							Monitor.Enter(resultsLock, ref lockTaken);
-							Owner.ViewModel.Resultitemscol.ClearItems();
-							Owner.ViewModel.Resultitemscol.AddRange(Request.Results);
+							searchAwaiter.GetResult();
+							string text2 = string.Empty;
+							// Timing shows only when Cursor is above zero. With 37 results and Cursor
+							// 120 the text reads "37 matching sections found in 120 ms"; with Cursor 0
+							// the suffix is omitted.
+							if (Request.Cursor > 0)
+							{
+								text2 = " in " + Request.Cursor + " ms";
+							}
+							Owner.ViewModel.StatusInfo = Request.Results.Count + " matching sections found" + text2;
+							Owner.SearchResults.AddRange(Request.Results);
+							// ResultsLock is held while the shared collection is cleared and refilled,
+							// so other users of the lock never see it half filled.
+							object resultsLock = Owner.ViewModel.resultItemsLock;
+							bool lockTaken = false;
+							try
+							{
+								Monitor.Enter(resultsLock, ref lockTaken);
+								Owner.ViewModel.Resultitemscol.ClearItems();
+								Owner.ViewModel.Resultitemscol.AddRange(Request.Results);
+							}
+							finally
+							{
+								if (num < 0 && lockTaken)
+								{
+									Monitor.Exit(resultsLock);
+								}
+							}
 						}
 						finally
 						{
-							if (num < 0 && lockTaken)
-							{
-								Monitor.Exit(resultsLock);
-							}
+							// Also when RunSearch throws, busy and IsSearching are reset here.
+							Owner.SetBusy(busy: false);
+							Owner.UpdateFilterCounts();
+							Owner.IsSearching = false;
 						}
-						// If RunSearch throws, the exception ends the method before this, and busy
-						// and IsSearching stay set.
-						Owner.SetBusy(busy: false);
-						Owner.UpdateFilterCounts();
-						Owner.IsSearching = false;
 					}
 				}
 				catch (Exception exception)
@@ -496,6 +501,7 @@ namespace Shell
 					bool closeAfterDelay = false;
 					if (num < 2)
 					{
+						bool loopEnded = false;
 						try
 						{
 							bool resumed = num == 1;
@@ -567,6 +573,7 @@ namespace Shell
 								}
 								currentItem = null;
 							}
+							loopEnded = true;
 						}
 						finally
 						{
@@ -576,6 +583,12 @@ namespace Shell
 							if (num < 0)
 							{
 								((IDisposable)fileEnumerator)?.Dispose();
+								// A failed extraction or parse never reaches the close below, so
+								// the progress dialog is closed here.
+								if (!loopEnded)
+								{
+									progress.CloseAsync();
+								}
 							}
 						}
 						fileEnumerator = null;
