@@ -27,8 +27,15 @@ using System.Windows;
             int length = Marshal.SizeOf(typeof(NativeMethods.JobExtendedLimitInfo));
             var infoPtr = Marshal.AllocHGlobal(length);
             Marshal.StructureToPtr(info, infoPtr, false);
-            if (!NativeMethods.SetInformationJobObject(_jobObject, NativeMethods.JobObjectInfoClass.JobObjectExtendedLimitInformation, infoPtr, (uint)length))
-                throw new Exception(string.Format("SetInformationJobObject failed, Win32 error: {0}", Marshal.GetLastWin32Error()));
+            try
+            {
+                if (!NativeMethods.SetInformationJobObject(_jobObject, NativeMethods.JobObjectInfoClass.JobObjectExtendedLimitInformation, infoPtr, (uint)length))
+                    throw new Exception(string.Format("SetInformationJobObject failed, Win32 error: {0}", Marshal.GetLastWin32Error()));
+            }
+            finally
+            {
+                Marshal.FreeHGlobal(infoPtr);
+            }
         }
 
         /// <summary>
@@ -61,7 +68,10 @@ using System.Windows;
         public bool AssignProcessById(int processId)
         {
             // GetProcessById throws ArgumentException when no process has that id.
-            return AssignProcessHandle(Process.GetProcessById(processId).Handle);
+            using (Process process = Process.GetProcessById(processId))
+            {
+                return AssignProcessHandle(process.Handle);
+            }
         }
 
         /// <summary>

@@ -110,8 +110,8 @@ public sealed class LibraryViewModel : INotifyPropertyChanged, IDataErrorInfo, I
 							text += Environment.NewLine;
 						}
 						text += text2;
+						num++;
 					}
-					num++;
 				}
 			}
 			return text;
@@ -464,6 +464,11 @@ public sealed class LibraryViewModel : INotifyPropertyChanged, IDataErrorInfo, I
 			{
 				sharedLibraries = value;
 			}
+			if (value != null)
+			{
+				System.Windows.Data.BindingOperations.EnableCollectionSynchronization(value, sharedLibrariesLock);
+			}
+			RaisePropertyChanged(nameof(SharedLibraries));
 		}
 	}
 
@@ -490,7 +495,13 @@ public sealed class LibraryViewModel : INotifyPropertyChanged, IDataErrorInfo, I
 				command.Set((object parameter) => true);
 				command.Set((object parameter) =>
 				{
-					new System.Windows.Forms.FolderBrowserDialog().ShowDialog();
+					using (System.Windows.Forms.FolderBrowserDialog dialog = new System.Windows.Forms.FolderBrowserDialog())
+					{
+						if (dialog.ShowDialog() == System.Windows.Forms.DialogResult.OK)
+						{
+							LibFolder = dialog.SelectedPath;
+						}
+					}
 				});
 				textBoxButtonCommand = command;
 			}

@@ -234,7 +234,7 @@ public sealed class MainViewModel : INotifyPropertyChanged, IDisposable
             return allanexMapPiles; 
         }
         set {
-            lock (allanexMapPiles) allanexMapPiles = value;                
+            lock (lockAllanexMapPiles) allanexMapPiles = value;                
         }
     }
 
@@ -249,7 +249,7 @@ public sealed class MainViewModel : INotifyPropertyChanged, IDisposable
                 return allanexPedias; 
         } 
         set { 
-            lock (allanexPedias) allanexPedias = value;                
+            lock (lockAllanexPedias) allanexPedias = value;                
         } 
     }
     AllanexPedia selectedAllanexPedia;
@@ -754,7 +754,7 @@ public sealed class MainViewModel : INotifyPropertyChanged, IDisposable
             try {
                 string url = (testbox as string);
                 if (url.StartsWith("textbox://")) {
-                    url = url.Remove(0, 11);
+                    url = url.Remove(0, 10);
                     if (url.Contains("help.txt")) {
                         System.Diagnostics.Process.Start(url);
                     }

@@ -419,6 +419,8 @@ internal sealed partial class MapFileManager
 				catch (Exception ex)
 				{
 					MessageBox.Show(StringDecoder.GetString(-694625778) + ex.Message);
+					await controller.CloseAsync();
+					MainWindow2.Instance.ViewModel.IsWebWindowVisible = wasWebWindowVisible;
 					return;
 				}
 				imageFile = selectedMap.ImagePath;
@@ -526,7 +528,10 @@ internal sealed partial class MapFileManager
 			await Task.Delay(3000);
 		}
 
-		await controller.CloseAsync();
+		if (controller != null)
+		{
+			await controller.CloseAsync();
+		}
 		MainWindow2.Instance.ViewModel.IsWebWindowVisible = wasWebWindowVisible;
 		// Selects the pile whose name matches the one just saved, or none.
 		await Task.Run(() => LoadMapPreviews());

@@ -355,7 +355,14 @@ namespace Shell
             this.progressRing.IsActive = false;
             // Runs after the window controls are restored, so the rebuild does not hold the close
             // button hidden.
-            await this.mainWindow.RebuildIndexAsync();
+            try
+            {
+                await this.mainWindow.RebuildIndexAsync();
+            }
+            catch
+            {
+                System.Windows.MessageBox.Show("Suchindex konnte nicht neu aufgebaut werden.");
+            }
         }
 
         private async void OnEditLibraryClick(object sender, RoutedEventArgs e)
@@ -385,7 +392,14 @@ namespace Shell
                     {
                         LibTools.AvailableLibsUpdate = true;
                         this.mainWindow.SaveSelectedLibraries();
-                        await this.mainWindow.RebuildIndexAsync();
+                        try
+                        {
+                            await this.mainWindow.RebuildIndexAsync();
+                        }
+                        catch
+                        {
+                            System.Windows.MessageBox.Show("Suchindex konnte nicht neu aufgebaut werden.");
+                        }
                     }
                 }
             }

@@ -235,7 +235,7 @@ namespace Shell
                 // blocked.
                 if(LvTIFilter.IndexingService.FilterLoader.CheckIfIFilterAvailable(@".jpg") == false)
                 {
-                    MessageBox.Show(Allanex.Parameters.LibEntry.OCRHelpTitle, Allanex.Parameters.LibEntry.ErrorOCRNotInstalled);
+                    MessageBox.Show(Allanex.Parameters.LibEntry.ErrorOCRNotInstalled, Allanex.Parameters.LibEntry.OCRHelpTitle);
                     Process.Start(Allanex.Parameters.LibEntry.Pdf_IfilterLink);
                 }
             }
@@ -319,6 +319,7 @@ namespace Shell
             catch
             {
                 MessageBox.Show(StringDecoder.GetString(-694651769));
+                await controller.CloseAsync();
                 return false;
             }
 
@@ -416,6 +417,9 @@ namespace Shell
             }
             catch
             {
+                await DialogManager.ShowMessageAsync(this, StringDecoder.GetString(-694651289),
+                    StringDecoder.GetString(-694651373) + providerName,
+                    MahApps.Metro.Controls.Dialogs.MessageDialogStyle.Affirmative);
             }
         }
 
@@ -488,9 +492,10 @@ namespace Shell
 
             if (providerName != AllanexProvider.ProviderID)
             {
+                ProgressDialogController controller = null;
                 try
                 {
-                    ProgressDialogController controller = await DialogManager.ShowProgressAsync(this, providerName, Allanex.Parameters.SharedMsgs.WaitMessage, false);
+                    controller = await DialogManager.ShowProgressAsync(this, providerName, Allanex.Parameters.SharedMsgs.WaitMessage, false);
                     controller.SetIndeterminate();
 
                     Allanex.Indexing.Index.Provider provider = null;
@@ -544,6 +549,7 @@ namespace Shell
                         else if (Allanex.Client.SelraNix.SessionInfo.role_allanex_id < 2)
                         {
                             await controller.CloseAsync();
+                            controller = null;
 
                             var metroAlertSettings = new MetroDialogSettings()
                             {
@@ -576,6 +582,7 @@ namespace Shell
                     // The progress dialog is closed before the folder picker opens, and also on
                     // the failure path, so it never stays over another window.
                     await controller.CloseAsync();
+                    controller = null;
                     if (!hasConnection)
                     {
                         return;
@@ -614,8 +621,13 @@ namespace Shell
                         vu.FolderToIndex = folders;
                     }
                 }
-                catch
+                catch (Exception ex)
                 {
+                    if (controller != null)
+                    {
+                        await controller.CloseAsync();
+                    }
+                    MessageBox.Show(ex.Message, StringDecoder.GetString(-694651289));
                 }
             }
             else

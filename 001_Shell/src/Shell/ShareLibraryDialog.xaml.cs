@@ -199,8 +199,8 @@ namespace Shell
             // TASK 1C: Search for Client's Email
             String ownerEmail = Utils.DecryptStringElsaNex(Settings.Default.AllanexAccountEMail).ToLowerInvariant();
             // Both sides are lower-cased, so the owner match ignores case but must equal a whole
-            // entry.
-            if (ContactEmails.Contains(ownerEmail))
+            // entry once trimmed.
+            if (ContactEmails.Any(x => x.Trim() == ownerEmail))
             {
                 await this.ShowMessageAsync(StringDecoder.GetString(-694656981), StringDecoder.GetString(-694656566) + ownerEmail + StringDecoder.GetString(-694656523));
                 return false;
