@@ -94,10 +94,18 @@ namespace Allanex.Tests
             await backend.SignInAsync(BackendFixture.Owner, BackendFixture.OwnerPassword);
             Assert.Equal(BackendFixture.Owner, SelraNix.SessionInfo.email);
             Assert.Equal("Basic", SelraNix.SessionInfo.role_allanex);
+            Assert.Equal(-1, SelraNix.GetUserRoleID("nobody@test.example"));
 
             SelraNix.SetAllanexCredidentials(BackendFixture.Owner, "wrong");
             Assert.False(await SelraNix.GetValidSessionAsync());
             Assert.Null(SelraNix.SessionInfo);
+        }
+
+        [Fact]
+        public void PasswordResetWithAWrongCodeReturnsTheBackendsError()
+        {
+            Assert.True(SelraNix.ResetPassword(BackendFixture.Contact));
+            Assert.Equal("Invalid reset code", SelraNix.ConfirmUserPW(BackendFixture.Contact, "wrong", "new-pw"));
         }
 
         [Fact]
@@ -113,12 +121,16 @@ namespace Allanex.Tests
             SelraNix.UploadFile(upload);
             while (SelraNix.uploadinprogress) await Task.Delay(100);
             Assert.True(SelraNix.UploadSuccessfull);
-            Dictionary<string, string> libinfos = new Dictionary<string, string> { { "libname", "Papers" }, { "downloadurl", "lib_papers.zip" }, { "libnumdocs", "12" } };
+            Dictionary<string, string> libinfos = new Dictionary<string, string> { { "libname", "Papers" }, { "downloadurl", "lib_papers.zip" }, { "libnumdocs", "12" }, { "description", "Scanned papers" } };
+            Assert.True(await SelraNix.InsertOrUpdateLibraryTAsync(libinfos, new List<string> { BackendFixture.Contact, "former@test.example" }, null, false));
+            // Saving again without a recipient removes that recipient's share row.
             Assert.True(await SelraNix.InsertOrUpdateLibraryTAsync(libinfos, new List<string> { BackendFixture.Contact }, null, false));
+            Assert.DoesNotContain(await SelraNix.GetSharedLibrariesRAsync("former@test.example"), l => l.LibName == "Papers");
 
             await backend.SignInAsync(BackendFixture.Contact, BackendFixture.ContactPassword);
             sharedlibinfoR shared = (await SelraNix.GetSharedLibrariesRAsync(BackendFixture.Contact)).Single(l => l.LibName == "Papers");
             Assert.Equal("12", shared.NumDocs);
+            Assert.Equal("Scanned papers", shared.Description);
             Assert.True(await SelraNix.FileExistAsync(shared._dlfilename));
             string download = Path.Combine(folder, "download.zip");
             Assert.Equal(content.Length, SelraNix.DownloadFile(shared._dlfilename, download));

@@ -269,9 +269,9 @@ namespace Allanex.Client
             {
                 try
                 {
-                    int start = response.Content.IndexOf("errorMessage") + 11;
-                    int end = response.Content.IndexOf("\"");
-                    string errmessage = response.Content.Substring(start, end - start);
+                    // The error body is a JSON object such as {"errorMessage":"..."}. A body that is
+                    // not JSON or has no errorMessage throws and gives the fixed message below.
+                    string errmessage = Newtonsoft.Json.Linq.JObject.Parse(response.Content)["errorMessage"].ToString();
                     return errmessage;
                 }
                 catch
@@ -287,7 +287,7 @@ namespace Allanex.Client
 
         /// <summary>
         /// With sendsingle, every address is sent in its own request, reusing one single-entry
-        /// list.
+        /// list, and the result is true only when every request succeeded.
         /// </summary>
         public static bool InfoEMail(List<string> ToEMails, string BodyText, string subject, bool sendsingle = false)
         {
@@ -295,12 +295,12 @@ namespace Allanex.Client
             else
             {
                 List<string> singles = new List<string>();
-                bool res = false;
+                bool res = ToEMails.Count > 0;
                 foreach(string email in ToEMails)
                 {
                     singles.Clear();
                     singles.Add(email);
-                    res=  SendEMail(singles, BodyText, subject);
+                    res=  SendEMail(singles, BodyText, subject) && res;
                 }
                 return res;
             }
@@ -350,20 +350,21 @@ namespace Allanex.Client
 
         #region PW+eMail Handling 
         /// <summary>
-        /// A changed e-mail or password invalidates the session and both cached SAS keys, so the
-        /// next request logs in with the new credentials.
+        /// A changed e-mail or password, or credentials set again after Logout, invalidates the
+        /// session and both cached SAS keys, so the next request logs in with the new credentials.
         /// </summary>
         public static void SetAllanexCredidentials(string email, string pw)
         {
             string oldemail = AllanexAccount.email;
             string oldpw = AllanexAccount.password;
+            bool wasset = account_is_set;
 
             AllanexAccount.email = email;
             AllanexAccount.password = pw;
             account_is_set = true;
 
 
-            if ((oldemail != email) || (oldpw != pw))
+            if ((oldemail != email) || (oldpw != pw) || !wasset)
             {
                 if (SessionInfo != null)
                 {
@@ -401,6 +402,8 @@ namespace Allanex.Client
 
             userreq.RequestFormat = DataFormat.Json;
             IRestResponse response = Client.Execute(userreq);
+            // An error answer, such as for an unknown user, holds no objects to read.
+            if (response.StatusCode != HttpStatusCode.OK) return -1;
 
             dynamic roleresponse = Newtonsoft.Json.JsonConvert.DeserializeObject<dynamic>(response.Content);
             string emailo = roleresponse["objects"][0]["email"];

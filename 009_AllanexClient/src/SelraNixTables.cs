@@ -212,9 +212,9 @@ namespace Allanex.Client
         }
 
         /// <summary>
-        /// Writes the owner row, then the summary row, then replaces the share rows. Returns false
-        /// at the first failed owner or summary write, leaving earlier writes in place. ownerID
-        /// defaults to the logged-in user.
+        /// Removes the share rows of the previous recipients, writes the owner row, then the summary
+        /// row, then replaces the share rows. Returns false at the first failed owner or summary
+        /// write, leaving earlier writes in place. ownerID defaults to the logged-in user.
         /// </summary>
         public static bool InsertOrUpdateLibraryT(Dictionary<string,string>LibInfos, List<string> sharedwith_UserEmails, string ownerID=null, bool autoinvite = false)
         {
@@ -236,7 +236,7 @@ namespace Allanex.Client
             string libdescr, libsize, liblastmodified, libnumdocs, libcontactemail, contactname, libdownloadURL,islibteamnetwork, nwsecret;
             string libisprotected;
 
-            LibInfos.TryGetValue("libname", out libdescr); myinfo.Description = libdescr;
+            LibInfos.TryGetValue("description", out libdescr); myinfo.Description = libdescr;
             LibInfos.TryGetValue("libsize", out libsize); myinfo.LibSize = libsize;
             LibInfos.TryGetValue("liblastmodified", out liblastmodified); myinfo.LastModified = liblastmodified;
             LibInfos.TryGetValue("libnumdocs", out libnumdocs); myinfo.NumDocs = libnumdocs;
@@ -255,6 +255,10 @@ namespace Allanex.Client
             // current keys and content, so the rows differ only in PartitionKey and RowKey.
             myinfo.RowKey = "0ZZZ" + myinfo.LibName;
             myinfo.PartitionKey = ownerID;
+
+            // Runs while the owner row still holds the previous sharedwith list, so users no longer
+            // included lose their share rows. A new library has no owner row and nothing to delete.
+            SharedLibs_DeleteAllEntriesT(LibInfos["libname"], ownerID, false);
 
             TableOperation insertOp = TableOperation.InsertOrReplace(myinfo);
             try
@@ -301,7 +305,10 @@ namespace Allanex.Client
                     retrievedResult3 = table1.Execute(insertOp2);
                     if (retrievedResult3.HttpStatusCode != 204 && retrievedResult3.HttpStatusCode != 200) return false;
                 }
-                catch { }
+                catch
+                {
+                    return false;
+                }
             }
             return true;
         }
@@ -370,7 +377,10 @@ namespace Allanex.Client
                     retrievedResult3 = table1.Execute(insertOp2);
                     if (retrievedResult3.HttpStatusCode != 204 && retrievedResult3.HttpStatusCode != 200) return false;
                 }
-                catch { }
+                catch
+                {
+                    return false;
+                }
             }
             return true;
         }
