@@ -294,8 +294,8 @@ namespace Allanex.Client
                                                                                         // base pathname (target)
                     long pathLength = (totalStructLength + fileInfoStartsAt) - fileStream.Position - 2; // read
                                                                                                         // the base pathname. I don't need the 2 terminating nulls.
-                    char[] charPath = fileReader.ReadChars((int)pathLength);                     // should be unicode safe
-                    string DependantPath = new string(charPath);
+                    // The base path is stored in the system code page, so its bytes are decoded with it.
+                    string DependantPath = System.Text.Encoding.Default.GetString(fileReader.ReadBytes((int)pathLength));
                     // When the block holds more than the base path, ddir is the text before the
                     // first double NUL, and cnc is the text after the NUL that ends the first \\
                     // name found after it. The two are joined as they stand.
@@ -458,7 +458,10 @@ namespace Allanex.Client
                 case WatchType.Change:
                     break;
                 case WatchType.Renaming:
-                    RenameItem(_rootItems, args.OldFullPath, args.FullPath);
+                    Dispatcher.Invoke(() =>
+                    {
+                        RenameItem(_rootItems, args.OldFullPath, args.FullPath);
+                    });
                     break;
                 default:
                     throw new ArgumentOutOfRangeException();
@@ -512,9 +515,9 @@ namespace Allanex.Client
                     // find the root - favorites or computer for the folder path
                     DirectoryTreeItem maybrand = expandingItem;
                     while (!maybrand.IsRoot) maybrand = maybrand.Parent;
-                    // Dictionary.Add throws if the path is already keyed. The generic catch below
-                    // then ends the loop, keeping the children added so far.
-                    if (maybrand == _favorites) _favoritesDictionary.Add(childDirectory.FullName, dritem);
+                    // A folder that is also a favourite of its own is already keyed by that node,
+                    // which keeps the key.
+                    if (maybrand == _favorites && !_favoritesDictionary.ContainsKey(childDirectory.FullName)) _favoritesDictionary.Add(childDirectory.FullName, dritem);
                     if (maybrand == _computer) _computerDictionary.Add(childDirectory.FullName, dritem);
 
 
@@ -569,8 +572,8 @@ namespace Allanex.Client
                         _computer.Children.Remove(r);
                         // remove from dictionary
                         var drive = r.Item as DriveInfo;
-                        // Only the drive's own key is removed here.
-                        if (drive != null) _computerDictionary.Remove(drive.RootDirectory.FullName);
+                        // The drive's own key and the keys of all folders loaded below it are removed.
+                        if (drive != null) foreach (string key in _computerDictionary.Keys.Where(k => k.StartsWith(drive.RootDirectory.FullName, StringComparison.Ordinal)).ToList()) _computerDictionary.Remove(key);
                         if (drive != null) foreach (DirectoryWatcher watcher in _watchers.Where(w => w.Path == drive.RootDirectory.FullName).ToList())
                         {
                             watcher.Dispose();
@@ -682,8 +685,9 @@ namespace Allanex.Client
                     if (directoryTreeItem.Item != null && currentInfo != null && currentInfo.FullName == item && directoryTreeItem.Parent != null)
                     {
                         var dItem = directoryTreeItem;
-                        if (_computerDictionary.ContainsKey(item)) _computerDictionary.Remove(item);
-                        if (_favoritesDictionary.ContainsKey(item)) _favoritesDictionary.Remove(item);
+                        // The keys of the folders loaded below the removed one go with its own.
+                        foreach (string key in _computerDictionary.Keys.Where(k => k == item || k.StartsWith(item + Path.DirectorySeparatorChar, StringComparison.Ordinal)).ToList()) _computerDictionary.Remove(key);
+                        foreach (string key in _favoritesDictionary.Keys.Where(k => k == item || k.StartsWith(item + Path.DirectorySeparatorChar, StringComparison.Ordinal)).ToList()) _favoritesDictionary.Remove(key);
                         dItem.Parent.Children.Remove(dItem);
                         // A parent left without children gets the placeholder back, so it is
                         // enumerated again when next expanded.
@@ -727,6 +731,9 @@ namespace Allanex.Client
                         if (directoryTreeItem.Item != null && currentInfo != null && currentInfo.FullName == parentname && directoryTreeItem.Parent != null)
                         {
                             if (directoryTreeItem.Children == null) directoryTreeItem.Children = new ObservableCollection<DirectoryTreeItem>();
+                            // A collapsed folder with the placeholder keeps it, and lists the new folder
+                            // with the others when it is expanded.
+                            if (directoryTreeItem.Children.Contains(null) && !directoryTreeItem.IsExpanded) return;
 
                             DirectoryTreeItem newMember = new DirectoryTreeItem(directoryTreeItem, mycurrent) { Image = IconResolver.ToImageSource(Properties.Resources.Folder), Children = new ObservableCollection<DirectoryTreeItem> { null } };
                             directoryTreeItem.Children.Add(newMember);
@@ -734,7 +741,7 @@ namespace Allanex.Client
                             // find the root - favorites or computer for the folder path
                             DirectoryTreeItem maybrand = directoryTreeItem;
                             while (!maybrand.IsRoot) maybrand = maybrand.Parent;
-                            if (maybrand == _favorites) _favoritesDictionary.Add(mycurrent.FullName, newMember);
+                            if (maybrand == _favorites && !_favoritesDictionary.ContainsKey(mycurrent.FullName)) _favoritesDictionary.Add(mycurrent.FullName, newMember);
                             if (maybrand == _computer) _computerDictionary.Add(mycurrent.FullName, newMember);
 
                             directoryTreeItem.Children.Remove(null);
