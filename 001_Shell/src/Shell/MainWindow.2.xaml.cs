@@ -76,6 +76,7 @@ namespace Shell
                 if (!string.IsNullOrEmpty(errors))
                 {
                     await DialogManager.ShowMessageAsync(this, @"Invalid E-Mail(s)...", @"There are errors with these e-mail address(es): " + errors, MessageDialogStyle.Affirmative, settings);
+                    if (eMails.Count == 0) return;
                 }
 
                 string zipFile = System.IO.Path.Combine(DataFolder, @"ucopyb.zip");

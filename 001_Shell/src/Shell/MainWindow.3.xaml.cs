@@ -18,7 +18,7 @@ namespace Shell
 	public sealed partial class MainWindow2 : MetroWindow
 	{
 		/// <summary>
-		/// Returns false only for quota, empty-list, name-allocation or upload-status failures.
+		/// Returns false only for quota, empty-list, name-allocation or upload failures.
 		/// After that it always returns true; registration failures are reported by message boxes
 		/// and cleanup.
 		/// </summary>
@@ -121,8 +121,8 @@ namespace Shell
 				await Task.Run(() => downloadContext.SaveEncryptedZip());
 				ViewModel.FlyoutStatusInfo = StringDecoder.GetString(-694666885);
 
-				// An upload exception is only reported here and the method goes on to register the
-				// library; only an unsuccessful poll result returns false.
+				// A failed upload, thrown or shown by the poll result, removes the local zip and
+				// returns false before the library is registered.
 				try
 				{
 					await Task.Run(() => downloadContext.Options.UploadFile());
@@ -137,6 +137,8 @@ namespace Shell
 				catch (Exception uploadError)
 				{
 					MessageBox.Show(StringDecoder.GetString(-694667003) + uploadError.Message);
+					File.Delete(downloadContext.Options.LocalFilePath);
+					return false;
 				}
 			}
 			else

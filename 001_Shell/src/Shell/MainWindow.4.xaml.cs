@@ -230,6 +230,7 @@ namespace Shell
                 if (await SelraNix.Library_DeleteEntryTAsync(libraryName, SelraNix.SessionInfo.email) == false)
                 {
                     System.Windows.MessageBox.Show(Allanex.Application.Localization.Langugetag2("526#Failed to removed the designated library list"));
+                    return false;
                 }
             }
             catch

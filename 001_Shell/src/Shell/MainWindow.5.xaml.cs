@@ -659,13 +659,14 @@ namespace Shell
                             pending = Resume();
                         }
                         // A refused connection yields false. Any exception from looking up the
-                        // provider or connecting is swallowed, and execution falls through to the
-                        // existence check.
+                        // provider or connecting is shown and yields false.
                         if (!pending.GetResult())
                             return false;
                     }
-                    catch
+                    catch (System.Exception exception)
                     {
+                        System.Windows.MessageBox.Show(exception.Message);
+                        return false;
                     }
                     // The completion source exists before the check task starts, so
                     // CheckFileExists and the timeout callback both have something to complete.

@@ -227,9 +227,10 @@ namespace Shell
             // This does nothing when the panel is already hidden, so repeated calls are harmless.
             if (IsDetailsShown)
             {
-                // The pile of the selected map is removed, if there is one.
+                // The placeholder pile, which LoadMapPreviews lists only while the details are
+                // shown, is removed, if there is one.
                 ViewModel.AllanexMapPiles.Remove(
-                    ViewModel.AllanexMapPiles.FirstOrDefault(pile => pile.Name == ViewModel.SelectedAllanexMap?.Name));
+                    ViewModel.AllanexMapPiles.FirstOrDefault(pile => pile.Name == StringDecoder.GetString(-694650574)));
                 SecondaryTabs.Visibility = Visibility.Visible;
                 ResultsList.Visibility = Visibility.Visible;
 
@@ -310,9 +311,8 @@ namespace Shell
             smallCollection.Remove("[IGNORES]");
             smallCollection.Remove("[/IGNORES]");
 
-            // remove the terms that are in the ignores config section of the file to get a list of ignore terms only
-            var tempCount = smallCollection.Count - wordStreams.Count;
-            smallCollection.RemoveRange(tempCount, wordStreams.Count);
+            // remove the plugin lines, which the saved config puts first, to get a list of ignore terms only
+            smallCollection.RemoveRange(0, wordStreams.Count);
 
             // grab the file gizmos and gadgets for a total stop word word_list
             o.AddRange(smallCollection);

@@ -195,7 +195,7 @@ namespace Shell
                     ri.path == toadd.path || ri.File == toadd.File && ri.LastModified == toadd.LastModified &&
                     ri.Size == toadd.Size)
                 {
-                    ViewModel.StatusInfoRight = "Recommendation of " + ri.File.Substring(0, 2) + " already added by: " + ri.addedBy;
+                    ViewModel.StatusInfoRight = "Recommendation of " + ri.File.Substring(0, Math.Min(ri.File.Length, 2)) + " already added by: " + ri.addedBy;
                     return;
                 }
 
@@ -238,7 +238,7 @@ namespace Shell
 
             ViewModel.SelectedAllanexPedia.NogglepediaList.Add(item);
 
-            ViewModel.StatusInfoRight = "Recommended " + item.File.Substring(0, 2) + "[...]";
+            ViewModel.StatusInfoRight = "Recommended " + item.File.Substring(0, Math.Min(item.File.Length, 2)) + "[...]";
 
             if (ViewModel.SelectedAllanexPedia.IsShared)
             {

@@ -177,6 +177,7 @@ namespace Shell
 			{
 				MessageBox.Show(StringDecoder.GetString(-694676825));
 				SetControlsEnabled(true);
+				ViewModel.Show_FlyoutStatus = false;
 				return false;
 			}
 			ViewModel.FlyoutStatusInfo = StringDecoder.GetString(-694676918);
@@ -188,6 +189,7 @@ namespace Shell
 				{
 					MessageBox.Show(StringDecoder.GetString(-694676889));
 					SetControlsEnabled(true);
+					ViewModel.Show_FlyoutStatus = false;
 					return false;
 				}
 				ViewModel.FlyoutStatusInfo = StringDecoder.GetString(-694676845);

@@ -180,9 +180,9 @@ namespace Shell
 				File.WriteAllText("ALLANEX_SEARCH_RESULTS_" + suffix + ".csv", stringBuilder.ToString());
 				Process.Start("ALLANEX_SEARCH_RESULTS_" + suffix + ".csv");
 			}
-			catch
+			catch (Exception exception)
 			{
-				MessageBox.Show("There are no items to save");
+				MessageBox.Show(exception.Message);
 			}
 		}
 

@@ -73,8 +73,9 @@ namespace Shell
                     this.keywordsTextBlock.FontStyle = FontStyles.Italic;
                 }
             }
-            catch
+            catch (Exception exception)
             {
+                MessageBox.Show(exception.Message);
             }
         }
 
