@@ -311,8 +311,9 @@ namespace Shell
             smallCollection.Remove("[IGNORES]");
             smallCollection.Remove("[/IGNORES]");
 
-            // remove the plugin lines, which the saved config puts first, to get a list of ignore terms only
-            smallCollection.RemoveRange(0, wordStreams.Count);
+            // remove the terms that are in the ignores config section of the file to get a list of ignore terms only
+            var tempCount = smallCollection.Count - wordStreams.Count;
+            smallCollection.RemoveRange(tempCount, wordStreams.Count);
 
             // grab the file gizmos and gadgets for a total stop word word_list
             o.AddRange(smallCollection);
