@@ -80,7 +80,11 @@ namespace Allanex.Tests
                 Assert.Equal("[DropBox]/notes/sub/beta.txt", hit.path);
                 string output = Path.Combine(libs.Root, "open");
                 await IndexTools.GetProviderInstance(lib.Provider, false).OpenFileWithProvider(hit.path, hit.FileId, output);
-                Assert.Equal(File.ReadAllBytes(Path.Combine(account, "Notes", "Sub", "beta.txt")), File.ReadAllBytes(Path.Combine(output, "temp", "DropBox_beta.txt")));
+                Assert.Equal(File.ReadAllBytes(Path.Combine(account, "Notes", "Sub", "beta.txt")), File.ReadAllBytes(Path.Combine(output, "temp", "DropBox", "notes", "sub", "beta.txt")));
+                // a file of the same name in another folder opens its own copy
+                libs.Write(Path.Combine("account", "Science"), "beta.txt", "beta of the science folder");
+                await IndexTools.GetProviderInstance(lib.Provider, false).OpenFileWithProvider("[DropBox]/science/beta.txt", "", output);
+                Assert.Equal("beta of the science folder", File.ReadAllText(Path.Combine(output, "temp", "DropBox", "science", "beta.txt")));
             }
         }
 
@@ -91,8 +95,12 @@ namespace Allanex.Tests
             {
                 string account = WriteAccount(libs);
                 Microsoft.Graph.AccountSignIn.AccountFolder = account;
-                LibTools.LibInfo lib = await CreateAndIndex(libs, "OneDrive");
+                LibTools.LibInfo lib;
+                // emu.txt is held open, so its download fails in the first run; the second run must still fetch it
+                using (File.Open(libs.Write(Path.Combine("account", "Notes"), "emu.txt", "emu nesting notes"), FileMode.Open, FileAccess.Read, FileShare.None))
+                    lib = await CreateAndIndex(libs, "OneDrive");
                 AssertFoundInBothFolders(libs, lib.LibName);
+                Assert.Empty(libs.Search("emu", lib.LibName));
 
                 // alpha.txt changes; gamma.txt changes too but keeps its old time, so only a full re-read would see it
                 string gamma = Path.Combine(account, "Science", "gamma.txt");
@@ -101,6 +109,7 @@ namespace Allanex.Tests
                 File.SetLastWriteTimeUtc(Path.Combine(account, "Notes", "alpha.txt"), DateTime.UtcNow.AddMinutes(1)); // past the first run's delta, whatever the clock's grain
                 File.WriteAllText(gamma, "platypus spectrum notes");
                 File.SetLastWriteTimeUtc(gamma, gammaTime);
+                libs.Write(Path.Combine("account", "Science"), "alpha.txt", "kiwi burrow notes");
                 libs.Index(lib.LibName);
 
                 Assert.Empty(libs.Search("zebrafish", lib.LibName));
@@ -111,7 +120,56 @@ namespace Allanex.Tests
                 Assert.NotEqual(string.Empty, await shared.GetThumbnailURLAsync(hit.FileId));
                 string output = Path.Combine(libs.Root, "open");
                 await shared.OpenFileWithProvider(hit.path, hit.FileId, output);
-                Assert.Equal("quokka sighting notes", File.ReadAllText(output + "\\x-livelib\\OneDrive\\alpha.txt"));
+                Assert.Equal("quokka sighting notes", File.ReadAllText(output + "\\x-livelib\\OneDrive\\" + hit.FileId.Split(',')[1] + "\\alpha.txt"));
+                Assert.Single(libs.Search("emu", lib.LibName));
+
+                // the alpha.txt of another folder opens its own copy
+                LibTools.ResultItem other = Assert.Single(libs.Search("kiwi", lib.LibName));
+                await shared.OpenFileWithProvider(other.path, other.FileId, output);
+                Assert.Equal("kiwi burrow notes", File.ReadAllText(output + "\\x-livelib\\OneDrive\\" + other.FileId.Split(',')[1] + "\\alpha.txt"));
+                // without an output path the copy goes below the working folder
+                await shared.OpenFileWithProvider(hit.path, hit.FileId);
+                Assert.Equal("quokka sighting notes", File.ReadAllText(Path.Combine("x-livelib", "OneDrive", hit.FileId.Split(',')[1], "alpha.txt")));
+                Directory.Delete("x-livelib", true);
+            }
+        }
+
+        [Fact]
+        public async Task OneDriveFilesThatAStoppedOrResumedRunLeftAreIndexedLater()
+        {
+            using (TempLibraries libs = new TempLibraries())
+            {
+                string account = WriteAccount(libs);
+                string alpha = Path.Combine(account, "Notes", "alpha.txt");
+                File.SetLastWriteTimeUtc(alpha, DateTime.UtcNow.AddHours(-1));
+                Microsoft.Graph.AccountSignIn.AccountFolder = account;
+                // the first run is stopped as it starts on its first folder
+                EventHandler<IndexTools.FileCustomEventArgs> stop = (s, e) => { if (e.Message.Contains(" indexing: ")) IndexTools.InterruptIndexing(); };
+                IndexTools.AddMessage += stop;
+                LibTools.LibInfo lib;
+                try
+                {
+                    lib = await CreateAndIndex(libs, "OneDrive");
+                }
+                finally
+                {
+                    IndexTools.AddMessage -= stop;
+                }
+                libs.Index(lib.LibName);
+                AssertFoundInBothFolders(libs, lib.LibName);
+
+                // a run resumed with every folder finished skips them; the change it skipped is indexed by the run after it
+                File.WriteAllText(alpha, "quokka sighting notes");
+                Index.DirsCache cache = new Index.DirsCache();
+                foreach (string folder in lib.FoldersToIndex)
+                    cache.FinishedDir.TryAdd(folder, 1);
+                string ngx = Path.Combine(libs.IndexFolder, lib.LibName + ".ngx");
+                using (FileStream stream = File.Create(ngx))
+                    ProtoBuf.Serializer.Serialize(stream, cache);
+                libs.Index(lib.LibName);
+                File.Delete(ngx); // as the shell does after a finished run
+                libs.Index(lib.LibName);
+                Assert.Equal("alpha.txt", Assert.Single(libs.Search("quokka", lib.LibName)).File);
             }
         }
     }

@@ -122,6 +122,8 @@ namespace Allanex.Tests
                 LibTools.ResultItem hit = Assert.Single(libs.Search("meadow", "Lib"));
                 Assert.Equal("beta.txt", hit.File);
                 Assert.Equal("Meadow notes in a subfolder.", Provider.Decompress(IndexTools.GetEncTextDoc(hit.LuceneDocID)));
+                // the stored text of a document with no text and no file name, as New makes it
+                Assert.Equal(string.Empty, Provider.Decompress(Provider.Compress(Provider.GetBytes(string.Empty, 1000, System.Text.Encoding.UTF8))));
             }
         }
 

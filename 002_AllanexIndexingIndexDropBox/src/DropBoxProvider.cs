@@ -66,7 +66,7 @@ namespace Allanex.Indexing.Index.DropBox
         async public override Task<bool> OpenFileWithProvider(string fname, string fid = "", string outputpath = "")
         {
             string path = fname.Replace("[" + this.Type + "]",""); // strip the pseudo-path identifier
-            string opfile = Path.Combine(outputpath, "temp", Type + "_" + Path.GetFileName(path));
+            string opfile = Path.Combine(outputpath, "temp", Type + path); // one copy per Dropbox path
 
             try
             {

@@ -78,11 +78,11 @@ namespace Allanex.Indexing.Index.OneDrive
 
         public static async Task<String> GetNotebooks()
         {
-            HttpClient httpClient = new HttpClient();
-            HttpRequestMessage hrm = new HttpRequestMessage(HttpMethod.Get, "https://graph.microsoft.com/v1.0/me/onenote/notebooks");
+            using HttpClient httpClient = new HttpClient();
+            using HttpRequestMessage hrm = new HttpRequestMessage(HttpMethod.Get, "https://graph.microsoft.com/v1.0/me/onenote/notebooks");
             hrm.Headers.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer", OneDrive_Provider.AuthenticationHelper.TokenForUser);
             string AppData = null;
-            HttpResponseMessage response = await httpClient.SendAsync(hrm);
+            using HttpResponseMessage response = await httpClient.SendAsync(hrm);
             AppData = response.ToString();
             string resultscontent = await response.Content.ReadAsStringAsync();
             String jsonResponse = resultscontent;
@@ -266,11 +266,11 @@ namespace Allanex.Indexing.Index.OneDrive
             string filepath = string.Empty;
             if (String.IsNullOrEmpty(outputpath))
             {
-                filepath = "x-livelib://" + Type + "\\" + Path.GetFileName(name);
+                filepath = Path.Combine("x-livelib", Type, itemId ?? string.Empty, Path.GetFileName(name));
             }
             else
             {
-                filepath = outputpath + "\\x-livelib\\" + Type + "\\" + Path.GetFileName(name);
+                filepath = outputpath + "\\x-livelib\\" + Type + "\\" + itemId + "\\" + Path.GetFileName(name);
             }
 
             try
@@ -339,9 +339,9 @@ namespace Allanex.Indexing.Index.OneDrive
                             var childrencollection = await nextpage.GetAsync();
                             if (childrencollection != null && childrencollection.CurrentPage != null)
                             {
-                                var fils = childrencollection.CurrentPage.Where(d => d.Folder == null);
+                                var fils = childrencollection.CurrentPage.Where(d => d.Folder == null).Where(d => !d.Name.StartsWith("."));
                                 di_Files = di_Files.Concat(fils);
-                                var folders = childrencollection.CurrentPage.Where(d => d.Folder != null);
+                                var folders = childrencollection.CurrentPage.Where(d => d.Folder != null).Where(d => !d.Name.StartsWith("."));
                                 di_Options = di_Options.Concat(folders);
                                 var remotes = childrencollection.CurrentPage.Where(d => d.RemoteItem != null);
                                 di_Remote = di_Remote.Concat(remotes);
@@ -445,7 +445,7 @@ namespace Allanex.Indexing.Index.OneDrive
                             var childrencollection = await nextpage.GetAsync();
                             if (childrencollection != null && childrencollection.CurrentPage != null)
                             {
-                                var fils = childrencollection.CurrentPage.Where(d => d.Folder == null);
+                                var fils = childrencollection.CurrentPage.Where(d => d.Folder == null).Where(d => !d.Name.StartsWith("."));
                                 files = files.Concat(fils);
                                 nextpage = childrencollection.NextPageRequest;
                             }
@@ -733,6 +733,8 @@ namespace Allanex.Indexing.Index.OneDrive
 
         public override void Unload()
         {
+            // a folder listed but left unfinished (the run was stopped) keeps no sync token
+            if (this.currentDirectory != null) { this._SyncTokenStore.SyncToken.Remove(this.currentDirectory == string.Empty ? "root" : this.currentDirectory); }
             this.WriteSyncTokenFile();
         }
 
@@ -752,6 +754,7 @@ namespace Allanex.Indexing.Index.OneDrive
                 else if (!DirectorywasIndexed)
                 {
                     if (LOGGING_TYPE != 0) { IndexTools.CallAddMessage(new IndexTools.FileCustomEventArgs("Library " + LibraryName + " indexing: " + (this.currentDirectory == string.Empty ? "root" : cd))); }
+                    bool downloadFailed = false;
                     try
                     {
                         ParallelOptions FilesparallelOptions = new ParallelOptions { CancellationToken = cts, MaxDegreeOfParallelism = 2 };
@@ -763,6 +766,7 @@ namespace Allanex.Indexing.Index.OneDrive
                             }
                             if (Utils.isOnline == false)
                             {
+                                downloadFailed = true;
                                 return;
                             }
                             if (!MatchesSearchPattern(file.Name) || IsExcluded(file.Name)) { return; }
@@ -770,6 +774,7 @@ namespace Allanex.Indexing.Index.OneDrive
                             if (!lastIndexDate.HasValue)
                             {
                                 byte[] filebytes = Task.Run(async () => await GetFileBytes(file)).Result;
+                                if (filebytes == null) { downloadFailed = true; return; }
                                 var document = ProcessFile(filebytes, file, this.currentDirectory, LibraryName);
                                 if (document != null)
                                 {
@@ -799,10 +804,14 @@ namespace Allanex.Indexing.Index.OneDrive
                         if (LOGGING_TYPE != 0) { IndexTools.CallAddMessage(new IndexTools.FileCustomEventArgs("Library " + LibraryName + " finished scanning")); }
                         return false;
                     }
-                    index.IndexedDirsCache.FinishedDir.TryAdd(this.currentDirectory, 1); // Hardcoded "no need to track retries remaining for one drive"
+                    // a file that could not be downloaded leaves the folder unfinished and drops its sync token, so the next run lists it again
+                    if (downloadFailed) { this._SyncTokenStore.SyncToken.Remove(this.currentDirectory == string.Empty ? "root" : this.currentDirectory); }
+                    else { index.IndexedDirsCache.FinishedDir.TryAdd(this.currentDirectory, 1); } // Hardcoded "no need to track retries remaining for one drive"
                     WriteSyncTokenFile();
 
                 }
+                // a folder this call has not indexed through keeps no sync token, so a later run lists all its files again
+                if (DirectorywasIndexed || !index.IndexedDirsCache.FinishedDir.ContainsKey(this.currentDirectory)) { this._SyncTokenStore.SyncToken.Remove(this.currentDirectory == string.Empty ? "root" : this.currentDirectory); }
                 this.currentDirectory = null;
             }
 

@@ -22,7 +22,12 @@ namespace ElsaNex.IFilter {
         }
 
         public static bool IsParseable(string filename) {
-            return GetFilter(filename) != null;
+            IFilter filter = GetFilter(filename);
+            if (filter == null) {
+                return false;
+            }
+            Marshal.ReleaseComObject(filter);
+            return true;
         }
 
         public static string Extract(string path, int maxLength) {
@@ -53,10 +58,12 @@ namespace ElsaNex.IFilter {
                     throw new Exception("IFilter.Init on " + path + " failed.");
                 }
                 bool continueFilter = true;
+                IFilterReturnCodes chunkCode;
                 Stopwatch stopwatch = Stopwatch.StartNew();
                 TimeSpan timeout = TimeSpan.FromMinutes(chunkTimeoutMinutes);
 
-                while (filter.GetChunk(out statChunk) == 0 && continueFilter) {
+                // An embedded object or link without a filter ends only its own chunk; the chunks after it are read on.
+                while (((chunkCode = filter.GetChunk(out statChunk)) == 0 || chunkCode == IFilterReturnCodes.FILTER_E_EMBEDDING_UNAVAILABLE || chunkCode == IFilterReturnCodes.FILTER_E_LINK_UNAVAILABLE) && continueFilter) {
                     // The ten-minute limit covers the whole extraction, since the stopwatch starts
                     // once. Returning from inside the try still runs the finally block, so the
                     // filter is released.
@@ -64,7 +71,7 @@ namespace ElsaNex.IFilter {
                         // Bail out, this file is bad.
                         return null;
                     }
-                    if (statChunk.flags == CHUNKSTATE.CHUNK_TEXT) {
+                    if (chunkCode == 0 && statChunk.flags == CHUNKSTATE.CHUNK_TEXT) {
                         if (stopwatch.Elapsed > timeout) {
                             return null;
                         }

@@ -311,11 +311,11 @@ namespace Allanex.Indexing.Index
 
         /// <summary>
         /// maxArraySize limits the byte count, not the character count; null or empty text returns
-        /// null.
+        /// an empty array.
         /// </summary>
         public static byte[] GetBytes(string text, int maxArraySize, System.Text.Encoding encoding)
         {
-            if (string.IsNullOrEmpty(text)) return null;
+            if (string.IsNullOrEmpty(text)) return new byte[0];
 
             int textLength = Math.Min(text.Length, maxArraySize);
             int byteCount = encoding.GetByteCount(text.Substring(0, textLength));
