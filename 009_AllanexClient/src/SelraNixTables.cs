@@ -256,8 +256,9 @@ namespace Allanex.Client
             myinfo.RowKey = "0ZZZ" + myinfo.LibName;
             myinfo.PartitionKey = ownerID;
 
-            // Runs while the owner row still holds the previous sharedwith list, so users no longer
-            // included lose their share rows. A new library has no owner row and nothing to delete.
+            //Delete all existing entries of the users the library is shared with. Runs while the owner row
+            // still holds the previous sharedwith list, so users no longer included lose their share rows.
+            // A new library has no owner row and nothing to delete.
             SharedLibs_DeleteAllEntriesT(LibInfos["libname"], ownerID, false);
 
             TableOperation insertOp = TableOperation.InsertOrReplace(myinfo);
@@ -286,10 +287,6 @@ namespace Allanex.Client
             {
                 return false;
             }
-
-            //Delete all existing entries of the users the library is shared with
-            bool success = SharedLibs_DeleteAllEntriesT(LibInfos["libname"],ownerID, false);
-            if (success == false) return false;
 
             //Write an entry for every user the library is shared with
             foreach (string email in sharedwith_UserEmails)
