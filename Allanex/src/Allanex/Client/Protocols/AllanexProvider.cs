@@ -58,10 +58,10 @@ namespace Allanex.Client.Protocols
 
         public override async Task<List<Folder>> AsyncGetDirectories(string path)
         {
-            List<Folder> flist = new List<Folder>();
+            List<Folder> folders = new List<Folder>();
             foreach (DirectoryInfo d in new DirectoryInfo(path).GetDirectories())
-                flist.Add(new Folder(d.FullName, d.Name));
-            return flist;
+                folders.Add(new Folder(d.FullName, d.Name));
+            return folders;
         }
 
         bool Include(string name)
@@ -79,10 +79,10 @@ namespace Allanex.Client.Protocols
         /// </summary>
         DocumentItem Create(FileInfo fi, string owner)
         {
-            string s = FileParser.Parse(fi, MaxParseLength, this.OCRforPics);
-            if (s == null)
+            string text = FileParser.Parse(fi, MaxParseLength, this.OCRforPics);
+            if (text == null)
                 return null;
-            return this.New(fi.FullName, fi.Name, "", fi.LastWriteTime, fi.Length, "", s, owner, fi.Extension.TrimStart('.'), LibName);
+            return this.New(fi.FullName, fi.Name, "", fi.LastWriteTime, fi.Length, "", text, owner, fi.Extension.TrimStart('.'), LibName);
         }
 
         /// <summary>
@@ -105,23 +105,23 @@ namespace Allanex.Client.Protocols
         {
             last = null;
 
-            int _indexing_type = INDEX_TYPE;
+            int indexingType = INDEX_TYPE;
             string currentOwnerContact = index._ownerContact;
             string currentLib = index._activeLib.LibName;
 
             // completes current directory, unless an interrupted run has finished it already
             if (currentDirectory != null && !index.IndexedDirsCache.FinishedDir.ContainsKey(currentDirectory))
             {
-                if (_indexing_type != SILENT_INDEXING)
+                if (indexingType != SILENT_INDEXING)
                     IndexTools.CallAddMessage(new IndexTools.FileCustomEventArgs("(" + currentLib + ") " + currentDirectory));
 
                 try
                 {
-                    ParallelOptions po = new ParallelOptions();
-                    po.CancellationToken = cts;
-                    po.MaxDegreeOfParallelism = 2;
+                    ParallelOptions options = new ParallelOptions();
+                    options.CancellationToken = cts;
+                    options.MaxDegreeOfParallelism = 2;
 
-                    Parallel.ForEach(currentFiles, po, fi =>
+                    Parallel.ForEach(currentFiles, options, fi =>
                     {
                         cts.ThrowIfCancellationRequested();
                         try
@@ -134,19 +134,19 @@ namespace Allanex.Client.Protocols
                                 // 0  : Does not exist
                                 if (docstatus <= 0)
                                 {
-                                    if (docstatus == -1 && _indexing_type != SILENT_INDEXING)
+                                    if (docstatus == -1 && indexingType != SILENT_INDEXING)
                                         IndexTools.CallAddMessage(new IndexTools.FileCustomEventArgs("(" + currentLib + ") File updated in index: " + fi.Name));
 
-                                    if (_indexing_type != SILENT_INDEXING)
+                                    if (indexingType != SILENT_INDEXING)
                                     {
-                                        long s1 = Interlocked.Read(ref index.documentsAdded);
-                                        IndexTools.CallFileDocumented(new IndexTools.FileCustomEventArgs(s1.ToString().PadLeft(7) + " " + fi.Name.PadRight(80) + " " + ("[" + currentLib + "]").PadLeft(20)));
+                                        long documentsAdded = Interlocked.Read(ref index.documentsAdded);
+                                        IndexTools.CallFileDocumented(new IndexTools.FileCustomEventArgs(documentsAdded.ToString().PadLeft(7) + " " + fi.Name.PadRight(80) + " " + ("[" + currentLib + "]").PadLeft(20)));
                                     }
 
                                     DocumentItem newDoc = Create(fi, currentOwnerContact);
                                     if (newDoc != null)
                                     {
-                                        this.Add(index, newDoc, _indexing_type);
+                                        this.Add(index, newDoc, indexingType);
                                         last = newDoc;
                                     }
                                 }
@@ -154,14 +154,14 @@ namespace Allanex.Client.Protocols
                         }
                         catch
                         {
-                            if (_indexing_type != SILENT_INDEXING)
+                            if (indexingType != SILENT_INDEXING)
                                 IndexTools.CallAddMessage(new IndexTools.FileCustomEventArgs("(" + currentLib + ") File System Provider: File access error " + fi.Name));
                         }
                     });
                 }
                 catch
                 {
-                    if (_indexing_type != SILENT_INDEXING)
+                    if (indexingType != SILENT_INDEXING)
                         IndexTools.CallAddMessage(new IndexTools.FileCustomEventArgs("(" + currentLib + ") File System Provider: Interruted or Error"));
 
                     return false; // terminate indexing
@@ -184,7 +184,7 @@ namespace Allanex.Client.Protocols
                 }
                 catch
                 {
-                    if (_indexing_type != SILENT_INDEXING)
+                    if (indexingType != SILENT_INDEXING)
                         IndexTools.CallAddMessage(new IndexTools.FileCustomEventArgs("(" + currentLib + ") File System Provider: Not able to scan directory " + currentDirectory));
                     currentDirectory = null;
                 }
