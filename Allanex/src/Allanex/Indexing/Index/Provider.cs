@@ -213,9 +213,7 @@ namespace Allanex.Indexing.Index
             document.Add(new StoredField("GZip", gzip));
 
             // Returning Document
-            DocumentItem returning = new DocumentItem(document, path, file, author, lastModified, size, metaData, ownerContact, type, libname, fileId);
-
-            return returning;
+            return new DocumentItem(document, path, file, author, lastModified, size, metaData, ownerContact, type, libname, fileId);
         }
 
         /// <summary>
