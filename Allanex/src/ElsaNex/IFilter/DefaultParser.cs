@@ -54,7 +54,7 @@ namespace ElsaNex.IFilter {
 
                 // A failed Init is caught below, so the method returns an empty string here, not
                 // null.
-                if ((int)filter.Init(iFilterFlags, 0, null, ref chunkId) != 0) {
+                if (filter.Init(iFilterFlags, 0, null, ref chunkId) != 0) {
                     throw new Exception("IFilter.Init on " + path + " failed.");
                 }
                 bool continueFilter = true;
@@ -86,7 +86,7 @@ namespace ElsaNex.IFilter {
                             // GetText overwrites bufferSize with the count it wrote, so it must be
                             // reset before every call.
                             bufferSize = 16348;
-                            scode = (IFilterReturnCodes)filter.GetText(ref bufferSize, buffer);
+                            scode = filter.GetText(ref bufferSize, buffer);
                             if (bufferSize > 0 && buffer.Length > 0) {
                                 // We have to trim the end of the buffer (which contains garbage)
                                 if (buffer.Length < bufferSize) {
