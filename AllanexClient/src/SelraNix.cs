@@ -101,8 +101,7 @@ namespace Allanex.Client
             blockBlob = container.GetBlockBlobReference(file);
             // DeleteIfExists yields false when the blob is absent, so false means either no SAS
             // key or nothing to delete.
-            bool sucess = blockBlob.DeleteIfExists();
-            return sucess;
+            return blockBlob.DeleteIfExists();
         }
 
         public static bool FileExist(string file)
@@ -117,8 +116,7 @@ namespace Allanex.Client
             blockBlob = container.GetBlockBlobReference(file);
             // Also false when no SAS key could be obtained, so a missing blob and a lost session
             // look the same to callers.
-            bool sucess = blockBlob.Exists();
-            return sucess;
+            return blockBlob.Exists();
         }
 
         public static async Task DownloadBlobAsync(CloudBlockBlob blockBlob, string file, string fullpath)
@@ -271,8 +269,7 @@ namespace Allanex.Client
                 {
                     // The error body is a JSON object such as {"errorMessage":"..."}. A body that is
                     // not JSON or has no errorMessage throws and gives the fixed message below.
-                    string errmessage = Newtonsoft.Json.Linq.JObject.Parse(response.Content)["errorMessage"].ToString();
-                    return errmessage;
+                    return Newtonsoft.Json.Linq.JObject.Parse(response.Content)["errorMessage"].ToString();
                 }
                 catch
                 {
@@ -314,9 +311,9 @@ namespace Allanex.Client
 
             // The non-greedy match removes each tag separately. A greedy one would drop everything
             // between the first '<' and the last '>'.
-            string text = System.Text.RegularExpressions.Regex.Replace(BodyText, "<.*?>", String.Empty).Trim();
+            string plainText = System.Text.RegularExpressions.Regex.Replace(BodyText, "<.*?>", String.Empty).Trim();
             // Handles \r\n, a lone \r and a lone \n, so every line ending becomes one break.
-            string textmssg = System.Text.RegularExpressions.Regex.Replace(text, @"\r\n?|\n", "</br>");
+            string textContent = System.Text.RegularExpressions.Regex.Replace(plainText, @"\r\n?|\n", "</br>");
 
             Client = new RestClient(BaseAddress);
             emailreq = new RestRequest("api/support/send_info", Method.POST);
@@ -336,7 +333,7 @@ namespace Allanex.Client
                 if(--anzahl>0) recipients += ",";
             }
 
-            recipients+= "],\"subject\": " + Newtonsoft.Json.JsonConvert.ToString(subject) + ", \"html_content\":" + Newtonsoft.Json.JsonConvert.ToString(BodyText) + ", \"text_content\":" + Newtonsoft.Json.JsonConvert.ToString(textmssg) + "}";
+            recipients+= "],\"subject\": " + Newtonsoft.Json.JsonConvert.ToString(subject) + ", \"html_content\":" + Newtonsoft.Json.JsonConvert.ToString(BodyText) + ", \"text_content\":" + Newtonsoft.Json.JsonConvert.ToString(textContent) + "}";
             emailreq.AddParameter("application/json", recipients , ParameterType.RequestBody);
 
             IRestResponse emailsent = Client.Execute(emailreq);
@@ -406,10 +403,10 @@ namespace Allanex.Client
             if (response.StatusCode != HttpStatusCode.OK) return -1;
 
             dynamic roleresponse = Newtonsoft.Json.JsonConvert.DeserializeObject<dynamic>(response.Content);
-            string emailo = roleresponse["objects"][0]["email"];
+            string foundEmail = roleresponse["objects"][0]["email"];
             int roleid = roleresponse["objects"][0]["true"][0]["role_id"];
 
-            if ((response.StatusCode == HttpStatusCode.OK) && (emailo == UserEMail)) return roleid;
+            if ((response.StatusCode == HttpStatusCode.OK) && (foundEmail == UserEMail)) return roleid;
             else return -1;
         }
 

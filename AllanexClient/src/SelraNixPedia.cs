@@ -18,10 +18,10 @@ namespace Allanex.Client
         /// </summary>
         private static CloudTable GetPediaTable(string tablename, string tableSASKey = null)
         {
-            string table = tableSASKey ?? GetTableSASKey();
-            if (table == string.Empty) return null;
+            string sasKey = tableSASKey ?? GetTableSASKey();
+            if (sasKey == string.Empty) return null;
 
-            StorageCredentials sasCredential = new StorageCredentials(table);
+            StorageCredentials sasCredential = new StorageCredentials(sasKey);
             CloudTableClient tableClient = new CloudTableClient(central_tableUri, sasCredential);
             return tableClient.GetTableReference(tablename);
         }
@@ -31,11 +31,11 @@ namespace Allanex.Client
         {
             return Task.Run(() =>
             {
-                CloudTable table1 = GetPediaTable("nogglepedia");
-                if (table1 == null) return null;
+                CloudTable table = GetPediaTable("nogglepedia");
+                if (table == null) return null;
                 try
                 {
-                    return (AllanexPediaListR)table1.Execute(TableOperation.Retrieve<AllanexPediaListR>(ownerID, "0ZZZ" + PediaName)).Result;
+                    return (AllanexPediaListR)table.Execute(TableOperation.Retrieve<AllanexPediaListR>(ownerID, "0ZZZ" + PediaName)).Result;
                 }
                 catch
                 {
@@ -49,8 +49,8 @@ namespace Allanex.Client
         {
             return Task.Run(() =>
             {
-                CloudTable table1 = GetPediaTable("nogglepedia");
-                if (table1 == null) return null;
+                CloudTable table = GetPediaTable("nogglepedia");
+                if (table == null) return null;
 
                 // The same prefix range as GetSharedLibrariesT: "fenridor" up to "fenridos".
                 string filterString = TableQuery.CombineFilters(
@@ -62,7 +62,7 @@ namespace Allanex.Client
                         TableQuery.GenerateFilterCondition("RowKey", QueryComparisons.LessThan, "fenridos")));
                 try
                 {
-                    return table1.ExecuteQuery(new TableQuery<AllanexPediaListR>().Where(filterString)).ToList();
+                    return table.ExecuteQuery(new TableQuery<AllanexPediaListR>().Where(filterString)).ToList();
                 }
                 catch
                 {
@@ -80,8 +80,8 @@ namespace Allanex.Client
         {
             return Task.Run(() =>
             {
-                CloudTable table1 = GetPediaTable("nogglepedia");
-                if (table1 == null) return false;
+                CloudTable table = GetPediaTable("nogglepedia");
+                if (table == null) return false;
                 if (ownerID == null) ownerID = SessionInfo.email;
 
                 AllanexPediaListR previous = TryGetPediaListInfoR(PediaName, ownerID).Result;
@@ -96,13 +96,13 @@ namespace Allanex.Client
                 myinfo.RowKey = "0ZZZ" + PediaName;
                 try
                 {
-                    table1.Execute(TableOperation.InsertOrReplace(myinfo));
-                    if (previous != null) DeleteShareRows(table1, PediaName, ownerID, previous.sharedwith);
+                    table.Execute(TableOperation.InsertOrReplace(myinfo));
+                    if (previous != null) DeleteShareRows(table, PediaName, ownerID, previous.sharedwith);
                     foreach (string email in sharedwith_UserEmails)
                     {
                         myinfo.PartitionKey = email;
                         myinfo.RowKey = "fenridor" + PediaName + "|" + ownerID;
-                        table1.Execute(TableOperation.InsertOrReplace(myinfo));
+                        table.Execute(TableOperation.InsertOrReplace(myinfo));
                     }
                 }
                 catch
@@ -114,15 +114,15 @@ namespace Allanex.Client
         }
 
         // A failing delete, for example of a row already gone, is ignored.
-        private static void DeleteShareRows(CloudTable table1, string PediaName, string ownerID, string sharedwith)
+        private static void DeleteShareRows(CloudTable table, string PediaName, string ownerID, string sharedwith)
         {
             foreach (string email in sharedwith.Split(new char[] { ',' }, StringSplitOptions.RemoveEmptyEntries))
             {
-                DynamicTableEntity tabletoDelete = new DynamicTableEntity(email.Trim(), "fenridor" + PediaName + "|" + ownerID);
-                tabletoDelete.ETag = "*";
+                DynamicTableEntity rowToDelete = new DynamicTableEntity(email.Trim(), "fenridor" + PediaName + "|" + ownerID);
+                rowToDelete.ETag = "*";
                 try
                 {
-                    table1.Execute(TableOperation.Delete(tabletoDelete));
+                    table.Execute(TableOperation.Delete(rowToDelete));
                 }
                 catch { }
             }
@@ -136,17 +136,17 @@ namespace Allanex.Client
         {
             return Task.Run(() =>
             {
-                CloudTable table1 = GetPediaTable("nogglepedia");
-                if (table1 == null) return false;
+                CloudTable table = GetPediaTable("nogglepedia");
+                if (table == null) return false;
                 AllanexPediaListR listinfo = TryGetPediaListInfoR(PediaName, ownerID).Result;
                 if (listinfo == null) return false;
 
-                DeleteShareRows(table1, PediaName, ownerID, listinfo.sharedwith);
+                DeleteShareRows(table, PediaName, ownerID, listinfo.sharedwith);
                 if (!DeletePediaItems(PediaName, ownerID, null)) return false;
                 listinfo.ETag = "*";
                 try
                 {
-                    table1.Execute(TableOperation.Delete(listinfo));
+                    table.Execute(TableOperation.Delete(listinfo));
                 }
                 catch
                 {
@@ -164,17 +164,17 @@ namespace Allanex.Client
         {
             return Task.Run(() =>
             {
-                CloudTable table1 = GetPediaTable("nogglepedia");
-                if (table1 == null) return false;
+                CloudTable table = GetPediaTable("nogglepedia");
+                if (table == null) return false;
                 AllanexPediaListR listinfo = TryGetPediaListInfoR(PediaName, ownerID).Result;
                 if (listinfo == null) return false;
 
-                DeleteShareRows(table1, PediaName, ownerID, uemail);
+                DeleteShareRows(table, PediaName, ownerID, uemail);
                 listinfo.sharedwith = String.Join(",", listinfo.sharedwith.Split(',').Where(email => !string.Equals(email.Trim(), uemail, StringComparison.InvariantCultureIgnoreCase)));
                 listinfo.ETag = "*";
                 try
                 {
-                    table1.Execute(TableOperation.Replace(listinfo));
+                    table.Execute(TableOperation.Replace(listinfo));
                 }
                 catch
                 {
@@ -189,8 +189,8 @@ namespace Allanex.Client
         /// </summary>
         private static bool DeletePediaItems(string PediaName, string ownerID, string addedBy)
         {
-            CloudTable table1 = GetPediaTable("nogglepediaitems");
-            if (table1 == null) return false;
+            CloudTable table = GetPediaTable("nogglepediaitems");
+            if (table == null) return false;
 
             string filterString = TableQuery.GenerateFilterCondition("PartitionKey", QueryComparisons.Equal, ownerID + "|" + PediaName);
             if (addedBy != null)
@@ -200,9 +200,9 @@ namespace Allanex.Client
             }
             try
             {
-                foreach (DynamicTableEntity item in table1.ExecuteQuery(new TableQuery().Where(filterString)).ToList())
+                foreach (DynamicTableEntity item in table.ExecuteQuery(new TableQuery().Where(filterString)).ToList())
                 {
-                    table1.Execute(TableOperation.Delete(item));
+                    table.Execute(TableOperation.Delete(item));
                 }
             }
             catch

@@ -31,8 +31,8 @@ namespace Allanex.Client
 
         private static bool InsertOrUpdatePediaItems(string PediaName, string ownerID, IEnumerable<ResultItem> items, string tableSASKey = null)
         {
-            CloudTable table1 = GetPediaTable("nogglepediaitems", tableSASKey);
-            if (table1 == null) return false;
+            CloudTable table = GetPediaTable("nogglepediaitems", tableSASKey);
+            if (table == null) return false;
             try
             {
                 foreach (ResultItem item in items)
@@ -41,7 +41,7 @@ namespace Allanex.Client
                     row.Properties["addedBy"] = new EntityProperty(item.addedBy);
                     row.Properties["path"] = new EntityProperty(item.path);
                     row.Properties["item"] = new EntityProperty(JsonConvert.SerializeObject(item));
-                    table1.Execute(TableOperation.InsertOrReplace(row));
+                    table.Execute(TableOperation.InsertOrReplace(row));
                 }
             }
             catch
@@ -69,8 +69,8 @@ namespace Allanex.Client
         {
             return Task.Run(() =>
             {
-                CloudTable table1 = GetPediaTable("nogglepediaitems");
-                if (table1 == null) return null;
+                CloudTable table = GetPediaTable("nogglepediaitems");
+                if (table == null) return null;
 
                 string filterString = TableQuery.GenerateFilterCondition("PartitionKey", QueryComparisons.Equal, ownerID + "|" + PediaName);
                 if (scope == null)
@@ -80,7 +80,7 @@ namespace Allanex.Client
                 }
                 try
                 {
-                    return table1.ExecuteQuery(new TableQuery().Where(filterString))
+                    return table.ExecuteQuery(new TableQuery().Where(filterString))
                         .Select(row => JsonConvert.DeserializeObject<ResultItem>(row.Properties["item"].StringValue))
                         .ToList();
                 }
@@ -95,11 +95,11 @@ namespace Allanex.Client
         {
             return Task.Run(() =>
             {
-                CloudTable table1 = GetPediaTable("nogglepediaitems");
-                if (table1 == null) return false;
+                CloudTable table = GetPediaTable("nogglepediaitems");
+                if (table == null) return false;
                 try
                 {
-                    table1.Execute(TableOperation.Delete(PediaItemRow(PediaName, ownerID, addedBy, path)));
+                    table.Execute(TableOperation.Delete(PediaItemRow(PediaName, ownerID, addedBy, path)));
                 }
                 catch
                 {

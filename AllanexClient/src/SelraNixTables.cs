@@ -90,25 +90,25 @@ namespace Allanex.Client
         {
             // Returns null without a key or when the query fails, and an empty list when nothing
             // matches.
-            string table = GetTableSASKey();
-            if (table == string.Empty) return null;
+            string sasKey = GetTableSASKey();
+            if (sasKey == string.Empty) return null;
 
-            StorageCredentials sasCredential = new StorageCredentials(table);
+            StorageCredentials sasCredential = new StorageCredentials(sasKey);
             CloudTableClient tableClient = new CloudTableClient(central_tableUri, sasCredential);
-            CloudTable table1 = tableClient.GetTableReference("noggletable");
+            CloudTable table = tableClient.GetTableReference("noggletable");
 
-            string abc = "fenridor";
+            string rowKeyPrefix = "fenridor";
             string partitionKey = uemail;
 
             // Builds an exclusive upper bound for a prefix range by raising the last character by
-            // one. "fenridor" gives "mivolio", so RowKey >= "fenridor" and < "mivolio" selects
+            // one. "fenridor" gives "fenridos", so RowKey >= "fenridor" and < "fenridos" selects
             // exactly the keys starting with "fenridor".
-            int incrementPosition = abc.Length - 1;
-            char incrementedChar = (char)(abc[incrementPosition] + 1);
-            string nextString = abc.Substring(0, incrementPosition) + incrementedChar;
+            int incrementPosition = rowKeyPrefix.Length - 1;
+            char incrementedChar = (char)(rowKeyPrefix[incrementPosition] + 1);
+            string nextString = rowKeyPrefix.Substring(0, incrementPosition) + incrementedChar;
 
             string filterString = TableQuery.CombineFilters(
-                TableQuery.GenerateFilterCondition("RowKey",QueryComparisons.GreaterThanOrEqual, abc),
+                TableQuery.GenerateFilterCondition("RowKey",QueryComparisons.GreaterThanOrEqual, rowKeyPrefix),
                 TableOperators.And,
                 TableQuery.GenerateFilterCondition("RowKey", QueryComparisons.LessThan, nextString));
 
@@ -123,7 +123,7 @@ namespace Allanex.Client
             
             try
             {
-                List<sharedlibinfoT> artifacts = table1.ExecuteQuery(partitionQuery).ToList();
+                List<sharedlibinfoT> artifacts = table.ExecuteQuery(partitionQuery).ToList();
                 // As a side effect, stores the count on SessionInfo, which must not be null here.
                 if(artifacts != null)SessionInfo.availableshared_library_count = artifacts.Count;
                 return artifacts;
@@ -138,24 +138,24 @@ namespace Allanex.Client
         //Read all libraries from the table that are owned by the given user
         public static List<sharedlibinfoT> GetOwnedLibrariesT(string uemail)
         {
-            string table = GetTableSASKey();
-            if (table == string.Empty) return null;
+            string sasKey = GetTableSASKey();
+            if (sasKey == string.Empty) return null;
 
-            StorageCredentials sasCredential = new StorageCredentials(table);
+            StorageCredentials sasCredential = new StorageCredentials(sasKey);
             CloudTableClient tableClient = new CloudTableClient(central_tableUri, sasCredential);
-            CloudTable table1 = tableClient.GetTableReference("noggletable");
+            CloudTable table = tableClient.GetTableReference("noggletable");
             
-            string abc = "0ZZZ";
+            string rowKeyPrefix = "0ZZZ";
             string partitionKey = uemail;
 
             // "0ZZZ" gives the bound "0ZZ[", since '[' follows 'Z'. The range therefore covers
             // only this partition's rows with the "0ZZZ" prefix.
-            int incrementPosition = abc.Length - 1;
-            char incrementedChar = (char)(abc[incrementPosition] + 1);
-            string nextString = abc.Substring(0, incrementPosition) + incrementedChar;
+            int incrementPosition = rowKeyPrefix.Length - 1;
+            char incrementedChar = (char)(rowKeyPrefix[incrementPosition] + 1);
+            string nextString = rowKeyPrefix.Substring(0, incrementPosition) + incrementedChar;
 
             string filterString = TableQuery.CombineFilters(
-                TableQuery.GenerateFilterCondition("RowKey",QueryComparisons.GreaterThanOrEqual, abc),
+                TableQuery.GenerateFilterCondition("RowKey",QueryComparisons.GreaterThanOrEqual, rowKeyPrefix),
                 TableOperators.And,
                 TableQuery.GenerateFilterCondition("RowKey", QueryComparisons.LessThan, nextString));
 
@@ -168,7 +168,7 @@ namespace Allanex.Client
             
             try
             {
-                List<sharedlibinfoT> artifacts = table1.ExecuteQuery(partitionQuery).ToList();
+                List<sharedlibinfoT> artifacts = table.ExecuteQuery(partitionQuery).ToList();
                 if(artifacts != null)SessionInfo.owned_library_count = artifacts.Count;
                 return artifacts;
             }
@@ -183,12 +183,12 @@ namespace Allanex.Client
         //Read A specific Library Info
         public static sharedlibinfoT GetLibraryInfoT(string libname, string ownerid)
         {
-            string table = GetTableSASKey();
-            if (table == string.Empty) return null;
+            string sasKey = GetTableSASKey();
+            if (sasKey == string.Empty) return null;
 
-            StorageCredentials sasCredential = new StorageCredentials(table);
+            StorageCredentials sasCredential = new StorageCredentials(sasKey);
             CloudTableClient tableClient = new CloudTableClient(central_tableUri, sasCredential);
-            CloudTable table1 = tableClient.GetTableReference("noggletable");
+            CloudTable table = tableClient.GetTableReference("noggletable");
             
             // Point lookup of the owner row. Returns null when the row does not exist, when no key
             // is available, or on any storage error.
@@ -200,7 +200,7 @@ namespace Allanex.Client
             TableResult retrievedResult;
             try
             {
-                retrievedResult = table1.Execute(retrieveOperation);
+                retrievedResult = table.Execute(retrieveOperation);
 
                 if (retrievedResult.Result != null) return (sharedlibinfoT)retrievedResult.Result;
                 else return null;
@@ -218,15 +218,15 @@ namespace Allanex.Client
         /// </summary>
         public static bool InsertOrUpdateLibraryT(Dictionary<string,string>LibInfos, List<string> sharedwith_UserEmails, string ownerID=null, bool autoinvite = false)
         {
-            string table = GetTableSASKey();
-            if (table == string.Empty) return false;
+            string sasKey = GetTableSASKey();
+            if (sasKey == string.Empty) return false;
             TableResult retrievedResult1;
             TableResult retrievedResult2;
             TableResult retrievedResult3;
 
-            StorageCredentials sasCredential = new StorageCredentials(table);
+            StorageCredentials sasCredential = new StorageCredentials(sasKey);
             CloudTableClient tableClient = new CloudTableClient(central_tableUri, sasCredential);
-            CloudTable table1 = tableClient.GetTableReference("noggletable");
+            CloudTable table = tableClient.GetTableReference("noggletable");
 
             if (ownerID == null) ownerID = SessionInfo.email;
 
@@ -264,7 +264,7 @@ namespace Allanex.Client
             TableOperation insertOp = TableOperation.InsertOrReplace(myinfo);
             try
             {
-                retrievedResult1 = table1.Execute(insertOp);
+                retrievedResult1 = table.Execute(insertOp);
                 // InsertOrReplace normally answers 204. Any status other than 204 or 200 counts as
                 // failure.
                 if (retrievedResult1.HttpStatusCode != 204 && retrievedResult1.HttpStatusCode != 200) return false;
@@ -280,7 +280,7 @@ namespace Allanex.Client
 
             try
             {
-                retrievedResult2 = table1.Execute(insertOp);
+                retrievedResult2 = table.Execute(insertOp);
                 if (retrievedResult2.HttpStatusCode != 204 && retrievedResult2.HttpStatusCode != 200) return false;
             }
             catch
@@ -299,7 +299,7 @@ namespace Allanex.Client
                 TableOperation insertOp2 = TableOperation.InsertOrReplace(myinfo);
                 try
                 {
-                    retrievedResult3 = table1.Execute(insertOp2);
+                    retrievedResult3 = table.Execute(insertOp2);
                     if (retrievedResult3.HttpStatusCode != 204 && retrievedResult3.HttpStatusCode != 200) return false;
                 }
                 catch
@@ -313,15 +313,15 @@ namespace Allanex.Client
         //Rewrite the library entries with an updated list of users it is shared with
         public static bool PushUpdatedContactsT(sharedlibinfoT libinfo, List<string>sharedwith_UserEmails)
         {
-            string table = GetTableSASKey();
-            if (table == string.Empty) return false;
+            string sasKey = GetTableSASKey();
+            if (sasKey == string.Empty) return false;
             TableResult retrievedResult1;
             TableResult retrievedResult2;
             TableResult retrievedResult3;
 
-            StorageCredentials sasCredential = new StorageCredentials(table);
+            StorageCredentials sasCredential = new StorageCredentials(sasKey);
             CloudTableClient tableClient = new CloudTableClient(central_tableUri, sasCredential);
-            CloudTable table1 = tableClient.GetTableReference("noggletable");
+            CloudTable table = tableClient.GetTableReference("noggletable");
 
             // Runs before the owner row is rewritten, so the delete still reads the previous
             // sharedwith list and removes rows of users no longer included.
@@ -341,7 +341,7 @@ namespace Allanex.Client
             TableOperation insertOp = TableOperation.InsertOrReplace(myinfo);
             try
             {
-                retrievedResult1 = table1.Execute(insertOp);
+                retrievedResult1 = table.Execute(insertOp);
                 if (retrievedResult1.HttpStatusCode != 204 && retrievedResult1.HttpStatusCode != 200) return false;
             }
             catch
@@ -355,7 +355,7 @@ namespace Allanex.Client
 
             try
             {
-                retrievedResult2 = table1.Execute(insertOp);
+                retrievedResult2 = table.Execute(insertOp);
                 if (retrievedResult2.HttpStatusCode != 204 && retrievedResult2.HttpStatusCode != 200) return false;
             }
             catch
@@ -371,7 +371,7 @@ namespace Allanex.Client
                 TableOperation insertOp2 = TableOperation.InsertOrReplace(myinfo);
                 try
                 {
-                    retrievedResult3 = table1.Execute(insertOp2);
+                    retrievedResult3 = table.Execute(insertOp2);
                     if (retrievedResult3.HttpStatusCode != 204 && retrievedResult3.HttpStatusCode != 200) return false;
                 }
                 catch
@@ -390,18 +390,18 @@ namespace Allanex.Client
         /// </summary>
         public static bool SharedLibs_DeleteAllEntriesT(string LibName, string ownerID, bool rewritesummary = true)
         {
-            string table = GetTableSASKey();
-            if (table == string.Empty) return false;
+            string sasKey = GetTableSASKey();
+            if (sasKey == string.Empty) return false;
             sharedlibinfoT updatedsummaryitem = GetLibraryInfoT(LibName, ownerID);
             if (updatedsummaryitem == null) return false;
 
-            DynamicTableEntity tabletoDelete;
+            DynamicTableEntity rowToDelete;
             TableResult retrievedResult1;
             TableResult retrievedResult2;
 
-            StorageCredentials sasCredential = new StorageCredentials(table);
+            StorageCredentials sasCredential = new StorageCredentials(sasKey);
             CloudTableClient tableClient = new CloudTableClient(central_tableUri, sasCredential);
-            CloudTable table1 = tableClient.GetTableReference("noggletable");
+            CloudTable table = tableClient.GetTableReference("noggletable");
 
             List<string> receiverlist = updatedsummaryitem.sharedwith.Split(',').ToList();
 
@@ -409,15 +409,15 @@ namespace Allanex.Client
             {
                 string rowKey = "fenridor"+updatedsummaryitem.LibName + "|" + ownerID;
 
-                tabletoDelete = new DynamicTableEntity(partitionKey, rowKey);
+                rowToDelete = new DynamicTableEntity(partitionKey, rowKey);
                 // A delete of a DynamicTableEntity needs an ETag, and "*" matches any version of
                 // the row.
-                tabletoDelete.ETag = "*";
+                rowToDelete.ETag = "*";
                 try
                 {
                     // A failing delete, for example of a row that is already gone, is ignored so
                     // the remaining recipients are still processed.
-                    table1.Execute(TableOperation.Delete(tabletoDelete));
+                    table.Execute(TableOperation.Delete(rowToDelete));
                 }
                 catch { }
             }
@@ -432,7 +432,7 @@ namespace Allanex.Client
                 TableOperation insertOp1 = TableOperation.Replace(updatedsummaryitem);
                 try
                 {
-                    retrievedResult1 = table1.Execute(insertOp1);
+                    retrievedResult1 = table.Execute(insertOp1);
                     if (retrievedResult1.HttpStatusCode != 204 && retrievedResult1.HttpStatusCode != 200) return false;
                 }
                 catch
@@ -448,7 +448,7 @@ namespace Allanex.Client
                 TableOperation insertOp2 = TableOperation.Replace(updatedsummaryitem);
                 try
                 {
-                    retrievedResult2 = table1.Execute(insertOp2);
+                    retrievedResult2 = table.Execute(insertOp2);
                     if (retrievedResult2.HttpStatusCode != 204 && retrievedResult2.HttpStatusCode != 200) return false;
                 }
                 catch
@@ -467,26 +467,26 @@ namespace Allanex.Client
         /// </summary>
         public static bool Library_DeleteEntryT(string LibName, string ownerID)
         {
-            DynamicTableEntity tabletoDelete;
-            string table = GetTableSASKey();
-            if (table == string.Empty) return false;
+            DynamicTableEntity rowToDelete;
+            string sasKey = GetTableSASKey();
+            if (sasKey == string.Empty) return false;
 
             bool success = true;
-            StorageCredentials sasCredential = new StorageCredentials(table);
+            StorageCredentials sasCredential = new StorageCredentials(sasKey);
             CloudTableClient tableClient = new CloudTableClient(central_tableUri, sasCredential);
-            CloudTable table1 = tableClient.GetTableReference("noggletable");
+            CloudTable table = tableClient.GetTableReference("noggletable");
 
             // Must run while the owner row still exists, because the share rows are found only
             // through its sharedwith list. Afterwards they could no longer be located.
             SharedLibs_DeleteAllEntriesT(LibName, ownerID, false);
 
             //Delete the summary entry first
-            tabletoDelete = new DynamicTableEntity("999999999999", ownerID + "|" + LibName);
-            tabletoDelete.ETag = "*";
+            rowToDelete = new DynamicTableEntity("999999999999", ownerID + "|" + LibName);
+            rowToDelete.ETag = "*";
 
             try
             {
-                table1.Execute(TableOperation.Delete(tabletoDelete));
+                table.Execute(TableOperation.Delete(rowToDelete));
             }
             catch
             {
@@ -494,11 +494,11 @@ namespace Allanex.Client
             }
 
             //Delete the owner's entry
-            tabletoDelete = new DynamicTableEntity(ownerID, "0ZZZ" + LibName);
-            tabletoDelete.ETag = "*";
+            rowToDelete = new DynamicTableEntity(ownerID, "0ZZZ" + LibName);
+            rowToDelete.ETag = "*";
             try
             {
-                table1.Execute(TableOperation.Delete(tabletoDelete));
+                table.Execute(TableOperation.Delete(rowToDelete));
             }
             catch
             {
