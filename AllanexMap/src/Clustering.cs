@@ -16,14 +16,14 @@ namespace AllanexMap
         /// <summary>
         /// Returns one GroupItem per cluster, in the order the engine reports them.
         /// </summary>
-        public static List<GroupItem> BuildAllanexMap(List<ResultItem> resultitems, string querry, bool reloadLexica = false, bool strongClustering = false)
+        public static List<GroupItem> BuildAllanexMap(List<ResultItem> resultitems, string query, bool reloadLexica = false, bool strongClustering = false)
         {
             List<GroupItem> ret = new List<GroupItem>();
             ret.Clear();
             // Deletes each run of characters outside the kept class, so a query made only of such
             // characters becomes empty; a null query throws here.
             Regex rxstrip = new Regex(@"[^a-zA-Z^0-9^ ^\-^_\/^\\]+");
-            querry = rxstrip.Replace(querry, String.Empty);
+            query = rxstrip.Replace(query, String.Empty);
             using (var controller = ControllerFactory.CreatePooling())
             {
 
@@ -39,7 +39,7 @@ namespace AllanexMap
                 // on this controller.
                 controller.Init(attrs);
 
-                Type sarchType = Algorithms.List.Lingo();
+                Type algorithmType = Algorithms.List.Lingo();
                 List<Document> documents = new List<Document>();
 
                 foreach (var item in resultitems)
@@ -54,20 +54,20 @@ namespace AllanexMap
                 }
 
 
-                var sat = new Dictionary<string, Object>();
-                sat[AttributeNames.Documents] = documents;
-                sat[AttributeNames.Query] = querry;
-                sat["PART-OF-SPEECH-ANNOTATOR.TAGGING-ALGORITHM"] = 5;
+                var processingAttributes = new Dictionary<string, Object>();
+                processingAttributes[AttributeNames.Documents] = documents;
+                processingAttributes[AttributeNames.Query] = query;
+                processingAttributes["PART-OF-SPEECH-ANNOTATOR.TAGGING-ALGORITHM"] = 5;
                 // The strongClustering flag switches all four Lingo settings together, never one
                 // alone.
-                sat["LINGO.BASE-MATRIX-RANK-FACTOR"] = strongClustering ? 5.0 : 1.5;
-                sat["LINGO.CLUSTER-ASSIGNMENT-THRESHOLD"] = strongClustering ? 1 : 5;
-                sat["LINGO.MAX-LABELS"] = strongClustering ? 1 : 5;
-                sat["LINGO.INITIAL-MATRIX-TERM-WEIGHT.EXPONENT"] = strongClustering ? 0.1 : 0.9;
-                sat["RELOAD-LEXICA-DATA"] = reloadLexica;
+                processingAttributes["LINGO.BASE-MATRIX-RANK-FACTOR"] = strongClustering ? 5.0 : 1.5;
+                processingAttributes["LINGO.CLUSTER-ASSIGNMENT-THRESHOLD"] = strongClustering ? 1 : 5;
+                processingAttributes["LINGO.MAX-LABELS"] = strongClustering ? 1 : 5;
+                processingAttributes["LINGO.INITIAL-MATRIX-TERM-WEIGHT.EXPONENT"] = strongClustering ? 0.1 : 0.9;
+                processingAttributes["RELOAD-LEXICA-DATA"] = reloadLexica;
 
                 // Clusters are copied out below before the using block disposes the controller.
-                var groups = controller.Process(sat, sarchType).Clusters;
+                var groups = controller.Process(processingAttributes, algorithmType).Clusters;
 
 
                 GroupItem groupItem;
