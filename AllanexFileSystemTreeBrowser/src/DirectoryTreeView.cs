@@ -48,32 +48,32 @@ namespace Allanex.Client
         /// </summary>
         private readonly Dictionary<string, DirectoryTreeItem> _favoritesDictionary = new Dictionary<string, DirectoryTreeItem>();
         private readonly Dictionary<string, DirectoryTreeItem> _computerDictionary = new Dictionary<string, DirectoryTreeItem>();
-        public async Task PrepareSelectedFolder(List<string> selfolder)
+        public async Task PrepareSelectedFolder(List<string> selectedFolders)
         {
             if (_ProgressPanel != null) _ProgressPanel.Visibility = Visibility.Visible;
             // Needs the template applied first, since _treeview is used here without a null check.
             // The method body has no await, so it runs to the end before the returned task is
             // handed back.
             _treeview.Opacity = 0.2;
-            foreach (string dirpath in selfolder)
+            foreach (string folderPath in selectedFolders)
             {
 
-                DirectoryInfo ico = new DirectoryInfo(dirpath);
-                if (ico == null || !ico.Exists)
+                DirectoryInfo folder = new DirectoryInfo(folderPath);
+                if (folder == null || !folder.Exists)
                 {
-                    if (ico != null) MessageBox.Show("Not able to re-select path: " + ico.FullName);
+                    if (folder != null) MessageBox.Show("Not able to re-select path: " + folder.FullName);
                     continue;
                 }
 
-                if (_favoritesDictionary.ContainsKey(ico.FullName))
+                if (_favoritesDictionary.ContainsKey(folder.FullName))
                 {
-                    _favoritesDictionary[ico.FullName].mIsSelected = true;
+                    _favoritesDictionary[folder.FullName].mIsSelected = true;
                     continue;
                 }
 
-                if (_computerDictionary.ContainsKey(ico.FullName))
+                if (_computerDictionary.ContainsKey(folder.FullName))
                 {
-                    _computerDictionary[ico.FullName].mIsSelected = true;
+                    _computerDictionary[folder.FullName].mIsSelected = true;
                     continue;
                 }
 
@@ -81,91 +81,91 @@ namespace Allanex.Client
                 // expand from that ancestor downwards so each level keys the next. Example: for
                 // C:\a\b\c with only C:\ keyed, the stack holds C:\a\b, C:\a, C:\ and is popped
                 // C:\ first.
-                Stack<DirectoryInfo> iconstack = new Stack<DirectoryInfo>();
+                Stack<DirectoryInfo> ancestors = new Stack<DirectoryInfo>();
                 // put the parent chain onto a stack
-                DirectoryInfo parfol = ico.Parent;
+                DirectoryInfo ancestor = folder.Parent;
                 // No parent means a drive root that has no node, for example a drive that was not
                 // ready at the last poll.
-                if (parfol == null)
+                if (ancestor == null)
                 {
-                    MessageBox.Show("Not able to re-select folder:" + ico.FullName);
+                    MessageBox.Show("Not able to re-select folder:" + folder.FullName);
                     continue;
                 }
                 // if the selected folder is on a remote computer then we just dont do anything
-                if (parfol.FullName.StartsWith(@"\\"))
+                if (ancestor.FullName.StartsWith(@"\\"))
                 {
                     continue;
                 }
 
-                iconstack.Push(parfol);
+                ancestors.Push(ancestor);
                 bool notfound = true;
                 bool error = false;
                 while (notfound)
                 {
-                    if (_computerDictionary.ContainsKey(parfol.FullName)) notfound = false;
+                    if (_computerDictionary.ContainsKey(ancestor.FullName)) notfound = false;
                     else
                     {
-                        parfol = parfol.Parent;
-                        if (parfol == null)
+                        ancestor = ancestor.Parent;
+                        if (ancestor == null)
                         {
                             error = true;
                             break;
 
                         }
-                        iconstack.Push(parfol);
+                        ancestors.Push(ancestor);
                     }
                 }
                 if (error)
                 {
-                    MessageBox.Show("Not able to re-select path: " + ico.FullName);
+                    MessageBox.Show("Not able to re-select path: " + folder.FullName);
                     continue;
                 }
 
-                while (iconstack.Count > 0)
+                while (ancestors.Count > 0)
                 {
-                    DirectoryInfo tempdif = iconstack.Pop();
+                    DirectoryInfo level = ancestors.Pop();
                     // A level may still be unkeyed, for example when the folder is hidden or could
                     // not be read. It is then passed over.
-                    if (_computerDictionary.ContainsKey(tempdif.FullName))
+                    if (_computerDictionary.ContainsKey(level.FullName))
                     {
-                        DirectoryTreeItem diritem = _computerDictionary[tempdif.FullName];
+                        DirectoryTreeItem diritem = _computerDictionary[level.FullName];
                         ExpandTree(diritem);
                         diritem.IsExpanded = true;
                     }
                 }
 
-                if (_computerDictionary.ContainsKey(ico.FullName))
+                if (_computerDictionary.ContainsKey(folder.FullName))
                 {
-                    _computerDictionary[ico.FullName].mIsSelected = true;
+                    _computerDictionary[folder.FullName].mIsSelected = true;
                     continue;
                 }
                 // Only reached when a keyed ancestor under Computer existed but the target was
                 // still not keyed. A path with no keyed ancestor there never gets to the Favorites
                 // search.
-                iconstack.Clear();
-                parfol = ico.Parent;
-                if (parfol == null)
+                ancestors.Clear();
+                ancestor = folder.Parent;
+                if (ancestor == null)
                 {
-                    MessageBox.Show("Not able to re-select path: " + ico.FullName);
+                    MessageBox.Show("Not able to re-select path: " + folder.FullName);
                     continue;
                 }
 
-                iconstack.Push(parfol);
+                ancestors.Push(ancestor);
                 notfound = true;
                 error = false;
                 while (notfound)
                 {
-                    if (_favoritesDictionary.ContainsKey(parfol.FullName)) notfound = false;
+                    if (_favoritesDictionary.ContainsKey(ancestor.FullName)) notfound = false;
                     else
                     {
-                        parfol = parfol.Parent;
-                        if (parfol == null)
+                        ancestor = ancestor.Parent;
+                        if (ancestor == null)
                         {
                             error = true;
                             break;
 
                         }
-                        iconstack.Push(parfol);
+                        ancestors.Push(ancestor);
                     }
                 }
                 if (error)
@@ -174,24 +174,24 @@ namespace Allanex.Client
                     continue;
                 }
 
-                while (iconstack.Count > 0)
+                while (ancestors.Count > 0)
                 {
-                    DirectoryInfo tempdif = iconstack.Pop();
-                    if (_favoritesDictionary.ContainsKey(tempdif.FullName))
+                    DirectoryInfo level = ancestors.Pop();
+                    if (_favoritesDictionary.ContainsKey(level.FullName))
                     {
-                        DirectoryTreeItem diritem = _favoritesDictionary[tempdif.FullName];
+                        DirectoryTreeItem diritem = _favoritesDictionary[level.FullName];
                         ExpandTree(diritem);
                         diritem.IsExpanded = true;
                     }
                 }
 
-                if (_favoritesDictionary.ContainsKey(ico.FullName))
+                if (_favoritesDictionary.ContainsKey(folder.FullName))
                 {
-                    _favoritesDictionary[ico.FullName].mIsSelected = true;
+                    _favoritesDictionary[folder.FullName].mIsSelected = true;
                     continue;
                 }
 
-                MessageBox.Show("Not able to re-select path: " + ico.FullName);
+                MessageBox.Show("Not able to re-select path: " + folder.FullName);
             }
             if (_ProgressPanel != null) _ProgressPanel.Visibility = Visibility.Hidden;
             _treeview.Opacity = 1.0;
@@ -210,15 +210,15 @@ namespace Allanex.Client
 
             // Get the favorite links .lnk in the favorites and convert to string add to favorites
             KnownFolder links = new KnownFolder(KnownFolderType.Links);
-            string linkFol = links.Path;
+            string linksFolder = links.Path;
 
             try
             {
-                string[] fileArray = System.IO.Directory.GetFiles(@linkFol, "*.lnk");
-                foreach (string filename in fileArray)
+                string[] linkFiles = System.IO.Directory.GetFiles(linksFolder, "*.lnk");
+                foreach (string filename in linkFiles)
                 {
-                    string scut = GetShortcutTarget(filename);
-                    if (!string.IsNullOrWhiteSpace(scut) && Favorites.All(f => f != scut)) Favorites.Add(scut);
+                    string target = GetShortcutTarget(filename);
+                    if (!string.IsNullOrWhiteSpace(target) && Favorites.All(f => f != target)) Favorites.Add(target);
                 }
                 // This runs inside the same try, so an error while reading the links also leaves
                 // out the cloud folder.
@@ -228,7 +228,7 @@ namespace Allanex.Client
             }
             catch (Exception e)
             {
-                MessageBox.Show("Favorite Links Error for " + linkFol + " -- " + e.Message);
+                MessageBox.Show("Favorite Links Error for " + linksFolder + " -- " + e.Message);
             }
             // The insertion order sets the display order: Favorites above Computer.
             _rootItems.Add(_favorites);
@@ -295,21 +295,20 @@ namespace Allanex.Client
                     long pathLength = (totalStructLength + fileInfoStartsAt) - fileStream.Position - 2; // read
                                                                                                         // the base pathname. I don't need the 2 terminating nulls.
                     // The base path is stored in the system code page, so its bytes are decoded with it.
-                    string DependantPath = System.Text.Encoding.Default.GetString(fileReader.ReadBytes((int)pathLength));
-                    // When the block holds more than the base path, ddir is the text before the
-                    // first double NUL, and cnc is the text after the NUL that ends the first \\
+                    string basePath = System.Text.Encoding.Default.GetString(fileReader.ReadBytes((int)pathLength));
+                    // When the block holds more than the base path, firstPart is the text before the
+                    // first double NUL, and secondPart is the text after the NUL that ends the first \\
                     // name found after it. The two are joined as they stand.
-                    int lastIndirection = DependantPath.IndexOf("\0\0");
-                    if (lastIndirection > -1)
+                    int doubleNullIndex = basePath.IndexOf("\0\0");
+                    if (doubleNullIndex > -1)
                     {
-                        int cncInd = DependantPath.IndexOf(@"\\", lastIndirection + 2) + 2; // in case cnc stuff exists
-                        cncInd = DependantPath.IndexOf('\0', cncInd) + 1;
-                        string ddir = DependantPath.Substring(0, lastIndirection);
-                        string cnc = DependantPath.Substring(cncInd);
-                        string target = ddir + cnc;
-                        return target;
+                        int secondPartStart = basePath.IndexOf(@"\\", doubleNullIndex + 2) + 2; // in case a second part exists
+                        secondPartStart = basePath.IndexOf('\0', secondPartStart) + 1;
+                        string firstPart = basePath.Substring(0, doubleNullIndex);
+                        string secondPart = basePath.Substring(secondPartStart);
+                        return firstPart + secondPart;
                     }
-                    else return DependantPath;
+                    else return basePath;
                 }
             }
             catch
@@ -350,67 +349,67 @@ namespace Allanex.Client
                     // The first match wins in this order: dropbox, google, download, desktop, then
                     // skydrive or onedrive. Example: C:\Users\x\OneDrive\Desktop gets the Desktop
                     // icon.
-                    bool isCloud =
+                    bool isDropbox =
                         dInfo.FullName.IndexOf("dropbox", StringComparison.OrdinalIgnoreCase) >= 0;
                     bool isGoogle =
                         dInfo.FullName.IndexOf("google", StringComparison.OrdinalIgnoreCase) >= 0;
                     bool isDownload =
                         dInfo.FullName.IndexOf("download", StringComparison.OrdinalIgnoreCase) >= 0;
-                    bool isBoxcom =
+                    bool isSkyDrive =
                         dInfo.FullName.IndexOf("skydrive", StringComparison.OrdinalIgnoreCase) >= 0;
-                    bool isExbox =
+                    bool isOneDrive =
                         dInfo.FullName.IndexOf("onedrive", StringComparison.OrdinalIgnoreCase) >= 0;
                     bool isDesktop =
                         dInfo.FullName.IndexOf("desktop", StringComparison.OrdinalIgnoreCase) >= 0;
-                    ImageSource i;
-                    if (isCloud)
+                    ImageSource icon;
+                    if (isDropbox)
                     {
-                        i = IconResolver.ToImageSource(Properties.Resources.Dropbox);
+                        icon = IconResolver.ToImageSource(Properties.Resources.Dropbox);
                     }
                     else
                     if (isGoogle)
                     {
-                        i = IconResolver.ToImageSource(Properties.Resources.GoogleDrive);
+                        icon = IconResolver.ToImageSource(Properties.Resources.GoogleDrive);
                     }
                     else
                         if (isDownload)
                     {
-                        i = IconResolver.ToImageSource(Properties.Resources.FolderDownload);
+                        icon = IconResolver.ToImageSource(Properties.Resources.FolderDownload);
                     }
                     else if (isDesktop)
                     {
-                        i = IconResolver.ToImageSource(Properties.Resources.Desktop);
+                        icon = IconResolver.ToImageSource(Properties.Resources.Desktop);
                     }
-                    else if (isBoxcom | isExbox)
+                    else if (isSkyDrive | isOneDrive)
                     {
-                        i = IconResolver.ToImageSource(Properties.Resources.OneDrive);
+                        icon = IconResolver.ToImageSource(Properties.Resources.OneDrive);
                     }
                     else
 
                     {
-                        i = IconResolver.ToImageSource(Properties.Resources.Folder);
+                        icon = IconResolver.ToImageSource(Properties.Resources.Folder);
                     }
-                    DirectoryTreeItem favitem = new DirectoryTreeItem(_favorites, dInfo) { Image = i, Children = new ObservableCollection<DirectoryTreeItem> { null } };
-                    _favorites.Children.Add(favitem);
+                    DirectoryTreeItem favoriteItem = new DirectoryTreeItem(_favorites, dInfo) { Image = icon, Children = new ObservableCollection<DirectoryTreeItem> { null } };
+                    _favorites.Children.Add(favoriteItem);
                     // Keys are DirectoryInfo.FullName. Add throws if two favourite strings resolve
                     // to the same folder.
-                    _favoritesDictionary.Add(dInfo.FullName, favitem);
+                    _favoritesDictionary.Add(dInfo.FullName, favoriteItem);
 
                 }
             }
             if (args.Action == NotifyCollectionChangedAction.Remove)
             {
-                List<DirectoryTreeItem> TemporaryCollection = new List<DirectoryTreeItem>();
-                List<string> finds = args.OldItems.Cast<string>().ToList();
-                foreach (var diretoryTreeItem in _favorites.Children)
+                List<DirectoryTreeItem> detachedItems = new List<DirectoryTreeItem>();
+                List<string> removedPaths = args.OldItems.Cast<string>().ToList();
+                foreach (var directoryTreeItem in _favorites.Children)
                 {
-                    var dInfo = diretoryTreeItem.Item as DirectoryInfo;
+                    var dInfo = directoryTreeItem.Item as DirectoryInfo;
                     if (dInfo == null)
                     {
-                        var dr = diretoryTreeItem.Item as DriveInfo;
-                        if (dr != null)
+                        var drive = directoryTreeItem.Item as DriveInfo;
+                        if (drive != null)
                         {
-                            dInfo = dr.RootDirectory;
+                            dInfo = drive.RootDirectory;
                         }
                     }
                     // A child that holds neither a DirectoryInfo nor a DriveInfo ends the whole
@@ -418,16 +417,16 @@ namespace Allanex.Client
                     if (dInfo == null) return;
                     // The removed strings must match FullName exactly. Comparison is ordinal and
                     // case-sensitive.
-                    if (finds.Any(x => x == dInfo.FullName))
+                    if (removedPaths.Any(x => x == dInfo.FullName))
                     {
-                        TemporaryCollection.Add(diretoryTreeItem);
+                        detachedItems.Add(directoryTreeItem);
                         // also remove from the favouritesdictionary
                         if (_favoritesDictionary.ContainsKey(dInfo.FullName)) _favoritesDictionary.Remove(dInfo.FullName);
                     }
                 }
                 // Detaching is deferred because changing _favorites.Children while it is being
                 // enumerated throws.
-                TemporaryCollection.ForEach(x => x.Parent.Children.Remove(x));
+                detachedItems.ForEach(x => x.Parent.Children.Remove(x));
             }
 
             if (args.Action == NotifyCollectionChangedAction.Reset)
@@ -472,12 +471,12 @@ namespace Allanex.Client
 
         private void NodeExpanded(object sender, RoutedEventArgs routedEventArgs)
         {
-            TreeViewItem tritem = routedEventArgs.OriginalSource as TreeViewItem;
-            if (tritem == null) return;
+            TreeViewItem treeViewItem = routedEventArgs.OriginalSource as TreeViewItem;
+            if (treeViewItem == null) return;
             // With ItemsSource bound, the header of a generated TreeViewItem is its
             // DirectoryTreeItem.
-            DirectoryTreeItem drItem = tritem.Header as DirectoryTreeItem;
-            ExpandTree(drItem);
+            DirectoryTreeItem directoryItem = treeViewItem.Header as DirectoryTreeItem;
+            ExpandTree(directoryItem);
         }
         private void ExpandTree(DirectoryTreeItem expandingItem)
         {
@@ -487,8 +486,8 @@ namespace Allanex.Client
             // expander show. A list with no nulls counts as loaded and is left alone.
             if (expandingItem.Children.Any())
             {
-                bool testcontinue = expandingItem.Children.All(x => x != null); //If its null then the base setting
-                if (testcontinue) return;
+                bool allLoaded = expandingItem.Children.All(x => x != null); //If its null then the base setting
+                if (allLoaded) return;
             }
             // An empty list also gets here, so a folder whose last load failed or found nothing is
             // enumerated again on the next expand.
@@ -509,16 +508,16 @@ namespace Allanex.Client
                         .EnumerateDirectories("*", SearchOption.TopDirectoryOnly)
                         .Where(childDirectory => (childDirectory.Attributes & (FileAttributes.Hidden | FileAttributes.System)) == 0))
                 {
-                    DirectoryTreeItem dritem = new DirectoryTreeItem(expandingItem, childDirectory) { Image = IconResolver.ToImageSource(Properties.Resources.Folder), Children = new ObservableCollection<DirectoryTreeItem> { null } };
-                    expandingItem.Children.Add(dritem);
+                    DirectoryTreeItem childItem = new DirectoryTreeItem(expandingItem, childDirectory) { Image = IconResolver.ToImageSource(Properties.Resources.Folder), Children = new ObservableCollection<DirectoryTreeItem> { null } };
+                    expandingItem.Children.Add(childItem);
 
                     // find the root - favorites or computer for the folder path
-                    DirectoryTreeItem maybrand = expandingItem;
-                    while (!maybrand.IsRoot) maybrand = maybrand.Parent;
+                    DirectoryTreeItem root = expandingItem;
+                    while (!root.IsRoot) root = root.Parent;
                     // A folder that is also a favourite of its own is already keyed by that node,
                     // which keeps the key.
-                    if (maybrand == _favorites && !_favoritesDictionary.ContainsKey(childDirectory.FullName)) _favoritesDictionary.Add(childDirectory.FullName, dritem);
-                    if (maybrand == _computer) _computerDictionary.Add(childDirectory.FullName, dritem);
+                    if (root == _favorites && !_favoritesDictionary.ContainsKey(childDirectory.FullName)) _favoritesDictionary.Add(childDirectory.FullName, childItem);
+                    if (root == _computer) _computerDictionary.Add(childDirectory.FullName, childItem);
 
 
                 }
@@ -546,32 +545,32 @@ namespace Allanex.Client
             {
                 List<DriveInfo> drives = DriveInfo.GetDrives().ToList();
                 Synchronize(_computer.Children, drives,
-                    i =>
+                    drive =>
                     {
                         // Drives that are not ready, such as empty removable or disc drives, get
                         // no node until a later poll finds them ready.
-                        if (!i.IsReady) return;
+                        if (!drive.IsReady) return;
                         ImageSource icon;
                         // Fixed drives get the computer icon and network drives the connect icon.
                         // Every other drive type gets the cloud icon.
-                        if (i.DriveType == DriveType.Fixed) icon = IconResolver.ToImageSource(Properties.Resources.Computer);
-                        else if (i.DriveType == DriveType.Network) icon = IconResolver.ToImageSource(Properties.Resources.Folder_Connect);
+                        if (drive.DriveType == DriveType.Fixed) icon = IconResolver.ToImageSource(Properties.Resources.Computer);
+                        else if (drive.DriveType == DriveType.Network) icon = IconResolver.ToImageSource(Properties.Resources.Folder_Connect);
                         else icon = IconResolver.ToImageSource(Properties.Resources.CloudLocation);
-                        DirectoryTreeItem computeritem = new DirectoryTreeItem(_computer, i) { Children = new ObservableCollection<DirectoryTreeItem> { null }, Image = icon };
-                        _computer.Children.Add(computeritem);
+                        DirectoryTreeItem driveItem = new DirectoryTreeItem(_computer, drive) { Children = new ObservableCollection<DirectoryTreeItem> { null }, Image = icon };
+                        _computer.Children.Add(driveItem);
                         // search dictionary
-                        _computerDictionary.Add(i.RootDirectory.FullName, computeritem);
+                        _computerDictionary.Add(drive.RootDirectory.FullName, driveItem);
                         // Each drive is watched, so folders made, removed or renamed on it reach the tree.
-                        DirectoryWatcher watcher = new DirectoryWatcher(i.RootDirectory.FullName);
+                        DirectoryWatcher watcher = new DirectoryWatcher(drive.RootDirectory.FullName);
                         watcher.DirectoryChanged += OnDirectoryChange;
                         _watchers.Add(watcher);
 
                     },
-                    r =>
+                    removedItem =>
                     {
-                        _computer.Children.Remove(r);
+                        _computer.Children.Remove(removedItem);
                         // remove from dictionary
-                        var drive = r.Item as DriveInfo;
+                        var drive = removedItem.Item as DriveInfo;
                         // The drive's own key and the keys of all folders loaded below it are removed.
                         if (drive != null) foreach (string key in _computerDictionary.Keys.Where(k => k.StartsWith(drive.RootDirectory.FullName, StringComparison.Ordinal)).ToList()) _computerDictionary.Remove(key);
                         if (drive != null) foreach (DirectoryWatcher watcher in _watchers.Where(w => w.Path == drive.RootDirectory.FullName).ToList())
@@ -659,13 +658,13 @@ namespace Allanex.Client
         }
 
 
-        public void RemoveItem(IEnumerable<DirectoryTreeItem> source, string item)
+        public void RemoveItem(IEnumerable<DirectoryTreeItem> source, string fullPath)
         {
             foreach (var directoryTreeItem in source.Where(directoryTreeItem => directoryTreeItem != null))
             {
                 if (directoryTreeItem.IsRoot)
                 {
-                    RemoveItem(directoryTreeItem.Children, item);
+                    RemoveItem(directoryTreeItem.Children, fullPath);
                 }
                 else
                 {
@@ -680,34 +679,33 @@ namespace Allanex.Client
                     }
                     if (currentInfo != null)
                     {
-                        if (currentInfo.Root.FullName != new DirectoryInfo(item).Root.FullName) continue;
+                        if (currentInfo.Root.FullName != new DirectoryInfo(fullPath).Root.FullName) continue;
                     }
-                    if (directoryTreeItem.Item != null && currentInfo != null && currentInfo.FullName == item && directoryTreeItem.Parent != null)
+                    if (directoryTreeItem.Item != null && currentInfo != null && currentInfo.FullName == fullPath && directoryTreeItem.Parent != null)
                     {
-                        var dItem = directoryTreeItem;
                         // The keys of the folders loaded below the removed one go with its own.
-                        foreach (string key in _computerDictionary.Keys.Where(k => k == item || k.StartsWith(item + Path.DirectorySeparatorChar, StringComparison.Ordinal)).ToList()) _computerDictionary.Remove(key);
-                        foreach (string key in _favoritesDictionary.Keys.Where(k => k == item || k.StartsWith(item + Path.DirectorySeparatorChar, StringComparison.Ordinal)).ToList()) _favoritesDictionary.Remove(key);
-                        dItem.Parent.Children.Remove(dItem);
+                        foreach (string key in _computerDictionary.Keys.Where(k => k == fullPath || k.StartsWith(fullPath + Path.DirectorySeparatorChar, StringComparison.Ordinal)).ToList()) _computerDictionary.Remove(key);
+                        foreach (string key in _favoritesDictionary.Keys.Where(k => k == fullPath || k.StartsWith(fullPath + Path.DirectorySeparatorChar, StringComparison.Ordinal)).ToList()) _favoritesDictionary.Remove(key);
+                        directoryTreeItem.Parent.Children.Remove(directoryTreeItem);
                         // A parent left without children gets the placeholder back, so it is
                         // enumerated again when next expanded.
-                        if (!dItem.Parent.Children.Any())
-                            dItem.Parent.Children.Add(null);
+                        if (!directoryTreeItem.Parent.Children.Any())
+                            directoryTreeItem.Parent.Children.Add(null);
                         return;
                     }
 
                     if (directoryTreeItem.Children != null && directoryTreeItem.Children.Any())
-                        RemoveItem(directoryTreeItem.Children, item);
+                        RemoveItem(directoryTreeItem.Children, fullPath);
                 }
             }
         }
-        public void AddItem(IEnumerable<DirectoryTreeItem> source, string item)
+        public void AddItem(IEnumerable<DirectoryTreeItem> source, string fullPath)
         {
             foreach (var directoryTreeItem in source.Where(d => d != null))
             {
                 if (directoryTreeItem.IsRoot)
                 {
-                    AddItem(directoryTreeItem.Children, item);
+                    AddItem(directoryTreeItem.Children, fullPath);
                 }
                 else
                 {
@@ -721,12 +719,12 @@ namespace Allanex.Client
                             currentInfo = drive.RootDirectory;
                         }
                     }
-                    var mycurrent = new DirectoryInfo(item);
+                    var newFolder = new DirectoryInfo(fullPath);
                     // A drive root has no parent. Drives are added only by PollLogicalDrives.
-                    if (mycurrent.Parent != null)
+                    if (newFolder.Parent != null)
                     {
-                        if (currentInfo != null) if (currentInfo.Root.FullName != mycurrent.Root.FullName) continue;
-                        string parentname = mycurrent.Parent.FullName;
+                        if (currentInfo != null) if (currentInfo.Root.FullName != newFolder.Root.FullName) continue;
+                        string parentname = newFolder.Parent.FullName;
 
                         if (directoryTreeItem.Item != null && currentInfo != null && currentInfo.FullName == parentname && directoryTreeItem.Parent != null)
                         {
@@ -735,21 +733,21 @@ namespace Allanex.Client
                             // with the others when it is expanded.
                             if (directoryTreeItem.Children.Contains(null) && !directoryTreeItem.IsExpanded) return;
 
-                            DirectoryTreeItem newMember = new DirectoryTreeItem(directoryTreeItem, mycurrent) { Image = IconResolver.ToImageSource(Properties.Resources.Folder), Children = new ObservableCollection<DirectoryTreeItem> { null } };
-                            directoryTreeItem.Children.Add(newMember);
+                            DirectoryTreeItem newItem = new DirectoryTreeItem(directoryTreeItem, newFolder) { Image = IconResolver.ToImageSource(Properties.Resources.Folder), Children = new ObservableCollection<DirectoryTreeItem> { null } };
+                            directoryTreeItem.Children.Add(newItem);
 
                             // find the root - favorites or computer for the folder path
-                            DirectoryTreeItem maybrand = directoryTreeItem;
-                            while (!maybrand.IsRoot) maybrand = maybrand.Parent;
-                            if (maybrand == _favorites && !_favoritesDictionary.ContainsKey(mycurrent.FullName)) _favoritesDictionary.Add(mycurrent.FullName, newMember);
-                            if (maybrand == _computer) _computerDictionary.Add(mycurrent.FullName, newMember);
+                            DirectoryTreeItem root = directoryTreeItem;
+                            while (!root.IsRoot) root = root.Parent;
+                            if (root == _favorites && !_favoritesDictionary.ContainsKey(newFolder.FullName)) _favoritesDictionary.Add(newFolder.FullName, newItem);
+                            if (root == _computer) _computerDictionary.Add(newFolder.FullName, newItem);
 
                             directoryTreeItem.Children.Remove(null);
                             return;
                         }
 
                         if (directoryTreeItem.Children != null && directoryTreeItem.Children.Any())
-                            AddItem(directoryTreeItem.Children, item);
+                            AddItem(directoryTreeItem.Children, fullPath);
                     }
                 }
             }
