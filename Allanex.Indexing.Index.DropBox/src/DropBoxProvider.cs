@@ -17,7 +17,7 @@ namespace Allanex.Indexing.Index.DropBox
 {
     public class DropBoxProvider : Allanex.Indexing.Index.Provider
     {
-        DropBoxProviderHelper dpapi = new DropBoxProviderHelper();
+        DropBoxProviderHelper dropboxApi = new DropBoxProviderHelper();
 
         const int SILENT_INDEXING = 0; // No document messages sent to window
         const int FAST_INDEXING = 1;   // Some messages sent to window
@@ -57,7 +57,7 @@ namespace Allanex.Indexing.Index.DropBox
         /// </summary>
         async public override Task<bool> AsyncEnsureConnection(string user, string upw, bool silent = false)
         {
-            return await dpapi.AsyncInitConnection();
+            return await dropboxApi.AsyncInitConnection();
         }
 
         /// <summary>
@@ -76,7 +76,7 @@ namespace Allanex.Indexing.Index.DropBox
                 if (!File.Exists(opfile))
                 {
                     // download to local temp storage
-                    byte[] file = await dpapi.AsyncDownloadFileAsBytes(path);
+                    byte[] file = await dropboxApi.AsyncDownloadFileAsBytes(path);
                     File.WriteAllBytes(opfile, file);
                 }
 
@@ -97,21 +97,21 @@ namespace Allanex.Indexing.Index.DropBox
 
         async public override Task<List<Folder>> AsyncGetDirectories(string fullpath)
         {
-            List<Folder> flist = new List<Folder>();
+            List<Folder> folders = new List<Folder>();
 
-            var list = await this.dpapi.client.Files.ListFolderAsync(fullpath);
+            var list = await this.dropboxApi.client.Files.ListFolderAsync(fullpath);
 
             var dirs = list.Entries.Where(i => i.IsFolder);
 
             foreach (var d in dirs)
             {
-                Folder n = new Folder(string.Empty);
-                n.name = d.Name;
-                n.path = d.PathLower;
-                flist.Add(n);
+                Folder folder = new Folder(string.Empty);
+                folder.name = d.Name;
+                folder.path = d.PathLower;
+                folders.Add(folder);
             }
 
-            return flist;
+            return folders;
         }
 
 
@@ -128,20 +128,19 @@ namespace Allanex.Indexing.Index.DropBox
         /// <summary>
         /// CREATE DOCUMENT ITEM
         /// </summary>
-        DocumentItem Create(byte[] file, FileMetadata filemeta, string _owner = "")
+        DocumentItem Create(byte[] file, FileMetadata filemeta, string owner = "")
         {
             try
             {
                 // CREATE INDEX DOCUMENT
 
-                string s = parser.Parse(null, MaxParseLength, this.OCRforPics, file, filemeta.Name);
+                string content = parser.Parse(null, MaxParseLength, this.OCRforPics, file, filemeta.Name);
 
-                if (s != null)
+                if (content != null)
                 {
                     string _contact = "";
                     string _email = "";
                     string type = "";
-                    string owner = _owner;
 
                     try
                     {
@@ -152,7 +151,7 @@ namespace Allanex.Indexing.Index.DropBox
                         MessageBox.Show(ex.Message);
                     }
 
-                    return this.New("[" + this.Type + "]" + filemeta.PathLower, filemeta.Name, _contact, filemeta.ServerModified, (long)filemeta.Size, _email, s, owner, type, this.LibName);
+                    return this.New("[" + this.Type + "]" + filemeta.PathLower, filemeta.Name, _contact, filemeta.ServerModified, (long)filemeta.Size, _email, content, owner, type, this.LibName);
                 }
             }
             catch 
@@ -232,16 +231,16 @@ namespace Allanex.Indexing.Index.DropBox
 
                                         if (_indexing_type != SILENT_INDEXING)
                                         {
-                                            long s1 = Interlocked.Read(ref index.documentsAdded);
-                                            IndexTools.CallFileDocumented(new IndexTools.FileCustomEventArgs(s1.ToString().PadLeft(7) + " " + fi.Name.PadRight(80) + " " + ("[" + currentLib + "]").PadLeft(20)));
+                                            long added = Interlocked.Read(ref index.documentsAdded);
+                                            IndexTools.CallFileDocumented(new IndexTools.FileCustomEventArgs(added.ToString().PadLeft(7) + " " + fi.Name.PadRight(80) + " " + ("[" + currentLib + "]").PadLeft(20)));
                                         }
 
                                         // get file contents (async)
-                                        var b1 = Task.Run<byte[]>(async () => {
-                                            return await dpapi.Download("",file);
+                                        var download = Task.Run<byte[]>(async () => {
+                                            return await dropboxApi.Download("",file);
                                         });
 
-                                        var filebody = b1.Result;
+                                        var filebody = download.Result;
 
                                         DocumentItem newDoc = this.Create(filebody, file, currentOwnerContact);
 
@@ -289,7 +288,7 @@ namespace Allanex.Indexing.Index.DropBox
                         {
                             var list = Task.Run<ListFolderResult>(async () =>
                             {
-                                return await dpapi.client.Files.ListFolderAsync(currentDirectory);
+                                return await dropboxApi.client.Files.ListFolderAsync(currentDirectory);
                             }
                                 
                             ).Result;
