@@ -3,7 +3,7 @@ using System.Net.Http.Headers;
 using System.Threading.Tasks;
 using Microsoft.Graph;
 
-namespace OneDrive_Provider
+namespace Allanex.Indexing.Index.OneDrive
 {
     /// <summary>
     /// Signs the user in to OneDrive and hands out the Graph client; the access token is cached in the library folder.

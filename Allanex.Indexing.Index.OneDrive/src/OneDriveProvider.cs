@@ -80,7 +80,7 @@ namespace Allanex.Indexing.Index.OneDrive
         {
             using HttpClient httpClient = new HttpClient();
             using HttpRequestMessage hrm = new HttpRequestMessage(HttpMethod.Get, "https://graph.microsoft.com/v1.0/me/onenote/notebooks");
-            hrm.Headers.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer", OneDrive_Provider.AuthenticationHelper.TokenForUser);
+            hrm.Headers.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer", AuthenticationHelper.TokenForUser);
             string AppData = null;
             using HttpResponseMessage response = await httpClient.SendAsync(hrm);
             AppData = response.ToString();
@@ -101,7 +101,7 @@ namespace Allanex.Indexing.Index.OneDrive
         {
             try
             {
-                OneDrive_Provider.AuthenticationHelper.SignOut();
+                AuthenticationHelper.SignOut();
                 this._SyncTokenStore.SyncToken.Clear();
                 WriteSyncTokenFile();
                 SetGraphClient(null);
@@ -175,7 +175,7 @@ namespace Allanex.Indexing.Index.OneDrive
         {
             if (Utils.isOnline == false) { }
 
-            OneDrive_Provider.AuthenticationHelper.LibFolder = LibFolder;
+            AuthenticationHelper.LibFolder = LibFolder;
             CancellationTokenSource cts = new CancellationTokenSource();
             cts.CancelAfter(TimeSpan.FromSeconds(180));
             var tcs = new TaskCompletionSource<object>();
@@ -722,7 +722,7 @@ namespace Allanex.Indexing.Index.OneDrive
         public override void Reset()
         {
             this.LoadSyncTokenFile();
-            OneDrive_Provider.AuthenticationHelper.LibFolder = this.LibFolder;
+            AuthenticationHelper.LibFolder = this.LibFolder;
             this.scannedfilescount = 0;
             this.scanDirs.Clear();
             foreach (string scanDir in this.scanDirectories)
@@ -929,8 +929,8 @@ namespace Allanex.Indexing.Index.OneDrive
         {
             try
             {
-                SetGraphClient(await OneDrive_Provider.AuthenticationHelper.GetAuthenticatedClient());
-                var UselessReturn =  await OneDrive_Provider.AuthenticationHelper.GetTokenForUserAsync();
+                SetGraphClient(await AuthenticationHelper.GetAuthenticatedClient());
+                var UselessReturn =  await AuthenticationHelper.GetTokenForUserAsync();
                 this.ProviderIsInitialized = true;
                 
                 return true;
