@@ -41,7 +41,7 @@ namespace Allanex.Indexing.Index.OneDrive
 
         }
 
-        private static ConcurrentDictionary<String, aFileId> FilesPathToId = new ConcurrentDictionary<string, aFileId>();
+        private static ConcurrentDictionary<String, ItemLocation> ItemLocations = new ConcurrentDictionary<string, ItemLocation>();
 
         GraphServiceClient GetGraphClient()
         {
@@ -115,9 +115,9 @@ namespace Allanex.Indexing.Index.OneDrive
         public async Task<string> GetDriveObjectCleanPath(string itemId)
         {
             if (string.IsNullOrWhiteSpace(itemId)) { return itemId; }
-            aFileId aidmap;
-            string API_fid = itemId;
-            if (!FilesPathToId.TryGetValue(itemId, out aidmap))
+            ItemLocation location;
+            string cleanPath = itemId;
+            if (!ItemLocations.TryGetValue(itemId, out location))
             { 
                 try
                 {
@@ -127,12 +127,12 @@ namespace Allanex.Indexing.Index.OneDrive
 
                     var item = await GetGraphClient().Drives[driveid].Items[itemIDX].Request().GetAsync();
                     string ParentPath = item.ParentReference.Path + "/" + item.Name;
-                    API_fid = ParentPath.Substring(ParentPath.IndexOf(':') + 1);
-                    aidmap = new aFileId();
-                    aidmap.API_fid(API_fid);
-                    aidmap.DriveId(item.ParentReference.DriveId + "," + item.ParentReference.Id);
-                    FilesPathToId.TryAdd(itemId, aidmap);
-                    return aidmap.API_fid();
+                    cleanPath = ParentPath.Substring(ParentPath.IndexOf(':') + 1);
+                    location = new ItemLocation();
+                    location.CleanPath(cleanPath);
+                    location.ParentId(item.ParentReference.DriveId + "," + item.ParentReference.Id);
+                    ItemLocations.TryAdd(itemId, location);
+                    return location.CleanPath();
 
                 }
                 catch (Exception)
@@ -142,15 +142,15 @@ namespace Allanex.Indexing.Index.OneDrive
             }
             else
             {
-                return aidmap.API_fid();
+                return location.CleanPath();
             }           
         }
 
         public override async Task<string> GetParentFolder(string fid)
         {
-            aFileId aidmap;
+            ItemLocation location;
 
-            if (!FilesPathToId.TryGetValue(fid, out aidmap))
+            if (!ItemLocations.TryGetValue(fid, out location))
             {
                 string[] fiddrivepair = fid.Split(',');
                 string driveid = fiddrivepair[0];
@@ -158,16 +158,16 @@ namespace Allanex.Indexing.Index.OneDrive
 
                 var item = await GetGraphClient().Drives[driveid].Items[itemIDX].Request().GetAsync();
                 string ParentPath = item.ParentReference.Path + "/" + item.Name;
-                string API_fid = ParentPath.Substring(ParentPath.IndexOf(':') + 1);
-                aidmap = new aFileId();
-                aidmap.API_fid(API_fid);
-                aidmap.DriveId(item.ParentReference.DriveId + "," + item.ParentReference.Id);
-                FilesPathToId.TryAdd(fid, aidmap);
-                return aidmap.DriveId();
+                string cleanPath = ParentPath.Substring(ParentPath.IndexOf(':') + 1);
+                location = new ItemLocation();
+                location.CleanPath(cleanPath);
+                location.ParentId(item.ParentReference.DriveId + "," + item.ParentReference.Id);
+                ItemLocations.TryAdd(fid, location);
+                return location.ParentId();
             }
             else
             {
-                return aidmap.DriveId();
+                return location.ParentId();
             }
         }
 
@@ -363,10 +363,10 @@ namespace Allanex.Indexing.Index.OneDrive
                             folder.fid = API_path.Substring(API_path.IndexOf(':') + 1);
                             FileAndFolders.FolderList.Add(folder);
 
-                            aFileId dirthingy = new aFileId();
-                            dirthingy.API_fid(folder.fid);
-                            dirthingy.DriveId(driveitem.ParentReference.DriveId + "," + driveitem.ParentReference.Id);
-                            OneDriveProvider.FilesPathToId.TryAdd(folder.path, dirthingy);
+                            ItemLocation location = new ItemLocation();
+                            location.CleanPath(folder.fid);
+                            location.ParentId(driveitem.ParentReference.DriveId + "," + driveitem.ParentReference.Id);
+                            OneDriveProvider.ItemLocations.TryAdd(folder.path, location);
 
                         }
                         foreach (DriveItem remoteitem in di_Remote)
@@ -380,10 +380,10 @@ namespace Allanex.Indexing.Index.OneDrive
                                 folder.fid = API_path.Substring(API_path.IndexOf(':') + 1);
                                 FileAndFolders.FolderList.Add(folder);
 
-                                aFileId dirthingy = new aFileId();
-                                dirthingy.API_fid(folder.fid);
-                                dirthingy.DriveId(remoteitem.ParentReference.DriveId + "," + remoteitem.ParentReference.Id);
-                                OneDriveProvider.FilesPathToId.TryAdd(folder.path, dirthingy);
+                                ItemLocation location = new ItemLocation();
+                                location.CleanPath(folder.fid);
+                                location.ParentId(remoteitem.ParentReference.DriveId + "," + remoteitem.ParentReference.Id);
+                                OneDriveProvider.ItemLocations.TryAdd(folder.path, location);
                             }
                         }
                     }
@@ -682,10 +682,10 @@ namespace Allanex.Indexing.Index.OneDrive
                         folder.fid = API_path.Substring(API_path.IndexOf(':') + 1);
                         FolderEnum.Add(folder);
 
-                        aFileId dirthingy = new aFileId();
-                        dirthingy.API_fid(folder.fid);
-                        dirthingy.DriveId(driveitem.ParentReference.DriveId + "," + driveitem.ParentReference.Id);
-                        OneDriveProvider.FilesPathToId.TryAdd(folder.path, dirthingy);
+                        ItemLocation location = new ItemLocation();
+                        location.CleanPath(folder.fid);
+                        location.ParentId(driveitem.ParentReference.DriveId + "," + driveitem.ParentReference.Id);
+                        OneDriveProvider.ItemLocations.TryAdd(folder.path, location);
                     }
 
                     foreach (DriveItem remoteitem in di_Remote)
@@ -704,10 +704,10 @@ namespace Allanex.Indexing.Index.OneDrive
                             folder.fid = API_path.Substring(API_path.IndexOf(':') + 1);
                             FolderEnum.Add(folder);
 
-                            aFileId dirthingy = new aFileId();
-                            dirthingy.API_fid(folder.fid);
-                            dirthingy.DriveId(remoteitem.ParentReference.DriveId + "," + remoteitem.ParentReference.Id);
-                            OneDriveProvider.FilesPathToId.TryAdd(folder.path, dirthingy);
+                            ItemLocation location = new ItemLocation();
+                            location.CleanPath(folder.fid);
+                            location.ParentId(remoteitem.ParentReference.DriveId + "," + remoteitem.ParentReference.Id);
+                            OneDriveProvider.ItemLocations.TryAdd(folder.path, location);
                         }
                     }
                 }
@@ -1053,26 +1053,26 @@ namespace Allanex.Indexing.Index.OneDrive
 
         }
 
-        private sealed class aFileId
+        private sealed class ItemLocation
         {
-            private string _API_fid;
-            private string _DriveId;
+            private string _cleanPath;
+            private string _parentId;
 
-            public string API_fid()
+            public string CleanPath()
             {
-                return this._API_fid;
+                return this._cleanPath;
             }
-            public void API_fid(string value)
+            public void CleanPath(string value)
             {
-                this._API_fid = value;
+                this._cleanPath = value;
             }
-            public string DriveId()
+            public string ParentId()
             {
-                return this._DriveId;
+                return this._parentId;
             }
-            public void DriveId(string value)
+            public void ParentId(string value)
             {
-                this._DriveId = value;
+                this._parentId = value;
             }
         }
     }
