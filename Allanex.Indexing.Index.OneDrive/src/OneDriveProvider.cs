@@ -79,14 +79,14 @@ namespace Allanex.Indexing.Index.OneDrive
         public static async Task<String> GetNotebooks()
         {
             using HttpClient httpClient = new HttpClient();
-            using HttpRequestMessage hrm = new HttpRequestMessage(HttpMethod.Get, "https://graph.microsoft.com/v1.0/me/onenote/notebooks");
-            hrm.Headers.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer", AuthenticationHelper.TokenForUser);
-            string AppData = null;
-            using HttpResponseMessage response = await httpClient.SendAsync(hrm);
-            AppData = response.ToString();
+            using HttpRequestMessage request = new HttpRequestMessage(HttpMethod.Get, "https://graph.microsoft.com/v1.0/me/onenote/notebooks");
+            request.Headers.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer", AuthenticationHelper.TokenForUser);
+            string responseDetails = null;
+            using HttpResponseMessage response = await httpClient.SendAsync(request);
+            responseDetails = response.ToString();
             string resultscontent = await response.Content.ReadAsStringAsync();
             String jsonResponse = resultscontent;
-            AppData = AppData + Environment.NewLine + Environment.NewLine + jsonResponse;
+            responseDetails = responseDetails + Environment.NewLine + Environment.NewLine + jsonResponse;
             if (!response.IsSuccessStatusCode)
             {
                 return "Bad Response Sent back from server:";
@@ -121,13 +121,13 @@ namespace Allanex.Indexing.Index.OneDrive
             { 
                 try
                 {
-                    string[] fiddrivepair = itemId.Split(',');
-                    string driveid = fiddrivepair[0];
-                    string itemIDX = fiddrivepair[1];
+                    string[] idParts = itemId.Split(',');
+                    string driveid = idParts[0];
+                    string driveItemId = idParts[1];
 
-                    var item = await GetGraphClient().Drives[driveid].Items[itemIDX].Request().GetAsync();
-                    string ParentPath = item.ParentReference.Path + "/" + item.Name;
-                    cleanPath = ParentPath.Substring(ParentPath.IndexOf(':') + 1);
+                    var item = await GetGraphClient().Drives[driveid].Items[driveItemId].Request().GetAsync();
+                    string apiPath = item.ParentReference.Path + "/" + item.Name;
+                    cleanPath = apiPath.Substring(apiPath.IndexOf(':') + 1);
                     location = new ItemLocation();
                     location.CleanPath(cleanPath);
                     location.ParentId(item.ParentReference.DriveId + "," + item.ParentReference.Id);
@@ -152,13 +152,13 @@ namespace Allanex.Indexing.Index.OneDrive
 
             if (!ItemLocations.TryGetValue(fid, out location))
             {
-                string[] fiddrivepair = fid.Split(',');
-                string driveid = fiddrivepair[0];
-                string itemIDX = fiddrivepair[1];
+                string[] idParts = fid.Split(',');
+                string driveid = idParts[0];
+                string driveItemId = idParts[1];
 
-                var item = await GetGraphClient().Drives[driveid].Items[itemIDX].Request().GetAsync();
-                string ParentPath = item.ParentReference.Path + "/" + item.Name;
-                string cleanPath = ParentPath.Substring(ParentPath.IndexOf(':') + 1);
+                var item = await GetGraphClient().Drives[driveid].Items[driveItemId].Request().GetAsync();
+                string apiPath = item.ParentReference.Path + "/" + item.Name;
+                string cleanPath = apiPath.Substring(apiPath.IndexOf(':') + 1);
                 location = new ItemLocation();
                 location.CleanPath(cleanPath);
                 location.ParentId(item.ParentReference.DriveId + "," + item.ParentReference.Id);
@@ -191,10 +191,10 @@ namespace Allanex.Indexing.Index.OneDrive
             {
                 using (var stream = await GetGraphClient().Drives[fileItem.ParentReference.DriveId].Items[fileItem.Id].Content.Request().GetAsync())
                 {
-                    using (var memstrm = new MemoryStream())
+                    using (var memoryStream = new MemoryStream())
                     {
-                        await stream.CopyToAsync(memstrm);
-                        return memstrm.ToArray();
+                        await stream.CopyToAsync(memoryStream);
+                        return memoryStream.ToArray();
                     }
                 }
             }
@@ -208,15 +208,15 @@ namespace Allanex.Indexing.Index.OneDrive
         public override async Task<String> GetThumbnailURLAsync(string fID)
         {
             if (string.IsNullOrEmpty(fID)) { return string.Empty; }
-            string driveId = null, itemId = string.Empty, thumbsize = "large";
+            string itemId = null, driveId = string.Empty, thumbsize = "large";
 
             if (!string.IsNullOrWhiteSpace(fID))
             {
-                string[] identity_pair = fID.Split(',');
+                string[] idParts = fID.Split(',');
                 try
                 {
-                    itemId = identity_pair[0];
-                    driveId = identity_pair[1];
+                    driveId = idParts[0];
+                    itemId = idParts[1];
                 }
                 catch
                 {
@@ -224,15 +224,15 @@ namespace Allanex.Indexing.Index.OneDrive
                 }
             }
 
-            string ReturnValue = string.Empty;
-            if (this._ThumbsDictionary.TryGetValue(fID, out ReturnValue))
+            string cachedUrl = string.Empty;
+            if (this._ThumbsDictionary.TryGetValue(fID, out cachedUrl))
             {
-                return ReturnValue;
+                return cachedUrl;
             }
             try
             {
 
-                var thumb = await GetGraphClient().Drives[itemId].Items[driveId].Thumbnails["0"][thumbsize].Request().GetAsync();
+                var thumb = await GetGraphClient().Drives[driveId].Items[itemId].Thumbnails["0"][thumbsize].Request().GetAsync();
                 if (thumb != null)
                 {
                     _ThumbsDictionary.TryAdd(fID, thumb.Url);
@@ -256,9 +256,9 @@ namespace Allanex.Indexing.Index.OneDrive
             string driveId = string.Empty;
             if (!string.IsNullOrWhiteSpace(fid))
             {
-                string[] fileID_components = fid.Split(',');
-                driveId = fileID_components[0];
-                itemId = fileID_components[1];
+                string[] idParts = fid.Split(',');
+                driveId = idParts[0];
+                itemId = idParts[1];
                 var file = await GetGraphClient().Drives[driveId].Items[itemId].Request().GetAsync();
                 name = file.Name;
             }
@@ -278,11 +278,11 @@ namespace Allanex.Indexing.Index.OneDrive
                 System.IO.Directory.CreateDirectory(Path.GetDirectoryName(filepath));
                 if (!System.IO.File.Exists(filepath) && itemId != null)
                 {
-                    using (var Odstream = await GetGraphClient().Drives[driveId].Items[itemId].Content.Request().GetAsync())
+                    using (var contentStream = await GetGraphClient().Drives[driveId].Items[itemId].Content.Request().GetAsync())
                     {
                         using (var fileStream = new FileStream(filepath, FileMode.Create))
                         {
-                            await Odstream.CopyToAsync(fileStream);
+                            await contentStream.CopyToAsync(fileStream);
                         }
                     }
                 }
@@ -302,8 +302,8 @@ namespace Allanex.Indexing.Index.OneDrive
                 return null;
             }
 
-            FilesAndFolders FileAndFolders = new FilesAndFolders();
-            FileAndFolders.FolderList = new List<Folder>();
+            FilesAndFolders filesAndFolders = new FilesAndFolders();
+            filesAndFolders.FolderList = new List<Folder>();
             Task<FilesAndFolders> task = Task.Run(async () =>
             {
                 try
@@ -316,21 +316,21 @@ namespace Allanex.Indexing.Index.OneDrive
                     }
                     else
                     {
-                        String[] driveidANDiditem = fullpath.Split(',');
-                        String driveid = driveidANDiditem[0];
-                        String diditem = driveidANDiditem[1];
+                        String[] idParts = fullpath.Split(',');
+                        String driveid = idParts[0];
+                        String itemId = idParts[1];
 
-                        if (string.IsNullOrEmpty(driveid) || string.IsNullOrEmpty(diditem))
+                        if (string.IsNullOrEmpty(driveid) || string.IsNullOrEmpty(itemId))
                         {
                             MessageBox.Show("Bad Provider Url: " + fullpath);
                         }
-                        di = await GetGraphClient().Drives[driveid].Items[diditem].Request().Expand(filter).GetAsync();
+                        di = await GetGraphClient().Drives[driveid].Items[itemId].Request().Expand(filter).GetAsync();
                     }
                     if (di != null && di.Folder != null && di.Children != null && di.Children.CurrentPage != null)
                     {
-                        var di_Files = di.Children.CurrentPage.Where(d => d.Folder == null).Where(d => !d.Name.StartsWith("."));
-                        var di_Options = di.Children.CurrentPage.Where(d => d.Folder != null).Where(d => !d.Name.StartsWith("."));
-                        var di_Remote = di.Children.CurrentPage.Where(d => d.RemoteItem != null);
+                        var files = di.Children.CurrentPage.Where(d => d.Folder == null).Where(d => !d.Name.StartsWith("."));
+                        var subfolders = di.Children.CurrentPage.Where(d => d.Folder != null).Where(d => !d.Name.StartsWith("."));
+                        var remoteItems = di.Children.CurrentPage.Where(d => d.RemoteItem != null);
 
                         var nextpage = di.Children.NextPageRequest;
 
@@ -339,12 +339,12 @@ namespace Allanex.Indexing.Index.OneDrive
                             var childrencollection = await nextpage.GetAsync();
                             if (childrencollection != null && childrencollection.CurrentPage != null)
                             {
-                                var fils = childrencollection.CurrentPage.Where(d => d.Folder == null).Where(d => !d.Name.StartsWith("."));
-                                di_Files = di_Files.Concat(fils);
-                                var folders = childrencollection.CurrentPage.Where(d => d.Folder != null).Where(d => !d.Name.StartsWith("."));
-                                di_Options = di_Options.Concat(folders);
-                                var remotes = childrencollection.CurrentPage.Where(d => d.RemoteItem != null);
-                                di_Remote = di_Remote.Concat(remotes);
+                                var pageFiles = childrencollection.CurrentPage.Where(d => d.Folder == null).Where(d => !d.Name.StartsWith("."));
+                                files = files.Concat(pageFiles);
+                                var pageFolders = childrencollection.CurrentPage.Where(d => d.Folder != null).Where(d => !d.Name.StartsWith("."));
+                                subfolders = subfolders.Concat(pageFolders);
+                                var pageRemoteItems = childrencollection.CurrentPage.Where(d => d.RemoteItem != null);
+                                remoteItems = remoteItems.Concat(pageRemoteItems);
                                 nextpage = childrencollection.NextPageRequest;
                             }
                             else
@@ -353,15 +353,15 @@ namespace Allanex.Indexing.Index.OneDrive
                             }
 
                         }
-                        FileAndFolders.FileList = di_Files;
-                        foreach (DriveItem driveitem in di_Options)
+                        filesAndFolders.FileList = files;
+                        foreach (DriveItem driveitem in subfolders)
                         {
                             Folder folder = new Folder(string.Empty);
                             folder.name = driveitem.Name;
                             folder.path = driveitem.ParentReference.DriveId + "," + driveitem.Id;
-                            String API_path = driveitem.ParentReference.Path + "/" + driveitem.Name;
-                            folder.fid = API_path.Substring(API_path.IndexOf(':') + 1);
-                            FileAndFolders.FolderList.Add(folder);
+                            String apiPath = driveitem.ParentReference.Path + "/" + driveitem.Name;
+                            folder.fid = apiPath.Substring(apiPath.IndexOf(':') + 1);
+                            filesAndFolders.FolderList.Add(folder);
 
                             ItemLocation location = new ItemLocation();
                             location.CleanPath(folder.fid);
@@ -369,16 +369,16 @@ namespace Allanex.Indexing.Index.OneDrive
                             OneDriveProvider.ItemLocations.TryAdd(folder.path, location);
 
                         }
-                        foreach (DriveItem remoteitem in di_Remote)
+                        foreach (DriveItem remoteitem in remoteItems)
                         {
                             if (remoteitem.RemoteItem.Folder != null)
                             {
                                 Folder folder = new Folder(string.Empty);
                                 folder.name = remoteitem.Name + " (shared)";
                                 folder.path = remoteitem.RemoteItem.ParentReference.DriveId + "," + remoteitem.RemoteItem.Id;
-                                String API_path = remoteitem.ParentReference.Path + "/" + remoteitem.Name;
-                                folder.fid = API_path.Substring(API_path.IndexOf(':') + 1);
-                                FileAndFolders.FolderList.Add(folder);
+                                String apiPath = remoteitem.ParentReference.Path + "/" + remoteitem.Name;
+                                folder.fid = apiPath.Substring(apiPath.IndexOf(':') + 1);
+                                filesAndFolders.FolderList.Add(folder);
 
                                 ItemLocation location = new ItemLocation();
                                 location.CleanPath(folder.fid);
@@ -397,7 +397,7 @@ namespace Allanex.Indexing.Index.OneDrive
                     ProcessException(pe);
                 }
 
-                return FileAndFolders;
+                return filesAndFolders;
             });
 
             return task.Result;
@@ -423,15 +423,15 @@ namespace Allanex.Indexing.Index.OneDrive
                     }
                     else
                     {
-                        String[] driveidANDiditem = fullpath.Split(',');
-                        String driveid = driveidANDiditem[0];
-                        String diditem = driveidANDiditem[1];
+                        String[] idParts = fullpath.Split(',');
+                        String driveid = idParts[0];
+                        String itemId = idParts[1];
 
-                        if (string.IsNullOrEmpty(driveid) || string.IsNullOrEmpty(diditem))
+                        if (string.IsNullOrEmpty(driveid) || string.IsNullOrEmpty(itemId))
                         {
                             MessageBox.Show("Bad Provider Url: " + fullpath);
                         }
-                        di = await GetGraphClient().Drives[driveid].Items[diditem].Request().Expand(filter).GetAsync();
+                        di = await GetGraphClient().Drives[driveid].Items[itemId].Request().Expand(filter).GetAsync();
                     }
 
                     if (di.Folder != null && di.Children != null && di.Children.CurrentPage != null)
@@ -445,8 +445,8 @@ namespace Allanex.Indexing.Index.OneDrive
                             var childrencollection = await nextpage.GetAsync();
                             if (childrencollection != null && childrencollection.CurrentPage != null)
                             {
-                                var fils = childrencollection.CurrentPage.Where(d => d.Folder == null).Where(d => !d.Name.StartsWith("."));
-                                files = files.Concat(fils);
+                                var pageFiles = childrencollection.CurrentPage.Where(d => d.Folder == null).Where(d => !d.Name.StartsWith("."));
+                                files = files.Concat(pageFiles);
                                 nextpage = childrencollection.NextPageRequest;
                             }
                             else
@@ -472,14 +472,14 @@ namespace Allanex.Indexing.Index.OneDrive
             {
                 return null;
             }
-            IEnumerable<DriveItem> driveActions = null;
+            IEnumerable<DriveItem> changedFiles = null;
             bool isRootRequest = false;
             syncTokenReset = false;
             int retries = 0;
             while (retries < 2)
             {
                 retries++;
-                driveActions = Task.Run(async () =>
+                changedFiles = Task.Run(async () =>
                 {
                     IDriveItemDeltaCollectionPage page = null;
                     try
@@ -505,11 +505,11 @@ namespace Allanex.Indexing.Index.OneDrive
                         }
                         else
                         {
-                            String[] driveidANDiditem = fullpath.Split(',');
-                            String driveid = driveidANDiditem[0];
-                            String diditem = driveidANDiditem[1];
+                            String[] idParts = fullpath.Split(',');
+                            String driveid = idParts[0];
+                            String itemId = idParts[1];
 
-                            if (string.IsNullOrEmpty(driveid) || string.IsNullOrEmpty(diditem))
+                            if (string.IsNullOrEmpty(driveid) || string.IsNullOrEmpty(itemId))
                             {
                                 MessageBox.Show("Bad Provider Url: " + fullpath);
                             }
@@ -518,7 +518,7 @@ namespace Allanex.Indexing.Index.OneDrive
                             IDriveItemDeltaRequest deltarequest;
                             if (string.IsNullOrEmpty(syncToken))
                             {
-                                deltarequest = GetGraphClient().Drives[driveid].Items[diditem].Delta().Request();
+                                deltarequest = GetGraphClient().Drives[driveid].Items[itemId].Delta().Request();
                             }
                             else
                             {
@@ -553,12 +553,12 @@ namespace Allanex.Indexing.Index.OneDrive
                             // Capture and store the new sync token for next time.
                             string nextDeltaToken = string.Empty;
 
-                            object odataEnumCurrPageVal;
-                            if (page != null && page.AdditionalData.TryGetValue("@odata.deltaLink", out odataEnumCurrPageVal))
+                            object deltaLink;
+                            if (page != null && page.AdditionalData.TryGetValue("@odata.deltaLink", out deltaLink))
                             {
                                 try
                                 {
-                                    nextDeltaToken = odataEnumCurrPageVal.ToString();
+                                    nextDeltaToken = deltaLink.ToString();
                                 }
                                 catch
                                 {
@@ -614,7 +614,7 @@ namespace Allanex.Indexing.Index.OneDrive
                     break;
                 }
             }
-            return driveActions;
+            return changedFiles;
         }
 
         public override async Task<List<Folder>> AsyncGetDirectories(string fullpath)
@@ -624,7 +624,7 @@ namespace Allanex.Indexing.Index.OneDrive
                 return null;
             }
 
-            List<Folder> FolderEnum = new List<Folder>();
+            List<Folder> folderList = new List<Folder>();
             try
             {
                 string filter = "*";
@@ -635,31 +635,31 @@ namespace Allanex.Indexing.Index.OneDrive
                 }
                 else
                 {
-                    String[] driveidANDiditem = fullpath.Split(',');
-                    String driveid = driveidANDiditem[0];
-                    String diditem = driveidANDiditem[1];
+                    String[] idParts = fullpath.Split(',');
+                    String driveid = idParts[0];
+                    String itemId = idParts[1];
 
-                    if (string.IsNullOrEmpty(driveid) || string.IsNullOrEmpty(diditem))
+                    if (string.IsNullOrEmpty(driveid) || string.IsNullOrEmpty(itemId))
                     {
                         MessageBox.Show("Bad Provider Url: " + fullpath);
                     }
-                    di = await GetGraphClient().Drives[driveid].Items[diditem].Request().Expand(filter).GetAsync();
+                    di = await GetGraphClient().Drives[driveid].Items[itemId].Request().Expand(filter).GetAsync();
                 }
 
                 if (di != null && di.Folder != null && di.Children != null && di.Children.CurrentPage != null)
                 {
-                    var di_Options = di.Children.CurrentPage.Where(d => d.Folder != null);
-                    var di_Remote = di.Children.CurrentPage.Where(d => d.RemoteItem != null);
+                    var subfolders = di.Children.CurrentPage.Where(d => d.Folder != null);
+                    var remoteItems = di.Children.CurrentPage.Where(d => d.RemoteItem != null);
                     var nextpage = di.Children.NextPageRequest;
                     while (nextpage != null)
                     {
                         var childrencollection = await nextpage.GetAsync();
                         if (childrencollection != null && childrencollection.CurrentPage != null)
                         {
-                            var folders = childrencollection.CurrentPage.Where(d => d.Folder != null);
-                            di_Options = di_Options.Concat(folders);
-                            var remotes = childrencollection.CurrentPage.Where(d => d.RemoteItem != null);
-                            di_Remote = di_Remote.Concat(remotes);
+                            var pageFolders = childrencollection.CurrentPage.Where(d => d.Folder != null);
+                            subfolders = subfolders.Concat(pageFolders);
+                            var pageRemoteItems = childrencollection.CurrentPage.Where(d => d.RemoteItem != null);
+                            remoteItems = remoteItems.Concat(pageRemoteItems);
                             nextpage = childrencollection.NextPageRequest;
                         }
                         else
@@ -668,7 +668,7 @@ namespace Allanex.Indexing.Index.OneDrive
                         }
                     }
 
-                    foreach (DriveItem driveitem in di_Options)
+                    foreach (DriveItem driveitem in subfolders)
                     {
                         Folder folder = new Folder(string.Empty);
                         long foldersize = 0;
@@ -678,9 +678,9 @@ namespace Allanex.Indexing.Index.OneDrive
                         }
                         folder.name = driveitem.Name + " (" + LibTools.FormatFileSize(foldersize) + ")";
                         folder.path = driveitem.ParentReference.DriveId + "," + driveitem.Id;
-                        String API_path = driveitem.ParentReference.Path + "/" + driveitem.Name;
-                        folder.fid = API_path.Substring(API_path.IndexOf(':') + 1);
-                        FolderEnum.Add(folder);
+                        String apiPath = driveitem.ParentReference.Path + "/" + driveitem.Name;
+                        folder.fid = apiPath.Substring(apiPath.IndexOf(':') + 1);
+                        folderList.Add(folder);
 
                         ItemLocation location = new ItemLocation();
                         location.CleanPath(folder.fid);
@@ -688,7 +688,7 @@ namespace Allanex.Indexing.Index.OneDrive
                         OneDriveProvider.ItemLocations.TryAdd(folder.path, location);
                     }
 
-                    foreach (DriveItem remoteitem in di_Remote)
+                    foreach (DriveItem remoteitem in remoteItems)
                     {
                         if (remoteitem.RemoteItem.Folder != null)
                         {
@@ -700,9 +700,9 @@ namespace Allanex.Indexing.Index.OneDrive
                             }
                             folder.name = remoteitem.Name + " (" + LibTools.FormatFileSize(foldersize) + ") (shared)";
                             folder.path = remoteitem.RemoteItem.ParentReference.DriveId + "," + remoteitem.RemoteItem.Id;
-                            String API_path = remoteitem.ParentReference.Path + "/" + remoteitem.Name;
-                            folder.fid = API_path.Substring(API_path.IndexOf(':') + 1);
-                            FolderEnum.Add(folder);
+                            String apiPath = remoteitem.ParentReference.Path + "/" + remoteitem.Name;
+                            folder.fid = apiPath.Substring(apiPath.IndexOf(':') + 1);
+                            folderList.Add(folder);
 
                             ItemLocation location = new ItemLocation();
                             location.CleanPath(folder.fid);
@@ -716,7 +716,7 @@ namespace Allanex.Indexing.Index.OneDrive
             {
                 ProcessException(pe);
             }
-            return FolderEnum;
+            return folderList;
         }
 
         public override void Reset()
@@ -741,24 +741,24 @@ namespace Allanex.Indexing.Index.OneDrive
         public override bool Next(Index index, CancellationToken cts)
         {
             last = null;
-            int LOGGING_TYPE = INDEX_TYPE;
+            int loggingType = INDEX_TYPE;
             String userAccount = index._ownerContact;
-            String LibraryName = index._activeLib.LibName;
+            String libraryName = index._activeLib.LibName;
 
             if (currentDirectory != null)
             {
-                int retriesnow = 0;
-                bool DirectorywasIndexed = index.IndexedDirsCache.FinishedDir.TryGetValue(currentDirectory, out retriesnow);
-                var cd = GetDriveObjectCleanPath(this.currentDirectory).Result;
-                if (!IndexTools.GetOnlineStatus()) { if (LOGGING_TYPE != 0) { IndexTools.CallAddMessage(new IndexTools.FileCustomEventArgs("Library " + LibraryName + " offline: " + cd)); } }
-                else if (!DirectorywasIndexed)
+                int retriesLeft = 0;
+                bool directoryWasIndexed = index.IndexedDirsCache.FinishedDir.TryGetValue(currentDirectory, out retriesLeft);
+                var cleanPath = GetDriveObjectCleanPath(this.currentDirectory).Result;
+                if (!IndexTools.GetOnlineStatus()) { if (loggingType != 0) { IndexTools.CallAddMessage(new IndexTools.FileCustomEventArgs("Library " + libraryName + " offline: " + cleanPath)); } }
+                else if (!directoryWasIndexed)
                 {
-                    if (LOGGING_TYPE != 0) { IndexTools.CallAddMessage(new IndexTools.FileCustomEventArgs("Library " + LibraryName + " indexing: " + (this.currentDirectory == string.Empty ? "root" : cd))); }
+                    if (loggingType != 0) { IndexTools.CallAddMessage(new IndexTools.FileCustomEventArgs("Library " + libraryName + " indexing: " + (this.currentDirectory == string.Empty ? "root" : cleanPath))); }
                     bool downloadFailed = false;
                     try
                     {
-                        ParallelOptions FilesparallelOptions = new ParallelOptions { CancellationToken = cts, MaxDegreeOfParallelism = 2 };
-                        Parallel.ForEach(currentFiles, FilesparallelOptions, (file, loopState, began_at) =>
+                        ParallelOptions parallelOptions = new ParallelOptions { CancellationToken = cts, MaxDegreeOfParallelism = 2 };
+                        Parallel.ForEach(currentFiles, parallelOptions, (file, loopState, fileIndex) =>
                         {
                             switch (index.State)
                             {
@@ -770,27 +770,27 @@ namespace Allanex.Indexing.Index.OneDrive
                                 return;
                             }
                             if (!MatchesSearchPattern(file.Name) || IsExcluded(file.Name)) { return; }
-                            var lastIndexDate = CheckCurrency(file, userAccount, LibraryName, index);
+                            var lastIndexDate = CheckCurrency(file, userAccount, libraryName, index);
                             if (!lastIndexDate.HasValue)
                             {
                                 byte[] filebytes = Task.Run(async () => await GetFileBytes(file)).Result;
                                 if (filebytes == null) { downloadFailed = true; return; }
-                                var document = ProcessFile(filebytes, file, this.currentDirectory, LibraryName);
+                                var document = ProcessFile(filebytes, file, this.currentDirectory, libraryName);
                                 if (document != null)
                                 {
-                                    this.Add(index, document, LOGGING_TYPE);
+                                    this.Add(index, document, loggingType);
                                     if (OCRforthumbs)
                                     {
-                                        Thumbnails.CreateThumbAsJSON(document, 0, userAccount, LibraryName, this.LibFolder, index);
+                                        Thumbnails.CreateThumbAsJSON(document, 0, userAccount, libraryName, this.LibFolder, index);
                                     }
                                     if (this.GetOnlineStatus())
                                     {
-                                        if (!WriteJSONFileToCloud(document, userAccount, LibraryName, this))
+                                        if (!WriteJSONFileToCloud(document, userAccount, libraryName, this))
                                         {
                                             index._logger.Log(InternalErrorHandler.ErrorType.Error, " In Next(index, cts), unable to COuchDB: " + document._fname);
                                         }
                                     }
-                                    if (!WriteJSONToLocal(document, userAccount, LibraryName, this.LibFolder))
+                                    if (!WriteJSONToLocal(document, userAccount, libraryName, this.LibFolder))
                                     {
                                         index._logger.Log(InternalErrorHandler.ErrorType.Error, " In Next(index, cts), unable to Write To Local: " + document._fname);
 
@@ -801,7 +801,7 @@ namespace Allanex.Indexing.Index.OneDrive
                     }
                     catch
                     {
-                        if (LOGGING_TYPE != 0) { IndexTools.CallAddMessage(new IndexTools.FileCustomEventArgs("Library " + LibraryName + " finished scanning")); }
+                        if (loggingType != 0) { IndexTools.CallAddMessage(new IndexTools.FileCustomEventArgs("Library " + libraryName + " finished scanning")); }
                         return false;
                     }
                     // a file that could not be downloaded leaves the folder unfinished and drops its sync token, so the next run lists it again
@@ -811,7 +811,7 @@ namespace Allanex.Indexing.Index.OneDrive
 
                 }
                 // a folder this call has not indexed through keeps no sync token, so a later run lists all its files again
-                if (DirectorywasIndexed || !index.IndexedDirsCache.FinishedDir.ContainsKey(this.currentDirectory)) { this._SyncTokenStore.SyncToken.Remove(this.currentDirectory == string.Empty ? "root" : this.currentDirectory); }
+                if (directoryWasIndexed || !index.IndexedDirsCache.FinishedDir.ContainsKey(this.currentDirectory)) { this._SyncTokenStore.SyncToken.Remove(this.currentDirectory == string.Empty ? "root" : this.currentDirectory); }
                 this.currentDirectory = null;
             }
 
@@ -828,7 +828,7 @@ namespace Allanex.Indexing.Index.OneDrive
                     }
                     catch
                     {
-                        if (LOGGING_TYPE != 0) { IndexTools.CallAddMessage(new IndexTools.FileCustomEventArgs("Library " + LibraryName + " error getting files in: " + currentDirectory)); }
+                        if (loggingType != 0) { IndexTools.CallAddMessage(new IndexTools.FileCustomEventArgs("Library " + libraryName + " error getting files in: " + currentDirectory)); }
                         continue;
                     }
                 }
@@ -947,49 +947,49 @@ namespace Allanex.Indexing.Index.OneDrive
         static void ProcessException(Exception e)
         {
             String error = null;
-            ServiceException gEx = e as ServiceException;
-            if (gEx == null)
+            ServiceException serviceException = e as ServiceException;
+            if (serviceException == null)
             {
                 error = e.Message;
             }
             else
             {
-                error = string.Format("{0}Error message: {1}", Environment.NewLine, gEx.ToString());
+                error = string.Format("{0}Error message: {1}", Environment.NewLine, serviceException.ToString());
             }
             MessageBox.Show(string.Format("We encountered an error processing the request. Details: {0}", error));
         }
        
-        bool MatchesSearchPattern(string searchTerm)
+        bool MatchesSearchPattern(string fileName)
         {
-            return Regex.IsMatch(searchTerm, IncludeNamePattern, RegexOptions.IgnoreCase);
+            return Regex.IsMatch(fileName, IncludeNamePattern, RegexOptions.IgnoreCase);
         }
 
-        bool IsExcluded(string searchTerm)
+        bool IsExcluded(string fileName)
         {
-            return Regex.IsMatch(searchTerm, ExcludeNamePattern, RegexOptions.IgnoreCase);
+            return Regex.IsMatch(fileName, ExcludeNamePattern, RegexOptions.IgnoreCase);
         }
 
-        private DocumentItem ProcessFile(byte[] filebytes, DriveItem item, String CompactFname, String Modifier)
+        private DocumentItem ProcessFile(byte[] filebytes, DriveItem item, String directory, String libraryName)
         {
             try
             {
-                string tostorethis = FileParser.Parse((System.IO.FileInfo)null, MaxParseLength, OCRforPics, filebytes, item.Name);
-                if (tostorethis != null)
+                string text = FileParser.Parse((System.IO.FileInfo)null, MaxParseLength, OCRforPics, filebytes, item.Name);
+                if (text != null)
                 {
-                    var driveitemID = string.Empty;
+                    var fileId = string.Empty;
                     try
                     {
-                        driveitemID = item.ParentReference.DriveId + "," + item.Id;
+                        fileId = item.ParentReference.DriveId + "," + item.Id;
                     }
                     catch
                     {
-                        driveitemID = item.Id;
+                        fileId = item.Id;
                     }
 
                     string author = string.Empty;
                     string comments = string.Empty;
                     string extension = string.Empty;
-                    string dirnameStr = CompactFname;
+                    string dirnameStr = directory;
 
                     try
                     {
@@ -1004,10 +1004,10 @@ namespace Allanex.Indexing.Index.OneDrive
                         MessageBox.Show(e.Message);
                     }
 
-                    String path_cleanedAPI = item.ParentReference.Path + "/" + item.Name;
-                    path_cleanedAPI = WebUtility.UrlDecode(path_cleanedAPI);
+                    String apiPath = item.ParentReference.Path + "/" + item.Name;
+                    apiPath = WebUtility.UrlDecode(apiPath);
 
-                    return New("x-livelib://" + this.Type + "//" + path_cleanedAPI, item.Name, author, (DateTime)((item.LastModifiedDateTime != null) ? ((DateTimeOffset)item.LastModifiedDateTime).UtcDateTime : default(DateTime)), item.Size ?? 0, comments, tostorethis, dirnameStr, extension, Modifier, driveitemID);
+                    return New("x-livelib://" + this.Type + "//" + apiPath, item.Name, author, (DateTime)((item.LastModifiedDateTime != null) ? ((DateTimeOffset)item.LastModifiedDateTime).UtcDateTime : default(DateTime)), item.Size ?? 0, comments, text, dirnameStr, extension, libraryName, fileId);
                 }
             }
             catch
