@@ -84,8 +84,7 @@ namespace Allanex.Indexing.Index.OneDrive
             string responseDetails = null;
             using HttpResponseMessage response = await httpClient.SendAsync(request);
             responseDetails = response.ToString();
-            string resultscontent = await response.Content.ReadAsStringAsync();
-            String jsonResponse = resultscontent;
+            string jsonResponse = await response.Content.ReadAsStringAsync();
             responseDetails = responseDetails + Environment.NewLine + Environment.NewLine + jsonResponse;
             if (!response.IsSuccessStatusCode)
             {
@@ -591,8 +590,7 @@ namespace Allanex.Indexing.Index.OneDrive
                                 }
                             }
 
-                            IEnumerable<DriveItem> noDupes = driveItems.GroupBy(x => x.Id).Select(y => y.First());
-                            return noDupes;
+                            return driveItems.GroupBy(x => x.Id).Select(y => y.First());
                         }
                         else
                         {
@@ -930,7 +928,7 @@ namespace Allanex.Indexing.Index.OneDrive
             try
             {
                 SetGraphClient(await AuthenticationHelper.GetAuthenticatedClient());
-                var UselessReturn =  await AuthenticationHelper.GetTokenForUserAsync();
+                await AuthenticationHelper.GetTokenForUserAsync();
                 this.ProviderIsInitialized = true;
                 
                 return true;
@@ -989,7 +987,6 @@ namespace Allanex.Indexing.Index.OneDrive
                     string author = string.Empty;
                     string comments = string.Empty;
                     string extension = string.Empty;
-                    string dirnameStr = directory;
 
                     try
                     {
@@ -1007,7 +1004,7 @@ namespace Allanex.Indexing.Index.OneDrive
                     String apiPath = item.ParentReference.Path + "/" + item.Name;
                     apiPath = WebUtility.UrlDecode(apiPath);
 
-                    return New("x-livelib://" + this.Type + "//" + apiPath, item.Name, author, (DateTime)((item.LastModifiedDateTime != null) ? ((DateTimeOffset)item.LastModifiedDateTime).UtcDateTime : default(DateTime)), item.Size ?? 0, comments, text, dirnameStr, extension, libraryName, fileId);
+                    return New("x-livelib://" + this.Type + "//" + apiPath, item.Name, author, (item.LastModifiedDateTime != null) ? ((DateTimeOffset)item.LastModifiedDateTime).UtcDateTime : default(DateTime), item.Size ?? 0, comments, text, directory, extension, libraryName, fileId);
                 }
             }
             catch
