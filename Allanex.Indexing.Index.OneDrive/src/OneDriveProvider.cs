@@ -307,11 +307,11 @@ namespace Allanex.Indexing.Index.OneDrive
             {
                 try
                 {
-                    string filter = "*";
+                    string expand = "*";
                     DriveItem di = null;
                     if (string.IsNullOrEmpty(fullpath))
                     {
-                        di = await GetGraphClient().Me.Drive.Root.Request().Expand(filter).GetAsync();
+                        di = await GetGraphClient().Me.Drive.Root.Request().Expand(expand).GetAsync();
                     }
                     else
                     {
@@ -323,7 +323,7 @@ namespace Allanex.Indexing.Index.OneDrive
                         {
                             MessageBox.Show("Bad Provider Url: " + fullpath);
                         }
-                        di = await GetGraphClient().Drives[driveid].Items[itemId].Request().Expand(filter).GetAsync();
+                        di = await GetGraphClient().Drives[driveid].Items[itemId].Request().Expand(expand).GetAsync();
                     }
                     if (di != null && di.Folder != null && di.Children != null && di.Children.CurrentPage != null)
                     {
@@ -411,14 +411,14 @@ namespace Allanex.Indexing.Index.OneDrive
             }
             Task<IEnumerable<DriveItem>> task = Task.Run(async () =>
             {
-                string filter = "*";
+                string expand = "*";
 
                 try
                 {
                     DriveItem di;
                     if (string.IsNullOrEmpty(fullpath))
                     {
-                        di = await GetGraphClient().Me.Drive.Root.Request().Expand(filter).GetAsync();
+                        di = await GetGraphClient().Me.Drive.Root.Request().Expand(expand).GetAsync();
                     }
                     else
                     {
@@ -430,7 +430,7 @@ namespace Allanex.Indexing.Index.OneDrive
                         {
                             MessageBox.Show("Bad Provider Url: " + fullpath);
                         }
-                        di = await GetGraphClient().Drives[driveid].Items[itemId].Request().Expand(filter).GetAsync();
+                        di = await GetGraphClient().Drives[driveid].Items[itemId].Request().Expand(expand).GetAsync();
                     }
 
                     if (di.Folder != null && di.Children != null && di.Children.CurrentPage != null)
@@ -535,13 +535,13 @@ namespace Allanex.Indexing.Index.OneDrive
                             var next = page.NextPageRequest;
                             while (next != null)
                             {
-                                var d = await next.GetAsync();
-                                page = d;
-                                if (d != null && d.CurrentPage != null)
+                                var nextPage = await next.GetAsync();
+                                page = nextPage;
+                                if (nextPage != null && nextPage.CurrentPage != null)
                                 {
-                                    var items = d.CurrentPage.Where(item => item.File != null);
-                                    driveItems = driveItems.Concat(items);
-                                    next = d.NextPageRequest;
+                                    var pageFiles = nextPage.CurrentPage.Where(item => item.File != null);
+                                    driveItems = driveItems.Concat(pageFiles);
+                                    next = nextPage.NextPageRequest;
                                 }
                                 else
                                 {
@@ -625,11 +625,11 @@ namespace Allanex.Indexing.Index.OneDrive
             List<Folder> folderList = new List<Folder>();
             try
             {
-                string filter = "*";
+                string expand = "*";
                 DriveItem di;
                 if (string.IsNullOrEmpty(fullpath))
                 {
-                    di = await GetGraphClient().Me.Drive.Root.Request().Expand(filter).GetAsync();
+                    di = await GetGraphClient().Me.Drive.Root.Request().Expand(expand).GetAsync();
                 }
                 else
                 {
@@ -641,7 +641,7 @@ namespace Allanex.Indexing.Index.OneDrive
                     {
                         MessageBox.Show("Bad Provider Url: " + fullpath);
                     }
-                    di = await GetGraphClient().Drives[driveid].Items[itemId].Request().Expand(filter).GetAsync();
+                    di = await GetGraphClient().Drives[driveid].Items[itemId].Request().Expand(expand).GetAsync();
                 }
 
                 if (di != null && di.Folder != null && di.Children != null && di.Children.CurrentPage != null)
