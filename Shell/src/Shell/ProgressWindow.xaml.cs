@@ -14,7 +14,7 @@ namespace Shell
     using Application = System.Windows.Application;
     using System.Windows.Controls;
 
-    public sealed partial class ProgressWindow : MetroWindow, ap
+    public sealed partial class ProgressWindow : MetroWindow, IProgressWindow
     {
         public ProgressWindow()
         {

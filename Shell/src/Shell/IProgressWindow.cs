@@ -1,0 +1,6 @@
+namespace Shell
+{
+    public interface IProgressWindow
+    {
+    }
+}

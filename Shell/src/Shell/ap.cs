@@ -1,6 +1,0 @@
-namespace Shell
-{
-    public interface ap
-    {
-    }
-}
