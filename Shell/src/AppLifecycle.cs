@@ -14,7 +14,7 @@ public static class AppLifecycle
 	/// <summary>
 	/// Opens the handbook of the data folder when it is installed there.
 	/// </summary>
-	public static void rp()
+	public static void OpenHandbook()
 	{
 		string handbook = Path.Combine(MainWindow2.DataFolder, "Manual", "Allanex_Client_Handbook.pdf");
 		if (File.Exists(handbook))
@@ -24,7 +24,7 @@ public static class AppLifecycle
 	/// <summary>
 	/// Writes the activity log before exit, so the log file holds this run.
 	/// </summary>
-	public static void ro()
+	public static void WriteProtocolToDisk()
 	{
 		AllanexBackend.AllanexProtocol.WriteToDisk();
 	}

@@ -133,7 +133,7 @@ namespace Shell
                     TaskAwaiter awaiter;
                     if (state != 0)
                     {
-                        AppLifecycle.ro();
+                        AppLifecycle.WriteProtocolToDisk();
                         LoadLibsAsync();
                         if (AllanexProtocol.hasErrors && Settings.Default.DEBUG)
                         {

@@ -197,7 +197,7 @@ namespace Shell
 
 		private void OnShowHelpClick(object a, RoutedEventArgs e)
 		{
-			AppLifecycle.rp();
+			AppLifecycle.OpenHandbook();
 		}
 
 		private void OnOpenFolderClick(object a, RoutedEventArgs e)
