@@ -151,9 +151,8 @@ internal sealed partial class MapFileManager
 		imageBuffer.Close();
 	}
 
-	public static async Task UploadMapAsync(bool isNewMap, MapItem selectedMap)
+	public static async Task UploadMapAsync(bool isNew, MapItem selectedMap)
 	{
-		bool isNew = isNewMap;
 		bool wasWebWindowVisible = MainWindow2.Instance.ViewModel.IsWebWindowVisible;
 		if (MainWindow2.Instance.ViewModel.IsWebWindowVisible)
 		{
@@ -206,8 +205,8 @@ internal sealed partial class MapFileManager
 			{
 				archiveName = StringDecoder.GetString(-694622469) + archiveName;
 			}
-			// The map name is taken from the dialog's EnteredEmail field; null stops the upload.
-			mapName = emailDialog.EnteredEmail;
+			// The map name is taken from the dialog's EnteredMapName field; null stops the upload.
+			mapName = emailDialog.EnteredMapName;
 			if (mapName == null)
 			{
 				return;
@@ -301,37 +300,37 @@ internal sealed partial class MapFileManager
 					encodedText = IndexTools.GetEncTextDoc(item.LuceneDocID);
 					item.enc = encodedText;
 				}
-				string text = string.Empty;
+				string documentText = string.Empty;
 				if (encodedText != null && encodedText.Length > 5)
 				{
-					text = await Allanex.Indexing.Index.Provider.DecompressAsync(encodedText);
-					if (text.Length > 50000)
+					documentText = await Allanex.Indexing.Index.Provider.DecompressAsync(encodedText);
+					if (documentText.Length > 50000)
 					{
-						item.enc = await Allanex.Indexing.Index.Provider.CompressAsync(Allanex.Indexing.Index.Provider.GetBytes(text, 50000, Encoding.UTF8));
+						item.enc = await Allanex.Indexing.Index.Provider.CompressAsync(Allanex.Indexing.Index.Provider.GetBytes(documentText, 50000, Encoding.UTF8));
 					}
-					int snippetLength = Math.Min(text.Length, 400);
-					item.snippet = text.Substring(0, snippetLength);
+					int snippetLength = Math.Min(documentText.Length, 400);
+					item.snippet = documentText.Substring(0, snippetLength);
 				}
 				// The index doc id is cleared so serialized items never point into this machine's
 				// index.
 				item.LuceneDocID = -1;
 			}
 
-			var archiveStream = new MemoryStream();
+			var resultsStream = new MemoryStream();
 			try
 			{
-				Serializer.Serialize(archiveStream, MainWindow2.resultItems);
+				Serializer.Serialize(resultsStream, MainWindow2.resultItems);
 			}
 			catch (Exception ex)
 			{
 				MessageBox.Show(StringDecoder.GetString(-694622316) + ex.Message);
 			}
 			// Rewound so WriteMapArchive reads the stream from the start.
-			archiveStream.Position = 0L;
+			resultsStream.Position = 0L;
 			controller.SetMessage(StringDecoder.GetString(-694622334));
 			archivePath = Path.Combine(MainWindow2.MapsFolder, mapName + StringDecoder.GetString(-694625716));
-			await Task.Run(() => WriteMapArchive(archiveStream, archivePath, sourceType, archiveName, mapContent, layout, libraries));
-			archiveStream.Close();
+			await Task.Run(() => WriteMapArchive(resultsStream, archivePath, sourceType, archiveName, mapContent, layout, libraries));
+			resultsStream.Close();
 		}
 
 		if (isNew)
@@ -542,7 +541,7 @@ internal sealed partial class MapFileManager
 	/// Deletes a map: first its cloud copy when the archive holds map info, then the local archive
 	/// and preview. Any failed cloud step leaves the local files in place.
 	/// </summary>
-	public static async Task LoadMapFromZipAsync(string mapName)
+	public static async Task DeleteMapAsync(string mapName)
 	{
 		bool wasWebWindowVisible = MainWindow2.Instance.ViewModel.IsWebWindowVisible;
 		if (MainWindow2.Instance.ViewModel.IsWebWindowVisible)
@@ -681,11 +680,11 @@ internal sealed partial class MapFileManager
 		}
 
 		controller.SetMessage(StringDecoder.GetString(-694626298));
-		var scratchStream = new MemoryStream();
-		var archiveStream = new MemoryStream();
-		var tempStream = new MemoryStream();
+		var pageBuffer = new MemoryStream();
+		var imageBuffer = new MemoryStream();
+		var resultsBuffer = new MemoryStream();
 		string baseName = string.Empty;
-		await Task.Run(() => baseName = ExtractDownloadedMap(downloadPath, tempStream, archiveStream, scratchStream));
+		await Task.Run(() => baseName = ExtractDownloadedMap(downloadPath, resultsBuffer, imageBuffer, pageBuffer));
 
 		string archivePath = Path.Combine(MainWindow2.MapsFolder, baseName + StringDecoder.GetString(-694625716));
 		string imagePath = Path.Combine(MainWindow2.MapsFolder, baseName + StringDecoder.GetString(-694625727));
@@ -717,10 +716,10 @@ internal sealed partial class MapFileManager
 			return;
 		}
 
-		// archiveStream holds the preview image bytes produced by ExtractDownloadedMap.
+		// imageBuffer holds the preview image bytes produced by ExtractDownloadedMap.
 		using (var imageStream = new FileStream(imagePath, FileMode.Create, FileAccess.Write))
 		{
-			archiveStream.WriteTo(imageStream);
+			imageBuffer.WriteTo(imageStream);
 		}
 		await Task.Run(() => LoadMapPreviews());
 		await controller.CloseAsync();

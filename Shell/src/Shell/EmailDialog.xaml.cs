@@ -18,7 +18,7 @@ namespace Shell
         /// <summary>
         /// The map name; null when none was entered.
         /// </summary>
-        public string EnteredEmail;
+        public string EnteredMapName;
 
         public List<string> ValidEmails = new List<string>();
 
@@ -52,7 +52,7 @@ namespace Shell
                 return;
             }
             ValidEmails = emails;
-            EnteredEmail = string.IsNullOrWhiteSpace(PrimaryTextBox.Text) ? null : PrimaryTextBox.Text.Trim();
+            EnteredMapName = string.IsNullOrWhiteSpace(PrimaryTextBox.Text) ? null : PrimaryTextBox.Text.Trim();
             Result = result;
             await ((MetroWindow)Application.Current.MainWindow).HideMetroDialogAsync(this);
         }

@@ -253,7 +253,7 @@ namespace Shell
 
   private async void OnDeleteMapClick(object sender, RoutedEventArgs args)
   {
-   await MapFileManager.LoadMapFromZipAsync(((MapItem)((FrameworkElement)sender).DataContext).Name);
+   await MapFileManager.DeleteMapAsync(((MapItem)((FrameworkElement)sender).DataContext).Name);
   }
 
   private async void OnMapItemClick(object sender, RoutedEventArgs args)
