@@ -63,24 +63,24 @@ public sealed class LibraryViewModel : INotifyPropertyChanged, IDataErrorInfo, I
 	{
 		get
 		{
-			string text = string.Empty;
+			string patterns = string.Empty;
 			if (Info.ExludeFilePattern != null)
 			{
-				text = Info.ExludeFilePattern.Replace(StringDecoder.GetString(-694653504), Environment.NewLine);
-				text = text.Replace(StringDecoder.GetString(-694653496), string.Empty);
+				patterns = Info.ExludeFilePattern.Replace(StringDecoder.GetString(-694653504), Environment.NewLine);
+				patterns = patterns.Replace(StringDecoder.GetString(-694653496), string.Empty);
 			}
-			return text;
+			return patterns;
 		}
 		set
 		{
-			string[] array = value.Split(new string[1] { Environment.NewLine }, StringSplitOptions.RemoveEmptyEntries).Select((string line) => line.Trim()).ToArray();
-			string text = string.Join(StringDecoder.GetString(-694653456), array);
-			text += StringDecoder.GetString(-694653496);
-			if (!(Info.ExludeFilePattern != text))
+			string[] lines = value.Split(new string[1] { Environment.NewLine }, StringSplitOptions.RemoveEmptyEntries).Select((string line) => line.Trim()).ToArray();
+			string pattern = string.Join(StringDecoder.GetString(-694653456), lines);
+			pattern += StringDecoder.GetString(-694653496);
+			if (!(Info.ExludeFilePattern != pattern))
 			{
 				return;
 			}
-			Info.ExludeFilePattern = text;
+			Info.ExludeFilePattern = pattern;
 			if (this.PropertyChanged != null)
 			{
 				this.PropertyChanged(this, new PropertyChangedEventArgs(StringDecoder.GetString(-694653447)));
@@ -95,32 +95,30 @@ public sealed class LibraryViewModel : INotifyPropertyChanged, IDataErrorInfo, I
 	{
 		get
 		{
-			string text = string.Empty;
+			string folders = string.Empty;
 			if (Info.FoldersToIndex != null)
 			{
-				int num = 0;
-				text = string.Empty;
-				System.Collections.Specialized.StringCollection foldersToIndex = Info.FoldersToIndex;
-				foreach (string text2 in foldersToIndex)
+				int count = 0;
+				foreach (string folder in Info.FoldersToIndex)
 				{
-					if (!string.IsNullOrEmpty(text2))
+					if (!string.IsNullOrEmpty(folder))
 					{
-						if (num > 0)
+						if (count > 0)
 						{
-							text += Environment.NewLine;
+							folders += Environment.NewLine;
 						}
-						text += text2;
-						num++;
+						folders += folder;
+						count++;
 					}
 				}
 			}
-			return text;
+			return folders;
 		}
 		set
 		{
-			string[] array = value.Split(new string[1] { Environment.NewLine }, StringSplitOptions.RemoveEmptyEntries).Select((string line) => line.Trim()).ToArray();
+			string[] folders = value.Split(new string[1] { Environment.NewLine }, StringSplitOptions.RemoveEmptyEntries).Select((string line) => line.Trim()).ToArray();
 			System.Collections.Specialized.StringCollection stringCollection = new System.Collections.Specialized.StringCollection();
-			stringCollection.AddRange(array);
+			stringCollection.AddRange(folders);
 			// StringCollection has no value equality, so this compares references; a newly built
 			// collection always differs, and the setter always stores it and raises the change.
 			if (!(Info.FoldersToIndex != stringCollection))
@@ -130,7 +128,7 @@ public sealed class LibraryViewModel : INotifyPropertyChanged, IDataErrorInfo, I
 			Info.FoldersToIndex = stringCollection;
 			if (this.PropertyChanged != null)
 			{
-				this.PropertyChanged((object)this, new PropertyChangedEventArgs(StringDecoder.GetString(-694653550)));
+				this.PropertyChanged(this, new PropertyChangedEventArgs(StringDecoder.GetString(-694653550)));
 			}
 		}
 	}
@@ -216,7 +214,7 @@ public sealed class LibraryViewModel : INotifyPropertyChanged, IDataErrorInfo, I
 			Info.LibFolder = value;
 			if (this.PropertyChanged != null)
 			{
-				this.PropertyChanged((object)this, new PropertyChangedEventArgs(StringDecoder.GetString(-694653615)));
+				this.PropertyChanged(this, new PropertyChangedEventArgs(StringDecoder.GetString(-694653615)));
 			}
 		}
 	}
@@ -271,8 +269,7 @@ public sealed class LibraryViewModel : INotifyPropertyChanged, IDataErrorInfo, I
 	{
 		get
 		{
-			bool? flag = isTeam;
-			if (!flag.HasValue)
+			if (!isTeam.HasValue)
 			{
 				isTeam = Info.isTeam;
 			}
@@ -280,9 +277,7 @@ public sealed class LibraryViewModel : INotifyPropertyChanged, IDataErrorInfo, I
 		}
 		set
 		{
-			bool? flag = isTeam;
-			bool value2 = value;
-			if (!(flag.GetValueOrDefault() == value2 && flag.HasValue))
+			if (isTeam != value)
 			{
 				isTeam = value;
 				Info.isTeam = value;
@@ -418,7 +413,7 @@ public sealed class LibraryViewModel : INotifyPropertyChanged, IDataErrorInfo, I
 				Info.maxFileSize = value;
 				if (this.PropertyChanged != null)
 				{
-					this.PropertyChanged((object)this, new PropertyChangedEventArgs(StringDecoder.GetString(-694654242)));
+					this.PropertyChanged(this, new PropertyChangedEventArgs(StringDecoder.GetString(-694654242)));
 				}
 			}
 		}
