@@ -18,9 +18,9 @@ namespace Shell
 
     public sealed partial class LibraryEditorWindow : MetroWindow
     {
-        private readonly LibraryViewModel vu;
+        private readonly LibraryViewModel viewModel;
         public LibTools.LibInfo Library;
-        private bool isNewwLib = false;
+        private bool isNewLibrary = false;
         /// <summary>
         /// Read by the caller after the window closes. It is set only on paths that end with
         /// DialogResult true.
@@ -30,9 +30,9 @@ namespace Shell
         public LibraryEditorWindow(LibTools.LibInfo library = null)
         {
             this.InitializeComponent();
-            this.vu = new LibraryViewModel();
+            this.viewModel = new LibraryViewModel();
             // Bound to BorderThickness: 0 for an existing library, 1 for a new one.
-            this.vu.Border = 0;
+            this.viewModel.Border = 0;
 
             if (library != null)
             {
@@ -43,13 +43,13 @@ namespace Shell
                 LastModifiedTextBox.Visibility = Visibility.Visible;
                 ItemCountTextBox.Text = Library.NumDocs + Allanex.Parameters.LibEntry.NumDocsTitle + Library.LibSize;
                 LastModifiedTextBox.Text = Library.LastModified;
-                vu.LibTitle = Allanex.Parameters.LibEntry.UpdateLibTitle + Library.LibName;
+                viewModel.LibTitle = Allanex.Parameters.LibEntry.UpdateLibTitle + Library.LibName;
             }
             else
             {
                 // Only new libraries get their team folder resolved, their contact fields copied,
                 // and their index cleared in Save.
-                isNewwLib = true;
+                isNewLibrary = true;
                 Library = new LibTools.LibInfo()
                 {
                     ClientUserEMail = Utils.DecryptStringElsaNex(Allanex.Client.Properties.Settings.Default.AllanexAccountEMail),
@@ -72,42 +72,42 @@ namespace Shell
                 ItemCountTextBox.Visibility = Visibility.Hidden;
                 LastModifiedTextBox.Visibility = Visibility.Hidden;
                 FolderListPanel.Visibility = Visibility.Hidden;
-                vu.LibTitle = Allanex.Parameters.LibEntry.NewLibTitle;
+                viewModel.LibTitle = Allanex.Parameters.LibEntry.NewLibTitle;
                 ValidateButton.Visibility = Visibility.Collapsed;
-                vu.Border = 1;
+                viewModel.Border = 1;
             }
 
-            vu.Info = Library;
+            viewModel.Info = Library;
             // Set once Info is there, because the bindings read the library through it.
-            base.DataContext = this.vu;
+            base.DataContext = this.viewModel;
 
             // Setup default provider options and populate combobox
             ProviderListComboBox.Items.Clear();
             // The local provider is always the first entry in both lists, ahead of
             // IndexTools.Providers.
             ProviderListComboBox.Items.Add(Allanex.Client.Protocols.AllanexProvider.ProviderID);
-            vu.DataProvider.Add(new LibraryViewModel.LibraryImageItem(Allanex.Parameters.LibEntry.Provider_Select, Allanex.Client.Protocols.AllanexProvider.ProviderID));
-            foreach (string npi in IndexTools.Providers)
+            viewModel.DataProvider.Add(new LibraryViewModel.LibraryImageItem(Allanex.Parameters.LibEntry.Provider_Select, Allanex.Client.Protocols.AllanexProvider.ProviderID));
+            foreach (string providerId in IndexTools.Providers)
             {
-                ProviderListComboBox.Items.Add(npi);
-                string provider_caption;
+                ProviderListComboBox.Items.Add(providerId);
+                string providerCaption;
                 // Matching uses Contains, not equality, so the order of these branches matters: an
                 // ID that contains an earlier-tested provider ID takes that caption. IDs that
                 // match nothing get the Provider_Select caption.
-                if(npi.Contains( GoogleDocsProvider.ProviderID))
-                    provider_caption = Allanex.Parameters.LibEntry.Provider_Google;
-                else if (npi.Contains(WebSiteProvider.ProviderID))
-                    provider_caption = Allanex.Parameters.LibEntry.Provider_Web;
-                else if (npi.Contains(CrownPeakProvider.ProviderID))
-                    provider_caption = Allanex.Parameters.LibEntry.Provider_CrownPeak;
-                else if (npi.Contains(GmailClientProvider.ProviderID))
-                    provider_caption = Allanex.Parameters.LibEntry.Provider_Gmail;
-                else if (npi.Contains(GoogleDriveProvider.ProviderID))
-                    provider_caption = Allanex.Parameters.LibEntry.Provider_Gdrive;
+                if(providerId.Contains( GoogleDocsProvider.ProviderID))
+                    providerCaption = Allanex.Parameters.LibEntry.Provider_Google;
+                else if (providerId.Contains(WebSiteProvider.ProviderID))
+                    providerCaption = Allanex.Parameters.LibEntry.Provider_Web;
+                else if (providerId.Contains(CrownPeakProvider.ProviderID))
+                    providerCaption = Allanex.Parameters.LibEntry.Provider_CrownPeak;
+                else if (providerId.Contains(GmailClientProvider.ProviderID))
+                    providerCaption = Allanex.Parameters.LibEntry.Provider_Gmail;
+                else if (providerId.Contains(GoogleDriveProvider.ProviderID))
+                    providerCaption = Allanex.Parameters.LibEntry.Provider_Gdrive;
                 else
-                    provider_caption = Allanex.Parameters.LibEntry.Provider_Select;
+                    providerCaption = Allanex.Parameters.LibEntry.Provider_Select;
 
-                vu.DataProvider.Add(new LibraryViewModel.LibraryImageItem(provider_caption, npi));
+                viewModel.DataProvider.Add(new LibraryViewModel.LibraryImageItem(providerCaption, providerId));
             }
 
             // An empty provider falls back to the local one so both combo boxes start with a
@@ -196,7 +196,7 @@ namespace Shell
             // newline, or is empty if no folder is left.
             list.RemoveAll(item => item == folder);
             list.ForEach(item => result += item + Environment.NewLine);
-            vu.FolderToIndex = result;
+            viewModel.FolderToIndex = result;
         }
 
         private async Task<bool> CheckFolderSetup()
@@ -242,12 +242,12 @@ namespace Shell
             if(Library.OCRforPics == true)
             {
                 //add image types if its missing but OCR is enabled
-                var includePatterns = new List<string>(vu.FilesToInclude.Split(new string[] { Environment.NewLine }, StringSplitOptions.RemoveEmptyEntries).Select(x => x.Trim()));
+                var includePatterns = new List<string>(viewModel.FilesToInclude.Split(new string[] { Environment.NewLine }, StringSplitOptions.RemoveEmptyEntries).Select(x => x.Trim()));
                 // Matching is exact after trimming, so an existing ".JPG" still gets ".jpg" added.
                 if (!includePatterns.Exists(x => x == ".jpg")) { includePatterns.Add(".jpg"); }
                 if (!includePatterns.Exists(x => x == ".png")) { includePatterns.Add(".png"); }
                 if (!includePatterns.Exists(x => x == ".bmp")) { includePatterns.Add(".bmp"); }
-                vu.FilesToInclude = String.Join(Environment.NewLine, includePatterns);
+                viewModel.FilesToInclude = String.Join(Environment.NewLine, includePatterns);
             }
             //-------------------------------------
             if (Library.isTeam == true && Library.LibFolder.Length <= 0)
@@ -281,10 +281,9 @@ namespace Shell
             }
 
             controller.SetMessage(StringDecoder.GetString(-694650901));
-            sharedlibinfoR info = new sharedlibinfoR();
             // The lookup is keyed by the session owner's e-mail, not by the library's contact
             // e-mail.
-            info = await Allanex.Client.SelraNix.GetLibraryInfoRAsync(libraryName, Allanex.Client.SelraNix.SessionInfo.email);
+            sharedlibinfoR info = await Allanex.Client.SelraNix.GetLibraryInfoRAsync(libraryName, Allanex.Client.SelraNix.SessionInfo.email);
             if (info == null)
             {
                 await controller.CloseAsync();
@@ -294,9 +293,8 @@ namespace Shell
             try
             {
                 controller.SetMessage(StringDecoder.GetString(-694650993));
-                string fileName = string.Empty;
                 // The stored download name is decrypted with the library name as input.
-                fileName = LibTools.DecryptFilename(info._dlfilename, info.LibName);
+                string fileName = LibTools.DecryptFilename(info._dlfilename, info.LibName);
                 controller.SetMessage(StringDecoder.GetString(-694650970));
                 // Team network libraries skip the file delete and only have their service entry
                 // removed. A failed file delete or entry removal shows a message but still returns
@@ -362,7 +360,7 @@ namespace Shell
 
         private async void ConnectProvider(object sender, RoutedEventArgs e)
         {
-            string providerName = vu.Provider;
+            string providerName = viewModel.Provider;
             try
             {
                 Allanex.Indexing.Index.Provider provider = null;
@@ -428,23 +426,23 @@ namespace Shell
             bool foldersOkay = await CheckFolderSetup();
             if (!foldersOkay) { return; }
 
-            if (isNewwLib)
+            if (isNewLibrary)
             {
                 try
                 {
-                    if (this.vu.IsTeam)
+                    if (this.viewModel.IsTeam)
                     {
-                        string libFolder = this.vu.LibFolder;
+                        string libFolder = this.viewModel.LibFolder;
                         try
                         {
                             // The team folder is stored in UNC form instead of as a mapped drive
                             // letter. If it cannot be resolved, nothing is saved and the dialog
                             // stays open.
-                            libFolder = Allanex.Client.MappedDriveResolver.ResolveToUNC(this.vu.LibFolder);
+                            libFolder = Allanex.Client.MappedDriveResolver.ResolveToUNC(this.viewModel.LibFolder);
                         }
                         catch (Exception ex)
                         {
-                            MessageBox.Show(string.Format(StringDecoder.GetString(-694652715), this.vu.LibFolder, ex.Message));
+                            MessageBox.Show(string.Format(StringDecoder.GetString(-694652715), this.viewModel.LibFolder, ex.Message));
                             return;
                         }
                         // Creates the library's own subfolder on the share. CreateDirectory does
@@ -461,13 +459,13 @@ namespace Shell
                     return;
                 }
 
-                this.Library.ContactName = this.vu.ContactName;
-                this.Library.ContactEmail = this.vu.ContactEmail;
+                this.Library.ContactName = this.viewModel.ContactName;
+                this.Library.ContactEmail = this.viewModel.ContactEmail;
                 this.Library.ClientUserEMail = Allanex.Client.Utils.DecryptStringElsaNex(Allanex.Client.Properties.Settings.Default.AllanexAccountEMail);
                 this.Library.ClientUserPW = Allanex.Client.Utils.DecryptStringElsaNex(Allanex.Client.Properties.Settings.Default.AllanexAccountPW);
                 // isTeam is taken from the checkbox in both outcomes, so a non-team library gets
                 // false here.
-                this.Library.isTeam = this.vu.IsTeam;
+                this.Library.isTeam = this.viewModel.IsTeam;
                 this.Library.isInternal = true;
             }
 
@@ -475,20 +473,20 @@ namespace Shell
             // empties the index folder of a new library.
             LibTools.SaveLibInfo(this.Library, Allanex.Client.Properties.Settings.Default.IndexFolder);
 
-            if (isNewwLib)
+            if (isNewLibrary)
             {
                 ClearIndexHere();
                 await Task.Delay(250);
             }
 
-            StatusMessage = (isNewwLib) ? Allanex.Parameters.LibEntry.LibNameAdded + Library.LibName : Allanex.Parameters.LibEntry.LibNameUpdate + Library.LibName;
+            StatusMessage = (isNewLibrary) ? Allanex.Parameters.LibEntry.LibNameAdded + Library.LibName : Allanex.Parameters.LibEntry.LibNameUpdate + Library.LibName;
             this.DialogResult = new bool?(true);
             this.Close();
         }
 
         private async void StartIndex(object sender, RoutedEventArgs e)
         {
-            string providerName = vu.Provider;
+            string providerName = viewModel.Provider;
 
             if (providerName != AllanexProvider.ProviderID)
             {
@@ -559,12 +557,12 @@ namespace Shell
                                 ColorScheme = MetroDialogColorScheme.Accented
                             };
 
-                            var cResult_ = await DialogManager.ShowMessageAsync(this, Allanex.Parameters.SharedMsgs.FreeAccountPart1,
+                            var answer = await DialogManager.ShowMessageAsync(this, Allanex.Parameters.SharedMsgs.FreeAccountPart1,
                                                         Allanex.Parameters.SharedMsgs.FreeAccountPart2,
                                               MahApps.Metro.Controls.Dialogs.MessageDialogStyle.AffirmativeAndNegative,
                                                 metroAlertSettings);
 
-                            if (cResult_ == MessageDialogResult.Affirmative)
+                            if (answer == MessageDialogResult.Affirmative)
                             {
                                 System.Diagnostics.Process.Start("http://www.melravio.com");
                             }
@@ -589,36 +587,36 @@ namespace Shell
                     }
 
                     // Current folders, minus empty entries, are passed as the starting selection.
-                    var Folders = new List<string>();
-                    if (vu.Info.FoldersToIndex != null)
+                    var currentFolders = new List<string>();
+                    if (viewModel.Info.FoldersToIndex != null)
                     {
-                        foreach (string path in vu.Info.FoldersToIndex)
+                        foreach (string path in viewModel.Info.FoldersToIndex)
                         {
                             if (!String.IsNullOrEmpty(path))
                             {
-                                Folders.Add(path);
+                                currentFolders.Add(path);
                             }
                         }
                     }
-                    string usr = email;
+                    string userName = email;
                     // For this one provider, the picker is given the provider's connection name as
                     // the user instead of the account e-mail.
-                    if (providerName == StringDecoder.GetString(-694654203)) { usr = provider.GetConnectionName(); }
+                    if (providerName == StringDecoder.GetString(-694654203)) { userName = provider.GetConnectionName(); }
 
-                    var w = new ProviderFolderDialog(provider, providerName, usr, Folders);
-                    bool? result_ = w.ShowDialog();
-                    if ((bool)result_)
+                    var folderDialog = new ProviderFolderDialog(provider, providerName, userName, currentFolders);
+                    bool? accepted = folderDialog.ShowDialog();
+                    if ((bool)accepted)
                     {
-                        var Folders_ = new List<string>();
-                        foreach (string path in w.SelectedFolders)
+                        var pickedFolders = new List<string>();
+                        foreach (string path in folderDialog.SelectedFolders)
                         {
-                            Folders_.Add(path);
+                            pickedFolders.Add(path);
                         }
 
-                        string folders = string.Join(Environment.NewLine, Folders_.ToArray());
+                        string folders = string.Join(Environment.NewLine, pickedFolders.ToArray());
                         // The picked folders replace the whole folder list instead of being merged
                         // with it.
-                        vu.FolderToIndex = folders;
+                        viewModel.FolderToIndex = folders;
                     }
                 }
                 catch (Exception ex)
@@ -632,29 +630,29 @@ namespace Shell
             }
             else
             {
-                var Folders = new List<string>();
-                if (vu.Info.FoldersToIndex != null)
+                var currentFolders = new List<string>();
+                if (viewModel.Info.FoldersToIndex != null)
                 {
-                    foreach (string path in vu.Info.FoldersToIndex)
+                    foreach (string path in viewModel.Info.FoldersToIndex)
                     {
                         if (!String.IsNullOrEmpty(path))
                         {
-                            Folders.Add(path);
+                            currentFolders.Add(path);
                         }
                     }
                 }
-                var w = new DirectoryPickerWindow(Folders);
-                bool? result = w.ShowDialog();
-                if ((bool)result)
+                var picker = new DirectoryPickerWindow(currentFolders);
+                bool? accepted = picker.ShowDialog();
+                if ((bool)accepted)
                 {
-                    var Folders_ = new List<string>();
-                    foreach (string path in w.SelectedPaths)
+                    var pickedFolders = new List<string>();
+                    foreach (string path in picker.SelectedPaths)
                     {
-                        Folders_.Add(path);
+                        pickedFolders.Add(path);
                     }
 
-                    string folders = string.Join(Environment.NewLine, Folders_.ToArray());
-                    vu.FolderToIndex = folders;
+                    string folders = string.Join(Environment.NewLine, pickedFolders.ToArray());
+                    viewModel.FolderToIndex = folders;
                 }
 
             }
