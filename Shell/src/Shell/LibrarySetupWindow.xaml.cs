@@ -37,10 +37,10 @@ namespace Shell
             this.mainWindow = mainWindow;
             this.model = new ShareDialogModel();
             base.DataContext = this.model;
-            bool flag = AvailableLibs.FirstOrDefault(new Func<LibInfo, bool>(this.IsUnsortedLibrary)) != null;
+            bool hasUnsortedLibrary = AvailableLibs.FirstOrDefault(new Func<LibInfo, bool>(this.IsUnsortedLibrary)) != null;
             // The second argument becomes Label. Label is used to build the library name, so this
             // entry maps to "Unsortierte Dateien.Library".
-            this.model.DataProvider.Add(new ShareDialogModel.ShareTarget("Computer", "Unsortierte Dateien", flag));
+            this.model.DataProvider.Add(new ShareDialogModel.ShareTarget("Computer", "Unsortierte Dateien", hasUnsortedLibrary));
             using (List<string>.Enumerator enumerator = IndexTools.Providers.GetEnumerator())
             {
                 while (enumerator.MoveNext())
@@ -48,36 +48,36 @@ namespace Shell
                     ProviderClosure closure = new ProviderClosure();
                     closure.owner = this;
                     closure.ProviderName = enumerator.Current;
-                    bool flag2 = AvailableLibs.FirstOrDefault(new Func<LibInfo, bool>(closure.MatchesLibrary)) != null;
-                    string item;
+                    bool hasLibrary = AvailableLibs.FirstOrDefault(new Func<LibInfo, bool>(closure.MatchesLibrary)) != null;
+                    string caption;
                     // The first match wins. A provider name containing both "DropBox" and
                     // "Library" is shown as "Dropbox". A name matching none of the checks is shown
                     // as "Computer".
                     if (closure.ProviderName.Contains("GDrive"))
                     {
-                        item = "Google Drive";
+                        caption = "Google Drive";
                     }
                     else if (closure.ProviderName.Contains("DropBox"))
                     {
-                        item = "Dropbox";
+                        caption = "Dropbox";
                     }
                     else if (closure.ProviderName.Contains("OneDrive"))
                     {
-                        item = "OneDrive";
+                        caption = "OneDrive";
                     }
                     else if (closure.ProviderName.Contains("JD"))
                     {
-                        item = "Jottacloud";
+                        caption = "Jottacloud";
                     }
                     else if (closure.ProviderName.Contains("Library"))
                     {
-                        item = "Platzhalter";
+                        caption = "Platzhalter";
                     }
                     else
                     {
-                        item = "Computer";
+                        caption = "Computer";
                     }
-                    this.model.DataProvider.Add(new ShareDialogModel.ShareTarget(item, closure.ProviderName, flag2));
+                    this.model.DataProvider.Add(new ShareDialogModel.ShareTarget(caption, closure.ProviderName, hasLibrary));
                 }
             }
         }
@@ -162,10 +162,10 @@ namespace Shell
                 // Closed before the folder is deleted so that the shared reader does not keep
                 // files in it open.
                 LibTools.CloseMainIndexReaderSearcher();
-                string text4 = Settings.Default.IndexFolder + "\\" + receiverFolderName;
+                string path = Settings.Default.IndexFolder + "\\" + receiverFolderName;
                 try
                 {
-                    MainWindow2.DeleteFolderSafe(text4);
+                    MainWindow2.DeleteFolderSafe(path);
                 }
                 catch
                 {
@@ -180,10 +180,10 @@ namespace Shell
                 }
                 // Deleted on its own because the folder delete above may fail part-way and leave
                 // this lock file behind.
-                text4 = Settings.Default.IndexFolder + "\\" + receiverFolderName + "\\ElsaNex_Populate.AddXMLInfos.lock";
+                path = Settings.Default.IndexFolder + "\\" + receiverFolderName + "\\ElsaNex_Populate.AddXMLInfos.lock";
                 try
                 {
-                    File.Delete(text4);
+                    File.Delete(path);
                 }
                 catch
                 {
@@ -386,9 +386,9 @@ namespace Shell
                 if (libInfo != null)
                 {
                     LibraryEditorWindow editor = new LibraryEditorWindow(libInfo);
-                    bool? cv = editor.ShowDialog();
+                    bool? accepted = editor.ShowDialog();
                     // Only an accepted edit saves the library selection and rebuilds the index.
-                    if (cv.Value)
+                    if (accepted.Value)
                     {
                         LibTools.AvailableLibsUpdate = true;
                         this.mainWindow.SaveSelectedLibraries();
