@@ -15,8 +15,8 @@ public static class SettingsFileManager
     /// </summary>
     internal static void RestoreSettings()
     {
-        string text = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), StringDecoder.GetString(-694647126));
-        if (!File.Exists(text))
+        string backupPath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), StringDecoder.GetString(-694647126));
+        if (!File.Exists(backupPath))
         {
             return;
         }
@@ -27,9 +27,9 @@ public static class SettingsFileManager
             Configuration configuration = ConfigurationManager.OpenExeConfiguration(ConfigurationUserLevel.PerUserRoamingAndLocal);
             // This name picks both the element in the backup file and the section in the live
             // config.
-            string text2 = Allanex.Client.Properties.Settings.Default.Context[StringDecoder.GetString(-694647223)].ToString();
-            XElement el = XDocument.Load(text).Element(StringDecoder.GetString(-694647175)).Element(StringDecoder.GetString(-694647187)).Element(text2);
-            configuration.GetSectionGroup(StringDecoder.GetString(-694647187)).Sections[text2].SectionInformation.SetRawXml(el.ToString());
+            string sectionName = Allanex.Client.Properties.Settings.Default.Context[StringDecoder.GetString(-694647223)].ToString();
+            XElement el = XDocument.Load(backupPath).Element(StringDecoder.GetString(-694647175)).Element(StringDecoder.GetString(-694647187)).Element(sectionName);
+            configuration.GetSectionGroup(StringDecoder.GetString(-694647187)).Sections[sectionName].SectionInformation.SetRawXml(el.ToString());
             configuration.Save(ConfigurationSaveMode.Modified);
             // Refreshing first makes Reload read the saved section, not a cached copy.
             ConfigurationManager.RefreshSection(StringDecoder.GetString(-694647187));
@@ -45,7 +45,7 @@ public static class SettingsFileManager
 
     internal static void SaveSettings()
     {
-        string text = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), StringDecoder.GetString(-694647126));
+        string backupPath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), StringDecoder.GetString(-694647126));
         // Saving first makes the per-user config hold current values before it is copied to the
         // backup.
         Allanex.Client.Properties.Settings.Default.Save();
@@ -53,7 +53,7 @@ public static class SettingsFileManager
         {
             Configuration configuration = ConfigurationManager.OpenExeConfiguration(ConfigurationUserLevel.PerUserRoamingAndLocal);
             // Any failure writing the backup is ignored, and the saved settings stay in place.
-            configuration.SaveAs(text);
+            configuration.SaveAs(backupPath);
         }
         catch
         {
