@@ -15,12 +15,11 @@ public static class AppHelpers
 	/// </summary>
 	public static void ShowToast(string message)
 	{
-		string empty = string.Empty;
-		string text = StringDecoder.GetString(-694663416);
-		string str = StringDecoder.GetString(-694664009);
-		empty = text + message + str;
+		string toastStart = StringDecoder.GetString(-694663416);
+		string toastEnd = StringDecoder.GetString(-694664009);
+		string toastXml = toastStart + message + toastEnd;
 		XmlDocument xmlDocument = new XmlDocument();
-		xmlDocument.LoadXml(empty);
+		xmlDocument.LoadXml(toastXml);
 		ToastNotification notification = new ToastNotification(xmlDocument);
 		ToastNotificationManager.CreateToastNotifier().Show(notification);
 	}
