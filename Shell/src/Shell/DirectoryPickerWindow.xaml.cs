@@ -54,23 +54,21 @@ namespace Shell
                      rootItem in DirectoryTree._treeview.Items)
                 CollectSelected(rootItem);
 
-            foreach (var idti in selectedItems)
+            foreach (var treeItem in selectedItems)
             {
                 // The item is a folder or a drive. A failed folder cast falls through to the drive
                 // cast, and items that are neither are skipped.
                 try
                 {
-                    var di = (DirectoryInfo)idti.Item;
-                    var s  = di.FullName;
-                    SelectedPaths.Add(s);
+                    var di = (DirectoryInfo)treeItem.Item;
+                    SelectedPaths.Add(di.FullName);
                 }
                 catch
                 {
                     try
                     {
-                        var di = (DriveInfo)idti.Item;
-                        var d  = di.RootDirectory.FullName;
-                        SelectedPaths.Add(d);
+                        var di = (DriveInfo)treeItem.Item;
+                        SelectedPaths.Add(di.RootDirectory.FullName);
                     }
                     catch { }
                 }

@@ -37,18 +37,18 @@ namespace Shell
 
         public void RefreshIndexerStatus()
         {
-            int num = IndexTools.NumberOfActiveTasks;
-            if (num > 0)
+            int taskCount = IndexTools.NumberOfActiveTasks;
+            if (taskCount > 0)
             {
                 viewModel.IsRunningIndexer = true;
-                viewModel.NumRunningIndexer = StringDecoder.GetString(-694656101) + num.ToString();
-                string text = string.Empty;
+                viewModel.NumRunningIndexer = StringDecoder.GetString(-694656101) + taskCount.ToString();
+                string indexingLibraries = string.Empty;
                 foreach (KeyValuePair<string, bool> item in IndexTools.NamesOfIndexingLibs)
                 {
-                    text = text + Environment.NewLine + item.Key;
+                    indexingLibraries = indexingLibraries + Environment.NewLine + item.Key;
                 }
 
-                viewModel.NameRunningIndexer = text;
+                viewModel.NameRunningIndexer = indexingLibraries;
             }
             else
             {
@@ -62,7 +62,7 @@ namespace Shell
             args.Cancel = true;
         }
 
-        void OnStopClick(object obj, RoutedEventArgs eventArg)
+        void OnStopClick(object sender, RoutedEventArgs e)
         {
             if (IndexTools.Indexing)
             {
