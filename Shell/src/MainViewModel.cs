@@ -77,20 +77,20 @@ public sealed class MainViewModel : INotifyPropertyChanged, IDisposable
             // becomes a line break, and every "$" is removed, not only the final one. The escapes
             // added by the setter are undone, so "\*\.pdf" is shown as typed, "*.pdf". A null
             // setting gives an empty text.
-            String buff="";
+            String patterns="";
             if (Allanex.Client.Properties.Settings.Default.IncludeFileRegEx != null) {
-                buff = Allanex.Client.Properties.Settings.Default.IncludeFileRegEx.Replace(allanex_settings.REGEX_CONTROLCHARACTERS, Environment.NewLine);
-                buff = Regex.Unescape(buff.Replace(@"$", String.Empty));
+                patterns = Allanex.Client.Properties.Settings.Default.IncludeFileRegEx.Replace(allanex_settings.REGEX_CONTROLCHARACTERS, Environment.NewLine);
+                patterns = Regex.Unescape(patterns.Replace(@"$", String.Empty));
             }
-            return buff;
+            return patterns;
         }
         set 
         {
             // Each non-empty line is trimmed and passed through Regex.Escape, so wildcards and
             // dots match literally: "*.pdf" becomes "\*\.pdf". A null value throws from Split.
             // Empty or blank-only text stores just "$".
-            var buff = value.Split(new string[] { Environment.NewLine }, StringSplitOptions.RemoveEmptyEntries).Select(s => Regex.Escape(s.Trim())).ToArray();
-            var itemmasks = String.Join(allanex_settings.REGEX_FILEINDEXER_FORMAT, buff);
+            var masks = value.Split(new string[] { Environment.NewLine }, StringSplitOptions.RemoveEmptyEntries).Select(s => Regex.Escape(s.Trim())).ToArray();
+            var itemmasks = String.Join(allanex_settings.REGEX_FILEINDEXER_FORMAT, masks);
             itemmasks += @"$"; // add this save 
             // Only a changed pattern is written and announced. This updates the in-memory
             // Settings.Default; no Save call happens here.
@@ -737,22 +737,22 @@ public sealed class MainViewModel : INotifyPropertyChanged, IDisposable
     /// This is async void, so an exception from the awaited dialog or reload is not returned to the
     /// command. Text boxes are told apart only by Name; any other name does nothing.
     /// </summary>
-    async void DoTextBoxButtonAsyncCmd(object testbox) {
-        if (testbox is System.Windows.Controls.TextBox) {
+    async void DoTextBoxButtonAsyncCmd(object parameter) {
+        if (parameter is System.Windows.Controls.TextBox) {
 
-            if (((System.Windows.Controls.TextBox)testbox).Name == "_aboutTextBox") {
+            if (((System.Windows.Controls.TextBox)parameter).Name == "_aboutTextBox") {
                 await DialogManager.ShowMessageAsync((MetroWindow)Application.Current.MainWindow, "", "UPDATE!");
             }
-            else if (((System.Windows.Controls.TextBox)testbox).Name == "_devConsoleTextBox") {
+            else if (((System.Windows.Controls.TextBox)parameter).Name == "_devConsoleTextBox") {
                 // The side panel is closed before the reload when details are open.
                 if (_mainWindow.IsDetailsShown)
                     _mainWindow.HideSidePanel();
                 await _mainWindow.SearchAsync(false);
             } 
         }
-        else if (testbox is string) {
+        else if (parameter is string) {
             try {
-                string url = (testbox as string);
+                string url = (parameter as string);
                 if (url.StartsWith("textbox://")) {
                     url = url.Remove(0, 10);
                     if (url.Contains("help.txt")) {
@@ -766,11 +766,11 @@ public sealed class MainViewModel : INotifyPropertyChanged, IDisposable
     /// A TextBox is enabled unless it is one of the two named boxes. Every PasswordBox and every
     /// string is enabled; null and other objects are disabled.
     /// </summary>
-    bool CanExecuteTextBoxButtonAsyncCmd(object testbox) { 
-        return (testbox is System.Windows.Controls.TextBox && 
-            ((System.Windows.Controls.TextBox)testbox).Name != "_helpColumnTextBox" &&
-            ((System.Windows.Controls.TextBox)testbox).Name != "_syncMapTextBox") || 
-            testbox is System.Windows.Controls.PasswordBox || testbox is string; 
+    bool CanExecuteTextBoxButtonAsyncCmd(object parameter) { 
+        return (parameter is System.Windows.Controls.TextBox && 
+            ((System.Windows.Controls.TextBox)parameter).Name != "_helpColumnTextBox" &&
+            ((System.Windows.Controls.TextBox)parameter).Name != "_syncMapTextBox") || 
+            parameter is System.Windows.Controls.PasswordBox || parameter is string; 
     }
 
     public string AboutText {

@@ -35,14 +35,14 @@ using System.Xml.Serialization;
 
         public static T ParseXml<T>(this string value) where T : class
         {
-            var s = new XmlSerializer(typeof(T));
+            var serializer = new XmlSerializer(typeof(T));
             // Trim drops leading whitespace, which would make an XML declaration invalid.
-            var r = XmlReader.Create(value.Trim().ToStream(), new XmlReaderSettings
+            var reader = XmlReader.Create(value.Trim().ToStream(), new XmlReaderSettings
             {
                 ConformanceLevel = ConformanceLevel.Document
             });
             // Returns null when the deserialized root is not a T.
-            return s.Deserialize(r) as T;
+            return serializer.Deserialize(reader) as T;
         }
         public static T ParseJson<T>(this string value) where T : class
         {

@@ -11,9 +11,9 @@ namespace Shell
         /// </summary>
         public Object Convert(Object value, Type targetType, Object parameter, System.Globalization.CultureInfo culture)
         {
-            string mySign = (string)value;
+            string name = (string)value;
 
-            if (mySign == MainWindow2.ownerName)
+            if (name == MainWindow2.ownerName)
                 return false;
             else
                 return true;

@@ -42,8 +42,7 @@ namespace Shell
 
             InitializeComponent();
 
-            string tabName = PediaName;
-            ContactsGroup.Header = "Settings for: " + tabName;
+            ContactsGroup.Header = "Settings for: " + PediaName;
 
             ContactsDock.IsEnabled = false;
 
@@ -162,16 +161,16 @@ namespace Shell
             }
             else
             {
-                string deletedEMail = string.Empty;
+                string validContacts = string.Empty;
 
                 foreach (var item in Contacts)
                 {
-                    deletedEMail = deletedEMail + item.Trim() + System.Environment.NewLine;
+                    validContacts = validContacts + item.Trim() + System.Environment.NewLine;
                 }
 
                 // The text box is rewritten with only the valid addresses, so a second OK submits
                 // the cleaned list.
-                m_ViewModel.SharedContacts = deletedEMail;
+                m_ViewModel.SharedContacts = validContacts;
 
                 MessageDialogResult resultNP = await DialogManager.ShowMessageAsync(this, "Allanex Pedia Settings Error", "The following eMail addresses where wrong or not recognized \r\n\r\n" + errorContactAddress + "  \r\n\r\nand were deleted from list!", MessageDialogStyle.Affirmative);
 
