@@ -484,8 +484,8 @@ public sealed class MainViewModel : INotifyPropertyChanged, IDisposable
     public bool IsAllanexPediaUpdateProcessing { get { return isAllanexPediaUpdateProcessing; } set { if (isAllanexPediaUpdateProcessing != value) { isAllanexPediaUpdateProcessing = value; if (PropertyChanged != null) PropertyChanged(this, new PropertyChangedEventArgs("IsAllanexPediaUpdateProcessing")); } } }
 
 
-    string nnStatus = "MESH";
-    public string AllanexNetworkStatus { get { return nnStatus; } set { if (nnStatus != value) { nnStatus = value; if (PropertyChanged != null) PropertyChanged(this, new PropertyChangedEventArgs("AllanexNetworkStatus")); } } }
+    string networkStatus = "MESH";
+    public string AllanexNetworkStatus { get { return networkStatus; } set { if (networkStatus != value) { networkStatus = value; if (PropertyChanged != null) PropertyChanged(this, new PropertyChangedEventArgs("AllanexNetworkStatus")); } } }
     public string AllanexNetworkStatusToolTip
     {
         get
@@ -552,11 +552,11 @@ public sealed class MainViewModel : INotifyPropertyChanged, IDisposable
     }
 
 
-    private int tabvis;
+    private int visibleTabIndex;
     /// <summary>
     /// Switching to tab 1 shows the web window; leaving that tab does not hide it.
     /// </summary>
-    public int VisibleTabIndex { get { return tabvis; } set { if (tabvis != value) { tabvis = value; if (tabvis == 1) { IsWebWindowVisible = true; } if (PropertyChanged != null) PropertyChanged(this, new PropertyChangedEventArgs("VisibleTabIndex")); } } }// send event if property value has changed
+    public int VisibleTabIndex { get { return visibleTabIndex; } set { if (visibleTabIndex != value) { visibleTabIndex = value; if (visibleTabIndex == 1) { IsWebWindowVisible = true; } if (PropertyChanged != null) PropertyChanged(this, new PropertyChangedEventArgs("VisibleTabIndex")); } } }// send event if property value has changed
     string statusInfo;
     public string StatusInfo { get { return statusInfo; } set { if (statusInfo != value) { statusInfo = value; if (PropertyChanged != null) PropertyChanged(this, new PropertyChangedEventArgs("StatusInfo")); } } }// send event if property value has changed
     string statusInfoRight = string.Empty;

@@ -12,13 +12,13 @@ namespace Shell
         /// </summary>
         public Object Convert(Object value, Type targetType, Object parameter, System.Globalization.CultureInfo culture)
         {
-            string fName = (string)value;
-            if (string.IsNullOrEmpty(fName))
+            string name = (string)value;
+            if (string.IsNullOrEmpty(name))
             {
                 return string.Empty;
             }
 
-            char[] charArray = fName.Substring(0, Math.Min(2, fName.Length)).ToCharArray();
+            char[] charArray = name.Substring(0, Math.Min(2, name.Length)).ToCharArray();
             charArray[0] = Char.ToUpper(charArray[0]);
             return new string(charArray);
         }

@@ -12,7 +12,7 @@ namespace Shell
     public sealed class TrayIconViewModel : INotifyPropertyChanged
     {
         private Visibility showNotifyIcon;
-        private string text;
+        private string toolTipText;
 
         public event PropertyChangedEventHandler PropertyChanged;
 
@@ -46,12 +46,12 @@ namespace Shell
 
         public string ttext
         {
-            get { return text; }
+            get { return toolTipText; }
             set
             {
-                if (text != value)
+                if (toolTipText != value)
                 {
-                    text = value;
+                    toolTipText = value;
                     Application.Current.Dispatcher.BeginInvoke(new Action(() =>
                                                                           {
                                                                               OnPropertyChanged(StringDecoder.GetString(-694623858));
