@@ -20,7 +20,7 @@ namespace Shell
 	{
         #region "Felder und Eingenschaften"
 
-        private readonly ShareDialogModel model;
+        private readonly LibrarySourcesModel model;
 
         private readonly MainWindow2 mainWindow;
 
@@ -35,12 +35,12 @@ namespace Shell
         {
             InitializeComponent();
             this.mainWindow = mainWindow;
-            this.model = new ShareDialogModel();
+            this.model = new LibrarySourcesModel();
             base.DataContext = this.model;
             bool hasUnsortedLibrary = AvailableLibs.FirstOrDefault(new Func<LibInfo, bool>(this.IsUnsortedLibrary)) != null;
             // The second argument becomes Label. Label is used to build the library name, so this
             // entry maps to "Unsortierte Dateien.Library".
-            this.model.DataProvider.Add(new ShareDialogModel.ShareTarget("Computer", "Unsortierte Dateien", hasUnsortedLibrary));
+            this.model.DataProvider.Add(new LibrarySourcesModel.LibrarySource("Computer", "Unsortierte Dateien", hasUnsortedLibrary));
             using (List<string>.Enumerator enumerator = IndexTools.Providers.GetEnumerator())
             {
                 while (enumerator.MoveNext())
@@ -77,7 +77,7 @@ namespace Shell
                     {
                         caption = "Computer";
                     }
-                    this.model.DataProvider.Add(new ShareDialogModel.ShareTarget(caption, closure.ProviderName, hasLibrary));
+                    this.model.DataProvider.Add(new LibrarySourcesModel.LibrarySource(caption, closure.ProviderName, hasLibrary));
                 }
             }
         }
@@ -98,12 +98,12 @@ namespace Shell
             catch
             {
             }
-            if (!(toggle?.DataContext is ShareDialogModel.ShareTarget))
+            if (!(toggle?.DataContext is LibrarySourcesModel.LibrarySource))
             {
                 return;
             }
             ProviderLabelState labelState = new ProviderLabelState();
-            ShareDialogModel.ShareTarget target = (ShareDialogModel.ShareTarget)toggle.DataContext;
+            LibrarySourcesModel.LibrarySource target = (LibrarySourcesModel.LibrarySource)toggle.DataContext;
             string indexFolder = Settings.Default.IndexFolder;
             labelState.label = target.Label;
 
@@ -379,7 +379,7 @@ namespace Shell
             }
             // The as-cast yields null for any other sender or DataContext, and then nothing
             // happens.
-            context.item = button?.DataContext as ShareDialogModel.ShareTarget;
+            context.item = button?.DataContext as LibrarySourcesModel.LibrarySource;
             if (context.item != null)
             {
                 LibInfo libInfo = LibTools.AvailableLibs.FirstOrDefault(new Func<LibInfo, bool>(context.MatchesLibrary));
@@ -442,7 +442,7 @@ namespace Shell
 
         private sealed partial class ToggleContext
         {
-            public ShareDialogModel.ShareTarget item;
+            public LibrarySourcesModel.LibrarySource item;
 
             public LibrarySetupWindow owner;
         }

@@ -6,19 +6,19 @@ namespace Shell
     /// <summary>
     /// The sources of the library setup window, one switch each.
     /// </summary>
-    public sealed class ShareDialogModel
+    public sealed class LibrarySourcesModel
     {
-        public ObservableCollection<ShareTarget> DataProvider { get; } = new ObservableCollection<ShareTarget>();
+        public ObservableCollection<LibrarySource> DataProvider { get; } = new ObservableCollection<LibrarySource>();
 
         /// <summary>
         /// Name is the caption, Label the source name the library is built from, Connected the
         /// position of the switch.
         /// </summary>
-        public sealed class ShareTarget : INotifyPropertyChanged
+        public sealed class LibrarySource : INotifyPropertyChanged
         {
             private bool connected;
 
-            public ShareTarget(string name, string label, bool connected)
+            public LibrarySource(string name, string label, bool connected)
             {
                 Name = name;
                 Label = label;
