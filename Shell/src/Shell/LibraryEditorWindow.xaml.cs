@@ -123,7 +123,7 @@ namespace Shell
 
         private void Cancel(object sender, RoutedEventArgs e)
         {
-            this.DialogResult = new bool?(false);
+            this.DialogResult = false;
             this.Close();
         }
 
@@ -354,7 +354,7 @@ namespace Shell
             }
             // The dialog reports true even when the remote removal failed, because the local index
             // is already gone at this point.
-            this.DialogResult = new bool?(true);
+            this.DialogResult = true;
             this.Close();
         }
 
@@ -480,7 +480,7 @@ namespace Shell
             }
 
             StatusMessage = (isNewLibrary) ? Allanex.Parameters.LibEntry.LibNameAdded + Library.LibName : Allanex.Parameters.LibEntry.LibNameUpdate + Library.LibName;
-            this.DialogResult = new bool?(true);
+            this.DialogResult = true;
             this.Close();
         }
 
@@ -670,7 +670,7 @@ namespace Shell
             // Calls the static string overload, not the click handler of the same name.
             StartIndex(Library.LibName);
             // The caller gets false here, the same result as Cancel.
-            this.DialogResult = new bool?(false);
+            this.DialogResult = false;
             this.Close();
         }
 

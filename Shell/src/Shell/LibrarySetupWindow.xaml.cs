@@ -37,7 +37,7 @@ namespace Shell
             this.mainWindow = mainWindow;
             this.model = new LibrarySourcesModel();
             base.DataContext = this.model;
-            bool hasUnsortedLibrary = AvailableLibs.FirstOrDefault(new Func<LibInfo, bool>(this.IsUnsortedLibrary)) != null;
+            bool hasUnsortedLibrary = AvailableLibs.FirstOrDefault(this.IsUnsortedLibrary) != null;
             // The second argument becomes Label. Label is used to build the library name, so this
             // entry maps to "Unsortierte Dateien.Library".
             this.model.DataProvider.Add(new LibrarySourcesModel.LibrarySource("Computer", "Unsortierte Dateien", hasUnsortedLibrary));
@@ -48,7 +48,7 @@ namespace Shell
                     ProviderClosure closure = new ProviderClosure();
                     closure.owner = this;
                     closure.ProviderName = enumerator.Current;
-                    bool hasLibrary = AvailableLibs.FirstOrDefault(new Func<LibInfo, bool>(closure.MatchesLibrary)) != null;
+                    bool hasLibrary = AvailableLibs.FirstOrDefault(closure.MatchesLibrary) != null;
                     string caption;
                     // The first match wins. A provider name containing both "DropBox" and
                     // "Library" is shown as "Dropbox". A name matching none of the checks is shown
@@ -382,7 +382,7 @@ namespace Shell
             context.item = button?.DataContext as LibrarySourcesModel.LibrarySource;
             if (context.item != null)
             {
-                LibInfo libInfo = LibTools.AvailableLibs.FirstOrDefault(new Func<LibInfo, bool>(context.MatchesLibrary));
+                LibInfo libInfo = LibTools.AvailableLibs.FirstOrDefault(context.MatchesLibrary);
                 if (libInfo != null)
                 {
                     LibraryEditorWindow editor = new LibraryEditorWindow(libInfo);
