@@ -68,7 +68,7 @@ namespace Shell
             }
 
             // Delete is only offered for a collection that is already shared.
-            ShareButton.IsEnabled = m_DataModel.IsShared;
+            DeleteButton.IsEnabled = m_DataModel.IsShared;
 
             SaveButton.IsEnabled = true;
             ContactsDock.IsEnabled = true;
