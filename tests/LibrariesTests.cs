@@ -85,9 +85,9 @@ namespace Allanex.Tests
                 List<string> folders = new List<string> { libs.Folder("Lib") };
                 long elapsed = 0;
 
-                // by a document's text, as MainWindow2.9.cs passes it
+                // by a document's text, as MainWindow2.SimilarDocuments.cs passes it
                 List<LibTools.ResultItem> byText = LibTools.SearchMLT2(string.Empty, folders, 20, ref elapsed, "glacier melting", false, false, -99);
-                // by a document of the index, as MainWindow.5.xaml.cs passes a hit's path
+                // by a document of the index, as MainWindow2.FileDrop.cs passes a hit's path
                 List<LibTools.ResultItem> byPath = LibTools.SearchMLT2(source, folders, 20, ref elapsed, string.Empty, false, false, -99);
 
                 Assert.Equal(new[] { "similar.txt", "source.txt" }, byText.Select(h => h.File).OrderBy(f => f));

@@ -25,7 +25,7 @@ using static Allanex.Client.IndexTools.Enumerations;
 namespace Shell
 {
     /// <summary>
-    ///     Interaction logic for MainWindow.xaml
+    ///     Interaction logic for MainWindow2.xaml
     /// </summary>
     public sealed partial class MainWindow2 : MetroWindow
     {

@@ -15,7 +15,7 @@ using SelraNixAllanexAPI.Models;
 namespace Shell
 {
     /// <summary>
-    /// Logique d'interaction pour MainWindow.xaml
+    /// Logique d'interaction pour MainWindow2.xaml
     /// </summary>
     public sealed partial class MainWindow2 : MetroWindow
     {
