@@ -142,7 +142,7 @@ namespace Shell
                 context.lockObject = new object();
                 Parallel.ForEach(Browser.SearchResults, context.ProcessResultItem);
                 // Parallel insertion order is not fixed, so results are sorted before clustering.
-                context.Results = context.Results.OrderByDescending(PediaFilterCache.ZipEntryFilter.bsl).ToList();
+                context.Results = context.Results.OrderByDescending(StaticCallbacks.Shared.ByScore).ToList();
                 context.ProgressOffset += 40;
                 context.ProgressOffset += 30;
                 statusPrefix = StringDecoder.GetString(-694680840);

@@ -484,7 +484,7 @@ namespace Shell
                         owner.noLibsInfo.Dispatcher.Invoke(new System.Action(dispatchContext.HideNoLibsInfo));
                         owner.libraryListBox.Dispatcher.Invoke(new System.Action(owner.ClearLibraryList));
                         owner.sharedLibraryList.Dispatcher.Invoke(new System.Action(owner.ClearSharedLibraryList));
-                        pending = System.Threading.Tasks.Task.Run(new System.Action(PediaFilterCache.ZipEntryFilter.ReloadLibraryData)).GetAwaiter();
+                        pending = System.Threading.Tasks.Task.Run(new System.Action(StaticCallbacks.Shared.ReloadLibraryData)).GetAwaiter();
                         if (!pending.IsCompleted)
                         {
                             state = 0;
@@ -956,7 +956,7 @@ namespace Shell
             private System.Runtime.CompilerServices.TaskAwaiter<string> stringAwaiter;
         }
     
-        private Task axn(Allanex.Client.LibTools.ResultItem item)
+        private Task SearchSimilarToItemAsync(Allanex.Client.LibTools.ResultItem item)
         {
             IndexResultStateMachine stateMachine = new IndexResultStateMachine();
             stateMachine.Item = item;
@@ -977,7 +977,7 @@ namespace Shell
             stateMachine.builder.Start(ref stateMachine);
         }
 
-        private Task czj()
+        private Task ReloadLibrariesAsync()
         {
             DispatcherRefreshStateMachine stateMachine = new DispatcherRefreshStateMachine();
             stateMachine.owner = this;
@@ -1161,9 +1161,9 @@ namespace Shell
             }
         }
 
-        private static partial class PediaFilterCache
+        private static partial class StaticCallbacks
         {
-            internal static partial class ZipEntryFilter
+            internal static partial class Shared
             {
                 /// <summary>
                 /// Marks the library lists changed and closes the indexes, so the next search
@@ -1175,7 +1175,7 @@ namespace Shell
                     Allanex.Client.LibTools.CloseMainIndexReaderSearcher();
                 };
 
-                internal static readonly System.Func<AllanexMap.ResultItem, double> bsl = item => item.Score;
+                internal static readonly System.Func<AllanexMap.ResultItem, double> ByScore = item => item.Score;
             }
         }
     }

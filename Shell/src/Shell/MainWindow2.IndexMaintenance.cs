@@ -317,7 +317,7 @@ namespace Shell
         /// </summary>
         internal Task RebuildIndexAsync()
         {
-            return czj();
+            return ReloadLibrariesAsync();
         }
 
         /// <summary>

@@ -143,7 +143,7 @@ namespace Shell
                             }
                         }
 
-                        awaiter = Owner.czp().GetAwaiter();
+                        awaiter = Owner.SavePediasAndShutdownAsync().GetAwaiter();
                         if (!awaiter.IsCompleted)
                         {
                             this.State = 0;
@@ -338,23 +338,23 @@ namespace Shell
                     {
                         if (state != 0)
                         {
-                            Owner.app.Clear();
-                            Owner.app = Owner.ReadStopWords(Owner.GetStopWordsConfigPath());
+                            Owner.UserStopWords.Clear();
+                            Owner.UserStopWords = Owner.ReadStopWords(Owner.GetStopWordsConfigPath());
                             Owner.StopWordList.Clear();
                             Owner.StopWordList = Owner.ReadLinesSafe(Owner.GetStopWordsConfigPath());
                             // Remove drops only the first matching line and does nothing if the
                             // line is absent.
                             Owner.StopWordList.Remove(StringDecoder.GetString(-694649504));
                             Owner.StopWordList.Remove(StringDecoder.GetString(-694649574));
-                            // The last app.Count lines of the file are dropped from StopWordList.
-                            // With 12 lines left after the two removals and 3 entries in app,
-                            // indices 9 to 11 go. If app has more entries than the list,
+                            // The last UserStopWords.Count lines of the file are dropped from StopWordList.
+                            // With 12 lines left after the two removals and 3 entries in UserStopWords,
+                            // indices 9 to 11 go. If UserStopWords has more entries than the list,
                             // RemoveRange throws and the refresh task faults.
-                            int wordStart = Owner.StopWordList.Count - Owner.app.Count;
-                            Owner.StopWordList.RemoveRange(wordStart, Owner.app.Count);
-                            // Stop words are fully reloaded and dba has finished on the dispatcher
+                            int wordStart = Owner.StopWordList.Count - Owner.UserStopWords.Count;
+                            Owner.StopWordList.RemoveRange(wordStart, Owner.UserStopWords.Count);
+                            // Stop words are fully reloaded and ShowUserStopWords has finished on the dispatcher
                             // before the stop labels are read.
-                            awaiter = Application.Current.Dispatcher.InvokeAsync(new Action(Owner.dba)).GetAwaiter();
+                            awaiter = Application.Current.Dispatcher.InvokeAsync(new Action(Owner.ShowUserStopWords)).GetAwaiter();
                             if (!awaiter.IsCompleted)
                             {
                                 this.State = 0;
@@ -370,17 +370,17 @@ namespace Shell
                             this.State = -1;
                         }
                         awaiter.GetResult();
-                        Owner.apr.Clear();
-                        Owner.apr = Owner.ReadStopLabels(Owner.GetStopLabelsConfigPath());
+                        Owner.UserStopLabels.Clear();
+                        Owner.UserStopLabels = Owner.ReadStopLabels(Owner.GetStopLabelsConfigPath());
                         Owner.StopLabelList.Clear();
                         Owner.StopLabelList = Owner.ReadLinesSafe(Owner.GetStopLabelsConfigPath());
                         Owner.StopLabelList.Remove(StringDecoder.GetString(-694649504));
                         Owner.StopLabelList.Remove(StringDecoder.GetString(-694649574));
-                        // Same rule as for stop words: the last apr.Count lines are removed, and
+                        // Same rule as for stop words: the last UserStopLabels.Count lines are removed, and
                         // there must be at least that many.
-                        int labelStart = Owner.StopLabelList.Count - Owner.apr.Count;
-                        Owner.StopLabelList.RemoveRange(labelStart, Owner.apr.Count);
-                        awaiter = Application.Current.Dispatcher.InvokeAsync(new Action(Owner.dbb)).GetAwaiter();
+                        int labelStart = Owner.StopLabelList.Count - Owner.UserStopLabels.Count;
+                        Owner.StopLabelList.RemoveRange(labelStart, Owner.UserStopLabels.Count);
+                        awaiter = Application.Current.Dispatcher.InvokeAsync(new Action(Owner.ShowUserStopLabels)).GetAwaiter();
                         if (!awaiter.IsCompleted)
                         {
                             this.State = 1;
@@ -1041,7 +1041,7 @@ namespace Shell
         /// <summary>
         /// Keeps the pedias on disk and stops the indexers before the program exits.
         /// </summary>
-        private async Task czp()
+        private async Task SavePediasAndShutdownAsync()
         {
             await SyncPediaFilesAsync();
             await ShutdownAsync();
@@ -1050,17 +1050,17 @@ namespace Shell
         /// <summary>
         /// Shows the user's stop words of the ignore file in the settings.
         /// </summary>
-        private void dba()
+        private void ShowUserStopWords()
         {
-            ViewModel.StopWords = string.Join(Environment.NewLine, app);
+            ViewModel.StopWords = string.Join(Environment.NewLine, UserStopWords);
         }
 
         /// <summary>
         /// Shows the user's stop labels of the ignore file in the settings.
         /// </summary>
-        private void dbb()
+        private void ShowUserStopLabels()
         {
-            ViewModel.StopLabels = string.Join(Environment.NewLine, apr);
+            ViewModel.StopLabels = string.Join(Environment.NewLine, UserStopLabels);
         }
     }
 }

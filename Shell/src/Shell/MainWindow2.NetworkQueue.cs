@@ -325,18 +325,18 @@ namespace Shell
         }
 
         /// <summary>
-        /// The contacts a library of this account is shared with, as the backend keeps them; aoy
+        /// The contacts a library of this account is shared with, as the backend keeps them; LastShareDate
         /// gets the date of its last share, or empty when it is not shared.
         /// </summary>
-        public static async Task<string> dac(string libraryName)
+        public static async Task<string> GetSharedContactsAsync(string libraryName)
         {
             sharedlibinfoR libraryInfo = await SelraNix.GetLibraryInfoRAsync(libraryName, SelraNix.SessionInfo.email);
             if (libraryInfo == null)
             {
-                aoy = string.Empty;
+                LastShareDate = string.Empty;
                 return string.Empty;
             }
-            aoy = libraryInfo.LastModified;
+            LastShareDate = libraryInfo.LastModified;
             return libraryInfo.sharedwith;
         }
     }

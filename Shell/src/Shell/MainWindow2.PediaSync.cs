@@ -179,11 +179,11 @@ namespace Shell
 					}
 					else if (pedia.Owner != ownerName)
 					{
-						// An empty pedia that is no longer shared is collected in aow instead of
+						// An empty pedia that is no longer shared is collected in withdrawnPedias instead of
 						// being kept.
 						if (pedia.NogglepediaList.Count <= 0)
 						{
-							aow.Add(pedia);
+							withdrawnPedias.Add(pedia);
 						}
 						else
 						{
@@ -222,7 +222,7 @@ namespace Shell
 					// the empty-result case above.
 					if (pedia.NogglepediaList.Count <= 0)
 					{
-						aow.Add(pedia);
+						withdrawnPedias.Add(pedia);
 					}
 					else
 					{

@@ -590,7 +590,7 @@ namespace Shell
 						{
 							// Dispatcher.Invoke runs the prompt method on the UI thread and hands
 							// back its Task, which is then awaited like any other step.
-							awaiter = Application.Current.Dispatcher.Invoke<Task>(PediaFilterCache.ZipEntryFilter.PromptAutoStartAsync).GetAwaiter();
+							awaiter = Application.Current.Dispatcher.Invoke<Task>(StaticCallbacks.Shared.PromptAutoStartAsync).GetAwaiter();
 							if (Suspend(ref awaiter, 0))
 							{
 								return;
@@ -915,9 +915,9 @@ namespace Shell
 			});
 		}
 
-		private static partial class PediaFilterCache
+		private static partial class StaticCallbacks
 		{
-			internal static partial class ZipEntryFilter
+			internal static partial class Shared
 			{
 				/// <summary>
 				/// Asks once whether the program starts with Windows.

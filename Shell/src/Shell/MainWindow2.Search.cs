@@ -182,7 +182,7 @@ namespace Shell
 
     private async void Reload(object sender, RoutedEventArgs e)
     {
-      await this.czj();
+      await this.ReloadLibrariesAsync();
     }
 
     private static async Task<string> GetKeywordTagsAsync(string keyword, CancellationToken cancellationToken)
@@ -238,7 +238,7 @@ namespace Shell
       }
       else if (button.Name == StringDecoder.GetString(-694628623))
       {
-        await this.axn(resultItem);
+        await this.SearchSimilarToItemAsync(resultItem);
       }
     }
 

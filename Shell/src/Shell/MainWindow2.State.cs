@@ -42,7 +42,7 @@ namespace Shell
         /// <summary>
         /// The last share status of the library the share dialog shows.
         /// </summary>
-        public static string aoy = string.Empty;
+        public static string LastShareDate = string.Empty;
 
         public static bool IsClosingRequested;
 
@@ -114,13 +114,13 @@ namespace Shell
 
         public List<string> StopLabelList = new List<string>();
 
-        public List<string> app = new List<string>();
+        public List<string> UserStopWords = new List<string>();
 
-        public List<string> apr = new List<string>();
+        public List<string> UserStopLabels = new List<string>();
 
         public List<FileInfo> RecentFiles = new List<FileInfo>();
 
-        public List<AllanexPedia> aow = new List<AllanexPedia>();
+        public List<AllanexPedia> withdrawnPedias = new List<AllanexPedia>();
 
         public List<AllanexPediaListR> sharedPediaLists = new List<AllanexPediaListR>();
 

@@ -31,12 +31,12 @@ namespace Shell
 			Allanex.Client.IndexTools.BeginIndexing(libName, Allanex.Client.Properties.Settings.Default.IndexFolder, 2, libFolder, isTeamLib);
 		}
 
-		private void OnShowReportClick(object a, RoutedEventArgs e)
+		private void OnShowReportClick(object sender, RoutedEventArgs e)
 		{
 			IndexingWindow.Show();
 		}
 
-		private void OnRestartIndexingClick(object a, RoutedEventArgs e)
+		private void OnRestartIndexingClick(object sender, RoutedEventArgs e)
 		{
 			Allanex.Client.LibTools.RestartIndexingServices(2, Allanex.Client.Properties.Settings.Default.IndexFolder, true);
 		}
@@ -46,33 +46,33 @@ namespace Shell
 			// The interval is a tenth of the idle threshold, rounded up; a threshold of 25 gives
 			// 3.
 			int interval = (int)Math.Ceiling((double)Allanex.Client.Properties.Settings.Default.IdleThreshold / 10.0);
-			czm().afy(Allanex.Client.Properties.Settings.Default.IdleThreshold);
-			czm().afx(interval);
-			czm().afz(Allanex.Client.Properties.Settings.Default.EnableBackgroundIndexing);
+			GetIdleMonitor().SetThreshold(Allanex.Client.Properties.Settings.Default.IdleThreshold);
+			GetIdleMonitor().SetInterval(interval);
+			GetIdleMonitor().SetEnabled(Allanex.Client.Properties.Settings.Default.EnableBackgroundIndexing);
 		}
 
-		private static void OnIdleTimerTick(object a, EventArgs e)
+		private static void OnIdleTimerTick(object sender, EventArgs e)
 		{
 			// This only acts when nothing is indexing and the wait-for-indexers status is false.
 			// Otherwise the tick does nothing.
 			if (!Allanex.Client.IndexTools.Indexing && !Allanex.Client.IndexTools.GetStatus_WaitUntilAllIndexersEnded())
 			{
-				czm().afz(new EventHandler(MainWindow2.OnIndexingResumeTick));
-				czm().afy(true);
-				czm().afx(1);
+				GetIdleMonitor().AddInputHandler(new EventHandler(MainWindow2.OnIndexingResumeTick));
+				GetIdleMonitor().SetIdleMode(true);
+				GetIdleMonitor().SetInterval(1);
 				MainWindow2.Instance.SetStatus("Background Indexing activated.");
 				AllanexBackend.AllanexProtocol.Add("[has been activating the BACKGROUND INDEXING]");
 				Allanex.Client.LibTools.RestartIndexingServices(0, Allanex.Client.Properties.Settings.Default.IndexFolder, Allanex.Client.Properties.Settings.Default.DEBUG);
 			}
 		}
 
-		private static void OnIndexingResumeTick(object a, EventArgs e)
+		private static void OnIndexingResumeTick(object sender, EventArgs e)
 		{
-			czm().aga(new EventHandler(MainWindow2.OnIndexingResumeTick));
+			GetIdleMonitor().RemoveInputHandler(new EventHandler(MainWindow2.OnIndexingResumeTick));
 			// Same ceiling-of-a-tenth formula as in ApplyIndexingSettings, applied to the value
-			// from cyt().
-			czm().afx((int)Math.Ceiling((double)czm().cyt() / 10.0));
-			czm().afy(false);
+			// from GetThreshold().
+			GetIdleMonitor().SetInterval((int)Math.Ceiling((double)GetIdleMonitor().GetThreshold() / 10.0));
+			GetIdleMonitor().SetIdleMode(false);
 			if (Allanex.Client.IndexTools.Indexing)
 			{
 				MainWindow2.Instance.SetStatus("Indexing canceled because a search is in progress, AllanexIndexer stopped.");
@@ -80,7 +80,7 @@ namespace Shell
 			}
 		}
 
-		private void OnToggleLargePreviewClick(object a, RoutedEventArgs e)
+		private void OnToggleLargePreviewClick(object sender, RoutedEventArgs e)
 		{
 			this.ViewModel.Show_LargeSearchPreview = !this.ViewModel.Show_LargeSearchPreview;
 		}
@@ -147,7 +147,7 @@ namespace Shell
 			return result;
 		}
 
-		private void OnExportReportClick(object a, RoutedEventArgs e)
+		private void OnExportReportClick(object sender, RoutedEventArgs e)
 		{
 			try
 			{
@@ -186,7 +186,7 @@ namespace Shell
 			}
 		}
 
-		private async void OnExitClick(object a, RoutedEventArgs e)
+		private async void OnExitClick(object sender, RoutedEventArgs e)
 		{
 			// This is set before the window closes, so the close handler lets it close; it stays
 			// set only when the close was confirmed.
@@ -195,12 +195,12 @@ namespace Shell
 			MainWindow2.IsClosingRequested = this.closeAfterShutdown;
 		}
 
-		private void OnShowHelpClick(object a, RoutedEventArgs e)
+		private void OnShowHelpClick(object sender, RoutedEventArgs e)
 		{
 			AppLifecycle.OpenHandbook();
 		}
 
-		private void OnOpenFolderClick(object a, RoutedEventArgs e)
+		private void OnOpenFolderClick(object sender, RoutedEventArgs e)
 		{
 			if (LicenseCheck.IsLicensed())
 			{
@@ -211,17 +211,17 @@ namespace Shell
 			Process.Start("explorer.exe", Path.Combine(MainWindow2.DataFolder, "MoveToLocalAppData\\emojione.com"));
 		}
 
-		private void OnShowDocumentClick(object a, RoutedEventArgs e)
+		private void OnShowDocumentClick(object sender, RoutedEventArgs e)
 		{
 			this.ShowDocumentPanel();
-			this.axn(this.Document);
+			this.PrintDocument(this.Document);
 			this.DocumentViewer.VerticalScrollBarVisibility = ScrollBarVisibility.Auto;
 			this.StatusPanel.Visibility = Visibility.Visible;
 			this.RefreshButton.Visibility = Visibility.Visible;
 			this.ProgressPanel.Visibility = Visibility.Collapsed;
 		}
 
-		private void OnLinkRequestNavigate(object a, RequestNavigateEventArgs e)
+		private void OnLinkRequestNavigate(object sender, RequestNavigateEventArgs e)
 		{
 			string text = e.Uri.ToString();
 			if (text.Contains(new string(new char[]
@@ -266,7 +266,7 @@ namespace Shell
 			return uri.Scheme == Uri.UriSchemeHttp || uri.Scheme == Uri.UriSchemeHttps || uri.Scheme == Uri.UriSchemeMailto;
 		}
 
-		private void OnToggleAllanexLargePreviewClick(object a, RoutedEventArgs e)
+		private void OnToggleAllanexLargePreviewClick(object sender, RoutedEventArgs e)
 		{
 			this.ViewModel.Show_iAllanexLargeSearchPreview = !this.ViewModel.Show_iAllanexLargeSearchPreview;
 		}
@@ -295,19 +295,19 @@ namespace Shell
 			this.DocumentViewer.VerticalScrollBarVisibility = ScrollBarVisibility.Disabled;
 		}
 
-		private void OnDocumentLoadedClick(object a, RoutedEventArgs e)
+		private void OnDocumentLoadedClick(object sender, RoutedEventArgs e)
 		{
 			this.ShowDocumentPanel();
-			this.axo(this.Document);
+			this.CopyDocumentPicture(this.Document);
 			this.DocumentViewer.VerticalScrollBarVisibility = ScrollBarVisibility.Auto;
 			this.StatusPanel.Visibility = Visibility.Visible;
 			this.RefreshButton.Visibility = Visibility.Visible;
 			this.ProgressPanel.Visibility = Visibility.Collapsed;
 		}
 
-		private void OnListViewSizeChanged(object a, SizeChangedEventArgs e)
+		private void OnListViewSizeChanged(object sender, SizeChangedEventArgs e)
 		{
-			this.ResizeSecondColumn(a as ListView);
+			this.ResizeSecondColumn(sender as ListView);
 		}
 
 		/// <summary>
@@ -329,7 +329,7 @@ namespace Shell
 			(listview.View as GridView).Columns[num].Width = ((num2 <= 0.0) ? 20.0 : num2);
 		}
 
-		private void OnToggleTrailsClick(object a, RoutedEventArgs e)
+		private void OnToggleTrailsClick(object sender, RoutedEventArgs e)
 		{
 			if (this.IsDetailsShown)
 			{
@@ -338,17 +338,17 @@ namespace Shell
 			this.ViewModel.IsDocTrailsFlyoutOpen = !this.ViewModel.IsDocTrailsFlyoutOpen;
 		}
 
-		private void OnFlyoutMouseDown(object a, MouseButtonEventArgs e)
+		private void OnFlyoutMouseDown(object sender, MouseButtonEventArgs e)
 		{
 			this.ViewModel.IsDocTrailsFlyoutOpen = !this.ViewModel.IsDocTrailsFlyoutOpen;
 		}
 
-		private void OnToggleDocTrailsClick(object a, RoutedEventArgs e)
+		private void OnToggleDocTrailsClick(object sender, RoutedEventArgs e)
 		{
 			this.ViewModel.IsDocTrailsFlyoutOpen = !this.ViewModel.IsDocTrailsFlyoutOpen;
 		}
 
-		private void OnOpenWeblinkClick(object a, RoutedEventArgs e)
+		private void OnOpenWeblinkClick(object sender, RoutedEventArgs e)
 		{
 			DependencyObject dependencyObject = (DependencyObject)e.OriginalSource;
 			// Walks up from the clicked element to its ListBoxItem. The item's Content must be a
@@ -384,7 +384,7 @@ namespace Shell
 			}
 		}
 
-		private void PulseTopmost(object a, EventArgs e)
+		private void PulseTopmost(object sender, EventArgs e)
 		{
 			// Setting and then clearing Topmost brings the window to the front without keeping it
 			// above other windows.
@@ -392,13 +392,13 @@ namespace Shell
 			base.Topmost = false;
 		}
 
-		private void OnOpenSettingsClick(object a, RoutedEventArgs e)
+		private void OnOpenSettingsClick(object sender, RoutedEventArgs e)
 		{
 			this.ViewModel.IsWebWindowVisible = false;
 			this.ViewModel.IsSettingsFlyoutOpen = true;
 		}
 
-		private void OnExternalLinkNavigate(object a, RequestNavigateEventArgs e)
+		private void OnExternalLinkNavigate(object sender, RequestNavigateEventArgs e)
 		{
 			if (e.Uri == null || !MainWindow2.IsWebLink(e.Uri.ToString()))
 			{
@@ -416,18 +416,18 @@ namespace Shell
 			}
 		}
 
-		private void HideInfoLine(object a, RoutedEventArgs e)
+		private void HideInfoLine(object sender, RoutedEventArgs e)
 		{
 			this.ViewModel.IsInfoLineVisible = false;
 		}
 
-		private void OnShowAboutClick(object a, RoutedEventArgs e)
+		private void OnShowAboutClick(object sender, RoutedEventArgs e)
 		{
 			FileParseTestWindow window = new FileParseTestWindow();
 			window.Show();
 		}
 
-		private void OnFirstRunPromptClick(object a, RoutedEventArgs e)
+		private void OnFirstRunPromptClick(object sender, RoutedEventArgs e)
 		{
 			this.PromptClickCount += 1;
 			this.FeedbackFlyout.IsAutoCloseEnabled = false;
@@ -446,7 +446,7 @@ namespace Shell
 			Allanex.Client.Properties.Settings.Default.Save();
 		}
 
-		private void ResetPromptState(object a, RoutedEventArgs e)
+		private void ResetPromptState(object sender, RoutedEventArgs e)
 		{
 			// This restores the 40-second auto-close and zeroes the counters, so the next click
 			// counts as the first again.
@@ -461,7 +461,7 @@ namespace Shell
 		/// <summary>
 		/// The idle monitor of background indexing; its idle tick is OnIdleTimerTick.
 		/// </summary>
-		private static IdleMonitor czm()
+		private static IdleMonitor GetIdleMonitor()
 		{
 			if (MainWindow2.idleMonitor == null)
 			{
@@ -473,7 +473,7 @@ namespace Shell
 		/// <summary>
 		/// Checks every interval how long the user has not touched mouse or keyboard. Past the
 		/// threshold (seconds) it raises the idle tick once; in idle mode any input raises the
-		/// handlers added with afz(EventHandler).
+		/// handlers added with AddInputHandler(EventHandler).
 		/// </summary>
 		private sealed class IdleMonitor
 		{
@@ -493,37 +493,37 @@ namespace Shell
 				this.timer.Tick += this.OnTick;
 			}
 
-			public void afy(int seconds)
+			public void SetThreshold(int seconds)
 			{
 				this.threshold = seconds;
 			}
 
-			public void afy(bool idle)
+			public void SetIdleMode(bool idle)
 			{
 				this.idleMode = idle;
 			}
 
-			public void afx(int seconds)
+			public void SetInterval(int seconds)
 			{
 				this.timer.Interval = TimeSpan.FromSeconds(Math.Max(1, seconds));
 			}
 
-			public void afz(bool enabled)
+			public void SetEnabled(bool enabled)
 			{
 				this.timer.IsEnabled = enabled;
 			}
 
-			public void afz(EventHandler handler)
+			public void AddInputHandler(EventHandler handler)
 			{
 				this.inputTick += handler;
 			}
 
-			public void aga(EventHandler handler)
+			public void RemoveInputHandler(EventHandler handler)
 			{
 				this.inputTick -= handler;
 			}
 
-			public int cyt()
+			public int GetThreshold()
 			{
 				return this.threshold;
 			}
@@ -566,7 +566,7 @@ namespace Shell
 		/// <summary>
 		/// Prints the report panel.
 		/// </summary>
-		private void axn(FrameworkElement document)
+		private void PrintDocument(FrameworkElement document)
 		{
 			PrintDialog printDialog = new PrintDialog();
 			if (printDialog.ShowDialog() == true)
@@ -578,7 +578,7 @@ namespace Shell
 		/// <summary>
 		/// Copies a picture of the report panel to the clipboard.
 		/// </summary>
-		private void axo(FrameworkElement document)
+		private void CopyDocumentPicture(FrameworkElement document)
 		{
 			System.Windows.Media.Imaging.RenderTargetBitmap picture = new System.Windows.Media.Imaging.RenderTargetBitmap((int)Math.Ceiling(document.ActualWidth), (int)Math.Ceiling(document.ActualHeight), 96.0, 96.0, PixelFormats.Pbgra32);
 			picture.Render(document);

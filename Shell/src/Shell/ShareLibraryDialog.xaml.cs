@@ -78,7 +78,7 @@ namespace Shell
             }
 
             viewModel.SharingWindowStatusInfo = StringDecoder.GetString(-694656873);
-            String sharedContacts = await MainWindow2.dac(libName);
+            String sharedContacts = await MainWindow2.GetSharedContactsAsync(libName);
             if (!String.IsNullOrWhiteSpace(sharedContacts))
             {
                 sharedContacts = sharedContacts.Replace(StringDecoder.GetString(-694656862), Environment.NewLine).Replace(StringDecoder.GetString(-694656854), Environment.NewLine);
@@ -86,7 +86,7 @@ namespace Shell
                 viewModel.SharedContacts = sharedContacts;
             }
             else
-                MainWindow2.aoy = String.Empty;
+                MainWindow2.LastShareDate = String.Empty;
 
             return true;
         }
@@ -106,10 +106,10 @@ namespace Shell
             {
                 // A blank value disables Save and Stop Sharing; a value equal to the last-modified
                 // text disables OK.
-                StatusLabel.Content = MainWindow2.aoy;
+                StatusLabel.Content = MainWindow2.LastShareDate;
 
                 // Update GUI
-                if (String.IsNullOrWhiteSpace(MainWindow2.aoy))
+                if (String.IsNullOrWhiteSpace(MainWindow2.LastShareDate))
                 {
                     SaveButton.IsEnabled = false;
                     UnshareButton.IsEnabled = false;
@@ -117,7 +117,7 @@ namespace Shell
                     StatusLabel.FontStyle = FontStyles.Italic;
                 }
 
-                else if (MainWindow2.aoy == LastModifiedLabel.Content.ToString())
+                else if (MainWindow2.LastShareDate == LastModifiedLabel.Content.ToString())
                 {
                     OkButton.IsEnabled = false;
                 }
