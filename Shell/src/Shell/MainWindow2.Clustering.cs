@@ -68,11 +68,10 @@ namespace Shell
 
             if (pendingAction == StringDecoder.GetString(-694653236))
             {
-                AllanexPediaNetworkQueueItem allanexPediaNetworkQueueItem = new AllanexPediaNetworkQueueItem();
-                allanexPediaNetworkQueueItem.QueueAction = actionType.UPLOADPEDIA;
-                allanexPediaNetworkQueueItem.PediaName = ViewModel.SelectedAllanexPedia.Name;
-                allanexPediaNetworkQueueItem.PediaOwner = ViewModel.SelectedAllanexPedia.Owner;
-                AllanexPediaNetworkQueueItem item = allanexPediaNetworkQueueItem;
+                AllanexPediaNetworkQueueItem item = new AllanexPediaNetworkQueueItem();
+                item.QueueAction = actionType.UPLOADPEDIA;
+                item.PediaName = ViewModel.SelectedAllanexPedia.Name;
+                item.PediaOwner = ViewModel.SelectedAllanexPedia.Owner;
                 // The upload is queued whether or not the app is online; only the emails need a
                 // connection.
                 AllanexPediaNetworkState.Enqueue(item);
@@ -102,7 +101,7 @@ namespace Shell
             }
         }
 
-        private sealed class IndexRebuildContext
+        private sealed class MapBuildContext
         {
             public IProgress<string> ProgressReporter;
 
@@ -110,9 +109,9 @@ namespace Shell
 
             public CancellationToken CancelToken;
 
-            public MainWindow2 Browser;
+            public MainWindow2 Window;
 
-            public IndexRebuildContext()
+            public MapBuildContext()
             {
             }
 
@@ -122,7 +121,7 @@ namespace Shell
             /// </summary>
             internal async Task<bool> RebuildAllanexMapAsync()
             {
-                ResultItemContext3 context = new ResultItemContext3();
+                MapItemCollector context = new MapItemCollector();
                 context.Owner = this;
                 context.ProgressOffset = 0;
                 statusPrefix = StringDecoder.GetString(-694680207);
@@ -132,7 +131,7 @@ namespace Shell
                 context.ProgressOffset += 10;
                 ProgressReporter?.Report(context.ProgressOffset + StringDecoder.GetString(-694680292));
                 context.processedCount = 0.0;
-                context.TotalCount = Browser.SearchResults.Count();
+                context.TotalCount = Window.SearchResults.Count();
                 context.Results = new List<AllanexMap.ResultItem>();
                 statusPrefix = StringDecoder.GetString(-694680278);
                 context.Highlight = Allanex.Client.Properties.Settings.Default.AllowLeadingWildcardSearch;
@@ -140,7 +139,7 @@ namespace Shell
                 // The lock object must exist before Parallel.ForEach, since ProcessResultItem runs
                 // on several threads and shares context.Results.
                 context.lockObject = new object();
-                Parallel.ForEach(Browser.SearchResults, context.ProcessResultItem);
+                Parallel.ForEach(Window.SearchResults, context.ProcessResultItem);
                 // Parallel insertion order is not fixed, so results are sorted before clustering.
                 context.Results = context.Results.OrderByDescending(StaticCallbacks.Shared.ByScore).ToList();
                 context.ProgressOffset += 40;
@@ -151,10 +150,10 @@ namespace Shell
                     ProgressReporter.Report(context.ProgressOffset + StringDecoder.GetString(-694680292));
                     DialogController.SetMessage(statusPrefix + StringDecoder.GetString(-694653335) + context.ProgressOffset + StringDecoder.GetString(-694680945));
                 }
-                List<GroupItem> list = Clustering.BuildAllanexMap(context.Results, LastQuery, Browser.StopWordsSaved, Allanex.Client.Properties.Settings.Default.UseStrongClustering);
+                List<GroupItem> groups = Clustering.BuildAllanexMap(context.Results, LastQuery, Window.StopWordsSaved, Allanex.Client.Properties.Settings.Default.UseStrongClustering);
                 // StopWordsSaved is passed to clustering once and then reset, so later rebuilds
                 // pass false unless it is set again.
-                Browser.StopWordsSaved = false;
+                Window.StopWordsSaved = false;
                 context.ProgressOffset += 10;
                 statusPrefix = StringDecoder.GetString(-694680902);
                 if (ProgressReporter != null)
@@ -163,59 +162,59 @@ namespace Shell
                     DialogController.SetMessage(statusPrefix + StringDecoder.GetString(-694653335) + context.ProgressOffset + StringDecoder.GetString(-694680945));
                 }
                 LibraryCounts.Clear();
-                foreach (GroupItem item in list)
+                foreach (GroupItem item in groups)
                 {
                     LibraryCounts.Add(item.Name, item.DocCount);
                 }
-                // InitializeAsync2 is started and not awaited; the rebuild does not wait for it.
-                Task.Run(Browser.InitializeAsync2);
+                // ShowIndexMapAsync is started and not awaited; the rebuild does not wait for it.
+                Task.Run(Window.ShowIndexMapAsync);
                 resultItems.Clear();
-                foreach (GroupItem item2 in list)
+                foreach (GroupItem group in groups)
                 {
-                    foreach (string doc in item2.docs)
+                    foreach (string doc in group.docs)
                     {
                         ResultPathFilter filter = new ResultPathFilter();
                         filter.path = doc;
-                        int num = Browser.SearchResults.FindIndex(filter.HasPath);
+                        int resultIndex = Window.SearchResults.FindIndex(filter.HasPath);
                         // Clustered paths with no matching search result are skipped.
-                        if (num == -1)
+                        if (resultIndex == -1)
                         {
                             continue;
                         }
                         LibTools.ResultItem resultItem = new LibTools.ResultItem();
-                        resultItem.File = Browser.SearchResults[num].File;
-                        resultItem.path = Browser.SearchResults[num].path;
-                        resultItem.Author = Browser.SearchResults[num].Author;
-                        resultItem.LastModified = Browser.SearchResults[num].LastModified;
-                        resultItem.Size = Browser.SearchResults[num].Size;
-                        resultItem.Score = Browser.SearchResults[num].Score;
-                        resultItem.MetaData = Browser.SearchResults[num].MetaData;
-                        resultItem.Type = Browser.SearchResults[num].Type;
-                        resultItem.OwnerEMail = Browser.SearchResults[num].OwnerEMail;
-                        resultItem.LibraryName = Browser.SearchResults[num].LibraryName;
-                        resultItem.LuceneDocID = Browser.SearchResults[num].LuceneDocID;
-                        resultItem.FileId = Browser.SearchResults[num].FileId;
-                        resultItem.LibraryType = Browser.SearchResults[num].LibraryType;
+                        resultItem.File = Window.SearchResults[resultIndex].File;
+                        resultItem.path = Window.SearchResults[resultIndex].path;
+                        resultItem.Author = Window.SearchResults[resultIndex].Author;
+                        resultItem.LastModified = Window.SearchResults[resultIndex].LastModified;
+                        resultItem.Size = Window.SearchResults[resultIndex].Size;
+                        resultItem.Score = Window.SearchResults[resultIndex].Score;
+                        resultItem.MetaData = Window.SearchResults[resultIndex].MetaData;
+                        resultItem.Type = Window.SearchResults[resultIndex].Type;
+                        resultItem.OwnerEMail = Window.SearchResults[resultIndex].OwnerEMail;
+                        resultItem.LibraryName = Window.SearchResults[resultIndex].LibraryName;
+                        resultItem.LuceneDocID = Window.SearchResults[resultIndex].LuceneDocID;
+                        resultItem.FileId = Window.SearchResults[resultIndex].FileId;
+                        resultItem.LibraryType = Window.SearchResults[resultIndex].LibraryType;
                         // Snippet and enc are copied only for managed libraries, and enc only when
                         // longer than 3.
-                        if (Browser.ViewModel.IsActiveManagedLibraries)
+                        if (Window.ViewModel.IsActiveManagedLibraries)
                         {
-                            resultItem.snippet = Browser.SearchResults[num].snippet;
-                            if (Browser.SearchResults[num].enc.Length > 3)
+                            resultItem.snippet = Window.SearchResults[resultIndex].snippet;
+                            if (Window.SearchResults[resultIndex].enc.Length > 3)
                             {
-                                resultItem.enc = Browser.SearchResults[num].enc;
+                                resultItem.enc = Window.SearchResults[resultIndex].enc;
                             }
                         }
-                        resultItem.cluster = item2.Name;
+                        resultItem.cluster = group.Name;
                         resultItems.Add(resultItem);
                     }
                 }
                 // The result list is refreshed on LibraryView's dispatcher without waiting for it.
-                LibraryView.Dispatcher.BeginInvoke(new Action(Browser.UpdateResultItems));
+                LibraryView.Dispatcher.BeginInvoke(new Action(Window.UpdateResultItems));
                 // Cancellation is checked only here, after all work; it throws before StatusInfo
                 // is cleared and the dialog is closed.
                 CancelToken.ThrowIfCancellationRequested();
-                Browser.ViewModel.StatusInfo = string.Empty;
+                Window.ViewModel.StatusInfo = string.Empty;
                 await DialogController.CloseAsync();
                 return true;
             }
@@ -274,9 +273,9 @@ namespace Shell
             {
                 return;
             }
-            List<sharedlibinfoR> list = await Allanex.Client.SelraNix.GetOwnedLibrariesRAsync(Allanex.Client.SelraNix.SessionInfo.email);
-            list = await Allanex.Client.SelraNix.GetOwnedLibrariesRAsync(Allanex.Client.SelraNix.SessionInfo.email);
-            foreach (sharedlibinfoR library in list)
+            List<sharedlibinfoR> ownedLibraries = await Allanex.Client.SelraNix.GetOwnedLibrariesRAsync(Allanex.Client.SelraNix.SessionInfo.email);
+            ownedLibraries = await Allanex.Client.SelraNix.GetOwnedLibrariesRAsync(Allanex.Client.SelraNix.SessionInfo.email);
+            foreach (sharedlibinfoR library in ownedLibraries)
             {
                 LibraryMatchFilter filter = new LibraryMatchFilter();
                 filter.Owner = this;
@@ -322,9 +321,9 @@ namespace Shell
         /// <summary>
         /// Turns the results into the items clustering reads, on the threads of Parallel.ForEach.
         /// </summary>
-        private sealed class ResultItemContext3
+        private sealed class MapItemCollector
         {
-            public IndexRebuildContext Owner;
+            public MapBuildContext Owner;
 
             public double ProgressOffset;
 

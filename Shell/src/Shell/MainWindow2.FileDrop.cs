@@ -9,7 +9,7 @@ namespace Shell
 {
     public sealed partial class MainWindow2 : MetroWindow
     {
-        private partial struct IndexResultStateMachine : System.Runtime.CompilerServices.IAsyncStateMachine
+        private partial struct SearchSimilarToItemStateMachine : System.Runtime.CompilerServices.IAsyncStateMachine
         {
             /// <summary>
             /// Resumes at the awaiter recorded in State: 0 is waiting on decompression, 1 on the
@@ -39,12 +39,12 @@ namespace Shell
                     {
                         if (currentState != 2)
                         {
-                            importWait = Window.ImportLibraryAsync(string.Empty, string.Empty, Item.path, Item.File, string.Empty, false, 0, Item.LibraryName, Item.LuceneDocID).GetAwaiter();
+                            importWait = Window.SearchSimilarAsync(string.Empty, string.Empty, Item.path, Item.File, string.Empty, false, 0, Item.LibraryName, Item.LuceneDocID).GetAwaiter();
                             if (!importWait.IsCompleted)
                             {
                                 State = 2;
                                 awaiter = importWait;
-                                Builder.AwaitUnsafeOnCompleted<System.Runtime.CompilerServices.TaskAwaiter, IndexResultStateMachine>(ref importWait, ref this);
+                                Builder.AwaitUnsafeOnCompleted<System.Runtime.CompilerServices.TaskAwaiter, SearchSimilarToItemStateMachine>(ref importWait, ref this);
                                 return;
                             }
                         }
@@ -71,7 +71,7 @@ namespace Shell
                                 {
                                     State = 0;
                                     stringAwaiter = textWait;
-                                    Builder.AwaitUnsafeOnCompleted<System.Runtime.CompilerServices.TaskAwaiter<string>, IndexResultStateMachine>(ref textWait, ref this);
+                                    Builder.AwaitUnsafeOnCompleted<System.Runtime.CompilerServices.TaskAwaiter<string>, SearchSimilarToItemStateMachine>(ref textWait, ref this);
                                     return;
                                 }
                             }
@@ -83,18 +83,18 @@ namespace Shell
                             }
                             string documentText = textWait.GetResult();
                             // Both flags are raised before the import starts, so they are set even
-                            // when ImportLibraryAsync completes synchronously or throws.
+                            // when SearchSimilarAsync completes synchronously or throws.
                             Allanex.Client.LibTools.force_reopen_indexreader = true;
                             AppFlags.IndexUpToDate = false;
                             // The text path passes the decompressed text and -1 as the document
                             // id, and leaves path and library name empty, so this import is not
                             // tied to an existing index entry.
-                            importWait = Window.ImportLibraryAsync(string.Empty, string.Empty, string.Empty, Item.File, documentText, false, 0, string.Empty, -1).GetAwaiter();
+                            importWait = Window.SearchSimilarAsync(string.Empty, string.Empty, string.Empty, Item.File, documentText, false, 0, string.Empty, -1).GetAwaiter();
                             if (!importWait.IsCompleted)
                             {
                                 State = 1;
                                 awaiter = importWait;
-                                Builder.AwaitUnsafeOnCompleted<System.Runtime.CompilerServices.TaskAwaiter, IndexResultStateMachine>(ref importWait, ref this);
+                                Builder.AwaitUnsafeOnCompleted<System.Runtime.CompilerServices.TaskAwaiter, SearchSimilarToItemStateMachine>(ref importWait, ref this);
                                 return;
                             }
                         }
@@ -152,11 +152,11 @@ namespace Shell
 
             public MainWindow2 owner;
 
-            private FileParseContext2 fileContext;
+            private DroppedFileParser fileContext;
 
             private string filePath;
 
-            private FileParseContext streamContext;
+            private DroppedAttachmentParser streamContext;
 
             private System.Runtime.CompilerServices.TaskAwaiter taskAwaiter;
 
@@ -223,7 +223,7 @@ namespace Shell
                 {
                     if (currentState != 0)
                     {
-                        fileContext = new FileParseContext2();
+                        fileContext = new DroppedFileParser();
 
                         string[] files = (string[])dragArgs.Data.GetData(System.Windows.DataFormats.FileDrop);
                         // Only the first entry of a multi-file drop is handled. A null list or a
@@ -275,7 +275,7 @@ namespace Shell
                     // Every drop overwrites the same fixed path. The original file name is passed
                     // separately as the display name.
                     System.IO.File.WriteAllText(StringDecoder.GetString(-694668321), fileContext.ParsedText);
-                    pending = owner.ImportLibraryAsync(StringDecoder.GetString(-694668321), System.IO.Path.GetFileName(filePath), string.Empty, string.Empty, string.Empty, false, 0, string.Empty, -1).GetAwaiter();
+                    pending = owner.SearchSimilarAsync(StringDecoder.GetString(-694668321), System.IO.Path.GetFileName(filePath), string.Empty, string.Empty, string.Empty, false, 0, string.Empty, -1).GetAwaiter();
                     if (!pending.IsCompleted)
                         return Suspend(1, pending);
                 }
@@ -306,13 +306,13 @@ namespace Shell
                         byte[] header = new byte[512];
                         dropStream.Read(header, 0, 512);
 
-                        var result = new System.Text.StringBuilder();
+                        var nameBuilder = new System.Text.StringBuilder();
                         // Each byte becomes the char with the same code (0–255), so each byte maps
                         // to exactly one character and no multi-byte decoding is applied.
                         for (int i = 76; i < header.Length && header[i] != 0; i++)
                         {
                             //decode char byte.
-                            result.Append(System.Convert.ToChar(header[i]));
+                            nameBuilder.Append(System.Convert.ToChar(header[i]));
                         }
 
                         dropStream.Close();
@@ -320,18 +320,18 @@ namespace Shell
                         string tempFolder = System.IO.Path.GetFullPath(System.IO.Path.GetTempPath());
                         // GetFileName drops any directory part of the header name. An empty result
                         // stops the drop before anything is written.
-                        string droppedName = System.IO.Path.GetFileName(result.ToString());
+                        string droppedName = System.IO.Path.GetFileName(nameBuilder.ToString());
                         if (string.IsNullOrEmpty(droppedName))
                         {
                             owner.ViewModel.StatusInfo = StringDecoder.GetString(-694668429);
                             return false;
                         }
-                        string tmpfile = System.IO.Path.GetFullPath(System.IO.Path.Combine(tempFolder, droppedName));
+                        string tempFile = System.IO.Path.GetFullPath(System.IO.Path.Combine(tempFolder, droppedName));
                         // After normalising, the target's directory must equal the temp folder,
                         // ignoring case and a trailing separator. A name that resolves anywhere
                         // else is refused. For example, temp "C:\Temp\" plus "a.png" gives
                         // "C:\Temp\a.png", whose directory "C:\Temp" matches.
-                        if (!string.Equals(System.IO.Path.GetDirectoryName(tmpfile).TrimEnd(System.IO.Path.DirectorySeparatorChar), tempFolder.TrimEnd(System.IO.Path.DirectorySeparatorChar), StringComparison.OrdinalIgnoreCase))
+                        if (!string.Equals(System.IO.Path.GetDirectoryName(tempFile).TrimEnd(System.IO.Path.DirectorySeparatorChar), tempFolder.TrimEnd(System.IO.Path.DirectorySeparatorChar), StringComparison.OrdinalIgnoreCase))
                         {
                             owner.ViewModel.StatusInfo = StringDecoder.GetString(-694668429);
                             return false;
@@ -341,16 +341,16 @@ namespace Shell
                         // or the cast throws. It is copied in full from position 0, whatever
                         // position the stream had before.
                         System.IO.MemoryStream memoryStream = (System.IO.MemoryStream)dragArgs.Data.GetData(StringDecoder.GetString(-694668452), true);
-                        byte[] array = new byte[memoryStream.Length];
+                        byte[] fileBytes = new byte[memoryStream.Length];
                         memoryStream.Position = 0;
 
-                        memoryStream.Read(array, 0, (int)memoryStream.Length);
+                        memoryStream.Read(fileBytes, 0, (int)memoryStream.Length);
                         // FileMode.Create replaces any existing temp file with the same name.
-                        System.IO.FileStream fileStream = new System.IO.FileStream(tmpfile, System.IO.FileMode.Create);
-                        fileStream.Write(array, 0, array.Length);
+                        System.IO.FileStream fileStream = new System.IO.FileStream(tempFile, System.IO.FileMode.Create);
+                        fileStream.Write(fileBytes, 0, fileBytes.Length);
                         fileStream.Close();
 
-                        request.tempFile = new System.IO.FileInfo(tmpfile);
+                        request.tempFile = new System.IO.FileInfo(tempFile);
 
                         // If the file did not appear after writing, the drop stops before parsing,
                         // with the same message used for a bad name.
@@ -360,7 +360,7 @@ namespace Shell
                             return false;
                         }
 
-                        streamContext = new FileParseContext();
+                        streamContext = new DroppedAttachmentParser();
                         streamContext.request = request;
                         owner.BringToFront();
                         owner.busyind.IsActive = true;
@@ -390,7 +390,7 @@ namespace Shell
 
                     System.IO.File.WriteAllText(StringDecoder.GetString(-694668321), streamContext.parsedText);
                     // The temp file's own name, not the full path, is passed as the display name.
-                    pending = owner.ImportLibraryAsync(StringDecoder.GetString(-694668321), System.IO.Path.GetFileName(streamContext.request.tempFile.FullName), string.Empty, string.Empty, string.Empty, false, 0, string.Empty, -1).GetAwaiter();
+                    pending = owner.SearchSimilarAsync(StringDecoder.GetString(-694668321), System.IO.Path.GetFileName(streamContext.request.tempFile.FullName), string.Empty, string.Empty, string.Empty, false, 0, string.Empty, -1).GetAwaiter();
                     if (!pending.IsCompleted)
                         return Suspend(3, pending);
                 }
@@ -453,7 +453,7 @@ namespace Shell
         }
 
         [System.Runtime.InteropServices.StructLayout(System.Runtime.InteropServices.LayoutKind.Auto)]
-        private struct DispatcherRefreshStateMachine : System.Runtime.CompilerServices.IAsyncStateMachine
+        private struct ReloadLibrariesStateMachine : System.Runtime.CompilerServices.IAsyncStateMachine
         {
             public int state;
             public System.Runtime.CompilerServices.AsyncTaskMethodBuilder builder;
@@ -489,7 +489,7 @@ namespace Shell
                         {
                             state = 0;
                             taskAwaiter = pending;
-                            builder.AwaitUnsafeOnCompleted<System.Runtime.CompilerServices.TaskAwaiter, DispatcherRefreshStateMachine>(ref pending, ref this);
+                            builder.AwaitUnsafeOnCompleted<System.Runtime.CompilerServices.TaskAwaiter, ReloadLibrariesStateMachine>(ref pending, ref this);
                             return;
                         }
                     }
@@ -576,11 +576,11 @@ namespace Shell
         }
 
         [System.Runtime.InteropServices.StructLayout(System.Runtime.InteropServices.LayoutKind.Auto)]
-        private struct EnsureConnectionStateMachine : System.Runtime.CompilerServices.IAsyncStateMachine
+        private struct FileExistsStateMachine : System.Runtime.CompilerServices.IAsyncStateMachine
         {
             public int state;
             public System.Runtime.CompilerServices.AsyncTaskMethodBuilder<bool> builder;
-            public string connectionString;
+            public string path;
 
             private FileExistsChecker connectContext;
             public int timeoutMs;
@@ -619,7 +619,7 @@ namespace Shell
                     if (currentState != 0)
                     {
                         connectContext = new FileExistsChecker();
-                        connectContext.filePath = connectionString;
+                        connectContext.filePath = path;
                         // The provider name defaults to a fixed value. It is replaced by the first
                         // capture group of a pattern applied to the connection string, but only
                         // when that group is non-empty.
@@ -705,7 +705,7 @@ namespace Shell
             {
                 state = nextState;
                 boolAwaiter = pending;
-                builder.AwaitUnsafeOnCompleted<System.Runtime.CompilerServices.TaskAwaiter<bool>, EnsureConnectionStateMachine>(ref pending, ref this);
+                builder.AwaitUnsafeOnCompleted<System.Runtime.CompilerServices.TaskAwaiter<bool>, FileExistsStateMachine>(ref pending, ref this);
                 return true;
             }
 
@@ -725,7 +725,7 @@ namespace Shell
         }
 
         [System.Runtime.InteropServices.StructLayout(System.Runtime.InteropServices.LayoutKind.Auto)]
-        private struct DeletePediaStateMachine : System.Runtime.CompilerServices.IAsyncStateMachine
+        private struct UnsharePediaStateMachine : System.Runtime.CompilerServices.IAsyncStateMachine
         {
             public int state;
             public System.Runtime.CompilerServices.AsyncTaskMethodBuilder builder;
@@ -749,12 +749,12 @@ namespace Shell
                     }
                     else if (pedia.IsShared && pedia.Owner == MainWindow2.ownerName)
                     {
-                        Allanex.Client.AllanexPediaNetworkQueueItem pi = new Allanex.Client.AllanexPediaNetworkQueueItem();
-                        pi.QueueAction = Allanex.Client.actionType.DELETEPEDIA;
-                        pi.PediaName = pedia.Name;
-                        pi.PediaOwner = pedia.Owner;
+                        Allanex.Client.AllanexPediaNetworkQueueItem queueItem = new Allanex.Client.AllanexPediaNetworkQueueItem();
+                        queueItem.QueueAction = Allanex.Client.actionType.DELETEPEDIA;
+                        queueItem.PediaName = pedia.Name;
+                        queueItem.PediaOwner = pedia.Owner;
                         // The delete request is queued before the local state changes.
-                        MainWindow2.AllanexPediaNetworkState.Enqueue(pi);
+                        MainWindow2.AllanexPediaNetworkState.Enqueue(queueItem);
                         lock (owner.ViewModel.NogglepediaLock)
                         {
                             pedia.IsShared = false;
@@ -762,20 +762,20 @@ namespace Shell
                         }
                         // Items added by others are gathered first and removed in a separate pass,
                         // because removing from the list while enumerating it would throw.
-                        List<Allanex.Client.LibTools.ResultItem> all_foreign = new List<Allanex.Client.LibTools.ResultItem>();
-                        foreach (Allanex.Client.LibTools.ResultItem tmpri in pedia.NogglepediaList)
+                        List<Allanex.Client.LibTools.ResultItem> foreignItems = new List<Allanex.Client.LibTools.ResultItem>();
+                        foreach (Allanex.Client.LibTools.ResultItem item in pedia.NogglepediaList)
                         {
-                            if (tmpri.addedBy != MainWindow2.ownerName)
+                            if (item.addedBy != MainWindow2.ownerName)
                             {
-                                all_foreign.Add(tmpri);
+                                foreignItems.Add(item);
                             }
                         }
                         // Both edits to the pedia are made under the view model's NogglepediaLock.
                         lock (owner.ViewModel.NogglepediaLock)
                         {
-                            foreach (Allanex.Client.LibTools.ResultItem ri in all_foreign)
+                            foreach (Allanex.Client.LibTools.ResultItem foreignItem in foreignItems)
                             {
-                                pedia.NogglepediaList.Remove(ri);
+                                pedia.NogglepediaList.Remove(foreignItem);
                             }
                         }
                         // Offline, the withdrawal stays local and no prompt is shown. The prompt's
@@ -787,7 +787,7 @@ namespace Shell
                             {
                                 state = 0;
                                 boolAwaiter = pending;
-                                builder.AwaitUnsafeOnCompleted<System.Runtime.CompilerServices.TaskAwaiter<bool>, DeletePediaStateMachine>(ref pending, ref this);
+                                builder.AwaitUnsafeOnCompleted<System.Runtime.CompilerServices.TaskAwaiter<bool>, UnsharePediaStateMachine>(ref pending, ref this);
                                 return;
                             }
                             pending.GetResult();
@@ -811,7 +811,7 @@ namespace Shell
         }
 
         [System.Runtime.InteropServices.StructLayout(System.Runtime.InteropServices.LayoutKind.Auto)]
-        private struct ReloadDocumentStateMachine : System.Runtime.CompilerServices.IAsyncStateMachine
+        private struct ClearIndexStateMachine : System.Runtime.CompilerServices.IAsyncStateMachine
         {
             public int state;
             public System.Runtime.CompilerServices.AsyncVoidMethodBuilder builder;
@@ -834,7 +834,7 @@ namespace Shell
                         {
                             state = 0;
                             taskAwaiter = pending;
-                            builder.AwaitUnsafeOnCompleted<System.Runtime.CompilerServices.TaskAwaiter, ReloadDocumentStateMachine>(ref pending, ref this);
+                            builder.AwaitUnsafeOnCompleted<System.Runtime.CompilerServices.TaskAwaiter, ClearIndexStateMachine>(ref pending, ref this);
                             return;
                         }
                     }
@@ -940,25 +940,25 @@ namespace Shell
         }
 
         [System.Runtime.InteropServices.StructLayout(System.Runtime.InteropServices.LayoutKind.Auto)]
-        private partial struct PediaCopyStateMachine : System.Runtime.CompilerServices.IAsyncStateMachine
+        private partial struct ResultSelectionStateMachine : System.Runtime.CompilerServices.IAsyncStateMachine
         {
             public int State;
             public System.Runtime.CompilerServices.AsyncVoidMethodBuilder Builder;
 
             public MainWindow2 Owner;
 
-            private BackgroundTaskContext context;
+            private PreviewLoader context;
 
             private string targetName;
 
-            private BackgroundTaskContext activeContext;
+            private PreviewLoader activeContext;
 
             private System.Runtime.CompilerServices.TaskAwaiter<string> stringAwaiter;
         }
     
         private Task SearchSimilarToItemAsync(Allanex.Client.LibTools.ResultItem item)
         {
-            IndexResultStateMachine stateMachine = new IndexResultStateMachine();
+            SearchSimilarToItemStateMachine stateMachine = new SearchSimilarToItemStateMachine();
             stateMachine.Item = item;
             stateMachine.Window = this;
             stateMachine.Builder = System.Runtime.CompilerServices.AsyncTaskMethodBuilder.Create();
@@ -979,7 +979,7 @@ namespace Shell
 
         private Task ReloadLibrariesAsync()
         {
-            DispatcherRefreshStateMachine stateMachine = new DispatcherRefreshStateMachine();
+            ReloadLibrariesStateMachine stateMachine = new ReloadLibrariesStateMachine();
             stateMachine.owner = this;
             stateMachine.builder = System.Runtime.CompilerServices.AsyncTaskMethodBuilder.Create();
             stateMachine.state = -1;
@@ -997,8 +997,8 @@ namespace Shell
 
         private Task<bool> FileExistsAsync(string path, int timeoutMs)
         {
-            EnsureConnectionStateMachine stateMachine = new EnsureConnectionStateMachine();
-            stateMachine.connectionString = path;
+            FileExistsStateMachine stateMachine = new FileExistsStateMachine();
+            stateMachine.path = path;
             stateMachine.timeoutMs = timeoutMs;
             stateMachine.builder = System.Runtime.CompilerServices.AsyncTaskMethodBuilder<bool>.Create();
             stateMachine.state = -1;
@@ -1008,7 +1008,7 @@ namespace Shell
 
         private Task UnsharePediaAsync(Allanex.Client.AllanexPedia pedia)
         {
-            DeletePediaStateMachine stateMachine = new DeletePediaStateMachine();
+            UnsharePediaStateMachine stateMachine = new UnsharePediaStateMachine();
             stateMachine.pedia = pedia;
             stateMachine.owner = this;
             stateMachine.builder = System.Runtime.CompilerServices.AsyncTaskMethodBuilder.Create();
@@ -1019,7 +1019,7 @@ namespace Shell
 
         private void OnClearIndexClick(object sender, System.Windows.RoutedEventArgs e)
         {
-            ReloadDocumentStateMachine stateMachine = new ReloadDocumentStateMachine();
+            ClearIndexStateMachine stateMachine = new ClearIndexStateMachine();
             stateMachine.owner = this;
             stateMachine.builder = System.Runtime.CompilerServices.AsyncVoidMethodBuilder.Create();
             stateMachine.state = -1;
@@ -1073,7 +1073,7 @@ namespace Shell
         /// <summary>
         /// Parses a dropped file on a pool thread.
         /// </summary>
-        private sealed class FileParseContext2
+        private sealed class DroppedFileParser
         {
             public System.IO.FileInfo SourceFile;
 
@@ -1093,7 +1093,7 @@ namespace Shell
         /// <summary>
         /// Parses a dropped mail or browser attachment, written to a temp file, on a pool thread.
         /// </summary>
-        private sealed class FileParseContext
+        private sealed class DroppedAttachmentParser
         {
             public ParseRequest request;
 

@@ -63,7 +63,7 @@ namespace Shell
 			// from the central hit count.
 			if (LibTools.LoadedDocsIncludingDoubles != LibTools.CentralresulthitsCount())
 			{
-				await LoadSettingsAsync();
+				await LoadRemainingResultsAsync();
 			}
 			// DeferRefresh batches the filter changes below into one view refresh when this block
 			// ends, including on the early return.
@@ -92,32 +92,32 @@ namespace Shell
 					{
 						return;
 					}
-					string text = label.Content.ToString();
-					if (text == StringDecoder.GetString(-694631079))
+					string caption = label.Content.ToString();
+					if (caption == StringDecoder.GetString(-694631079))
 					{
 						ActiveTypePattern = TypePattern2;
 					}
-					else if (text == StringDecoder.GetString(-694631092))
+					else if (caption == StringDecoder.GetString(-694631092))
 					{
 						ActiveTypePattern = TypePattern3;
 					}
-					else if (text == StringDecoder.GetString(-694631045))
+					else if (caption == StringDecoder.GetString(-694631045))
 					{
 						ActiveTypePattern = TypePattern1;
 					}
-					else if (text == StringDecoder.GetString(-694663796))
+					else if (caption == StringDecoder.GetString(-694663796))
 					{
 						ActiveTypePattern = TypePattern4;
 					}
-					else if (text == StringDecoder.GetString(-694631065))
+					else if (caption == StringDecoder.GetString(-694631065))
 					{
 						ActiveTypePattern = TypePattern5;
 					}
-					else if (text == StringDecoder.GetString(-694631147))
+					else if (caption == StringDecoder.GetString(-694631147))
 					{
 						ActiveTypePattern = TypePattern6;
 					}
-					else if (text == StringDecoder.GetString(-694631161))
+					else if (caption == StringDecoder.GetString(-694631161))
 					{
 						ActiveTypePattern = TypePattern7;
 					}
@@ -220,21 +220,21 @@ namespace Shell
 			{
 				KeywordUpdateClosure keywords = new KeywordUpdateClosure();
 				keywords.Context = context;
-				keywords.Key = string.Empty;
+				keywords.DocumentText = string.Empty;
 				// More than 5 bytes counts as cached compressed text. Otherwise the text is
 				// fetched by LuceneDocID and cached on both item references.
 				if (CurrentResultItem.enc != null && CurrentResultItem.enc.Length > 5)
 				{
-					keywords.Key = await Allanex.Indexing.Index.Provider.DecompressAsync(CurrentResultItem.enc);
+					keywords.DocumentText = await Allanex.Indexing.Index.Provider.DecompressAsync(CurrentResultItem.enc);
 				}
 				else
 				{
 					try
 					{
-						byte[] array = IndexTools.GetEncTextDoc(keywords.Context.Item.LuceneDocID);
-						keywords.Context.Item.enc = array;
-						CurrentResultItem.enc = array;
-						keywords.Key = await Allanex.Indexing.Index.Provider.DecompressAsync(array);
+						byte[] encodedText = IndexTools.GetEncTextDoc(keywords.Context.Item.LuceneDocID);
+						keywords.Context.Item.enc = encodedText;
+						CurrentResultItem.enc = encodedText;
+						keywords.DocumentText = await Allanex.Indexing.Index.Provider.DecompressAsync(encodedText);
 					}
 					catch
 					{
@@ -242,7 +242,7 @@ namespace Shell
 				}
 				// Keeps at most 250 characters: a 1000-character text gives its first 250 plus the
 				// suffix. A failed fetch leaves only the suffix.
-				ViewModel.iAllanexTextExtract = keywords.Key.Substring(0, Math.Min(keywords.Key.Length, 250)) + StringDecoder.GetString(-694680742);
+				ViewModel.iAllanexTextExtract = keywords.DocumentText.Substring(0, Math.Min(keywords.DocumentText.Length, 250)) + StringDecoder.GetString(-694680742);
 				if (await IsLibAvailableAsync(2, true))
 				{
 					// Not awaited. Keyword work continues after this method returns.

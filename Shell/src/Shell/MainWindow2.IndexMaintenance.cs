@@ -57,12 +57,12 @@ namespace Shell
                 ColorScheme = MetroDialogColorScheme.Accented
             };
 
-            string x = await DialogManager.ShowInputAsync(this, @"Send E-Mail...", @"Please enter the Allanex account e-mail addresses. The copy be sent to all Allanex accounts you enter. Each account should be separated by a comma.", settings);
+            string addresses = await DialogManager.ShowInputAsync(this, @"Send E-Mail...", @"Please enter the Allanex account e-mail addresses. The copy be sent to all Allanex accounts you enter. Each account should be separated by a comma.", settings);
             // The input dialog returns null when the user cancels, and then nothing is sent.
-            if (x != null)
+            if (addresses != null)
             {
                 string errors = string.Empty;
-                List<string> eMails = EMailAPI.ValidateEMails(x, ref errors);
+                List<string> eMails = EMailAPI.ValidateEMails(addresses, ref errors);
 
                 // Fresh settings are used for the follow-up dialogs, with the same buttons and
                 // colour scheme.
@@ -123,8 +123,8 @@ namespace Shell
 
                     // The zipped library is attached and sent to every address that passed
                     // validation.
-                    var objRetB = await EMailAPI.SendEMail(eMails, subject, mailbody, zipFile, string.Empty, @"support@app.example");
-                    if (objRetB == false)
+                    var sent = await EMailAPI.SendEMail(eMails, subject, mailbody, zipFile, string.Empty, @"support@app.example");
+                    if (sent == false)
                     {
                         // A false result is reported as a timeout and left on screen for three
                         // seconds before the dialog closes.
@@ -234,7 +234,7 @@ namespace Shell
                     NegativeButtonText = @"don't index",
                     ColorScheme = MetroDialogColorScheme.Accented
                 };
-                MessageDialogResult x = await DialogManager.ShowMessageAsync(this, @"The file associated with this library item was not found on your computer...",
+                MessageDialogResult answer = await DialogManager.ShowMessageAsync(this, @"The file associated with this library item was not found on your computer...",
                         @"You can request a download of the file '" + ri.File + @"' from the owner of this item, or you can 'Don't Index' the metadata associated with this item. (Metadata are the strings of text in this item.)" + Environment.NewLine + Environment.NewLine + "If you request a download from " + ri.OwnerEMail + ", Allanex will index it automatically when you launch it the next time.",
                     MessageDialogStyle.AffirmativeAndNegativeAndSingleAuxiliary, settings);
 
@@ -242,11 +242,11 @@ namespace Shell
 
                 // Only "request" imports. "don't index" excludes the item, and "cancel" (the
                 // auxiliary button) leaves everything unchanged.
-                if (x == MessageDialogResult.Affirmative)
+                if (answer == MessageDialogResult.Affirmative)
                 {
                     // The item's metadata is decompressed and then imported under its File name.
-                    string dirEncMd = await Allanex.Indexing.Index.Provider.DecompressAsync(ri.enc);
-                    await ImportLibraryAsync(string.Empty, string.Empty, string.Empty, ri.File, dirEncMd, true, 20, string.Empty, -1);
+                    string documentText = await Allanex.Indexing.Index.Provider.DecompressAsync(ri.enc);
+                    await SearchSimilarAsync(string.Empty, string.Empty, string.Empty, ri.File, documentText, true, 20, string.Empty, -1);
 
                     // Items are matched on File and Size, and the first match is selected. If
                     // nothing matches, the current selection stays as it is.
@@ -265,7 +265,7 @@ namespace Shell
 
                 #region D O N T   I N D E X
 
-                else if (x == MessageDialogResult.Negative)
+                else if (answer == MessageDialogResult.Negative)
                 {
                     ExcludeResultItemFromIndex(ri);
                 }

@@ -79,7 +79,7 @@ namespace Shell
         /// <summary>
         /// Runs when the side-panel button has slid into place: the search box takes the focus.
         /// </summary>
-        private void ParseAngle(object animationClock)
+        private void FocusSearchBox(object animationClock)
         {
             SearchBox.Focus();
         }
@@ -196,7 +196,7 @@ namespace Shell
 
                 BeginTime = TimeSpan.FromSeconds(speed)
             };
-            animateButton.Completed += (s, _) => ParseAngle(s);
+            animateButton.Completed += (s, _) => FocusSearchBox(s);
 
             #endregion
 
@@ -298,9 +298,9 @@ namespace Shell
         /// <summary>
         /// Parses the ignore config files for the list of stop words to filter out of the indexer.
         /// </summary>
-        private List<string> ReadIndexedFileNames()
+        private List<string> ReadAllStopWords()
         {
-            List<string> o = new List<string>();
+            List<string> stopWords = new List<string>();
             var wordStreams = new List<string>();
             var smallCollection = new List<string>();
             //if terms are saved in config file, parse them out into the Stop Words List
@@ -316,7 +316,7 @@ namespace Shell
             smallCollection.RemoveRange(tempCount, wordStreams.Count);
 
             // grab the file gizmos and gadgets for a total stop word word_list
-            o.AddRange(smallCollection);
+            stopWords.AddRange(smallCollection);
 
             // A missing defaultConfigs folder makes GetFiles throw to the caller. Only the reads
             // of single files are guarded.
@@ -329,10 +329,10 @@ namespace Shell
                     continue;
                 }
 
-                o.AddRange(ReadLinesSafe(filename));
+                stopWords.AddRange(ReadLinesSafe(filename));
             }
 
-            return o;
+            return stopWords;
         }
 
         private List<string> ReadLinesSafe(string fileToParse)
@@ -391,27 +391,27 @@ namespace Shell
             return smallCollection;
         }
 
-        private List<string> ReadStopLabels(string fnom)
+        private List<string> ReadStopLabels(string configPath)
         {
-            var O = new List<string>();
+            var labels = new List<string>();
             try
             {
-                var odtF = false;
-                foreach (var wordStream in File.ReadAllLines(fnom))
+                var inPluginSection = false;
+                foreach (var wordStream in File.ReadAllLines(configPath))
                 {
                     string head;
                     if (wordStream.Length > 0 && wordStream.Contains("PLUGINSTAG"))
                     {
-                        if (odtF)
+                        if (inPluginSection)
                         {
-                            return O;
+                            return labels;
                         }
 
-                        odtF = true;
+                        inPluginSection = true;
                     }
                     else
                     {
-                        if (odtF)
+                        if (inPluginSection)
                         {
                             // This takes the text between the first "[IGNORE]" and the last
                             // "[/IGNORE]". For example, "[IGNORE]foo[/IGNORE]" gives start 8,
@@ -421,7 +421,7 @@ namespace Shell
                             var final = wordStream.LastIndexOf("[/IGNORE]");
                             head = wordStream.Substring(start, final - start);
 
-                            O.Add(head);
+                            labels.Add(head);
                         }
                     }
                 }
@@ -430,7 +430,7 @@ namespace Shell
             {
             }
 
-            return O;
+            return labels;
         }
 
         private void SaveStopWords(object sender, RoutedEventArgs e)

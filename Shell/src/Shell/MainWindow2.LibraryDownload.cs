@@ -21,7 +21,7 @@ namespace Shell
 {
     public sealed partial class MainWindow2 : MetroWindow
     {
-        private partial struct LoadSettingsStateMachine : IAsyncStateMachine
+        private partial struct LoadRemainingResultsStateMachine : IAsyncStateMachine
         {
             public int State;
 
@@ -29,7 +29,7 @@ namespace Shell
 
             public MainWindow2 Owner;
 
-            private LibraryViewState Job;
+            private RemainingResults Job;
 
             private TaskAwaiter Awaiter;
 
@@ -48,7 +48,7 @@ namespace Shell
                     {
                         // The background fill brings the hits not loaded yet; they are added to
                         // the results already shown.
-                        Job = new LibraryViewState();
+                        Job = new RemainingResults();
                         Job.TotalCount = 0L;
                         Job.Results = new List<LibTools.ResultItem>();
                         // FillResults runs on a thread-pool thread. Results are added to the
@@ -134,7 +134,7 @@ namespace Shell
                     if (state != 0)
                     {
                         AppLifecycle.WriteProtocolToDisk();
-                        LoadLibsAsync();
+                        SaveIndexInBackgroundAsync();
                         if (AllanexProtocol.hasErrors && Settings.Default.DEBUG)
                         {
                             if (!LicenseCheck.IsLicensed())
@@ -318,7 +318,7 @@ namespace Shell
         }
 
         [StructLayout(LayoutKind.Auto)]
-        private struct ListRefresher : IAsyncStateMachine
+        private struct ReloadStopListsStateMachine : IAsyncStateMachine
         {
             public int State;
 
@@ -416,7 +416,7 @@ namespace Shell
         }
 
         [StructLayout(LayoutKind.Auto)]
-        private struct PendingFlusher : IAsyncStateMachine
+        private struct SaveIndexStateMachine : IAsyncStateMachine
         {
             public int State;
 
@@ -471,7 +471,7 @@ namespace Shell
         }
 
         [StructLayout(LayoutKind.Auto)]
-        private struct ApplyFilterStateMachine : IAsyncStateMachine
+        private struct LeaveSharedPediaStateMachine : IAsyncStateMachine
         {
             public int State;
 
@@ -615,19 +615,19 @@ namespace Shell
 
         /// <summary>
         /// Holds the values shared between a library download and its import. ImportArchiveAsync
-        /// reads ArchivePath, PediaName and UserName, and reports progress through OwnerWindow.
+        /// reads ArchivePath, LibraryName and RequestedName, and reports progress through OwnerWindow.
         /// </summary>
         private sealed class LibDownloadContext
         {
             public string TargetLibName;
 
-            public string UserName;
+            public string RequestedName;
 
             public string ContactName;
 
             public string ArchivePath;
 
-            public string PediaName;
+            public string LibraryName;
 
             public bool IsImportRunning;
 
@@ -640,9 +640,9 @@ namespace Shell
 
             internal bool MatchesSharedLib(sharedlibinfoR info)
             {
-                // A shared library matches only when both its LibName equals UserName and its
+                // A shared library matches only when both its LibName equals RequestedName and its
                 // contact equals ContactName.
-                return info.LibName == UserName && info._contactname == ContactName;
+                return info.LibName == RequestedName && info._contactname == ContactName;
             }
 
             [AsyncStateMachine(typeof(ImportRunner))]
@@ -670,7 +670,7 @@ namespace Shell
 
                 private string ExtractPath;
 
-                private DeferredAction RetryPrompt;
+                private PasswordRetryPrompt RetryPrompt;
 
                 private TaskAwaiter Awaiter;
 
@@ -714,8 +714,8 @@ namespace Shell
 
                         if (phase == 0)
                         {
-                            Context.OwnerWindow.ViewModel.FlyoutStatusInfo = StringDecoder.GetString(-694679862) + Environment.NewLine + StringDecoder.GetString(-694679830) + Context.PediaName + StringDecoder.GetString(-694679929);
-                            ExtractPath = Settings.Default.IndexFolder + StringDecoder.GetString(-694652061) + Context.PediaName;
+                            Context.OwnerWindow.ViewModel.FlyoutStatusInfo = StringDecoder.GetString(-694679862) + Environment.NewLine + StringDecoder.GetString(-694679830) + Context.LibraryName + StringDecoder.GetString(-694679929);
+                            ExtractPath = Settings.Default.IndexFolder + StringDecoder.GetString(-694652061) + Context.LibraryName;
                             bool badPassword = false;
                             try
                             {
@@ -732,7 +732,7 @@ namespace Shell
                                 {
                                     // All three attempts append the same fixed suffix, so the
                                     // password typed by the user is used without it.
-                                    zip.Password = Context.UserName + StringDecoder.GetString(-694653191);
+                                    zip.Password = Context.RequestedName + StringDecoder.GetString(-694653191);
                                     zip.Encryption = EncryptionAlgorithm.WinZipAes256;
                                     ExtractInsideFolder(zip, ExtractPath);
                                 }
@@ -828,11 +828,11 @@ namespace Shell
                                 else
                                 {
                                     // The second prompt receives the first prompt as its payload.
-                                    // Its answer comes back in RetryPrompt.Message, which starts
+                                    // Its answer comes back in RetryPrompt.Password, which starts
                                     // empty so an untouched dialog counts as cancel.
-                                    RetryPrompt = new DeferredAction();
-                                    RetryPrompt.Payload = Prompt;
-                                    RetryPrompt.Message = string.Empty;
+                                    RetryPrompt = new PasswordRetryPrompt();
+                                    RetryPrompt.FirstPrompt = Prompt;
+                                    RetryPrompt.Password = string.Empty;
                                     awaiter = Context.OwnerWindow.Dispatcher.Invoke(new Func<Task>(RetryPrompt.RunAsync)).GetAwaiter();
                                     if (!awaiter.IsCompleted)
                                     {
@@ -849,7 +849,7 @@ namespace Shell
                         if (phase == 3)
                         {
                             awaiter.GetResult();
-                            if (!string.IsNullOrWhiteSpace(RetryPrompt.Message))
+                            if (!string.IsNullOrWhiteSpace(RetryPrompt.Password))
                             {
                                 try
                                 {
@@ -860,7 +860,7 @@ namespace Shell
                                     Directory.CreateDirectory(ExtractPath);
                                     using (ZipFile zip = ZipFile.Read(Context.ArchivePath))
                                     {
-                                        zip.Password = RetryPrompt.Message + StringDecoder.GetString(-694653191);
+                                        zip.Password = RetryPrompt.Password + StringDecoder.GetString(-694653191);
                                         zip.Encryption = EncryptionAlgorithm.WinZipAes256;
                                         ExtractInsideFolder(zip, ExtractPath);
                                     }
@@ -942,7 +942,7 @@ namespace Shell
         }
 
         [StructLayout(LayoutKind.Auto)]
-        private partial struct ConfirmDialogHandler : IAsyncStateMachine
+        private partial struct ManagedLibraryClickStateMachine : IAsyncStateMachine
         {
             public int State;
 
@@ -952,17 +952,17 @@ namespace Shell
 
             public MainWindow2 Owner;
 
-            private LibraryEntry Dialog;
+            private LibraryEntry Library;
 
             private TaskAwaiter<MessageDialogResult> ResultAwaiter;
 
             private TaskAwaiter<bool> BoolAwaiter;
         }
 
-        [AsyncStateMachine(typeof(LoadSettingsStateMachine))]
-        private Task LoadSettingsAsync()
+        [AsyncStateMachine(typeof(LoadRemainingResultsStateMachine))]
+        private Task LoadRemainingResultsAsync()
         {
-            LoadSettingsStateMachine stateMachine = default(LoadSettingsStateMachine);
+            LoadRemainingResultsStateMachine stateMachine = default(LoadRemainingResultsStateMachine);
             stateMachine.Owner = this;
             stateMachine.Builder = AsyncTaskMethodBuilder.Create();
             stateMachine.State = -1;
@@ -994,10 +994,10 @@ namespace Shell
             stateMachine.Builder.Start(ref stateMachine);
         }
 
-        [AsyncStateMachine(typeof(ListRefresher))]
+        [AsyncStateMachine(typeof(ReloadStopListsStateMachine))]
         private Task ReloadStopListsAsync()
         {
-            ListRefresher stateMachine = default(ListRefresher);
+            ReloadStopListsStateMachine stateMachine = default(ReloadStopListsStateMachine);
             stateMachine.Owner = this;
             stateMachine.Builder = AsyncTaskMethodBuilder.Create();
             stateMachine.State = -1;
@@ -1005,10 +1005,10 @@ namespace Shell
             return stateMachine.Builder.Task;
         }
 
-        [AsyncStateMachine(typeof(PendingFlusher))]
-        private static Task LoadLibsAsync()
+        [AsyncStateMachine(typeof(SaveIndexStateMachine))]
+        private static Task SaveIndexInBackgroundAsync()
         {
-            PendingFlusher stateMachine = default(PendingFlusher);
+            SaveIndexStateMachine stateMachine = default(SaveIndexStateMachine);
             stateMachine.Owner = Instance;
             stateMachine.Builder = AsyncTaskMethodBuilder.Create();
             stateMachine.State = -1;
@@ -1016,10 +1016,10 @@ namespace Shell
             return stateMachine.Builder.Task;
         }
 
-        [AsyncStateMachine(typeof(ApplyFilterStateMachine))]
+        [AsyncStateMachine(typeof(LeaveSharedPediaStateMachine))]
         private void OnLeaveSharedPediaClick(object sender, RoutedEventArgs e)
         {
-            ApplyFilterStateMachine stateMachine = default(ApplyFilterStateMachine);
+            LeaveSharedPediaStateMachine stateMachine = default(LeaveSharedPediaStateMachine);
             stateMachine.Owner = this;
             stateMachine.ClickArgs = e;
             stateMachine.Builder = AsyncVoidMethodBuilder.Create();
@@ -1027,10 +1027,10 @@ namespace Shell
             stateMachine.Builder.Start(ref stateMachine);
         }
 
-        [AsyncStateMachine(typeof(ConfirmDialogHandler))]
+        [AsyncStateMachine(typeof(ManagedLibraryClickStateMachine))]
         private void OnManagedLibraryClick(object sender, RoutedEventArgs e)
         {
-            ConfirmDialogHandler stateMachine = default(ConfirmDialogHandler);
+            ManagedLibraryClickStateMachine stateMachine = default(ManagedLibraryClickStateMachine);
             stateMachine.Owner = this;
             stateMachine.ClickArgs = e;
             stateMachine.Builder = AsyncVoidMethodBuilder.Create();

@@ -27,7 +27,7 @@ namespace Shell
   internal void RefreshLibraryList() {
    String librootpath;
    bool isChecked;
-   bool isEnaled;
+   bool isEnabled;
    bool isPublished;
    String subject;
    ViewModel.Libraries.Clear();
@@ -44,7 +44,7 @@ namespace Shell
     {
      isChecked=false;
      isPublished=true;
-     isEnaled=false;
+     isEnabled=false;
      subject=StringDecoder.GetString(-694627802);
      if (lib.isInternal && lib.CreatorUser==Utils.DecryptStringElsaNex(global::Allanex.Client.Properties.Settings.Default.AllanexAccountEMail))
      {
@@ -53,9 +53,9 @@ namespace Shell
       isChecked=lib.JobStatus!="incomplete_index_building";
       subject=StringDecoder.GetString(-694627370);
       isPublished=false;
-      isEnaled=!isChecked;
+      isEnabled=!isChecked;
      }
-     ViewModel.Libraries.Add(new global::LibraryEntry(lib.LibName, librootpath, false, lib.NumDocs, "Team", lib.Description, isChecked, isChecked, isEnaled, false, isPublished, false, true, String.Empty, "mailto:"+lib.ContactEmail, StringDecoder.GetString(-694627335)+subject, String.Empty, String.Empty));
+     ViewModel.Libraries.Add(new global::LibraryEntry(lib.LibName, librootpath, false, lib.NumDocs, "Team", lib.Description, isChecked, isChecked, isEnabled, false, isPublished, false, true, String.Empty, "mailto:"+lib.ContactEmail, StringDecoder.GetString(-694627335)+subject, String.Empty, String.Empty));
     } else
     {
      // A team library without index.NGGI is reported and left out of the list, so it can never be
@@ -94,7 +94,7 @@ namespace Shell
    ViewModel.StatusInfo=statusPrefix+ " - "+info+"            ";
   }
 
-  async Task InitializeAsync2()
+  async Task ShowIndexMapAsync()
   {
    await ApplyIndexMapAsync();
   }
@@ -291,7 +291,7 @@ namespace Shell
   {
    if (NetworkInterface.GetIsNetworkAvailable())
    {
-    CheckForUpdate();
+    ShowNetworkAvailable();
     return;
    }
    await Application.Current.Dispatcher.InvokeAsync(new System.Action(ShowNetworkUnavailable));
@@ -364,7 +364,7 @@ namespace Shell
    }
   }
 
-  void CheckForUpdate()
+  void ShowNetworkAvailable()
   {
    ViewModel.AllanexNetworkStatus = "Online";
   }

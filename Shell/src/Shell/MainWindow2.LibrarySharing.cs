@@ -306,7 +306,7 @@ namespace Shell
 			{
 			}
 
-			bool loaded = await LoadWebContentAsync();
+			bool loaded = await BuildMapAsync();
 			SetBusy(false);
 			if (loaded)
 			{

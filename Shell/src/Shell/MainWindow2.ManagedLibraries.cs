@@ -55,10 +55,10 @@ namespace Shell
                 e.Cancel = true;
 
                 //switch to status flyout and show it
-                TrayIconViewModel dataContextR = (TrayIconViewModel)TrayIcon.DataContext;
+                TrayIconViewModel trayIconModel = (TrayIconViewModel)TrayIcon.DataContext;
                 // The tray icon is made visible before the balloon tip is shown on it.
-                dataContextR.ShowNotifyIcon = Visibility.Visible;
-                dataContextR.ttext = Allanex.Application.Localization.Langugetag2("76#Ready");
+                trayIconModel.ShowNotifyIcon = Visibility.Visible;
+                trayIconModel.ttext = Allanex.Application.Localization.Langugetag2("76#Ready");
                 TrayIcon.ShowBalloonTip(Allanex.Application.Localization.Langugetag2("19#NOG Search"), Allanex.Application.Localization.Langugetag2("76#Ready"), BalloonIcon.Info);
             }
             else
@@ -73,9 +73,9 @@ namespace Shell
 
         private async void ConfirmAndCheckLibrary()
         {
-            var resulttmp = await DialogManager.ShowMessageAsync(this, StringDecoder.GetString(-694678095), StringDecoder.GetString(-694678188), MessageDialogStyle.AffirmativeAndNegative, null);
+            var answer = await DialogManager.ShowMessageAsync(this, StringDecoder.GetString(-694678095), StringDecoder.GetString(-694678188), MessageDialogStyle.AffirmativeAndNegative, null);
             // Only an affirmative answer goes on to the library check.
-            if (resulttmp == MessageDialogResult.Negative)
+            if (answer == MessageDialogResult.Negative)
             {
                 return;
             }
@@ -95,7 +95,7 @@ namespace Shell
 
         private async Task CheckSharedLibraries()
         {
-            IList<MLibrary> aList = new List<MLibrary>();
+            IList<MLibrary> managedLibraries = new List<MLibrary>();
 
             // The list is cleared first so the offline path ends with exactly one placeholder
             // entry.
@@ -107,16 +107,16 @@ namespace Shell
                 return;
             }
 
-            string m = Utils.DecryptStringElsaNex(Allanex.Client.Properties.Settings.Default.AllanexAccountEMail);
-            string p = Utils.DecryptStringElsaNex(Allanex.Client.Properties.Settings.Default.AllanexAccountPW);
+            string email = Utils.DecryptStringElsaNex(Allanex.Client.Properties.Settings.Default.AllanexAccountEMail);
+            string password = Utils.DecryptStringElsaNex(Allanex.Client.Properties.Settings.Default.AllanexAccountPW);
 
             try
             {
-                // With no stored email or password no call is made, aList stays empty and the list
+                // With no stored email or password no call is made, managedLibraries stays empty and the list
                 // ends up empty.
-                if (!string.IsNullOrEmpty(m) && !string.IsNullOrEmpty(p))
+                if (!string.IsNullOrEmpty(email) && !string.IsNullOrEmpty(password))
                 {
-                    aList = await APIFunctions.GetManagesLibrariesAsync(m, p);
+                    managedLibraries = await APIFunctions.GetManagesLibrariesAsync(email, password);
                 }
             }
             catch
@@ -125,30 +125,30 @@ namespace Shell
                 return;
             }
 
-            if (aList != null && aList.Count > 0)
+            if (managedLibraries != null && managedLibraries.Count > 0)
             {
-                foreach (MLibrary l in aList)
+                foreach (MLibrary library in managedLibraries)
                 {
                     // Nullable flags from the service count as false when absent.
                     ViewModel.ManagedLibraries.Add(new LibraryEntry(
-                        l._name,
+                        library._name,
                         string.Empty,
-                        l._ischecked ?? false,
-                        l._numdocs,
-                        l._libtype,
-                        l._description,
+                        library._ischecked ?? false,
+                        library._numdocs,
+                        library._libtype,
+                        library._description,
                         false,
                         false,
                         false,
                         false,
                         false,
-                        l._showmanagedlibinfobutton ?? false,
+                        library._showmanagedlibinfobutton ?? false,
                         true,
-                        l._tooltext,
-                        l._tooltext2,
-                        l._tooltext3,
-                        l._weblink,
-                        l._sourcelicense));
+                        library._tooltext,
+                        library._tooltext2,
+                        library._tooltext3,
+                        library._weblink,
+                        library._sourcelicense));
                 }
             }
         }
@@ -260,8 +260,8 @@ namespace Shell
                 return;
             }
             // The TextBlock's DataContext holds a string key that picks the grouping below.
-            var contentsender = (string)((TextBlock)e.Source).DataContext;
-            if (LibraryView.GroupDescriptions != null && contentsender != null)
+            var groupKey = (string)((TextBlock)e.Source).DataContext;
+            if (LibraryView.GroupDescriptions != null && groupKey != null)
             {
                 ViewModel.VisibleTabIndex = 2;
 
@@ -269,14 +269,14 @@ namespace Shell
                 // so grouping works on a complete list.
                 if (LibTools.LoadedDocsIncludingDoubles != LibTools.CentralresulthitsCount())
                 {
-                    await LoadSettingsAsync();
+                    await LoadRemainingResultsAsync();
                 }
 
                 // DeferRefresh batches the grouping and sorting changes into a single view
                 // refresh.
                 using (LibraryView.DeferRefresh())
                 {
-                    switch (contentsender)
+                    switch (groupKey)
                     {
                         case "tbBLoc":
                             {
@@ -323,7 +323,7 @@ namespace Shell
             // Focus returns to the search box even when no grouping was applied.
             SearchBox.Focus();
 
-            contentsender = null;
+            groupKey = null;
         }
 
         private static async Task<List<LibTools.ResultItem>> SearchJournalArticlesAsync(string query, string library, int limit)

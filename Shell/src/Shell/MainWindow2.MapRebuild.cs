@@ -18,7 +18,7 @@ namespace Shell
 {
     public sealed partial class MainWindow2 : MetroWindow
     {
-        private partial struct ConfirmDialogHandler : IAsyncStateMachine
+        private partial struct ManagedLibraryClickStateMachine : IAsyncStateMachine
         {
             void IAsyncStateMachine.MoveNext()
             {
@@ -46,7 +46,7 @@ namespace Shell
                             BoolAwaiter = default(TaskAwaiter<bool>);
                             State = -1;
                             loadAwaiter.GetResult();
-                            Dialog = null;
+                            Library = null;
                             break;
                         }
                         default:
@@ -90,7 +90,7 @@ namespace Shell
                 ListBoxItem listBoxItem = (ListBoxItem)element;
                 // The clicked entry is kept until its load finishes and is cleared only after
                 // LoadLibraryAsync returns.
-                Dialog = (global::LibraryEntry)listBoxItem.Content;
+                Library = (global::LibraryEntry)listBoxItem.Content;
                 if (!Utils.isOnline)
                 {
                     return ShowMessage(0, StringDecoder.GetString(-694677687), StringDecoder.GetString(-694672140));
@@ -135,7 +135,7 @@ namespace Shell
                     return true;
                 }
 
-                TaskAwaiter<bool> loadAwaiter = Owner.LoadLibraryAsync(Dialog.Name).GetAwaiter();
+                TaskAwaiter<bool> loadAwaiter = Owner.LoadLibraryAsync(Library.Name).GetAwaiter();
                 if (!loadAwaiter.IsCompleted)
                 {
                     State = 3;
@@ -145,7 +145,7 @@ namespace Shell
                 }
 
                 loadAwaiter.GetResult();
-                Dialog = null;
+                Library = null;
                 return true;
             }
 
@@ -201,7 +201,7 @@ namespace Shell
         }
 
         [StructLayout(LayoutKind.Auto)]
-        private struct ListCountCheckState : IAsyncStateMachine
+        private struct SaveMapStateMachine : IAsyncStateMachine
         {
             public int State;
 
@@ -257,13 +257,13 @@ namespace Shell
             }
         }
 
-        private sealed class LibraryViewState
+        private sealed class RemainingResults
         {
             public List<LibTools.ResultItem> Results;
 
             public long TotalCount;
 
-            public LibraryViewState()
+            public RemainingResults()
             {
             }
 
@@ -442,7 +442,7 @@ namespace Shell
             }
         }
 
-        private sealed class ResultItemContext2
+        private sealed class PreviewSelection
         {
             public LibTools.ResultItem Item;
 
@@ -450,13 +450,13 @@ namespace Shell
 
             public MainWindow2 Host;
 
-            public ResultItemContext2()
+            public PreviewSelection()
             {
             }
         }
 
         [StructLayout(LayoutKind.Auto)]
-        private struct LoadResultsState : IAsyncStateMachine
+        private struct BuildMapStateMachine : IAsyncStateMachine
         {
             public int State;
 
@@ -468,13 +468,13 @@ namespace Shell
 
             private bool wasWebWindowVisibleRetry;
 
-            private IndexRebuildContext context;
+            private MapBuildContext context;
 
             private TaskAwaiter loadAwaiter;
 
             private TaskAwaiter<MessageDialogResult> dialogAwaiter;
 
-            private IndexRebuildContext progressContext;
+            private MapBuildContext progressContext;
 
             private TaskAwaiter<ProgressDialogController> progressAwaiter;
 
@@ -486,28 +486,28 @@ namespace Shell
 
             void IAsyncStateMachine.MoveNext()
             {
-                bool flag;
+                bool result;
                 try
                 {
                     switch (State)
                     {
                         case 0:
                             ResumeLoad();
-                            if (!CheckResultCount(out flag))
+                            if (!CheckResultCount(out result))
                             {
                                 return;
                             }
 
                             break;
                         case 1:
-                            if (!AfterFirstConfirm(ResumeDialog(), out flag))
+                            if (!AfterFirstConfirm(ResumeDialog(), out result))
                             {
                                 return;
                             }
 
                             break;
                         case 2:
-                            if (!AfterSecondConfirm(ResumeDialog(), out flag))
+                            if (!AfterSecondConfirm(ResumeDialog(), out result))
                             {
                                 return;
                             }
@@ -518,7 +518,7 @@ namespace Shell
                             TaskAwaiter<ProgressDialogController> awaiter = progressAwaiter;
                             progressAwaiter = default(TaskAwaiter<ProgressDialogController>);
                             State = -1;
-                            if (!StartRebuild(awaiter.GetResult(), out flag))
+                            if (!StartRebuild(awaiter.GetResult(), out result))
                             {
                                 return;
                             }
@@ -526,7 +526,7 @@ namespace Shell
                             break;
                         }
                         case 4:
-                            if (!RunRebuild(out flag))
+                            if (!RunRebuild(out result))
                             {
                                 return;
                             }
@@ -535,16 +535,16 @@ namespace Shell
                         case 5:
                         case 6:
                             ResumeLoad();
-                            flag = false;
+                            result = false;
                             break;
                         default:
-                            context = new IndexRebuildContext();
-                            context.Browser = Window;
+                            context = new MapBuildContext();
+                            context.Window = Window;
                             // Settings are reloaded only when the two document counts differ.
                             // Otherwise the count check runs at once.
                             if (LibTools.LoadedDocsIncludingDoubles != LibTools.CentralresulthitsCount())
                             {
-                                TaskAwaiter settingsAwaiter = Window.LoadSettingsAsync().GetAwaiter();
+                                TaskAwaiter settingsAwaiter = Window.LoadRemainingResultsAsync().GetAwaiter();
                                 if (!settingsAwaiter.IsCompleted)
                                 {
                                     State = 0;
@@ -556,7 +556,7 @@ namespace Shell
                                 settingsAwaiter.GetResult();
                             }
 
-                            if (!CheckResultCount(out flag))
+                            if (!CheckResultCount(out result))
                             {
                                 return;
                             }
@@ -572,7 +572,7 @@ namespace Shell
                 }
 
                 State = -2;
-                Builder.SetResult(flag);
+                Builder.SetResult(result);
             }
 
             private bool CheckResultCount(out bool result)
@@ -801,7 +801,7 @@ namespace Shell
         }
 
         [StructLayout(LayoutKind.Auto)]
-        private partial struct IndexResultStateMachine : IAsyncStateMachine
+        private partial struct SearchSimilarToItemStateMachine : IAsyncStateMachine
         {
             public int State;
 
@@ -816,10 +816,10 @@ namespace Shell
             private TaskAwaiter awaiter;
         }
 
-        [AsyncStateMachine(typeof(ListCountCheckState))]
+        [AsyncStateMachine(typeof(SaveMapStateMachine))]
         private void OnShareMapClick(object sender, RoutedEventArgs e)
         {
-            ListCountCheckState stateMachine = default(ListCountCheckState);
+            SaveMapStateMachine stateMachine = default(SaveMapStateMachine);
             stateMachine.Builder = AsyncVoidMethodBuilder.Create();
             stateMachine.State = -1;
             stateMachine.Builder.Start(ref stateMachine);
@@ -836,12 +836,12 @@ namespace Shell
         }
 
         /// <summary>
-        /// Clusters the results into a map and shows it (see LoadResultsState).
+        /// Clusters the results into a map and shows it (see BuildMapStateMachine).
         /// </summary>
-        [AsyncStateMachine(typeof(LoadResultsState))]
-        private Task<bool> LoadWebContentAsync()
+        [AsyncStateMachine(typeof(BuildMapStateMachine))]
+        private Task<bool> BuildMapAsync()
         {
-            LoadResultsState stateMachine = default(LoadResultsState);
+            BuildMapStateMachine stateMachine = default(BuildMapStateMachine);
             stateMachine.Window = this;
             stateMachine.Builder = AsyncTaskMethodBuilder<bool>.Create();
             stateMachine.State = -1;

@@ -14,7 +14,7 @@ namespace Shell
 	{
 		private async Task<bool> SyncPediaSharingAsync(string pediaName, string pediaOwner)
 		{
-			PediaMatcher2 matcher = new PediaMatcher2();
+			PediaMatcher matcher = new PediaMatcher();
 			matcher.Name = pediaName;
 			matcher.Owner = pediaOwner;
 			AllanexPedia pedia = null;
@@ -221,17 +221,17 @@ namespace Shell
 				ViewModel.IsWebWindowVisible = webWindowVisible;
 				return;
 			}
-			context.Terms = new List<string>();
+			context.Libraries = new List<string>();
 			if (!ViewModel.IsActiveManagedLibraries)
 			{
 				foreach (global::LibraryEntry library in ViewModel.Libraries)
 				{
 					if (!string.IsNullOrEmpty(library.Folder) && library.IsChecked && library.Name != StringDecoder.GetString(-694650563) && library.LibType != StringDecoder.GetString(-694656136) && library.IsEnabled)
 					{
-						context.Terms.Add(library.Folder);
+						context.Libraries.Add(library.Folder);
 					}
 				}
-				if (context.Terms.Count <= 0)
+				if (context.Libraries.Count <= 0)
 				{
 					bool webWindowVisible = ViewModel.IsWebWindowVisible;
 					ViewModel.IsWebWindowVisible = false;
@@ -278,17 +278,17 @@ namespace Shell
 				{
 					if (library.IsChecked && library.Name != StringDecoder.GetString(-694650563) && library.LibType == StringDecoder.GetString(-694656247) && library.IsEnabled)
 					{
-						context.Terms.Add(library.Name);
+						context.Libraries.Add(library.Name);
 					}
 				}
 				// A managed search needs exactly one checked managed library; zero or several are
 				// rejected.
-				if (context.Terms.Count != 1)
+				if (context.Libraries.Count != 1)
 				{
 					await DialogManager.ShowMessageAsync(this, StringDecoder.GetString(-694668554), StringDecoder.GetString(-694668669), MessageDialogStyle.Affirmative);
 					return;
 				}
-				string libraryName = context.Terms[0];
+				string libraryName = context.Libraries[0];
 				int maxResults = Allanex.Client.Properties.Settings.Default.ManagedMaxSearchResults;
 				context.Results = await SearchJournalArticlesAsync(context.Query, libraryName, maxResults);
 				AppFlags.IsManagedResult = true;
@@ -322,7 +322,7 @@ namespace Shell
 			public KeywordLoadContext Context;
 		}
 
-		private sealed class PediaMatcher2
+		private sealed class PediaMatcher
 		{
 			public string Name;
 
@@ -340,7 +340,7 @@ namespace Shell
 
 			public string Query;
 
-			public List<string> Terms;
+			public List<string> Libraries;
 
 			public long ResultOffset;
 
@@ -351,12 +351,12 @@ namespace Shell
 			public List<LibTools.ResultItem> Results;
 
 			/// <summary>
-			/// Searches the library folders in Terms; ResultTotal gets the milliseconds taken and
+			/// Searches the library folders in Libraries; ResultTotal gets the milliseconds taken and
 			/// ResultOffset the number of results loaded.
 			/// </summary>
 			internal void RunSearch()
 			{
-				Results = LibTools.SearchMLT2(Query, Terms, Limit, ref ResultTotal, string.Empty, false, false, -99);
+				Results = LibTools.SearchMLT2(Query, Libraries, Limit, ref ResultTotal, string.Empty, false, false, -99);
 				Window.SearchResults.AddRange(Results);
 				ResultOffset = Results.Count;
 			}

@@ -63,7 +63,7 @@ namespace Shell
 				queryContext.PediaName = pedia.Name;
 				queryContext.PediaOwner = pedia.Owner;
 				int addedCount = 0;
-				int totalChanged = 0;
+				int removedCount = 0;
 				bool isForeign = pedia.Owner != ownerName;
 				AllanexPediaListR allanexPediaListR = null;
 				if (pedia.Owner != ownerName)
@@ -83,7 +83,7 @@ namespace Shell
 					{
 						// The server's comma list is lowercased, split, trimmed, and empty entries
 						// are dropped. For example, "Ann, bob,," becomes ["ann", "bob"].
-						List<string> list = allanexPediaListR.sharedwith.ToLowerInvariant().Split(new char[1] { ',' }, StringSplitOptions.RemoveEmptyEntries).Select(delegate(string entry)
+						List<string> sharedWith = allanexPediaListR.sharedwith.ToLowerInvariant().Split(new char[1] { ',' }, StringSplitOptions.RemoveEmptyEntries).Select(delegate(string entry)
 						{
 							return entry.Trim();
 						})
@@ -92,21 +92,21 @@ namespace Shell
 						// of these lists also locks.
 						lock (ViewModel.NogglepediaLock)
 						{
-							pedia.SharedWith = list;
+							pedia.SharedWith = sharedWith;
 						}
 					}
 				}
-				List<ResultItem> list2 = null;
+				List<ResultItem> serverItems = null;
 				// Items are fetched only if the user owns the pedia or the share is still listed.
-				// Otherwise list2 stays null and, unless the list fetch failed, the "no longer
+				// Otherwise serverItems stays null and, unless the list fetch failed, the "no longer
 				// shared" branch runs.
 				if (allanexPediaListR != null || pedia.Owner == ownerName)
 				{
-					list2 = await SelraNix.RetrieveAllSharedAllanexPediaItemsAsync(queryContext.PediaName, queryContext.PediaOwner, isForeign ? StringDecoder.GetString(-694672447) : null);
+					serverItems = await SelraNix.RetrieveAllSharedAllanexPediaItemsAsync(queryContext.PediaName, queryContext.PediaOwner, isForeign ? StringDecoder.GetString(-694672447) : null);
 				}
 				// A failed fetch (of the shared-list set or of a listed share's items) gives null and
 				// says nothing about the share, so a foreign pedia is kept as it is.
-				if (isForeign && list2 == null && (sharedPediaLists == null || allanexPediaListR != null))
+				if (isForeign && serverItems == null && (sharedPediaLists == null || allanexPediaListR != null))
 				{
 					if (!suppressMessages)
 					{
@@ -114,50 +114,50 @@ namespace Shell
 					}
 					return;
 				}
-				List<ResultItem> list3 = new List<ResultItem>();
+				List<ResultItem> foreignItems = new List<ResultItem>();
 				// Items added by other users are dropped here and reloaded from the server below.
-				foreach (ResultItem current in pedia.NogglepediaList)
+				foreach (ResultItem item in pedia.NogglepediaList)
 				{
-					if (current.addedBy != ownerName)
+					if (item.addedBy != ownerName)
 					{
-						list3.Add(current);
+						foreignItems.Add(item);
 					}
 				}
 				lock (ViewModel.NogglepediaLock)
 				{
-					foreach (ResultItem current2 in list3)
+					foreach (ResultItem foreignItem in foreignItems)
 					{
-						pedia.NogglepediaList.Remove(current2);
+						pedia.NogglepediaList.Remove(foreignItem);
 					}
 				}
-				totalChanged += list3.Count;
-				if (list2 != null)
+				removedCount += foreignItems.Count;
+				if (serverItems != null)
 				{
-					if (list2.Count > 0)
+					if (serverItems.Count > 0)
 					{
 						// A foreign pedia is rebuilt entirely from the server copy, so every item
 						// it held counts as changed.
 						if (isForeign)
 						{
-							totalChanged += pedia.NogglepediaList.Count;
+							removedCount += pedia.NogglepediaList.Count;
 							lock (ViewModel.NogglepediaLock)
 							{
 								pedia.NogglepediaList.Clear();
 							}
 						}
-						foreach (ResultItem current3 in list2)
+						foreach (ResultItem serverItem in serverItems)
 						{
 							try
 							{
 								// Items already present are skipped, so an item is never listed
 								// twice.
-								if (pedia.NogglepediaList.Contains(current3))
+								if (pedia.NogglepediaList.Contains(serverItem))
 								{
 									continue;
 								}
 								lock (ViewModel.NogglepediaLock)
 								{
-									pedia.NogglepediaList.Add(current3);
+									pedia.NogglepediaList.Add(serverItem);
 								}
 								addedCount++;
 							}
@@ -172,7 +172,7 @@ namespace Shell
 						// Updates are flagged only when the number added differs from the number
 						// removed. For example, 3 removed and 3 re-added leaves HasUpdates
 						// unchanged.
-						if (addedCount - totalChanged != 0)
+						if (addedCount - removedCount != 0)
 						{
 							pedia.HasUpdates = true;
 						}
@@ -303,14 +303,14 @@ namespace Shell
 					AllanexPedia allanexPedia = ViewModel.AllanexPedias.SingleOrDefault(itemContext.MatchesPedia);
 					if (allanexPedia != null)
 					{
-						List<string> list = allanexPediaListR.sharedwith.ToLowerInvariant().Split(new char[1] { ',' }, StringSplitOptions.RemoveEmptyEntries).Select(delegate(string entry)
+						List<string> sharedWith = allanexPediaListR.sharedwith.ToLowerInvariant().Split(new char[1] { ',' }, StringSplitOptions.RemoveEmptyEntries).Select(delegate(string entry)
 						{
 							return entry.Trim();
 						})
 							.ToList();
 						lock (ViewModel.NogglepediaLock)
 						{
-							allanexPedia.SharedWith = list;
+							allanexPedia.SharedWith = sharedWith;
 						}
 					}
 				}

@@ -25,20 +25,20 @@ namespace Shell
         /// Polls every 500 ms for as long as SelraNix.downloadinprogress stays set. Example:
         /// 52,428,800 of 104,857,600 bytes shows "50%" and "50 mb".
         /// </summary>
-        private async Task WaitForDED(string archivePath, string pediaName, long fileSize, string fileSizeText)
+        private async Task TrackDownloadProgressAsync(string archivePath, string libraryName, long fileSize, string fileSizeText)
         {
             while (Allanex.Client.SelraNix.downloadinprogress)
             {
                 // A new FileInfo is made on each pass because FileInfo caches Length when it is
                 // first read.
-                var fi1 = new FileInfo(archivePath);
-                var fs = fi1.Length;
+                var archiveFile = new FileInfo(archivePath);
+                var downloadedBytes = archiveFile.Length;
                 // The cast to double keeps the division from truncating to 0 before the percentage
                 // is taken.
-                var wp = fs / (double)fileSize * 100;
-                ViewModel.FlyoutStatusInfo = "Download of '" + pediaName + Environment.NewLine +
-                                             "Progress: " + wp.ToString("###.##") + "%  -  " +
-                                             (fs / 1024 / 1024) + "  mb of estimated " + fileSizeText;
+                var percent = downloadedBytes / (double)fileSize * 100;
+                ViewModel.FlyoutStatusInfo = "Download of '" + libraryName + Environment.NewLine +
+                                             "Progress: " + percent.ToString("###.##") + "%  -  " +
+                                             (downloadedBytes / 1024 / 1024) + "  mb of estimated " + fileSizeText;
                 await Task.Delay(500);
             }
         }
@@ -46,30 +46,30 @@ namespace Shell
         private async Task<BitmapImage> GetThumbnailFromURL(string url, int width)
         {
             // The cache key is the base URL, so "x.png.thumbnail.jpg" and "x.png" share one entry.
-            var url2 = url.Replace(".thumbnail.jpg", string.Empty);
-            if (cachedURLthumbnails.TryGetValue(url2, out var bicachevalue))
-                return bicachevalue;
-            var bytearr = await WebThumbnails.GetURLThumbnail(url2, width);
+            var baseUrl = url.Replace(".thumbnail.jpg", string.Empty);
+            if (cachedURLthumbnails.TryGetValue(baseUrl, out var cachedBitmap))
+                return cachedBitmap;
+            var thumbnailBytes = await WebThumbnails.GetURLThumbnail(baseUrl, width);
 
             // A null fetch is not cached, so the same URL is fetched again on the next call.
-            if (bytearr == null)
+            if (thumbnailBytes == null)
                 return null;
-            var bi = new BitmapImage();
-            using (var ms = new MemoryStream(bytearr))
+            var bitmap = new BitmapImage();
+            using (var stream = new MemoryStream(thumbnailBytes))
             {
-                bi.BeginInit();
-                bi.DecodePixelWidth = width;
+                bitmap.BeginInit();
+                bitmap.DecodePixelWidth = width;
                 // OnLoad decodes fully inside EndInit, so the bitmap still works after the stream
                 // is disposed.
-                bi.CacheOption = BitmapCacheOption.OnLoad;
-                bi.StreamSource = ms;
-                bi.EndInit();
+                bitmap.CacheOption = BitmapCacheOption.OnLoad;
+                bitmap.StreamSource = stream;
+                bitmap.EndInit();
             }
 
             // If the key is already present, the existing entry is kept, but this call still
             // returns its own bitmap.
-            cachedURLthumbnails.TryAdd(url2, bi);
-            return bi;
+            cachedURLthumbnails.TryAdd(baseUrl, bitmap);
+            return bitmap;
         }
 
         private async void AllanexMap_Ok_Click(object sender, RoutedEventArgs e)
@@ -114,7 +114,7 @@ namespace Shell
 
         private async void AddAllanexPediaButton_Click(object sender, RoutedEventArgs e)
         {
-            var mdss = new MetroDialogSettings
+            var nameSettings = new MetroDialogSettings
             {
                 AffirmativeButtonText = "And that's what you shall call me, to be accepted",
                 AnimateShow = true,
@@ -123,11 +123,11 @@ namespace Shell
                 ColorScheme = MetroDialogColorScheme.Accented
             };
 
-            var newpedianame = await this.ShowInputAsync("Allanex", "Pick a name for the new Allanex-Pedia", mdss);
-            if (newpedianame == null) return;
+            var pediaName = await this.ShowInputAsync("Allanex", "Pick a name for the new Allanex-Pedia", nameSettings);
+            if (pediaName == null) return;
 
 
-            var mds = new MetroDialogSettings
+            var copySettings = new MetroDialogSettings
             {
                 AffirmativeButtonText = "Yep, copy items",
                 NegativeButtonText = "No, go ahead",
@@ -137,32 +137,32 @@ namespace Shell
                 ColorScheme = MetroDialogColorScheme.Accented
             };
 
-            var r = await this.ShowMessageAsync(newpedianame,
+            var answer = await this.ShowMessageAsync(pediaName,
                 "There are already items in your personal pool of knowledge, aka Allanex-Pedia.\r\n\r\nDo you want to copy the contents of the default Allanex-Pedia to the newly create Allanex-Pedia?",
-                MessageDialogStyle.AffirmativeAndNegativeAndSingleAuxiliary, mds);
+                MessageDialogStyle.AffirmativeAndNegativeAndSingleAuxiliary, copySettings);
 
 
             // Cancel returns before any Allanex-Pedia is created. "No" creates an empty one.
-            if (r == MessageDialogResult.FirstAuxiliary)
+            if (answer == MessageDialogResult.FirstAuxiliary)
                 return;
 
 
-            var np = new AllanexPedia();
-            np.Name = newpedianame;
-            np.Owner = ownerName;
+            var newPedia = new AllanexPedia();
+            newPedia.Name = pediaName;
+            newPedia.Owner = ownerName;
             // Items are copied from AllanexPedias[0] as clones, so the two lists share no items.
-            if (r == MessageDialogResult.Affirmative)
+            if (answer == MessageDialogResult.Affirmative)
                 // Add all items from the current Default-Allanex-Pedia to the newly created one (deep copy, not by reference)
-                foreach (var itm in ViewModel.AllanexPedias[0].NogglepediaList)
+                foreach (var sourceItem in ViewModel.AllanexPedias[0].NogglepediaList)
                 {
-                    var ri = new ResultItem();
-                    ri = (ResultItem)itm.Clone();
-                    np.NogglepediaList.Add(ri);
+                    var copy = new ResultItem();
+                    copy = (ResultItem)sourceItem.Clone();
+                    newPedia.NogglepediaList.Add(copy);
                 }
 
-            ViewModel.AllanexPedias.Add(np);
+            ViewModel.AllanexPedias.Add(newPedia);
 
-            ViewModel.SelectedAllanexPedia = np;
+            ViewModel.SelectedAllanexPedia = newPedia;
         }
 
         internal async void SaveToAllanexPediaButton_Click(object sender, RoutedEventArgs e)
@@ -175,60 +175,60 @@ namespace Shell
 
             if (ResultsList.SelectedItems.Count <= 0) return;
 
-            ResultItem toadd = null;
+            ResultItem selected = null;
             try
             {
                 // If the selection is not a ResultItem, the click is ignored.
-                toadd = (ResultItem)ResultsList.SelectedItem;
+                selected = (ResultItem)ResultsList.SelectedItem;
             }
             catch
             {
                 return;
             }
 
-            if (toadd == null) return;
+            if (selected == null) return;
 
             // An item is a duplicate if it has the same File, OwnerEMail and Size, or the same
             // path, or the same File, LastModified and Size.
-            foreach (var ri in ViewModel.SelectedAllanexPedia.NogglepediaList)
-                if (ri.File == toadd.File && ri.OwnerEMail == toadd.OwnerEMail && ri.Size == toadd.Size ||
-                    ri.path == toadd.path || ri.File == toadd.File && ri.LastModified == toadd.LastModified &&
-                    ri.Size == toadd.Size)
+            foreach (var existing in ViewModel.SelectedAllanexPedia.NogglepediaList)
+                if (existing.File == selected.File && existing.OwnerEMail == selected.OwnerEMail && existing.Size == selected.Size ||
+                    existing.path == selected.path || existing.File == selected.File && existing.LastModified == selected.LastModified &&
+                    existing.Size == selected.Size)
                 {
-                    ViewModel.StatusInfoRight = "Recommendation of " + ri.File.Substring(0, Math.Min(ri.File.Length, 2)) + " already added by: " + ri.addedBy;
+                    ViewModel.StatusInfoRight = "Recommendation of " + existing.File.Substring(0, Math.Min(existing.File.Length, 2)) + " already added by: " + existing.addedBy;
                     return;
                 }
 
-            var luceneDocId = toadd.LuceneDocID;
+            var luceneDocId = selected.LuceneDocID;
             // Content must come from stored bytes or from a valid index document id.
-            if (luceneDocId < 0 && toadd.enc == null)
+            if (luceneDocId < 0 && selected.enc == null)
             {
-                MessageBox.Show("Sorry, can't add unincluded item: " + toadd.File);
+                MessageBox.Show("Sorry, can't add unincluded item: " + selected.File);
                 return;
             }
 
-            byte[] doccontents = null;
-            if (toadd.enc != null)
-                doccontents = toadd.enc;
-            else if (luceneDocId >= 0 && toadd.enc == null) doccontents = IndexTools.GetEncTextDoc(luceneDocId);
+            byte[] content = null;
+            if (selected.enc != null)
+                content = selected.enc;
+            else if (luceneDocId >= 0 && selected.enc == null) content = IndexTools.GetEncTextDoc(luceneDocId);
 
             // Content shorter than 5 bytes is treated as empty.
-            if (doccontents == null || doccontents.Length < 5)
+            if (content == null || content.Length < 5)
             {
-                MessageBox.Show("Text content of the searchresult is empty." + toadd.File);
+                MessageBox.Show("Text content of the searchresult is empty." + selected.File);
                 return;
             }
 
-            var preview = Index.Provider.Decompress(doccontents);
+            var preview = Index.Provider.Decompress(content);
             preview = preview.Substring(0, Math.Min(preview.Length, 155)) + "[...]";
             // Content over 800000 bytes is decompressed, passed through GetBytes with that limit
             // and compressed again.
-            if (doccontents.Length > 800000)
-                doccontents = Index.Provider.Compress(Index.Provider.GetBytes(Index.Provider.Decompress(doccontents),
+            if (content.Length > 800000)
+                content = Index.Provider.Compress(Index.Provider.GetBytes(Index.Provider.Decompress(content),
                     800000, Encoding.UTF8));
             // The stored item is a clone, so the item in the results list is left unchanged.
-            var item = (ResultItem)toadd.Clone();
-            item.enc = doccontents;
+            var item = (ResultItem)selected.Clone();
+            item.enc = content;
             preview = Regex.Replace(preview, @"\s+", " ").Trim(IndexTools.trimChars);
             item.pediapreview = preview;
             item.addedBy = Utils.DecryptStringElsaNex(Settings.Default.AllanexAccountEMail).ToLowerInvariant();
@@ -242,16 +242,16 @@ namespace Shell
 
             if (ViewModel.SelectedAllanexPedia.IsShared)
             {
-                var npqi = new AllanexPediaNetworkQueueItem();
-                npqi.QueueAction = actionType.INSERTITEM;
-                npqi.PediaName = ViewModel.SelectedAllanexPedia.Name;
-                npqi.PediaOwner = ViewModel.SelectedAllanexPedia.Owner;
+                var queueItem = new AllanexPediaNetworkQueueItem();
+                queueItem.QueueAction = actionType.INSERTITEM;
+                queueItem.PediaName = ViewModel.SelectedAllanexPedia.Name;
+                queueItem.PediaOwner = ViewModel.SelectedAllanexPedia.Owner;
                 // PediaFilePath carries the adder's e-mail and PediaSearchTerm carries the item
                 // path.
-                npqi.PediaFilePath = item.addedBy;
-                npqi.PediaSearchTerm = item.path;
-                npqi.SearchResult = (ResultItem)item.Clone();
-                AllanexPediaNetworkState.Enqueue(npqi);
+                queueItem.PediaFilePath = item.addedBy;
+                queueItem.PediaSearchTerm = item.path;
+                queueItem.SearchResult = (ResultItem)item.Clone();
+                AllanexPediaNetworkState.Enqueue(queueItem);
 
                 // Offline, the item stays in the queue and is not sent.
                 if (Utils.isOnline)
@@ -271,12 +271,12 @@ namespace Shell
 
             if (!skipPrompt)
             {
-                var mdr0 = await this.ShowMessageAsync("Delete library",
+                var answer = await this.ShowMessageAsync("Delete library",
                     "Do you really want to remove the library '" + libName + "' from your search index?",
                     MessageDialogStyle.AffirmativeAndNegative);
 
                 // Only an explicit Negative answer stops the deletion.
-                if (mdr0 == MessageDialogResult.Negative)
+                if (answer == MessageDialogResult.Negative)
                     return false;
             }
 

@@ -47,21 +47,21 @@ namespace Shell
 			}
 		}
 
-		private partial struct PediaCopyStateMachine : IAsyncStateMachine
+		private partial struct ResultSelectionStateMachine : IAsyncStateMachine
 		{
 			void IAsyncStateMachine.MoveNext()
 			{
-				int num = State;
+				int state = State;
 				try
 				{
 					// A state of 0 means the method is resuming after the decompression await. In
 					// that case the preview part runs directly and the selection handling is
 					// skipped.
-					bool resumed = num == 0;
+					bool resumed = state == 0;
 					bool showPreview = resumed;
 					if (!resumed)
 					{
-						ResultItemContext2 selection = new ResultItemContext2();
+						PreviewSelection selection = new PreviewSelection();
 						selection.Host = Owner;
 						if (Owner.ResultsList.SelectedItems.Count > 0)
 						{
@@ -100,8 +100,8 @@ namespace Shell
 							}
 							if (Owner.ViewModel.VisibleTabIndex == 0)
 							{
-								context = new BackgroundTaskContext();
-								context.Task = selection;
+								context = new PreviewLoader();
+								context.Selection = selection;
 								context.Recursive = false;
 								context.IncludeHidden = true;
 								// The earlier preview is cancelled before a new token replaces it,
@@ -131,16 +131,16 @@ namespace Shell
 							try
 							{
 								TaskAwaiter<string> awaiter;
-								if (num != 0)
+								if (state != 0)
 								{
-									byte[] compressed = context.Task.Item.enc;
+									byte[] compressed = context.Selection.Item.enc;
 									activeContext = context;
 									awaiter = Allanex.Indexing.Index.Provider.DecompressAsync(compressed).GetAwaiter();
 									if (!awaiter.IsCompleted)
 									{
 										State = 0;
 										stringAwaiter = awaiter;
-										Builder.AwaitUnsafeOnCompleted<TaskAwaiter<string>, PediaCopyStateMachine>(ref awaiter, ref this);
+										Builder.AwaitUnsafeOnCompleted<TaskAwaiter<string>, ResultSelectionStateMachine>(ref awaiter, ref this);
 										return;
 									}
 								}
@@ -148,7 +148,7 @@ namespace Shell
 								{
 									awaiter = stringAwaiter;
 									stringAwaiter = default(TaskAwaiter<string>);
-									num = -1;
+									state = -1;
 									State = -1;
 								}
 								string content = awaiter.GetResult();
@@ -163,14 +163,14 @@ namespace Shell
 							}
 							context.Recursive = true;
 							context.IncludeHidden = false;
-							context.Task.Index = -1;
+							context.Selection.Index = -1;
 						}
 						Task task = new Task(context.Start, Owner.previewCancellation.Token);
 						task.Start();
 						// The old picture is cleared first, so a kind that gets no thumbnail shows
 						// none rather than the previous one.
 						Owner.ViewModel.ThumbURL = null;
-						string documentPath = context.Task.Item.path;
+						string documentPath = context.Selection.Item.path;
 						string kind = targetName;
 						if (kind == StringDecoder.GetString(-694669208))
 						{
@@ -181,11 +181,11 @@ namespace Shell
 						}
 						else if (kind == StringDecoder.GetString(-694654109) || kind == StringDecoder.GetString(-694654190) || kind == StringDecoder.GetString(-694654203) || kind == StringDecoder.GetString(-694654131))
 						{
-							Owner.ViewModel.ThumbURL = NotifyTaskCompletion.Create<BitmapImage>(Owner.GetFileThumbnailAsync(documentPath, context.Task.Item.FileId, false));
+							Owner.ViewModel.ThumbURL = NotifyTaskCompletion.Create<BitmapImage>(Owner.GetFileThumbnailAsync(documentPath, context.Selection.Item.FileId, false));
 						}
 						else if (kind == StringDecoder.GetString(-694654340))
 						{
-							if (context.Task.Item.Type.ToLowerInvariant().Contains(StringDecoder.GetString(-694632110)))
+							if (context.Selection.Item.Type.ToLowerInvariant().Contains(StringDecoder.GetString(-694632110)))
 							{
 								Owner.ViewModel.ThumbURL = NotifyTaskCompletion.Create<BitmapImage>(Owner.GetShellThumbnailAsync(documentPath));
 							}
@@ -228,11 +228,11 @@ namespace Shell
 
 			void IAsyncStateMachine.MoveNext()
 			{
-				int num = State;
+				int state = State;
 				try
 				{
 					TaskAwaiter current;
-					if (num != 0)
+					if (state != 0)
 					{
 						// Only a licensed copy awaits anything. Otherwise the method completes at
 						// once.
@@ -289,14 +289,14 @@ namespace Shell
 
 			void IAsyncStateMachine.MoveNext()
 			{
-				int num = State;
+				int state = State;
 				try
 				{
 					TaskAwaiter<MessageDialogResult> dialog;
-					if (num != 1)
+					if (state != 1)
 					{
 						TaskAwaiter<string> input;
-						if (num != 0)
+						if (state != 0)
 						{
 							input = Owner.RequestTrialAsync(StringDecoder.GetString(-694649586), StringDecoder.GetString(-694650150)).GetAwaiter();
 							if (!input.IsCompleted)
@@ -364,7 +364,7 @@ namespace Shell
 		}
 
 		[StructLayout(LayoutKind.Auto)]
-		private struct ListItemClickState : IAsyncStateMachine
+		private struct JoinSharedLibraryStateMachine : IAsyncStateMachine
 		{
 			public int State;
 
@@ -374,15 +374,15 @@ namespace Shell
 
 			public MainWindow2 Owner;
 
-			private TaskAwaiter<bool> visibilityAwaiter;
+			private TaskAwaiter<bool> joinAwaiter;
 
 			void IAsyncStateMachine.MoveNext()
 			{
-				int num = State;
+				int state = State;
 				try
 				{
 					TaskAwaiter<bool> awaiter;
-					if (num != 0)
+					if (state != 0)
 					{
 						DependencyObject element = (DependencyObject)Args.OriginalSource;
 						// The click may start on a child element inside the item, so the walk goes
@@ -401,8 +401,8 @@ namespace Shell
 							if (!awaiter.IsCompleted)
 							{
 								State = 0;
-								visibilityAwaiter = awaiter;
-								Builder.AwaitUnsafeOnCompleted<TaskAwaiter<bool>, ListItemClickState>(ref awaiter, ref this);
+								joinAwaiter = awaiter;
+								Builder.AwaitUnsafeOnCompleted<TaskAwaiter<bool>, JoinSharedLibraryStateMachine>(ref awaiter, ref this);
 								return;
 							}
 							awaiter.GetResult();
@@ -410,8 +410,8 @@ namespace Shell
 					}
 					else
 					{
-						awaiter = visibilityAwaiter;
-						visibilityAwaiter = default(TaskAwaiter<bool>);
+						awaiter = joinAwaiter;
+						joinAwaiter = default(TaskAwaiter<bool>);
 						State = -1;
 						awaiter.GetResult();
 					}
@@ -536,7 +536,7 @@ namespace Shell
 
 		private sealed class KeywordUpdateClosure
 		{
-			public string Key;
+			public string DocumentText;
 
 			public ResultItemContext Context;
 
@@ -546,7 +546,7 @@ namespace Shell
 				// Otherwise the stored metadata is shown along with the button.
 				if (string.IsNullOrEmpty(Context.Item.MetaData))
 				{
-					Context.Window.UpdateKeywords(Key, Context.Item.LibraryName, Context.Item.path, Context.Window.documentCancellation.Token, true);
+					Context.Window.UpdateKeywords(DocumentText, Context.Item.LibraryName, Context.Item.path, Context.Window.documentCancellation.Token, true);
 					Context.Window.ViewModel.iAllanexShowKeywordUpdateButton = false;
 					return;
 				}
@@ -556,7 +556,7 @@ namespace Shell
 
 			internal void ReloadDocument()
 			{
-				Context.Window.LoadDocumentContent(Context.Item.path, Key, Context.Window.documentCancellation.Token);
+				Context.Window.LoadDocumentContent(Context.Item.path, DocumentText, Context.Window.documentCancellation.Token);
 			}
 		}
 
@@ -651,7 +651,7 @@ namespace Shell
 						}
 						else if (LibTools.AvailableLibs.Count == 0)
 						{
-							awaiter = Application.Current.Dispatcher.Invoke<Task>(Owner.SelectMapAsync).GetAwaiter();
+							awaiter = Application.Current.Dispatcher.Invoke<Task>(Owner.OpenLibraryFlyoutAsync).GetAwaiter();
 							if (Suspend(ref awaiter, 3))
 							{
 								return;
@@ -722,26 +722,26 @@ namespace Shell
 
 			public string Query;
 
-			public List<string> Tags;
+			public List<string> Folders;
 
 			public int MaxResults;
 
-			public long Cursor;
+			public long Elapsed;
 
-			public string Scope;
+			public string LikeText;
 
 			internal void RunSearch()
 			{
-				// A MaxResults of 0 means "use the MaxSearchResults setting". Cursor is passed by
+				// A MaxResults of 0 means "use the MaxSearchResults setting". Elapsed is passed by
 				// ref, so the search can advance it.
-				Results = LibTools.SearchMLT2(Query, Tags, (MaxResults == 0) ? Settings.Default.MaxSearchResults : MaxResults, ref Cursor, Scope, false, false, -99);
+				Results = LibTools.SearchMLT2(Query, Folders, (MaxResults == 0) ? Settings.Default.MaxSearchResults : MaxResults, ref Elapsed, LikeText, false, false, -99);
 			}
 		}
 
-		[AsyncStateMachine(typeof(PediaCopyStateMachine))]
+		[AsyncStateMachine(typeof(ResultSelectionStateMachine))]
 		private void OnResultSelectionChanged(object sender, SelectionChangedEventArgs e)
 		{
-			PediaCopyStateMachine stateMachine = default(PediaCopyStateMachine);
+			ResultSelectionStateMachine stateMachine = default(ResultSelectionStateMachine);
 			stateMachine.Owner = this;
 			stateMachine.Builder = AsyncVoidMethodBuilder.Create();
 			stateMachine.State = -1;
@@ -750,11 +750,11 @@ namespace Shell
 
 		/// <summary>
 		/// The preview of the selected result, run on its own task: the text comes decompressed in
-		/// Content, or else from the index by the document id in Task.Index.
+		/// Content, or else from the index by the document id in Selection.Index.
 		/// </summary>
-		private sealed class BackgroundTaskContext
+		private sealed class PreviewLoader
 		{
-			public ResultItemContext2 Task;
+			public PreviewSelection Selection;
 
 			public bool Recursive;
 
@@ -765,11 +765,11 @@ namespace Shell
 			internal void Start()
 			{
 				string text = Content;
-				if (Task.Index >= 0)
+				if (Selection.Index >= 0)
 				{
-					text = Allanex.Indexing.Index.Provider.DecompressAsync(IndexTools.GetEncTextDoc(Task.Index)).Result;
+					text = Allanex.Indexing.Index.Provider.DecompressAsync(IndexTools.GetEncTextDoc(Selection.Index)).Result;
 				}
-				Task.Host.LoadDocumentContent(Task.Item.path, text, Task.Host.previewCancellation.Token);
+				Selection.Host.LoadDocumentContent(Selection.Item.path, text, Selection.Host.previewCancellation.Token);
 			}
 		}
 
@@ -798,10 +798,10 @@ namespace Shell
 			await ShowUpgradeDialogAsync();
 		}
 
-		[AsyncStateMachine(typeof(ListItemClickState))]
+		[AsyncStateMachine(typeof(JoinSharedLibraryStateMachine))]
 		private void OnSharedLibraryClick(object sender, RoutedEventArgs e)
 		{
-			ListItemClickState stateMachine = default(ListItemClickState);
+			JoinSharedLibraryStateMachine stateMachine = default(JoinSharedLibraryStateMachine);
 			stateMachine.Owner = this;
 			stateMachine.Args = e;
 			stateMachine.Builder = AsyncVoidMethodBuilder.Create();
@@ -940,7 +940,7 @@ namespace Shell
 		/// <summary>
 		/// With no library yet, the library flyout opens so one can be added.
 		/// </summary>
-		private Task SelectMapAsync()
+		private Task OpenLibraryFlyoutAsync()
 		{
 			ViewModel.IsLibraryFlyoutOpen = true;
 			return Task.CompletedTask;

@@ -126,7 +126,7 @@ namespace Shell
         LibraryView.GroupDescriptions.Clear();
       this.SetBusy(true);
       this.PushQuery(this.SearchBox.Text);
-      string str = LastQuery;
+      string query = LastQuery;
       if (!this.IsSearching && this.SearchBox.Text.Length > 0)
       {
         this.IsSearching = true;
@@ -140,14 +140,14 @@ namespace Shell
               foreach (Capture current in match.Captures)
               {
                 if (current.Value.Length > 3)
-                  str = str + StringDecoder.GetString(-694676040) + current.Value + StringDecoder.GetString(-694676054) + current.Value.ToLowerInvariant() + StringDecoder.GetString(-694680993);
+                  query = query + StringDecoder.GetString(-694676040) + current.Value + StringDecoder.GetString(-694676054) + current.Value.ToLowerInvariant() + StringDecoder.GetString(-694680993);
               }
             }
           }
         }
         try
         {
-          await this.SearchLibrariesAsync(str, forceRefresh);
+          await this.SearchLibrariesAsync(query, forceRefresh);
         }
         catch
         {
@@ -162,7 +162,7 @@ namespace Shell
       this.SetBusy(false);
       this.UpdateFilterCounts();
       if (LibTools.LoadedDocsIncludingDoubles != LibTools.CentralresulthitsCount())
-        await this.LoadSettingsAsync();
+        await this.LoadRemainingResultsAsync();
       this.UpdateFilterCounts();
       this.ViewModel.iAllanexOwnRelatedDocs.Clear();
       this.IsSearching = false;
@@ -242,7 +242,7 @@ namespace Shell
       }
     }
 
-    private async void StartInitialization()
+    private async void ShowIndexMap()
     {
       await this.ApplyIndexMapAsync();
     }

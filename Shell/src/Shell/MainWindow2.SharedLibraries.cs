@@ -132,10 +132,10 @@ namespace Shell
 				MessageBox.Show(StringDecoder.GetString(-694676222), StringDecoder.GetString(-694679516));
 				return false;
 			}
-			context.PediaName = context.TargetLibName;
-			// UserName is taken before any suffix is added, so it keeps the requested name while
-			// PediaName may be suffixed.
-			context.UserName = context.PediaName;
+			context.LibraryName = context.TargetLibName;
+			// RequestedName is taken before any suffix is added, so it keeps the requested name while
+			// LibraryName may be suffixed.
+			context.RequestedName = context.LibraryName;
 			// The main index reader is closed before the libraries are changed and the index is
 			// rebuilt at the end.
 			LibTools.CloseMainIndexReaderSearcher();
@@ -145,7 +145,7 @@ namespace Shell
 				// swallows that, so the name then stays unsuffixed.
 				if (LibTools.AvailableLibs.SingleOrDefault(context.MatchesLibName) != null)
 				{
-					context.PediaName += StringDecoder.GetString(-694679085);
+					context.LibraryName += StringDecoder.GetString(-694679085);
 				}
 			}
 			catch
@@ -170,9 +170,9 @@ namespace Shell
 			ViewModel.Show_FlyoutStatus = true;
 			ViewModel.FlyoutStatusInfo = StringDecoder.GetString(-694676845);
 			context.ArchivePath = Path.Combine(DataFolder, StringDecoder.GetString(-694676849));
-			string value = Utils.DecryptStringElsaNex(Settings.Default.AllanexAccountEMail);
-			string value2 = Utils.DecryptStringElsaNex(Settings.Default.AllanexAccountPW);
-			SelraNix.SetAllanexCredidentials(value, value2);
+			string email = Utils.DecryptStringElsaNex(Settings.Default.AllanexAccountEMail);
+			string password = Utils.DecryptStringElsaNex(Settings.Default.AllanexAccountPW);
+			SelraNix.SetAllanexCredidentials(email, password);
 			if (!await SelraNix.GetValidSessionAsync())
 			{
 				MessageBox.Show(StringDecoder.GetString(-694676825));
@@ -230,7 +230,7 @@ namespace Shell
 			{
 				LibTools.LibInfo libInfoToAdd = new LibTools.LibInfo
 				{
-					LibName = context.PediaName,
+					LibName = context.LibraryName,
 					ContactEmail = sharedLib._contactemail,
 					ContactName = sharedLib._contactname,
 					isInternal = false,
@@ -317,7 +317,7 @@ namespace Shell
 
 			internal Task TrackProgressAsync()
 			{
-				return Context.OwnerWindow.WaitForDED(Context.ArchivePath, Context.PediaName, FileSize, FileSizeText);
+				return Context.OwnerWindow.TrackDownloadProgressAsync(Context.ArchivePath, Context.LibraryName, FileSize, FileSizeText);
 			}
 		}
 	}

@@ -24,56 +24,56 @@ namespace Shell
 		/// </summary>
 		private async Task OpenLibraryItemAsync(LibTools.ResultItem item, bool forceExternal)
 		{
-			string labelText = item.path;
-			string descriptionText = item.FileId;
-			string dialogTitle = StringDecoder.GetString(-694654340);
-			string providerName = Regex.Match(labelText, StringDecoder.GetString(-694674608)).Groups[1].Value;
-			if (!string.IsNullOrEmpty(providerName))
+			string itemPath = item.path;
+			string fileId = item.FileId;
+			string providerName = StringDecoder.GetString(-694654340);
+			string matchedProvider = Regex.Match(itemPath, StringDecoder.GetString(-694674608)).Groups[1].Value;
+			if (!string.IsNullOrEmpty(matchedProvider))
 			{
-				dialogTitle = providerName;
+				providerName = matchedProvider;
 			}
 
 			try
 			{
-				if (dialogTitle == StringDecoder.GetString(-694669208))
+				if (providerName == StringDecoder.GetString(-694669208))
 				{
-					Process.Start(labelText.Replace(StringDecoder.GetString(-694671988), string.Empty));
+					Process.Start(itemPath.Replace(StringDecoder.GetString(-694671988), string.Empty));
 					return;
 				}
 
-				if (dialogTitle == StringDecoder.GetString(-694654203) && forceExternal)
+				if (providerName == StringDecoder.GetString(-694654203) && forceExternal)
 				{
-					Process.Start(labelText.Replace(StringDecoder.GetString(-694669290), string.Empty));
+					Process.Start(itemPath.Replace(StringDecoder.GetString(-694669290), string.Empty));
 					return;
 				}
 
-				if (item.Type.Contains(StringDecoder.GetString(-694669297)) && labelText.Contains(StringDecoder.GetString(-694664190)))
+				if (item.Type.Contains(StringDecoder.GetString(-694669297)) && itemPath.Contains(StringDecoder.GetString(-694664190)))
 				{
 					// Everything up to and including the matched marker is dropped. If the marker
 					// is missing, nothing opens, but the method still returns.
-					int index = labelText.IndexOf(StringDecoder.GetString(-694674748));
+					int index = itemPath.IndexOf(StringDecoder.GetString(-694674748));
 					if (index != -1)
 					{
-						Process.Start(labelText.Remove(0, index + 1));
+						Process.Start(itemPath.Remove(0, index + 1));
 					}
 					return;
 				}
 
-				Provider indexProvider = IndexTools.GetProviderInstance(dialogTitle, false);
+				Provider indexProvider = IndexTools.GetProviderInstance(providerName, false);
 				if (indexProvider == null)
 				{
-					MessageBox.Show(StringDecoder.GetString(-694669251) + dialogTitle);
+					MessageBox.Show(StringDecoder.GetString(-694669251) + providerName);
 					return;
 				}
 
 				string eMail = Utils.DecryptStringElsaNex(Settings.Default.AllanexAccountEMail);
 				string password = Utils.DecryptStringElsaNex(Settings.Default.AllanexAccountPW);
-				bool isReadOnly = await indexProvider.AsyncEnsureConnection(eMail, password, false);
+				bool connected = await indexProvider.AsyncEnsureConnection(eMail, password, false);
 				// A false result from AsyncEnsureConnection shows a message and stops before any
 				// file is opened.
-				if (!isReadOnly)
+				if (!connected)
 				{
-					await DialogManager.ShowMessageAsync(this, StringDecoder.GetString(-694668835) + dialogTitle, StringDecoder.GetString(-694668827), MessageDialogStyle.Affirmative, null);
+					await DialogManager.ShowMessageAsync(this, StringDecoder.GetString(-694668835) + providerName, StringDecoder.GetString(-694668827), MessageDialogStyle.Affirmative, null);
 					return;
 				}
 
@@ -84,10 +84,10 @@ namespace Shell
 					tempPath = AppHelpers.GetTemporaryPath();
 				}
 
-				bool opened = await indexProvider.OpenFileWithProvider(labelText, descriptionText, tempPath);
+				bool opened = await indexProvider.OpenFileWithProvider(itemPath, fileId, tempPath);
 				if (!opened)
 				{
-					await DialogManager.ShowMessageAsync(this, StringDecoder.GetString(-694668883), StringDecoder.GetString(-694668983) + dialogTitle + StringDecoder.GetString(-694669006) + eMail + StringDecoder.GetString(-694671362), MessageDialogStyle.Affirmative, null);
+					await DialogManager.ShowMessageAsync(this, StringDecoder.GetString(-694668883), StringDecoder.GetString(-694668983) + providerName + StringDecoder.GetString(-694669006) + eMail + StringDecoder.GetString(-694671362), MessageDialogStyle.Affirmative, null);
 				}
 			}
 			catch (Exception ex)

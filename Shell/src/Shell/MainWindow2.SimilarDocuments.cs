@@ -27,15 +27,15 @@ namespace Shell
 		/// task; -1 means running and -2 finished.
 		/// </summary>
 		[StructLayout(LayoutKind.Auto)]
-		private struct ImportLibraryStateMachine : IAsyncStateMachine
+		private struct SearchSimilarStateMachine : IAsyncStateMachine
 		{
 			public int State;
 
 			public AsyncTaskMethodBuilder Builder;
 
-			public int Scope;
+			public int MaxResults;
 
-			public string Query;
+			public string LikeText;
 
 			public string LibraryName;
 
@@ -69,26 +69,26 @@ namespace Shell
 
 			void IAsyncStateMachine.MoveNext()
 			{
-				int num = State;
+				int state = State;
 				try
 				{
 					bool runSearch = false;
-					if (num == 0)
+					if (state == 0)
 					{
 						TaskAwaiter<MessageDialogResult> messageAwaiter = dialogAwaiter;
 						dialogAwaiter = default(TaskAwaiter<MessageDialogResult>);
-						num = (State = -1);
+						state = (State = -1);
 						messageAwaiter.GetResult();
 						Owner.ViewModel.IsWebWindowVisible = WebWindowWasVisible;
 					}
-					else if (num != 2)
+					else if (state != 2)
 					{
-						bool decompress = num == 1;
+						bool decompress = state == 1;
 						if (!decompress)
 						{
 							Request = new SearchClosure();
-							Request.MaxResults = Scope;
-							Request.Scope = Query;
+							Request.MaxResults = MaxResults;
+							Request.LikeText = LikeText;
 							// FoundMatch starts true, so the library check applies only when
 							// LibraryName is non-blank. In that case one collected folder must
 							// belong to a library of that name.
@@ -98,57 +98,57 @@ namespace Shell
 								FoundMatch = false;
 							}
 							Request.Query = string.Empty;
-							string text = string.Empty;
+							string folderName = string.Empty;
 							// Only an exactly empty TargetFolder picks the fallback folder and
-							// name. Null or whitespace leaves Query and text empty.
+							// name. Null or whitespace leaves Query and folderName empty.
 							if (TargetFolder == string.Empty)
 							{
 								Request.Query = FallbackFolder;
-								text = FallbackName;
+								folderName = FallbackName;
 							}
 							else if (!string.IsNullOrWhiteSpace(TargetFolder))
 							{
 								Request.Query = TargetFolder;
-								text = TargetFolder;
+								folderName = TargetFolder;
 							}
 							// DocName, then the folder name, are announced only while
-							// Request.Scope is blank.
-							if (DocName != string.Empty && string.IsNullOrWhiteSpace(Request.Scope))
+							// Request.LikeText is blank.
+							if (DocName != string.Empty && string.IsNullOrWhiteSpace(Request.LikeText))
 							{
 								Owner.PushQuery(StringDecoder.GetString(-694677238) + DocName + StringDecoder.GetString(-694677185));
 							}
-							else if (text != string.Empty && string.IsNullOrWhiteSpace(Request.Scope))
+							else if (folderName != string.Empty && string.IsNullOrWhiteSpace(Request.LikeText))
 							{
-								Owner.PushQuery(StringDecoder.GetString(-694677238) + text + StringDecoder.GetString(-694673710));
+								Owner.PushQuery(StringDecoder.GetString(-694677238) + folderName + StringDecoder.GetString(-694673710));
 							}
-							else if (!string.IsNullOrWhiteSpace(Request.Scope))
+							else if (!string.IsNullOrWhiteSpace(Request.LikeText))
 							{
-								// With a non-blank Scope, a name containing "..." gives the
+								// With a non-blank LikeText, a name containing "..." gives the
 								// whole-database text.
-								if (text.Contains("..."))
+								if (folderName.Contains("..."))
 								{
 									Owner.PushQuery("Searching the whole database...");
 								}
 								else
 								{
-									Owner.PushQuery(StringDecoder.GetString(-694677238) + text + StringDecoder.GetString(-694673779));
+									Owner.PushQuery(StringDecoder.GetString(-694677238) + folderName + StringDecoder.GetString(-694673779));
 								}
 							}
 							Owner.SearchBox.Text = MainWindow2.LastQuery;
-							Request.Tags = new List<string>();
+							Request.Folders = new List<string>();
 							// Both filters take only checked, enabled libraries that have a
 							// folder. With FilterEnabled the shared and CLOUDUSERS libraries are
 							// left out; otherwise Everything and OPENAI are.
 							if (FilterEnabled)
 							{
-								using IEnumerator<global::LibraryEntry> enumerator2 = Owner.ViewModel.Libraries.Where((global::LibraryEntry d) => d.IsChecked && d.Name != "Shared with me" && d.LibType != "CLOUDUSERS" && d.IsEnabled).GetEnumerator();
-								while (enumerator2.MoveNext())
+								using IEnumerator<global::LibraryEntry> checkedLibraries = Owner.ViewModel.Libraries.Where((global::LibraryEntry d) => d.IsChecked && d.Name != "Shared with me" && d.LibType != "CLOUDUSERS" && d.IsEnabled).GetEnumerator();
+								while (checkedLibraries.MoveNext())
 								{
-									global::LibraryEntry current = enumerator2.Current;
-									if (!string.IsNullOrEmpty(current.Folder))
+									global::LibraryEntry library = checkedLibraries.Current;
+									if (!string.IsNullOrEmpty(library.Folder))
 									{
-										Request.Tags.Add(current.Folder);
-										if (current.Name == LibraryName)
+										Request.Folders.Add(library.Folder);
+										if (library.Name == LibraryName)
 										{
 											FoundMatch = true;
 										}
@@ -162,11 +162,11 @@ namespace Shell
 								{
 									while (enumerator.MoveNext())
 									{
-										global::LibraryEntry current2 = enumerator.Current;
-										if (current2.IsChecked && current2.Name != "Everything" && current2.LibType != "OPENAI" && current2.IsEnabled && !string.IsNullOrEmpty(current2.Folder))
+										global::LibraryEntry library = enumerator.Current;
+										if (library.IsChecked && library.Name != "Everything" && library.LibType != "OPENAI" && library.IsEnabled && !string.IsNullOrEmpty(library.Folder))
 										{
-											Request.Tags.Add(current2.Folder);
-											if (current2.Name == LibraryName)
+											Request.Folders.Add(library.Folder);
+											if (library.Name == LibraryName)
 											{
 												FoundMatch = true;
 											}
@@ -181,14 +181,14 @@ namespace Shell
 							// With no folders nothing is searched. The web window is hidden while
 							// the dialog shows and is restored to its earlier state afterwards,
 							// also when the dialog completes at once.
-							if (Request.Tags.Count <= 0)
+							if (Request.Folders.Count <= 0)
 							{
 								WebWindowWasVisible = Owner.ViewModel.IsWebWindowVisible;
 								Owner.ViewModel.IsWebWindowVisible = false;
 								TaskAwaiter<MessageDialogResult> messageAwaiter = DialogManager.ShowMessageAsync(Owner, "Index not found!", "Please (re)install an index or check Options.").GetAwaiter();
 								if (!messageAwaiter.IsCompleted)
 								{
-									num = (State = 0);
+									state = (State = 0);
 									dialogAwaiter = messageAwaiter;
 									Builder.AwaitUnsafeOnCompleted(ref messageAwaiter, ref this);
 									return;
@@ -207,7 +207,7 @@ namespace Shell
 							else
 							{
 								// Otherwise document DocId is decompressed and its text replaces
-								// Request.Scope.
+								// Request.LikeText.
 								decompress = true;
 							}
 						}
@@ -216,16 +216,16 @@ namespace Shell
 							try
 							{
 								TaskAwaiter<string> stringAwaiter;
-								if (num != 1)
+								if (state != 1)
 								{
 									byte[] encTextDoc = IndexTools.GetEncTextDoc(DocId);
 									// decompressRequest carries Request across the await and is
-									// cleared once Scope is set.
+									// cleared once LikeText is set.
 									decompressRequest = Request;
 									stringAwaiter = Allanex.Indexing.Index.Provider.DecompressAsync(encTextDoc).GetAwaiter();
 									if (!stringAwaiter.IsCompleted)
 									{
-										num = (State = 1);
+										state = (State = 1);
 										decompressAwaiter = stringAwaiter;
 										Builder.AwaitUnsafeOnCompleted(ref stringAwaiter, ref this);
 										return;
@@ -235,9 +235,9 @@ namespace Shell
 								{
 									stringAwaiter = decompressAwaiter;
 									decompressAwaiter = default(TaskAwaiter<string>);
-									num = (State = -1);
+									state = (State = -1);
 								}
-								decompressRequest.Scope = stringAwaiter.GetResult();
+								decompressRequest.LikeText = stringAwaiter.GetResult();
 								decompressRequest = null;
 								runSearch = true;
 							}
@@ -249,10 +249,10 @@ namespace Shell
 							}
 						}
 					}
-					if (runSearch || num == 2)
+					if (runSearch || state == 2)
 					{
 						TaskAwaiter searchAwaiter;
-						if (num != 2)
+						if (state != 2)
 						{
 							try
 							{
@@ -280,13 +280,13 @@ namespace Shell
 							Request.Results = new List<LibTools.ResultItem>();
 							Owner.SetBusy(busy: true);
 							Owner.IsSearching = true;
-							Request.Cursor = 0L;
+							Request.Elapsed = 0L;
 							// The search runs on the thread pool. RunSearch fills Results and
-							// leaves elapsed milliseconds in Cursor, which is reset to 0 first.
+							// leaves elapsed milliseconds in Elapsed, which is reset to 0 first.
 							searchAwaiter = Task.Run(new Action(Request.RunSearch)).GetAwaiter();
 							if (!searchAwaiter.IsCompleted)
 							{
-								num = (State = 2);
+								state = (State = 2);
 								taskAwaiter = searchAwaiter;
 								Builder.AwaitUnsafeOnCompleted(ref searchAwaiter, ref this);
 								return;
@@ -296,20 +296,20 @@ namespace Shell
 						{
 							searchAwaiter = taskAwaiter;
 							taskAwaiter = default(TaskAwaiter);
-							num = (State = -1);
+							state = (State = -1);
 						}
 						try
 						{
 							searchAwaiter.GetResult();
-							string text2 = string.Empty;
-							// Timing shows only when Cursor is above zero. With 37 results and Cursor
-							// 120 the text reads "37 matching sections found in 120 ms"; with Cursor 0
+							string timing = string.Empty;
+							// Timing shows only when Elapsed is above zero. With 37 results and Elapsed
+							// 120 the text reads "37 matching sections found in 120 ms"; with Elapsed 0
 							// the suffix is omitted.
-							if (Request.Cursor > 0)
+							if (Request.Elapsed > 0)
 							{
-								text2 = " in " + Request.Cursor + " ms";
+								timing = " in " + Request.Elapsed + " ms";
 							}
-							Owner.ViewModel.StatusInfo = Request.Results.Count + " matching sections found" + text2;
+							Owner.ViewModel.StatusInfo = Request.Results.Count + " matching sections found" + timing;
 							Owner.SearchResults.AddRange(Request.Results);
 							// ResultsLock is held while the shared collection is cleared and refilled,
 							// so other users of the lock never see it half filled.
@@ -323,7 +323,7 @@ namespace Shell
 							}
 							finally
 							{
-								if (num < 0 && lockTaken)
+								if (state < 0 && lockTaken)
 								{
 									Monitor.Exit(resultsLock);
 								}
@@ -374,11 +374,11 @@ namespace Shell
 
 			void IAsyncStateMachine.MoveNext()
 			{
-				int num = State;
+				int state = State;
 				try
 				{
 					TaskAwaiter taskAwaiter;
-					if (num != 0)
+					if (state != 0)
 					{
 						// Only Return triggers a reload. An open side panel is hidden first.
 						if (Args.Key != Key.Return)
@@ -394,7 +394,7 @@ namespace Shell
 						taskAwaiter = Owner.SearchAsync(false).GetAwaiter();
 						if (!taskAwaiter.IsCompleted)
 						{
-							num = (State = 0);
+							state = (State = 0);
 							awaiter = taskAwaiter;
 							Builder.AwaitUnsafeOnCompleted(ref taskAwaiter, ref this);
 							return;
@@ -404,7 +404,7 @@ namespace Shell
 					{
 						taskAwaiter = awaiter;
 						awaiter = default(TaskAwaiter);
-						num = (State = -1);
+						state = (State = -1);
 					}
 					taskAwaiter.GetResult();
 				}
@@ -426,7 +426,7 @@ namespace Shell
 		}
 
 		[StructLayout(LayoutKind.Auto)]
-		private struct InitializeStateMachine2 : IAsyncStateMachine
+		private struct SyncRecentItemsStateMachine : IAsyncStateMachine
 		{
 			public int State;
 
@@ -452,14 +452,14 @@ namespace Shell
 
 			void IAsyncStateMachine.MoveNext()
 			{
-				int num = State;
+				int state = State;
 				try
 				{
 					TaskAwaiter awaiter;
-					if (num < 1)
+					if (state < 1)
 					{
 						TaskAwaiter<ProgressDialogController> dialogAwaiter;
-						if (num != 0)
+						if (state != 0)
 						{
 							if (Owner.IsDetailsShown)
 							{
@@ -469,7 +469,7 @@ namespace Shell
 							dialogAwaiter = DialogManager.ShowProgressAsync(Owner, "Synchronising Recent Items...", "Searching for document files...", false, null).GetAwaiter();
 							if (!dialogAwaiter.IsCompleted)
 							{
-								num = (State = 0);
+								state = (State = 0);
 								progressAwaiter = dialogAwaiter;
 								Builder.AwaitUnsafeOnCompleted(ref dialogAwaiter, ref this);
 								return;
@@ -479,7 +479,7 @@ namespace Shell
 						{
 							dialogAwaiter = progressAwaiter;
 							progressAwaiter = default(TaskAwaiter<ProgressDialogController>);
-							num = (State = -1);
+							state = (State = -1);
 						}
 						progress = dialogAwaiter.GetResult();
 						// Indeterminate because the number of usable files is not known yet.
@@ -490,21 +490,21 @@ namespace Shell
 						IOrderedEnumerable<FileInfo> orderedEnumerable = from x in directoryInfo.GetFiles("*.*")
 							orderby x.LastAccessTime descending
 							select x;
-						int num4 = orderedEnumerable.Count();
+						int recentCount = orderedEnumerable.Count();
 						// At most 8 files: 20 recent entries give 8, and 3 entries give 3. Skipped
-						// entries still count in num4, so fewer than maxFiles may be added.
-						maxFiles = Math.Min(num4, 8);
+						// entries still count in recentCount, so fewer than maxFiles may be added.
+						maxFiles = Math.Min(recentCount, 8);
 						addedCount = 0;
 						reportText = string.Empty;
 						fileEnumerator = orderedEnumerable.GetEnumerator();
 					}
 					bool closeAfterDelay = false;
-					if (num < 2)
+					if (state < 2)
 					{
 						bool loopEnded = false;
 						try
 						{
-							bool resumed = num == 1;
+							bool resumed = state == 1;
 							// After resuming from a parse, resumed re-enters the body without
 							// advancing, so the file just parsed is finished before the next one
 							// is read.
@@ -515,21 +515,21 @@ namespace Shell
 									resumed = false;
 									awaiter = waiter;
 									waiter = default(TaskAwaiter);
-									num = (State = -1);
+									state = (State = -1);
 								}
 								else
 								{
 									FileInfo current = fileEnumerator.Current;
-									string text = Owner.ExtractDocumentText(current.FullName);
+									string targetPath = Owner.ReadShortcutTarget(current.FullName);
 									// The extracted string is used as a path. Blank values and
 									// values with invalid path characters are dropped before new
 									// FileInfo, which would throw on them.
-									if (string.IsNullOrWhiteSpace(text) || text.IndexOfAny(Path.GetInvalidPathChars()) != -1)
+									if (string.IsNullOrWhiteSpace(targetPath) || targetPath.IndexOfAny(Path.GetInvalidPathChars()) != -1)
 									{
 										continue;
 									}
 									FileInfoContext fileInfo = new FileInfoContext();
-									fileInfo.TargetFile = new FileInfo(text);
+									fileInfo.TargetFile = new FileInfo(targetPath);
 									// The loop stops at the first usable path once maxFiles files
 									// were added. Skipped entries never raise addedCount.
 									if (addedCount == maxFiles)
@@ -539,7 +539,7 @@ namespace Shell
 									// Uses addedCount before the increment, so the first file
 									// reports 0.
 									string message = StringDecoder.GetString(-694674025) + addedCount + StringDecoder.GetString(-694674045) + maxFiles + Environment.NewLine;
-									if (!System.IO.File.Exists(text) || !MainWindow2.SupportedExtensions.IsMatch(fileInfo.TargetFile.Extension.ToLowerInvariant()))
+									if (!System.IO.File.Exists(targetPath) || !MainWindow2.SupportedExtensions.IsMatch(fileInfo.TargetFile.Extension.ToLowerInvariant()))
 									{
 										continue;
 									}
@@ -560,7 +560,7 @@ namespace Shell
 									awaiter = Task.Run(new Action(currentItem.ParseContent)).GetAwaiter();
 									if (!awaiter.IsCompleted)
 									{
-										num = (State = 1);
+										state = (State = 1);
 										waiter = awaiter;
 										Builder.AwaitUnsafeOnCompleted(ref awaiter, ref this);
 										return;
@@ -578,9 +578,9 @@ namespace Shell
 						finally
 						{
 							// The enumerator is disposed only when the loop ends or throws. While
-							// suspended on a parse (num is 1) it must stay alive so the resumed
+							// suspended on a parse (state is 1) it must stay alive so the resumed
 							// call continues from the same file.
-							if (num < 0)
+							if (state < 0)
 							{
 								((IDisposable)fileEnumerator)?.Dispose();
 								// A failed extraction or parse never reaches the close below, so
@@ -595,10 +595,10 @@ namespace Shell
 						progress.SetMessage(StringDecoder.GetString(-694674034) + Environment.NewLine);
 						if (!string.IsNullOrWhiteSpace(reportText))
 						{
-							awaiter = Owner.ImportLibraryAsync(string.Empty, string.Empty, string.Empty, StringDecoder.GetString(-694674093), reportText, true, 50, string.Empty, -1).GetAwaiter();
+							awaiter = Owner.SearchSimilarAsync(string.Empty, string.Empty, string.Empty, StringDecoder.GetString(-694674093), reportText, true, 50, string.Empty, -1).GetAwaiter();
 							if (!awaiter.IsCompleted)
 							{
-								num = (State = 2);
+								state = (State = 2);
 								waiter = awaiter;
 								Builder.AwaitUnsafeOnCompleted(ref awaiter, ref this);
 								return;
@@ -613,7 +613,7 @@ namespace Shell
 							awaiter = Task.Delay(1000).GetAwaiter();
 							if (!awaiter.IsCompleted)
 							{
-								num = (State = 3);
+								state = (State = 3);
 								waiter = awaiter;
 								Builder.AwaitUnsafeOnCompleted(ref awaiter, ref this);
 								return;
@@ -622,24 +622,24 @@ namespace Shell
 							closeAfterDelay = true;
 						}
 					}
-					else if (num == 2 || num == 3)
+					else if (state == 2 || state == 3)
 					{
-						closeAfterDelay = num == 3;
+						closeAfterDelay = state == 3;
 						awaiter = waiter;
 						waiter = default(TaskAwaiter);
-						num = (State = -1);
+						state = (State = -1);
 						awaiter.GetResult();
 					}
 					// closeAfterDelay is set only on the path with no parsed text. The import path
 					// closes in the other branch, which also prunes results.
-					if (closeAfterDelay || num == 4)
+					if (closeAfterDelay || state == 4)
 					{
-						if (num != 4)
+						if (state != 4)
 						{
 							awaiter = progress.CloseAsync().GetAwaiter();
 							if (!awaiter.IsCompleted)
 							{
-								num = (State = 4);
+								state = (State = 4);
 								waiter = awaiter;
 								Builder.AwaitUnsafeOnCompleted(ref awaiter, ref this);
 								return;
@@ -649,18 +649,18 @@ namespace Shell
 						{
 							awaiter = waiter;
 							waiter = default(TaskAwaiter);
-							num = (State = -1);
+							state = (State = -1);
 						}
 						awaiter.GetResult();
 					}
 					else
 					{
-						if (num != 5)
+						if (state != 5)
 						{
 							awaiter = progress.CloseAsync().GetAwaiter();
 							if (!awaiter.IsCompleted)
 							{
-								num = (State = 5);
+								state = (State = 5);
 								waiter = awaiter;
 								Builder.AwaitUnsafeOnCompleted(ref awaiter, ref this);
 								return;
@@ -670,31 +670,31 @@ namespace Shell
 						{
 							awaiter = waiter;
 							waiter = default(TaskAwaiter);
-							num = (State = -1);
+							state = (State = -1);
 						}
 						awaiter.GetResult();
-						using (List<FileInfo>.Enumerator enumerator2 = Owner.RecentFiles.GetEnumerator())
+						using (List<FileInfo>.Enumerator recentFiles = Owner.RecentFiles.GetEnumerator())
 						{
-							while (enumerator2.MoveNext())
+							while (recentFiles.MoveNext())
 							{
-								FileInfo current = enumerator2.Current;
+								FileInfo recentFile = recentFiles.Current;
 								// Walks backwards so RemoveAt does not shift indices still to be
 								// visited. Paths compare case-insensitively, so each recent file
 								// is kept out of the results its own text produced.
-								for (int num21 = Owner.ViewModel.Resultitemscol.Count - 1; num21 >= 0; num21--)
+								for (int resultIndex = Owner.ViewModel.Resultitemscol.Count - 1; resultIndex >= 0; resultIndex--)
 								{
-									if (Owner.ViewModel.Resultitemscol[num21].path.ToLowerInvariant() == current.FullName.ToLowerInvariant())
+									if (Owner.ViewModel.Resultitemscol[resultIndex].path.ToLowerInvariant() == recentFile.FullName.ToLowerInvariant())
 									{
 										object resultsLock = Owner.ViewModel.resultItemsLock;
 										bool lockTaken = false;
 										try
 										{
 											Monitor.Enter(resultsLock, ref lockTaken);
-											Owner.ViewModel.Resultitemscol.RemoveAt(num21);
+											Owner.ViewModel.Resultitemscol.RemoveAt(resultIndex);
 										}
 										finally
 										{
-											if (num < 0 && lockTaken)
+											if (state < 0 && lockTaken)
 											{
 												Monitor.Exit(resultsLock);
 											}
@@ -723,7 +723,7 @@ namespace Shell
 		}
 
 		[StructLayout(LayoutKind.Auto)]
-		private struct ShowConfirmDialogState : IAsyncStateMachine
+		private struct ConfirmDeleteStateMachine : IAsyncStateMachine
 		{
 			public int State;
 
@@ -735,11 +735,11 @@ namespace Shell
 
 			void IAsyncStateMachine.MoveNext()
 			{
-				int num = State;
+				int state = State;
 				try
 				{
 					TaskAwaiter<MessageDialogResult> messageAwaiter;
-					if (num != 0)
+					if (state != 0)
 					{
 						MetroDialogSettings settings = new MetroDialogSettings
 						{
@@ -754,7 +754,7 @@ namespace Shell
 						messageAwaiter = DialogManager.ShowMessageAsync(current, "Confirm Deletion", "Selected file(s) or folders will be deleted and will be removed from your search queries as well as from the search index:" + Environment.NewLine + Environment.NewLine + " Are you sure you want to continue removing them?", MessageDialogStyle.AffirmativeAndNegative, settings).GetAwaiter();
 						if (!messageAwaiter.IsCompleted)
 						{
-							num = (State = 0);
+							state = (State = 0);
 							awaiter = messageAwaiter;
 							Builder.AwaitUnsafeOnCompleted(ref messageAwaiter, ref this);
 							return;
@@ -764,13 +764,13 @@ namespace Shell
 					{
 						messageAwaiter = awaiter;
 						awaiter = default(TaskAwaiter<MessageDialogResult>);
-						num = (State = -1);
+						state = (State = -1);
 					}
 					if (messageAwaiter.GetResult() == MessageDialogResult.Affirmative)
 					{
 						// The handler gets a null sender and null args, so it must not rely on
 						// them.
-						Owner.OnPreviewSelectionClick(null, null);
+						Owner.DeleteSelectedFiles(null, null);
 					}
 				}
 				catch (Exception exception)
@@ -809,7 +809,7 @@ namespace Shell
 		}
 
 		[StructLayout(LayoutKind.Auto)]
-		private struct ListItemClickState2 : IAsyncStateMachine
+		private struct DownloadSharedLibraryStateMachine : IAsyncStateMachine
 		{
 			public int State;
 
@@ -823,11 +823,11 @@ namespace Shell
 
 			void IAsyncStateMachine.MoveNext()
 			{
-				int num = State;
+				int state = State;
 				try
 				{
 					TaskAwaiter<bool> confirmAwaiter;
-					if (num != 0)
+					if (state != 0)
 					{
 						// Walks up from the clicked element to its ListBoxItem. Clicks outside any
 						// item end here.
@@ -844,13 +844,13 @@ namespace Shell
 						}
 						// Item content must be sharedlibinfoR, or the cast throws.
 						sharedlibinfoR sharedLib = (sharedlibinfoR)((ListBoxItem)element).Content;
-						// Stays true for the whole confirmation. If ConfirmAsync throws, it is not
+						// Stays true for the whole confirmation. If DownloadSharedLibraryAsync throws, it is not
 						// reset.
-						Owner.IsConfirmingShare = true;
+						Owner.IsDownloadingSharedLibrary = true;
 						confirmAwaiter = Owner.DownloadSharedLibraryAsync(sharedLib.LibName, sharedLib._contactname).GetAwaiter();
 						if (!confirmAwaiter.IsCompleted)
 						{
-							num = (State = 0);
+							state = (State = 0);
 							awaiter = confirmAwaiter;
 							Builder.AwaitUnsafeOnCompleted(ref confirmAwaiter, ref this);
 							return;
@@ -860,11 +860,11 @@ namespace Shell
 					{
 						confirmAwaiter = awaiter;
 						awaiter = default(TaskAwaiter<bool>);
-						num = (State = -1);
+						state = (State = -1);
 					}
 					// The confirmation result is discarded.
 					confirmAwaiter.GetResult();
-					Owner.IsConfirmingShare = false;
+					Owner.IsDownloadingSharedLibrary = false;
 				}
 				catch (Exception exception)
 				{
@@ -883,11 +883,11 @@ namespace Shell
 			}
 		}
 
-		private sealed partial class DeferredAction
+		private sealed partial class PasswordRetryPrompt
 		{
-			public string Message;
+			public string Password;
 
-			public PasswordPrompt Payload;
+			public PasswordPrompt FirstPrompt;
 
 			[AsyncStateMachine(typeof(LoginStateMachine))]
 			internal Task RunAsync()
@@ -911,12 +911,12 @@ namespace Shell
 
 			public AsyncTaskMethodBuilder Builder;
 
-			public DeferredAction Context;
+			public PasswordRetryPrompt Context;
 
 			private TaskAwaiter<LoginDialogData> awaiter;
 
 			/// <summary>
-			/// Asks again for the archive password. The answer is left in Context.Message; a
+			/// Asks again for the archive password. The answer is left in Context.Password; a
 			/// cancelled dialog leaves it empty.
 			/// </summary>
 			void IAsyncStateMachine.MoveNext()
@@ -926,7 +926,7 @@ namespace Shell
 					TaskAwaiter<LoginDialogData> loginAwaiter;
 					if (State != 0)
 					{
-						loginAwaiter = DialogManager.ShowLoginAsync((MetroWindow)Context.Payload.Context.OwnerWindow, StringDecoder.GetString(-694679667), StringDecoder.GetString(-694679633), new LoginDialogSettings
+						loginAwaiter = DialogManager.ShowLoginAsync((MetroWindow)Context.FirstPrompt.Context.OwnerWindow, StringDecoder.GetString(-694679667), StringDecoder.GetString(-694679633), new LoginDialogSettings
 						{
 							ColorScheme = MetroDialogColorScheme.Accented,
 							AffirmativeButtonText = StringDecoder.GetString(-694679729),
@@ -948,7 +948,7 @@ namespace Shell
 						State = -1;
 					}
 					LoginDialogData loginDialogData = loginAwaiter.GetResult();
-					Context.Message = (loginDialogData == null) ? string.Empty : loginDialogData.Password;
+					Context.Password = (loginDialogData == null) ? string.Empty : loginDialogData.Password;
 				}
 				catch (Exception exception)
 				{
@@ -968,20 +968,20 @@ namespace Shell
 		}
 
 		/// <summary>
-		/// A search for documents like a document or a text (see ImportLibraryStateMachine).
+		/// A search for documents like a document or a text (see SearchSimilarStateMachine).
 		/// </summary>
-		[AsyncStateMachine(typeof(ImportLibraryStateMachine))]
-		private Task ImportLibraryAsync(string fallbackFolder, string fallbackName, string targetFolder, string docName, string query, bool filterEnabled, int scope, string libraryName, int docId)
+		[AsyncStateMachine(typeof(SearchSimilarStateMachine))]
+		private Task SearchSimilarAsync(string fallbackFolder, string fallbackName, string targetFolder, string docName, string likeText, bool filterEnabled, int maxResults, string libraryName, int docId)
 		{
-			ImportLibraryStateMachine stateMachine = default(ImportLibraryStateMachine);
+			SearchSimilarStateMachine stateMachine = default(SearchSimilarStateMachine);
 			stateMachine.Owner = this;
 			stateMachine.FallbackFolder = fallbackFolder;
 			stateMachine.FallbackName = fallbackName;
 			stateMachine.TargetFolder = targetFolder;
 			stateMachine.DocName = docName;
-			stateMachine.Query = query;
+			stateMachine.LikeText = likeText;
 			stateMachine.FilterEnabled = filterEnabled;
-			stateMachine.Scope = scope;
+			stateMachine.MaxResults = maxResults;
 			stateMachine.LibraryName = libraryName;
 			stateMachine.DocId = docId;
 			stateMachine.Builder = AsyncTaskMethodBuilder.Create();
@@ -1001,10 +1001,10 @@ namespace Shell
 			stateMachine.Builder.Start(ref stateMachine);
 		}
 
-		[AsyncStateMachine(typeof(InitializeStateMachine2))]
+		[AsyncStateMachine(typeof(SyncRecentItemsStateMachine))]
 		private Task SyncRecentItemsAsync()
 		{
-			InitializeStateMachine2 stateMachine = default(InitializeStateMachine2);
+			SyncRecentItemsStateMachine stateMachine = default(SyncRecentItemsStateMachine);
 			stateMachine.Owner = this;
 			stateMachine.Builder = AsyncTaskMethodBuilder.Create();
 			stateMachine.State = -1;
@@ -1017,10 +1017,10 @@ namespace Shell
 			await SyncRecentItemsAsync();
 		}
 
-		[AsyncStateMachine(typeof(ShowConfirmDialogState))]
+		[AsyncStateMachine(typeof(ConfirmDeleteStateMachine))]
 		private Task ConfirmDeleteSelectionAsync()
 		{
-			ShowConfirmDialogState stateMachine = default(ShowConfirmDialogState);
+			ConfirmDeleteStateMachine stateMachine = default(ConfirmDeleteStateMachine);
 			stateMachine.Owner = this;
 			stateMachine.Builder = AsyncTaskMethodBuilder.Create();
 			stateMachine.State = -1;
@@ -1036,7 +1036,7 @@ namespace Shell
 		/// <summary>
 		/// Deletes the selected files and leaves them out of the results and the index.
 		/// </summary>
-		private void OnPreviewSelectionClick(object sender, RoutedEventArgs e)
+		private void DeleteSelectedFiles(object sender, RoutedEventArgs e)
 		{
 			foreach (LibTools.ResultItem item in ResultsList.SelectedItems.Cast<LibTools.ResultItem>().ToList())
 			{
@@ -1056,10 +1056,10 @@ namespace Shell
 			}
 		}
 
-		[AsyncStateMachine(typeof(ListItemClickState2))]
+		[AsyncStateMachine(typeof(DownloadSharedLibraryStateMachine))]
 		private void OnSharedLibraryDownloadClick(object sender, RoutedEventArgs e)
 		{
-			ListItemClickState2 stateMachine = default(ListItemClickState2);
+			DownloadSharedLibraryStateMachine stateMachine = default(DownloadSharedLibraryStateMachine);
 			stateMachine.Owner = this;
 			stateMachine.Args = e;
 			stateMachine.Builder = AsyncVoidMethodBuilder.Create();

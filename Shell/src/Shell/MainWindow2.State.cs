@@ -88,7 +88,7 @@ namespace Shell
 
         public bool IsSearching;
 
-        public bool IsConfirmingShare;
+        public bool IsDownloadingSharedLibrary;
 
         public bool StopWordsSaved;
 

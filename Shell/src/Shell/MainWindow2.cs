@@ -89,7 +89,7 @@ namespace Shell
 		/// Returns null when the path has no dot, an empty string on any failure (including a
 		/// non-.lnk extension), and otherwise the target path read from the shortcut.
 		/// </summary>
-		private string ExtractDocumentText(string path)
+		private string ReadShortcutTarget(string path)
 		{
 			if (!path.Contains('.'))
 			{
@@ -317,16 +317,16 @@ namespace Shell
 		/// </summary>
 		public void ResizeSecondColumn(ListView listview)
 		{
-			int num = 1;
-			double num2 = listview.ActualWidth - SystemParameters.VerticalScrollBarWidth;
+			int fillColumn = 1;
+			double remainingWidth = listview.ActualWidth - SystemParameters.VerticalScrollBarWidth;
 			for (int i = 0; i < (listview.View as GridView).Columns.Count; i++)
 			{
-				if (i != num)
+				if (i != fillColumn)
 				{
-					num2 -= (listview.View as GridView).Columns[i].ActualWidth;
+					remainingWidth -= (listview.View as GridView).Columns[i].ActualWidth;
 				}
 			}
-			(listview.View as GridView).Columns[num].Width = ((num2 <= 0.0) ? 20.0 : num2);
+			(listview.View as GridView).Columns[fillColumn].Width = ((remainingWidth <= 0.0) ? 20.0 : remainingWidth);
 		}
 
 		private void OnToggleTrailsClick(object sender, RoutedEventArgs e)
