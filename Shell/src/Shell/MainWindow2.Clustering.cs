@@ -282,9 +282,9 @@ namespace Shell
                 filter.Library = library;
                 // SingleOrDefault throws if a list holds more than one match.
                 LibTools.LibInfo libInfo = LibTools.AvailableLibs.SingleOrDefault(filter.MatchesLibrary);
-                LibTools.LibInfo libInfo2 = LibTools.AvailableLibsTeam.SingleOrDefault(filter.MatchesLibraryByEmail);
-                LibTools.LibInfo libInfo3 = LibTools.AvailableLibsTeamNotAvailable.SingleOrDefault(filter.MatchesLibraryByOwner);
-                if (libInfo != null || libInfo2 != null || libInfo3 != null)
+                LibTools.LibInfo teamLibInfo = LibTools.AvailableLibsTeam.SingleOrDefault(filter.MatchesLibraryByEmail);
+                LibTools.LibInfo unavailableLibInfo = LibTools.AvailableLibsTeamNotAvailable.SingleOrDefault(filter.MatchesLibraryByOwner);
+                if (libInfo != null || teamLibInfo != null || unavailableLibInfo != null)
                 {
                     continue;
                 }

@@ -141,17 +141,17 @@ namespace Shell
             IsDetailsShown = true;
 
             var speed = speedInSec;
-            var taskbrtextOffset = VisualTreeHelper.GetOffset(SearchBox).Y;
+            var searchBoxOffset = VisualTreeHelper.GetOffset(SearchBox).Y;
 
-            var taskbrtextTransform = new TranslateTransform();
-            SearchBox.RenderTransform = taskbrtextTransform;
+            var searchBoxTransform = new TranslateTransform();
+            SearchBox.RenderTransform = searchBoxTransform;
 
-            var animateTaskbrtext = new DoubleAnimation(
-                0, 50 - taskbrtextOffset, TimeSpan.FromSeconds(timeInSec)
+            var animateSearchBox = new DoubleAnimation(
+                0, 50 - searchBoxOffset, TimeSpan.FromSeconds(timeInSec)
             );
 
             // DetailsGrid shares SearchBox's transform, so both slide by the same animated offset.
-            DetailsGrid.RenderTransform = taskbrtextTransform;
+            DetailsGrid.RenderTransform = searchBoxTransform;
             var button = TogglePaneButton;
             var buttonOffset = VisualTreeHelper.GetOffset(button).Y;
 
@@ -176,19 +176,19 @@ namespace Shell
             #region animation keyframe setup
 
             // BackEase with EaseOut overshoots slightly past the target, then settles.
-            var _Ease = new BackEase {EasingMode = EasingMode.EaseOut};
+            var ease = new BackEase {EasingMode = EasingMode.EaseOut};
 
-            animateTaskbrtext.EasingFunction = _Ease;
-            animateButton.EasingFunction = _Ease;
-            animateStackPanel.EasingFunction = _Ease;
+            animateSearchBox.EasingFunction = ease;
+            animateButton.EasingFunction = ease;
+            animateStackPanel.EasingFunction = ease;
 
             // The slide and fade begin after 0.2 s and run 1 s. The tabs start at 1 s, so they
             // overlap the end of that motion.
-            animateTaskbrtext.BeginTime = TimeSpan.FromSeconds(speed);
+            animateSearchBox.BeginTime = TimeSpan.FromSeconds(speed);
             animateButton.BeginTime = TimeSpan.FromSeconds(speed);
             animateStackPanel.BeginTime = TimeSpan.FromSeconds(delay);
 
-            var animateOpacityTaskbrtext = new DoubleAnimation
+            var animateOpacity = new DoubleAnimation
             {
                 From = 0,
                 To = 1,
@@ -200,10 +200,10 @@ namespace Shell
 
             #endregion
 
-            SearchBox.BeginAnimation(OpacityProperty, animateOpacityTaskbrtext);
-            DetailsGrid.BeginAnimation(OpacityProperty, animateOpacityTaskbrtext);
-            TogglePaneButton.BeginAnimation(OpacityProperty, animateOpacityTaskbrtext);
-            taskbrtextTransform.BeginAnimation(TranslateTransform.YProperty, animateTaskbrtext);
+            SearchBox.BeginAnimation(OpacityProperty, animateOpacity);
+            DetailsGrid.BeginAnimation(OpacityProperty, animateOpacity);
+            TogglePaneButton.BeginAnimation(OpacityProperty, animateOpacity);
+            searchBoxTransform.BeginAnimation(TranslateTransform.YProperty, animateSearchBox);
             buttonTransform.BeginAnimation(TranslateTransform.YProperty, animateButton);
             MainTabs.BeginAnimation(OpacityProperty, opacityAnimation);
             translateTransform.BeginAnimation(TranslateTransform.YProperty, animateStackPanel);
@@ -301,22 +301,22 @@ namespace Shell
         private List<string> ReadAllStopWords()
         {
             List<string> stopWords = new List<string>();
-            var wordStreams = new List<string>();
-            var smallCollection = new List<string>();
+            var pluginWords = new List<string>();
+            var fileWords = new List<string>();
             //if terms are saved in config file, parse them out into the Stop Words List
-            wordStreams = ReadStopWords(GetStopWordsConfigPath());
-            smallCollection = ReadLinesSafe(GetStopWordsConfigPath());
+            pluginWords = ReadStopWords(GetStopWordsConfigPath());
+            fileWords = ReadLinesSafe(GetStopWordsConfigPath());
 
             // remove initial config file tag lines.
-            smallCollection.Remove("[IGNORES]");
-            smallCollection.Remove("[/IGNORES]");
+            fileWords.Remove("[IGNORES]");
+            fileWords.Remove("[/IGNORES]");
 
             // remove the terms that are in the ignores config section of the file to get a list of ignore terms only
-            var tempCount = smallCollection.Count - wordStreams.Count;
-            smallCollection.RemoveRange(tempCount, wordStreams.Count);
+            var tempCount = fileWords.Count - pluginWords.Count;
+            fileWords.RemoveRange(tempCount, pluginWords.Count);
 
             // grab the file gizmos and gadgets for a total stop word word_list
-            stopWords.AddRange(smallCollection);
+            stopWords.AddRange(fileWords);
 
             // A missing defaultConfigs folder makes GetFiles throw to the caller. Only the reads
             // of single files are guarded.
@@ -353,33 +353,33 @@ namespace Shell
         /// <summary>
         ///     Reads the lines between the plugin tag markers of a config file
         /// </summary>
-        /// <param name="configTermReadListsOfStopTermsList"> Path to the config file </param>
+        /// <param name="configPath"> Path to the config file </param>
         /// <returns></returns>
-        private List<string> ReadStopWords(string configTermReadListsOfStopTermsList)
+        private List<string> ReadStopWords(string configPath)
         {
-            List<string> smallCollection = new List<string>();
+            List<string> words = new List<string>();
             try
             {
-                var tempPluginTagCount = 0;
+                var markerCount = 0;
                 // ReadAllLines reads the whole file before the loop, so a read failure returns an
                 // empty list. Marker lines are left out. Without a second marker, everything after
                 // the first marker is returned.
-                foreach (var term in File.ReadAllLines(configTermReadListsOfStopTermsList))
+                foreach (var term in File.ReadAllLines(configPath))
                 {
                     if (term.Length > 0 && term.Contains("PLUGINSTAG"))
                     {
-                        if (tempPluginTagCount > 0)
+                        if (markerCount > 0)
                         {
-                            return smallCollection;
+                            return words;
                         }
 
-                        tempPluginTagCount += 1;
+                        markerCount += 1;
                     }
                     else
                     {
-                        if (tempPluginTagCount > 0)
+                        if (markerCount > 0)
                         {
-                            smallCollection.Add(term);
+                            words.Add(term);
                         }
                     }
                 }
@@ -388,7 +388,7 @@ namespace Shell
             {
             }
 
-            return smallCollection;
+            return words;
         }
 
         private List<string> ReadStopLabels(string configPath)
@@ -397,10 +397,10 @@ namespace Shell
             try
             {
                 var inPluginSection = false;
-                foreach (var wordStream in File.ReadAllLines(configPath))
+                foreach (var line in File.ReadAllLines(configPath))
                 {
-                    string head;
-                    if (wordStream.Length > 0 && wordStream.Contains("PLUGINSTAG"))
+                    string label;
+                    if (line.Length > 0 && line.Contains("PLUGINSTAG"))
                     {
                         if (inPluginSection)
                         {
@@ -417,11 +417,11 @@ namespace Shell
                             // "[/IGNORE]". For example, "[IGNORE]foo[/IGNORE]" gives start 8,
                             // final 11 and "foo". A line missing the closing tag makes Substring
                             // throw, which ends parsing but keeps the labels already collected.
-                            var start = wordStream.IndexOf("[IGNORE]") + "[IGNORE]".Length;
-                            var final = wordStream.LastIndexOf("[/IGNORE]");
-                            head = wordStream.Substring(start, final - start);
+                            var start = line.IndexOf("[IGNORE]") + "[IGNORE]".Length;
+                            var final = line.LastIndexOf("[/IGNORE]");
+                            label = line.Substring(start, final - start);
 
-                            labels.Add(head);
+                            labels.Add(label);
                         }
                     }
                 }

@@ -259,7 +259,7 @@ namespace Shell
         }
 
         [StructLayout(LayoutKind.Auto)]
-        private struct PreviewSelectionStateMachine : IAsyncStateMachine
+        private struct OpenDocumentStateMachine : IAsyncStateMachine
         {
             public int State;
 
@@ -984,10 +984,10 @@ namespace Shell
             stateMachine.Builder.Start(ref stateMachine);
         }
 
-        [AsyncStateMachine(typeof(PreviewSelectionStateMachine))]
+        [AsyncStateMachine(typeof(OpenDocumentStateMachine))]
         private void OnOpenDocumentClick(object sender, RoutedEventArgs e)
         {
-            PreviewSelectionStateMachine stateMachine = default(PreviewSelectionStateMachine);
+            OpenDocumentStateMachine stateMachine = default(OpenDocumentStateMachine);
             stateMachine.Owner = this;
             stateMachine.Builder = AsyncVoidMethodBuilder.Create();
             stateMachine.State = -1;

@@ -25,7 +25,7 @@ namespace Shell
   }
 
   internal void RefreshLibraryList() {
-   String librootpath;
+   String libraryPath;
    bool isChecked;
    bool isEnabled;
    bool isPublished;
@@ -39,8 +39,8 @@ namespace Shell
    }
    foreach (LibTools.LibInfo lib in LibTools.AvailableLibsTeam)
    {
-    librootpath=lib.LibFolder+ "\\" +lib.LibName;
-    if (File.Exists(Path.Combine(librootpath, "index.NGGI")))
+    libraryPath=lib.LibFolder+ "\\" +lib.LibName;
+    if (File.Exists(Path.Combine(libraryPath, "index.NGGI")))
     {
      isChecked=false;
      isPublished=true;
@@ -55,12 +55,12 @@ namespace Shell
       isPublished=false;
       isEnabled=!isChecked;
      }
-     ViewModel.Libraries.Add(new global::LibraryEntry(lib.LibName, librootpath, false, lib.NumDocs, "Team", lib.Description, isChecked, isChecked, isEnabled, false, isPublished, false, true, String.Empty, "mailto:"+lib.ContactEmail, StringDecoder.GetString(-694627335)+subject, String.Empty, String.Empty));
+     ViewModel.Libraries.Add(new global::LibraryEntry(lib.LibName, libraryPath, false, lib.NumDocs, "Team", lib.Description, isChecked, isChecked, isEnabled, false, isPublished, false, true, String.Empty, "mailto:"+lib.ContactEmail, StringDecoder.GetString(-694627335)+subject, String.Empty, String.Empty));
     } else
     {
      // A team library without index.NGGI is reported and left out of the list, so it can never be
      // restored as selected.
-     System.Windows.MessageBox.Show("Error loading index from file "+ Path.Combine(librootpath, "index.NGGI"));
+     System.Windows.MessageBox.Show("Error loading index from file "+ Path.Combine(libraryPath, "index.NGGI"));
     }
    }
    foreach (LibTools.LibInfo unavailableLib in LibTools.AvailableLibsTeamNotAvailable)

@@ -24,12 +24,12 @@ namespace Shell
 		/// </summary>
 		private async Task<bool> ShareLibraryAsync(string libraryName, LibTools.LibInfo libInfo, SecureString password, LibTools.LibInfo sourceLibInfo, List<string> libraryFiles, bool forceReload)
 		{
-			LibraryUpload cachedEntry = new LibraryUpload();
-			cachedEntry.Owner = this;
-			cachedEntry.LibraryId = libraryName;
-			cachedEntry.LibraryInfo = libInfo;
-			cachedEntry.SecurePassword = password;
-			cachedEntry.FileName = cachedEntry.LibraryId;
+			LibraryUpload upload = new LibraryUpload();
+			upload.Owner = this;
+			upload.LibraryId = libraryName;
+			upload.LibraryInfo = libInfo;
+			upload.SecurePassword = password;
+			upload.FileName = upload.LibraryId;
 
 			string numDocsText = sourceLibInfo.NumDocs.Replace(StringDecoder.GetString(-694656854), string.Empty).Replace(StringDecoder.GetString(-694671362), string.Empty);
 			int numDocs = 1;
@@ -94,50 +94,50 @@ namespace Shell
 			ViewModel.FlyoutStatusInfo = StringDecoder.GetString(-694676918);
 			// Task.Run unwraps the task returned by the lambda, so the old entry is fully deleted
 			// before any packing or upload starts.
-			await Task.Run(() => cachedEntry.DeleteLibraryAsync());
+			await Task.Run(() => upload.DeleteLibraryAsync());
 
-			bool loadedFlag = false;
-			cachedEntry.RemoteFileName = string.Empty;
-			cachedEntry.LocalFilePath = string.Empty;
+			bool registered = false;
+			upload.RemoteFileName = string.Empty;
+			upload.LocalFilePath = string.Empty;
 
-			if (!cachedEntry.LibraryInfo.isTeam)
+			if (!upload.LibraryInfo.isTeam)
 			{
-				LibraryFileContext downloadContext = new LibraryFileContext();
-				downloadContext.Options = cachedEntry;
-				string[] indexFiles = Directory.GetFiles(Settings.Default.IndexFolder + StringDecoder.GetString(-694652061) + downloadContext.Options.LibraryId);
-				downloadContext.FilePaths = new List<string>(indexFiles);
+				LibraryZipContext zipContext = new LibraryZipContext();
+				zipContext.Upload = upload;
+				string[] indexFiles = Directory.GetFiles(Settings.Default.IndexFolder + StringDecoder.GetString(-694652061) + zipContext.Upload.LibraryId);
+				zipContext.FilePaths = new List<string>(indexFiles);
 
 				ViewModel.FlyoutStatusInfo = StringDecoder.GetString(-694666818);
-				bool fileNameAllocated = await Task.Run(() => downloadContext.Options.TryAllocateFileNameAsync());
+				bool fileNameAllocated = await Task.Run(() => zipContext.Upload.TryAllocateFileNameAsync());
 				if (!fileNameAllocated)
 				{
 					return false;
 				}
 
-				downloadContext.Options.LibraryInfo.DownloadFileName = downloadContext.Options.RemoteFileName;
-				downloadContext.Options.LocalFilePath = Path.Combine(DataFolder, StringDecoder.GetString(-694666917) + downloadContext.Options.RemoteFileName);
+				zipContext.Upload.LibraryInfo.DownloadFileName = zipContext.Upload.RemoteFileName;
+				zipContext.Upload.LocalFilePath = Path.Combine(DataFolder, StringDecoder.GetString(-694666917) + zipContext.Upload.RemoteFileName);
 
 				ViewModel.FlyoutStatusInfo = StringDecoder.GetString(-694666937);
-				await Task.Run(() => downloadContext.SaveEncryptedZip());
+				await Task.Run(() => zipContext.SaveEncryptedZip());
 				ViewModel.FlyoutStatusInfo = StringDecoder.GetString(-694666885);
 
 				// A failed upload, thrown or shown by the poll result, removes the local zip and
 				// returns false before the library is registered.
 				try
 				{
-					await Task.Run(() => downloadContext.Options.UploadFile());
-					await Task.Run(() => downloadContext.Options.PollUploadStatusAsync());
+					await Task.Run(() => zipContext.Upload.UploadFile());
+					await Task.Run(() => zipContext.Upload.PollUploadStatusAsync());
 					if (!SelraNix.UploadSuccessfull)
 					{
 						MessageBox.Show(StringDecoder.GetString(-694666992));
-						File.Delete(downloadContext.Options.LocalFilePath);
+						File.Delete(zipContext.Upload.LocalFilePath);
 						return false;
 					}
 				}
 				catch (Exception uploadError)
 				{
 					MessageBox.Show(StringDecoder.GetString(-694667003) + uploadError.Message);
-					File.Delete(downloadContext.Options.LocalFilePath);
+					File.Delete(zipContext.Upload.LocalFilePath);
 					return false;
 				}
 			}
@@ -145,38 +145,38 @@ namespace Shell
 			{
 				// Team libraries skip packing and upload; the library folder is registered as the
 				// download name.
-				cachedEntry.LibraryInfo.DownloadFileName = cachedEntry.LibraryInfo.LibFolder;
+				upload.LibraryInfo.DownloadFileName = upload.LibraryInfo.LibFolder;
 			}
 
 			try
 			{
 				ViewModel.FlyoutStatusInfo = StringDecoder.GetString(-694666970);
 				Dictionary<string, string> libraryFields = new Dictionary<string, string>();
-				libraryFields[StringDecoder.GetString(-694653679)] = cachedEntry.LibraryInfo.LibName;
-				libraryFields[StringDecoder.GetString(-694630689)] = cachedEntry.LibraryInfo.LibSize;
-				libraryFields[StringDecoder.GetString(-694630711)] = cachedEntry.LibraryInfo.LastModified;
-				libraryFields[StringDecoder.GetString(-694653170)] = cachedEntry.LibraryInfo.NumDocs;
-				libraryFields[StringDecoder.GetString(-694630660)] = cachedEntry.LibraryInfo.IsProtectedOnServer ? StringDecoder.GetString(-694630778) : StringDecoder.GetString(-694630758);
-				libraryFields[StringDecoder.GetString(-694653074)] = cachedEntry.LibraryInfo.Description;
-				libraryFields[StringDecoder.GetString(-694630771)] = cachedEntry.LibraryInfo._contactemail;
-				libraryFields[StringDecoder.GetString(-694630751)] = cachedEntry.LibraryInfo._contactname;
-				libraryFields[StringDecoder.GetString(-694630828)] = cachedEntry.LibraryInfo._dlfilename;
-				libraryFields[StringDecoder.GetString(-694630838)] = cachedEntry.LibraryInfo.isTeam ? StringDecoder.GetString(-694630778) : StringDecoder.GetString(-694630758);
-				if (cachedEntry.LibraryInfo.isTeam)
+				libraryFields[StringDecoder.GetString(-694653679)] = upload.LibraryInfo.LibName;
+				libraryFields[StringDecoder.GetString(-694630689)] = upload.LibraryInfo.LibSize;
+				libraryFields[StringDecoder.GetString(-694630711)] = upload.LibraryInfo.LastModified;
+				libraryFields[StringDecoder.GetString(-694653170)] = upload.LibraryInfo.NumDocs;
+				libraryFields[StringDecoder.GetString(-694630660)] = upload.LibraryInfo.IsProtectedOnServer ? StringDecoder.GetString(-694630778) : StringDecoder.GetString(-694630758);
+				libraryFields[StringDecoder.GetString(-694653074)] = upload.LibraryInfo.Description;
+				libraryFields[StringDecoder.GetString(-694630771)] = upload.LibraryInfo._contactemail;
+				libraryFields[StringDecoder.GetString(-694630751)] = upload.LibraryInfo._contactname;
+				libraryFields[StringDecoder.GetString(-694630828)] = upload.LibraryInfo._dlfilename;
+				libraryFields[StringDecoder.GetString(-694630838)] = upload.LibraryInfo.isTeam ? StringDecoder.GetString(-694630778) : StringDecoder.GetString(-694630758);
+				if (upload.LibraryInfo.isTeam)
 				{
 					// The network secret is sent only for team libraries.
-					libraryFields[StringDecoder.GetString(-694630787)] = cachedEntry.LibraryInfo._networksecret;
+					libraryFields[StringDecoder.GetString(-694630787)] = upload.LibraryInfo._networksecret;
 				}
 
-				// loadedFlag stays false if the insert throws. A later mail exception is caught
-				// below after loadedFlag may already be true.
-				loadedFlag = await SelraNix.InsertOrUpdateLibraryTAsync(libraryFields, libraryFiles, null, forceReload);
+				// registered stays false if the insert throws. A later mail exception is caught
+				// below after registered may already be true.
+				registered = await SelraNix.InsertOrUpdateLibraryTAsync(libraryFields, libraryFiles, null, forceReload);
 
 				if (forceReload)
 				{
 					string accountEmail = Utils.DecryptStringElsaNex(Settings.Default.AllanexAccountEMail);
-					string mailBody = StringDecoder.GetString(-694669592) + accountEmail + StringDecoder.GetString(-694666271) + cachedEntry.LibraryInfo.LibName + StringDecoder.GetString(-694666358) + cachedEntry.LibraryInfo.NumDocs + StringDecoder.GetString(-694630890);
-					string mailSubject = StringDecoder.GetString(-694666321) + cachedEntry.LibraryInfo.LibName;
+					string mailBody = StringDecoder.GetString(-694669592) + accountEmail + StringDecoder.GetString(-694666271) + upload.LibraryInfo.LibName + StringDecoder.GetString(-694666358) + upload.LibraryInfo.NumDocs + StringDecoder.GetString(-694630890);
+					string mailSubject = StringDecoder.GetString(-694666321) + upload.LibraryInfo.LibName;
 					bool mailSent = await EMailAPI.InfoEMail(libraryFiles, mailBody, mailSubject, true);
 					if (!mailSent)
 					{
@@ -189,7 +189,7 @@ namespace Shell
 				MessageBox.Show(StringDecoder.GetString(-694630908) + insertError.Message);
 			}
 
-			if (loadedFlag)
+			if (registered)
 			{
 				ViewModel.StatusInfo = StringDecoder.GetString(-694630874);
 			}
@@ -199,26 +199,26 @@ namespace Shell
 				ViewModel.StatusInfo = StringDecoder.GetString(-694630509);
 				// Team libraries upload nothing, so no server file is deleted and no result
 				// message is shown for them.
-				bool removed = !cachedEntry.LibraryInfo.isTeam;
+				bool removed = !upload.LibraryInfo.isTeam;
 				if (removed)
 				{
-					removed = await SelraNix.FileDeleteAsync(cachedEntry.RemoteFileName);
+					removed = await SelraNix.FileDeleteAsync(upload.RemoteFileName);
 				}
 				if (removed)
 				{
 					MessageBox.Show(StringDecoder.GetString(-694630474));
 				}
-				else if (!cachedEntry.LibraryInfo.isTeam)
+				else if (!upload.LibraryInfo.isTeam)
 				{
 					MessageBox.Show(StringDecoder.GetString(-694630578));
 				}
 			}
 
-			if (!cachedEntry.LibraryInfo.isTeam)
+			if (!upload.LibraryInfo.isTeam)
 			{
 				// The local zip exists only for non-team libraries and is removed whether or not
 				// registration succeeded.
-				File.Delete(cachedEntry.LocalFilePath);
+				File.Delete(upload.LocalFilePath);
 			}
 			return true;
 		}
@@ -491,9 +491,9 @@ namespace Shell
 		/// <summary>
 		/// The index files of a library being shared, packed into its zip.
 		/// </summary>
-		private sealed class LibraryFileContext
+		private sealed class LibraryZipContext
 		{
-			public LibraryUpload Options;
+			public LibraryUpload Upload;
 
 			public List<string> FilePaths;
 
@@ -504,9 +504,9 @@ namespace Shell
 			{
 				using (Ionic.Zip.ZipFile zip = new Ionic.Zip.ZipFile())
 				{
-					if (Options.SecurePassword != null && Options.SecurePassword.Length > 0)
+					if (Upload.SecurePassword != null && Upload.SecurePassword.Length > 0)
 					{
-						IntPtr pointer = System.Runtime.InteropServices.Marshal.SecureStringToGlobalAllocUnicode(Options.SecurePassword);
+						IntPtr pointer = System.Runtime.InteropServices.Marshal.SecureStringToGlobalAllocUnicode(Upload.SecurePassword);
 						try
 						{
 							zip.Password = System.Runtime.InteropServices.Marshal.PtrToStringUni(pointer);
@@ -517,8 +517,8 @@ namespace Shell
 						}
 						zip.Encryption = Ionic.Zip.EncryptionAlgorithm.WinZipAes256;
 					}
-					zip.AddFiles(FilePaths, Options.LibraryId);
-					zip.Save(Options.LocalFilePath);
+					zip.AddFiles(FilePaths, Upload.LibraryId);
+					zip.Save(Upload.LocalFilePath);
 				}
 			}
 		}

@@ -90,10 +90,10 @@ namespace Shell
         /// </summary>
         private async void OnManagedLibrariesExpanded(object sender, RoutedEventArgs e)
         {
-            await CheckSharedLibraries();
+            await LoadManagedLibrariesAsync();
         }
 
-        private async Task CheckSharedLibraries()
+        private async Task LoadManagedLibrariesAsync()
         {
             IList<MLibrary> managedLibraries = new List<MLibrary>();
 
@@ -282,29 +282,29 @@ namespace Shell
                             {
                                 // The Contains check keeps the same group level from being added
                                 // twice; each key adds one more nesting level.
-                                if (LibraryView.GroupDescriptions.Contains(grpPdesc))
+                                if (LibraryView.GroupDescriptions.Contains(groupByPath))
                                 {
                                     break;
                                 }
-                                LibraryView.GroupDescriptions.Add(grpPdesc);
+                                LibraryView.GroupDescriptions.Add(groupByPath);
                                 break;
                             }
                         case "tbLNam":
                             {
-                                if (LibraryView.GroupDescriptions.Contains(grpPLibName))
+                                if (LibraryView.GroupDescriptions.Contains(groupByLibraryName))
                                 {
                                     break;
                                 }
-                                LibraryView.GroupDescriptions.Add(grpPLibName);
+                                LibraryView.GroupDescriptions.Add(groupByLibraryName);
                                 break;
                             }
                         case "tbOOw":
                             {
-                                if (LibraryView.GroupDescriptions.Contains(grpPowner))
+                                if (LibraryView.GroupDescriptions.Contains(groupByOwner))
                                 {
                                     break;
                                 }
-                                LibraryView.GroupDescriptions.Add(grpPowner);
+                                LibraryView.GroupDescriptions.Add(groupByOwner);
                                 break;
                             }
                         case "btnGrpClr":

@@ -276,7 +276,7 @@ namespace Shell
         }
 
         [StructLayout(LayoutKind.Auto)]
-        private struct PediaDeleteState : IAsyncStateMachine
+        private struct DeletePediaStateMachine : IAsyncStateMachine
         {
             public int State;
 
@@ -825,10 +825,10 @@ namespace Shell
             stateMachine.Builder.Start(ref stateMachine);
         }
 
-        [AsyncStateMachine(typeof(PediaDeleteState))]
+        [AsyncStateMachine(typeof(DeletePediaStateMachine))]
         private void OnDeletePediaClick(object sender, RoutedEventArgs e)
         {
-            PediaDeleteState stateMachine = default(PediaDeleteState);
+            DeletePediaStateMachine stateMachine = default(DeletePediaStateMachine);
             stateMachine.View = this;
             stateMachine.Builder = AsyncVoidMethodBuilder.Create();
             stateMachine.State = -1;

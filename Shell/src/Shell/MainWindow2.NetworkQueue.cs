@@ -33,8 +33,8 @@ namespace Shell
                     }
                     return true;
                 case actionType.UPLOADPEDIA:
-                    bool pediaDownloaded = await SyncPediaSharingAsync(queueItem.PediaName, queueItem.PediaOwner);
-                    if (!pediaDownloaded)
+                    bool pediaSynced = await SyncPediaSharingAsync(queueItem.PediaName, queueItem.PediaOwner);
+                    if (!pediaSynced)
                     {
                         MessageBox.Show(StringDecoder.GetString(-694671335) + queueItem.PediaName + StringDecoder.GetString(-694671287) + queueItem.PediaOwner);
                     }

@@ -24,7 +24,7 @@ namespace Shell
 {
 	public sealed partial class MainWindow2 : MetroWindow
 	{
-		private sealed class DocumentSearchResult
+		private sealed class LibrarySearchFilter
 		{
 			public string LibraryType;
 

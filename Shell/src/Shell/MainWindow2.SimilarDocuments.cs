@@ -798,7 +798,7 @@ namespace Shell
 
 			public long TotalCount;
 
-			public DocumentSearchResult Options;
+			public LibrarySearchFilter Options;
 
 			internal void Execute()
 			{

@@ -158,11 +158,11 @@ namespace Shell
 
         public Regex ActiveTypePattern;
 
-        public GroupDescription grpPdesc = new PropertyGroupDescription("path");
+        public GroupDescription groupByPath = new PropertyGroupDescription("path");
 
-        public GroupDescription grpPLibName = new PropertyGroupDescription("LibraryName");
+        public GroupDescription groupByLibraryName = new PropertyGroupDescription("LibraryName");
 
-        public GroupDescription grpPowner = new PropertyGroupDescription("OwnerEMail");
+        public GroupDescription groupByOwner = new PropertyGroupDescription("OwnerEMail");
 
         public MainWindow2()
         {
