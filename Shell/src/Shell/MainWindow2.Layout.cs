@@ -242,8 +242,7 @@ namespace Shell
                 MainTabs.Visibility = Visibility.Hidden;
                 MainTabs.IsEnabled = false;
 
-                var rowDef2 = new GridLength(20);
-                SidePanelRow.Height = rowDef2;
+                SidePanelRow.Height = new GridLength(20);
 
                 //document demand layout modifications
                 SearchBox.ClearValue(RenderTransformProperty);
@@ -269,8 +268,7 @@ namespace Shell
                 DetailsGrid.SetCurrentValue(Grid.RowProperty, 1);
                 DetailsGrid.SetCurrentValue(Grid.ColumnProperty, 1);
                 DetailsGrid.SetCurrentValue(Grid.RowSpanProperty, 2);
-                var bt_layout0 = new Thickness(0, 0, 0, 0);
-                DetailsGrid.SetCurrentValue(MarginProperty, bt_layout0);
+                DetailsGrid.SetCurrentValue(MarginProperty, new Thickness(0, 0, 0, 0));
 
                 RestoreButton.Visibility = Visibility.Visible;
                 IsDetailsShown = false;
@@ -301,11 +299,9 @@ namespace Shell
         private List<string> ReadAllStopWords()
         {
             List<string> stopWords = new List<string>();
-            var pluginWords = new List<string>();
-            var fileWords = new List<string>();
             //if terms are saved in config file, parse them out into the Stop Words List
-            pluginWords = ReadStopWords(GetStopWordsConfigPath());
-            fileWords = ReadLinesSafe(GetStopWordsConfigPath());
+            var pluginWords = ReadStopWords(GetStopWordsConfigPath());
+            var fileWords = ReadLinesSafe(GetStopWordsConfigPath());
 
             // remove initial config file tag lines.
             fileWords.Remove("[IGNORES]");

@@ -652,8 +652,7 @@ namespace Shell
                 runner.Context = this;
                 runner.Builder = AsyncTaskMethodBuilder.Create();
                 runner.State = -1;
-                AsyncTaskMethodBuilder builder = runner.Builder;
-                builder.Start(ref runner);
+                runner.Builder.Start(ref runner);
                 return runner.Builder.Task;
             }
 

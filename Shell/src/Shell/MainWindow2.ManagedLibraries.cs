@@ -209,8 +209,7 @@ namespace Shell
             {
                 ViewModel.FlyoutStatusInfo = Allanex.Application.Localization.Langugetag2("523#Updating list of shared libraries..");
 
-                string dlfilename = string.Empty;
-                dlfilename = LibTools.DecryptFilename(result._dlfilename, result.LibName);
+                string dlfilename = LibTools.DecryptFilename(result._dlfilename, result.LibName);
 
                 ViewModel.FlyoutStatusInfo = Allanex.Application.Localization.Langugetag2("521#Retrieving available teamlibraries");
                 // Only libraries that are not team network libraries have a cloud file to delete;
@@ -322,8 +321,6 @@ namespace Shell
 
             // Focus returns to the search box even when no grouping was applied.
             SearchBox.Focus();
-
-            groupKey = null;
         }
 
         private static async Task<List<LibTools.ResultItem>> SearchJournalArticlesAsync(string query, string library, int limit)
@@ -383,7 +380,7 @@ namespace Shell
 
                             if (article.Score.HasValue)
                             {
-                                item.Score = (double)article.Score.Value;
+                                item.Score = article.Score.Value;
                             }
 
                             if (article.Link.ToLowerInvariant().Contains(StringDecoder.GetString(-694669071)))

@@ -244,9 +244,7 @@ namespace Shell
                 return false;
             }
 
-            var libraryInfo = new sharedlibinfoR();
-
-            libraryInfo = await SelraNix.GetLibraryInfoRAsync(libraryName, SelraNix.SessionInfo.email);
+            var libraryInfo = await SelraNix.GetLibraryInfoRAsync(libraryName, SelraNix.SessionInfo.email);
             if (libraryInfo == null)
             {
                 MessageBox.Show(StringDecoder.GetString(-694666240) + libraryName, StringDecoder.GetString(-694665781), MessageBoxButton.OK, MessageBoxImage.Hand);

@@ -155,8 +155,7 @@ namespace Shell
                 // Add all items from the current Default-Allanex-Pedia to the newly created one (deep copy, not by reference)
                 foreach (var sourceItem in ViewModel.AllanexPedias[0].NogglepediaList)
                 {
-                    var copy = new ResultItem();
-                    copy = (ResultItem)sourceItem.Clone();
+                    var copy = (ResultItem)sourceItem.Clone();
                     newPedia.NogglepediaList.Add(copy);
                 }
 

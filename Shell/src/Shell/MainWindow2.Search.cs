@@ -35,7 +35,7 @@ namespace Shell
       LibTools.CloseMainIndexReaderSearcher();
       try
       {
-        if (Enumerable.FirstOrDefault<LibTools.LibInfo>((IEnumerable<LibTools.LibInfo>) LibTools.AvailableLibs, new Func<LibTools.LibInfo, bool>(joinContext.Matches)) != null)
+        if (Enumerable.FirstOrDefault<LibTools.LibInfo>(LibTools.AvailableLibs, new Func<LibTools.LibInfo, bool>(joinContext.Matches)) != null)
           libName += StringDecoder.GetString(-694679085);
       }
       catch
@@ -187,8 +187,7 @@ namespace Shell
 
     private static async Task<string> GetKeywordTagsAsync(string keyword, CancellationToken cancellationToken)
     {
-      string result = await APIFunctions.GetKeywordTagsAsync(keyword, cancellationToken);
-      return result;
+      return await APIFunctions.GetKeywordTagsAsync(keyword, cancellationToken);
     }
 
     /// <summary>
@@ -211,8 +210,8 @@ namespace Shell
 
     private async void OnResultButtonClick(object sender, RoutedEventArgs e)
     {
-      Allanex.Client.LibTools.ResultItem resultItem = (Allanex.Client.LibTools.ResultItem) null;
-      Button button = (Button) null;
+      Allanex.Client.LibTools.ResultItem resultItem = null;
+      Button button = null;
       try
       {
         button = (Button) sender;

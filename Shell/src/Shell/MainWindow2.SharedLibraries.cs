@@ -54,7 +54,6 @@ namespace Shell
 			{
 				await Application.Current.Dispatcher.InvokeAsync(ShowBasicRoleStatus);
 			}
-			refresher.libraries = new List<sharedlibinfoR>();
 			refresher.libraries = await SelraNix.GetSharedLibrariesRAsync(SelraNix.SessionInfo.email);
 			// Awaiting InvokeAsync<Task> yields the task RefreshAsync returns without awaiting it,
 			// so this method can finish before the refresh does.

@@ -175,7 +175,7 @@ namespace Shell
 								}
 								finally
 								{
-									((IDisposable)enumerator)?.Dispose();
+									enumerator?.Dispose();
 								}
 							}
 							// With no folders nothing is searched. The web window is hidden while
@@ -582,7 +582,7 @@ namespace Shell
 							// call continues from the same file.
 							if (state < 0)
 							{
-								((IDisposable)fileEnumerator)?.Dispose();
+								fileEnumerator?.Dispose();
 								// A failed extraction or parse never reaches the close below, so
 								// the progress dialog is closed here.
 								if (!loopEnded)
@@ -898,8 +898,7 @@ namespace Shell
 				// Start runs the body synchronously up to its first incomplete await. The returned
 				// Task completes when the body finishes.
 				stateMachine.State = -1;
-				AsyncTaskMethodBuilder t = stateMachine.Builder;
-				t.Start(ref stateMachine);
+				stateMachine.Builder.Start(ref stateMachine);
 				return stateMachine.Builder.Task;
 			}
 		}

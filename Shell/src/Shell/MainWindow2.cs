@@ -45,7 +45,7 @@ namespace Shell
 		{
 			// The interval is a tenth of the idle threshold, rounded up; a threshold of 25 gives
 			// 3.
-			int interval = (int)Math.Ceiling((double)Allanex.Client.Properties.Settings.Default.IdleThreshold / 10.0);
+			int interval = (int)Math.Ceiling(Allanex.Client.Properties.Settings.Default.IdleThreshold / 10.0);
 			GetIdleMonitor().SetThreshold(Allanex.Client.Properties.Settings.Default.IdleThreshold);
 			GetIdleMonitor().SetInterval(interval);
 			GetIdleMonitor().SetEnabled(Allanex.Client.Properties.Settings.Default.EnableBackgroundIndexing);
@@ -71,7 +71,7 @@ namespace Shell
 			GetIdleMonitor().RemoveInputHandler(new EventHandler(MainWindow2.OnIndexingResumeTick));
 			// Same ceiling-of-a-tenth formula as in ApplyIndexingSettings, applied to the value
 			// from GetThreshold().
-			GetIdleMonitor().SetInterval((int)Math.Ceiling((double)GetIdleMonitor().GetThreshold() / 10.0));
+			GetIdleMonitor().SetInterval((int)Math.Ceiling(GetIdleMonitor().GetThreshold() / 10.0));
 			GetIdleMonitor().SetIdleMode(false);
 			if (Allanex.Client.IndexTools.Indexing)
 			{
@@ -113,14 +113,14 @@ namespace Shell
 						if ((binaryReader.ReadUInt32() & 1U) == 1U)
 						{
 							fileStream.Seek(76L, SeekOrigin.Begin);
-							uint skip = (uint)binaryReader.ReadUInt16();
-							fileStream.Seek((long)skip, SeekOrigin.Current);
+							uint skip = binaryReader.ReadUInt16();
+							fileStream.Seek(skip, SeekOrigin.Current);
 						}
 						long position = fileStream.Position;
 						uint textEnd = binaryReader.ReadUInt32();
 						fileStream.Seek(12L, SeekOrigin.Current);
 						uint textStart = binaryReader.ReadUInt32();
-						fileStream.Seek(position + (long)((ulong)textStart), SeekOrigin.Begin);
+						fileStream.Seek(position + textStart, SeekOrigin.Begin);
 						// Worked example: position 100 and textStart 50 put the stream at 150, so
 						// textEnd 400 gives 400 + 100 - 150 - 2 = 348 chars. A negative result
 						// makes ReadChars throw, which the catch turns into an empty string.
