@@ -41,7 +41,7 @@ namespace Shell
 {
     public sealed partial class MainWindow2 : MetroWindow
     {
-        private async void ButtonSendLibraryCopyFeedbackButtonClickedAsync(object obj, RoutedEventArgs args)
+        private async void ButtonSendLibraryCopyFeedbackButtonClickedAsync(object sender, RoutedEventArgs args)
         {
             ShowDocumentPanel();
 

@@ -728,9 +728,9 @@ namespace Shell
                     caughtException = ex;
                     failureKind = 1;
                 }
-                catch (Exception ex2)
+                catch (Exception error)
                 {
-                    caughtException = ex2;
+                    caughtException = error;
                     failureKind = 2;
                 }
 

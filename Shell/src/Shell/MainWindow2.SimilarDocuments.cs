@@ -39,9 +39,9 @@ namespace Shell
 
 			public string LibraryName;
 
-			public string TargetFolder;
+			public string SourcePath;
 
-			public string FallbackFolder;
+			public string FallbackPath;
 
 			public string FallbackName;
 
@@ -98,40 +98,40 @@ namespace Shell
 								FoundMatch = false;
 							}
 							Request.Query = string.Empty;
-							string folderName = string.Empty;
-							// Only an exactly empty TargetFolder picks the fallback folder and
-							// name. Null or whitespace leaves Query and folderName empty.
-							if (TargetFolder == string.Empty)
+							string sourceName = string.Empty;
+							// Only an exactly empty SourcePath picks the fallback path and
+							// name. Null or whitespace leaves Query and sourceName empty.
+							if (SourcePath == string.Empty)
 							{
-								Request.Query = FallbackFolder;
-								folderName = FallbackName;
+								Request.Query = FallbackPath;
+								sourceName = FallbackName;
 							}
-							else if (!string.IsNullOrWhiteSpace(TargetFolder))
+							else if (!string.IsNullOrWhiteSpace(SourcePath))
 							{
-								Request.Query = TargetFolder;
-								folderName = TargetFolder;
+								Request.Query = SourcePath;
+								sourceName = SourcePath;
 							}
-							// DocName, then the folder name, are announced only while
+							// DocName, then the source name, are announced only while
 							// Request.LikeText is blank.
 							if (DocName != string.Empty && string.IsNullOrWhiteSpace(Request.LikeText))
 							{
 								Owner.PushQuery(StringDecoder.GetString(-694677238) + DocName + StringDecoder.GetString(-694677185));
 							}
-							else if (folderName != string.Empty && string.IsNullOrWhiteSpace(Request.LikeText))
+							else if (sourceName != string.Empty && string.IsNullOrWhiteSpace(Request.LikeText))
 							{
-								Owner.PushQuery(StringDecoder.GetString(-694677238) + folderName + StringDecoder.GetString(-694673710));
+								Owner.PushQuery(StringDecoder.GetString(-694677238) + sourceName + StringDecoder.GetString(-694673710));
 							}
 							else if (!string.IsNullOrWhiteSpace(Request.LikeText))
 							{
 								// With a non-blank LikeText, a name containing "..." gives the
 								// whole-database text.
-								if (folderName.Contains("..."))
+								if (sourceName.Contains("..."))
 								{
 									Owner.PushQuery("Searching the whole database...");
 								}
 								else
 								{
-									Owner.PushQuery(StringDecoder.GetString(-694677238) + folderName + StringDecoder.GetString(-694673779));
+									Owner.PushQuery(StringDecoder.GetString(-694677238) + sourceName + StringDecoder.GetString(-694673779));
 								}
 							}
 							Owner.SearchBox.Text = MainWindow2.LastQuery;
@@ -241,11 +241,11 @@ namespace Shell
 								decompressRequest = null;
 								runSearch = true;
 							}
-							catch (Exception ex2)
+							catch (Exception error)
 							{
 								// Any failure fetching or decompressing the document is shown
 								// here, and the search does not run.
-								MessageBox.Show("Error in source document search mode, maybe the document does not exist in our database. Error message: " + ex2.Message);
+								MessageBox.Show("Error in source document search mode, maybe the document does not exist in our database. Error message: " + error.Message);
 							}
 						}
 					}
@@ -970,13 +970,13 @@ namespace Shell
 		/// A search for documents like a document or a text (see SearchSimilarStateMachine).
 		/// </summary>
 		[AsyncStateMachine(typeof(SearchSimilarStateMachine))]
-		private Task SearchSimilarAsync(string fallbackFolder, string fallbackName, string targetFolder, string docName, string likeText, bool filterEnabled, int maxResults, string libraryName, int docId)
+		private Task SearchSimilarAsync(string fallbackPath, string fallbackName, string sourcePath, string docName, string likeText, bool filterEnabled, int maxResults, string libraryName, int docId)
 		{
 			SearchSimilarStateMachine stateMachine = default(SearchSimilarStateMachine);
 			stateMachine.Owner = this;
-			stateMachine.FallbackFolder = fallbackFolder;
+			stateMachine.FallbackPath = fallbackPath;
 			stateMachine.FallbackName = fallbackName;
-			stateMachine.TargetFolder = targetFolder;
+			stateMachine.SourcePath = sourcePath;
 			stateMachine.DocName = docName;
 			stateMachine.LikeText = likeText;
 			stateMachine.FilterEnabled = filterEnabled;

@@ -378,9 +378,9 @@ namespace Shell
 					MessageBox.Show(ex.Message);
 				}
 			}
-			catch (Exception ex2)
+			catch (Exception error)
 			{
-				MessageBox.Show(ex2.Message);
+				MessageBox.Show(error.Message);
 			}
 		}
 
