@@ -361,7 +361,7 @@ namespace Shell
 			public int State;
 
 			/// <summary>
-			/// Void builder: an exception from ReloadAsync is raised on the captured
+			/// Void builder: an exception from SearchAsync is raised on the captured
 			/// synchronization context, not returned to a caller.
 			/// </summary>
 			public AsyncVoidMethodBuilder Builder;
