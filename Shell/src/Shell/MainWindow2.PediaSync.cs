@@ -226,10 +226,10 @@ namespace Shell
 					}
 					else
 					{
-						string path2 = Path.Combine(pediaFolderPath, pedia.Owner + StringDecoder.GetString(-694673226) + pedia.Name + StringDecoder.GetString(-694673218));
+						string path = Path.Combine(pediaFolderPath, pedia.Owner + StringDecoder.GetString(-694673226) + pedia.Name + StringDecoder.GetString(-694673218));
 						try
 						{
-							File.Delete(path2);
+							File.Delete(path);
 						}
 						catch
 						{
@@ -240,10 +240,10 @@ namespace Shell
 							pedia.Owner = ownerName;
 							pedia.SharedWith.Clear();
 						}
-						path2 = Path.Combine(pediaFolderPath, pedia.Owner + StringDecoder.GetString(-694673226) + pedia.Name + StringDecoder.GetString(-694673218));
-						using (FileStream fileStream2 = File.Create(path2))
+						path = Path.Combine(pediaFolderPath, pedia.Owner + StringDecoder.GetString(-694673226) + pedia.Name + StringDecoder.GetString(-694673218));
+						using (FileStream fileStream = File.Create(path))
 						{
-							Serializer.Serialize(fileStream2, pedia);
+							Serializer.Serialize(fileStream, pedia);
 						}
 						if (!suppressMessages)
 						{

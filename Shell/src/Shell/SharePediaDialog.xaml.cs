@@ -129,7 +129,7 @@ namespace Shell
             // invalid.
             if (this.Contacts.Contains(eMailAddress))
             {
-                MessageDialogResult resultTT1 = await DialogManager.ShowMessageAsync(this, "Allanex Pedia Settings Error", "You can't share a Allanex Pedia with yourself! \r\n" + eMailAddress + "  \r\ndeleted from list!?", MessageDialogStyle.Affirmative);
+                await DialogManager.ShowMessageAsync(this, "Allanex Pedia Settings Error", "You can't share a Allanex Pedia with yourself! \r\n" + eMailAddress + "  \r\ndeleted from list!?", MessageDialogStyle.Affirmative);
 
                 return false;
             }
@@ -151,7 +151,7 @@ namespace Shell
             {
                 if (this.Contacts.Count <= 0)
                 {
-                    MessageDialogResult resultTT1 = await DialogManager.ShowMessageAsync(this, "No valid E-mail addresses", "Please recheck your share list or cancle the dialog", MessageDialogStyle.Affirmative);
+                    await DialogManager.ShowMessageAsync(this, "No valid E-mail addresses", "Please recheck your share list or cancle the dialog", MessageDialogStyle.Affirmative);
                     return false;
                 }
                 else
