@@ -12,10 +12,10 @@ namespace Allanex.Client
     {
         private static CloudBlockBlob GetMapBlob(string cloudName)
         {
-            string SaS = SelraNix.GetSASKey();
-            if (SaS == string.Empty) return null;
+            string sasKey = SelraNix.GetSASKey();
+            if (sasKey == string.Empty) return null;
 
-            CloudBlobContainer container = new CloudBlobContainer(SelraNix.central_containerUri, new StorageCredentials(SaS));
+            CloudBlobContainer container = new CloudBlobContainer(SelraNix.central_containerUri, new StorageCredentials(sasKey));
             return container.GetBlockBlobReference(cloudName);
         }
 

@@ -90,10 +90,10 @@ namespace Allanex.Client
 
         public static bool FileDelete(string file)
         {
-            string SaS = GetSASKey();
-            if (SaS == string.Empty) return false;
+            string sasKey = GetSASKey();
+            if (sasKey == string.Empty) return false;
 
-            StorageCredentials sasCredential = new StorageCredentials(SaS);
+            StorageCredentials sasCredential = new StorageCredentials(sasKey);
             CloudBlobContainer container = new CloudBlobContainer(central_containerUri, sasCredential);
             CloudBlockBlob blockBlob;
 
@@ -106,10 +106,10 @@ namespace Allanex.Client
 
         public static bool FileExist(string file)
         {
-            string SaS = GetSASKey();
-            if (SaS == string.Empty) return false;
+            string sasKey = GetSASKey();
+            if (sasKey == string.Empty) return false;
 
-            StorageCredentials sasCredential = new StorageCredentials(SaS);
+            StorageCredentials sasCredential = new StorageCredentials(sasKey);
             CloudBlobContainer container = new CloudBlobContainer(central_containerUri, sasCredential);
             CloudBlockBlob blockBlob;
 
@@ -132,11 +132,11 @@ namespace Allanex.Client
         /// </summary>
         public static long DownloadFile(string file, string fullpath)
         {
-            string SaS = GetSASKey();
-            if (SaS == string.Empty) { Console.WriteLine("Session Expired"); return -1; }
+            string sasKey = GetSASKey();
+            if (sasKey == string.Empty) { Console.WriteLine("Session Expired"); return -1; }
             try
             {
-                StorageCredentials sasCredential = new StorageCredentials(SaS);
+                StorageCredentials sasCredential = new StorageCredentials(sasKey);
                 CloudBlobContainer container = new CloudBlobContainer(central_containerUri, sasCredential);
                 CloudBlockBlob blockBlob;
                 blockBlob = container.GetBlockBlobReference(file);
@@ -174,11 +174,11 @@ namespace Allanex.Client
         public static void UploadFile(string file)
         {
             // Retrieve the credentials and initialize SharedAccessSignature for the container.
-            string SaS = GetSASKey();
+            string sasKey = GetSASKey();
 
-            if (SaS == string.Empty) { uploadinprogress = false; return; };
+            if (sasKey == string.Empty) { uploadinprogress = false; return; };
             
-            StorageCredentials sasCredential = new StorageCredentials(SaS);
+            StorageCredentials sasCredential = new StorageCredentials(sasKey);
 
             try
             {
@@ -292,14 +292,14 @@ namespace Allanex.Client
             else
             {
                 List<string> singles = new List<string>();
-                bool res = ToEMails.Count > 0;
+                bool allSent = ToEMails.Count > 0;
                 foreach(string email in ToEMails)
                 {
                     singles.Clear();
                     singles.Add(email);
-                    res=  SendEMail(singles, BodyText, subject) && res;
+                    allSent=  SendEMail(singles, BodyText, subject) && allSent;
                 }
-                return res;
+                return allSent;
             }
         }
 
@@ -323,14 +323,14 @@ namespace Allanex.Client
             emailreq.AddHeader("Accept", "application/json");
 
             recipients = "{\"recipients\": [";
-            int anzahl = ToEMails.Count;
+            int remaining = ToEMails.Count;
             foreach (string email in ToEMails)
             {
                 // JsonConvert.ToString quotes and escapes each value, so quotes or backslashes in
                 // addresses or text cannot break the hand-built body.
                 recipients += Newtonsoft.Json.JsonConvert.ToString(email);
                 // Counts down so commas go only between entries. Two addresses give ["a","b"].
-                if(--anzahl>0) recipients += ",";
+                if(--remaining>0) recipients += ",";
             }
 
             recipients+= "],\"subject\": " + Newtonsoft.Json.JsonConvert.ToString(subject) + ", \"html_content\":" + Newtonsoft.Json.JsonConvert.ToString(BodyText) + ", \"text_content\":" + Newtonsoft.Json.JsonConvert.ToString(textContent) + "}";
@@ -466,13 +466,13 @@ namespace Allanex.Client
             request.AddHeader("Accept", "application/json");
 
             request.RequestFormat = DataFormat.Json;
-            IRestResponse<Session> sessionInfo = Client.Execute<Session>(request);
+            IRestResponse<Session> sessionResponse = Client.Execute<Session>(request);
 
-            if (sessionInfo.StatusCode == HttpStatusCode.OK)
+            if (sessionResponse.StatusCode == HttpStatusCode.OK)
             {
                 // Writes into the existing SessionInfo, so this must only be called when
                 // SessionInfo is not null.
-                SessionInfo.session_token = sessionInfo.Data.session_token;
+                SessionInfo.session_token = sessionResponse.Data.session_token;
                 return true;
             }
 
@@ -526,14 +526,14 @@ namespace Allanex.Client
                 };
 
                 request.AddBody(loginInfo);
-                IRestResponse<Session> sessionInfo = Client.Execute<Session>(request);
+                IRestResponse<Session> sessionResponse = Client.Execute<Session>(request);
 
-                if (sessionInfo.StatusCode == HttpStatusCode.OK)
+                if (sessionResponse.StatusCode == HttpStatusCode.OK)
                 {
                     connected = true;
                     // The whole session object is replaced by the server response. Only lastlogin
                     // is set locally, and it starts the 15-minute window.
-                    SessionInfo = sessionInfo.Data;
+                    SessionInfo = sessionResponse.Data;
                     SessionInfo.lastlogin = DateTime.Now;
                     return true;
                 }

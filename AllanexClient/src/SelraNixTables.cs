@@ -328,10 +328,9 @@ namespace Allanex.Client
             bool success = SharedLibs_DeleteAllEntriesT(libinfo.LibName, SessionInfo.email, false);
             if (success == false) return false;
 
-            sharedlibinfoT myinfo = new sharedlibinfoT();
             // myinfo refers to the caller's libinfo, so its keys and sharedwith are changed for
             // the caller as well.
-            myinfo = libinfo;
+            sharedlibinfoT myinfo = libinfo;
 
             myinfo.sharedwith = String.Join(",", sharedwith_UserEmails);
 
