@@ -66,22 +66,22 @@ namespace Allanex.Indexing.Index.DropBox
         async public override Task<bool> OpenFileWithProvider(string fname, string fid = "", string outputpath = "")
         {
             string path = fname.Replace("[" + this.Type + "]",""); // strip the pseudo-path identifier
-            string opfile = Path.Combine(outputpath, "temp", Type + path); // one copy per Dropbox path
+            string localCopy = Path.Combine(outputpath, "temp", Type + path); // one copy per Dropbox path
 
             try
             {
-                Directory.CreateDirectory(Path.GetDirectoryName(opfile));
+                Directory.CreateDirectory(Path.GetDirectoryName(localCopy));
 
                 // if not already downloaded...
-                if (!File.Exists(opfile))
+                if (!File.Exists(localCopy))
                 {
                     // download to local temp storage
                     byte[] file = await dropboxApi.AsyncDownloadFileAsBytes(path);
-                    File.WriteAllBytes(opfile, file);
+                    File.WriteAllBytes(localCopy, file);
                 }
 
                 // show document
-                Process.Start(opfile);
+                Process.Start(localCopy);
                 return true;
             }
             catch
@@ -138,8 +138,8 @@ namespace Allanex.Indexing.Index.DropBox
 
                 if (content != null)
                 {
-                    string _contact = "";
-                    string _email = "";
+                    string author = "";
+                    string metaData = "";
                     string type = "";
 
                     try
@@ -151,7 +151,7 @@ namespace Allanex.Indexing.Index.DropBox
                         MessageBox.Show(ex.Message);
                     }
 
-                    return this.New("[" + this.Type + "]" + filemeta.PathLower, filemeta.Name, _contact, filemeta.ServerModified, (long)filemeta.Size, _email, content, owner, type, this.LibName);
+                    return this.New("[" + this.Type + "]" + filemeta.PathLower, filemeta.Name, author, filemeta.ServerModified, (long)filemeta.Size, metaData, content, owner, type, this.LibName);
                 }
             }
             catch 
@@ -180,7 +180,7 @@ namespace Allanex.Indexing.Index.DropBox
         {
             last = null;
 
-            int _indexing_type = INDEX_TYPE;
+            int indexingType = INDEX_TYPE;
 
             string currentOwnerContact = index._ownerContact;
             string currentLib = index._activeLib.LibName;
@@ -192,25 +192,25 @@ namespace Allanex.Indexing.Index.DropBox
 
                 if (!IndexTools.GetOnlineStatus())
                 {
-                    if (_indexing_type != SILENT_INDEXING)
+                    if (indexingType != SILENT_INDEXING)
                         IndexTools.CallAddMessage(new IndexTools.FileCustomEventArgs("(" + currentLib + ") No network - skipped folder: " + currentDirectory));
                 }
                 else
                 {
-                    if (_indexing_type != SILENT_INDEXING)
+                    if (indexingType != SILENT_INDEXING)
                         IndexTools.CallAddMessage(new IndexTools.FileCustomEventArgs("(" + currentLib + ") DropBox: " + currentDirectory));
 
                     try
                     {
-                        ParallelOptions po = new ParallelOptions();
-                        po.CancellationToken = cts;
-                        po.MaxDegreeOfParallelism = 2;
+                        ParallelOptions options = new ParallelOptions();
+                        options.CancellationToken = cts;
+                        options.MaxDegreeOfParallelism = 2;
 
-                        Parallel.ForEach(currentFiles, po, (fi, state, currentFileIndex) =>
+                        Parallel.ForEach(currentFiles, options, (entry, state, currentFileIndex) =>
                         {
                             cts.ThrowIfCancellationRequested();
 
-                            var file = fi.AsFile;
+                            var file = entry.AsFile;
 
                             try
                             {
@@ -225,14 +225,14 @@ namespace Allanex.Indexing.Index.DropBox
                                     {
                                         if (docstatus == -1)
                                         {
-                                            if (_indexing_type != SILENT_INDEXING)
-                                                IndexTools.CallAddMessage(new IndexTools.FileCustomEventArgs("(" + currentLib + ") File updated in index: " + fi.Name));
+                                            if (indexingType != SILENT_INDEXING)
+                                                IndexTools.CallAddMessage(new IndexTools.FileCustomEventArgs("(" + currentLib + ") File updated in index: " + entry.Name));
                                         }
 
-                                        if (_indexing_type != SILENT_INDEXING)
+                                        if (indexingType != SILENT_INDEXING)
                                         {
                                             long added = Interlocked.Read(ref index.documentsAdded);
-                                            IndexTools.CallFileDocumented(new IndexTools.FileCustomEventArgs(added.ToString().PadLeft(7) + " " + fi.Name.PadRight(80) + " " + ("[" + currentLib + "]").PadLeft(20)));
+                                            IndexTools.CallFileDocumented(new IndexTools.FileCustomEventArgs(added.ToString().PadLeft(7) + " " + entry.Name.PadRight(80) + " " + ("[" + currentLib + "]").PadLeft(20)));
                                         }
 
                                         // get file contents (async)
@@ -246,7 +246,7 @@ namespace Allanex.Indexing.Index.DropBox
 
                                         if (newDoc != null)
                                         {
-                                            this.Add(index, newDoc, _indexing_type);
+                                            this.Add(index, newDoc, indexingType);
                                             newDoc = null;
                                         }
                                     }
@@ -254,14 +254,14 @@ namespace Allanex.Indexing.Index.DropBox
                             }
                             catch 
                             {
-                                if (_indexing_type != SILENT_INDEXING)
+                                if (indexingType != SILENT_INDEXING)
                                     IndexTools.CallAddMessage(new IndexTools.FileCustomEventArgs("(" + currentLib + ") DropBox Provider: File access error"));
                             }
                         });
                     }
                     catch
                     {
-                        if (_indexing_type != SILENT_INDEXING)
+                        if (indexingType != SILENT_INDEXING)
                             IndexTools.CallAddMessage(new IndexTools.FileCustomEventArgs("(" + currentLib + ") DropBox Provider: Interruted or Error"));
 
                         return false; // terminate indexing
@@ -304,7 +304,7 @@ namespace Allanex.Indexing.Index.DropBox
                         }
                         catch
                         {
-                            if (_indexing_type != SILENT_INDEXING)
+                            if (indexingType != SILENT_INDEXING)
                                 IndexTools.CallAddMessage(new IndexTools.FileCustomEventArgs("(" + currentLib + ") File System Provider: Not able to scan directory " + currentDirectory));
                             success = true;
                         }
