@@ -294,7 +294,7 @@ namespace Allanex.Indexing.Index.OneDrive
             }  
         }
 
-        private FilesAndFolders GetParentDirectory(String fullpath)
+        private FilesAndFolders GetFilesAndFolders(String fullpath)
         {
             if (GetGraphClient() == null)
             {
@@ -308,10 +308,10 @@ namespace Allanex.Indexing.Index.OneDrive
                 try
                 {
                     string expand = "*";
-                    DriveItem di = null;
+                    DriveItem folderItem = null;
                     if (string.IsNullOrEmpty(fullpath))
                     {
-                        di = await GetGraphClient().Me.Drive.Root.Request().Expand(expand).GetAsync();
+                        folderItem = await GetGraphClient().Me.Drive.Root.Request().Expand(expand).GetAsync();
                     }
                     else
                     {
@@ -323,15 +323,15 @@ namespace Allanex.Indexing.Index.OneDrive
                         {
                             MessageBox.Show("Bad Provider Url: " + fullpath);
                         }
-                        di = await GetGraphClient().Drives[driveid].Items[itemId].Request().Expand(expand).GetAsync();
+                        folderItem = await GetGraphClient().Drives[driveid].Items[itemId].Request().Expand(expand).GetAsync();
                     }
-                    if (di != null && di.Folder != null && di.Children != null && di.Children.CurrentPage != null)
+                    if (folderItem != null && folderItem.Folder != null && folderItem.Children != null && folderItem.Children.CurrentPage != null)
                     {
-                        var files = di.Children.CurrentPage.Where(d => d.Folder == null).Where(d => !d.Name.StartsWith("."));
-                        var subfolders = di.Children.CurrentPage.Where(d => d.Folder != null).Where(d => !d.Name.StartsWith("."));
-                        var remoteItems = di.Children.CurrentPage.Where(d => d.RemoteItem != null);
+                        var files = folderItem.Children.CurrentPage.Where(d => d.Folder == null).Where(d => !d.Name.StartsWith("."));
+                        var subfolders = folderItem.Children.CurrentPage.Where(d => d.Folder != null).Where(d => !d.Name.StartsWith("."));
+                        var remoteItems = folderItem.Children.CurrentPage.Where(d => d.RemoteItem != null);
 
-                        var nextpage = di.Children.NextPageRequest;
+                        var nextpage = folderItem.Children.NextPageRequest;
 
                         while (nextpage != null)
                         {
@@ -391,9 +391,9 @@ namespace Allanex.Indexing.Index.OneDrive
                         MessageBox.Show("Error getting a path in the file library, Library must be lost. Try re-connecting the library");
                     }
                 }
-                catch (Exception pe)
+                catch (Exception e)
                 {
-                    ProcessException(pe);
+                    ProcessException(e);
                 }
 
                 return filesAndFolders;
@@ -415,10 +415,10 @@ namespace Allanex.Indexing.Index.OneDrive
 
                 try
                 {
-                    DriveItem di;
+                    DriveItem folderItem;
                     if (string.IsNullOrEmpty(fullpath))
                     {
-                        di = await GetGraphClient().Me.Drive.Root.Request().Expand(expand).GetAsync();
+                        folderItem = await GetGraphClient().Me.Drive.Root.Request().Expand(expand).GetAsync();
                     }
                     else
                     {
@@ -430,14 +430,14 @@ namespace Allanex.Indexing.Index.OneDrive
                         {
                             MessageBox.Show("Bad Provider Url: " + fullpath);
                         }
-                        di = await GetGraphClient().Drives[driveid].Items[itemId].Request().Expand(expand).GetAsync();
+                        folderItem = await GetGraphClient().Drives[driveid].Items[itemId].Request().Expand(expand).GetAsync();
                     }
 
-                    if (di.Folder != null && di.Children != null && di.Children.CurrentPage != null)
+                    if (folderItem.Folder != null && folderItem.Children != null && folderItem.Children.CurrentPage != null)
                     {
-                        IEnumerable<DriveItem> files = di.Children.CurrentPage.Where(d => d.Folder == null).Where(d => !d.Name.StartsWith("."));
+                        IEnumerable<DriveItem> files = folderItem.Children.CurrentPage.Where(d => d.Folder == null).Where(d => !d.Name.StartsWith("."));
 
-                        var nextpage = di.Children.NextPageRequest;
+                        var nextpage = folderItem.Children.NextPageRequest;
 
                         while (nextpage != null)
                         {
@@ -456,9 +456,9 @@ namespace Allanex.Indexing.Index.OneDrive
                         return files;
                     }
                 }
-                catch (Exception pe)
+                catch (Exception e)
                 {
-                    ProcessException(pe);
+                    ProcessException(e);
                 }
                 return null;
             });
@@ -597,13 +597,13 @@ namespace Allanex.Indexing.Index.OneDrive
                             return null;
                         }
                     }
-                    catch (Exception pe)
+                    catch (Exception e)
                     {
                         this._SyncTokenStore.SyncToken.Clear();
                         WriteSyncTokenFile();
                         syncTokenReset = true;
-                        MessageBox.Show("Error:" + pe.Message);
-                        ProcessException(pe);
+                        MessageBox.Show("Error:" + e.Message);
+                        ProcessException(e);
                         return null;
                     }
                 }).Result;
@@ -626,10 +626,10 @@ namespace Allanex.Indexing.Index.OneDrive
             try
             {
                 string expand = "*";
-                DriveItem di;
+                DriveItem folderItem;
                 if (string.IsNullOrEmpty(fullpath))
                 {
-                    di = await GetGraphClient().Me.Drive.Root.Request().Expand(expand).GetAsync();
+                    folderItem = await GetGraphClient().Me.Drive.Root.Request().Expand(expand).GetAsync();
                 }
                 else
                 {
@@ -641,14 +641,14 @@ namespace Allanex.Indexing.Index.OneDrive
                     {
                         MessageBox.Show("Bad Provider Url: " + fullpath);
                     }
-                    di = await GetGraphClient().Drives[driveid].Items[itemId].Request().Expand(expand).GetAsync();
+                    folderItem = await GetGraphClient().Drives[driveid].Items[itemId].Request().Expand(expand).GetAsync();
                 }
 
-                if (di != null && di.Folder != null && di.Children != null && di.Children.CurrentPage != null)
+                if (folderItem != null && folderItem.Folder != null && folderItem.Children != null && folderItem.Children.CurrentPage != null)
                 {
-                    var subfolders = di.Children.CurrentPage.Where(d => d.Folder != null);
-                    var remoteItems = di.Children.CurrentPage.Where(d => d.RemoteItem != null);
-                    var nextpage = di.Children.NextPageRequest;
+                    var subfolders = folderItem.Children.CurrentPage.Where(d => d.Folder != null);
+                    var remoteItems = folderItem.Children.CurrentPage.Where(d => d.RemoteItem != null);
+                    var nextpage = folderItem.Children.NextPageRequest;
                     while (nextpage != null)
                     {
                         var childrencollection = await nextpage.GetAsync();
@@ -710,9 +710,9 @@ namespace Allanex.Indexing.Index.OneDrive
                     }
                 }
             }
-            catch (Exception pe)
+            catch (Exception e)
             {
-                ProcessException(pe);
+                ProcessException(e);
             }
             return folderList;
         }
@@ -933,9 +933,9 @@ namespace Allanex.Indexing.Index.OneDrive
                 
                 return true;
             }
-            catch (Exception ae)
+            catch (Exception e)
             {
-                MessageBox.Show("Error in Authentication: " + ae.Message);
+                MessageBox.Show("Error in Authentication: " + e.Message);
                 SetGraphClient(null);
                 this.ProviderIsInitialized = false;
                 return false;
