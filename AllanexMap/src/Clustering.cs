@@ -18,12 +18,12 @@ namespace AllanexMap
         /// </summary>
         public static List<GroupItem> BuildAllanexMap(List<ResultItem> resultitems, string query, bool reloadLexica = false, bool strongClustering = false)
         {
-            List<GroupItem> ret = new List<GroupItem>();
-            ret.Clear();
+            List<GroupItem> groupItems = new List<GroupItem>();
+            groupItems.Clear();
             // Deletes each run of characters outside the kept class, so a query made only of such
             // characters becomes empty; a null query throws here.
-            Regex rxstrip = new Regex(@"[^a-zA-Z^0-9^ ^\-^_\/^\\]+");
-            query = rxstrip.Replace(query, String.Empty);
+            Regex unwantedCharacters = new Regex(@"[^a-zA-Z^0-9^ ^\-^_\/^\\]+");
+            query = unwantedCharacters.Replace(query, String.Empty);
             using (var controller = ControllerFactory.CreatePooling())
             {
 
@@ -83,11 +83,11 @@ namespace AllanexMap
                     {
                         groupItem.docs.Add(doc.ContentUrl);
                     }
-                    ret.Add(groupItem);
+                    groupItems.Add(groupItem);
                 }
 
             }
-            return ret;
+            return groupItems;
         }
     }
 }
