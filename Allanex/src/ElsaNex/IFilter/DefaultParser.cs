@@ -75,10 +75,10 @@ namespace ElsaNex.IFilter {
                         if (stopwatch.Elapsed > timeout) {
                             return null;
                         }
-                        IFilterReturnCodes scode = IFilterReturnCodes.S_OK;
+                        IFilterReturnCodes textCode = IFilterReturnCodes.S_OK;
                         // Only S_OK and FILTER_S_LAST_TEXT keep reading; any other code ends this
                         // chunk.
-                        while ((scode == IFilterReturnCodes.S_OK || scode == IFilterReturnCodes.FILTER_S_LAST_TEXT) &&
+                        while ((textCode == IFilterReturnCodes.S_OK || textCode == IFilterReturnCodes.FILTER_S_LAST_TEXT) &&
                                continueFilter) {
                             if (stopwatch.Elapsed > timeout) {
                                 return null;
@@ -86,7 +86,7 @@ namespace ElsaNex.IFilter {
                             // GetText overwrites bufferSize with the count it wrote, so it must be
                             // reset before every call.
                             bufferSize = 16348;
-                            scode = filter.GetText(ref bufferSize, buffer);
+                            textCode = filter.GetText(ref bufferSize, buffer);
                             if (bufferSize > 0 && buffer.Length > 0) {
                                 // We have to trim the end of the buffer (which contains garbage)
                                 if (buffer.Length < bufferSize) {

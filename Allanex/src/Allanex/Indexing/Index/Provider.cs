@@ -227,11 +227,11 @@ namespace Allanex.Indexing.Index
             {
                 // The GZipStream must be disposed before ToArray, because it writes its last block
                 // and the gzip footer only when it closes.
-                using (GZipStream zs = new GZipStream(ms, CompressionLevel.Optimal))
+                using (GZipStream gzipStream = new GZipStream(ms, CompressionLevel.Optimal))
                 {
-                    using (MemoryStream msi = new MemoryStream(buffer))
+                    using (MemoryStream input = new MemoryStream(buffer))
                     {
-                        await msi.CopyToAsync(zs);
+                        await input.CopyToAsync(gzipStream);
                     }
                 }
                 return ms.ToArray();
@@ -262,7 +262,7 @@ namespace Allanex.Indexing.Index
             if (gzip == null)
                 return String.Empty;
 
-            using (GZipStream zs = new GZipStream(new MemoryStream(gzip), CompressionMode.Decompress))
+            using (GZipStream gzipStream = new GZipStream(new MemoryStream(gzip), CompressionMode.Decompress))
             {
                 byte[] buffer = new byte[4096];
 
@@ -273,7 +273,7 @@ namespace Allanex.Indexing.Index
                     {
                         // Read can return fewer than 4096 bytes before the end, so the loop runs
                         // until it returns 0.
-                        lengthRead = zs.Read(buffer, 0, 4096);
+                        lengthRead = gzipStream.Read(buffer, 0, 4096);
                         if (lengthRead > 0)
                             ms.Write(buffer, 0, lengthRead);
                     } while (lengthRead > 0);
@@ -289,20 +289,20 @@ namespace Allanex.Indexing.Index
         /// </summary>
         /// <param name="gzip"></param>
         /// <returns></returns>
-        public static async Task<string> DecompressAsync(byte[] bgzip)
+        public static async Task<string> DecompressAsync(byte[] gzip)
         {
             MemoryStream ms = new MemoryStream();
-            using (MemoryStream msi = new MemoryStream(bgzip))
+            using (MemoryStream input = new MemoryStream(gzip))
             {
-                using (GZipStream zs = new GZipStream(msi, CompressionMode.Decompress))
+                using (GZipStream gzipStream = new GZipStream(input, CompressionMode.Decompress))
                 {
-                    await zs.CopyToAsync(ms);
-                    zs.Close();
-                    msi.Close();
+                    await gzipStream.CopyToAsync(ms);
+                    gzipStream.Close();
+                    input.Close();
                     ms.Position = 0;
-                    string bigStr = Encoding.UTF8.GetString(ms.ToArray());
+                    string text = Encoding.UTF8.GetString(ms.ToArray());
                     ms.Close();
-                    return bigStr;
+                    return text;
                 }
             }
         }
