@@ -123,10 +123,10 @@ namespace Allanex.Client
             
             try
             {
-                List<sharedlibinfoT> artifacts = table.ExecuteQuery(partitionQuery).ToList();
+                List<sharedlibinfoT> libraries = table.ExecuteQuery(partitionQuery).ToList();
                 // As a side effect, stores the count on SessionInfo, which must not be null here.
-                if(artifacts != null)SessionInfo.availableshared_library_count = artifacts.Count;
-                return artifacts;
+                if(libraries != null)SessionInfo.availableshared_library_count = libraries.Count;
+                return libraries;
             }
             catch (Exception e)
             {
@@ -168,9 +168,9 @@ namespace Allanex.Client
             
             try
             {
-                List<sharedlibinfoT> artifacts = table.ExecuteQuery(partitionQuery).ToList();
-                if(artifacts != null)SessionInfo.owned_library_count = artifacts.Count;
-                return artifacts;
+                List<sharedlibinfoT> libraries = table.ExecuteQuery(partitionQuery).ToList();
+                if(libraries != null)SessionInfo.owned_library_count = libraries.Count;
+                return libraries;
             }
             catch (Exception e)
             {
