@@ -278,8 +278,8 @@ namespace Allanex.Client
                     {                      // Bit 1 set means we have to
                                            // skip the shell item ID list
                         fileStream.Seek(0x4c, SeekOrigin.Begin); // Seek to the end of the header
-                        uint offset = fileReader.ReadUInt16();   // Read the length of the Shell item ID list
-                        fileStream.Seek(offset, SeekOrigin.Current); // Seek past it (to the file locator info)
+                        uint idListLength = fileReader.ReadUInt16();   // Read the length of the Shell item ID list
+                        fileStream.Seek(idListLength, SeekOrigin.Current); // Seek past it (to the file locator info)
                     }
 
                     long fileInfoStartsAt = fileStream.Position; // Store the offset where the file info
@@ -288,9 +288,9 @@ namespace Allanex.Client
                     // Skips the header size, flags and volume ID offset (three 4-byte fields) to
                     // land on the offset of the local base path.
                     fileStream.Seek(0xc, SeekOrigin.Current); // seek to offset to base pathname
-                    uint fileOffset = fileReader.ReadUInt32();   // read offset to base pathname
+                    uint basePathOffset = fileReader.ReadUInt32();   // read offset to base pathname
                                                                  // the offset is from the beginning of the file info struct (fileInfoStartsAt)
-                    fileStream.Seek((fileInfoStartsAt + fileOffset), SeekOrigin.Begin); // Seek to beginning of
+                    fileStream.Seek((fileInfoStartsAt + basePathOffset), SeekOrigin.Begin); // Seek to beginning of
                                                                                         // base pathname (target)
                     long pathLength = (totalStructLength + fileInfoStartsAt) - fileStream.Position - 2; // read
                                                                                                         // the base pathname. I don't need the 2 terminating nulls.
@@ -762,13 +762,13 @@ namespace Allanex.Client
             // the actions add to and remove from _computer.Children. A DriveInfo's ToString is its
             // name, so both sides compare root strings such as "C:\".
             var toRemove = from x in directoryTreeItems where !updated.Select(y => y.RootDirectory.Name).Contains(x.Item.ToString()) select x;
-            foreach (var r in toRemove) removeAction.Invoke(r);
+            foreach (var removedItem in toRemove) removeAction.Invoke(removedItem);
 
             // Drives skipped by addAction because they were not ready have no node, so they come
             // up again on every poll. A listed drive that turns not ready keeps its node.
             var toAdd = from x in updated where directoryTreeItems.All(y => y.Item.ToString() != x.RootDirectory.FullName) select x;
 
-            foreach (var a in toAdd) addAction.Invoke(a);
+            foreach (var addedDrive in toAdd) addAction.Invoke(addedDrive);
 
         }
     }
