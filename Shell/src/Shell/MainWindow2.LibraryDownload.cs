@@ -521,7 +521,7 @@ namespace Shell
 
                         try
                         {
-                            TaskAwaiter<bool> confirmAwaiter;
+                            TaskAwaiter<bool> flushAwaiter;
                             if (state != 0)
                             {
                                 // A withdrawal is queued only when ownerName appears in the
@@ -542,15 +542,15 @@ namespace Shell
                                     {
                                         // The bool result is read but not used. Success is set as
                                         // soon as the awaited call returns without throwing.
-                                        confirmAwaiter = Owner.FlushNetworkQueueAsync(false).GetAwaiter();
-                                        if (!confirmAwaiter.IsCompleted)
+                                        flushAwaiter = Owner.FlushNetworkQueueAsync(false).GetAwaiter();
+                                        if (!flushAwaiter.IsCompleted)
                                         {
                                             this.State = 0;
-                                            this.BoolAwaiter = confirmAwaiter;
-                                            this.Builder.AwaitUnsafeOnCompleted(ref confirmAwaiter, ref this);
+                                            this.BoolAwaiter = flushAwaiter;
+                                            this.Builder.AwaitUnsafeOnCompleted(ref flushAwaiter, ref this);
                                             return;
                                         }
-                                        confirmAwaiter.GetResult();
+                                        flushAwaiter.GetResult();
                                     }
                                     IsSuccess = true;
                                 }
@@ -561,10 +561,10 @@ namespace Shell
                             }
                             else
                             {
-                                confirmAwaiter = this.BoolAwaiter;
+                                flushAwaiter = this.BoolAwaiter;
                                 this.BoolAwaiter = default(TaskAwaiter<bool>);
                                 this.State = -1;
-                                confirmAwaiter.GetResult();
+                                flushAwaiter.GetResult();
                                 IsSuccess = true;
                             }
                         }

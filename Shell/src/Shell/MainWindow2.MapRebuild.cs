@@ -470,7 +470,7 @@ namespace Shell
 
             private MapBuildContext context;
 
-            private TaskAwaiter loadAwaiter;
+            private TaskAwaiter pendingAwaiter;
 
             private TaskAwaiter<MessageDialogResult> dialogAwaiter;
 
@@ -482,7 +482,7 @@ namespace Shell
 
             private int failureKind;
 
-            private TaskAwaiter<bool> taskAwaiter;
+            private TaskAwaiter<bool> rebuildAwaiter;
 
             void IAsyncStateMachine.MoveNext()
             {
@@ -492,7 +492,7 @@ namespace Shell
                     switch (State)
                     {
                         case 0:
-                            ResumeLoad();
+                            ResumePending();
                             if (!CheckResultCount(out result))
                             {
                                 return;
@@ -534,26 +534,26 @@ namespace Shell
                             break;
                         case 5:
                         case 6:
-                            ResumeLoad();
+                            ResumePending();
                             result = false;
                             break;
                         default:
                             context = new MapBuildContext();
                             context.Window = Window;
-                            // Settings are reloaded only when the two document counts differ.
+                            // Remaining results are loaded only when the two document counts differ.
                             // Otherwise the count check runs at once.
                             if (LibTools.LoadedDocsIncludingDoubles != LibTools.CentralresulthitsCount())
                             {
-                                TaskAwaiter settingsAwaiter = Window.LoadRemainingResultsAsync().GetAwaiter();
-                                if (!settingsAwaiter.IsCompleted)
+                                TaskAwaiter remainingAwaiter = Window.LoadRemainingResultsAsync().GetAwaiter();
+                                if (!remainingAwaiter.IsCompleted)
                                 {
                                     State = 0;
-                                    loadAwaiter = settingsAwaiter;
-                                    Builder.AwaitUnsafeOnCompleted(ref settingsAwaiter, ref this);
+                                    pendingAwaiter = remainingAwaiter;
+                                    Builder.AwaitUnsafeOnCompleted(ref remainingAwaiter, ref this);
                                     return;
                                 }
 
-                                settingsAwaiter.GetResult();
+                                remainingAwaiter.GetResult();
                             }
 
                             if (!CheckResultCount(out result))
@@ -702,8 +702,8 @@ namespace Shell
                     TaskAwaiter<bool> awaiter;
                     if (State == 4)
                     {
-                        awaiter = taskAwaiter;
-                        taskAwaiter = default(TaskAwaiter<bool>);
+                        awaiter = rebuildAwaiter;
+                        rebuildAwaiter = default(TaskAwaiter<bool>);
                         State = -1;
                     }
                     else
@@ -715,7 +715,7 @@ namespace Shell
                         if (!awaiter.IsCompleted)
                         {
                             State = 4;
-                            taskAwaiter = awaiter;
+                            rebuildAwaiter = awaiter;
                             Builder.AwaitUnsafeOnCompleted(ref awaiter, ref this);
                             return false;
                         }
@@ -751,7 +751,7 @@ namespace Shell
                     // State 5 stands for cancelled and state 6 for failed. Both resume the same
                     // way, finishing the close and returning false.
                     State = failureKind == 1 ? 5 : 6;
-                    loadAwaiter = closeAwaiter;
+                    pendingAwaiter = closeAwaiter;
                     Builder.AwaitUnsafeOnCompleted(ref closeAwaiter, ref this);
                     return false;
                 }
@@ -760,10 +760,10 @@ namespace Shell
                 return true;
             }
 
-            private void ResumeLoad()
+            private void ResumePending()
             {
-                TaskAwaiter awaiter = loadAwaiter;
-                loadAwaiter = default(TaskAwaiter);
+                TaskAwaiter awaiter = pendingAwaiter;
+                pendingAwaiter = default(TaskAwaiter);
                 State = -1;
                 awaiter.GetResult();
             }
