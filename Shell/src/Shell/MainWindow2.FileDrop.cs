@@ -13,7 +13,7 @@ namespace Shell
         {
             /// <summary>
             /// Resumes at the awaiter recorded in State: 0 is waiting on decompression, 1 on the
-            /// text import, 2 on the import by document id. Any other value is a fresh start and
+            /// text search, 2 on the search by document id. Any other value is a fresh start and
             /// picks the path from Item.
             /// </summary>
             void System.Runtime.CompilerServices.IAsyncStateMachine.MoveNext()
@@ -25,7 +25,7 @@ namespace Shell
                     // A resumed state fixes the path instead of testing Item again, so a change to
                     // Item during an await cannot switch branches halfway. The fresh test uses the
                     // stored index entry only when LuceneDocID is zero or more and enc is null or
-                    // at most 5 characters long. Otherwise enc is decompressed and imported as
+                    // at most 5 characters long. Otherwise enc is decompressed and searched as
                     // text.
                     if (currentState == 0 || currentState == 1)
                         loadFromIndex = false;
@@ -34,30 +34,30 @@ namespace Shell
                     else
                         loadFromIndex = Item.LuceneDocID >= 0 && (Item.enc == null || Item.enc.Length <= 5);
 
-                    System.Runtime.CompilerServices.TaskAwaiter importWait;
+                    System.Runtime.CompilerServices.TaskAwaiter searchWait;
                     if (loadFromIndex)
                     {
                         if (currentState != 2)
                         {
-                            importWait = Window.SearchSimilarAsync(string.Empty, string.Empty, Item.path, Item.File, string.Empty, false, 0, Item.LibraryName, Item.LuceneDocID).GetAwaiter();
-                            if (!importWait.IsCompleted)
+                            searchWait = Window.SearchSimilarAsync(string.Empty, string.Empty, Item.path, Item.File, string.Empty, false, 0, Item.LibraryName, Item.LuceneDocID).GetAwaiter();
+                            if (!searchWait.IsCompleted)
                             {
                                 State = 2;
-                                awaiter = importWait;
-                                Builder.AwaitUnsafeOnCompleted<System.Runtime.CompilerServices.TaskAwaiter, SearchSimilarToItemStateMachine>(ref importWait, ref this);
+                                awaiter = searchWait;
+                                Builder.AwaitUnsafeOnCompleted<System.Runtime.CompilerServices.TaskAwaiter, SearchSimilarToItemStateMachine>(ref searchWait, ref this);
                                 return;
                             }
                         }
                         else
                         {
-                            importWait = awaiter;
+                            searchWait = awaiter;
                             // The stored awaiter is cleared and State set to -1 (running) before
                             // GetResult, so a fault here does not leave the machine looking
                             // suspended.
                             awaiter = default(System.Runtime.CompilerServices.TaskAwaiter);
                             State = -1;
                         }
-                        importWait.GetResult();
+                        searchWait.GetResult();
                     }
                     else
                     {
@@ -82,29 +82,29 @@ namespace Shell
                                 State = -1;
                             }
                             string documentText = textWait.GetResult();
-                            // Both flags are raised before the import starts, so they are set even
+                            // Both flags are raised before the search starts, so they are set even
                             // when SearchSimilarAsync completes synchronously or throws.
                             Allanex.Client.LibTools.force_reopen_indexreader = true;
                             AppFlags.IndexUpToDate = false;
                             // The text path passes the decompressed text and -1 as the document
-                            // id, and leaves path and library name empty, so this import is not
+                            // id, and leaves path and library name empty, so this search is not
                             // tied to an existing index entry.
-                            importWait = Window.SearchSimilarAsync(string.Empty, string.Empty, string.Empty, Item.File, documentText, false, 0, string.Empty, -1).GetAwaiter();
-                            if (!importWait.IsCompleted)
+                            searchWait = Window.SearchSimilarAsync(string.Empty, string.Empty, string.Empty, Item.File, documentText, false, 0, string.Empty, -1).GetAwaiter();
+                            if (!searchWait.IsCompleted)
                             {
                                 State = 1;
-                                awaiter = importWait;
-                                Builder.AwaitUnsafeOnCompleted<System.Runtime.CompilerServices.TaskAwaiter, SearchSimilarToItemStateMachine>(ref importWait, ref this);
+                                awaiter = searchWait;
+                                Builder.AwaitUnsafeOnCompleted<System.Runtime.CompilerServices.TaskAwaiter, SearchSimilarToItemStateMachine>(ref searchWait, ref this);
                                 return;
                             }
                         }
                         else
                         {
-                            importWait = awaiter;
+                            searchWait = awaiter;
                             awaiter = default(System.Runtime.CompilerServices.TaskAwaiter);
                             State = -1;
                         }
-                        importWait.GetResult();
+                        searchWait.GetResult();
                     }
                 }
                 catch (System.Exception exception)
@@ -161,8 +161,8 @@ namespace Shell
             private System.Runtime.CompilerServices.TaskAwaiter taskAwaiter;
 
             /// <summary>
-            /// States: 0 and 1 wait on the file parse and file import, 2 and 3 on the
-            /// browser-content parse and import, -2 is done, and anything else is a fresh drop.
+            /// States: 0 and 1 wait on the file parse and file search, 2 and 3 on the
+            /// browser-content parse and search, -2 is done, and anything else is a fresh drop.
             /// Each helper returns true when it has suspended, and MoveNext then returns without
             /// completing the builder.
             /// </summary>
@@ -262,7 +262,7 @@ namespace Shell
                     owner.busyind.IsActive = false;
                     owner.ViewModel.StatusInfo = StringDecoder.GetString(-694668787);
 
-                    // Whitespace-only text counts as empty. Nothing is written or imported, and
+                    // Whitespace-only text counts as empty. Nothing is written or searched, and
                     // the status message replaces the one set just above.
                     if (string.IsNullOrWhiteSpace(fileContext.ParsedText))
                     {
@@ -383,7 +383,7 @@ namespace Shell
                     {
                         owner.ViewModel.StatusInfo = StringDecoder.GetString(-694668294);
                         // The temp file is removed on the empty-text path and after a finished
-                        // import. If parsing or importing throws, it is left in place.
+                        // search. If parsing or searching throws, it is left in place.
                         DeleteDroppedFile();
                         return false;
                     }

@@ -244,7 +244,7 @@ namespace Shell
                 // auxiliary button) leaves everything unchanged.
                 if (answer == MessageDialogResult.Affirmative)
                 {
-                    // The item's metadata is decompressed and then imported under its File name.
+                    // The item's metadata is decompressed and then searched for under its File name.
                     string documentText = await Allanex.Indexing.Index.Provider.DecompressAsync(ri.enc);
                     await SearchSimilarAsync(string.Empty, string.Empty, string.Empty, ri.File, documentText, true, 20, string.Empty, -1);
 

@@ -608,7 +608,7 @@ namespace Shell
 						else
 						{
 							progress.SetMessage(StringDecoder.GetString(-694674112));
-							// With nothing to import, the last message stays up for one second
+							// With nothing to search, the last message stays up for one second
 							// before the dialog closes.
 							awaiter = Task.Delay(1000).GetAwaiter();
 							if (!awaiter.IsCompleted)
@@ -630,7 +630,7 @@ namespace Shell
 						state = (State = -1);
 						awaiter.GetResult();
 					}
-					// closeAfterDelay is set only on the path with no parsed text. The import path
+					// closeAfterDelay is set only on the path with no parsed text. The search path
 					// closes in the other branch, which also prunes results.
 					if (closeAfterDelay || state == 4)
 					{
@@ -826,7 +826,7 @@ namespace Shell
 				int state = State;
 				try
 				{
-					TaskAwaiter<bool> confirmAwaiter;
+					TaskAwaiter<bool> downloadAwaiter;
 					if (state != 0)
 					{
 						// Walks up from the clicked element to its ListBoxItem. Clicks outside any
@@ -844,26 +844,26 @@ namespace Shell
 						}
 						// Item content must be sharedlibinfoR, or the cast throws.
 						sharedlibinfoR sharedLib = (sharedlibinfoR)((ListBoxItem)element).Content;
-						// Stays true for the whole confirmation. If DownloadSharedLibraryAsync throws, it is not
+						// Stays true for the whole download. If DownloadSharedLibraryAsync throws, it is not
 						// reset.
 						Owner.IsDownloadingSharedLibrary = true;
-						confirmAwaiter = Owner.DownloadSharedLibraryAsync(sharedLib.LibName, sharedLib._contactname).GetAwaiter();
-						if (!confirmAwaiter.IsCompleted)
+						downloadAwaiter = Owner.DownloadSharedLibraryAsync(sharedLib.LibName, sharedLib._contactname).GetAwaiter();
+						if (!downloadAwaiter.IsCompleted)
 						{
 							state = (State = 0);
-							awaiter = confirmAwaiter;
-							Builder.AwaitUnsafeOnCompleted(ref confirmAwaiter, ref this);
+							awaiter = downloadAwaiter;
+							Builder.AwaitUnsafeOnCompleted(ref downloadAwaiter, ref this);
 							return;
 						}
 					}
 					else
 					{
-						confirmAwaiter = awaiter;
+						downloadAwaiter = awaiter;
 						awaiter = default(TaskAwaiter<bool>);
 						state = (State = -1);
 					}
-					// The confirmation result is discarded.
-					confirmAwaiter.GetResult();
+					// The download result is discarded.
+					downloadAwaiter.GetResult();
 					Owner.IsDownloadingSharedLibrary = false;
 				}
 				catch (Exception exception)
