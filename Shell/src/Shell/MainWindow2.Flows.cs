@@ -56,10 +56,10 @@ namespace Shell
 			{
 				return;
 			}
-			// Captured before any settings reload, so the empty-result check further down uses the
-			// count from before the reload.
+			// Captured before more results are loaded, so the empty-result check further down uses the
+			// count from before the load.
 			int previousCount = LibraryView.Count;
-			// Settings are reloaded only when the loaded document count, doubles included, differs
+			// Remaining results are loaded only when the loaded document count, doubles included, differs
 			// from the central hit count.
 			if (LibTools.LoadedDocsIncludingDoubles != LibTools.CentralresulthitsCount())
 			{

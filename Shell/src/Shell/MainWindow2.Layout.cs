@@ -308,8 +308,8 @@ namespace Shell
             fileWords.Remove("[/IGNORES]");
 
             // remove the terms that are in the ignores config section of the file to get a list of ignore terms only
-            var tempCount = fileWords.Count - pluginWords.Count;
-            fileWords.RemoveRange(tempCount, pluginWords.Count);
+            var wordStart = fileWords.Count - pluginWords.Count;
+            fileWords.RemoveRange(wordStart, pluginWords.Count);
 
             // grab the file gizmos and gadgets for a total stop word word_list
             stopWords.AddRange(fileWords);
