@@ -459,7 +459,7 @@ namespace Shell
             public System.Runtime.CompilerServices.AsyncTaskMethodBuilder builder;
             public MainWindow2 owner;
 
-            private LibraryListRefresher dispatchContext;
+            private LibraryListRefresher refresher;
 
             private System.Runtime.CompilerServices.TaskAwaiter taskAwaiter;
 
@@ -476,12 +476,12 @@ namespace Shell
                     System.Runtime.CompilerServices.TaskAwaiter pending;
                     if (currentState != 0)
                     {
-                        dispatchContext = new LibraryListRefresher();
-                        dispatchContext.Owner = owner;
-                        dispatchContext.WasNoLibsInfoVisible = false;
+                        refresher = new LibraryListRefresher();
+                        refresher.Owner = owner;
+                        refresher.WasNoLibsInfoVisible = false;
                         // WasNoLibsInfoVisible starts false and is set before HideNoLibsInfo runs
                         // on the notice's dispatcher.
-                        owner.noLibsInfo.Dispatcher.Invoke(new System.Action(dispatchContext.HideNoLibsInfo));
+                        owner.noLibsInfo.Dispatcher.Invoke(new System.Action(refresher.HideNoLibsInfo));
                         owner.libraryListBox.Dispatcher.Invoke(new System.Action(owner.ClearLibraryList));
                         owner.sharedLibraryList.Dispatcher.Invoke(new System.Action(owner.ClearSharedLibraryList));
                         pending = System.Threading.Tasks.Task.Run(new System.Action(StaticCallbacks.Shared.ReloadLibraryData)).GetAwaiter();
@@ -500,7 +500,7 @@ namespace Shell
                         state = -1;
                     }
                     pending.GetResult();
-                    owner.Dispatcher.Invoke(new System.Action(dispatchContext.RebuildLibraryList));
+                    owner.Dispatcher.Invoke(new System.Action(refresher.RebuildLibraryList));
                     // LoadLibraries is started and not awaited, so this method's task completes
                     // before the libraries load, and its exceptions never reach the builder.
                     System.Threading.Tasks.Task.Run(new System.Action(owner.LoadLibraries));
@@ -582,7 +582,7 @@ namespace Shell
             public System.Runtime.CompilerServices.AsyncTaskMethodBuilder<bool> builder;
             public string path;
 
-            private FileExistsChecker connectContext;
+            private FileExistsChecker checker;
             public int timeoutMs;
             private System.Runtime.CompilerServices.TaskAwaiter<bool> boolAwaiter;
 
@@ -618,13 +618,13 @@ namespace Shell
                     string providerName = null;
                     if (currentState != 0)
                     {
-                        connectContext = new FileExistsChecker();
-                        connectContext.filePath = path;
+                        checker = new FileExistsChecker();
+                        checker.filePath = path;
                         // The provider name defaults to a fixed value. It is replaced by the first
-                        // capture group of a pattern applied to the connection string, but only
+                        // capture group of a pattern applied to the path, but only
                         // when that group is non-empty.
                         providerName = StringDecoder.GetString(-694654340);
-                        string matched = System.Text.RegularExpressions.Regex.Match(connectContext.filePath, StringDecoder.GetString(-694674608)).Groups[1].Value;
+                        string matched = System.Text.RegularExpressions.Regex.Match(checker.filePath, StringDecoder.GetString(-694674608)).Groups[1].Value;
                         if (!string.IsNullOrEmpty(matched) && matched != string.Empty)
                         {
                             providerName = matched;
@@ -635,14 +635,14 @@ namespace Shell
                             result = true;
                             return false;
                         }
-                        connectContext.provider = null;
+                        checker.provider = null;
                     }
                     try
                     {
                         if (currentState != 0)
                         {
-                            connectContext.provider = Allanex.Client.IndexTools.GetProviderInstance(providerName, false);
-                            if (connectContext.provider == null)
+                            checker.provider = Allanex.Client.IndexTools.GetProviderInstance(providerName, false);
+                            if (checker.provider == null)
                             {
                                 // An unknown provider shows a message and yields false.
                                 System.Windows.MessageBox.Show(StringDecoder.GetString(-694630652) + providerName);
@@ -650,7 +650,7 @@ namespace Shell
                             }
                             string userAccountEMail = Allanex.Client.Utils.DecryptStringElsaNex(Allanex.Client.Properties.Settings.Default.AllanexAccountEMail);
                             string userAccountPassword = Allanex.Client.Utils.DecryptStringElsaNex(Allanex.Client.Properties.Settings.Default.AllanexAccountPW);
-                            pending = connectContext.provider.AsyncEnsureConnection(userAccountEMail, userAccountPassword, true).GetAwaiter();
+                            pending = checker.provider.AsyncEnsureConnection(userAccountEMail, userAccountPassword, true).GetAwaiter();
                             if (!pending.IsCompleted)
                                 return Suspend(0, pending);
                         }
@@ -670,19 +670,19 @@ namespace Shell
                     }
                     // The completion source exists before the check task starts, so
                     // CheckFileExists and the timeout callback both have something to complete.
-                    connectContext.completion = new System.Threading.Tasks.TaskCompletionSource<bool>();
+                    checker.completion = new System.Threading.Tasks.TaskCompletionSource<bool>();
                     // timeoutMs is in milliseconds. -1 waits without limit, and other negative
                     // values throw here.
                     var cts = new System.Threading.CancellationTokenSource(timeoutMs);
-                    cts.Token.Register(new System.Action(connectContext.CancelCompletion), false);
-                    var fileCheck = new System.Threading.Tasks.Task(new System.Action(connectContext.CheckFileExists));
+                    cts.Token.Register(new System.Action(checker.CancelCompletion), false);
+                    var fileCheck = new System.Threading.Tasks.Task(new System.Action(checker.CheckFileExists));
                     fileCheck.Start();
                 }
                 try
                 {
                     if (currentState != 1)
                     {
-                        pending = connectContext.completion.Task.GetAwaiter();
+                        pending = checker.completion.Task.GetAwaiter();
                         if (!pending.IsCompleted)
                             return Suspend(1, pending);
                     }
@@ -949,7 +949,7 @@ namespace Shell
 
             private PreviewLoader context;
 
-            private string targetName;
+            private string providerName;
 
             private PreviewLoader activeContext;
 

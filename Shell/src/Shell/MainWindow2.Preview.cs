@@ -90,13 +90,13 @@ namespace Shell
 								{
 								}
 							}
-							targetName = StringDecoder.GetString(-694654340);
+							providerName = StringDecoder.GetString(-694654340);
 							// Groups[1] is empty when the pattern does not match. In that case
-							// targetName keeps the default set just above.
-							string extension = Regex.Match(itemPath, StringDecoder.GetString(-694674608)).Groups[1].Value;
-							if (!string.IsNullOrEmpty(extension) && extension != string.Empty)
+							// providerName keeps the default set just above.
+							string matchedProvider = Regex.Match(itemPath, StringDecoder.GetString(-694674608)).Groups[1].Value;
+							if (!string.IsNullOrEmpty(matchedProvider) && matchedProvider != string.Empty)
 							{
-								targetName = extension;
+								providerName = matchedProvider;
 							}
 							if (Owner.ViewModel.VisibleTabIndex == 0)
 							{
@@ -167,23 +167,22 @@ namespace Shell
 						}
 						Task task = new Task(context.Start, Owner.previewCancellation.Token);
 						task.Start();
-						// The old picture is cleared first, so a kind that gets no thumbnail shows
+						// The old picture is cleared first, so a provider that gets no thumbnail shows
 						// none rather than the previous one.
 						Owner.ViewModel.ThumbURL = null;
 						string documentPath = context.Selection.Item.path;
-						string kind = targetName;
-						if (kind == StringDecoder.GetString(-694669208))
+						if (providerName == StringDecoder.GetString(-694669208))
 						{
 							if (documentPath.Contains(StringDecoder.GetString(-694669071)) || documentPath.Contains(StringDecoder.GetString(-694632028)))
 							{
 								Owner.ViewModel.ThumbURL = NotifyTaskCompletion.Create<BitmapImage>(Owner.GetThumbnailFromURL(documentPath, 400));
 							}
 						}
-						else if (kind == StringDecoder.GetString(-694654109) || kind == StringDecoder.GetString(-694654190) || kind == StringDecoder.GetString(-694654203) || kind == StringDecoder.GetString(-694654131))
+						else if (providerName == StringDecoder.GetString(-694654109) || providerName == StringDecoder.GetString(-694654190) || providerName == StringDecoder.GetString(-694654203) || providerName == StringDecoder.GetString(-694654131))
 						{
 							Owner.ViewModel.ThumbURL = NotifyTaskCompletion.Create<BitmapImage>(Owner.GetFileThumbnailAsync(documentPath, context.Selection.Item.FileId, false));
 						}
-						else if (kind == StringDecoder.GetString(-694654340))
+						else if (providerName == StringDecoder.GetString(-694654340))
 						{
 							if (context.Selection.Item.Type.ToLowerInvariant().Contains(StringDecoder.GetString(-694632110)))
 							{
