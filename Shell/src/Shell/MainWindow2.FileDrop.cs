@@ -624,10 +624,10 @@ namespace Shell
                         // capture group of a pattern applied to the path, but only
                         // when that group is non-empty.
                         providerName = StringDecoder.GetString(-694654340);
-                        string matched = System.Text.RegularExpressions.Regex.Match(checker.filePath, StringDecoder.GetString(-694674608)).Groups[1].Value;
-                        if (!string.IsNullOrEmpty(matched) && matched != string.Empty)
+                        string matchedProvider = System.Text.RegularExpressions.Regex.Match(checker.filePath, StringDecoder.GetString(-694674608)).Groups[1].Value;
+                        if (!string.IsNullOrEmpty(matchedProvider) && matchedProvider != string.Empty)
                         {
-                            providerName = matched;
+                            providerName = matchedProvider;
                         }
                         // One provider name returns true at once, without connecting or checking.
                         if (providerName == StringDecoder.GetString(-694669208))

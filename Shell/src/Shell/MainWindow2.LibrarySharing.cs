@@ -403,8 +403,8 @@ namespace Shell
 
 			// If the pattern does not match, Groups[1].Value is an empty string, so the status
 			// shows no name.
-			string itemName = Regex.Match(selectedItem.path, StringDecoder.GetString(-694674608)).Groups[1].Value;
-			ViewModel.StatusInfo = StringDecoder.GetString(-694674618) + itemName + StringDecoder.GetString(-694674562);
+			string providerName = Regex.Match(selectedItem.path, StringDecoder.GetString(-694674608)).Groups[1].Value;
+			ViewModel.StatusInfo = StringDecoder.GetString(-694674618) + providerName + StringDecoder.GetString(-694674562);
 			ResultBusyIndicator.IsActive = true;
 			await ShowDocumentAsync(selectedItem);
 			ViewModel.StatusInfo = string.Empty;
