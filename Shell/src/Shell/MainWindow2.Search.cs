@@ -132,15 +132,15 @@ namespace Shell
         this.IsSearching = true;
         if (!forceRefresh && !this.ViewModel.IsActiveManagedLibraries)
         {
-          MatchCollection matchCollection = this.FindMatches(LastQuery);
-          if (matchCollection.Count <= 3)
+          MatchCollection matches = this.FindMatches(LastQuery);
+          if (matches.Count <= 3)
           {
-            foreach (Match match in matchCollection)
+            foreach (Match match in matches)
             {
-              foreach (Capture current in match.Captures)
+              foreach (Capture capture in match.Captures)
               {
-                if (current.Value.Length > 3)
-                  query = query + StringDecoder.GetString(-694676040) + current.Value + StringDecoder.GetString(-694676054) + current.Value.ToLowerInvariant() + StringDecoder.GetString(-694680993);
+                if (capture.Value.Length > 3)
+                  query = query + StringDecoder.GetString(-694676040) + capture.Value + StringDecoder.GetString(-694676054) + capture.Value.ToLowerInvariant() + StringDecoder.GetString(-694680993);
               }
             }
           }

@@ -486,17 +486,17 @@ namespace Shell
 						progress.SetIndeterminate();
 						// Refilled from scratch; the list later decides which results are removed.
 						Owner.RecentFiles.Clear();
-						DirectoryInfo directoryInfo = new DirectoryInfo(Environment.GetFolderPath(Environment.SpecialFolder.Recent));
-						IOrderedEnumerable<FileInfo> orderedEnumerable = from x in directoryInfo.GetFiles("*.*")
+						DirectoryInfo recentFolder = new DirectoryInfo(Environment.GetFolderPath(Environment.SpecialFolder.Recent));
+						IOrderedEnumerable<FileInfo> recentEntries = from x in recentFolder.GetFiles("*.*")
 							orderby x.LastAccessTime descending
 							select x;
-						int recentCount = orderedEnumerable.Count();
+						int recentCount = recentEntries.Count();
 						// At most 8 files: 20 recent entries give 8, and 3 entries give 3. Skipped
 						// entries still count in recentCount, so fewer than maxFiles may be added.
 						maxFiles = Math.Min(recentCount, 8);
 						addedCount = 0;
 						reportText = string.Empty;
-						fileEnumerator = orderedEnumerable.GetEnumerator();
+						fileEnumerator = recentEntries.GetEnumerator();
 					}
 					bool closeAfterDelay = false;
 					if (state < 2)

@@ -151,33 +151,33 @@ namespace Shell
 		{
 			try
 			{
-				StringBuilder stringBuilder = new StringBuilder();
-				stringBuilder.Append("Query: " + MainWindow2.LastQuery);
-				stringBuilder.AppendLine();
-				stringBuilder.Append("Time: " + DateTime.Now);
-				stringBuilder.AppendLine();
-				stringBuilder.Append("Results : ");
-				stringBuilder.AppendLine();
-				stringBuilder.AppendLine();
-				stringBuilder.Append("Name,Cluster,Path");
-				stringBuilder.AppendLine();
-				string value = string.Empty;
+				StringBuilder report = new StringBuilder();
+				report.Append("Query: " + MainWindow2.LastQuery);
+				report.AppendLine();
+				report.Append("Time: " + DateTime.Now);
+				report.AppendLine();
+				report.Append("Results : ");
+				report.AppendLine();
+				report.AppendLine();
+				report.Append("Name,Cluster,Path");
+				report.AppendLine();
+				string folder = string.Empty;
 				foreach (Allanex.Client.LibTools.ResultItem resultItem in this.ViewModel.Resultitemscol)
 				{
-					value = Regex.Replace(resultItem.path, "(.*)((\\\\*)\\\\)(.*)", "$1");
-					stringBuilder.Append(string.Format("{0},{1},{2}", new object[]
+					folder = Regex.Replace(resultItem.path, "(.*)((\\\\*)\\\\)(.*)", "$1");
+					report.Append(string.Format("{0},{1},{2}", new object[]
 					{
 						resultItem.File,
 						resultItem.cluster,
-						value
+						folder
 					}));
-					stringBuilder.AppendLine();
+					report.AppendLine();
 				}
 				// Only the first three characters of the random name are kept, so names can
 				// repeat, and WriteAllText then overwrites the older file. The path is relative,
 				// so the file lands in the current working directory.
 				string suffix = Path.GetRandomFileName().Substring(0, 3);
-				File.WriteAllText("ALLANEX_SEARCH_RESULTS_" + suffix + ".csv", stringBuilder.ToString());
+				File.WriteAllText("ALLANEX_SEARCH_RESULTS_" + suffix + ".csv", report.ToString());
 				Process.Start("ALLANEX_SEARCH_RESULTS_" + suffix + ".csv");
 			}
 			catch (Exception exception)
