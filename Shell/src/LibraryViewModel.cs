@@ -117,15 +117,15 @@ public sealed class LibraryViewModel : INotifyPropertyChanged, IDataErrorInfo, I
 		set
 		{
 			string[] folders = value.Split(new string[1] { Environment.NewLine }, StringSplitOptions.RemoveEmptyEntries).Select((string line) => line.Trim()).ToArray();
-			System.Collections.Specialized.StringCollection stringCollection = new System.Collections.Specialized.StringCollection();
-			stringCollection.AddRange(folders);
+			System.Collections.Specialized.StringCollection folderCollection = new System.Collections.Specialized.StringCollection();
+			folderCollection.AddRange(folders);
 			// StringCollection has no value equality, so this compares references; a newly built
 			// collection always differs, and the setter always stores it and raises the change.
-			if (!(Info.FoldersToIndex != stringCollection))
+			if (!(Info.FoldersToIndex != folderCollection))
 			{
 				return;
 			}
-			Info.FoldersToIndex = stringCollection;
+			Info.FoldersToIndex = folderCollection;
 			if (this.PropertyChanged != null)
 			{
 				this.PropertyChanged(this, new PropertyChangedEventArgs(StringDecoder.GetString(-694653550)));

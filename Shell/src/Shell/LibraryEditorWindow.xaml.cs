@@ -191,11 +191,11 @@ namespace Shell
         private void RemoveFolder(TextBox box, string folder)
         {
             string result = string.Empty;
-            List<string> list = new List<string>(box.Text.Split(new string[] { Environment.NewLine }, StringSplitOptions.RemoveEmptyEntries));
+            List<string> lines = new List<string>(box.Text.Split(new string[] { Environment.NewLine }, StringSplitOptions.RemoveEmptyEntries));
             // Lines are compared exactly and case-sensitively. The rebuilt text ends with a
             // newline, or is empty if no folder is left.
-            list.RemoveAll(item => item == folder);
-            list.ForEach(item => result += item + Environment.NewLine);
+            lines.RemoveAll(item => item == folder);
+            lines.ForEach(item => result += item + Environment.NewLine);
             viewModel.FolderToIndex = result;
         }
 

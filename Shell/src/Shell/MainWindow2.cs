@@ -350,18 +350,18 @@ namespace Shell
 
 		private void OnOpenWeblinkClick(object sender, RoutedEventArgs e)
 		{
-			DependencyObject dependencyObject = (DependencyObject)e.OriginalSource;
+			DependencyObject element = (DependencyObject)e.OriginalSource;
 			// Walks up from the clicked element to its ListBoxItem. The item's Content must be a
 			// LibraryEntry, or the cast throws.
-			while (dependencyObject != null && !(dependencyObject is ListBoxItem))
+			while (element != null && !(element is ListBoxItem))
 			{
-				dependencyObject = VisualTreeHelper.GetParent(dependencyObject);
+				element = VisualTreeHelper.GetParent(element);
 			}
-			if (dependencyObject == null)
+			if (element == null)
 			{
 				return;
 			}
-			global::LibraryEntry entry = (global::LibraryEntry)((ListBoxItem)dependencyObject).Content;
+			global::LibraryEntry entry = (global::LibraryEntry)((ListBoxItem)element).Content;
 			if (string.IsNullOrEmpty(entry.Weblink) || !MainWindow2.IsWebLink(entry.Weblink))
 			{
 				return;

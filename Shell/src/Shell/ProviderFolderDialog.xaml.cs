@@ -31,19 +31,19 @@ namespace Shell
         private async Task AddFoldersAsync(ItemCollection items, string path)
         {
             items.Clear();
-            List<Provider.Folder> list = null;
+            List<Provider.Folder> subfolders = null;
             try
             {
-                list = await provider.AsyncGetDirectories(path);
+                subfolders = await provider.AsyncGetDirectories(path);
             }
             catch (Exception ex)
             {
                 MessageBox.Show(ex.Message, Title);
             }
-            if (list == null)
+            if (subfolders == null)
                 return;
 
-            foreach (Provider.Folder folder in list)
+            foreach (Provider.Folder folder in subfolders)
             {
                 CheckBox box = new CheckBox { Content = folder.name, Tag = folder.path, IsChecked = SelectedFolders.Contains(folder.path) };
                 box.Checked += OnFolderChecked;
