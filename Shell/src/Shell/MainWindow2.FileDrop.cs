@@ -152,11 +152,11 @@ namespace Shell
 
             public MainWindow2 owner;
 
-            private DroppedFileParser fileContext;
+            private DroppedFileParser fileParser;
 
             private string filePath;
 
-            private DroppedAttachmentParser streamContext;
+            private DroppedAttachmentParser attachmentParser;
 
             private System.Runtime.CompilerServices.TaskAwaiter taskAwaiter;
 
@@ -223,7 +223,7 @@ namespace Shell
                 {
                     if (currentState != 0)
                     {
-                        fileContext = new DroppedFileParser();
+                        fileParser = new DroppedFileParser();
 
                         string[] files = (string[])dragArgs.Data.GetData(System.Windows.DataFormats.FileDrop);
                         // Only the first entry of a multi-file drop is handled. A null list or a
@@ -237,7 +237,7 @@ namespace Shell
                             return false;
 
                         filePath = firstFile;
-                        fileContext.SourceFile = new System.IO.FileInfo(filePath);
+                        fileParser.SourceFile = new System.IO.FileInfo(filePath);
 
                         owner.BringToFront();
                         owner.busyind.IsActive = true;
@@ -245,11 +245,11 @@ namespace Shell
 
                         // ParsedText is reset so that a parse which never assigns it reads as
                         // empty and takes the no-text branch.
-                        fileContext.ParsedText = string.Empty;
+                        fileParser.ParsedText = string.Empty;
                         // Parsing runs on a pool thread. The await returns on the captured
                         // context, so the indicator and status updates after it run on the thread
                         // that handled the drop.
-                        pending = Task.Run(new Action(fileContext.ParseFile)).GetAwaiter();
+                        pending = Task.Run(new Action(fileParser.ParseFile)).GetAwaiter();
                         if (!pending.IsCompleted)
                             return Suspend(0, pending);
                     }
@@ -264,17 +264,17 @@ namespace Shell
 
                     // Whitespace-only text counts as empty. Nothing is written or searched, and
                     // the status message replaces the one set just above.
-                    if (string.IsNullOrWhiteSpace(fileContext.ParsedText))
+                    if (string.IsNullOrWhiteSpace(fileParser.ParsedText))
                     {
                         owner.ViewModel.StatusInfo = StringDecoder.GetString(-694668294);
-                        fileContext = null;
+                        fileParser = null;
                         filePath = null;
                         return false;
                     }
 
                     // Every drop overwrites the same fixed path. The original file name is passed
                     // separately as the display name.
-                    System.IO.File.WriteAllText(StringDecoder.GetString(-694668321), fileContext.ParsedText);
+                    System.IO.File.WriteAllText(StringDecoder.GetString(-694668321), fileParser.ParsedText);
                     pending = owner.SearchSimilarAsync(StringDecoder.GetString(-694668321), System.IO.Path.GetFileName(filePath), string.Empty, string.Empty, string.Empty, false, 0, string.Empty, -1).GetAwaiter();
                     if (!pending.IsCompleted)
                         return Suspend(1, pending);
@@ -284,7 +284,7 @@ namespace Shell
                     pending = Resume();
                 }
                 pending.GetResult();
-                fileContext = null;
+                fileParser = null;
                 filePath = null;
                 return false;
             }
@@ -360,13 +360,13 @@ namespace Shell
                             return false;
                         }
 
-                        streamContext = new DroppedAttachmentParser();
-                        streamContext.request = request;
+                        attachmentParser = new DroppedAttachmentParser();
+                        attachmentParser.request = request;
                         owner.BringToFront();
                         owner.busyind.IsActive = true;
                         owner.ViewModel.StatusInfo = StringDecoder.GetString(-694668683);
-                        streamContext.parsedText = string.Empty;
-                        pending = Task.Run(new Action(streamContext.ParseFile)).GetAwaiter();
+                        attachmentParser.parsedText = string.Empty;
+                        pending = Task.Run(new Action(attachmentParser.ParseFile)).GetAwaiter();
                         if (!pending.IsCompleted)
                             return Suspend(2, pending);
                     }
@@ -379,7 +379,7 @@ namespace Shell
                     owner.busyind.IsActive = false;
                     owner.ViewModel.StatusInfo = StringDecoder.GetString(-694668787);
 
-                    if (string.IsNullOrWhiteSpace(streamContext.parsedText))
+                    if (string.IsNullOrWhiteSpace(attachmentParser.parsedText))
                     {
                         owner.ViewModel.StatusInfo = StringDecoder.GetString(-694668294);
                         // The temp file is removed on the empty-text path and after a finished
@@ -388,9 +388,9 @@ namespace Shell
                         return false;
                     }
 
-                    System.IO.File.WriteAllText(StringDecoder.GetString(-694668321), streamContext.parsedText);
+                    System.IO.File.WriteAllText(StringDecoder.GetString(-694668321), attachmentParser.parsedText);
                     // The temp file's own name, not the full path, is passed as the display name.
-                    pending = owner.SearchSimilarAsync(StringDecoder.GetString(-694668321), System.IO.Path.GetFileName(streamContext.request.tempFile.FullName), string.Empty, string.Empty, string.Empty, false, 0, string.Empty, -1).GetAwaiter();
+                    pending = owner.SearchSimilarAsync(StringDecoder.GetString(-694668321), System.IO.Path.GetFileName(attachmentParser.request.tempFile.FullName), string.Empty, string.Empty, string.Empty, false, 0, string.Empty, -1).GetAwaiter();
                     if (!pending.IsCompleted)
                         return Suspend(3, pending);
                 }
@@ -405,8 +405,8 @@ namespace Shell
 
             private void DeleteDroppedFile()
             {
-                streamContext.request.tempFile.Delete();
-                streamContext = null;
+                attachmentParser.request.tempFile.Delete();
+                attachmentParser = null;
             }
 
             /// <summary>
@@ -947,11 +947,11 @@ namespace Shell
 
             public MainWindow2 Owner;
 
-            private PreviewLoader context;
+            private PreviewLoader loader;
 
             private string providerName;
 
-            private PreviewLoader activeContext;
+            private PreviewLoader activeLoader;
 
             private System.Runtime.CompilerServices.TaskAwaiter<string> stringAwaiter;
         }

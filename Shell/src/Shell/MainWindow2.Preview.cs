@@ -100,15 +100,15 @@ namespace Shell
 							}
 							if (Owner.ViewModel.VisibleTabIndex == 0)
 							{
-								context = new PreviewLoader();
-								context.Selection = selection;
-								context.Recursive = false;
-								context.IncludeHidden = true;
+								loader = new PreviewLoader();
+								loader.Selection = selection;
+								loader.Recursive = false;
+								loader.IncludeHidden = true;
 								// The earlier preview is cancelled before a new token replaces it,
 								// so a background task for the old selection sees cancellation.
 								Owner.previewCancellation?.Cancel();
 								Owner.previewCancellation = new CancellationTokenSource();
-								context.Content = string.Empty;
+								loader.Content = string.Empty;
 								showPreview = true;
 							}
 							else
@@ -133,8 +133,8 @@ namespace Shell
 								TaskAwaiter<string> awaiter;
 								if (state != 0)
 								{
-									byte[] compressed = context.Selection.Item.enc;
-									activeContext = context;
+									byte[] compressed = loader.Selection.Item.enc;
+									activeLoader = loader;
 									awaiter = Allanex.Indexing.Index.Provider.DecompressAsync(compressed).GetAwaiter();
 									if (!awaiter.IsCompleted)
 									{
@@ -152,25 +152,25 @@ namespace Shell
 									State = -1;
 								}
 								string content = awaiter.GetResult();
-								// activeContext is a field, so it survives the suspension at the
-								// await. The decompressed text lands on the context that was
+								// activeLoader is a field, so it survives the suspension at the
+								// await. The decompressed text lands on the loader that was
 								// captured before suspending.
-								activeContext.Content = content;
-								activeContext = null;
+								activeLoader.Content = content;
+								activeLoader = null;
 							}
 							catch (Exception)
 							{
 							}
-							context.Recursive = true;
-							context.IncludeHidden = false;
-							context.Selection.Index = -1;
+							loader.Recursive = true;
+							loader.IncludeHidden = false;
+							loader.Selection.Index = -1;
 						}
-						Task task = new Task(context.Start, Owner.previewCancellation.Token);
+						Task task = new Task(loader.Start, Owner.previewCancellation.Token);
 						task.Start();
 						// The old picture is cleared first, so a provider that gets no thumbnail shows
 						// none rather than the previous one.
 						Owner.ViewModel.ThumbURL = null;
-						string documentPath = context.Selection.Item.path;
+						string documentPath = loader.Selection.Item.path;
 						if (providerName == StringDecoder.GetString(-694669208))
 						{
 							if (documentPath.Contains(StringDecoder.GetString(-694669071)) || documentPath.Contains(StringDecoder.GetString(-694632028)))
@@ -180,11 +180,11 @@ namespace Shell
 						}
 						else if (providerName == StringDecoder.GetString(-694654109) || providerName == StringDecoder.GetString(-694654190) || providerName == StringDecoder.GetString(-694654203) || providerName == StringDecoder.GetString(-694654131))
 						{
-							Owner.ViewModel.ThumbURL = NotifyTaskCompletion.Create<BitmapImage>(Owner.GetFileThumbnailAsync(documentPath, context.Selection.Item.FileId, false));
+							Owner.ViewModel.ThumbURL = NotifyTaskCompletion.Create<BitmapImage>(Owner.GetFileThumbnailAsync(documentPath, loader.Selection.Item.FileId, false));
 						}
 						else if (providerName == StringDecoder.GetString(-694654340))
 						{
-							if (context.Selection.Item.Type.ToLowerInvariant().Contains(StringDecoder.GetString(-694632110)))
+							if (loader.Selection.Item.Type.ToLowerInvariant().Contains(StringDecoder.GetString(-694632110)))
 							{
 								Owner.ViewModel.ThumbURL = NotifyTaskCompletion.Create<BitmapImage>(Owner.GetShellThumbnailAsync(documentPath));
 							}
@@ -192,8 +192,8 @@ namespace Shell
 						else
 						{
 							// Dropping the field does not stop the task already started, which
-							// holds its own reference to the context.
-							context = null;
+							// holds its own reference to the loader.
+							loader = null;
 							Owner.skipSelectionSync = false;
 						}
 					}
