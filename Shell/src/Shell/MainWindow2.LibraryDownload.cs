@@ -42,14 +42,14 @@ namespace Shell
                 int state = this.State;
                 try
                 {
-                    string filterInfo;
+                    string timingInfo;
                     TaskAwaiter awaiter;
                     if (state != 0)
                     {
                         // The background fill brings the hits not loaded yet; they are added to
                         // the results already shown.
                         Job = new RemainingResults();
-                        Job.TotalCount = 0L;
+                        Job.Elapsed = 0L;
                         Job.Results = new List<LibTools.ResultItem>();
                         // FillResults runs on a thread-pool thread. Results are added to the
                         // window's collections only after it completes, back in this method.
@@ -81,17 +81,17 @@ namespace Shell
                             Owner.ViewModel.Resultitemscol.Add(item);
                         }
                     }
-                    filterInfo = string.Empty;
-                    // The filter part of the status line appears only when TotalCount is positive.
+                    timingInfo = string.Empty;
+                    // The timing part of the status line appears only when Elapsed is positive.
                     // With zero it stays empty and the rest of the status is still set.
-                    if (Job.TotalCount > 0L)
+                    if (Job.Elapsed > 0L)
                     {
-                        filterInfo = StringDecoder.GetString(-694677181) + Job.TotalCount.ToString() + StringDecoder.GetString(-694677173);
+                        timingInfo = StringDecoder.GetString(-694677181) + Job.Elapsed.ToString() + StringDecoder.GetString(-694677173);
                     }
 
                     int maxDoc = IndexTools.MainIndexSearcherMaxDoc();
                     Owner.ViewModel.StatusInfo = string.Concat(maxDoc.ToString(), StringDecoder.GetString(-694677146), LibTools._hits.Count,
-                        StringDecoder.GetString(-694677231), filterInfo);
+                        StringDecoder.GetString(-694677231), timingInfo);
                 }
                 catch (Exception ex)
                 {

@@ -261,7 +261,7 @@ namespace Shell
         {
             public List<LibTools.ResultItem> Results;
 
-            public long TotalCount;
+            public long Elapsed;
 
             public RemainingResults()
             {
@@ -269,9 +269,9 @@ namespace Shell
 
             internal void FillResults()
             {
-                // TotalCount is passed by reference, so the list and its total are updated
-                // together in one call.
-                Results = LibTools.FillUpResultsLists(ref TotalCount);
+                // Elapsed is passed by reference and receives the milliseconds the fill
+                // took.
+                Results = LibTools.FillUpResultsLists(ref Elapsed);
             }
         }
 

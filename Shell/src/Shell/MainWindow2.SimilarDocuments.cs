@@ -796,15 +796,15 @@ namespace Shell
 
 			public List<string> Folders;
 
-			public long TotalCount;
+			public long Elapsed;
 
 			public LibrarySearchFilter Options;
 
 			internal void Execute()
 			{
-				// TotalCount is passed by reference so the call can update it. Results is replaced
+				// Elapsed is passed by reference so the call can update it. Results is replaced
 				// on every call.
-				Results = LibTools.SearchMLT2(string.Empty, Folders, 20, ref TotalCount, Options.Label, Options.IncludeDisabled, Options.RequireEnabled, Options.Limit);
+				Results = LibTools.SearchMLT2(string.Empty, Folders, 20, ref Elapsed, Options.Label, Options.IncludeDisabled, Options.RequireEnabled, Options.Limit);
 			}
 		}
 
