@@ -242,7 +242,7 @@ namespace Shell
 				}
 			}
 			context.ResultOffset = 0L;
-			context.ResultTotal = 0L;
+			context.Elapsed = 0L;
 			context.Limit = 200;
 			if (includeAll)
 			{
@@ -307,12 +307,12 @@ namespace Shell
 			{
 				moreHitsInfo = StringDecoder.GetString(-694668718) + LibTools._hits.Count() + StringDecoder.GetString(-694668708);
 			}
-			string totalInfo = string.Empty;
-			if (context.ResultTotal > 0)
+			string timingInfo = string.Empty;
+			if (context.Elapsed > 0)
 			{
-				totalInfo = StringDecoder.GetString(-694668722) + context.ResultTotal.ToString() + StringDecoder.GetString(-694677173);
+				timingInfo = StringDecoder.GetString(-694668722) + context.Elapsed.ToString() + StringDecoder.GetString(-694677173);
 			}
-			ViewModel.StatusInfo = context.ResultOffset.ToString() + StringDecoder.GetString(-694677146) + hitCount + StringDecoder.GetString(-694677231) + moreHitsInfo + totalInfo;
+			ViewModel.StatusInfo = context.ResultOffset.ToString() + StringDecoder.GetString(-694677146) + hitCount + StringDecoder.GetString(-694677231) + moreHitsInfo + timingInfo;
 		}
 
 		private sealed partial class KeywordRefreshAction
@@ -344,19 +344,19 @@ namespace Shell
 
 			public long ResultOffset;
 
-			public long ResultTotal;
+			public long Elapsed;
 
 			public int Limit;
 
 			public List<LibTools.ResultItem> Results;
 
 			/// <summary>
-			/// Searches the library folders in Libraries; ResultTotal gets the milliseconds taken and
+			/// Searches the library folders in Libraries; Elapsed gets the milliseconds taken and
 			/// ResultOffset the number of results loaded.
 			/// </summary>
 			internal void RunSearch()
 			{
-				Results = LibTools.SearchMLT2(Query, Libraries, Limit, ref ResultTotal, string.Empty, false, false, -99);
+				Results = LibTools.SearchMLT2(Query, Libraries, Limit, ref Elapsed, string.Empty, false, false, -99);
 				Window.SearchResults.AddRange(Results);
 				ResultOffset = Results.Count;
 			}
