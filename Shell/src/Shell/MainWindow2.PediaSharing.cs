@@ -241,7 +241,7 @@ namespace Shell
 					return;
 				}
 			}
-			context.ResultOffset = 0L;
+			context.LoadedCount = 0L;
 			context.Elapsed = 0L;
 			context.Limit = 200;
 			if (includeAll)
@@ -294,7 +294,7 @@ namespace Shell
 				AppFlags.IsManagedResult = true;
 				SearchResults.AddRange(context.Results);
 				// The offset shown in the status line is the number of results loaded.
-				context.ResultOffset = SearchResults.Count;
+				context.LoadedCount = SearchResults.Count;
 				hitCount = foundArticleHits;
 			}
 			lock (ViewModel.resultItemsLock)
@@ -312,7 +312,7 @@ namespace Shell
 			{
 				timingInfo = StringDecoder.GetString(-694668722) + context.Elapsed.ToString() + StringDecoder.GetString(-694677173);
 			}
-			ViewModel.StatusInfo = context.ResultOffset.ToString() + StringDecoder.GetString(-694677146) + hitCount + StringDecoder.GetString(-694677231) + moreHitsInfo + timingInfo;
+			ViewModel.StatusInfo = context.LoadedCount.ToString() + StringDecoder.GetString(-694677146) + hitCount + StringDecoder.GetString(-694677231) + moreHitsInfo + timingInfo;
 		}
 
 		private sealed partial class KeywordRefreshAction
@@ -342,7 +342,7 @@ namespace Shell
 
 			public List<string> Libraries;
 
-			public long ResultOffset;
+			public long LoadedCount;
 
 			public long Elapsed;
 
@@ -352,13 +352,13 @@ namespace Shell
 
 			/// <summary>
 			/// Searches the library folders in Libraries; Elapsed gets the milliseconds taken and
-			/// ResultOffset the number of results loaded.
+			/// LoadedCount the number of results loaded.
 			/// </summary>
 			internal void RunSearch()
 			{
 				Results = LibTools.SearchMLT2(Query, Libraries, Limit, ref Elapsed, string.Empty, false, false, -99);
 				Window.SearchResults.AddRange(Results);
-				ResultOffset = Results.Count;
+				LoadedCount = Results.Count;
 			}
 		}
 	}
