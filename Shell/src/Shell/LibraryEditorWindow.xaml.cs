@@ -129,15 +129,15 @@ namespace Shell
 
         private void ClearIndexHere()
         {
-            string TargetFolder = Allanex.Client.Properties.Settings.Default.IndexFolder;
+            string indexFolder = Allanex.Client.Properties.Settings.Default.IndexFolder;
             // A team library on the share keeps its index under its own LibFolder; every other
             // library uses the local IndexFolder. DeleteLibrary picks its path by the same rule,
             // so the two must change together.
-            if (Library.isTeam && Library.isInternal) { TargetFolder = Library.LibFolder; }
+            if (Library.isTeam && Library.isInternal) { indexFolder = Library.LibFolder; }
             // The main index reader and searcher are closed first so the files below are not in
             // use by them when they are deleted.
             LibTools.CloseMainIndexReaderSearcher();
-            String filepath = System.IO.Path.Combine(TargetFolder, Library.LibName);
+            String filepath = System.IO.Path.Combine(indexFolder, Library.LibName);
             try
             {
                 DirectoryInfo di = new DirectoryInfo(filepath);            
@@ -156,7 +156,7 @@ namespace Shell
             catch { 
             
             }
-            LibTools.ClearIndex(TargetFolder, Library.LibName);
+            LibTools.ClearIndex(indexFolder, Library.LibName);
             // The library info is registered and saved in the local IndexFolder even when the
             // index itself lives on the team share.
             LibTools.AddXMLLibInfos(Library, Allanex.Client.Properties.Settings.Default.IndexFolder);
