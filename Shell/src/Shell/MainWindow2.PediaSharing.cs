@@ -317,7 +317,7 @@ namespace Shell
 
 		private sealed partial class KeywordRefreshAction
 		{
-			public string DecompressedKeywords;
+			public string DocumentText;
 
 			public KeywordLoadContext Context;
 		}

@@ -23,7 +23,7 @@ namespace Shell
             /// </summary>
             internal void RunKeywordUpdate()
             {
-                this.Context.owner.UpdateKeywords(this.DecompressedKeywords, this.Context.resultItem.LibraryName, this.Context.resultItem.path, this.Context.owner.documentCancellation.Token, false);
+                this.Context.owner.UpdateKeywords(this.DocumentText, this.Context.resultItem.LibraryName, this.Context.resultItem.path, this.Context.owner.documentCancellation.Token, false);
                 this.Context.owner.ViewModel.iAllanexShowKeywordUpdateButton = false;
             }
         }
@@ -50,7 +50,7 @@ namespace Shell
             {
                 KeywordRefreshAction keywordAction = new KeywordRefreshAction();
                 keywordAction.Context = context;
-                keywordAction.DecompressedKeywords = string.Empty;
+                keywordAction.DocumentText = string.Empty;
                 // An enc value that is null or at most 5 characters long is not decompressed; the
                 // user gets a message box instead.
                 if (keywordAction.Context.resultItem.enc == null || keywordAction.Context.resultItem.enc.Length <= 5)
@@ -58,7 +58,7 @@ namespace Shell
                     MessageBox.Show(StringDecoder.GetString(-694665221));
                     return;
                 }
-                keywordAction.DecompressedKeywords = await Allanex.Indexing.Index.Provider.DecompressAsync(keywordAction.Context.resultItem.enc);
+                keywordAction.DocumentText = await Allanex.Indexing.Index.Provider.DecompressAsync(keywordAction.Context.resultItem.enc);
                 // If the access check fails, a fixed text is shown in 10-point italics instead of
                 // the keywords.
                 if (await this.IsLibAvailableAsync(2, true))
