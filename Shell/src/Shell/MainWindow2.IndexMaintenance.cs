@@ -138,7 +138,7 @@ namespace Shell
             }
         }
 
-        public async Task LoadAsync(CancellationToken t)
+        public async Task LoadAsync(CancellationToken cancellationToken)
         {
             ViewModel.iAllanexIsRetrievingSection3 = true;
 
@@ -146,7 +146,7 @@ namespace Shell
             {
                 // If the token is cancelled, the wait ends early. The exception is swallowed so
                 // the flag below is still cleared.
-                await Task.Delay(3000, t);
+                await Task.Delay(3000, cancellationToken);
             }
             catch
             {
