@@ -201,7 +201,7 @@ namespace Shell
         }
 
         [StructLayout(LayoutKind.Auto)]
-        private struct SaveMapStateMachine : IAsyncStateMachine
+        private struct ShareMapStateMachine : IAsyncStateMachine
         {
             public int State;
 
@@ -816,10 +816,10 @@ namespace Shell
             private TaskAwaiter awaiter;
         }
 
-        [AsyncStateMachine(typeof(SaveMapStateMachine))]
+        [AsyncStateMachine(typeof(ShareMapStateMachine))]
         private void OnShareMapClick(object sender, RoutedEventArgs e)
         {
-            SaveMapStateMachine stateMachine = default(SaveMapStateMachine);
+            ShareMapStateMachine stateMachine = default(ShareMapStateMachine);
             stateMachine.Builder = AsyncVoidMethodBuilder.Create();
             stateMachine.State = -1;
             stateMachine.Builder.Start(ref stateMachine);
