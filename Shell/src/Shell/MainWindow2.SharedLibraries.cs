@@ -62,20 +62,20 @@ namespace Shell
 
 		private async void DeletePediaItemButton_Click(object sender, RoutedEventArgs e)
 		{
-			DependencyObject original = (DependencyObject)e.OriginalSource;
+			DependencyObject element = (DependencyObject)e.OriginalSource;
 			// Walks up from the clicked element to its ListViewItem, and a click outside any item
 			// does nothing.
-			while (original != null && !(original is ListViewItem))
+			while (element != null && !(element is ListViewItem))
 			{
-				original = VisualTreeHelper.GetParent(original);
+				element = VisualTreeHelper.GetParent(element);
 			}
 			Button button = (Button)e.Source;
-			if (original == null)
+			if (element == null)
 			{
 				return;
 			}
-			ListViewItem content = (ListViewItem)original;
-			LibTools.ResultItem resultItem = (LibTools.ResultItem)content.Content;
+			ListViewItem listItem = (ListViewItem)element;
+			LibTools.ResultItem resultItem = (LibTools.ResultItem)listItem.Content;
 			// The owner's own items are removed without asking. Items added by others are never
 			// removed from a shared pedia owned by someone else, and elsewhere only after
 			// confirmation.
