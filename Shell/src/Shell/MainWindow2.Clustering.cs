@@ -134,7 +134,7 @@ namespace Shell
                 context.TotalCount = Window.SearchResults.Count();
                 context.Results = new List<AllanexMap.ResultItem>();
                 statusPrefix = StringDecoder.GetString(-694680278);
-                context.Highlight = Allanex.Client.Properties.Settings.Default.AllowLeadingWildcardSearch;
+                context.AllowLeadingWildcard = Allanex.Client.Properties.Settings.Default.AllowLeadingWildcardSearch;
                 context.QueryText = LastQuery;
                 // The lock object must exist before Parallel.ForEach, since ProcessResultItem runs
                 // on several threads and shares context.Results.
@@ -333,7 +333,7 @@ namespace Shell
 
             public List<AllanexMap.ResultItem> Results;
 
-            public bool Highlight;
+            public bool AllowLeadingWildcard;
 
             public string QueryText;
 
@@ -341,10 +341,10 @@ namespace Shell
 
             internal void ProcessResultItem(LibTools.ResultItem item)
             {
-                string text = item.snippet;
+                string content = item.snippet;
                 if (item.enc != null && item.enc.Length > 5)
                 {
-                    text = Allanex.Indexing.Index.Provider.Decompress(item.enc);
+                    content = Allanex.Indexing.Index.Provider.Decompress(item.enc);
                 }
                 AllanexMap.ResultItem mapItem = new AllanexMap.ResultItem
                 {
@@ -357,7 +357,7 @@ namespace Shell
                     MetaData = item.MetaData,
                     Type = item.Type,
                     OwnerEMail = item.OwnerEMail,
-                    snippet = text
+                    snippet = content
                 };
                 lock (lockObject)
                 {

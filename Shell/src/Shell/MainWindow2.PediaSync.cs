@@ -65,25 +65,25 @@ namespace Shell
 				int addedCount = 0;
 				int removedCount = 0;
 				bool isForeign = pedia.Owner != ownerName;
-				AllanexPediaListR allanexPediaListR = null;
+				AllanexPediaListR sharedEntry = null;
 				if (pedia.Owner != ownerName)
 				{
 					try
 					{
 						if (sharedPediaLists != null)
 						{
-							allanexPediaListR = sharedPediaLists.SingleOrDefault(queryContext.MatchesPedia);
+							sharedEntry = sharedPediaLists.SingleOrDefault(queryContext.MatchesPedia);
 						}
 					}
 					catch
 					{
-						allanexPediaListR = null;
+						sharedEntry = null;
 					}
-					if (allanexPediaListR != null)
+					if (sharedEntry != null)
 					{
 						// The server's comma list is lowercased, split, trimmed, and empty entries
 						// are dropped. For example, "Ann, bob,," becomes ["ann", "bob"].
-						List<string> sharedWith = allanexPediaListR.sharedwith.ToLowerInvariant().Split(new char[1] { ',' }, StringSplitOptions.RemoveEmptyEntries).Select(delegate(string entry)
+						List<string> sharedWith = sharedEntry.sharedwith.ToLowerInvariant().Split(new char[1] { ',' }, StringSplitOptions.RemoveEmptyEntries).Select(delegate(string entry)
 						{
 							return entry.Trim();
 						})
@@ -100,13 +100,13 @@ namespace Shell
 				// Items are fetched only if the user owns the pedia or the share is still listed.
 				// Otherwise serverItems stays null and, unless the list fetch failed, the "no longer
 				// shared" branch runs.
-				if (allanexPediaListR != null || pedia.Owner == ownerName)
+				if (sharedEntry != null || pedia.Owner == ownerName)
 				{
 					serverItems = await SelraNix.RetrieveAllSharedAllanexPediaItemsAsync(queryContext.PediaName, queryContext.PediaOwner, isForeign ? StringDecoder.GetString(-694672447) : null);
 				}
 				// A failed fetch (of the shared-list set or of a listed share's items) gives null and
 				// says nothing about the share, so a foreign pedia is kept as it is.
-				if (isForeign && serverItems == null && (sharedPediaLists == null || allanexPediaListR != null))
+				if (isForeign && serverItems == null && (sharedPediaLists == null || sharedEntry != null))
 				{
 					if (!suppressMessages)
 					{
@@ -293,17 +293,17 @@ namespace Shell
 		{
 			NetworkItemContext itemContext = new NetworkItemContext();
 			itemContext.QueueItem = item;
-			AllanexPediaListR allanexPediaListR = await SelraNix.TryGetPediaListInfoR(itemContext.QueueItem.PediaName, itemContext.QueueItem.PediaOwner);
+			AllanexPediaListR sharedEntry = await SelraNix.TryGetPediaListInfoR(itemContext.QueueItem.PediaName, itemContext.QueueItem.PediaOwner);
 			// The local SharedWith list is refreshed only when the server share mentions the
 			// current user.
-			if (allanexPediaListR != null && allanexPediaListR.sharedwith.ToLowerInvariant().Split(new char[1] { ',' }, StringSplitOptions.RemoveEmptyEntries).Any(entry => entry.Trim() == ownerName.ToLowerInvariant()))
+			if (sharedEntry != null && sharedEntry.sharedwith.ToLowerInvariant().Split(new char[1] { ',' }, StringSplitOptions.RemoveEmptyEntries).Any(entry => entry.Trim() == ownerName.ToLowerInvariant()))
 			{
 				try
 				{
 					AllanexPedia allanexPedia = ViewModel.AllanexPedias.SingleOrDefault(itemContext.MatchesPedia);
 					if (allanexPedia != null)
 					{
-						List<string> sharedWith = allanexPediaListR.sharedwith.ToLowerInvariant().Split(new char[1] { ',' }, StringSplitOptions.RemoveEmptyEntries).Select(delegate(string entry)
+						List<string> sharedWith = sharedEntry.sharedwith.ToLowerInvariant().Split(new char[1] { ',' }, StringSplitOptions.RemoveEmptyEntries).Select(delegate(string entry)
 						{
 							return entry.Trim();
 						})
